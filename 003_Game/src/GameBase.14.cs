@@ -1,0 +1,956 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Graphics;
+using Particle;
+using Rectangle = Microsoft.Xna.Framework.Rectangle;
+
+namespace Game
+{
+  public abstract partial class GameBase : Game
+  {
+    #region -- MENU -------------------------------------------------
+    private sealed partial class ah
+    {
+      internal sealed class aj
+      {
+        public GroupsDescription.GroupAndSpot selectedGroupAndSpot;
+        public string groupedLevelMenu;
+        public KeyValuePair<Action<Button>, Button> autoLoadSpotLevelFnc;
+        public bool highestLevel;
+      }
+      internal sealed class ak
+      {
+        public Action<Button> parentEscapePressed;
+      }
+      internal sealed class al
+      {
+        public ah.ak of;
+        public ah.aj og;
+        public ah.ai oh;
+        public ah oi;
+        public ag oj;
+        public ae ok;
+        public ad ol;
+        public ac om;
+        public ab oo;
+        public aa op;
+        public Action<Button> childEscapePressed;
+
+        public void oq(Button forward)
+        {
+          // Reference comparison: only the wentToLevelsInFolder button installs the child escape
+          // handler, and every other button restores the parent one. The handler is replaced
+          // before it is invoked.
+          if ((object)forward != ok.wentToLevelsInFolder)
+          {
+            op.ml.EscapePressed = of.parentEscapePressed;
+          }
+          else
+          {
+            op.ml.EscapePressed = childEscapePressed;
+          }
+          op.ml.EscapePressed(forward);
+        }
+      }
+      internal sealed class am
+      {
+        public ah.aj os;
+        public ah.ai ot;
+        public ah ou;
+        public ag ov;
+        public ae ow;
+        public ad ox;
+        public ac oy;
+        public ab oz;
+        public aa pa;
+        public string loadLevel;
+        public string spot;
+        public int spotLevelIndex;
+        public Action<Button> LoadSpotLevel;
+
+        public void pb(Button b)
+        {
+          int historyLevelsOffset;
+          if (os.selectedGroupAndSpot == null) historyLevelsOffset = 0;
+          else
+            historyLevelsOffset = (int)GroupsDescription.ChangeState(oy.groups[os.selectedGroupAndSpot.Group].Spots[os.selectedGroupAndSpot.Spot].LevelsStates,
+              spotLevelIndex, (GroupsDescription.LevelState)(-1), null);
+          ou.load = loadLevel;
+          pa.ml.GroupedLevelWon = pd;
+          ou.LoadLevel(b);
+        }
+
+        public void pc(Button pushed)
+        {
+          GroupsDescription.LevelState[] states = null;
+          if (pushed != null) pa.ml.buttonStates.TryGetValue(pushed, out states);
+          // A first state of -1 marks a button that must not set loadSelected. A null button, an
+          // unknown button or empty states still set it.
+          if (pushed == null || states == null || states.Length == 0 || states[0] != (GroupsDescription.LevelState)(-1))
+          {
+            // Only one button at a time carries its first state shifted down by the
+            // Diamond–Tumbleweed distance. Before this button is shifted, the previously tracked
+            // button in selectedButtons[1] gets the same distance added back.
+            if (states != null && states.Length > 0 && states[0] >= GroupsDescription.LevelState.Tumbleweed)
+            {
+              if (pa.ml.selectedButtons[1] != null)
+              {
+                GroupsDescription.LevelState[] oldSelected = null;
+                pa.ml.buttonStates.TryGetValue(pa.ml.selectedButtons[1], out oldSelected);
+                // The previous button is restored only while it is still below Tumbleweed, so a
+                // shift is never undone twice.
+                if (oldSelected != null && oldSelected.Length > 0 && oldSelected[0] < GroupsDescription.LevelState.Tumbleweed)
+                {
+                  oldSelected[0] += (GroupsDescription.LevelState.Diamond - GroupsDescription.LevelState.Tumbleweed);
+                }
+              }
+              states[0] -= (GroupsDescription.LevelState.Diamond - GroupsDescription.LevelState.Tumbleweed);
+              pa.ml.selectedButtons[1] = pushed;
+            }
+            ow.loadSelected = LoadSpotLevel;
+          }
+          if (pa.ml.iz != null)
+          {
+            string replace = loadLevel;
+            // Strips a leading "..\" and a trailing ".lvl" before passing the name on, so
+            // "..\forest.lvl" becomes "forest".
+            if (replace.StartsWith("..\\")) replace = replace.Substring("..\\".Length);
+            if (Game.EndsWith(replace, ".lvl")) replace = replace.Substring(0, replace.Length - ".lvl".Length);
+            pa.ml.iz(replace);
+          }
+        }
+
+        public bool pd(Results result)
+        {
+          bool found = false;
+          if (pa.ml.level == loadLevel)
+          {
+            found = true;
+            int _spotLevelIndex = spotLevelIndex;
+            bool quest = false;
+            ulong spotStates = 0;
+            if (oy.groups.Count > 0)
+            {
+              bool notDone = true;
+              ProgressWrapper progressWrapper = new ProgressWrapper();
+              bool found_spot = false;
+              GroupsDescription.LevelState currentLevelState = GroupsDescription.LevelState.Unvisited;
+              // Results at or after LostChanged_Restart map onto states counted from Blink,
+              // keeping their distance. Result = LostChanged_Restart + 2 gives Blink + 2. Any
+              // lower result gives Flame.
+              GroupsDescription.LevelState endLevelState = (GroupsDescription.LevelState)(pa.ml.Result >= Results.LostChanged_Restart ? (int)(pa.ml.Result - Results.LostChanged_Restart + (int)GroupsDescription.LevelState.Blink) : (int)GroupsDescription.LevelState.Flame);
+              ProgressWrapper progress = new ProgressWrapper();
+              try
+              {
+                // Any failure while loading or parsing the progress file is swallowed by the empty
+                // catch. Lines collected before the failure are kept, and the spot is appended
+                // below if it was not reached.
+                progress = (ProgressWrapper)Game.LoadSettings(Game.OpenStorageStream(Slot + PlayerInfo, FileMode.Open), progress);
+                for (int i = 0; i < progress.Progress.Count; i++)
+                {
+                  ow.line = progress.Progress[i];
+                  // Each progress line is "spot states", split on whitespace. A second field of
+                  // "-1" leaves notDone false and the line unchanged.
+                  string[] segments = ow.line.Split();
+                  if (segments[0] == spot)
+                  {
+                    found_spot = true;
+                    if (segments[1] == (-1).ToString())
+                    {
+                      notDone = false;
+                    }
+                    else
+                    {
+                      // Called with state -1 and no extra argument, the result is used as the
+                      // level's stored state, not as a new state word.
+                      currentLevelState = (GroupsDescription.LevelState)(int)GroupsDescription.ChangeState(
+                        ulong.Parse(segments[1]), spotLevelIndex, (GroupsDescription.LevelState)(-1), null);
+                      // A level counts as not done only while it is Unvisited or Visited.
+                      // Auto-advance below depends on this.
+                      notDone = currentLevelState == GroupsDescription.LevelState.Unvisited || currentLevelState == GroupsDescription.LevelState.Visited;
+                      spotStates = GroupsDescription.ChangeState(
+                        ulong.Parse(segments[1]), spotLevelIndex, endLevelState, pa.ml.ja);
+                      ow.line = segments[0] + " " + spotStates;
+                    }
+                  }
+                  if (!string.IsNullOrEmpty(ow.line))
+                  {
+                    progressWrapper.Progress.Add(ow.line);
+                  }
+                }
+              }
+              catch { }
+              if (!found_spot)
+              {
+                // The spot has no saved line yet. This level's end state is set in an empty state
+                // word, and End is put at index levelsInFolder.Count so later scans of the spot
+                // stop after its last level.
+                spotStates = GroupsDescription.ChangeState(
+                  GroupsDescription.ChangeState(0ul, spotLevelIndex, endLevelState, pa.ml.ja), ot.levelsInFolder.Count,
+                  GroupsDescription.LevelState.End, null);
+                progressWrapper.Progress.Add(spot + " " + spotStates);
+              }
+              // Both wrappers are serialized and compared as text, and the file is rewritten only
+              // when the content changed. msx holds the file as loaded and msy the updated lines.
+              MemoryStream msx = null, msy = null;
+              Game.WriteSettings(msx = new MemoryStream(), progress);
+              Game.WriteSettings(msy = new MemoryStream(), progressWrapper);
+              if (Encoding.UTF8.GetString(msx.GetBuffer(), 0, (int)msx.Position) !=
+                  Encoding.UTF8.GetString(msy.GetBuffer(), 0, (int)msy.Position))
+              {
+                Game.WriteSettings(Slot + PlayerInfo, progressWrapper);
+              }
+              if (pa.ml.Result >= Results.LostChanged_Restart)
+              {
+                quest = true;
+                // This loop has no bound of its own. It stops at the first End marker or at the
+                // first level still Unvisited or Visited, so spotStates must hold an End marker
+                // after the spot's last level.
+                for (int i = 0; ; i++)
+                {
+                  GroupsDescription.LevelState levelState =
+                    (GroupsDescription.LevelState)(int)GroupsDescription.ChangeState(spotStates, i, (GroupsDescription.LevelState)(-1), null);
+                  if (levelState == GroupsDescription.LevelState.End)
+                  {
+                    break;
+                  }
+                  else if (levelState == GroupsDescription.LevelState.Unvisited ||
+                      levelState == GroupsDescription.LevelState.Visited)
+                  {
+                    // Auto-advance to the next unfinished level happens only if this level was not
+                    // finished before and WinToNextLevel is on. There must be no bonus levels, and
+                    // the first unfinished level must directly follow the current one.
+                    if (notDone && pa.ml.Settings.WinToNextLevel &&
+                        ou.bonusLevels == 0 && i == _spotLevelIndex + 1 &&
+                        ot.levelsInFolder.Count > i)
+                    {
+                      pa.ml.autoLoadSpotLevel = ot.levelsInFolder[i];
+                    }
+                    // Reaching an unfinished level means the spot is not complete, so quest is
+                    // cleared.
+                    quest = false;
+                    break;
+                  }
+                }
+                // With a selected spot level, progress moves to the next level in the folder.
+                // After the folder's last level it moves to the first level of the next spot in
+                // the same group, and "@" is stored instead of a level name.
+                if (ow.loadSelected != null)
+                {
+                  if (_spotLevelIndex + 1 < ot.levelsInFolder.Count)
+                  {
+                    _spotLevelIndex++;
+                    if (pa.ml.Settings.WinToNextLevel)
+                    {
+                      pa.ml.autoLoadSpotLevel = ot.levelsInFolder[_spotLevelIndex];
+                    }
+                  }
+                  else if (os.selectedGroupAndSpot.Spot + 1 < oy.groups[os.selectedGroupAndSpot.Group].Spots.Count)
+                  {
+                    os.selectedGroupAndSpot = new GroupsDescription.GroupAndSpot(os.selectedGroupAndSpot.Group, os.selectedGroupAndSpot.Spot + 1);
+                    _spotLevelIndex = 0;
+                    if (pa.ml.Settings.WinToNextLevel)
+                    {
+                      pa.ml.autoLoadSpotLevel = "@";
+                    }
+                  }
+                }
+                else if (quest)
+                {
+                  if (notDone)
+                  {
+                    os.selectedGroupAndSpot = null;
+                  }
+                }
+              }
+              // A folder with a single level never keeps a selected group and spot.
+              if (ot.levelsInFolder.Count == 1)
+              {
+                os.selectedGroupAndSpot = null;
+              }
+            }
+            int index = -1, groupedPosition = -1;
+            for (int i = 0; i < pa.ml.levels.Count; i++)
+            {
+              if (pa.ml.level == pa.ml.levels[i])
+              {
+                index = i;
+              }
+              if (os.groupedLevelMenu == pa.ml.levels[i])
+              {
+                groupedPosition = i;
+                // The scan runs down to index 1 only, so the first history entry is never compared
+                // or removed. Entries after the last match, with or without the "..\" prefix, are
+                // dropped.
+                for (int j = pa.ml.levelsHistory.Count - 1; j != 0; j--)
+                {
+                  if (pa.ml.levelsHistory[j] + ".lvl" == os.groupedLevelMenu ||
+                      "..\\" + pa.ml.levelsHistory[j] + ".lvl" == os.groupedLevelMenu)
+                  {
+                    while (pa.ml.levelsHistory.Count > j + 1)
+                    {
+                      pa.ml.levelsHistory.RemoveAt(pa.ml.levelsHistory.Count - 1);
+                    }
+                    break;
+                  }
+                }
+              }
+              // Checked after every step, so the loop stops as soon as both the current level and
+              // the grouped menu are found. ChangeLevel gets their relative distance.
+              if (index != -1 && groupedPosition != -1)
+              {
+                // A negative SelectedLevel is reset to 0 without storing the selected group and
+                // spot.
+                if (GroupsDescription.SelectedLevel >= 0)
+                {
+                  GroupsDescription.SelectedGroupAndSpot = os.selectedGroupAndSpot;
+                  GroupsDescription.SelectedLevel = _spotLevelIndex;
+                  if (ow.loadSelected != null)
+                  {
+                    try
+                    {
+                      Game.WriteSettings(Slot + PlayerInfo, new GroupsDescription.SelectedWrapper());
+                    }
+                    catch { }
+                  }
+                }
+                else
+                {
+                  GroupsDescription.SelectedLevel = 0;
+                }
+                // spotJustWon is set only when every level of the spot is finished and nothing is
+                // queued to auto-load.
+                if (quest && string.IsNullOrEmpty(pa.ml.autoLoadSpotLevel))
+                {
+                  pa.ml.spotJustWon = spot;
+                }
+                pa.ml.ChangeLevel(groupedPosition - index);
+                break;
+              }
+            }
+          }
+          else
+          {
+            found = false;
+          }
+          return found;
+        }
+      }
+      internal sealed class an
+      {
+        public ah.am pe;
+        public ah.aj pf;
+        public ah.ai pg;
+        public ah ph;
+        public ag pi;
+        public ae pj;
+        public ad pk;
+        public ac pl;
+        public ab pm;
+        public aa pn;
+        public Emitter buttonAddition;
+
+        public void po(object sender, EventArgs e)
+        {
+          buttonAddition.Dispose();
+        }
+      }
+      internal sealed class ao
+      {
+        public ah.aj pp;
+        public ah.ai pq;
+        public ah pr;
+        public ag ps;
+        public ae pt;
+        public ad pu;
+        public ac pv;
+        public ab pw;
+        public aa px;
+        public Action<GameTime> AutoLoadSpotLevel;
+        public int autoLoadSpotLevelCount;
+
+        public void py(GameTime gameTime)
+        {
+          // Post-decrement: with a count of n, the load runs on call n + 1. The handler
+          // unsubscribes itself first, so it fires once.
+          if (autoLoadSpotLevelCount-- == 0)
+          {
+            px.ml.UpdateEnds -= AutoLoadSpotLevel;
+            float fadeDuration = px.ml.Settings.FadeDuration;
+            // && binds tighter than ||, so this reads (WinToNextLevel and more than one level) or
+            // highestLevel.
+            if (px.ml.Settings.WinToNextLevel && pq.levelsInFolder.Count != 1 || pp.highestLevel)
+            {
+              // The fade is skipped only for this one load, and the saved duration is restored
+              // right after the call.
+              px.ml.Settings.FadeDuration = 0;
+            }
+            pp.autoLoadSpotLevelFnc.Key(pp.autoLoadSpotLevelFnc.Value);
+            px.ml.Settings.FadeDuration = fadeDuration;
+          }
+        }
+      }
+    }
+    private sealed class ap
+    {
+      public DecorativeTile textPlacementWidthHeight;
+    }
+    private sealed class aq
+    {
+      public int rank;
+      public List<DecorativeTile> rankDecorativeTiles;
+      public Vector2 leftTopBorder;
+      public List<List<string>> pages;
+    }
+    private sealed class ar
+    {
+      public aq pz;
+      public ap qa;
+      public ah qb;
+      public ag qc;
+      public ae qd;
+      public ad qe;
+      public ac qf;
+      public ab qg;
+      public aa qh;
+      public float amount;
+      public DecorativeTile move;
+      public Action<GameTime> adjustProgressBar;
+
+      // position calculation
+      public void qi(GameTime gameTime)
+      {
+        // Runs once: the handler removes itself before adjusting the bar.
+        qh.ml.DrawEnds -= adjustProgressBar;
+        // Moves the bar left by half of the width it loses. For width 200 and amount 0.25 it moves
+        // 75 units left, then its horizontal scale becomes 0.25.
+        move.Position -= 0.5f * (1f - amount) * move.Width * Vector2.UnitX;
+        move.Scale = new Vector2(amount, 1f);
+      }
+    }
+    private sealed class at
+    {
+      public aq qj;
+      public ap qk;
+      public ah ql;
+      public ag qm;
+      public ae qn;
+      public ad qo;
+      public ac qp;
+      public ab qq;
+      public aa qr;
+      public Emitter dispose;
+
+      public void qs(object sender, EventArgs e)
+      {
+        for (int i = 0; i < qn.scrollableCanvasItems.Count; i++)
+        {
+          // Reference comparison. Only the first matching item is removed.
+          if (qn.scrollableCanvasItems[i].Wrapped == (object)dispose)
+          {
+            qn.scrollableCanvasItems.RemoveAt(i);
+            return;
+          }
+        }
+      }
+    }
+    private sealed class au
+    {
+      public aq qt;
+      public ap qu;
+      public ah qv;
+      public ag qw;
+      public ae qx;
+      public ad qy;
+      public ac qz;
+      public ab ra;
+      public aa rb;
+      public bool detach;
+      public DecorativeTile decorativeTile;
+      public int currentPage;
+      public int currentLine;
+      public int currentCharacter;
+      public double charactersPerSecondThreshold;
+      public KeyboardState lastKeyState;
+      public MouseState lastMouseState;
+      public DecorativeTile checkedFirst;
+      public int lastTextDisplayRank;
+      public Action<GameTime> ShowText;
+      public SpriteFontWrapper _font;
+      public Color _textColor;
+      public Vector2 _textScale;
+      public Sprite.HorizontalAlignment horizontalAlignment;
+      public Sprite.VerticalAlignment verticalAlignment;
+
+      public void rc(object sender, EventArgs e)
+      {
+        detach = true;
+      }
+
+      // text display:
+      public void rd(GameTime gameTime)
+      {
+        // Visibility and sound collection are skipped only once all text is finished in
+        // NonInteractive mode.
+        if (qz.currentTextDisplayRank != int.MaxValue || LevelSettings.GameMode != GameModes.NonInteractive)
+        {
+          // Slot 0 is reserved for the sound at index 0 of a visible file, and a later visible
+          // file overwrites it. Other sounds are appended once each, from index 1 on.
+          List<string> sounds = new List<string>(new string[1]);
+          foreach (KeyValuePair<string, KeyValuePair<List<int>, List<DecorativeTile>>> file in qx.addedDecorativeTilesFiles)
+          {
+            bool visible = file.Value.Key.Contains(qz.currentTextDisplayRank);
+            foreach (DecorativeTile tile in file.Value.Value)
+            {
+              if (tile.Visible != visible)
+              {
+                tile.Visible = visible;
+              }
+            }
+            List<string> levelSounds;
+            if (visible && rb.ml.soundsByLevel.TryGetValue(file.Key, out levelSounds))
+            {
+              for (int i = 0; i < levelSounds.Count; i++)
+              {
+                if (!string.IsNullOrEmpty(levelSounds[i]))
+                {
+                  if (i == 0)
+                  {
+                    sounds[0] = levelSounds[0];
+                  }
+                  else
+                  {
+                    bool contained = false;
+                    for (int j = 1; j < sounds.Count; j++)
+                    {
+                      if (sounds[j] == levelSounds[i])
+                      {
+                        contained = true;
+                        break;
+                      }
+                    }
+                    if (!contained)
+                    {
+                      sounds.Add(levelSounds[i]);
+                    }
+                  }
+                }
+              }
+            }
+          }
+          // Sounds are handed over only when the rank changed since the last call, and only in
+          // NonInteractive mode.
+          if (LevelSettings.GameMode == GameModes.NonInteractive && lastTextDisplayRank != qz.currentTextDisplayRank)
+          {
+            ra.HandleSounds(sounds);
+          }
+          lastTextDisplayRank = qz.currentTextDisplayRank;
+        }
+        // After the last rank finished in NonInteractive mode, the final page stays drawn with
+        // default alignments, once per call.
+        if (qz.currentTextDisplayRank == int.MaxValue && LevelSettings.GameMode == GameModes.NonInteractive && qt.rank == qz.finalTextDisplayRank)
+        {
+          foreach (KeyValuePair<string, KeyValuePair<List<int>, List<DecorativeTile>>> file in qx.addedDecorativeTilesFiles)
+          {
+            if (file.Value.Key.Contains(qz.finalTextDisplayRank))
+            {
+              if (file.Value.Value.Count > 0)
+              {
+                MultilineTextDisplay.DrawText(_font, _textColor, _textScale, qt.pages, default(Sprite.HorizontalAlignment), default(Sprite.VerticalAlignment),
+                  qu.textPlacementWidthHeight, qt.leftTopBorder, currentPage, currentLine, currentCharacter);
+                break;
+              }
+            }
+          }
+        }
+        bool simulating = false;
+        if (detach || qz.detachAll)
+        {
+          if (qz.detachAll)
+          {
+            // Only detachAll sets simulating. A detach of this display alone leaves it false.
+            simulating = true;
+            if (qz.textDisplayDecorativeTile != null)
+            {
+              qz.textDisplayDecorativeTile.Dispose();
+              qz.textDisplayDecorativeTile = null;
+            }
+          }
+          decorativeTile.Visible = false;
+          if (qz.textLoop != null)
+          {
+            qz.textLoop.Dispose();
+            qz.textLoop = null;
+          }
+          rb.ml.DrawEnds -= ShowText;
+        }
+        else
+        {
+          // While start is visible, the level buttons are hidden. start is hidden last because it
+          // is the condition itself.
+          if (rb.ml.start != null && ((OrderedDrawableGameComponent)rb.ml.start).Visible)
+          {
+            if (rb.ml.exit_level != null)
+            {
+              ((OrderedDrawableGameComponent)rb.ml.exit_level).Visible = false;
+            }
+            if (rb.ml.menu != null)
+            {
+              ((OrderedDrawableGameComponent)rb.ml.menu).Visible = false;
+            }
+            if (rb.ml.restart != null)
+            {
+              ((OrderedDrawableGameComponent)rb.ml.restart).Visible = false;
+            }
+            foreach (Button speedButton in rb.ml.speedButtons)
+            {
+              ((OrderedDrawableGameComponent)speedButton).Visible = false;
+            }
+            if (rb.ml.speed != null)
+            {
+              ((OrderedDrawableGameComponent)rb.ml.speed).Visible = false;
+            }
+            if (rb.ml.start != null)
+            {
+              ((OrderedDrawableGameComponent)rb.ml.start).Visible = false;
+            }
+          }
+          if (qz.currentTextDisplayRank == int.MaxValue)
+          {
+            Input.Enabled = true;
+          }
+          // The first read is replaced at once. State is read with input forced on and input is
+          // switched off again, so after this point Input stays disabled while text shows.
+          KeyboardState keyState = Input.Keyboard.GetState();
+          MouseState mouseState = Input.Mouse.GetState();
+          Input.Enabled = true;
+          keyState = Input.Keyboard.GetState();
+          mouseState = Input.Mouse.GetState();
+          Input.Enabled = false;
+          // checkedFirst is set by a first Escape below, so the exit happens on the following
+          // call, and only if no load is pending.
+          if (checkedFirst != null && checkedFirst == decorativeTile && qz.textDisplayLoad == null)
+          {
+            if (LevelSettings.GameMode == GameModes.NonInteractive)
+            {
+              qz.textDisplayLoad = decorativeTile;
+              // MainMenu sees a Won result, and the previous result is restored afterwards.
+              Results savedResult = rb.ml._result;
+              if (Debugger.IsAttached)
+              {
+                Debugger.Break();
+              }
+              rb.ml._result = Results.Won;
+              rb.ml.MainMenu(null);
+              rb.ml._result = savedResult;
+            }
+            else
+            {
+              Input.Enabled = true;
+              qz.detachAll = true;
+            }
+          }
+          if (keyState.IsKeyDown(Keys.Escape) && !lastKeyState.IsKeyDown(Keys.Escape) && qz.textDisplayLoad == null && LevelSettings.GameMode == GameModes.NonInteractive)
+          {
+            if (!string.IsNullOrEmpty(qv.load))
+            {
+              qv.LoadLevel(null);
+              qz.textDisplayLoad = qz.loadSuccessful ? decorativeTile : null;
+            }
+            else if (checkedFirst == null)
+            {
+              checkedFirst = decorativeTile;
+            }
+          }
+          if (qt.rank == qz.currentTextDisplayRank)
+          {
+            decorativeTile.Visible = true;
+            bool skip = false;
+            // A text made of the single line "_" starts past its first character, so it can be
+            // skipped at once.
+            if (currentCharacter == 1 && qt.pages != null && qt.pages.Count == 1 && qt.pages[0].Count == 1 && qt.pages[0][0] == "_")
+            {
+              currentCharacter = 2;
+            }
+            // Skipping is allowed only after the first character is shown.
+            if (currentLine > 1 || currentCharacter > 1)
+            {
+              if (qz.textDisplayLoad == null && ((Microsoft.Xna.Framework.Game)rb.ml).IsActive)
+              {
+                // A skip needs a mouse button released this frame after being pressed the frame
+                // before.
+                if (mouseState.LeftButton == ButtonState.Released && lastMouseState.LeftButton == ButtonState.Pressed ||
+                    mouseState.MiddleButton == ButtonState.Released && lastMouseState.MiddleButton == ButtonState.Pressed ||
+                    mouseState.RightButton == ButtonState.Released && lastMouseState.RightButton == ButtonState.Pressed)
+                {
+                  skip = true;
+                }
+                if (!skip)
+                {
+                  foreach (Keys key in keyState.GetPressedKeys())
+                  {
+                    if (!lastKeyState.IsKeyDown(key))
+                    {
+                      // Escape skips only when no other display is left at this rank. In that case
+                      // the current keyboard state is copied to the game's lastKeyState.
+                      if (key != Keys.Escape || qt.rankDecorativeTiles.Count == 0)
+                      {
+                        skip = true;
+                        if (key != Keys.Escape)
+                        {
+                          break;
+                        }
+                        rb.ml.lastKeyState = keyState;
+                        break;
+                      }
+                    }
+                  }
+                }
+              }
+            }
+            // currentLine is 1-based and currentCharacter counts the characters shown of that
+            // line. This is true while the page is not fully shown.
+            if (currentLine < qt.pages[currentPage].Count || currentCharacter < qt.pages[currentPage][currentLine - 1].Length)
+            {
+              if (qz.textDisplayLoad != null)
+              {
+                if (qz.textLoop != null)
+                {
+                  qz.textLoop.Dispose();
+                  qz.textLoop = null;
+                }
+              }
+              else
+              {
+                string textLoopSound = null;
+                if (qz.textLoop == null && currentCharacter > 1 && rb.ml.Settings.Assignments.TryGetValue("TextLoopSound", out textLoopSound))
+                {
+                  qz.textLoop = new DecorativeTile(textLoopSound);
+                }
+              }
+              if (skip)
+              {
+                currentLine = qt.pages[currentPage].Count;
+                currentCharacter = qt.pages[currentPage][currentLine - 1].Length;
+              }
+              else
+              {
+                if (qz.textDisplayDecorativeTile != null)
+                {
+                  qz.textDisplayDecorativeTile.Dispose();
+                  qz.textDisplayDecorativeTile = null;
+                }
+                charactersPerSecondThreshold += gameTime.ElapsedGameTime.TotalSeconds;
+                // Elapsed time accumulates until one character is due.
+                if (charactersPerSecondThreshold >= 1f / rb.ml.Settings.TextCharactersPerSecond)
+                {
+                  if (float.IsPositiveInfinity(rb.ml.Settings.TextCharactersPerSecond))
+                  {
+                    // An infinite speed shows the whole line at once. Length + 1 forces the move
+                    // to the next line below.
+                    currentCharacter = qt.pages[currentPage][currentLine - 1].Length + 1;
+                  }
+                  else
+                  {
+                    // At 30 characters per second with 0.1 s accumulated, 3 characters are added.
+                    currentCharacter += (int)(charactersPerSecondThreshold * rb.ml.Settings.TextCharactersPerSecond);
+                  }
+                  charactersPerSecondThreshold = 0;
+                  // Past the line's end the display moves to the next line at character 0. Past
+                  // the last line it stays on the last line, fully shown.
+                  if (qt.pages[currentPage][currentLine - 1].Length < currentCharacter)
+                  {
+                    currentCharacter = 0;
+                    currentLine++;
+                    if (currentLine > qt.pages[currentPage].Count)
+                    {
+                      currentLine--;
+                      currentCharacter = qt.pages[currentPage][currentLine - 1].Length;
+                    }
+                  }
+                }
+              }
+            }
+            else
+            {
+              // The page is fully shown. This display leaves the rank's list, and the rank ends
+              // only when the list is empty.
+              qz.textDisplayRanks.TryGetValue(qt.rank, out qt.rankDecorativeTiles);
+              qt.rankDecorativeTiles.Remove(decorativeTile);
+              if (qt.rankDecorativeTiles.Count == 0)
+              {
+                if (qz.textLoop != null)
+                {
+                  qz.textLoop.Dispose();
+                  qz.textLoop = null;
+                }
+                if (qz.textDisplayDecorativeTile == null && qx.textDisplayDecorativeTileTemplate != null)
+                {
+                  qz.textDisplayDecorativeTile = new DecorativeTile(qx.textDisplayDecorativeTileTemplate.Name);
+                  qz.textDisplayDecorativeTile.Layer = qx.textDisplayDecorativeTileTemplate.Layer;
+                  qz.textDisplayDecorativeTile.Position = qx.textDisplayDecorativeTileTemplate.Position;
+                  qz.textDisplayDecorativeTile.Rotation = qx.textDisplayDecorativeTileTemplate.Rotation;
+                }
+                if (skip)
+                {
+                  if (qt.pages.Count > currentPage + 1)
+                  {
+                    // Re-added so the rank stays active for the next page.
+                    qt.rankDecorativeTiles.Add(decorativeTile);
+                    currentPage++;
+                    currentLine = 1;
+                    currentCharacter = 0;
+                  }
+                  else
+                  {
+                    if (qz.textDisplayLoad == null && !string.IsNullOrEmpty(qv.load))
+                    {
+                      qv.LoadLevel(null);
+                      qz.textDisplayLoad = qz.loadSuccessful ? decorativeTile : null;
+                    }
+                    if (qz.textDisplayLoad == null)
+                    {
+                      bool nextRank = false;
+                      // Takes the first key greater than the current rank in the dictionary's
+                      // enumeration order.
+                      foreach (int rank in qz.textDisplayRanks.Keys)
+                      {
+                        if (rank > qz.currentTextDisplayRank)
+                        {
+                          nextRank = true;
+                          qz.currentTextDisplayRank = rank;
+                          break;
+                        }
+                      }
+                      if (!nextRank)
+                      {
+                        // int.MaxValue marks that all text is finished, and the last real rank is
+                        // kept for the final redraw.
+                        qz.finalTextDisplayRank = qz.currentTextDisplayRank;
+                        qz.currentTextDisplayRank = int.MaxValue;
+                        if (qz.textDisplayDecorativeTile != null)
+                        {
+                          qz.textDisplayDecorativeTile.Dispose();
+                          qz.textDisplayDecorativeTile = null;
+                        }
+                        if (LevelSettings.GameMode == GameModes.NonInteractive)
+                        {
+                          Results savedResult = rb.ml._result;
+                          if (Debugger.IsAttached)
+                          {
+                            Debugger.Break();
+                          }
+                          rb.ml._result = Results.Won;
+                          rb.ml.MainMenu(null);
+                          rb.ml._result = savedResult;
+                        }
+                        else
+                        {
+                          if (rb.ml.exit_level != null)
+                          {
+                            ((OrderedDrawableGameComponent)rb.ml.exit_level).Visible = true;
+                          }
+                          if (rb.ml.menu != null)
+                          {
+                            ((OrderedDrawableGameComponent)rb.ml.menu).Visible = true;
+                          }
+                          if (rb.ml.restart != null)
+                          {
+                            ((OrderedDrawableGameComponent)rb.ml.restart).Visible = true;
+                          }
+                          foreach (Button speedButton in rb.ml.speedButtons)
+                          {
+                            ((OrderedDrawableGameComponent)speedButton).Visible = true;
+                          }
+                          if (rb.ml.speed != null)
+                          {
+                            ((OrderedDrawableGameComponent)rb.ml.speed).Visible = true;
+                          }
+                          if (rb.ml.start != null)
+                          {
+                            ((OrderedDrawableGameComponent)rb.ml.start).Visible = true;
+                          }
+                          Input.Enabled = true;
+                          qz.detachAll = true;
+                        }
+                      }
+                    }
+                  }
+                }
+              }
+            }
+            // Text is drawn only while the tile has particles.
+            if (decorativeTile.ParticlesCount > 0)
+            {
+              MultilineTextDisplay.DrawText(_font, _textColor, _textScale, qt.pages, horizontalAlignment, verticalAlignment,
+                qu.textPlacementWidthHeight, qt.leftTopBorder, currentPage, currentLine, currentCharacter);
+            }
+            lastKeyState = keyState;
+            lastMouseState = mouseState;
+          }
+          else
+          {
+            decorativeTile.Visible = false;
+          }
+        }
+        // Simulating is assigned only when it changes.
+        if (rb.ml.Simulating != simulating)
+        {
+          rb.ml.Simulating = simulating;
+        }
+        // A wikiPagePreset ending in "\0!" detaches all text displays.
+        if (!string.IsNullOrEmpty(rb.ml.wikiPagePreset) && Game.EndsWith(rb.ml.wikiPagePreset, "\0!"))
+        {
+          qz.detachAll = true;
+        }
+      }
+    }
+    private sealed class av
+    {
+      public ap re;
+      public ah rf;
+      public ag rg;
+      public ae rh;
+      public ad ri;
+      public ac rj;
+      public ab rk;
+      public aa rl;
+      public DecorativeTile candidate;
+
+      public void rm(object sender, EventArgs e)
+      {
+        // Cleared only if the canvas still refers to this candidate.
+        if ((object)rh.scrollableCanvas == candidate)
+        {
+          rh.scrollableCanvas = null;
+        }
+      }
+    }
+    #endregion -------------------------------------------------
+    #region -- typewriter / scripted text display / animated text ---
+    // text cursor
+    private sealed partial class aw
+    {
+      public ap rn;
+      public ah ro;
+      public ag rp;
+      public ae rq;
+      public ad rr;
+      public ac rs;
+      public ab rt;
+      public aa ru;
+      public DecorativeTile cursor;
+      public int current;
+      public int max;
+      public KeyboardState lastKeyState;
+      public Action<GameTime> HandleTextCursor;
+    }
+    #endregion ---------------------------------------
+  }
+}

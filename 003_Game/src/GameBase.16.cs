@@ -1,0 +1,707 @@
+namespace Game
+{
+	public abstract partial class GameBase : Game
+	{
+		private sealed partial class bl
+		{
+			public void wu()
+			{
+				// The format is resolved on the first call only and reused afterwards. It falls
+				// back to "{0}".
+				if (format == null)
+				{
+					format = "{0}";
+					if (wo.word.Length > wn.pos + 1)
+						format = ((Sprite) text).Text;
+				}
+				var name = "";
+				// The uint cast turns a negative index into a huge one, so this single comparison
+				// rejects both negative and too-large values, and the name stays empty.
+				if ((uint) wt.ml.CurrentProfile < wt.ml.Profiles.Count) name = wt.ml.Profiles[(int) (uint) wt.ml.CurrentProfile].Name;
+				var text1 = string.Format(format, name);
+				// Assigns only on change, so an unchanged name leaves the text alone.
+				if (((Sprite) text).Text != text1)
+					((Sprite) text).Text = text1;
+			}
+
+			public void wv(object sender, System.EventArgs e)
+			{
+				wt.ml.OnProfileChanged -= adjustText;
+			}
+		}
+
+		private sealed class bm
+		{
+			public bl ww;
+			public az wx;
+			public ay wy;
+			public ah wz;
+			public ag xa;
+			public ae xb;
+			public ad xc;
+			public ac xd;
+			public ab xe;
+			public aa xf;
+
+			public System.Action<Microsoft.Xna.Framework.GameTime> ShowNewProfileDialog;
+
+			public void xg(Microsoft.Xna.Framework.GameTime gameTime)
+			{
+// gameTime (not used)
+				xf.ml.DrawEnds -= ShowNewProfileDialog;
+				string loadLevel = null;
+				if (xf.ml.Settings.Assignments.TryGetValue("NewProfileDialog", out loadLevel))
+				{
+					// Appends ".lvl" if missing, so names with or without the extension match. The
+					// list entry may also carry a "..\\" prefix.
+					if (!Game.EndsWith(loadLevel, ".lvl"))
+						loadLevel += ".lvl";
+					var loadLevelId = -1;
+					var levelId = -1;
+					for (var i = 0; i < xf.ml.levels.Count; i++)
+					{
+						if (xf.ml.level == xf.ml.levels[i])
+							levelId = i;
+						if (loadLevel == xf.ml.levels[i] || "..\\" + loadLevel == xf.ml.levels[i])
+							loadLevelId = i;
+						if (levelId != -1 && loadLevelId != -1)
+						{
+							// The additive target is set only for this one call and cleared
+							// afterwards, so later level changes load normally.
+							xf.ml.LoadAdditiveTo = xf.ml.level;
+							// ChangeLevel takes an offset from the current level. For example,
+							// current at 3 and target at 5 gives ChangeLevel(2). If either level
+							// is not in the list, nothing happens.
+							xf.ml.ChangeLevel(loadLevelId - levelId);
+							xf.ml.LoadAdditiveTo = null;
+							break;
+						}
+					}
+				}
+			}
+		}
+
+		private sealed class bn
+		{
+			public az xh;
+			public ay xi;
+			public ah xj;
+			public ag xk;
+			public ae xl;
+			public ad xm;
+			public ac xn;
+			public ab xo;
+			public aa xp;
+
+			public System.Action<Microsoft.Xna.Framework.GameTime> adjustScrollCanvas;
+
+			public void xq(Microsoft.Xna.Framework.GameTime gameTime)
+			{
+// gameTime (not used)
+				xp.ml.DrawEnds -= adjustScrollCanvas;
+				xl.ScrollableCanvasItemsLimitCount = (uint) xp.ml.Profiles.Count;
+				for (var i = 0; i < xl.scrollableCanvasItems.Count; i++)
+				{
+					// Items beyond the profile count are hidden rather than removed.
+					if (i < xp.ml.Profiles.Count)
+						xl.scrollableCanvasItems[i].Text = xp.ml.Profiles[i].Name;
+					else
+						xl.scrollableCanvasItems[i].Visible = false;
+					// A negative current profile casts to a huge uint, so no item gets disabled.
+					if (i == (uint) xp.ml.CurrentProfile)
+						xl.scrollableCanvasItems[i].Enabled = false;
+				}
+				// Maps the current profile to a 0..1 slider value. For example, 5 profiles with
+				// current 2 gives 2 / 4 = 0.5. With one profile this is 0 / 0, which is NaN, and
+				// zo resets NaN to 0.
+				if (xl.scrollCanvas != null)
+					xl.scrollCanvas.Value = (float) (uint) xp.ml.CurrentProfile / (xl.ScrollableCanvasItemsLimitCount - 1);
+			}
+		}
+
+		private sealed class bo
+		{
+			public az xr;
+			public ay xs;
+			public ah xt;
+			public ag xu;
+			public ae xv;
+			public ad xw;
+			public ac xx;
+			public ab xy;
+			public aa xz;
+			public string loadLevel;
+
+			public void ya(Button which)
+			{
+// which (not used)
+				var loadLevelId = -1;
+				var levelId = -1;
+				for (var i = 0; i < xz.ml.levels.Count; i++)
+				{
+					if (xz.ml.level == xz.ml.levels[i])
+						levelId = i;
+					if (loadLevel == xz.ml.levels[i] || "..\\" + loadLevel == xz.ml.levels[i])
+						loadLevelId = i;
+					if (levelId != -1 && loadLevelId != -1)
+					{
+						xz.ml.ChangeLevel(loadLevelId - levelId);
+						xz.ml.postAutoloadOnce = xz.l;
+						break;
+					}
+				}
+			}
+		}
+
+		private sealed class bp
+		{
+			public az yb;
+			public ay yc;
+			public ah yd;
+			public ag ye;
+			public ae yf;
+			public ad yg;
+			public ac yh;
+			public ab yi;
+			public aa yj;
+			public uint subScreenIndex;
+
+			public void yk(Button which)
+			{
+// which (not used)
+				yf.currentSubScreen = subScreenIndex;
+				foreach (var subScreenElement in yf.subScreen)
+				{
+					// Key lists the sub-screens an entry belongs to. Entries outside the chosen
+					// sub-screen get both of their parts hidden.
+					var subScreenVisible = subScreenElement.Key.Contains(subScreenIndex) ? subScreenElement.Value.Key : new System.Collections.Generic.KeyValuePair<bool, bool>(false, false);
+					if (subScreenElement.Value.Value.Key != null && subScreenElement.Value.Value.Key.Visible != subScreenVisible.Key)
+					{
+						var @ref = false;
+						// A handler can set the ref flag to take over the change, and the
+						// visibility is then left untouched.
+						if (yj.ml.OnSubScreenVisibleChanged != null)
+							yj.ml.OnSubScreenVisibleChanged(subScreenElement.Value.Value.Key, subScreenVisible.Key, ref @ref);
+						if (!@ref)
+							subScreenElement.Value.Value.Key.Visible = subScreenVisible.Key;
+					}
+					if (subScreenElement.Value.Value.Value != null && ((OrderedDrawableGameComponent) subScreenElement.Value.Value.Value).Visible != subScreenVisible.Value)
+					{
+						var @ref = false;
+						if (yj.ml.OnSubScreenVisibleChanged != null)
+							yj.ml.OnSubScreenVisibleChanged(subScreenElement.Value.Value.Value, subScreenVisible.Value, ref @ref);
+						if (!@ref)
+							((OrderedDrawableGameComponent) subScreenElement.Value.Value.Value).Visible = subScreenVisible.Value;
+					}
+				}
+			}
+		}
+
+		private sealed class bq
+		{
+			public az yl;
+			public ay ym;
+			public ah yn;
+			public ag yo;
+			public ae yp;
+			public ad yq;
+			public ac yr;
+			public ab ys;
+			public aa yt;
+			public Button toggle;
+			public string[] states;
+
+			public void yu(Button which)
+			{
+// which (not used)
+				if (ym.buttonFunction == ButtonFunctions.ToggleFullScreen)
+					yt.ml.ToggleFullScreen();
+				else
+					yt.ml.UseCustomMouseCursor = UserSettings.UseCustomMouseCursor = !UserSettings.UseCustomMouseCursor;
+				// Texture states[0] means on and states[1] means off. states[2] is the path
+				// prefix, and the Over, Push and Disabled variants are found by suffix on the new
+				// name.
+				var state = (ym.buttonFunction == ButtonFunctions.ToggleFullScreen ? UserSettings.IsFullScreen : UserSettings.UseCustomMouseCursor) ? 0 : 1;
+				// Textures are reloaded only when the name does not already end with the wanted
+				// state.
+				if (!Game.EndsWith(((Sprite) toggle).Texture.Name, states[state]))
+				{
+					((Sprite) toggle).Texture = yt.ml.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(states[2] + states[state]);
+					toggle.TextureOver = yt.ml.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(((Sprite) toggle).Texture.Name + "_Over");
+					toggle.TexturePush = yt.ml.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(((Sprite) toggle).Texture.Name + "_Push");
+					((Control) toggle).TextureDisabled = yt.ml.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(((Sprite) toggle).Texture.Name + "_Disabled");
+				}
+			}
+		}
+
+		private sealed class br
+		{
+			public az yv;
+			public ay yw;
+			public ah yx;
+			public ag yy;
+			public ae yz;
+			public ad za;
+			public ac zb;
+			public ab zc;
+			public aa zd;
+			public string reload;
+			public string loadAdditiveTo_;
+
+			public void ze(Button which)
+			{
+// which (not used)
+				if (zd.ml.EscapePressed != null)
+				{
+					var wikiPageLink = yw.buttonFunction == ButtonFunctions.WikiForward ? zd.ml.currentWikiPage.Previous : zd.ml.currentWikiPage.Next;
+					// With no neighbour page the current page is kept, and the check below then
+					// does nothing.
+					if (wikiPageLink == null)
+						wikiPageLink = zd.ml.currentWikiPage;
+					var wikiPage = wikiPageLink;
+					if (wikiPage != zd.ml.currentWikiPage)
+					{
+						zd.ml.EscapePressed(null);
+						zd.ml.currentWikiPage = wikiPage;
+						var loadLevelId = -1;
+						var levelId = -1;
+						for (var i = 0; i < zd.ml.levels.Count; i++)
+						{
+							if (zd.ml.level == zd.ml.levels[i])
+								levelId = i;
+							// Only an exact match counts here, with no ".lvl" or "..\\" variants.
+							if (reload == zd.ml.levels[i])
+								loadLevelId = i;
+							if (levelId != -1 && loadLevelId != -1)
+							{
+								zd.ml.LoadAdditiveTo = loadAdditiveTo_;
+								zd.ml.ChangeLevel(loadLevelId - levelId);
+								zd.ml.LoadAdditiveTo = null;
+								break;
+							}
+						}
+					}
+				}
+			}
+		}
+
+		private sealed class bs
+		{
+			public az zf;
+			public ay zg;
+			public ah zh;
+			public ag zi;
+			public ae zj;
+			public ad zk;
+			public ac zl;
+			public ab zm;
+			public aa zn;
+			public Microsoft.Xna.Framework.Vector2[] scrollableCanvasItemsInitialPositions;
+
+			public void zo(Slider slider)
+			{
+				if (float.IsNaN(slider.Value))
+				{
+					slider.Value = 0;
+					return;
+				}
+				if (zj.scrollableCanvasItems.Count > 1)
+				{
+					// The first call sorts items along the slider axis, moves the item with the
+					// smallest leading edge to the front and the one with the largest trailing
+					// edge to the end, then snapshots positions. Later calls offset from that
+					// snapshot, so repeated moves never accumulate.
+					if (scrollableCanvasItemsInitialPositions == null)
+					{
+						zj.scrollableCanvasItems.Sort((lhs, rhs) =>
+						{
+							if (slider.Direction == Slider.DirectionValue.Horizontal)
+								return lhs.Position.X.CompareTo(rhs.Position.X);
+							else
+								return lhs.Position.Y.CompareTo(rhs.Position.Y);
+						});
+						int[] limit = new int[2];
+						for (var i = 0; i < zj.scrollableCanvasItems.Count; i++)
+						{
+							var pos0 = zj.scrollableCanvasItems[i].Position - .5f * new Microsoft.Xna.Framework.Vector2(zj.scrollableCanvasItems[i].Width, zj.scrollableCanvasItems[i].Height) - (zj.scrollableCanvasItems[limit[0]].Position - .5f * new Microsoft.Xna.Framework.Vector2(zj.scrollableCanvasItems[limit[0]].Width, zj.scrollableCanvasItems[limit[0]].Height));
+							var pos1 = zj.scrollableCanvasItems[i].Position + .5f * new Microsoft.Xna.Framework.Vector2(zj.scrollableCanvasItems[i].Width, zj.scrollableCanvasItems[i].Height) - (zj.scrollableCanvasItems[limit[1]].Position + .5f * new Microsoft.Xna.Framework.Vector2(zj.scrollableCanvasItems[limit[1]].Width, zj.scrollableCanvasItems[limit[1]].Height));
+							if (slider.Direction == Slider.DirectionValue.Horizontal)
+								pos0.Y = pos1.Y = 0f;
+							else
+								pos0.X = pos1.X = 0f;
+							// The off-axis component was zeroed above, so the sum is just the
+							// on-axis edge difference. A negative value means item i starts before
+							// the current minimum.
+							if (pos0.X + pos0.Y < 0f)
+								limit[0] = i;
+							if (pos1.X + pos1.Y > 0f)
+								limit[1] = i;
+						}
+						if (limit[0] != 0)
+						{
+							var minPosItem = zj.scrollableCanvasItems[limit[0]];
+							zj.scrollableCanvasItems.RemoveAt(limit[0]);
+							zj.scrollableCanvasItems.Insert(0, minPosItem);
+						}
+						if (limit[1] != zj.scrollableCanvasItems.Count - 1)
+						{
+							var maxPosItem = zj.scrollableCanvasItems[limit[1]];
+							zj.scrollableCanvasItems.RemoveAt(limit[1]);
+							zj.scrollableCanvasItems.Add(maxPosItem);
+						}
+						scrollableCanvasItemsInitialPositions = new Microsoft.Xna.Framework.Vector2[zj.scrollableCanvasItems.Count];
+						for (var i = 0; i < zj.scrollableCanvasItems.Count; i++)
+							scrollableCanvasItemsInitialPositions[i] = zj.scrollableCanvasItems[i].Position;
+					}
+					var realScrollableCanvasItemsCount = (int) (zj.ScrollableCanvasItemsLimitCount != 0 ? System.Math.Min(zj.ScrollableCanvasItemsLimitCount, zj.scrollableCanvasItems.Count) : zj.scrollableCanvasItems.Count);
+					// Extent of the first to last counted item along each axis, divided by the
+					// canvas size, minus one: the part of the content that overflows, in canvas
+					// units. For example, items spanning 300 px in a 200 px canvas give 1.5 - 1 =
+					// 0.5, so a slider value of 1 shifts every item by 0.5 * 200 = 100 px.
+					var maxDisplacement = new Microsoft.Xna.Framework.Vector2((zj.scrollableCanvasItems[realScrollableCanvasItemsCount - 1].Position.X + .5f * zj.scrollableCanvasItems[realScrollableCanvasItemsCount - 1].Width - (zj.scrollableCanvasItems[0].Position.X - .5f * zj.scrollableCanvasItems[0].Width)) / zj.scrollableCanvas.Width, (zj.scrollableCanvasItems[realScrollableCanvasItemsCount - 1].Position.Y + .5f * zj.scrollableCanvasItems[realScrollableCanvasItemsCount - 1].Height - (zj.scrollableCanvasItems[0].Position.Y - .5f * zj.scrollableCanvasItems[0].Height)) / zj.scrollableCanvas.Height) - Microsoft.Xna.Framework.Vector2.One;
+					if (slider.Direction == Slider.DirectionValue.Horizontal)
+						maxDisplacement.Y = 0;
+					else
+						maxDisplacement.X = 0;
+					for (var i = 0; i < zj.scrollableCanvasItems.Count; i++)
+						zj.scrollableCanvasItems[i].Position = scrollableCanvasItemsInitialPositions[i] - slider.Value * maxDisplacement * new Microsoft.Xna.Framework.Vector2(zj.scrollableCanvas.Width, zj.scrollableCanvas.Height);
+					if (slider.Value != 0)
+					{
+						// A negative overflow means the content fits inside the canvas, so the
+						// slider is reset and disabled. This is checked only while the value is
+						// non-zero.
+						if (maxDisplacement.X < 0 || maxDisplacement.Y < 0)
+						{
+							slider.Value = 0;
+							((OrderedDrawableGameComponent) slider).Enabled = false;
+						}
+					}
+				}
+			}
+		}
+
+		private sealed class bu
+		{
+			public System.Collections.ObjectModel.ReadOnlyCollection<string> txs;
+		}
+
+		private sealed class bv
+		{
+			public bu aaa;
+			public ag aab;
+			public ae aac;
+			public ad aad;
+			public ac aae;
+			public ab aaf;
+			public aa aag;
+			public System.Collections.ObjectModel.ReadOnlyCollection<string> wav;
+			public int txsIndex;
+
+			public int wavIndex;
+
+			public System.Action<Microsoft.Xna.Framework.GameTime> Preload;
+
+			public void aah(Microsoft.Xna.Framework.GameTime gameTime)
+			{
+// gameTime (not used)
+				if (Input.Enabled)
+				{
+					// txsIndex -1 means preloading has not started. It starts only on a call that
+					// finds input enabled, and input stays disabled for the whole preload.
+					if (txsIndex == -1)
+						txsIndex = 0;
+					Input.Enabled = false;
+				}
+				if (aag.ml.IsMouseVisible)
+					aag.ml.IsMouseVisible = false;
+				if (txsIndex != -1)
+				{
+					var now = System.DateTime.Now;
+					// Loads one item at a time for up to 0.04 s per draw, sounds before textures.
+					// The do-while always loads at least one item per call. When both lists are
+					// done, the handler detaches and moves one level on.
+					do
+					{
+						if (wavIndex < wav.Count)
+						{
+							// Paths starting with "..\\" are skipped. The exclusion list is
+							// checked both with the full name and with its last four characters
+							// stripped, and Min keeps Substring in range for names shorter than
+							// four.
+							if (!wav[wavIndex].StartsWith("..\\") && !aag.ml.Settings.ExcludeSoundsFromPreload.Contains(wav[wavIndex]) && !aag.ml.Settings.ExcludeSoundsFromPreload.Contains(wav[wavIndex].Substring(0, wav[wavIndex].Length - System.Math.Min(wav[wavIndex].Length, ".wav".Length))))
+							{
+								var sound = aag.ml.ContentLoad<Microsoft.Xna.Framework.Audio.SoundEffect>(wav[wavIndex]);
+								if (sound != null)
+								{
+									var soundInstance = sound.CreateInstance();
+									// The instance is started, muted and stopped at once, so it is
+									// never heard.
+									soundInstance.Play();
+									soundInstance.Volume = 0f;
+									soundInstance.Stop();
+								}
+							}
+							wavIndex++;
+						}
+						else if (txsIndex < aaa.txs.Count)
+						{
+							if (!aaa.txs[txsIndex].StartsWith("..\\"))
+								aag.ml.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(aaa.txs[txsIndex]);
+							txsIndex++;
+						}
+						else
+						{
+							aag.ml.DrawEnds -= Preload;
+							aag.ml.ChangeLevel(1);
+							break;
+						}
+					} while ((System.DateTime.Now - now).TotalSeconds < .04);
+				}
+			}
+		}
+
+		private sealed class bw
+		{
+			public bu aai;
+			public ag aaj;
+			public ae aak;
+			public ad aal;
+			public ac aam;
+			public ab aan;
+			public aa aao;
+
+			public System.Action<Microsoft.Xna.Framework.GameTime> Load;
+
+			public void aap(Microsoft.Xna.Framework.GameTime gameTime)
+			{
+// gameTime (not used)
+				aao.ml.DrawEnds -= Load;
+				var fadeDuration = aao.ml.Settings.FadeDuration;
+				// Fade is zeroed only around this change, so the switch is immediate, then
+				// restored.
+				aao.ml.Settings.FadeDuration = 0f;
+				aao.ml.ChangeLevel(1);
+				aao.ml.Settings.FadeDuration = fadeDuration;
+			}
+		}
+
+		private sealed class bx
+		{
+			public ag aaq;
+			public ae aar;
+			public ad aas;
+			public ac aat;
+			public ab aau;
+			public aa aav;
+
+			public Microsoft.Xna.Framework.Vector2 size;
+			public float[] borderA;
+
+			public float[] speedA;
+
+			public System.Collections.ObjectModel.ReadOnlyCollection<int> layers;
+
+			public Microsoft.Xna.Framework.Vector2 amount;
+
+			public System.Collections.Generic.LinkedList<double> smoothedElapsedSeconds;
+
+			public System.Action<Microsoft.Xna.Framework.GameTime> handleParallax;
+			public System.Action detach;
+
+			public void aaw(Microsoft.Xna.Framework.GameTime gameTime)
+			{
+				var seconds = gameTime.TotalGameTime.TotalSeconds;
+				// Keeps timestamps from the last quarter second, but never fewer than three. (last
+				// - first) / count then gives a smoothed per-frame time.
+				while (smoothedElapsedSeconds.Count > 2 && smoothedElapsedSeconds.First.Value < seconds - .25)
+					smoothedElapsedSeconds.RemoveFirst();
+				smoothedElapsedSeconds.AddLast(seconds);
+				var mouseState = aav.ml.lastMouseState;
+				// Input is briefly re-enabled only to read the mouse, then disabled again, so a
+				// disabled input state is kept.
+				if (!Input.Enabled)
+				{
+					Input.Enabled = true;
+					mouseState = Input.Mouse.GetState();
+					Input.Enabled = false;
+				}
+				var viewport = ((Microsoft.Xna.Framework.Game) aav.ml).GraphicsDevice.Viewport;
+				var mousePosition = new Microsoft.Xna.Framework.Vector2(mouseState.X, mouseState.Y) - .5f * new Microsoft.Xna.Framework.Vector2(viewport.Width, viewport.Height);
+				// Half of the base size scaled to fit the viewport. For example, base 1280x720 on
+				// a 1920x1080 viewport gives a divisor of max(0.667, 0.667), a size of 1920x1080
+				// and a half of 960x540.
+				var halfAutoSize = .5f * (aav.ml.Settings.BaseSize / System.Math.Max(aav.ml.Settings.BaseSize.X / viewport.Width, aav.ml.Settings.BaseSize.Y / viewport.Height));
+				var amountA = new float[] {amount.X, amount.Y};
+				var viewportSizeA = new float[] {viewport.Width, viewport.Height};
+				var mousePositionA = new float[] {mousePosition.X, mousePosition.Y};
+				var baseSizeA = new float[] {aav.ml.Settings.BaseSize.X, aav.ml.Settings.BaseSize.Y};
+				var halfAutoSizeA = new float[] {halfAutoSize.X, halfAutoSize.Y};
+				var parallaxPresetA = new float[] {aav.ml.parallaxPreset.X, aav.ml.parallaxPreset.Y};
+				for (var i = 0; i <= 1; i++)
+				{
+					// Edge-scroll mode on this axis. A preset that is not NaN overrides the
+					// amount. Otherwise, while the mouse lies inside the border zone, measured in
+					// base-size units scaled to the viewport, the amount drifts toward that side,
+					// faster the deeper into the zone.
+					if (borderA[i] > 0 && speedA[i] > 0)
+					{
+						if (!float.IsNaN(parallaxPresetA[i]))
+							amountA[i] = parallaxPresetA[i];
+						else if (.5f * viewportSizeA[i] >= System.Math.Abs(mousePositionA[i]) && .5f * viewportSizeA[i] - System.Math.Abs(mousePositionA[i]) < viewportSizeA[i] * borderA[i] / baseSizeA[i])
+							amountA[i] += (float) ((smoothedElapsedSeconds.Last.Value - smoothedElapsedSeconds.First.Value) / smoothedElapsedSeconds.Count * System.Math.Sign(mousePositionA[i]) * speedA[i] * (viewportSizeA[i] * borderA[i] / baseSizeA[i] - (.5f * viewportSizeA[i] - System.Math.Abs(mousePositionA[i]))) / (viewportSizeA[i] * borderA[i] / baseSizeA[i]));
+					}
+					else
+					{
+						// Without border and speed the amount follows the mouse directly, relative
+						// to the viewport centre.
+						amountA[i] = mousePositionA[i] / halfAutoSizeA[i];
+					}
+				}
+				amount = new Microsoft.Xna.Framework.Vector2(amountA[0], amountA[1]);
+				amount = Microsoft.Xna.Framework.Vector2.Max(-Microsoft.Xna.Framework.Vector2.One, Microsoft.Xna.Framework.Vector2.Min(Microsoft.Xna.Framework.Vector2.One, amount));
+				// At amount 1 a layer shifts by half its extra size over the base, as a fraction
+				// of the base. For example, a size of 1536 on a base of 1280 gives 0.5 * 256 /
+				// 1280 = 0.1.
+				var displacement = amount * .5f * (size - aav.ml.Settings.BaseSize) / aav.ml.Settings.BaseSize;
+				foreach (var layer in layers)
+					Sprite.Layers[layer].Viewport.Offset = displacement;
+			}
+
+			public void aax()
+			{
+				aav.ml.DrawEnds -= handleParallax;
+				aav.ml.OnNewLevel -= detach;
+			}
+		}
+
+		private sealed class bz
+		{
+			public ae aay;
+			public ad aaz;
+			public ac aba;
+			public ab abb;
+			public aa abc;
+			public int subScreenElement;
+
+			public void abd(object sender, System.EventArgs e)
+			{
+// e (not used)
+				var subScreenElementValue = aay.subScreen[subScreenElement].Value;
+				// Re-hides the element whenever it becomes visible while its sub-screen is not the
+				// current one.
+				if (subScreenElementValue.Value.Key.Visible)
+				{
+					if (!aay.subScreen[subScreenElement].Key.Contains(aay.currentSubScreen))
+						aay.subScreen[subScreenElement].Value.Value.Key.Visible = false;
+				}
+			}
+
+			public void abe(object sender, System.EventArgs e)
+			{
+// e (not used)
+				var subScreenElementValue = aay.subScreen[subScreenElement].Value;
+				if (((OrderedDrawableGameComponent) subScreenElementValue.Value.Value).Visible)
+				{
+					if (!aay.subScreen[subScreenElement].Key.Contains(aay.currentSubScreen))
+						((OrderedDrawableGameComponent) aay.subScreen[subScreenElement].Value.Value.Value).Visible = false;
+				}
+			}
+		}
+
+		private sealed class ca
+		{
+			public bz abf;
+
+			public ae abg;
+			public ad abh;
+			public ac abi;
+			public ab abj;
+			public aa abk;
+
+			public System.EventHandler<System.EventArgs> hideForNonCurrentSubScreen;
+
+			public void abl(object sender, System.EventArgs e)
+			{
+// sender (not used)
+// e (not used)
+				abg.subScreen[abf.subScreenElement].Value.Value.Key.VisibleChanged -= hideForNonCurrentSubScreen;
+			}
+		}
+
+		private sealed class cb
+		{
+			public bz abm;
+
+			public ae abn;
+			public ad abo;
+			public ac abp;
+			public ab abq;
+			public aa abr;
+
+			public System.EventHandler<System.EventArgs> hideForNonCurrentSubScreen;
+
+			public void abs(object sender, System.EventArgs e)
+			{
+// sender (not used)
+// e (not used)
+				((OrderedDrawableGameComponent) abn.subScreen[abm.subScreenElement].Value.Value.Value).VisibleChanged -= hideForNonCurrentSubScreen;
+			}
+		}
+
+		private sealed class cc
+		{
+			public ae abt;
+			public ad abu;
+			public ac abv;
+			public ab abw;
+			public aa abx;
+
+			public System.Action<Microsoft.Xna.Framework.GameTime> LoadAutoloadOnce;
+
+			public void aby(Microsoft.Xna.Framework.GameTime gameTime)
+			{
+// gameTime (not used)
+				abx.ml.DrawEnds -= LoadAutoloadOnce;
+				// Expects "AutoloadOnce<frame> <level>" separated by whitespace. An empty or
+				// non-numeric frame part gives frame 0.
+				var level = abx.ml.autoloadOnce.Split()[1];
+				if (!Game.EndsWith(level, ".lvl"))
+					level += ".lvl";
+				var frameId = 0;
+				if (!int.TryParse(abx.ml.autoloadOnce.Split()[0].Substring("AutoloadOnce".Length), out frameId))
+					frameId = 0;
+				abu.CheckAutoloadOnce(level, frameId);
+				var loadLevelId = -1;
+				var levelId = -1;
+				for (var i = 0; i < abx.ml.levels.Count; i++)
+				{
+					if (abx.ml.level == abx.ml.levels[i])
+						levelId = i;
+					if (level == abx.ml.levels[i] || "..\\" + level == abx.ml.levels[i])
+						loadLevelId = i;
+					if (levelId != -1 && loadLevelId != -1)
+					{
+						abx.ml.ChangeLevel(loadLevelId - levelId);
+						abx.ml.postAutoloadOnce = abx.l;
+						break;
+					}
+				}
+			}
+		}
+
+		private sealed partial class cd
+		{
+			public ae abz;
+			public ad aca;
+			public ac acb;
+			public ab acc;
+			public aa acd;
+
+			public System.Converter<string, bool> LoadMessageGUI;
+
+			public bool persistentMessagesElements;
+
+			public System.Action NextMessage;
+		}
+	}
+}

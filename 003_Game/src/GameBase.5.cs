@@ -1,0 +1,694 @@
+using System;
+using System.Collections.Generic;
+namespace Game
+{
+	public abstract partial class GameBase : Game
+	{
+		private void HandleDrawGame(Microsoft.Xna.Framework.GameTime gameTime)
+		{
+            UseZoom = LevelSettings.Zoom_None_Screen_Mouse_Auto;
+
+			if(LoadAdditiveCount <= 0)
+			{
+				if(unPause)
+					unPause = false;
+			}
+			// Fades each silenced sound by the elapsed seconds, so one at volume 1.0 goes quiet
+			// after one second (about 0.0167 per frame at 60 fps). Once it reaches 0 it is
+			// stopped, disposed and removed. The --s after RemoveAt keeps the loop on the entry
+			// that moved into the freed slot.
+			for(int s = 0; s < silence.Count; s++)
+			{
+				Microsoft.Xna.Framework.Audio.SoundEffectInstance sound = silence[s].Value;
+				if(sound != null && sound.Volume > 0)
+					sound.Volume = (float)Math.Max(0, sound.Volume - gameTime.ElapsedGameTime.TotalSeconds);
+				if(sound != null && sound.Volume <= 0)
+				{
+					sound.Stop();
+					sound.Dispose();
+					sound = null;
+				}
+				if(sound == null)
+				{
+					silence.RemoveAt(s);
+					--s;
+				}
+			}
+			// Paused sounds resume only after every silenced sound has faded out. Sounds listed in
+			// notIsActivePaused stay paused.
+			if(silence.Count == 0)
+			{
+				foreach(var csound in currentSounds)
+					if(csound.Value != null && csound.Value.State == Microsoft.Xna.Framework.Audio.SoundState.Paused && !notIsActivePaused.Contains(csound.Value))
+						csound.Value.Resume();
+			}
+			if(speedButtons.Count > 0)
+			{
+				// Only a fresh press counts (down now, up last frame). If Up and Down are pressed
+				// in the same frame, Up wins.
+				int speedButtonsChange =
+					Input.Keyboard.GetState().IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Up) && !lastKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Up) ? 1 :
+					Input.Keyboard.GetState().IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Down) && !lastKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Down) ? -1 : 0;
+				if(speedButtonsChange != 0)
+				{
+					for(int activeSpeedButton = 0; activeSpeedButton < speedButtons.Count; ++activeSpeedButton)
+					{
+						// The active speed button is the visible one whose texture name ends in
+						// "_Active".
+						if(speedButtons[activeSpeedButton].Visible && Game.EndsWith(speedButtons[activeSpeedButton].Texture.Name, "_Active"))
+						{
+							activeSpeedButton += speedButtonsChange;
+							// There is no wrap-around. Stepping past either end, or onto a
+							// disabled button, leaves the speed unchanged.
+							if(activeSpeedButton < 0 || activeSpeedButton >= speedButtons.Count)
+								break;
+							if(!speedButtons[activeSpeedButton].Enabled)
+								break;
+							// The index is clamped to the last configured speed: with 3 speeds,
+							// button 4 uses Speeds[2]. An empty list gives 1.
+							SimulationStepsPerSecond = Settings.Speeds.Count > 0 ? Settings.Speeds[Math.Min(activeSpeedButton, Settings.Speeds.Count - 1)] : 1;
+							// Particles animate at the new speed only while the level is running,
+							// otherwise at 0.
+							SetAnimationSpeed(GameState == GameStates.Start ? SimulationStepsPerSecond : 0);
+							speedButtons[activeSpeedButton].Texture = ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(speedButtons[activeSpeedButton].Texture.Name + "_Active");
+							speedButtons[activeSpeedButton].TextureOver = ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(speedButtons[activeSpeedButton].Texture.Name + "_Over");
+							speedButtons[activeSpeedButton].TexturePush = ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(speedButtons[activeSpeedButton].Texture.Name + "_Push");
+							speedButtons[activeSpeedButton].TextureDisabled = ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(speedButtons[activeSpeedButton].Texture.Name + "_Disabled");
+							// The previous button loses its "_Active" suffix. Replace removes
+							// every occurrence of it in the name.
+							speedButtons[activeSpeedButton - speedButtonsChange].Texture = ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(speedButtons[activeSpeedButton - speedButtonsChange].Texture.Name.Replace("_Active", ""));
+							speedButtons[activeSpeedButton - speedButtonsChange].TextureOver = ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(speedButtons[activeSpeedButton - speedButtonsChange].Texture.Name + "_Over");
+							speedButtons[activeSpeedButton - speedButtonsChange].TexturePush = ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(speedButtons[activeSpeedButton - speedButtonsChange].Texture.Name + "_Push");
+							speedButtons[activeSpeedButton - speedButtonsChange].TextureDisabled = ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(speedButtons[activeSpeedButton - speedButtonsChange].Texture.Name + "_Disabled");
+							// Stop after one move so a single key press shifts the speed by
+							// exactly one button.
+							break;
+						}
+					}
+				}
+			}
+			else if(speed != null && speed.Visible && speed.Enabled)
+			{
+				// While Up or Down is held the slider repeats every 0.25 s. Any change in either
+				// key's state acts at once. Holding both adds and subtracts 0.1 in the same pass.
+				if(gameTime.TotalGameTime.TotalSeconds - lastSpeedChange > 0.25 || lastKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Up) != Input.Keyboard.GetState().IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Up) ||
+					lastKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Down) != Input.Keyboard.GetState().IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Down))
+				{
+					if(Input.Keyboard.GetState().IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Up))
+					{
+						speed.Value += 0.1f;
+						lastSpeedChange = (float)gameTime.TotalGameTime.TotalSeconds;
+					}
+					if(Input.Keyboard.GetState().IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Down))
+					{
+						speed.Value -= 0.1f;
+						lastSpeedChange = (float)gameTime.TotalGameTime.TotalSeconds;
+					}
+				}
+			}
+			// Enter starts the level only before the end-level screen exists, with no additive
+			// loads pending, and in interactive mode.
+			if(Input.Keyboard.GetState().IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Enter) && double.IsNaN(endLevelGUI) && LoadAdditiveCount <= 0 && LevelSettings.GameMode != GameModes.NonInteractive)
+			{
+				// Edge-triggered, so holding Enter does not fire Start again.
+				if(lastKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Enter) != Input.Keyboard.GetState().IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Enter))
+				{
+					if(start != null && start.Enabled)
+						Start(null);
+				}
+			}
+			if(double.IsNaN(endLevelGUI))
+			{
+				if(Input.Keyboard.GetState().IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Escape) && !lastKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Escape) && EscapePressed != null)
+					EscapePressed(null);
+			}
+			if(!double.IsNaN(endLevelGUI))
+			{
+				if(restart == null || !restart.Enabled || (restart != null && restart.Enabled && start != null && start.Enabled && Result == Results.Lost))
+				{
+					bool allow = false;
+					Input.Enabled = true;
+					if(IsActive)
+					{
+						var mstate = Input.Mouse.GetState();
+						// Button 0, 1 and 2 are left, middle and right. Bit 1 << btn of
+						// endLevelGUIMouseButtons records a press seen while the end-level screen
+						// was up. Only the release of such a press dismisses the screen, so a
+						// click held over from the level is ignored.
+						for(int btn = 0; btn < 3; ++btn)
+						{
+							var eMS = btn == 0 ? mstate.LeftButton : btn == 1 ? mstate.MiddleButton : mstate.RightButton;
+							var dMS = btn == 0 ? lastMouseState.LeftButton : btn == 1 ? lastMouseState.MiddleButton : lastMouseState.RightButton;
+							if(eMS == Microsoft.Xna.Framework.Input.ButtonState.Released && dMS == Microsoft.Xna.Framework.Input.ButtonState.Pressed && (endLevelGUIMouseButtons & 1 << btn) != 0)
+							{
+								allow = true;
+								// After a win with Start enabled, only a left click on or over
+								// Start continues.
+								if(start != null && start.Enabled && Result >= Results.Won)
+									allow = ((start.Pushed || start.Over) && btn == 0);
+							}
+							// The press is recorded after the release test, so a press and release
+							// in the same frame never count.
+							if(eMS == Microsoft.Xna.Framework.Input.ButtonState.Pressed && dMS == Microsoft.Xna.Framework.Input.ButtonState.Released)
+								endLevelGUIMouseButtons |= 1 << btn;
+						}
+						if(!allow)
+						{
+							// Any newly pressed key continues, except after a win with Start
+							// enabled, where keys are refused.
+							foreach(var key in Input.Keyboard.GetState().GetPressedKeys())
+							{
+								if(!lastKeyState.IsKeyDown(key))
+								{
+									allow = true;
+									if(start != null && start.Enabled && Result >= Results.Won)
+									{
+										allow = false;
+										break;
+									}
+								}
+							}
+						}
+					}
+					// With neither Restart nor Start enabled, input stays off for the end-level
+					// screen.
+					if((restart == null || !restart.Enabled) && (start == null || !start.Enabled))
+						Input.Enabled = false;
+					// Acts only once endLevelGUI is no longer positive. It starts at the end-level
+					// latency.
+					if(allow && endLevelGUI <= 0)
+					{
+						// The handler runs at the end of each draw and pushes Restart or Start
+						// each time. On the 10th call it throws Game.Rewind(true).
+						int count = 10;
+						System.Action<Microsoft.Xna.Framework.GameTime> EndLevel = null;
+						DrawEnds += EndLevel = gt =>
+							{
+								Input.Enabled = true;
+								if(restart != null && restart.Enabled && (start == null || !start.Enabled || Result == Results.Won))
+									restart.Pushed = true;
+								else if(start != null && start.Enabled)
+									start.Pushed = true;
+								// EndLevel is assigned before DrawEnds can call it, so this marks
+								// the end of the level as handled.
+								EndLevelHandled = EndLevelHandled || EndLevel != null;
+								if(--count == 0)
+									throw new Game.Rewind(true);
+							}
+						;
+					}
+				}
+			}
+			else
+				endLevelGUIMouseButtons = 0;
+			if(Sprite.DefaultFont != null)
+			{
+				if(Frequency > -1)
+				{
+					if(StaticBackground == null || StaticBackground.FrameCount == 0)
+					{
+						// A TargetElapsedTime of 1/60 s gives 60. With a fixed time step, rates at
+						// or above it show as "60+".
+						int fixedFps = (int)(1 / TargetElapsedTime.TotalSeconds);
+						Sprite.DrawString(Sprite.DefaultFont, "FPS: " + (IsFixedTimeStep && FPLS >= fixedFps ? fixedFps.ToString() + "+" : FPLS.ToString()), Microsoft.Xna.Framework.Vector2.Zero, Sprite.HorizontalAlignment.Left, Sprite.VerticalAlignment.Top, Microsoft.Xna.Framework.Color.Red, 0, 2 * Microsoft.Xna.Framework.Vector2.One, GUI);
+						Sprite.DrawString(Sprite.DefaultFont, "                 (" + WorstFPS + ")" + Game.Sample.GetAll(), Microsoft.Xna.Framework.Vector2.Zero, Sprite.HorizontalAlignment.Left, Sprite.VerticalAlignment.Top, Microsoft.Xna.Framework.Color.Red, 0, 2 * Microsoft.Xna.Framework.Vector2.One, GUI);
+						// Drawn after "FPS: " at the overlay's scale of 2. It is hidden when 0 or
+						// at the target rate.
+						Sprite.DrawString(Sprite.DefaultFont, WorstFPLS == 0 || WorstFPLS >= fixedFps ? "" : WorstFPLS.ToString(), 2 * Sprite.DefaultFont.MeasureString("FPS: ") * Microsoft.Xna.Framework.Vector2.UnitX, Sprite.HorizontalAlignment.Left, Sprite.VerticalAlignment.Top, Microsoft.Xna.Framework.Color.Red, 0, 2 * Microsoft.Xna.Framework.Vector2.One, GUI);
+						if(Microsoft.Xna.Framework.Graphics.TextureSections.TextureMapsMemory != 0 || Microsoft.Xna.Framework.Graphics.TextureSections.ImagesMemory != 0)
+						{
+							// Sizes are in MiB (1048576 = 1024 * 1024). Rows sit at 2, 4 and 6
+							// line heights because the text is drawn at scale 2.
+							Sprite.DrawString(Sprite.DefaultFont, "TM: " + (Microsoft.Xna.Framework.Graphics.TextureSections.TextureMapsMemory / 1048576), 2 * Sprite.DefaultFont.MeasureString(" ").Y * Microsoft.Xna.Framework.Vector2.UnitY, Sprite.HorizontalAlignment.Left, Sprite.VerticalAlignment.Top, Microsoft.Xna.Framework.Color.Red, 0, 2 * Microsoft.Xna.Framework.Vector2.One, GUI);
+							Sprite.DrawString(Sprite.DefaultFont, "IM: " + (Microsoft.Xna.Framework.Graphics.TextureSections.ImagesMemory / 1048576), 4 * Sprite.DefaultFont.MeasureString(" ").Y * Microsoft.Xna.Framework.Vector2.UnitY, Sprite.HorizontalAlignment.Left, Sprite.VerticalAlignment.Top, Microsoft.Xna.Framework.Color.Red, 0, 2 * Microsoft.Xna.Framework.Vector2.One, GUI);
+							// Extra share of texture-map memory over image memory: 150 MiB against
+							// 100 MiB shows 0.5.
+							Sprite.DrawString(Sprite.DefaultFont, "Ratio: " + string.Format("{0:F1}", (double)Microsoft.Xna.Framework.Graphics.TextureSections.TextureMapsMemory / Microsoft.Xna.Framework.Graphics.TextureSections.ImagesMemory - 1), 6 * Sprite.DefaultFont.MeasureString(" ").Y * Microsoft.Xna.Framework.Vector2.UnitY, Sprite.HorizontalAlignment.Left, Sprite.VerticalAlignment.Top, Microsoft.Xna.Framework.Color.Red, 0, 2 * Microsoft.Xna.Framework.Vector2.One, GUI);
+						}
+					}
+				}
+			}
+		}
+		private void SetAnimationSpeed(float speed)
+		{
+			foreach(Particle.Emitter emitter in Particle.Emitters)
+				if(emitter.ParticleSystem.UsesGameTime)
+					emitter.AnimationSpeed = speed;
+			foreach(Particle particle in Particle.Orphans)
+				if(particle.UsesGameTime)
+					particle.AnimationSpeed = speed;
+		}
+		public Results Result
+		{
+			get
+			{
+				return _result;
+			}
+			set
+			{
+				// Assigning the current value again does nothing, so the end-level setup runs once
+				// per result change.
+				if(_result != value)
+				{
+					_result = value;
+					if(Result == Results.None)
+						endLevelGUI = double.NaN;
+					else
+					{
+						if(LevelSettings.GameMode != GameModes.NonInteractive)
+						{
+							var preEndLevelGUIControls = new { disabled = new List<Button>() };
+							if(double.IsNaN(endLevelGUI))
+							{
+								// A negative latency is clamped to 0.
+								endLevelGUI = Math.Max(0, Settings.EndLevelLatency);
+								if(restart == null || !restart.Enabled)
+									Input.Enabled = false;
+								string assignment = Result >= Results.Won ? GroupsDescription.LevelState.Won.ToString() : "Lost";
+								// The setting key is the result name followed by "GUI". Its value
+								// names a level, with or without ".lvl".
+								if(Settings.Assignments.TryGetValue(assignment + "GUI", out assignment))
+								{
+									assignment = assignment.EndsWith(".lvl") ? assignment.Substring(0, assignment.Length - ".lvl".Length) : assignment;
+									int current = -1;
+									int e = -1;
+									var preEndLevelGUIsElement = new { preEndLevelGUIs = new List<KeyValuePair<string, KeyValuePair<int, float>>>() };
+									// Results above Won first try a numbered level (one step above
+									// Won gives suffix "2"), then fall back to the plain name.
+									foreach(string suffix in Result > Results.Won ? new string[] { "" + (int)(Result - Results.Won + 1), "", }  : new string[] { "" })
+									{
+										for(int i = 0; i < levels.Count; ++i)
+										{
+											if(level == levels[i])
+												current = i;
+											// A level entry matches either as given or with a
+											// "..\\" prefix.
+											if(assignment + suffix + ".lvl" == levels[i] || ("..\\" + assignment + suffix + ".lvl") == levels[i])
+												e = i;
+											if(current != -1 && e != -1)
+											{
+												var action = new { preEndLevelGUIsElement, preEndLevelGUIControls, self = this };
+												string sAssignment = null;
+												if(Result > Results.Won && Settings.Assignments.TryGetValue("PreWonGUI", out sAssignment))
+													action.preEndLevelGUIsElement.preEndLevelGUIs.Add(new KeyValuePair<string, KeyValuePair<int, float>>(sAssignment, new KeyValuePair<int, float>(-1, -1)));
+												string achAssignment = null;
+												if(achievementCompleted && Settings.Assignments.TryGetValue("AchievementCompletedGUI", out achAssignment))
+													action.preEndLevelGUIsElement.preEndLevelGUIs.Add(new KeyValuePair<string, KeyValuePair<int, float>>(achAssignment, new KeyValuePair<int, float>(-1, -1)));
+												if(action.preEndLevelGUIsElement.preEndLevelGUIs.Count > 0)
+												{
+													for(int j = 0; j < action.preEndLevelGUIsElement.preEndLevelGUIs.Count; ++j)
+													{
+														var t = action.preEndLevelGUIsElement.preEndLevelGUIs[j];
+														// Each entry is "name value" separated by
+														// whitespace, and the value is parsed with the
+														// invariant culture. "Intro 1.5" becomes "Intro.lvl"
+														// with index -1 and value 1.5.
+														var split = t.Key.Split();
+														if(!split[0].EndsWith(".lvl"))
+															split[0] += ".lvl";
+														action.preEndLevelGUIsElement.preEndLevelGUIs[j] = new KeyValuePair<string, KeyValuePair<int, float>>(split[0], new KeyValuePair<int, float>(-1, float.Parse(split[1], System.Globalization.CultureInfo.InvariantCulture)));
+													}
+													// Resolves each entry's level index. An index of -1
+													// means not found yet.
+													for(int l = 0; l < levels.Count; ++l)
+													{
+														for(int j = 0; j < action.preEndLevelGUIsElement.preEndLevelGUIs.Count; ++j)
+														{
+															var t = action.preEndLevelGUIsElement.preEndLevelGUIs[j];
+															if(t.Value.Key == -1)
+															{
+																if(action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key != levels[l] && ("..\\" + action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key) != levels[l])
+																	continue;
+																action.preEndLevelGUIsElement.preEndLevelGUIs[j] = new KeyValuePair<string, KeyValuePair<int, float>>(action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key, new KeyValuePair<int, float>(l, action.preEndLevelGUIsElement.preEndLevelGUIs[j].Value.Value));
+															}
+														}
+													}
+												}
+												// 0 when the end-level GUI is the current level. The
+												// queue then uses Mode.None instead of Mode.Next.
+												int delta = e - current;
+												int preEndLevelGUIsElementsStart = -1;
+												int preEndLevelGUIControlsStart = -1;
+												System.Action<Microsoft.Xna.Framework.GameTime> ShowEndLevelGUI = null;
+												DrawEnds += ShowEndLevelGUI = new Action<Microsoft.Xna.Framework.GameTime>(gameTime =>
+													{
+														// Runs once at the end of a draw. It drops the
+														// level's button references and turns off every
+														// control outside the "Level" group.
+														restart = null;
+														exit_level = null;
+														menu = null;
+														speed = null;
+														start = null;
+														Simulated = false;
+														if(Result != Results.None)
+														{
+															StaticBackground = null;
+															foreach(Control control in new List<Control>(Control.Controls))
+															{
+																if(control.GroupName != "Level")
+																{
+																	if(preEndLevelGUIsElementsStart == -1)
+																	{
+																		// Counts taken at the first non-Level control.
+																		// Entries and disabled buttons added past these
+																		// points are removed below.
+																		preEndLevelGUIsElementsStart = action.preEndLevelGUIsElement.preEndLevelGUIs.Count;
+																		preEndLevelGUIControlsStart = preEndLevelGUIControls.disabled.Count;
+																	}
+																	if(control is Macrocosms.GUIMsg)
+																	{
+																		Macrocosms.GUIMsg gui = control as Macrocosms.GUIMsg;
+																		if(gui.Process > Level.GUIZ - 2 && gui.Process < Level.GUIZ + Level.GUIUNITS)
+																			control.Enabled = false;
+																	}
+																	else if(control is Button)
+																		preEndLevelGUIControls.disabled.Add(control as Button);
+																	control.Enabled = false;
+																}
+															}
+															while(preEndLevelGUIsElementsStart >= 0 && action.preEndLevelGUIsElement.preEndLevelGUIs.Count > preEndLevelGUIsElementsStart)
+																action.preEndLevelGUIsElement.preEndLevelGUIs.RemoveAt(preEndLevelGUIsElementsStart);
+															// Walks backwards so RemoveAt does not skip the
+															// following entry.
+															for(int j = action.preEndLevelGUIsElement.preEndLevelGUIs.Count - 1; j >= 0; --j)
+															{
+																var t = action.preEndLevelGUIsElement.preEndLevelGUIs[j];
+																// Entries with no resolved level, or whose level
+																// path contains a backslash, are left untouched.
+																if(t.Value.Key < 0 || t.Value.Key >= levels.Count || levels[t.Value.Key].Contains("\\"))
+																	continue;
+																bool load = Game.EndsWith(action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key, ".lvl");
+																Resource.XmlData xmlData = null;
+																if(load)
+																{
+																	// ".lvl" entries are dropped when their value is
+																	// negative or their settings do not load.
+																	if(action.preEndLevelGUIsElement.preEndLevelGUIs[j].Value.Value < 0 || !Game.SettingsLoaded(action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key.Substring(0, action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key.LastIndexOf('.')) + " 0000", typeof(MissionSettings), xmlData))
+																		action.preEndLevelGUIsElement.preEndLevelGUIs.RemoveAt(j);
+																	load = false;
+
+																}
+																else
+																{
+																	// Other entries are kept only if a resource exists,
+																	// looked up first with the language suffix, then
+																	// without it.
+																	if(!Resource.ResourceDescriptors.TryGetValue(string.Concat(action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key, Resource.Language.Suffix), out xmlData) && !Resource.ResourceDescriptors.TryGetValue(action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key, out xmlData))
+																		action.preEndLevelGUIsElement.preEndLevelGUIs.RemoveAt(j);
+																}
+															}
+															// Before loading, every control outside the "Level"
+															// group is destroyed and removed.
+															Func<System.IO.Stream, MissionSettings> LoadAndUpdateProfile = load => { StaticBackground = null; foreach(Control control in new List<Control>(Control.Controls)) { if(control.GroupName != "Level") { control.Destruct(); Control.Controls.Remove(control); } } return LoadAndUpdateProfileCore(load); };
+															if(action.preEndLevelGUIsElement.preEndLevelGUIs.Count > 0)
+															{
+																// Only the first remaining entry is loaded and
+																// queued.
+																LoadSettings(typeof(MissionSettings), action.preEndLevelGUIsElement.preEndLevelGUIs[0].Key);
+																QueueLevel(action.preEndLevelGUIsElement.preEndLevelGUIs[0].Key, delta == 0 ? LevelSettings.Mode.None : LevelSettings.Mode.Next, LoadAndUpdateProfile);
+															}
+															action.preEndLevelGUIsElement.preEndLevelGUIs.Clear();
+														}
+														else if(action.self.curLevel >= 0 && action.self.curLevel < levels.Count)
+															UpdateProfileCanvas(LoadAndUpdateProfileCore(Macrocosms.Mission.OpenProfileStream(levels[action.self.curLevel].Replace('\\', '_').Replace('/', '_'), System.IO.FileMode.Open)));
+														for(int j = preEndLevelGUIControls.disabled.Count - 1; j >= Math.Max(0, preEndLevelGUIControlsStart); --j)
+															preEndLevelGUIControls.disabled.RemoveAt(j);
+														Input.Enabled = true;
+														// Unhooks itself so the GUI is built only once.
+														DrawEnds -= ShowEndLevelGUI;
+														ShowEndLevelGUI = null;
+													}
+												);
+												break;
+											}
+										}
+										if(current != -1 && e != -1)
+											break;
+									}
+								}
+							}
+							if(Result >= Results.Won)
+							{
+								foreach(var control in speedButtons)
+									control.Visible = false;
+								if(speed != null)
+									speed.Visible = false;
+								if(start != null)
+									start.Visible = false;
+							}
+							else
+							{
+								// On a loss, the enabled speed buttons are disabled and remembered
+								// in preEndLevelGUIControls.disabled.
+								foreach(var control in speedButtons)
+								{
+									GroupsDescription.LevelState[] val = null;
+									buttonStates.TryGetValue(control, out val);
+									if(val != null && val.Length > 0)
+										val[0] = (GroupsDescription.LevelState)(-1);
+									if(control.Enabled)
+									{
+										preEndLevelGUIControls.disabled.Add(control);
+										control.Enabled = false;
+									}
+								}
+								if(restart != null)
+								{
+									GroupsDescription.LevelState[] val = null;
+									buttonStates.TryGetValue(restart, out val);
+									if(val != null && val.Length > 0)
+										val[0] = GroupsDescription.LevelState.Unvisited;
+								}
+								if(start != null)
+									start.Enabled = false;
+							}
+							// Animation and simulation stop whatever the result.
+							SetAnimationSpeed(0);
+							Simulating = false;
+							if(!editorLaunched && !string.IsNullOrEmpty(level) && GroupedLevelWon != null)
+							{
+								if(Result >= Results.Won)
+								{
+									if(exit_level != null)
+										exit_level.Visible = false;
+									if(restart != null)
+										restart.Visible = false;
+								}
+								else
+								{
+									if(menu != null)
+										menu.Enabled = false;
+								}
+							}
+						}
+						else
+						{
+							// In non-interactive mode the level restarts at once. The fade is set
+							// to zero for that change, then restored.
+							float fadeDuration = Settings.FadeDuration;
+							Settings.FadeDuration = 0;
+							ChangeLevel(0);
+							Settings.FadeDuration = fadeDuration;
+						}
+						GameState = GameBase.GameStates.Start;
+						if(start != null && !string.IsNullOrEmpty(start.Text))
+							start.Text = Localization.Translate(GameState.ToString()).Replace("_", " ");
+					}
+				}
+			}
+		}
+		private System.IO.Stream OpenLevelStorageStream(string l, System.IO.FileMode mode)
+		{
+			// "..\\Levels\\A.lvl" opens Slot + "Levels\\A.rpl". Storage errors are swallowed.
+			string n = l.StartsWith("..\\") ? l.Substring(3) : l;
+			n = n.Substring(0, n.Length - System.IO.Path.GetExtension(n).Length) + ".rpl";
+			System.IO.Stream result = null;
+			try
+			{
+				result = Game.OpenStorageStream(Slot + n, mode);
+			}
+			catch
+			{
+			}
+			// Only when opening does it fall back to the packaged ".rpl" content, using the
+			// unstripped path. Other modes return null on failure.
+			if(result == null && mode == System.IO.FileMode.Open)
+				result = new System.IO.MemoryStream(ContentLoad<byte[]>(l.Substring(0, l.Length - System.IO.Path.GetExtension(l).Length) + ".rpl"));
+			return result;
+		}
+		/// <summary>
+		/// Must run after this frame's input checks. The next frame's edge tests compare against
+		/// these states.
+		/// </summary>
+		private void HandleLastStates()
+		{
+			lastMouseState = Input.Mouse.GetState();
+			lastKeyState = Input.Keyboard.GetState();
+		}
+
+		private void LoadGUI()
+		{
+			var d = 0;
+			System.IO.TextReader stream = null;
+			byte[] buffer = null;
+			buffer = ContentLoad<byte[]>(level.Substring(0, level.Length - System.IO.Path.GetExtension(level).Length) + ".gui");
+			stream = buffer != null ? new System.IO.StreamReader(new System.IO.MemoryStream(buffer)) : null;
+			if(stream != null)
+			{
+				var hosts = new Dictionary<string, List<DecorativeTile>>();
+				string line = null;
+				while((line = stream.ReadLine()) != null)
+				{
+					// Lines have the form "Control <host> ...". Tiles are grouped by host name.
+					if(line.TrimStart().StartsWith("Control"))
+					{
+						line = line.TrimStart().Substring("Control".Length).TrimStart();
+						string host = line.Split()[0];
+						line = line.Substring(host.Length).TrimStart();
+						List<DecorativeTile> list = null;
+						if(!hosts.TryGetValue(host, out list))
+						{
+							list = new List<DecorativeTile>();
+							hosts.Add(host, list);
+							// A tile belongs to a host when its file name, minus extension, equals
+							// the host. d = 0 scans every tile.
+							for(int i = d; i < DecorativeTile.DecorativeTiles.Count; ++i)
+							{
+								string path = '\\' + DecorativeTile.DecorativeTiles[i].Name;
+								if(path.Substring(path.LastIndexOf('\\')) == '\\' + host + System.IO.Path.GetExtension(path.Substring(path.LastIndexOf('\\'))))
+									list.Add(DecorativeTile.DecorativeTiles[i]);
+							}
+							// Sorted top to bottom, then left to right, then by layer, the same
+							// order as CompareTiles.
+							list.Sort((lhs, rhs) => lhs.Position.Y != rhs.Position.Y ? lhs.Position.Y.CompareTo(rhs.Position.Y) : lhs.Position.X != rhs.Position.X ? lhs.Position.X.CompareTo(rhs.Position.X) : lhs.Layer.CompareTo(rhs.Layer));
+						}
+					}
+				}
+			}
+		}
+		private void CreateGUIControl(string line, DecorativeTile controlHost, ref Control control)
+		{
+			control = new XControl(controlHost, line);
+		}
+		private int CompareContentPaths(string lhs, string rhs)
+		{
+			// Paths are compared ordinally with the content root prefix stripped, so rooted and
+			// relative forms of one path compare equal.
+			lhs = lhs.StartsWith(Content.RootDirectory + '\\') ? lhs.Substring((Content.RootDirectory + '\\').Length) : lhs;
+			rhs = rhs.StartsWith(Content.RootDirectory + '\\') ? rhs.Substring((Content.RootDirectory + '\\').Length) : rhs;
+			return string.CompareOrdinal(lhs, rhs);
+		}
+		private static void NoOperation()
+		{
+		}
+		private void RestartLevel(Button which)
+		{
+			ChangeLevel(0);
+		}
+		private static bool AddAutoloadOnce(string load, int number)
+		{
+			if(load.EndsWith(".lvl"))
+				load = load.Substring(0, load.Length - 4);
+			string num = number.ToString();
+			// Pads to four digits: "Intro.lvl" with 7 becomes "Intro 0007".
+			while(num.Length < 4)
+				num = "0" + num;
+			load = load + " " + num;
+			AutoloadOnceWrapper loaded = new AutoloadOnceWrapper();
+			LoadSettings(OpenStorageStream(Slot + PlayerInfo, System.IO.FileMode.Open), loaded);
+			// Returns false if an entry with the same first word already exists, so each level is
+			// added once. New entries go to the front.
+			foreach(string l in loaded.AutoloadOnce)
+				if(!string.IsNullOrEmpty(l) && !string.IsNullOrEmpty(load) && l.Split()[0] == load.Split()[0])
+					return false;
+			loaded.AutoloadOnce.Insert(0, load);
+			WriteSettings(Slot + PlayerInfo, loaded);
+			return true;
+		}
+		private float GetSpeed(int speedButton)
+		{
+			return (float)(Settings.Speeds.Count > 0 ? Settings.Speeds[Math.Min(speedButton, Settings.Speeds.Count - 1)] : 1);
+		}
+		private static void StepLevel(bool next)
+		{
+		}
+		private static void LoadAchievements()
+		{
+			Action load = null;
+			load = new Action(
+				delegate
+				{
+					try
+					{
+						// Resets every first value to 0 and keeps the second, so a missing or
+						// unreadable file leaves all counts at 0.
+						for(int i = 0; i < achievements.Length; ++i)
+							achievements[i] = new KeyValuePair<uint, uint>(0, achievements[i].Value);
+						using(System.IO.StreamReader settings = new System.IO.StreamReader(OpenStorageStream(Slot + "Achievements", System.IO.FileMode.Open)))
+						{
+							int i = 0;
+							string line = null;
+							while((line = settings.ReadLine()) != null)
+							{
+								try
+								{
+									// Lines fill entries in order. Unparsable lines are skipped
+									// without advancing, and lines beyond the array are ignored.
+									achievements[i] = new KeyValuePair<uint, uint>(uint.Parse(line), achievements[i].Value);
+									++i;
+								}
+								catch
+								{
+								}
+							}
+						}
+					}
+					catch
+					{
+					}
+				}
+			);
+			load();
+		}
+		private static int CompareTiles(DecorativeTile lhs, DecorativeTile rhs)
+		{
+			return lhs.Position.Y != rhs.Position.Y ? lhs.Position.Y.CompareTo(rhs.Position.Y) : lhs.Position.X != rhs.Position.X ? lhs.Position.X.CompareTo(rhs.Position.X) : lhs.Layer.CompareTo(rhs.Layer);
+		}
+		private void ResetProfileCanvas(object sender, System.EventArgs e)
+		{
+			UpdateProfileCanvas = profile =>
+				{
+				}
+			;
+		}
+		private void OnEscapeButton(Button which)
+		{
+			EscapePressed(which);
+		}
+		private void ResetWikiPage(object sender, System.EventArgs e)
+		{
+			currentWikiPage = null;
+		}
+		private static void IgnoreButton(Button dummy)
+		{
+		}
+		private void SetAmbientVolume(Slider slider)
+		{
+			UserSettings.AmbientVolume = AmbientVolume = slider.Value;
+		}
+		private void SetEffectsVolume(Slider slider)
+		{
+			// The effects slider sets both the ambient and the sounds volume.
+			UserSettings.AmbientVolume = UserSettings.SoundsVolume = AmbientVolume = SoundsVolume = slider.Value;
+		}
+		private void SetMusicVolume(Slider slider)
+		{
+			UserSettings.MusicVolume = MusicVolume = slider.Value;
+		}
+		private void SetSoundsVolume(Slider slider)
+		{
+			UserSettings.SoundsVolume = SoundsVolume = slider.Value;
+		}
+	}
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Xml.Serialization;
+using GameBase;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Storage;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.Content.Pipeline;
+using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Media;
+using Microsoft.Xna.Framework.Net;
+
+namespace Game
+{
+    /// <summary>
+    /// Empty derives from Placeable directly and adds no behaviour.
+    /// </summary>
+    [Placeable.ReplaceItems(typeof(Empty), typeof(Blocker), typeof(Coin), typeof(Matchable), typeof(MissEraser), typeof(NoField))]
+    public class Empty : Placeable
+    {
+        public new TypeClass Type
+        {
+            get { return base.Type as TypeClass; }
+        }
+
+        protected Empty(Vector2 currentPosition, string contentFolder) : base(currentPosition, contentFolder) { }
+
+        /// <summary>
+        /// This adds no settings beyond Placeable.TypeClass.
+        /// </summary>
+        public class TypeClass : Placeable.TypeClass { }
+    }
+}
