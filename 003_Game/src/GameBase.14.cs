@@ -7,7 +7,7 @@ using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
-using Particle;
+using static Game.Particle;
 using Rectangle = Microsoft.Xna.Framework.Rectangle;
 
 namespace Game

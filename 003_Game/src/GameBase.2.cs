@@ -15,7 +15,7 @@ using Microsoft.Xna.Framework.Media;
 
 namespace Game
 {
-    public abstract partial class GameBase : Microsoft.Xna.Framework.Game
+    public abstract partial class GameBase : Game
     {
 
         #region IOC

@@ -12,7 +12,7 @@ namespace Game
     /// <summary>
     /// Contains the game logic and basically ties the entire game together
     /// </summary>
-    public abstract partial class GameBase : Microsoft.Xna.Framework.Game
+    public abstract partial class GameBase : Game
     {
         /// <summary>
         /// Provides playback capabilities for cutscenes

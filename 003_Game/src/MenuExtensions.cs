@@ -2,7 +2,7 @@ using Microsoft.Xna.Framework;
 
 namespace Game
 {
-	public abstract partial class GameBase : global::Game
+	public abstract partial class GameBase : global::Game.Game
 	{
 		public partial class MenuExtensions
 		{
@@ -37,7 +37,7 @@ namespace Game
 							Contributed.Remove(keyValuePair.Key);
 						}
 					}
-					global::Game.WriteSettings(Slot + PlayerInfo, this);
+					global::Game.Game.WriteSettings(Slot + PlayerInfo, this);
 					if (negatives != null)
 					{
 						foreach (System.Collections.Generic.KeyValuePair<string, string> keyValuePair in negatives)

@@ -5,7 +5,7 @@ using System.Text;
 using System;
 using System.Globalization;
 using Microsoft.Xna.Framework;
-using Particle;
+using static Game.Particle;
 
 namespace Game
 {

@@ -7,7 +7,7 @@ using System.IO;
 
 namespace Game
 {
-	public abstract partial class GameBase : global::Game
+	public abstract partial class GameBase : global::Game.Game
 	{
 		public partial class Shop : MenuExtensions
 		{

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GameCommon;
 
 using Microsoft.Xna.Framework.Graphics;
 
