@@ -175,7 +175,7 @@ namespace Game
                       // Auto-advance below depends on this.
                       notDone = currentLevelState == GroupsDescription.LevelState.Unvisited || currentLevelState == GroupsDescription.LevelState.Visited;
                       spotStates = GroupsDescription.ChangeState(
-                        ulong.Parse(segments[1]), spotLevelIndex, endLevelState, pa.ml.ja);
+                        ulong.Parse(segments[1]), spotLevelIndex, endLevelState, pa.ml.OnResultImproved);
                       ow.line = segments[0] + " " + spotStates;
                     }
                   }
@@ -192,7 +192,7 @@ namespace Game
                 // word, and End is put at index levelsInFolder.Count so later scans of the spot
                 // stop after its last level.
                 spotStates = GroupsDescription.ChangeState(
-                  GroupsDescription.ChangeState(0ul, spotLevelIndex, endLevelState, pa.ml.ja), ot.levelsInFolder.Count,
+                  GroupsDescription.ChangeState(0ul, spotLevelIndex, endLevelState, pa.ml.OnResultImproved), ot.levelsInFolder.Count,
                   GroupsDescription.LevelState.End, null);
                 progressWrapper.Progress.Add(spot + " " + spotStates);
               }

@@ -434,12 +434,13 @@ namespace Game
 				public GameBase.Shop.eb alo;
 				public Action<GameTime> TrackOver;
 			}
-			private enum ButtonFunctions
+			internal enum ButtonFunctions
 			{
 				BuyShopItem,
 				NextSelectChangeToShopItem,
 				PreviousSelectChangeToShopItem,
 				ShopCredits,
+				ShopCredit,
 				ShopItem,
 				ShopItemExtension,
 				ShopItemInfo,

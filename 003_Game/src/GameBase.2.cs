@@ -19,6 +19,9 @@ namespace Game
     {
 
         #region IOC
+        Action iv, ix, iy;
+        Action<Microsoft.Xna.Framework.GameTime> iw;
+        Action<string> iz;
 
         public event Action OnLevelLoaded
         {

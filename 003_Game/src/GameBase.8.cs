@@ -366,12 +366,28 @@ namespace Game
                 /// End bounds the grades and sets the field width, since 15 needs four bits.
                 /// </summary>
                 End = 3 + 12,
+                /// <summary>
+                /// The states of level buttons, and the names callers use for the values above.
+                /// Locked is -1, the read-only value of ChangeState. A selected button's state is
+                /// moved below NotInGroup by Diamond - Tumbleweed (19), which drawing adds back.
+                /// </summary>
+                Locked = -1,
+                Unlocked = Locked,
+                JokerInvisibleAndSet = -2,
+                NotInGroup = -3,
+                Tumbleweed = -4,
+                Diamond = End,
+                Normal = Unvisited,
+                Flame = Visited,
+                Blink = Won,
+                Shop_Visible = End + 1,
+                Shop_Visible_Disabled = End + 2,
             }
 
             /// <summary>
             /// Keeps one LevelState per level index inside a ulong and returns the updated word.
             /// </summary>
-            public static ulong ChangeState(ulong oldStates, int index, LevelState newState, Action<Results, Results> onResultImproved)
+            public static ulong ChangeState(ulong oldStates, int index, LevelState newState, Action<Results, Results> onResultImproved = null)
             {
                 // Each level takes four bits: LevelState.End is 15, so ceil(log2 15) = 4 and the
                 // mask below is 15. One ulong therefore holds levels 0 to 15. C# masks a ulong

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Graphics;
 
 namespace Game
 {
@@ -53,28 +55,128 @@ namespace Game
 		private sealed class aa
 		{
 			public GameBase ml;
+			public string l;
+			public List<Sprite> disabled;
+			public Action<Button> keepEscapePressed;
+			public int previousControlsCount;
+			public int startButtonSearch;
 		}
 
 		private sealed class ab
 		{
+			public List<string> restoreSounds = new List<string>( new string[ 1 ] );
+
+			/// <summary>
+			/// Plays the named sounds looped: slot 0 is the song, the others ambient sounds. A
+			/// slot whose name changes fades its old sound out; null or empty names play nothing.
+			/// </summary>
+			public void HandleSounds( List<string> sounds )
+			{
+				var game = (GameBase)Instance;
+				for ( var i = 0; i < Math.Max( sounds.Count, game.currentSounds.Count ); i++ )
+				{
+					var name = i < sounds.Count ? sounds[ i ] : null;
+					if ( i < game.currentSounds.Count && game.currentSounds[ i ].Key == name )
+						continue;
+					if ( i < game.currentSounds.Count && game.currentSounds[ i ].Value != null )
+						game.silence.Add( game.currentSounds[ i ] );
+					SoundEffectInstance sound = null;
+					var soundEffect = string.IsNullOrEmpty( name ) ? null : game.ContentLoad<SoundEffect>( name );
+					if ( soundEffect != null )
+					{
+						sound = soundEffect.CreateInstance();
+						sound.IsLooped = true;
+						sound.Volume = i == 0 ? game.MusicVolume : game.AmbientVolume;
+						sound.Play();
+					}
+					var entry = new KeyValuePair<string, SoundEffectInstance>( name, sound );
+					if ( i < game.currentSounds.Count )
+						game.currentSounds[ i ] = entry;
+					else
+						game.currentSounds.Add( entry );
+				}
+			}
 		}
 
 		private sealed class ac
 		{
+			public List<GroupsDescription.Group> groups = new List<GroupsDescription.Group>();
+			public bool loadSuccessful;
+			public DecorativeTile textDisplayDecorativeTile, textDisplayLoad, textLoop;
+			public Dictionary<int, List<DecorativeTile>> textDisplayRanks = new Dictionary<int, List<DecorativeTile>>();
+			public int currentTextDisplayRank, finalTextDisplayRank;
+			public bool detachAll;
+			public List<string> nextSounds = new List<string>( new string[ 1 ] );
 		}
 
 		private sealed class ad
 		{
+			/// <summary>
+			/// True when the level is newly recorded as auto-loaded once under the number.
+			/// </summary>
+			public Func<string, int, bool> CheckAutoloadOnce = AddAutoloadOnce;
+		}
+
+		private sealed partial class ae
+		{
+			public aa mr;
+			/// <summary>
+			/// The style of each control state (Default, Over, Push, then the Disabled ones), as
+			/// the DefaultControl ... lines set it (mt).
+			/// </summary>
+			public SpriteFontWrapper[] font = new SpriteFontWrapper[ 6 ];
+			public Color?[] textColor = new Color?[ 6 ];
+			public Vector2?[] textScale = new Vector2?[ 6 ];
+			public string[] sound = new string[ 6 ];
+			public string[][] particle = new string[ 6 ][];
+			public bool gSingleLineText;
+			public Action<Button> loadSelected;
+			public Action<bool> selectNextPreviousSpot;
+			public bool passNoFade;
+			public Control wentToLevelsInFolder, exitButton;
+			public Slider scrollCanvas;
+			public DecorativeTile scrollableCanvas;
+			public List<Control> scrollableCanvasItems = new List<Control>();
+			public uint ScrollableCanvasItemsLimitCount;
+			public Dictionary<string, KeyValuePair<List<int>, List<DecorativeTile>>> addedDecorativeTilesFiles = new Dictionary<string, KeyValuePair<List<int>, List<DecorativeTile>>>();
+			public DecorativeTile textDisplayDecorativeTileTemplate;
+			/// <summary>
+			/// Per entry: the sub-screens it belongs to, its visibility (control, emitter) there,
+			/// and the control and emitter.
+			/// </summary>
+			public List<KeyValuePair<List<uint>, KeyValuePair<KeyValuePair<bool, bool>, KeyValuePair<Control, IDrawable>>>> subScreen = new List<KeyValuePair<List<uint>, KeyValuePair<KeyValuePair<bool, bool>, KeyValuePair<Control, IDrawable>>>>();
+			public uint currentSubScreen;
+			public KeyValuePair<List<string>, Control> languages = new KeyValuePair<List<string>, Control>( new List<string>(), null );
+			public List<KeyValuePair<Control, int>> slots = new List<KeyValuePair<Control, int>>();
+			public string line, textInput;
+			public int dynamicListItemRepeatTarget;
+
+			Action<GameTime> SaveSettingsNextFrameIfChanged { get { return mu; } }
+
+			float GetSpeedButtonSpeed( int speedButton ) { return mr.ml.GetSpeed( speedButton ); }
 		}
 
 		public partial class Shop
 		{
-			private sealed class eb
+			internal sealed class eb
 			{
+				public Shop aiu;
+				public Control control;
+				public ButtonFunctions buttonFunction;
+				public ReadOnlyCollection<string> arguments;
+				public Particle.Emitter emitter;
 			}
 
-			private sealed class ej
+			internal sealed class ej
 			{
+				public List<int> conditions = new List<int>();
+			}
+
+			internal sealed partial class ek
+			{
+				public ej ajp;
+				public eb ajq;
+				public Action onLevelLoaded;
 			}
 		}
 	}
