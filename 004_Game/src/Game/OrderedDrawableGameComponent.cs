@@ -81,7 +81,7 @@ namespace Game
 				/// Active or Inactive. Moving a component between lists therefore reuses nodes and
 				/// allocates nothing.
 				/// </summary>
-				public readonly LinkedList<LinkedListNode<OrderedDrawableGameComponent>> ActivityChanged = new LinkedList<LinkedListNode<OrderedDrawableGameComponent>>();
+				public readonly LinkedList<LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent>> ActivityChanged = new LinkedList<LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent>>();
 				private readonly Func<OrderedDrawableGameComponent, bool> IsActive;
 				private readonly Action<OrderedDrawableGameComponent, GameTime> Action;
 				private readonly Func<OrderedDrawableGameComponent, int> GetOrder;
@@ -154,7 +154,7 @@ namespace Game
 							// The first pass keeps a nondecreasing run and moves every element
 							// smaller than the running maximum to activeUnsorted. Example with
 							// priorities 1,5,3,4,2: Active keeps 1,5, and 3,4,2 move out.
-							for (var nextNode = (LinkedListNode<OrderedDrawableGameComponent>)null; activeNode != null; activeNode = nextNode)
+							for (var nextNode = (LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent>)null; activeNode != null; activeNode = nextNode)
 							{
 								nextNode = activeNode.Next;
 								if (lastValue == null || components.Comparer.Compare(activeNode.Value, lastValue) >= 0)
@@ -238,7 +238,7 @@ namespace Game
 				/// Active is sorted until now, so a changed key that breaks the order must break it
 				/// against a neighbour.
 				/// </summary>
-				public void CheckOrderChanged(LinkedListNode<OrderedDrawableGameComponent> node)
+				public void CheckOrderChanged(LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent> node)
 				{
 					if (!orderChanged && node.List == Active)
 					{
@@ -281,20 +281,20 @@ namespace Game
 		}
 		public static HorizontalSortingOrderValue HorizontalSortingOrder = HorizontalSortingOrderValue.RightToLeft;
 
-		private readonly LinkedListNode<OrderedDrawableGameComponent> drawablesNode;
-		private readonly LinkedListNode<LinkedListNode<OrderedDrawableGameComponent>> visibleChangedNode;
-		private readonly LinkedListNode<OrderedDrawableGameComponent> updateablesNode;
-		private readonly LinkedListNode<LinkedListNode<OrderedDrawableGameComponent>> enabledChangedNode;
+		private readonly LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent> drawablesNode;
+		private readonly LinkedList<LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent>>.LinkedListNode<LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent>> visibleChangedNode;
+		private readonly LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent> updateablesNode;
+		private readonly LinkedList<LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent>>.LinkedListNode<LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent>> enabledChangedNode;
 		private bool disposed;
 
 		public OrderedDrawableGameComponent(Game game)
 		{
 			Game = game;
-			drawablesNode = new LinkedListNode<OrderedDrawableGameComponent>(this);
+			drawablesNode = new LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent>(this);
 			// A new component joins Active or Inactive on the next Draw and Update, not
 			// immediately.
 			visibleChangedNode = Forwarder.DrawableGameComponents.ActivityChanged.AddLast(drawablesNode);
-			updateablesNode = new LinkedListNode<OrderedDrawableGameComponent>(this);
+			updateablesNode = new LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent>(this);
 			enabledChangedNode = Forwarder.UpdateableGameComponents.ActivityChanged.AddLast(updateablesNode);
 		}
 

@@ -401,6 +401,7 @@ namespace Game
                 var totalWidth = 0f;
                 var widthSave = 0f;
                 foreach (var v in text)
+                {
                     if (v == '\r' || v == '\n')
                     {
                         // A \n directly after \r is skipped so that \r\n counts as one break.
@@ -445,6 +446,7 @@ namespace Game
                         }
                     }
                     isR = v == '\r';
+                }
                 textLines.AddLast(new string(c, i0, i - i0));
             }
             return textLines;

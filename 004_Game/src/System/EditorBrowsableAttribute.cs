@@ -9,16 +9,21 @@ using Game;
 using System.Xml.Serialization;
 using System.ComponentModel;
 
-namespace System
+namespace Game
 {
 	/// <summary>
-	/// Marker with no data, allowed only on properties, declared in the System namespace.
+	/// Marker allowed only on properties. It stands in namespace Game, so inside the game it is
+	/// taken before System.ComponentModel's attribute of the same name.
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Property)]
 	public class EditorBrowsableAttribute : Attribute
 	{
 		public EditorBrowsableAttribute() :
 			base()
+		{
+		}
+
+		public EditorBrowsableAttribute(EditorBrowsableState state)
 		{
 		}
 	}
