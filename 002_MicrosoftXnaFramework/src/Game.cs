@@ -86,6 +86,7 @@ namespace Microsoft.Xna.Framework
 		{
 			Content = new ContentManager();
 			IsFixedTimeStep = true;
+			TargetElapsedTime = TimeSpan.FromTicks( TimeSpan.TicksPerSecond / 60 );
 			// Collection changes are only queued here and are applied at the start of the next
 			// frame, so the lists are never changed while they are being iterated.
 			Components.ItemInserted += component => shouldInsert.Add( component );
@@ -137,7 +138,7 @@ namespace Microsoft.Xna.Framework
 
 			protected override bool OnKeyDown( KeyEvent e )
 			{
-				Keys key = e.Key;
+				Keys key = (Keys)e.Key;
 
 				// An undefined enum value's ToString is its number, so this skips engine keys that
 				// have no named Keys member.
@@ -163,7 +164,7 @@ namespace Microsoft.Xna.Framework
 			{
 				// Only the first matching entry is removed; key-down adds no duplicates, so one is
 				// enough.
-				int index = Array.IndexOf( Game.KeyboardState.GetPressedKeys(), e.Key );
+				int index = Array.IndexOf( Game.KeyboardState.GetPressedKeys(), (Keys)e.Key );
 				if( index != -1 )
 				{
 					var keys = new List<Keys>( Game.KeyboardState.GetPressedKeys() );
@@ -225,7 +226,7 @@ namespace Microsoft.Xna.Framework
 
 		private bool loadContent = true;
 
-		internal GraphicsDeviceManager GraphicsDeviceManager;
+		public GraphicsDeviceManager GraphicsDeviceManager;
 
 		readonly GraphicsDevice _graphicsDevice;
 

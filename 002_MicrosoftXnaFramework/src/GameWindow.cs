@@ -6,6 +6,25 @@ namespace Microsoft.Xna.Framework
 	{
 		public bool AllowUserResizing { get; set; }
 
+		bool isBorderless;
+
+		/// <summary>Applied to the engine's window when that is a Windows Forms window.</summary>
+		public bool IsBorderless
+		{
+			get
+			{
+				return isBorderless;
+			}
+			set
+			{
+				isBorderless = value;
+				var form = System.Windows.Forms.Control.FromHandle( Handle ) as System.Windows.Forms.Form;
+				if( form != null )
+					form.FormBorderStyle = value ? System.Windows.Forms.FormBorderStyle.None :
+						System.Windows.Forms.FormBorderStyle.FixedSingle;
+			}
+		}
+
 		internal GameWindow()
 		{
 		}

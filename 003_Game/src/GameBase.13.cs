@@ -12,7 +12,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Input;
 
-using MediaPlayer = Microsoft.Xna.Framework.Media.MediaPlayer;
 using System.Xml.Serialization;
 
 namespace Game

@@ -11,7 +11,6 @@ namespace Game
 	using GameCommon;
 	using Microsoft.Xna.Framework;
 	using Microsoft.Xna.Framework.Audio;
-	using Microsoft.Xna.Framework.Media;
 	using Xeno;
 
 	public partial class Shooter : GameObjectTile

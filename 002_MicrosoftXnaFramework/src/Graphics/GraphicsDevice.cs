@@ -57,8 +57,12 @@ namespace Microsoft.Xna.Framework.Graphics
         {
         }
 
+        /// <summary>
+        /// Sprites are drawn into the target's texture until this is called with null.
+        /// </summary>
         public void SetRenderTarget(RenderTarget2D renderTarget)
         {
+            Engine.EngineApp.Instance.ScreenGuiRenderer.RenderTarget = renderTarget != null ? renderTarget.boxed : null;
         }
     }
 }

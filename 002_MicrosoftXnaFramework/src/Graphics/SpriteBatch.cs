@@ -24,7 +24,7 @@ namespace Microsoft.Xna.Framework.Graphics
         private Matrix TransformMatrix;
         /// <summary>
         /// This is static, so the last Begin on any SpriteBatch sets the blend state for every
-        /// batch. Begin must store a non-null state before any Draw, since Draw dereferences it.
+        /// batch. Begin stores AlphaBlend when given null, since Draw dereferences it.
         /// </summary>
         private static BlendState BlendState;
 
@@ -73,7 +73,7 @@ namespace Microsoft.Xna.Framework.Graphics
             this.RasterizerState = rasterizerState;
 
             TransformMatrix = transformMatrix;
-            BlendState = blendState;
+            BlendState = blendState ?? BlendState.AlphaBlend;
         }
         
         /// <summary>
@@ -170,12 +170,14 @@ namespace Microsoft.Xna.Framework.Graphics
                 triangle[i].Color = triangle[0].Color;
 
             //clip rectangle
-            if (GraphicsDevice.ScissorRectangle.X != 0 ||
+            if (RasterizerState != null && RasterizerState.ScissorTestEnable &&
+                (GraphicsDevice.ScissorRectangle.X != 0 ||
                 GraphicsDevice.ScissorRectangle.Y != 0 ||
                 GraphicsDevice.ScissorRectangle.Width != GraphicsDevice.Viewport.Width ||
-                GraphicsDevice.ScissorRectangle.Height != GraphicsDevice.Viewport.Height)
+                GraphicsDevice.ScissorRectangle.Height != GraphicsDevice.Viewport.Height))
             {
-                // A scissor rectangle equal to the full viewport means no clipping. A rectangle is
+                // Clipping needs the rasterizer's scissor test; a scissor rectangle equal to the
+                // full viewport means no clipping. A rectangle is
                 // pushed only when it differs from the one last pushed.
                 if (!lastClipRectangle.HasValue ||
                     GraphicsDevice.ScissorRectangle.X != lastClipRectangle.Value.X ||

@@ -28,12 +28,13 @@ namespace Microsoft.Xna.Framework.Graphics
         private readonly int _width;
 
         /// <summary>
-        /// Sets sizes only and leaves boxed null; RenderTarget2D builds through this constructor.
+        /// A blank texture to render into; RenderTarget2D builds through this constructor.
         /// </summary>
         internal Texture2D(int width, int height)
         {
             _width = width;
             _height = height;
+            boxed = TextureManager.Instance.Create(null, new Vec2I(width, height));
         }
 
         internal readonly Texture boxed;

@@ -20,6 +20,8 @@ namespace Engine.MathEx
 		public static Vec2 operator -( Vec2 a, Vec2 b ) { return new Vec2( a.X - b.X, a.Y - b.Y ); }
 		public static Vec2 operator *( Vec2 a, Vec2 b ) { return new Vec2( a.X * b.X, a.Y * b.Y ); }
 		public static Vec2 operator *( Vec2 a, float s ) { return new Vec2( a.X * s, a.Y * s ); }
+		public static Vec2 operator *( float s, Vec2 a ) { return new Vec2( a.X * s, a.Y * s ); }
+		public static Vec2 operator /( Vec2 a, Vec2 b ) { return new Vec2( a.X / b.X, a.Y / b.Y ); }
 		public static Vec2 operator /( Vec2 a, float s ) { return new Vec2( a.X / s, a.Y / s ); }
 		public static bool operator ==( Vec2 a, Vec2 b ) { return a.X == b.X && a.Y == b.Y; }
 		public static bool operator !=( Vec2 a, Vec2 b ) { return !( a == b ); }
@@ -46,6 +48,8 @@ namespace Engine.MathEx
 
 		public Vec2 ToVec2() { return new Vec2( X, Y ); }
 
+		public static Vec2I operator +( Vec2I a, Vec2I b ) { return new Vec2I( a.X + b.X, a.Y + b.Y ); }
+		public static Vec2I operator -( Vec2I a, Vec2I b ) { return new Vec2I( a.X - b.X, a.Y - b.Y ); }
 		public static bool operator ==( Vec2I a, Vec2I b ) { return a.X == b.X && a.Y == b.Y; }
 		public static bool operator !=( Vec2I a, Vec2I b ) { return !( a == b ); }
 		public override bool Equals( object obj ) { return obj is Vec2I && this == (Vec2I)obj; }

@@ -1,0 +1,10 @@
+namespace Microsoft.Xna.Framework.Input.Touch
+{
+	public enum TouchLocationState
+	{
+		Invalid,
+		Moved,
+		Pressed,
+		Released,
+	}
+}
