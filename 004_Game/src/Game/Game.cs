@@ -302,7 +302,8 @@ namespace Game
 						else if (type == typeof(SoundEffect))
 						{
 							var sound = SoundEffect.FromStream(stream);
-							sound.Name = name;
+							if (sound != null)
+								sound.Name = name;
 							ret = sound;
 						}
 						else if (type.IsAssignableFrom(typeof(SpriteFontExternalImages)))
