@@ -325,7 +325,7 @@ namespace Game
         protected class ReplaceItemsAttribute : Attribute
         {
             public readonly ReadOnlyCollection<Type> Items;
-            public ReplaceItemsAttribute(Type[] items)
+            public ReplaceItemsAttribute(params Type[] items)
             {
                 // A null list is stored as empty, so Items is never null.
                 Items = Array.AsReadOnly(items ?? new Type[] { });

@@ -551,7 +551,7 @@ namespace Game
                                             string shooting = the is Matchable.TypeClass ? ((Matchable.TypeClass)the).Shooting : item.Type is Spell.TypeClass && ((Spell.TypeClass)item.Type).Deployment is Spell.TypeClass.Shoot ? ((Spell.TypeClass.Shoot)((Spell.TypeClass)item.Type).Deployment).Shooting : "";
                                             if (!string.IsNullOrEmpty(shooting))
                                             {
-                                                ((Particle.Emitter)item).SetAnimation(shooting);
+                                                ((Particle.Emitter)item).SetAnimation(shooting, 1, 0, 1, true);
                                             }
                                         }
                                         if (item.Type is Spell.TypeClass && ((Spell.TypeClass)item.Type).Deployment is Spell.TypeClass.Place && !string.IsNullOrEmpty(((Spell.TypeClass.Place)((Spell.TypeClass)item.Type).Deployment).Shooting))

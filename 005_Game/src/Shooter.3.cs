@@ -65,7 +65,7 @@ namespace Game
                     }
 
                     // The star count is saved only while the round has no result.
-                    if (Game.Instance.Result == GameBase.Results.Nothing)
+                    if (global::Game.Game.Instance.Result == GameBase.Results.Nothing)
                     {
                         manager.stars = Math.Max(0u, sbCur - 1);
                     }
@@ -81,7 +81,7 @@ namespace Game
                 // does not advance.
                 if (!double.IsNaN(overallPauseStartTime))
                     return overallPauseStartTime;
-                return Game.Instance.SimulationTime - overallStartTime;
+                return global::Game.Game.Instance.SimulationTime - overallStartTime;
             }
         }
         #endregion Definitions

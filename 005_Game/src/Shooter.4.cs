@@ -34,11 +34,11 @@ namespace Game
                 Item.TypeClass shootItem = GetShootItem(0);
                 // A target highlight is only offered for spells deployed by placing, and only when
                 // a live SpellTarget is under the cursor cell.
-                if(shootItem is Spell.TypeClass && ((Spell.TypeClass)shootItem).Deployment is Spell.TypeClass.Place && Game.Instance.Simulating)
+                if(shootItem is Spell.TypeClass && ((Spell.TypeClass)shootItem).Deployment is Spell.TypeClass.Place && global::Game.Game.Instance.Simulating)
                 {
                     foreach(GameObject gameObject in GameObject.GameObjects[mousePosition])
                     {
-                        if(gameObject is SpellTarget && !gameObject.Disposing)
+                        if(gameObject is SpellTarget && !((Item)gameObject).Disposing)
                         {
                             target = (Spell.TypeClass.Place)((Spell.TypeClass)shootItem).Deployment;
                             break;
@@ -104,25 +104,25 @@ namespace Game
                 }
                 // The first cursor name seen becomes the default. An empty name turns swapping
                 // off.
-                if (Game.Instance.MouseCursor is Particle.Emitter)
+                if (global::Game.Game.Instance.MouseCursor is Particle.Emitter)
                 {
                     if (defaultMouseCursor == null)
                     {
-                        defaultMouseCursor = ((Particle.Emitter)Game.Instance.MouseCursor).Name;
+                        defaultMouseCursor = ((Particle.Emitter)global::Game.Game.Instance.MouseCursor).Name;
                     }
                     if(!string.IsNullOrEmpty(defaultMouseCursor))
                     {
                         string mouseCursor = target != null ? target.TargetMouseCursor : defaultMouseCursor;
-                        if (((Particle.Emitter)Game.Instance.MouseCursor).Name != mouseCursor)
+                        if (((Particle.Emitter)global::Game.Game.Instance.MouseCursor).Name != mouseCursor)
                         {
                             // Layer and position are carried over because the cursor emitter is
                             // replaced rather than renamed.
-                            int layer = Game.Instance.MouseCursor.Layer;
-                            Vector2 position = Game.Instance.MouseCursor.Position;
-                            ((Particle.Emitter)Game.Instance.MouseCursor).Dispose();
-                            Game.Instance.MouseCursor = new Particle.Emitter(mouseCursor);
-                            Game.Instance.MouseCursor.Layer = layer;
-                            Game.Instance.MouseCursor.Position = position;
+                            int layer = global::Game.Game.Instance.MouseCursor.Layer;
+                            Vector2 position = global::Game.Game.Instance.MouseCursor.Position;
+                            ((Particle.Emitter)global::Game.Game.Instance.MouseCursor).Dispose();
+                            global::Game.Game.Instance.MouseCursor = new Particle.Emitter(mouseCursor);
+                            global::Game.Game.Instance.MouseCursor.Layer = layer;
+                            global::Game.Game.Instance.MouseCursor.Position = position;
                         }
                     }
                 }
@@ -217,7 +217,7 @@ namespace Game
             }
             // The board only advances while the disposal queue is empty. Queued disposals are
             // played out first by the branch further down.
-            if (Game.Instance.Simulating && manager.disposing.Count == 0)
+            if (global::Game.Game.Instance.Simulating && manager.disposing.Count == 0)
             {
                 // Remembers that pieces were moving at the start of the frame, so the drop check
                 // below runs once they have all come to rest.
@@ -227,7 +227,7 @@ namespace Game
                 LinkedListNode<MoveDescription> movingNode = Moving.First;
                 // Movement is held back until the rise suspension set by matches or spells has
                 // passed.
-                if (Game.Instance.SimulationTime >= manager.suspendRiseUntil)
+                if (global::Game.Game.Instance.SimulationTime >= manager.suspendRiseUntil)
                 {
                     while (movingNode != null)
                     {
@@ -241,7 +241,7 @@ namespace Game
                         // counted from the latest of the description start, the last disposal and
                         // the end of the rise suspension. For example, at 4 cells per second the
                         // offset is 0.6 after 0.1 s and 0 after 0.25 s, when the piece arrives.
-                        Vector2 const2 = moveSign * Vector2.Clamp(new Vector2(0, (float)(1 - (Game.Instance.SimulationTime - Math.Max(manager.suspendRiseUntil, Math.Max(manager.disposeEndTime, movingNode.Value.StartTime))) * Math.Abs(movingNode.Value.Speed))), Vector2.Zero, Vector2.One);
+                        Vector2 const2 = moveSign * Vector2.Clamp(new Vector2(0, (float)(1 - (global::Game.Game.Instance.SimulationTime - Math.Max(manager.suspendRiseUntil, Math.Max(manager.disposeEndTime, movingNode.Value.StartTime))) * Math.Abs(movingNode.Value.Speed))), Vector2.Zero, Vector2.One);
                         foreach (Item item in movingNode.Value.Items)
                         {
                             if (float.IsPositiveInfinity(moveSpeed) || const2 == Vector2.Zero)
@@ -310,7 +310,7 @@ namespace Game
                                 {
                                     // Only a piece sitting exactly at its target supports another
                                     // piece; one still in motion does not.
-                                    if(gameObject is Placeable && !gameObject.Disposing && ((Particle.Emitter)gameObject).Position == gameObject.MoveTo.Position)
+                                    if(gameObject is Placeable && !((Item)gameObject).Disposing && ((Particle.Emitter)gameObject).Position == gameObject.MoveTo.Position)
                                     {
                                         landed = true;
                                         break;
@@ -325,7 +325,7 @@ namespace Game
                                 lowestItems.Remove(node);
                                 if (moveDescription == null)
                                 {
-                                    moveDescription = new Shooter.MoveDescription(Game.Instance.SimulationTime, moveSpeed);
+                                    moveDescription = new Shooter.MoveDescription(global::Game.Game.Instance.SimulationTime, moveSpeed);
                                 }
                                 moveDescription.Items.AddLast(node);
                             }
@@ -333,7 +333,7 @@ namespace Game
                             {
                                 if (!string.IsNullOrEmpty(((Particle.Emitter)node.Value).Animation))
                                 {
-                                    ((Particle.Emitter)node.Value).SetAnimation(null);
+                                    ((Particle.Emitter)node.Value).SetAnimation(null, 0, 0, 0, false);
                                 }
                                 node.Value.ArrivedGeneration = arrivedGeneration;
                                 if (node.Value is Spell)
@@ -343,7 +343,7 @@ namespace Game
                                     // and also keeps the landing time for the latency check below.
                                     if (node.Value.ShotTime > 0)
                                     {
-                                        node.Value.ShotTime = -Game.Instance.SimulationTime;
+                                        node.Value.ShotTime = -global::Game.Game.Instance.SimulationTime;
                                         if (!string.IsNullOrEmpty(((Spell)node.Value).Type.CollidingShoot))
                                         {
                                             Particle.Emitter collidingShoot = new Particle.Emitter(((Spell)node.Value).Type.CollidingShoot);
@@ -383,7 +383,7 @@ namespace Game
                                     // SimulationTime + ShotTime is the time since landing. For
                                     // example, a spell that landed at 10.0 with PostShotLatency
                                     // 0.5 is held in place, unresolved, until 10.5.
-                                    if (((Spell)node.Value).Type.PostShotLatency > 0 && Game.Instance.SimulationTime + node.Value.ShotTime <= ((Spell)node.Value).Type.PostShotLatency)
+                                    if (((Spell)node.Value).Type.PostShotLatency > 0 && global::Game.Game.Instance.SimulationTime + node.Value.ShotTime <= ((Spell)node.Value).Type.PostShotLatency)
                                     {
                                         lowestItems.Remove(node);
                                         if (moveDescription == null)
@@ -391,7 +391,7 @@ namespace Game
                                             // Infinite speed snaps the spell back into the
                                             // arrivals on the next pass, so the latency is checked
                                             // again every frame.
-                                            moveDescription = new Shooter.MoveDescription(Game.Instance.SimulationTime, float.PositiveInfinity);
+                                            moveDescription = new Shooter.MoveDescription(global::Game.Game.Instance.SimulationTime, float.PositiveInfinity);
                                         }
                                         moveDescription.Items.AddLast(node);
                                     }
@@ -516,7 +516,7 @@ namespace Game
                                                         manager.suspendRiseLatency = Math.Max(manager.suspendRiseLatency, manager.Settings.PreRiseLatency);
                                                         // Rising is suspended for at least PreRiseLatency
                                                         // from now. An existing longer suspension is kept.
-                                                        manager.suspendRiseUntil = Math.Max(manager.suspendRiseUntil, Game.Instance.SimulationTime + manager.suspendRiseLatency);
+                                                        manager.suspendRiseUntil = Math.Max(manager.suspendRiseUntil, global::Game.Game.Instance.SimulationTime + manager.suspendRiseLatency);
                                                         break;
                                                     }
                                                 }
@@ -618,7 +618,7 @@ namespace Game
                                                 bool notClumped = true;
                                                 foreach (GameObject gameObject in GameObject.GameObjects[isCollateralDamaged.CurrentPosition])
                                                 {
-                                                    if (gameObject is Item && !gameObject.Disposing && ((Particle.Emitter)gameObject).Position == gameObject.MoveTo.Position && gameObject != isCollateralDamaged)
+                                                    if (gameObject is Item && !((Item)gameObject).Disposing && ((Particle.Emitter)gameObject).Position == gameObject.MoveTo.Position && gameObject != isCollateralDamaged)
                                                     {
                                                         notClumped = false;
                                                         break;
@@ -720,7 +720,7 @@ namespace Game
                                         Buried buriedTarget = null;
                                         foreach(GameObject gameObject in GameObject.GameObjects[center - (((Lightning)item).Type.Deployment is Spell.TypeClass.Shoot ? Vector2.UnitY : Vector2.Zero)])
                                         {
-                                            if(gameObject is SpellTarget && !gameObject.Disposing)
+                                            if(gameObject is SpellTarget && !((Item)gameObject).Disposing)
                                             {
                                                 if(gameObject is Buried)
                                                 {
@@ -784,7 +784,7 @@ namespace Game
                                     {
                                         manager.disposeLatency = ((Spell)item).Type.DisposeLatency;
                                         manager.suspendRiseLatency = Math.Max(manager.suspendRiseLatency, ((Spell)item).Type.PreRiseLatency);
-                                        manager.suspendRiseUntil = Math.Max(manager.suspendRiseUntil, Game.Instance.SimulationTime + manager.suspendRiseLatency);
+                                        manager.suspendRiseUntil = Math.Max(manager.suspendRiseUntil, global::Game.Game.Instance.SimulationTime + manager.suspendRiseLatency);
                                     }
                                 }
                                 if (matches != null)
@@ -802,7 +802,7 @@ namespace Game
                                         // row timer and cancels any pause.
                                         if (manager.DropAfterSecondsResetByMatch && item is Matchable)
                                         {
-                                            manager.dropAfterSecondsStartTime = Game.Instance.SimulationTime;
+                                            manager.dropAfterSecondsStartTime = global::Game.Game.Instance.SimulationTime;
                                             manager.dropAfterSecondsPauseStartTime = double.NaN;
                                         }
                                         if (item is Matchable)
@@ -837,7 +837,7 @@ namespace Game
                                             bool notClumped = true;
                                             foreach (GameObject gameObject in GameObject.GameObjects[match.CurrentPosition])
                                             {
-                                                if (gameObject is Item && !gameObject.Disposing && ((Particle.Emitter)gameObject).Position == gameObject.MoveTo.Position && gameObject != match)
+                                                if (gameObject is Item && !((Item)gameObject).Disposing && ((Particle.Emitter)gameObject).Position == gameObject.MoveTo.Position && gameObject != match)
                                                 {
                                                     notClumped = false;
                                                     break;
@@ -983,7 +983,7 @@ namespace Game
                                             bool notClumped = true;
                                             foreach (GameObject gameObject in GameObject.GameObjects[item.CurrentPosition])
                                             {
-                                                if (gameObject is Item && !gameObject.Disposing && ((Particle.Emitter)gameObject).Position == gameObject.MoveTo.Position && gameObject != item)
+                                                if (gameObject is Item && !((Item)gameObject).Disposing && ((Particle.Emitter)gameObject).Position == gameObject.MoveTo.Position && gameObject != item)
                                                 {
                                                     notClumped = false;
                                                     break;
@@ -1067,7 +1067,7 @@ namespace Game
                                                 {
                                                     foreach (GameObject gameObject in GameObject.GameObjects[connectedToTopCheckItem.CurrentPosition])
                                                     {
-                                                        if (gameObject is Item && !gameObject.Disposing && gameObject != connectedToTopCheckItem)
+                                                        if (gameObject is Item && !((Item)gameObject).Disposing && gameObject != connectedToTopCheckItem)
                                                         {
                                                             connectedToTopCheck.AddLast((Item)gameObject);
                                                         }
@@ -1114,7 +1114,7 @@ namespace Game
                                     cont = false;
                                     foreach (GameObject gameObject in GameObject.GameObjects[check])
                                     {
-                                        if (gameObject is Item && !gameObject.Disposing && ((Particle.Emitter)gameObject).Position.Y < manager.Position.Y)
+                                        if (gameObject is Item && !((Item)gameObject).Disposing && ((Particle.Emitter)gameObject).Position.Y < manager.Position.Y)
                                         {
                                             cont = true;
                                             (riseItems != null ? riseItems : riseItems = new LinkedList<Item>()).AddLast((Item)gameObject);
@@ -1127,7 +1127,7 @@ namespace Game
                                             // Pushed pieces share the move description of the
                                             // pieces that are still rising.
                                             riseItem.MoveTo.Position = ((Particle.Emitter)riseItem).Position - Vector2.UnitY;
-                                            (moveDescription != null ? moveDescription : moveDescription = new Shooter.MoveDescription(Game.Instance.SimulationTime, manager.Settings != null ? manager.Settings.RiseSpeed : 0)).Items.AddLast(riseItem);
+                                            (moveDescription != null ? moveDescription : moveDescription = new Shooter.MoveDescription(global::Game.Game.Instance.SimulationTime, manager.Settings != null ? manager.Settings.RiseSpeed : 0)).Items.AddLast(riseItem);
                                         }
                                     }
                                     check += Vector2.UnitY;
@@ -1175,7 +1175,7 @@ namespace Game
                             // A miss counts only when all of these hold: DropAmountMisses is
                             // nonzero, the level is running, matchCount is zero, and the last shot
                             // was not a spell.
-                            if (manager.DropAmountMisses != 0 && Game.Instance.Result == GameBase.Results.Incomplete && matchCount == 0 && (!(lastShootItem is Spell.TypeClass)))
+                            if (manager.DropAmountMisses != 0 && global::Game.Game.Instance.Result == GameBase.Results.Incomplete && matchCount == 0 && (!(lastShootItem is Spell.TypeClass)))
                             {
                                 // A row drops on the miss after the allowed ones. For example,
                                 // with 3 allowed, the fourth miss drops a row.
@@ -1395,14 +1395,14 @@ namespace Game
                                 } while (appeared is Buried);
                             }
                             // A negative speed marks the move as a drop.
-                            dropMoveDescription = new Shooter.MoveDescription(Game.Instance.SimulationTime, manager.Settings != null ? -manager.Settings.DropSpeed : 0);
+                            dropMoveDescription = new Shooter.MoveDescription(global::Game.Game.Instance.SimulationTime, manager.Settings != null ? -manager.Settings.DropSpeed : 0);
                         }
                         List<Dropable> gettingDropped = null;
                         foreach (GameObject item in GameObject.GameObjects)
                         {
                             // Includes the row just above the top, where the new pieces were
                             // created.
-                            if (item is Item && !item.Disposing && !(item is NoField) && ((Particle.Emitter)item).Position.X >= Item.MapRectangle.X && ((Particle.Emitter)item).Position.X <= Item.MapRectangle.Width && ((Particle.Emitter)item).Position.Y >= Item.MapRectangle.Y - 1)
+                            if (item is Item && !((Item)item).Disposing && !(item is NoField) && ((Particle.Emitter)item).Position.X >= Item.MapRectangle.X && ((Particle.Emitter)item).Position.X <= Item.MapRectangle.Width && ((Particle.Emitter)item).Position.Y >= Item.MapRectangle.Y - 1)
                             {
 
                                 // Any piece at or below the shooter row loses the level, and a
@@ -1435,7 +1435,7 @@ namespace Game
                         {
                             Moving.AddLast(dropMoveDescription);
                         }
-                        if (gettingDropped != null && Game.Instance.Result != GameBase.Results.Lost)
+                        if (gettingDropped != null && global::Game.Game.Instance.Result != GameBase.Results.Lost)
                         {
                             // Sorted from the bottom row up, largest Y first.
                             gettingDropped.Sort
@@ -1479,7 +1479,7 @@ namespace Game
                 // otherwise compute +inf - +inf and store NaN.
                 if (double.IsPositiveInfinity(manager.dropAfterSecondsStartTime) || double.IsPositiveInfinity(manager.dropAfterSecondsPauseStartTime))
                 {
-                    manager.dropAfterSecondsStartTime = Game.Instance.SimulationTime;
+                    manager.dropAfterSecondsStartTime = global::Game.Game.Instance.SimulationTime;
                     manager.dropAfterSecondsPauseStartTime = double.NaN;
                 }
                 if (!float.IsPositiveInfinity(manager.StarsTimed.TimeForOne) || !float.IsPositiveInfinity(manager.StarsTimed.TimeForTwo) || !float.IsPositiveInfinity(manager.StarsTimed.TimeForThree))
@@ -1489,7 +1489,7 @@ namespace Game
                 // Timers run only while the game is active and simulating, after the level start,
                 // and while nothing moves, drops or waits for disposal. Otherwise they are paused
                 // below.
-                if (Game.Instance.IsActive && Game.Instance.Simulating && Game.Instance.SimulationTime > manager.levelStartTime && moveSpeed >= 0 && Moving.Count == 0 && manager.disposing.Count == 0)
+                if (global::Game.Game.Instance.IsActive && global::Game.Game.Instance.Simulating && global::Game.Game.Instance.SimulationTime > manager.levelStartTime && moveSpeed >= 0 && Moving.Count == 0 && manager.disposing.Count == 0)
                 {
                     // While paused, the pause field holds the elapsed time; it is NaN while
                     // running. Resuming sets the start to now minus that elapsed time. For
@@ -1499,17 +1499,17 @@ namespace Game
                     {
                         double subtract = manager.dropAfterSecondsPauseStartTime;
                         manager.dropAfterSecondsPauseStartTime = double.NaN;
-                        manager.dropAfterSecondsStartTime += Game.Instance.SimulationTime - manager.dropAfterSecondsStartTime - subtract;
+                        manager.dropAfterSecondsStartTime += global::Game.Game.Instance.SimulationTime - manager.dropAfterSecondsStartTime - subtract;
                     }
                     if (!double.IsNaN(manager.overallPauseStartTime))
                     {
                         double subtract = manager.overallPauseStartTime;
                         manager.overallPauseStartTime = double.NaN;
-                        manager.overallStartTime += Game.Instance.SimulationTime - manager.overallStartTime - subtract;
+                        manager.overallStartTime += global::Game.Game.Instance.SimulationTime - manager.overallStartTime - subtract;
                     }
                     if (manager.DropAmountSeconds > 0 && manager.DropAfterSeconds > 0)
                     {
-                        double time = double.IsNaN(manager.dropAfterSecondsPauseStartTime) ? Game.Instance.SimulationTime - manager.dropAfterSecondsStartTime : manager.dropAfterSecondsPauseStartTime;
+                        double time = double.IsNaN(manager.dropAfterSecondsPauseStartTime) ? global::Game.Game.Instance.SimulationTime - manager.dropAfterSecondsStartTime : manager.dropAfterSecondsPauseStartTime;
                         if(manager.timeBar != null)
                         {
                             // The bar slides left by the remaining fraction of its width. For
@@ -1536,11 +1536,11 @@ namespace Game
                     // A +inf expiry marker is not NaN, so pausing keeps it.
                     if (double.IsNaN(manager.dropAfterSecondsPauseStartTime))
                     {
-                        manager.dropAfterSecondsPauseStartTime = Game.Instance.SimulationTime - manager.dropAfterSecondsStartTime;
+                        manager.dropAfterSecondsPauseStartTime = global::Game.Game.Instance.SimulationTime - manager.dropAfterSecondsStartTime;
                     }
                     if (double.IsNaN(manager.overallPauseStartTime))
                     {
-                        manager.overallPauseStartTime = Game.Instance.SimulationTime - manager.overallStartTime;
+                        manager.overallPauseStartTime = global::Game.Game.Instance.SimulationTime - manager.overallStartTime;
                     }
                 }
                 // The no-miss markers are shown once no misses are left and the board is quiet.
@@ -1562,7 +1562,7 @@ namespace Game
                         {
                             foreach(GameObject item in GameObject.GameObjects[new Vector2(x, y)])
                             {
-                                if(item is Item && !item.Disposing)
+                                if(item is Item && !((Item)item).Disposing)
                                 {
                                     if(onTop == null || item is NoField && ((NoField)item).Type.NoDrop)
                                     {
@@ -1635,7 +1635,7 @@ namespace Game
                         // target lookup.
                         foreach (GameObject gameObject in ((FireBall.TypeClass)GetShootItem(0)).Deployment is Spell.TypeClass.Place ? (System.Collections.ObjectModel.ReadOnlyCollection<GameObjectTile>)GameObject.GameObjects[mousePosition] : Array.AsReadOnly(new GameObjectTile[] { null }))
                         {
-                            if (gameObject == null || gameObject is SpellTarget && !gameObject.Disposing)
+                            if (gameObject == null || gameObject is SpellTarget && !((Item)gameObject).Disposing)
                             {
                                 firstShootMatches = new LinkedList<Item>();
                                 LinkedList<Vector2> valids = null;
@@ -1673,21 +1673,21 @@ namespace Game
                     }
                 }
             }
-            else if (Game.Instance.Simulating && manager.disposing.Count > 0)
+            else if (global::Game.Game.Instance.Simulating && manager.disposing.Count > 0)
             {
                 // When the queue has just started, its first entry is disposed at once.
                 bool lastDisposeTimeGotSet = double.IsNaN(manager.lastDisposeTime);
                 if (lastDisposeTimeGotSet)
                 {
-                    manager.lastDisposeTime = Game.Instance.SimulationTime;
+                    manager.lastDisposeTime = global::Game.Game.Instance.SimulationTime;
                 }
                 // One entry is disposed per disposeLatency, and a long frame catches up. For
                 // example, 0.35 s with latency 0.1 disposes three entries. A latency of 0 empties
                 // the whole queue in one frame.
-                for (double timePassed = Game.Instance.SimulationTime - manager.lastDisposeTime; (lastDisposeTimeGotSet || timePassed >= manager.disposeLatency) && manager.disposing.Count > 0; timePassed -= manager.disposeLatency)
+                for (double timePassed = global::Game.Game.Instance.SimulationTime - manager.lastDisposeTime; (lastDisposeTimeGotSet || timePassed >= manager.disposeLatency) && manager.disposing.Count > 0; timePassed -= manager.disposeLatency)
                 {
                     lastDisposeTimeGotSet = false;
-                    manager.lastDisposeTime = Game.Instance.SimulationTime;
+                    manager.lastDisposeTime = global::Game.Game.Instance.SimulationTime;
                     // Entries that are null or already disposed (NaN position) still use up a
                     // slot.
                     if (manager.disposing.First.Value.Key != null && !float.IsNaN(manager.disposing.First.Value.Key.CurrentPosition.X))
@@ -1718,7 +1718,7 @@ namespace Game
                     }
                     // Each disposal pushes back the start of pending movement and, if set, the end
                     // of the rise suspension.
-                    manager.disposeEndTime = Game.Instance.SimulationTime;
+                    manager.disposeEndTime = global::Game.Game.Instance.SimulationTime;
                     if (manager.suspendRiseLatency != 0)
                     {
                         manager.suspendRiseUntil = Math.Max(manager.suspendRiseUntil, manager.disposeEndTime + manager.suspendRiseLatency);
@@ -1752,7 +1752,7 @@ namespace Game
                 // through this copy reach the shared queue. Key[0] is the earliest time the next
                 // reward may show.
                 KeyValuePair<double[], LinkedList<KeyValuePair<Vector2, string>>> pending = manager.pendingAccumulatedMatchCountRewards;
-                if (pending.Value.Count > 0 && Game.Instance.SimulationTime >= pending.Key[0])
+                if (pending.Value.Count > 0 && global::Game.Game.Instance.SimulationTime >= pending.Key[0])
                 {
                     pending = manager.pendingAccumulatedMatchCountRewards;
                     KeyValuePair<Vector2, string> reward = pending.Value.First.Value;
@@ -1769,7 +1769,7 @@ namespace Game
                     pending = manager.pendingAccumulatedMatchCountRewards;
                     // Entries are only queued while Settings is set. Rewards are spaced by
                     // AccumulatedMatchCountRewardsMinimumPause.
-                    pending.Key[0] = Game.Instance.SimulationTime + manager.Settings.AccumulatedMatchCountRewardsMinimumPause;
+                    pending.Key[0] = global::Game.Game.Instance.SimulationTime + manager.Settings.AccumulatedMatchCountRewardsMinimumPause;
                 }
             }
         }

@@ -441,8 +441,8 @@ namespace Game
           {
             // Removing before adding keeps exactly one Process subscription however many result
             // controls are created.
-            Game.Instance.DrawEnds -= Result.Process;
-            Game.Instance.DrawEnds += Result.Process;
+            global::Game.Game.Instance.DrawEnds -= Result.Process;
+            global::Game.Game.Instance.DrawEnds += Result.Process;
 
             omit = true;
 
@@ -463,8 +463,8 @@ namespace Game
           }
           else if(id == "ResultRewardDisplay")
           {
-            Game.Instance.DrawEnds -= Result.Process;
-            Game.Instance.DrawEnds += Result.Process;
+            global::Game.Game.Instance.DrawEnds -= Result.Process;
+            global::Game.Game.Instance.DrawEnds += Result.Process;
 
             if(Shooter.manager.Settings != null)
             {
@@ -502,8 +502,8 @@ namespace Game
           }
           else if(id == "ResultScoreDisplay")
           {
-            Game.Instance.DrawEnds -= Result.Process;
-            Game.Instance.DrawEnds += Result.Process;
+            global::Game.Game.Instance.DrawEnds -= Result.Process;
+            global::Game.Game.Instance.DrawEnds += Result.Process;
 
             omit = true;
 
@@ -537,7 +537,7 @@ namespace Game
         // must exist for the animation to run.
         if(Shooter.manager == null || rewardDisplay == null || rewardDisplayText == null || scoreDisplay == null || scoreDisplayText == null)
         {
-          Game.Instance.DrawEnds -= Result.Process;
+          global::Game.Game.Instance.DrawEnds -= Result.Process;
           return;
         }
 
@@ -569,7 +569,7 @@ namespace Game
             // With a score of zero this holds on the first frame, so the handler detaches at once.
             if(ScoreForThis >= score)
             {
-              Game.Instance.DrawEnds -= Result.Process;
+              global::Game.Game.Instance.DrawEnds -= Result.Process;
               return;
             }
           }
@@ -742,7 +742,7 @@ namespace Game
     private static void LevelEnd(GameBase.Results result)
     {
       // Only the first call decides. Later calls, e.g. from further coins, leave the result alone.
-      if(Game.Instance.Result == GameBase.Results.Undecided)
+      if(global::Game.Game.Instance.Result == GameBase.Results.Undecided)
       {
         #region Time
         // Timed rating applies when at least one threshold is finite. All three at +infinity mean
@@ -775,7 +775,7 @@ namespace Game
         }
         #endregion
 
-        Game.Instance.Result = result; // Report the result to the game platform
+        global::Game.Game.Instance.Result = result; // Report the result to the game platform
 
         _Logger.Log();
 
@@ -830,7 +830,7 @@ namespace Game
       Buried buried = IsItem<Buried>(position);
       foreach(GameObject gameObject in GameObject.GameObjects[position])
       {
-        if(gameObject is SpellTarget && !gameObject.Disposing && (limitToType == null || gameObject.Type == limitToType.Type))
+        if(gameObject is SpellTarget && !((Item)gameObject).Disposing && (limitToType == null || gameObject.Type == limitToType.Type))
         {
           if(buried != null)
           {
@@ -876,7 +876,7 @@ namespace Game
     {
       foreach(GameObject gameObject in GameObject.GameObjects[position])
       {
-        if(gameObject is T && !gameObject.Disposing && gameObject.Position == gameObject.MoveTo.Position)
+        if(gameObject is T && !((Item)gameObject).Disposing && gameObject.Position == gameObject.MoveTo.Position)
           return gameObject as T;
       }
       return null;
@@ -894,14 +894,14 @@ namespace Game
 
       matchable.CountGeneration = Shooter.countGeneration;
 
-      foreach(Vector2 direction in new Vector2[] { -Vector2.UnitY, -Vector2.UnitX, +Vector2.UnitX, +Vector2.UnitY })
+      foreach(Vector2 direction in new Vector2[] { -Vector2.UnitY, -Vector2.UnitX, Vector2.UnitX, Vector2.UnitY })
       {
         // A Buried piece in the neighbouring cell stops the fill in that direction.
         if(IsItem<Buried>(matchable.CurrentPosition + direction) == null)
         {
           foreach(GameObject gameObject in GameObject.GameObjects[matchable.CurrentPosition + direction])
           {
-            if(gameObject is Matchable && !gameObject.Disposing && gameObject.Type == matchable.Type && gameObject.Position == gameObject.MoveTo.Position && ((Matchable)gameObject).CountGeneration != Shooter.countGeneration)
+            if(gameObject is Matchable && !((Item)gameObject).Disposing && gameObject.Type == matchable.Type && gameObject.Position == gameObject.MoveTo.Position && ((Matchable)gameObject).CountGeneration != Shooter.countGeneration)
             {
               if(matches == null)
                 (matches = new LinkedList<Item>()).AddLast(matchable);
@@ -933,7 +933,7 @@ namespace Game
             if(item.CurrentPosition.Y == Item.MapRectangle.Y)
               return true;
 
-            foreach(Vector2 direction in new Vector2[] { -Vector2.UnitY, -Vector2.UnitX, +Vector2.UnitX, +Vector2.UnitY })
+            foreach(Vector2 direction in new Vector2[] { -Vector2.UnitY, -Vector2.UnitX, Vector2.UnitX, Vector2.UnitY })
             {
               // Upward is always tried, and tried first. Other directions are skipped when they
               // lead into a NoField cell.

@@ -704,14 +704,14 @@ namespace Game
 					// The row key is the level file name without extension, plus "_" and the first
 					// seed when there are seeds. The key must hold no whitespace, or the token
 					// positions read back below would shift.
-					var heading = Path.GetFileNameWithoutExtension( (string)level.GetValue( Game.Instance ) ) + ( manager.Seeds.Count > 0 ? "_" + manager.Seeds[ 0 ] : "" );
+					var heading = Path.GetFileNameWithoutExtension( (string)level.GetValue( global::Game.Game.Instance ) ) + ( manager.Seeds.Count > 0 ? "_" + manager.Seeds[ 0 ] : "" );
 					var heading_line = new KeyValuePair<string, float[]>();
 					var information = new List<KeyValuePair<string, float[]>>();
 					try
 					{
 						// A missing or unreadable file ends up in the inner catch, and any rows
 						// read so far are kept.
-						using ( var reader = new StreamReader( Game.OpenStorageStream( "Evaluation.txt", FileMode.Open ) ) )
+						using ( var reader = new StreamReader( global::Game.Game.OpenStorageStream( "Evaluation.txt", FileMode.Open ) ) )
 						{
 							string s;
 
@@ -731,7 +731,7 @@ namespace Game
 										// On a win this row gets one slot more than its stored
 										// shots (Length - 9 rather than Length - 10), and that
 										// last slot takes this game's shot count.
-										information.Add( heading_line = new KeyValuePair<string, float[]>( heading + "-" + manager.Stars.ShotsForThree + "/" + manager.Stars.ShotsForTwo, new float[ parts.Length - ( manager.Game.Result >= GameResultType.Success ? 9 : 10 ) ] ) );
+										information.Add( heading_line = new KeyValuePair<string, float[]>( heading + "-" + manager.Stars.ShotsForThree + "/" + manager.Stars.ShotsForTwo, new float[ parts.Length - ( manager.Game.Result >= GameBase.Results.Won ? 9 : 10 ) ] ) );
 									}
 									else
 									{
@@ -764,11 +764,11 @@ namespace Game
 					// win for this game's shots.
 					if ( heading_line.Value == null )
 					{
-						information.Add( heading_line = new KeyValuePair<string, float[]>( heading + "-" + manager.Stars.ShotsForThree + "/" + manager.Stars.ShotsForTwo, new float[ 2 + ( manager.Game.Result >= GameResultType.Success ? 1 : 0 ) ] ) );
+						information.Add( heading_line = new KeyValuePair<string, float[]>( heading + "-" + manager.Stars.ShotsForThree + "/" + manager.Stars.ShotsForTwo, new float[ 2 + ( manager.Game.Result >= GameBase.Results.Won ? 1 : 0 ) ] ) );
 					}
 					// KeyValuePair is a struct, but its Value array is shared with the copy in
 					// information, so writing through heading_line updates the list entry.
-					if ( manager.Game.Result >= GameResultType.Success )
+					if ( manager.Game.Result >= GameBase.Results.Won )
 					{
 						heading_line.Value[ heading_line.Value.Length - 1 ] = manager.shotCount;
 					}
@@ -786,7 +786,7 @@ namespace Game
 					} );
 					// Create truncates the file, so every row, including those for other levels,
 					// is written back from information.
-					using ( var writer = new StreamWriter( Game.OpenStorageStream( "Evaluation.txt", FileMode.Create ) ) )
+					using ( var writer = new StreamWriter( global::Game.Game.OpenStorageStream( "Evaluation.txt", FileMode.Create ) ) )
 					{
 						foreach ( var data in information )
 						{

@@ -9,10 +9,12 @@ namespace Game
     {
         private sealed partial class a
         {
+            public Shooter al;
+
             public void LevelLoaded()
             {
                 // Unsubscribe first so a later level load does not call this handler again.
-                al.Game.OnLevelLoaded -= OnLevelLoaded;
+                al.Game.OnLevelLoaded -= LevelLoaded;
                 Shooter.dropAfterMisses = al.DropAfterMisses;
                 // All four sources are seeded from successive values of Item.RandomForNewItems, so
                 // their order fixes which seed each one gets. Reordering them or inserting one

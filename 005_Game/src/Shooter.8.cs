@@ -44,7 +44,7 @@ namespace Game
                         // only their order matters.
                         manaBars.Sort(delegate(Control lhs, Control rhs)
                         {
-                            float l = (lhs.Position - ba.control.Position).LengthSquared(), r = (rhs.Position - ba.control.Position).LengthSquared();
+                            float l = (lhs.Position - controlScope.control.Position).LengthSquared(), r = (rhs.Position - controlScope.control.Position).LengthSquared();
                             return l.CompareTo(r);
                         });
                         // An existing fill effect is kept, but the nearest bar is still untagged
@@ -67,9 +67,9 @@ namespace Game
                     {
                         // Clamping to capacity turns addMana into the amount actually gained:
                         // capacity 10, mana 8, addMana 5 gives 2.
-                        addMana = Math.Min(az.spell.ManaCapacity, this.mana + addMana) - this.mana;
+                        addMana = Math.Min(spellScope.spell.ManaCapacity, this.mana + addMana) - this.mana;
                         this.mana += addMana;
-                        if (addMana > 0 && !manager.AchievementData.spellsWithInitialMana.Contains(az.spell))
+                        if (addMana > 0 && !manager.AchievementData.spellsWithInitialMana.Contains(spellScope.spell))
                         {
                             // There is one achievement step per started unit, since i runs over
                             // whole numbers below addMana: 2.5 counts 3 times. Spells that start
@@ -82,20 +82,20 @@ namespace Game
                     }
                     else
                     {
-                        if (used == az.spell)
+                        if (used == spellScope.spell)
                         {
-                            mana -= az.spell.ManaCosts;
+                            mana -= spellScope.spell.ManaCosts;
                         }
                     }
-                    ba.control.Enabled = mana >= az.spell.ManaCosts;
+                    controlScope.control.Enabled = mana >= spellScope.spell.ManaCosts;
                     // The button hides while its spell is the current shot, and the selected
                     // marker shows in its place.
-                    ba.control.Visible = !(selected.Visible = GetShootItem(0) == az.spell);
+                    controlScope.control.Visible = !(selected.Visible = GetShootItem(0) == spellScope.spell);
                 }
 
                 // The ready effect exists exactly while mana covers the cost. It is created or
                 // disposed only when that changes.
-                if ((readyParticleEffect != null) != (mana >= az.spell.ManaCosts))
+                if ((readyParticleEffect != null) != (mana >= spellScope.spell.ManaCosts))
                 {
                     if (readyParticleEffect != null)
                     {
@@ -106,13 +106,13 @@ namespace Game
                     {
                         // Without settings the emitter gets an empty name.
                         readyParticleEffect = new Particle.Emitter(manager.Settings == null ? "" : manager.Settings.SpellButtonReady);
-                        readyParticleEffect.Layer = ba.control.Layer;
-                        readyParticleEffect.Position = ba.control.Position;
+                        readyParticleEffect.Layer = controlScope.control.Layer;
+                        readyParticleEffect.Position = controlScope.control.Position;
                     }
                 }
                 if (manaParticleEffect != null)
                 {
-                    manaParticleEffect.Visible = ba.control.Visible && mana > 0;
+                    manaParticleEffect.Visible = controlScope.control.Visible && mana > 0;
                     if (manaParticleEffect.Visible)
                     {
                         // The first point is the top-left of the filled part and the second the
@@ -121,7 +121,7 @@ namespace Game
                         // visible.
                         Vector2[] keyPoints = new Vector2[]
                         {
-                            manaParticleEffect.Position + new Vector2(-.5f * manaParticleEffect.Width, .5f * manaParticleEffect.Height - manaParticleEffect.Height * mana / az.spell.ManaCapacity),
+                            manaParticleEffect.Position + new Vector2(-.5f * manaParticleEffect.Width, .5f * manaParticleEffect.Height - manaParticleEffect.Height * mana / spellScope.spell.ManaCapacity),
                             manaParticleEffect.Position + .5f * new Vector2(manaParticleEffect.Width, manaParticleEffect.Height)
                         };
                         for (int i = 0; i < 2; ++i)

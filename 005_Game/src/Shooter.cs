@@ -35,6 +35,9 @@ namespace Game
             // Wird die Steuerung behalten?
             Boolean visible = true;
 
+            // Shared by the handlers attached to this control below
+            ControlScope controlScope = new ControlScope { control = control };
+
             // Schaltflächen
             if (control is Button)
             {
@@ -146,9 +149,6 @@ namespace Game
                 // Schussauswahl?
                 if (id.StartsWith("ShootItemDisplay"))
                 {
-                    // Selektionsfunktion, falls notwendig
-                    Action<Button> selection = null;
-
                     // Eingestellte Nummer überprüfen
                     UInt32 number;
                     // The text after "ShootItemDisplay" must parse as an unsigned number. A bare
@@ -159,57 +159,13 @@ namespace Game
                         // Standard-Emitter überspringen
                         omit = true;
 
-                        // Schussauswahlknopf
-                        Button button = (Button)control;
+                        // Pushing the button swaps slot number with the current shot.
+                        ShootItemSlotScope slotScope = new ShootItemSlotScope { controlScope = controlScope, number = number };
+                        ((Button)control).Push += slotScope.SwitchShootItem;
 
-                        // Selektionsfunktion
-                        if (selection == null)
-                        {
-                            // A new handler is built for each parsed button.
-                            selection = delegate(Button b)
-                            {
-                                // Falls der Knopf selektiert wurde
-                                if (b.Down)
-                                {
-                                    // Emitter der Schussauswahl sichtbar schalten
-                                    b.CoverLeft.Visible = true;
-
-                                    // Bei den Schussauswahlknöpfen
-                                    foreach (Action<Boolean> shootItemDisplay in manager.shootItemDisplays)
-                                    {
-                                        // Aktualisieren
-                                        shootItemDisplay(false);
-                                    }
-                                }
-                            };
-                        }
-                        // Pushing a button down shows its own cover and then calls every
-                        // registered shoot-item display with false, including those registered by
-                        // other buttons.
-                        button.Push += selection;
-
-                        // Noch ein Schussauswahlemitter
-                        Particle.Emitter shootItemParticleEffect = null;
-                        // One display action is registered per parsed button, in creation order.
-                        // The flag passed in becomes the emitter's visibility.
-                        manager.shootItemDisplays.AddLast(delegate(Boolean on)
-                        {
-                            // Bei dem Schussauswahlemitter
-                            if (shootItemParticleEffect != null)
-                            {
-                                // Emitter zurücksetzen
-                                shootItemParticleEffect.Reset();
-
-                                // Emitter am richtigen Platz darstellen
-                                shootItemParticleEffect.Visible = on;
-
-                                // Positionieren
-                                shootItemParticleEffect.Position = control.Position;
-
-                                // Schriftart anzeigen
-                                shootItemParticleEffect.Font = control.Font;
-                            }
-                        });
+                        // One preview action is registered per parsed button, in creation order:
+                        // true clears the preview, false shows slot number's item on the button.
+                        manager.shootItemDisplays.AddLast(new ShootItemPreviewScope { slotScope = slotScope, controlScope = controlScope }.UpdatePreview);
                     }
                 }
 
@@ -367,21 +323,9 @@ namespace Game
                         toggle.TextureDisabled = global::Game.Game.Instance.ContentLoad<TextureSections>(toggle.Texture.Name + "_Disabled");
                     }
 
-                    // Auswahlhandler
-                    toggle.Push += delegate
-                    {
-                        // Anderen Schwierigkeitsgrad bestimmen
-                        Int32 next = (Boolean)easyMode ? 1 : 0;
-
-                        // Textur anpassen
-                        toggle.Texture = global::Game.Game.Instance.ContentLoad<TextureSections>(states[2] + states[next]);
-                        // The handler picks the suffix opposite to the current easyMode value:
-                        // index 1 ("Off") when easy, index 0 ("On") otherwise. The variants follow
-                        // the new base name, as at setup.
-                        toggle.TextureOver = global::Game.Game.Instance.ContentLoad<TextureSections>(toggle.Texture.Name + "_Over");
-                        toggle.TexturePush = global::Game.Game.Instance.ContentLoad<TextureSections>(toggle.Texture.Name + "_Push");
-                        toggle.TextureDisabled = global::Game.Game.Instance.ContentLoad<TextureSections>(toggle.Texture.Name + "_Disabled");
-                    };
+                    // Auswahlhandler: asks for confirmation, then flips easyMode, swaps the
+                    // textures to the new state, saves it and restarts the level.
+                    toggle.Push += new EasyModeToggleScope { controlScope = controlScope, toggle = toggle, states = states }.ToggleEasyMode;
                 }
 
                 // Schussanzeige?
@@ -541,154 +485,22 @@ namespace Game
                             // Standard-Emitter überspringen
                             omit = true;
 
-                            // Bisher vorhandene Mana
-                            Single mana = 0;
+                            // Mana, selection image and effects of this spell button
+                            h spellButton = new h { spellScope = new SpellScope { spell = spell }, controlScope = controlScope };
 
-                            // Manaanzeige aktualisieren
-                            ((Button)control).Push += delegate(Button b)
-                            {
-                                // Ist diese Schaltfläche gewählt?
-                                if (manager.selectedSpellButton == control)
-                                {
-                                    // Manaanzeige anhand des ID-Teils
-                                    Particle.Emitter display = new Particle.Emitter(b.Text + "0");
-                                    // Every mana display is created at the shared
-                                    // spellButtonsManaDisplay position, not at the button itself.
-                                    display.Layer = b.Layer;
-                                    display.Position = manager.spellButtonsManaDisplay;
-
-                                    // Disposed-Handler
-                                    EventHandler<EventArgs> disposed = null;
-                                    // Removes the display from the shared list and unsubscribes
-                                    // itself, so it runs at most once per display. Each push of
-                                    // the selected button adds another display and another
-                                    // handler.
-                                    disposed = delegate
-                                    {
-                                        // Verstanden
-                                        manager.spellButtonManaDisplays.Remove(display);
-
-                                        // Handler entfernen
-                                        manager.Disposed -= disposed;
-                                    };
-
-                                    // Soll bereits ausgeblendet werden?
-                                    Boolean disabled = false;
-
-                                    // Mit Spell-Schaltfläche koppeln
-                                    display.StopConditions += delegate(Particle.Emitter stopping)
-                                    {
-                                        // Bisher nicht ausgeblendet
-                                        Boolean result = (manager.selectedSpellButton != control);
-
-                                        // Bisher nicht ausgeblendet?
-                                        if (!disabled)
-                                        {
-                                            // Wird sie jetzt ausgeblendet?
-                                            if (result)
-                                            {
-                                                // Damit dieser Bereich einmalig ist
-                                                disabled = true;
-
-                                                // Andere Variante zulassen
-                                                Particle.Emitter.Parameter other = stopping.Parameters["mana2"];
-                                                // The "mana2" parameter is taken out and its
-                                                // expression is added again under "mana". From then
-                                                // on the display reads the second expression instead
-                                                // of the one bound at creation. This happens once
-                                                // per display because disabled is set first.
-                                                stopping.Parameters.Remove(other);
-                                                stopping.Parameters.Add("mana", other.Expression);
-
-                                                // Ausblenden
-                                                stopping.Stop = null;
-                                            }
-                                        }
-                                        else if (result)
-                                        {
-                                            // Ausblendvorgang bis zum Ende beibehalten
-                                            result = false;
-                                        }
-
-                                        // Returns true only on the first check after this button
-                                        // stops being the selected one. That same call swaps in
-                                        // the "mana2" expression and clears Stop. Every later call
-                                        // returns false, whether or not the button is selected
-                                        // again, so the fade already started runs to its end.
-                                        return result;
-                                    };
-
-                                    // Emitter an den Manawert binden
-                                    display.NumberOfParticlesFactor = 100;
-                                    // The expression reads the captured mana each time it is
-                                    // evaluated. Later values stored by the spellButtons action
-                                    // therefore show up without binding again.
-                                    display.Parameters["mana"] = new Expression<Single>(delegate { return mana; });
-
-                                    // An der richtigen Position anzeigen
-                                    display.Visible = true;
-
-                                    // Bei den Spell-Manaanzeigen registrieren
-                                    manager.spellButtonManaDisplays.AddLast(display);
-                                    manager.Disposed += disposed;
-                                }
-                            };
+                            // Pushing the button makes the spell the current shot when its mana suffices
+                            ((Button)control).Push += spellButton.SelectSpell;
 
                             // Auswahlbild vorbereiten
-                            Particle.Emitter selected = new Particle.Emitter((control.TextureDisabled != null) ? control.TextureDisabled.Name : "");
+                            Particle.Emitter selected = spellButton.selected = new Particle.Emitter((control.TextureDisabled != null) ? control.TextureDisabled.Name : "");
                             selected.Layer = control.Layer;
                             selected.Position = control.Position;
-                            // Hidden until the spellButtons action runs while this button is the
-                            // selected one. From then on it mirrors the button's visibility.
+                            // Shown in the button's place while its spell is the current shot.
                             selected.Visible = false;
 
-                            // Hilfsfunktionen werden dynamisch zugewiesen, daher zunächst mit "null" initialisieren
-                            Particle.Emitter readyParticleEffect = null;
-                            Particle.Emitter manaParticleEffect = null;
-
-                            // Anzeige gleichsetzen
-                            manager.spellButtons.AddLast(delegate(Single value, Spell.TypeClass old)
-                            {
-                                // Manawert vorhanden
-                                mana = value;
-
-                                // Wird diese Schaltfläche jetzt ausgewählt?
-                                if (manager.selectedSpellButton == control)
-                                {
-                                    // Auswahlbild angleichen
-                                    selected.Visible = control.Visible;
-
-                                    // Anzeige des Einblendevents nur, wenn dieser aktiv ist
-                                    if (readyParticleEffect != null)
-                                    {
-                                        // Emitter ausrichten
-                                        readyParticleEffect.Position = control.Position;
-                                        readyParticleEffect.Layer = control.Layer;
-
-                                        // Eingebautes Standardzeug initialisieren
-                                        readyParticleEffect.Reset();
-                                        // Both parameters are bound again after Reset. Each reads
-                                        // its value when evaluated, so the recharge value follows
-                                        // CurrentSpellRecharge for this spell.
-                                        readyParticleEffect.Parameters["mana"] = new Expression<Single>(delegate
-                                        {
-                                            return mana;
-                                        });
-                                        readyParticleEffect.Parameters["current"] = new Expression<Single>(delegate
-                                        {
-                                            return manager.AchievementData.CurrentSpellRecharge[spell];
-                                        });
-                                    }
-
-                                    // Manaeffekt an das Auswahlbild koppeln
-                                    if (manaParticleEffect != null)
-                                    {
-                                        // The mana effect follows the visibility of the selection
-                                        // image.
-                                        manaParticleEffect.Visible = selected.Visible;
-                                    }
-                                }
-                            });
+                            // Adds mana (null spell), spends it (this spell used) or, with
+                            // +infinity, attaches the nearest mana bar
+                            manager.spellButtons.AddLast(spellButton.SetManaBarID);
 
                             // Anfangsmana aus den Levelregeln lesen
                             Single initialMana = 0;
@@ -807,10 +619,7 @@ namespace Game
                 manager.controls.Add(control);
 
                 // Beim Abräumen austragen
-                control.Disposed += delegate
-                {
-                    manager.controls.Remove(control);
-                };
+                control.Disposed += controlScope.RemoveControl;
             }
         }
 
@@ -858,17 +667,17 @@ namespace Game
                 // Counted only when this change crosses the two-star line (new at least 2, old
                 // below 2), so a later rise from 2 to 3 does not count here again. Going from old
                 // 1 to new 3 increments both this counter and the three-star counter.
-                GameBase.SetAchievement((UInt32)AchievementDataValue.Achievement.TwoStarsCount, GameBase.GetAchievement((UInt32)AchievementDataValue.Achievement.TwoStarsCount) + 1);
+                GameBase.SetAchievement((UInt32)AchievementDataValue.Achievement.TwoStar, GameBase.GetAchievement((UInt32)AchievementDataValue.Achievement.TwoStar) + 1);
             }
 
             // Noch ein Spiel mit drei Sternen?
             if ((results[0] >= 3) && (results[1] < 3))
             {
-                GameBase.SetAchievement((UInt32)AchievementDataValue.Achievement.ThreeStarsCount, GameBase.GetAchievement((UInt32)AchievementDataValue.Achievement.ThreeStarsCount) + 1);
+                GameBase.SetAchievement((UInt32)AchievementDataValue.Achievement.ThreeStar, GameBase.GetAchievement((UInt32)AchievementDataValue.Achievement.ThreeStar) + 1);
             }
 
             // Sterne in allen Modi werden dazugerechnet
-            GameBase.SetAchievement((UInt32)AchievementDataValue.Achievement.AllStatsCount, GameBase.GetAchievement((UInt32)AchievementDataValue.Achievement.AllStatsCount) + (results[0] - results[1]));
+            GameBase.SetAchievement((UInt32)AchievementDataValue.Achievement.Stars, GameBase.GetAchievement((UInt32)AchievementDataValue.Achievement.Stars) + (results[0] - results[1]));
         }
 
         /// <summary>
