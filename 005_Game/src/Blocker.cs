@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using GameBase;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;

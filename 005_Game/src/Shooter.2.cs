@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using GameBase;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -80,10 +79,10 @@ namespace Game
                             // repetition probability r, the oldest gets r, the next r², and so on,
                             // so the newest gets the smallest weight when r < 1. Example: r = 0.5,
                             // history [A, B], candidates A, B, C gives A = 0.5, B = 0.25, C = 1.
-                            LinkedListNode<Item.TypeClass> item = lastShootItems.First;
+                            LinkedList<Item.TypeClass>.LinkedListNode<Item.TypeClass> item = lastShootItems.First;
                             while (item != null)
                             {
-                                LinkedListNode<Item.TypeClass> next = item.Next;
+                                LinkedList<Item.TypeClass>.LinkedListNode<Item.TypeClass> next = item.Next;
                                 // History entries start at weight 1 and each one found here is
                                 // lowered. An entry whose type is no longer a candidate is
                                 // dropped, so afterwards the history holds only current
@@ -254,7 +253,7 @@ namespace Game
                         // Moves the chosen type to the end of the history, or appends it. The
                         // history stays free of duplicates and ordered from least to most recently
                         // chosen, which the weighting loop relies on.
-                        LinkedListNode<Item.TypeClass> item = lastShootItems.First;
+                        LinkedList<Item.TypeClass>.LinkedListNode<Item.TypeClass> item = lastShootItems.First;
                         while (item != null)
                         {
                             if (item.Value == chosen)

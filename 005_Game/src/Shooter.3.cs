@@ -3,8 +3,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Particle;
-using XmlUtilities;
 using Rectangle = Microsoft.Xna.Framework.Rectangle;
 
 namespace Game

@@ -224,7 +224,7 @@ namespace Game
                 bool gravity = Moving.Count > 0;
                 LinkedList<Item> lowestItems = null;
                 float moveSpeed = 0;
-                LinkedListNode<MoveDescription> movingNode = Moving.First;
+                LinkedList<MoveDescription>.LinkedListNode<MoveDescription> movingNode = Moving.First;
                 // Movement is held back until the rise suspension set by matches or spells has
                 // passed.
                 if (global::Game.Game.Instance.SimulationTime >= manager.suspendRiseUntil)
@@ -236,7 +236,7 @@ namespace Game
                         // between arrival handling (zero or more) and row dropping (negative).
                         int moveSign = movingNode.Value.Speed == 0 ? 1 : Math.Sign(movingNode.Value.Speed);
                         moveSpeed = moveSign * Math.Max(moveSpeed, Math.Abs(movingNode.Value.Speed));
-                        LinkedListNode<MoveDescription> nextMovingNode = movingNode.Next;
+                        LinkedList<MoveDescription>.LinkedListNode<MoveDescription> nextMovingNode = movingNode.Next;
                         // Remaining offset from the target, running from 1 down to 0. It is
                         // counted from the latest of the description start, the last disposal and
                         // the end of the rise suspension. For example, at 4 cells per second the
@@ -255,7 +255,7 @@ namespace Game
                                 {
                                     // lowestItems stays ordered by Y and then X, both ascending,
                                     // so pieces nearest the top row are handled first.
-                                    LinkedListNode<Item> node = lowestItems.Last;
+                                    LinkedList<Item>.LinkedListNode<Item> node = lowestItems.Last;
                                     while (node != null)
                                     {
                                         if (node.Value.Position.Y < item.Position.Y || node.Value.Position.Y == item.Position.Y && node.Value.Position.X < item.Position.X)
@@ -297,7 +297,7 @@ namespace Game
                         Shooter.MoveDescription moveDescription = null;
                         // Pieces that settle in this pass get the new generation number.
                         ++arrivedGeneration;
-                        for (LinkedListNode<Item> node = lowestItems.First, nextNode; node != null; node = nextNode)
+                        for (LinkedList<Item>.LinkedListNode<Item> node = lowestItems.First, nextNode; node != null; node = nextNode)
                         {
                             nextNode = node.Next;
                             // A piece has landed when it reaches the top row, when it sits under a
@@ -450,7 +450,7 @@ namespace Game
                                         GetMatches((Matchable)item, ref matches);
                                         if (matches != null)
                                         {
-                                            for (LinkedListNode<Item> removeNode = matches.First, nextRemoveNode; removeNode != null; removeNode = nextRemoveNode)
+                                            for (LinkedList<Item>.LinkedListNode<Item> removeNode = matches.First, nextRemoveNode; removeNode != null; removeNode = nextRemoveNode)
                                             {
                                                 nextRemoveNode = removeNode.Next;
                                                 // Pieces on the shooter row are not part of the
@@ -1659,8 +1659,8 @@ namespace Game
                         fireBallTarget.Layer = manager.Layer;
                         manager.fieldBackgroundsFireBallTarget.AddLast(fireBallTarget);
                     }
-                    LinkedListNode<Particle.Emitter> emitterNode = manager.fieldBackgroundsFireBallTarget.First;
-                    LinkedListNode<Item> matchNode = null;
+                    LinkedList<Particle.Emitter>.LinkedListNode<Particle.Emitter> emitterNode = manager.fieldBackgroundsFireBallTarget.First;
+                    LinkedList<Item>.LinkedListNode<Item> matchNode = null;
                     while (emitterNode != null)
                     {
                         matchNode = matchNode != null ? matchNode : firstShootMatches.First;

@@ -8,10 +8,10 @@ namespace Game
 	using System.Linq;
 	using System.Reflection;
 	using System.Resources;
-	using GameCommon;
+	using System.ComponentModel;
 	using Microsoft.Xna.Framework;
 	using Microsoft.Xna.Framework.Audio;
-	using Xeno;
+	using SerializeAttribute = global::Game.SerializedAttribute;
 
 	public partial class Shooter : GameObjectTile
 	{
