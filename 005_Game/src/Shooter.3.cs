@@ -3,8 +3,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Particle;
-using XmlUtilities;
 using Rectangle = Microsoft.Xna.Framework.Rectangle;
 
 namespace Game
@@ -64,7 +62,7 @@ namespace Game
                     }
 
                     // The star count is saved only while the round has no result.
-                    if (Game.Instance.Result == GameBase.Results.Nothing)
+                    if (global::Game.Game.Instance.Result == GameBase.Results.Nothing)
                     {
                         manager.stars = Math.Max(0u, sbCur - 1);
                     }
@@ -80,7 +78,7 @@ namespace Game
                 // does not advance.
                 if (!double.IsNaN(overallPauseStartTime))
                     return overallPauseStartTime;
-                return Game.Instance.SimulationTime - overallStartTime;
+                return global::Game.Game.Instance.SimulationTime - overallStartTime;
             }
         }
         #endregion Definitions
