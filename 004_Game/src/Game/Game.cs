@@ -426,7 +426,7 @@ namespace Game
 		/// <summary>
 		/// The game time of the last update.
 		/// </summary>
-		public GameTime Time { get; private set; } = new GameTime(TimeSpan.Zero, TimeSpan.Zero);
+		public GameTime Time { get; private set; } = new GameTime();
 
 		public void ResetSimulationTime()
 		{

@@ -1009,7 +1009,7 @@ namespace Game
                 }
             }
 
-            public class Collection : System.Collections.IEnumerable
+            public class Collection : IEnumerable<LayerValue>
             {
                 private readonly Dictionary<int, LayerValue> layers = new Dictionary<int, LayerValue>();
                 private int lastIndex;
@@ -1050,10 +1050,12 @@ namespace Game
 
                 #region IEnumerable Members
 
-                public System.Collections.IEnumerator GetEnumerator()
+                public IEnumerator<LayerValue> GetEnumerator()
                 {
                     return layers.Values.GetEnumerator();
                 }
+
+                System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
                 #endregion IEnumerable Members
             }
