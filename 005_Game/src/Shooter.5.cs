@@ -703,6 +703,52 @@ namespace Game
     public class TypeClass : GameObjectTile.TypeClass
     {
     }
+
+    /// <summary>
+    /// Called by TypeClass.Create when a level is loaded. The first shooter becomes the manager
+    /// that the static handlers work on.
+    /// </summary>
+    protected Shooter(Vector2 currentPosition, string contentFolder)
+      : base(currentPosition, contentFolder)
+    {
+      this._coinsWin = new List<CoinsWinItem>();
+      this._dropAfterMatched = new List<ItemItem>();
+      this._dropProbabilities = new List<ItemProbabilityItem>();
+      this._noIndirectMatches = new List<ItemItem>();
+      this._removeForEasyMode = new List<MatchableItem>();
+      this._removeSpells = new List<SpellItem>();
+      this._seeds = new List<SeedItem>();
+      this._stars = new StarsValue();
+      this._starsTimed = new StarsTimedValue();
+      this.controls = new List<Control>();
+      this.shootItemDisplays = new LinkedList<Action<bool>>();
+      this.spellButtons = new LinkedList<Action<float, Spell.TypeClass>>();
+      this.missLeftParticleEffects = new List<Particle.Emitter>();
+      this.starEmptyParticleEffects = new List<Particle.Emitter>();
+      this.starFullParticleEffects = new List<Particle.Emitter>();
+      this.coinIconParticleEffects = new List<Particle.Emitter>();
+      this.disposing = new LinkedList<KeyValuePair<Item, string>>();
+      this.fieldBackgroundsNoMiss = new LinkedList<Particle.Emitter>();
+      this.fieldBackgroundsFireBallTarget = new LinkedList<Particle.Emitter>();
+      this.pendingAccumulatedMatchCountRewards = new KeyValuePair<double[], LinkedList<KeyValuePair<Vector2, string>>>(new double[1], new LinkedList<KeyValuePair<Vector2, string>>());
+      this.AchievementData = new AchievementDataValue();
+
+      if(manager == null)
+        manager = this;
+
+      // The static handlers are attached once however many shooters are created.
+      Game.OnControlCreated -= OnControlCreated;
+      Game.OnControlCreated += OnControlCreated;
+      Game.OnResultImproved -= OnResultImproved;
+      Game.OnResultImproved += OnResultImproved;
+      Game.OnParametrizedText -= OnParametrizedText;
+      Game.OnParametrizedText += OnParametrizedText;
+
+      // Item's level-loaded handler sets MapRectangle and RandomForNewItems, which LevelLoaded
+      // reads, so Item's static constructor must have attached it first.
+      System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Item).TypeHandle);
+      Game.OnLevelLoaded += new a { al = this }.LevelLoaded;
+    }
     #endregion
 
 
