@@ -14,7 +14,7 @@ using Microsoft.Xna.Framework.Input.Touch;
 
 namespace Game
 {
-    public abstract partial class GameBase : Microsoft.Xna.Framework.Game
+    public abstract partial class GameBase : Game
     {
 
         #region IOC
