@@ -128,7 +128,11 @@ namespace Engine
 			ApplyWindow();
 			RendererWorld.Init();
 			ScreenGuiRenderer = new GuiRenderer();
-			form.Paint += ( s, e ) => e.Graphics.DrawImageUnscaled( ScreenGuiRenderer.Frame, 0, 0 );
+			form.Paint += ( s, e ) =>
+			{
+				if( ScreenGuiRenderer.Frame != null )
+					e.Graphics.DrawImageUnscaled( ScreenGuiRenderer.Frame, 0, 0 );
+			};
 			form.Activated += ( s, e ) => active = true;
 			form.Deactivate += ( s, e ) => active = false;
 			form.KeyDown += ( s, e ) => OnKeyDown( new KeyEvent( LeftKey( e.KeyCode ) ) );
