@@ -1,4 +1,5 @@
-// Stand-in for the engine's EngineApp (Engine): the engine is the host program and is not rebuilt.
+// Stand-in for the engine's EngineApp, EMouseButtons, KeyEvent and LanguageManager (Engine): the engine
+// is the host program and is not rebuilt.
 // A Windows Forms window of VideoMode size; Run() pumps its messages and calls OnRenderFrame() once a
 // frame until SetNeedExit() or the window closes; the window's mouse and keyboard events reach the
 // On* handlers. The frame is painted by ScreenGuiRenderer into a bitmap shown on the window.
