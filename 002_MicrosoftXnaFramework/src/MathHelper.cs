@@ -4,8 +4,8 @@ namespace Microsoft.Xna.Framework
 {
 	public static class MathHelper
 	{
-		public const float Pi = (float)Math.PI;
-		public const float TwoPi = (float)( Math.PI * 2 );
+		const float Pi = (float)Math.PI;
+		const float TwoPi = (float)( Math.PI * 2 );
 
 		public static float ToRadians( float degrees ) { return (float)( degrees * Math.PI / 180 ); }
 		public static float ToDegrees( float radians ) { return (float)( radians * 180 / Math.PI ); }

@@ -14,14 +14,6 @@ namespace Microsoft.Xna.Framework
 
 		public Rectangle( int x, int y, int width, int height ) { X = x; Y = y; Width = width; Height = height; }
 
-		public int Left { get { return X; } }
-		public int Top { get { return Y; } }
-		public int Right { get { return X + Width; } }
-		public int Bottom { get { return Y + Height; } }
-		public bool IsEmpty { get { return this == Empty; } }
-
-		public bool Contains( int x, int y ) { return x >= X && x < Right && y >= Y && y < Bottom; }
-
 		public static bool operator ==( Rectangle a, Rectangle b )
 		{
 			return a.X == b.X && a.Y == b.Y && a.Width == b.Width && a.Height == b.Height;

@@ -10,7 +10,6 @@ namespace Microsoft.Xna.Framework
 		public float Z;
 
 		public static readonly Vector3 Zero = new Vector3( 0, 0, 0 );
-		public static readonly Vector3 One = new Vector3( 1, 1, 1 );
 		public static readonly Vector3 Up = new Vector3( 0, 1, 0 );
 
 		public Vector3( float x, float y, float z ) { X = x; Y = y; Z = z; }

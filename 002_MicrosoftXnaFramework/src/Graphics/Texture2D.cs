@@ -34,7 +34,7 @@ namespace Microsoft.Xna.Framework.Graphics
         {
             _width = width;
             _height = height;
-            boxed = TextureManager.Instance.Create(null, new Vec2I(width, height));
+            boxed = TextureManager.Instance.Create(new Vec2I(width, height));
         }
 
         internal readonly Texture boxed;

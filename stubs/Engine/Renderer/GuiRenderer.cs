@@ -19,11 +19,6 @@ namespace Engine.Renderer
 			public Vec2 Position;
 			public ColorValue Color;
 			public Vec2 TexCoord;
-
-			public TriangleVertex( Vec2 position, ColorValue color, Vec2 texCoord )
-			{
-				Position = position; Color = color; TexCoord = texCoord;
-			}
 		}
 
 		public enum BlendingTypes

@@ -36,12 +36,7 @@ namespace Engine.Renderer
 		Zero,
 		DestColour,
 		SourceColour,
-		OneMinusDestColour,
-		OneMinusSourceColour,
-		DestAlpha,
 		SourceAlpha,
-		OneMinusDestAlpha,
-		OneMinusSourceAlpha,
 	}
 
 	public class Pass

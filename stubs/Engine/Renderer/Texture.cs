@@ -14,14 +14,12 @@ namespace Engine.Renderer
 			Type2D,
 		}
 
-		public string Name { get; private set; }
 		public Vec2I Size { get { return new Vec2I( Bitmap.Width, Bitmap.Height ); } }
 
 		internal readonly Bitmap Bitmap;
 
-		internal Texture( string name, Bitmap bitmap )
+		internal Texture( Bitmap bitmap )
 		{
-			Name = name;
 			Bitmap = bitmap;
 		}
 	}
@@ -39,7 +37,7 @@ namespace Engine.Renderer
 			try
 			{
 				using( var image = new Bitmap( path ) )
-					return new Texture( fileName, new Bitmap( image ) );
+					return new Texture( new Bitmap( image ) );
 			}
 			catch( System.ArgumentException )
 			{
@@ -48,9 +46,9 @@ namespace Engine.Renderer
 		}
 
 		/// <summary>A transparent texture to render into.</summary>
-		public Texture Create( string name, Vec2I size )
+		public Texture Create( Vec2I size )
 		{
-			return new Texture( name, new Bitmap( size.X, size.Y ) );
+			return new Texture( new Bitmap( size.X, size.Y ) );
 		}
 	}
 }

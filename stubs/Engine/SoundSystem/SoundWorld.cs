@@ -24,7 +24,7 @@ namespace Engine.SoundSystem
 
 	public class VirtualChannel
 	{
-		public readonly Sound CurrentSound;
+		readonly Sound sound;
 		public float Volume { get; set; }
 		public float Pitch { get; set; }
 		public float Pan { get; set; }
@@ -35,7 +35,7 @@ namespace Engine.SoundSystem
 
 		internal VirtualChannel( Sound sound, bool pause )
 		{
-			CurrentSound = sound;
+			this.sound = sound;
 			Volume = 1;
 			Pitch = 1;
 			Pause = pause;
@@ -55,7 +55,7 @@ namespace Engine.SoundSystem
 
 		public bool IsStopped()
 		{
-			return stopped || !Loop && played.Elapsed.TotalSeconds >= CurrentSound.Length;
+			return stopped || !Loop && played.Elapsed.TotalSeconds >= sound.Length;
 		}
 	}
 
