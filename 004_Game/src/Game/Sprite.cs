@@ -401,6 +401,7 @@ namespace Game
                 var totalWidth = 0f;
                 var widthSave = 0f;
                 foreach (var v in text)
+                {
                     if (v == '\r' || v == '\n')
                     {
                         // A \n directly after \r is skipped so that \r\n counts as one break.
@@ -445,6 +446,7 @@ namespace Game
                         }
                     }
                     isR = v == '\r';
+                }
                 textLines.AddLast(new string(c, i0, i - i0));
             }
             return textLines;
@@ -1007,7 +1009,7 @@ namespace Game
                 }
             }
 
-            public class Collection : System.Collections.IEnumerable
+            public class Collection : IEnumerable<LayerValue>
             {
                 private readonly Dictionary<int, LayerValue> layers = new Dictionary<int, LayerValue>();
                 private int lastIndex;
@@ -1048,10 +1050,12 @@ namespace Game
 
                 #region IEnumerable Members
 
-                public System.Collections.IEnumerator GetEnumerator()
+                public IEnumerator<LayerValue> GetEnumerator()
                 {
                     return layers.Values.GetEnumerator();
                 }
+
+                System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
                 #endregion IEnumerable Members
             }
