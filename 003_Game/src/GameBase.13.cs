@@ -391,7 +391,7 @@ namespace Game
 										// Buttons are stacked one height apart and centred on 0.
 										// Example: 3 buttons of height 20 sit at -20, 0 and 20.
 										button.Position = new Vector2(0, levelIndex * button.Height - 0.5f * (folder.levelsInFolder.Count - 1) * button.Height);
-										nq.ApplyHandleButtonStates(button);
+										nq.ms(button);
 										// A single level gets a hidden button, and the Count == 1
 										// test below auto-loads it.
 										if (folder.levelsInFolder.Count == 1)

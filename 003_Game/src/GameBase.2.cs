@@ -618,7 +618,7 @@ namespace Game
                             hiddenTask = null;
                         }
                     fade = newFade;
-                    black.Alpha = (float)(1 - Math.Abs(1 - 2 * fade));
+                    black.Color = new Color(1f, 1f, 1f, (float)(1 - Math.Abs(1 - 2 * fade)));
                     if (fade >= 1)
                     {
                         UpdateEnds -= Fade;

@@ -537,7 +537,7 @@ protected void ResetLayersScaleAndMove()
 			// INITIAL MOVE //
 			layer.Viewport.Reset();
 			// SCALE UP TO WINDOW SIZE //
-			layer.Viewport.Scale = this.LevelSettings.Zoom * Vector2.One;
+			layer.Viewport.Scale = LevelSettings.Zoom * Vector2.One;
 		}
 	}
 }

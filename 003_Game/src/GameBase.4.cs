@@ -52,7 +52,7 @@ namespace Game
                         var lam = default(ActionRef<Control, string, ReadOnlyCollection<string>, Particle.Emitter, bool, ReadOnlyCollection<string>>);
 
                         lam = 
-                            delegate(ref Control control, ref string text, ref ReadOnlyCollection<string> assignments, ref Particle.Emitter particleEmitter, ref bool visible, ref ReadOnlyCollection<string> postAssignments)
+                            delegate(Control control, string text, ReadOnlyCollection<string> assignments, Particle.Emitter particleEmitter, ref bool visible, ReadOnlyCollection<string> postAssignments)
                             {
                                 if (text == "\"Yes." || text == "\"Walk away from the device.")
                                 {

@@ -567,6 +567,14 @@ namespace Game
 				}
 			}
 		}
+		/// <summary>
+		/// The level's GUI lines become controls on the tiles this load added, from
+		/// firstDecorativeTile on; level is the level as named before the load. The menus create
+		/// them here: until then a level shows its decorations without controls.
+		/// </summary>
+		private void LoadGUI(int firstDecorativeTile, string level)
+		{
+		}
 		private void CreateGUIControl(string line, DecorativeTile controlHost, ref Control control)
 		{
 			control = new XControl(controlHost, line);

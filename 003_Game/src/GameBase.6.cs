@@ -28,6 +28,7 @@ namespace Game
             public string SortedSpriteBatchHorizontalSortingOrder;
             public float DecorationEditorTurnPerSecond = 90;
             public bool TouchPanel;
+            public bool WindowedIsBorderless;
             public float FadeDuration = .5f;
             public string EditorFolderColorNameOrARGB = "LightGray";
             public readonly Dictionary<string, float> AnimationSpeedMultipliers = new Dictionary<string, float>();

@@ -31,7 +31,7 @@ namespace Game
                     screenplayName = screenplayName.Substring(0, screenplayName.Length - ".scp".Length);
 
                 uint part = 0;
-                LinkedList<KeyValuePair<LinkedList<Entry>, LinkedListNode<Entry>[]>> partialScreenplays = null;
+                LinkedList<KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>> partialScreenplays = null;
                 LinkedList<Entry> screenplay = null;
 
                 uint emitterCount = 0;
@@ -196,11 +196,11 @@ namespace Game
                                     if (screenplay != null && screenplay.Count > 0 && entry.Time < screenplay.Last.Value.Time)
                                     {
                                         if (partialScreenplays == null)
-                                            partialScreenplays = new LinkedList<KeyValuePair<LinkedList<Entry>, LinkedListNode<Entry>[]>>();
+                                            partialScreenplays = new LinkedList<KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>>();
                                         // The one-element array is the run's read cursor.
                                         // KeyValuePair cannot be changed, so the merge moves the
                                         // cursor by writing into the array.
-                                        partialScreenplays.AddLast(new KeyValuePair<LinkedList<Entry>, LinkedListNode<Entry>[]>(screenplay, new LinkedListNode<Entry>[] { screenplay.First }));
+                                        partialScreenplays.AddLast(new KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>(screenplay, new LinkedList<Entry>.LinkedListNode<Entry>[] { screenplay.First }));
                                         screenplay = null;
                                     }
 
@@ -227,8 +227,8 @@ namespace Game
                         if (screenplay != null)
                         {
                             if (partialScreenplays == null)
-                                partialScreenplays = new LinkedList<KeyValuePair<LinkedList<Entry>, LinkedListNode<Entry>[]>>();
-                            partialScreenplays.AddLast(new KeyValuePair<LinkedList<Entry>, LinkedListNode<Entry>[]>(screenplay, new LinkedListNode<Entry>[] { screenplay.First }));
+                                partialScreenplays = new LinkedList<KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>>();
+                            partialScreenplays.AddLast(new KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>(screenplay, new LinkedList<Entry>.LinkedListNode<Entry>[] { screenplay.First }));
                         }
 
                         screenplay = new LinkedList<Entry>();
@@ -242,8 +242,8 @@ namespace Game
                             double lastTime = double.NaN;
                             // Holds every run whose head equals the smallest time seen so far. It
                             // is emptied whenever a smaller head turns up.
-                            LinkedList<LinkedListNode<KeyValuePair<LinkedList<Entry>, LinkedListNode<Entry>[]>>> entriesAtSameTime = new LinkedList<LinkedListNode<KeyValuePair<LinkedList<Entry>, LinkedListNode<Entry>[]>>>();
-                            for (LinkedListNode<KeyValuePair<LinkedList<Entry>, LinkedListNode<Entry>[]>> item = partialScreenplays.First; item != null; item = item.Next)
+                            LinkedList<LinkedList<KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>>.LinkedListNode<KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>>> entriesAtSameTime = new LinkedList<LinkedList<KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>>.LinkedListNode<KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>>>();
+                            for (LinkedList<KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>>.LinkedListNode<KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>> item = partialScreenplays.First; item != null; item = item.Next)
                             {
                                 if (double.IsNaN(lastTime) || lastTime >= item.Value.Value[0].Value.Time)
                                 {
@@ -254,7 +254,7 @@ namespace Game
                                 }
                             }
 
-                            foreach (LinkedListNode<KeyValuePair<LinkedList<Entry>, LinkedListNode<Entry>[]>> item in entriesAtSameTime)
+                            foreach (LinkedList<KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>>.LinkedListNode<KeyValuePair<LinkedList<Entry>, LinkedList<Entry>.LinkedListNode<Entry>[]>> item in entriesAtSameTime)
                             {
                                 while (item.Value.Value[0].Value.Time == lastTime)
                                 {
@@ -274,13 +274,13 @@ namespace Game
 
                     // Slots are addressed directly by the script index, so index 0 through the
                     // highest index all fit.
-                    KeyValuePair<Particle.Emitter, LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>[] emitters = new KeyValuePair<Particle.Emitter, LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>[emitterCount + 1];
-                    LinkedListNode<MoveTask>[] moveTasks = new LinkedListNode<MoveTask>[moveTaskCount + 1];
+                    KeyValuePair<Particle.Emitter, LinkedList<KeyValuePair<Particle.Emitter, Vector2>>.LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>[] emitters = new KeyValuePair<Particle.Emitter, LinkedList<KeyValuePair<Particle.Emitter, Vector2>>.LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>[emitterCount + 1];
+                    LinkedList<MoveTask>.LinkedListNode<MoveTask>[] moveTasks = new LinkedList<MoveTask>.LinkedListNode<MoveTask>[moveTaskCount + 1];
 
                     LinkedList<MoveTask> movingTasks = new LinkedList<MoveTask>();
 
                     double startTime = double.NaN;
-                    LinkedListNode<Entry> entry = null;
+                    LinkedList<Entry>.LinkedListNode<Entry> entry = null;
 
                     // The layer and position are captured once. ResetScaleAndOffset puts the host
                     // back to this position after each zoom or pan.
@@ -317,7 +317,7 @@ namespace Game
                             if (emitters[i].Key != null)
                             {
                                 emitters[i].Key.Dispose();
-                                emitters[i] = new KeyValuePair<Particle.Emitter, LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>(null, null);
+                                emitters[i] = new KeyValuePair<Particle.Emitter, LinkedList<KeyValuePair<Particle.Emitter, Vector2>>.LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>(null, null);
                             }
                         }
                         for (int i = 0; i < moveTasks.Length; i++)
@@ -445,7 +445,7 @@ namespace Game
                                     // restart has freed it.
                                     if (emitters[temp.Index].Key != null)
                                         throw new RankException();
-                                    emitters[temp.Index] = new KeyValuePair<Particle.Emitter, LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>(new Particle.Emitter(temp.Name), null);
+                                    emitters[temp.Index] = new KeyValuePair<Particle.Emitter, LinkedList<KeyValuePair<Particle.Emitter, Vector2>>.LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>(new Particle.Emitter(temp.Name), null);
                                     emitters[temp.Index].Key.Layer = hostLayer;
                                 }
                                 else if (entry.Value is Set)
@@ -456,7 +456,7 @@ namespace Game
                                     if (emitters[temp.Index].Value != null)
                                     {
                                         emitters[temp.Index].Value.List.Remove(emitters[temp.Index].Value);
-                                        emitters[temp.Index] = new KeyValuePair<Particle.Emitter, LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>(emitters[temp.Index].Key, null);
+                                        emitters[temp.Index] = new KeyValuePair<Particle.Emitter, LinkedList<KeyValuePair<Particle.Emitter, Vector2>>.LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>(emitters[temp.Index].Key, null);
                                     }
                                     if (emitters[temp.Index].Key != null)
                                         emitters[temp.Index].Key.Position = temp.To;
@@ -465,7 +465,7 @@ namespace Game
                                 {
                                     Dispose temp = (Dispose)entry.Value;
                                     emitters[temp.Index].Key.Dispose();
-                                    emitters[temp.Index] = new KeyValuePair<Particle.Emitter, LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>(null, null);
+                                    emitters[temp.Index] = new KeyValuePair<Particle.Emitter, LinkedList<KeyValuePair<Particle.Emitter, Vector2>>.LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>(null, null);
                                 }
                                 else if (entry.Value is StartMoveTask)
                                 {
@@ -482,7 +482,7 @@ namespace Game
                                 else if (entry.Value is ChangeClipRectangle)
                                 {
                                     ChangeClipRectangle temp = (ChangeClipRectangle)entry.Value;
-                                    LinkedListNode<KeyValuePair<Particle.Emitter, Rectangle>> clipRectangle = clipRectangles.AddLast(new KeyValuePair<Particle.Emitter, Rectangle>(emitters[temp.Index].Key, temp.ClipRectangle));
+                                    LinkedList<KeyValuePair<Particle.Emitter, Rectangle>>.LinkedListNode<KeyValuePair<Particle.Emitter, Rectangle>> clipRectangle = clipRectangles.AddLast(new KeyValuePair<Particle.Emitter, Rectangle>(emitters[temp.Index].Key, temp.ClipRectangle));
                                     // Each CLIP adds another entry. Older entries for the same
                                     // emitter stay and are applied first, so the latest CLIP wins.
                                     // All of them go when the emitter is disposed.
@@ -505,7 +505,7 @@ namespace Game
                                     // so the emitter keeps its position at the moment it attaches.
                                     // ATTACH does nothing when the task is not running.
                                     if (moveTasks[temp.MoveTaskIndex] != null)
-                                        emitters[temp.Index] = new KeyValuePair<Particle.Emitter, LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>(emitters[temp.Index].Key, moveTasks[temp.MoveTaskIndex].Value.Members.AddLast(new KeyValuePair<Particle.Emitter, Vector2>(emitters[temp.Index].Key, emitters[temp.Index].Key.Position - moveTasks[temp.MoveTaskIndex].Value.Offset)));
+                                        emitters[temp.Index] = new KeyValuePair<Particle.Emitter, LinkedList<KeyValuePair<Particle.Emitter, Vector2>>.LinkedListNode<KeyValuePair<Particle.Emitter, Vector2>>>(emitters[temp.Index].Key, moveTasks[temp.MoveTaskIndex].Value.Members.AddLast(new KeyValuePair<Particle.Emitter, Vector2>(emitters[temp.Index].Key, emitters[temp.Index].Key.Position - moveTasks[temp.MoveTaskIndex].Value.Offset)));
                                 }
                                 else if (entry.Value is EndMoveTask)
                                 {

@@ -596,7 +596,7 @@ namespace Game
                     // Up alignment starts at the tile top. Otherwise the tile height minus half
                     // the block height is used, clamped at zero, and it is halved again in the
                     // line position.
-                    var verticalBorder = verticalAlignment == Sprite.VerticalAlignment.Up ? 0 : Math.Max(0, decorativeTile.Height - (0.5f * pages[currentPage].Count * lineOffset));
+                    var verticalBorder = verticalAlignment == Sprite.VerticalAlignment.Top ? 0 : Math.Max(0, decorativeTile.Height - (0.5f * pages[currentPage].Count * lineOffset));
                     // Lines before currentLine are drawn whole. The last one shows only
                     // currentCharacter characters and is skipped when it is shorter, since
                     // Substring would throw.
@@ -618,7 +618,7 @@ namespace Game
                             if (horizontalAlignment == Sprite.HorizontalAlignment.Center) linePosition.X = 0;
                             // Text goes on the layer above the tile, scaled with the tile and
                             // clipped to the tile's clip rectangle.
-                            Sprite.DrawString(font ?? Sprite.DefaultFont, visiblePortion, decorativeTile.Position + linePosition, horizontalAlignment, Sprite.VerticalAlignment.Up, color, decorativeTile.Rotation, scale * decorativeTile.Scale, decorativeTile.Layer + 1, 0, decorativeTile != null ? decorativeTile.ClipRectangle : Rectangle.Empty);
+                            Sprite.DrawString(font ?? Sprite.DefaultFont, visiblePortion, decorativeTile.Position + linePosition, horizontalAlignment, Sprite.VerticalAlignment.Top, color, decorativeTile.Rotation, scale * decorativeTile.Scale, decorativeTile.Layer + 1, 0, decorativeTile != null ? decorativeTile.ClipRectangle : Rectangle.Empty);
                         }
                 }
             }

@@ -136,7 +136,7 @@ namespace Game
 			public Control wentToLevelsInFolder, exitButton;
 			public Slider scrollCanvas;
 			public DecorativeTile scrollableCanvas;
-			public List<Control> scrollableCanvasItems = new List<Control>();
+			public List<ScrollableCanvasItem> scrollableCanvasItems = new List<ScrollableCanvasItem>();
 			public uint ScrollableCanvasItemsLimitCount;
 			public Dictionary<string, KeyValuePair<List<int>, List<DecorativeTile>>> addedDecorativeTilesFiles = new Dictionary<string, KeyValuePair<List<int>, List<DecorativeTile>>>();
 			public DecorativeTile textDisplayDecorativeTileTemplate;

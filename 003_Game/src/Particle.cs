@@ -10,7 +10,7 @@ namespace Game
 	/// emitter shows its named sprite animation (the sorted sprite batch of that name) and is
 	/// itself its one particle: it has a particle while that animation plays.
 	/// </summary>
-	public abstract class Particle : AttachedDecorativeTilesAnchoringSortedSpriteBatch, IMouseCursor
+	public abstract class Particle : AudibleSortedSpriteBatch, IMouseCursor
 	{
 		static readonly List<Emitter> emitters = new List<Emitter>();
 		public static readonly ReadOnlyCollection<Emitter> Emitters = emitters.AsReadOnly();
@@ -26,6 +26,15 @@ namespace Game
 		}
 
 		public abstract bool UsesGameTime { get; }
+
+		public event EventHandler<EventArgs> VisibleChanged;
+
+		protected override void OnVisibleChanged( object sender, EventArgs args )
+		{
+			base.OnVisibleChanged( sender, args );
+			if ( VisibleChanged != null )
+				VisibleChanged( this, args );
+		}
 
 		public static void DisposeAll()
 		{

@@ -284,7 +284,7 @@ namespace Game
 		/// </summary>
 		private static readonly LinkedList<KeyValuePair<Microsoft.Xna.Framework.Audio.SoundEffectInstance, KeyValuePair<string, bool[]>>> currentSounds = new LinkedList<KeyValuePair<Microsoft.Xna.Framework.Audio.SoundEffectInstance, KeyValuePair<string, bool[]>>>();
 		private string attachedSoundKey;
-		private LinkedListNode<KeyValuePair<Microsoft.Xna.Framework.Audio.SoundEffectInstance, KeyValuePair<string, bool[]>>> attachedSound;
+		private LinkedList<KeyValuePair<Microsoft.Xna.Framework.Audio.SoundEffectInstance, KeyValuePair<string, bool[]>>>.LinkedListNode<KeyValuePair<Microsoft.Xna.Framework.Audio.SoundEffectInstance, KeyValuePair<string, bool[]>>> attachedSound;
 		/// <summary>
 		/// Instances waiting to fade out. The DrawEnds handler processes them.
 		/// </summary>
