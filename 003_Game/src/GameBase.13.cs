@@ -375,7 +375,8 @@ namespace Game
 											nu.ml.ContentLoad<SoundEffect>(nq.sound[1] ?? ""),
 											null,
 											nu.ml.ContentLoad<SoundEffect>(nq.sound[2] ?? ""),
-											nu.ml.ContentLoad<SoundEffect>(nq.sound[0] ?? ""));
+											nu.ml.ContentLoad<SoundEffect>(nq.sound[0] ?? ""),
+											null);
 										button.Font = nq.font[0];
 										button.TextColor = nq.textColor[0].Value;
 										button.TextScale = nq.textScale[0].Value;

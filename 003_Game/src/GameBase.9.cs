@@ -695,7 +695,7 @@ namespace Game
                                         }
                                     }
                                 }
-                                else if (Shop.Credits >= Math.Abs(price))
+                                else if (Shop.Credits >= (ulong)Math.Abs(price))
                                 {
                                     str7 = "Available";
                                     if (price > 0)
@@ -768,37 +768,35 @@ namespace Game
                                             Game.Instance.DrawEnds -= checkShowDialog;
                                             if (price > 0)
                                             {
-                                                Game.Instance.Dialog("", "Price", "Price_" + price, false, "Buy;Return", new Action<Dialog>(delegate(Dialog which)
+                                                // The price GUI shows the price through
+                                                // InsertPrice; confirming it buys.
+                                                InsertPrice.Price = price;
+                                                ((GameBase)Game.Instance).CreateConfirmationGUI(delegate
                                                 {
-                                                    Game.Instance.Dialog(0);
-                                                    if (which.Choice >= 0)
+                                                    // Credits are checked again at purchase since they
+                                                    // can change while the dialog waits; price is
+                                                    // positive here, so the uint cast holds.
+                                                    if (Shop.Credits >= (ulong)price)
                                                     {
-                                                        // Credits are checked again at purchase since they
-                                                        // can change while the dialog waits; price is
-                                                        // positive here, so the uint cast holds.
-                                                        if (Shop.Credits >= price)
+                                                        this.Contributed[id] = null;
+                                                        Shop.Credits -= (uint)price;
+                                                        string message = "";
+                                                        if (this.Contributed.TryGetValue("<Msg>", out message))
                                                         {
-                                                            this.Contributed[id] = null;
-                                                            Shop.Credits -= (uint)price;
-                                                            string message = "";
-                                                            if (this.Contributed.TryGetValue("<Msg>", out message))
-                                                            {
-                                                                message = message + "|";
-                                                                this.Contributed.Remove("<Msg>");
-                                                            }
-                                                            Save();
-                                                            ((Button)control).SetAnimation(((Sprite)control).Texture.Name + "_Available_Over", ((Button)control).Interval, 1f, 1f, true);
-                                                            ((GameBase)Game.Instance).Normal_OnPush(control);
-                                                            emitter.Visible = false;
+                                                            message = message + "|";
+                                                            this.Contributed.Remove("<Msg>");
                                                         }
-                                                        else
-                                                        {
-                                                            ((Button)control).AnimationPosition = 0f;
-                                                            ((GameBase)Game.Instance).Durability = 0;
-                                                            ((GameBase)Game.Instance).Normal_OnPush(((GameBase)Game.Instance).DeathButton);
-                                                        }
+                                                        Save();
+                                                        ((Sprite)control).SetAnimation(((Sprite)control).Texture.Name + "_Available_Over", Vector2.Zero, 1f, 1f, 1f, true);
+                                                        ((Button)control).DoPush();
+                                                        emitter.Visible = false;
                                                     }
-                                                }));
+                                                    else
+                                                    {
+                                                        // Too few credits: the shop dialog opens.
+                                                        ShowDialog("Levels\\Menu\\StoryPopUp\\ShopDialog_" + (Shop.Credits == 0 ? "0" : "BUY"));
+                                                    }
+                                                }, "Price");
                                             }
                                         }
                                     };
@@ -812,9 +810,9 @@ namespace Game
                                         // Pushing with too few credits opens the shop.
                                         handler = delegate(Button _)
                                         {
-                                            if (Shop.Credits < price)
+                                            if (Shop.Credits < (ulong)price)
                                             {
-                                                Game.Instance.Shop("", "MapButton");
+                                                ShowDialog("Levels\\Menu\\StoryPopUp\\ShopDialog_" + (Shop.Credits == 0 ? "0" : "BUY"));
                                             }
                                         };
                                     }

@@ -227,6 +227,33 @@ namespace Game
 			public readonly System.Collections.Generic.List<int>
 				PoolPosition = new System.Collections.Generic.List<int>();
 
+			/// <summary>
+			/// The shop item that the next and previous buttons step through.
+			/// </summary>
+			public static int SelectedShopItem;
+
+			/// <summary>
+			/// The practice pools of a "Grind|" button: each folder with its levels, sorted.
+			/// </summary>
+			private sealed class LevelsInGrindingLevelFolderCollection
+			{
+				public System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<string>>> levelsInGrindingLevelFolder;
+
+				/// <summary>
+				/// Loads the level at PoolPosition (pool, level), and moves on to the pool's next
+				/// level, after its last to its first again.
+				/// </summary>
+				public void OnGrindButtonPushed(Button which)
+				{
+					var position = Instance.PoolPosition;
+					var pool = levelsInGrindingLevelFolder[position[0]].Value;
+					var level = pool[position[1]] + ".lvl";
+					position[1] = (position[1] + 1) % pool.Count;
+					Instance.Save();
+					ReturnToLevel(((GameBase)Game.Instance).levels.Contains(level) ? level : "..\\" + level);
+				}
+			}
+
 
 
 			/// <summary>

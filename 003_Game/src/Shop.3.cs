@@ -306,7 +306,7 @@ namespace Game
 
             void ConnectWithControl(Control control, ButtonFunctions buttonFunction)
             {
-                control.OnButtonPushed += delegate(Button which)
+                ((Button)control).Push += delegate(Button which)
                 {
                     // The long arithmetic keeps Notch at 0 instead of wrapping below zero. The
                     // upper bound is left to SetNotch, which clamps Notch every frame.
@@ -318,7 +318,7 @@ namespace Game
 
             void ConnectWithControl(Control control, uint shopItem, uint variant)
             {
-                control.OnButtonPushed += delegate(Button which)
+                ((Button)control).Push += delegate(Button which)
                 {
                     // Raised before the purchase, so listeners compare the price against credits
                     // not yet reduced.
