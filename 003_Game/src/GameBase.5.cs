@@ -186,9 +186,9 @@ namespace Game
 							{
 								Input.Enabled = true;
 								if(restart != null && restart.Enabled && (start == null || !start.Enabled || Result == Results.Won))
-									restart.Pushed = true;
+									restart.DoPush();
 								else if(start != null && start.Enabled)
-									start.Pushed = true;
+									start.DoPush();
 								// EndLevel is assigned before DrawEnds can call it, so this marks
 								// the end of the level as handled.
 								EndLevelHandled = EndLevelHandled || EndLevel != null;
@@ -324,8 +324,7 @@ namespace Game
 														}
 													}
 												}
-												// 0 when the end-level GUI is the current level. The
-												// queue then uses Mode.None instead of Mode.Next.
+												// 0 when the end-level GUI is the current level.
 												int delta = e - current;
 												int preEndLevelGUIsElementsStart = -1;
 												int preEndLevelGUIControlsStart = -1;
@@ -333,8 +332,8 @@ namespace Game
 												DrawEnds += ShowEndLevelGUI = new Action<Microsoft.Xna.Framework.GameTime>(gameTime =>
 													{
 														// Runs once at the end of a draw. It drops the
-														// level's button references and turns off every
-														// control outside the "Level" group.
+														// level's button references and shows the
+														// end-level GUI.
 														restart = null;
 														exit_level = null;
 														menu = null;
@@ -344,74 +343,37 @@ namespace Game
 														if(Result != Results.None)
 														{
 															StaticBackground = null;
-															foreach(Control control in new List<Control>(Control.Controls))
+															// The level's controls are turned off while the
+															// end-level GUI shows; its own controls come later.
+															foreach(var control in new List<Sprite>(controls))
 															{
-																if(control.GroupName != "Level")
+																if(control is Control)
 																{
-																	if(preEndLevelGUIsElementsStart == -1)
-																	{
-																		// Counts taken at the first non-Level control.
-																		// Entries and disabled buttons added past these
-																		// points are removed below.
-																		preEndLevelGUIsElementsStart = action.preEndLevelGUIsElement.preEndLevelGUIs.Count;
-																		preEndLevelGUIControlsStart = preEndLevelGUIControls.disabled.Count;
-																	}
-																	if(control is Macrocosms.GUIMsg)
-																	{
-																		Macrocosms.GUIMsg gui = control as Macrocosms.GUIMsg;
-																		if(gui.Process > Level.GUIZ - 2 && gui.Process < Level.GUIZ + Level.GUIUNITS)
-																			control.Enabled = false;
-																	}
-																	else if(control is Button)
+																	if(control is Button && ((Button)control).Enabled)
 																		preEndLevelGUIControls.disabled.Add(control as Button);
-																	control.Enabled = false;
+																	((Control)control).Enabled = false;
 																}
 															}
-															while(preEndLevelGUIsElementsStart >= 0 && action.preEndLevelGUIsElement.preEndLevelGUIs.Count > preEndLevelGUIsElementsStart)
-																action.preEndLevelGUIsElement.preEndLevelGUIs.RemoveAt(preEndLevelGUIsElementsStart);
-															// Walks backwards so RemoveAt does not skip the
-															// following entry.
-															for(int j = action.preEndLevelGUIsElement.preEndLevelGUIs.Count - 1; j >= 0; --j)
-															{
-																var t = action.preEndLevelGUIsElement.preEndLevelGUIs[j];
-																// Entries with no resolved level, or whose level
-																// path contains a backslash, are left untouched.
-																if(t.Value.Key < 0 || t.Value.Key >= levels.Count || levels[t.Value.Key].Contains("\\"))
-																	continue;
-																bool load = Game.EndsWith(action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key, ".lvl");
-																Resource.XmlData xmlData = null;
-																if(load)
-																{
-																	// ".lvl" entries are dropped when their value is
-																	// negative or their settings do not load.
-																	if(action.preEndLevelGUIsElement.preEndLevelGUIs[j].Value.Value < 0 || !Game.SettingsLoaded(action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key.Substring(0, action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key.LastIndexOf('.')) + " 0000", typeof(MissionSettings), xmlData))
-																		action.preEndLevelGUIsElement.preEndLevelGUIs.RemoveAt(j);
-																	load = false;
-
-																}
-																else
-																{
-																	// Other entries are kept only if a resource exists,
-																	// looked up first with the language suffix, then
-																	// without it.
-																	if(!Resource.ResourceDescriptors.TryGetValue(string.Concat(action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key, Resource.Language.Suffix), out xmlData) && !Resource.ResourceDescriptors.TryGetValue(action.preEndLevelGUIsElement.preEndLevelGUIs[j].Key, out xmlData))
-																		action.preEndLevelGUIsElement.preEndLevelGUIs.RemoveAt(j);
-																}
-															}
-															// Before loading, every control outside the "Level"
-															// group is destroyed and removed.
-															Func<System.IO.Stream, MissionSettings> LoadAndUpdateProfile = load => { StaticBackground = null; foreach(Control control in new List<Control>(Control.Controls)) { if(control.GroupName != "Level") { control.Destruct(); Control.Controls.Remove(control); } } return LoadAndUpdateProfileCore(load); };
+															// Entries with no level, or a negative value, are
+															// dropped. The first remaining one shows before the
+															// end-level GUI.
+															action.preEndLevelGUIsElement.preEndLevelGUIs.RemoveAll(t => t.Value.Key < 0 || t.Value.Value < 0);
+															var keepLevel = level;
 															if(action.preEndLevelGUIsElement.preEndLevelGUIs.Count > 0)
 															{
-																// Only the first remaining entry is loaded and
-																// queued.
-																LoadSettings(typeof(MissionSettings), action.preEndLevelGUIsElement.preEndLevelGUIs[0].Key);
-																QueueLevel(action.preEndLevelGUIsElement.preEndLevelGUIs[0].Key, delta == 0 ? LevelSettings.Mode.None : LevelSettings.Mode.Next, LoadAndUpdateProfile);
+																GoToGUI(action.preEndLevelGUIsElement.preEndLevelGUIs[0].Key);
+																level = keepLevel;
+															}
+															// With delta 0 the end-level GUI is the level itself.
+															if(delta != 0)
+															{
+																GoToGUI(levels[e]);
+																level = keepLevel;
 															}
 															action.preEndLevelGUIsElement.preEndLevelGUIs.Clear();
 														}
-														else if(action.self.curLevel >= 0 && action.self.curLevel < levels.Count)
-															UpdateProfileCanvas(LoadAndUpdateProfileCore(Macrocosms.Mission.OpenProfileStream(levels[action.self.curLevel].Replace('\\', '_').Replace('/', '_'), System.IO.FileMode.Open)));
+														else if((uint)CurrentProfile < Profiles.Count)
+															UpdateProfileCanvas(Profiles[(int)(uint)CurrentProfile]);
 														for(int j = preEndLevelGUIControls.disabled.Count - 1; j >= Math.Max(0, preEndLevelGUIControlsStart); --j)
 															preEndLevelGUIControls.disabled.RemoveAt(j);
 														Input.Enabled = true;

@@ -52,6 +52,23 @@ namespace Game
 		public delegate void ActionRef<T1, T2, T3>( T1 arg1, T2 arg2, ref T3 arg3 );
 		public delegate void ActionRef<T1, T2, T3, T4, T5, T6>( T1 arg1, T2 arg2, T3 arg3, T4 arg4, ref T5 arg5, T6 arg6 );
 
+		/// <summary>
+		/// Set once the end-level handler has pushed Restart or Start.
+		/// </summary>
+		bool EndLevelHandled;
+
+		private sealed partial class az
+		{
+			/// <summary>
+			/// Confirmed exit from the first level: the game ends.
+			/// </summary>
+			void sp()
+			{
+				sn.ml.OnExiting( sn.ml, EventArgs.Empty );
+				sn.ml.Exit();
+			}
+		}
+
 		private sealed class aa
 		{
 			public GameBase ml;
