@@ -161,29 +161,28 @@ namespace Game
 					Action<GameTime> align = null;
 					align = (gameTime) =>
 						{
-							var b = (control as Slider).Scroll;
-							var pushed = b.Pushed.HasValue;
+							var pushed = (control as Slider).Pushed;
 							if (pushed != lastPushed)
 							{
 								// When a drag ends, snaps to the nearest notch. Example:
-								// Value/Maximum = 0.6 with 3 notches gives round(1.8) = 2.
+								// Value = 0.6 (of 0 to 1) with 3 notches gives round(1.8) = 2.
 								if (!pushed && notches > 0)
-									Notch = (uint)Math.Round((control as Slider).Value / (control as Slider).Maximum * notches);
+									Notch = (uint)Math.Round((control as Slider).Value * notches);
 								lastPushed = pushed;
 							}
 							if (pushed || notches == 0)
 								return;
 
 							// Eases toward the notch at half the slider range per second, with the
-							// step clamped so it never overshoots. Example: at 60 fps on a 0 to
-							// 100 range, it moves about 0.83 per frame.
-							var diff = (double)Notch / notches - ((control as Slider).Value / (control as Slider).Maximum);
+							// step clamped so it never overshoots. Example: at 60 fps on the 0 to
+							// 1 range, it moves about 0.0083 per frame.
+							var diff = (double)Notch / notches - (control as Slider).Value;
 							var step = speed * (gameTime ?? Game.Instance.Time).ElapsedGameTime.TotalSeconds;
 							if (Math.Abs(diff) < step)
 								step = Math.Abs(diff);
 
-							var value = Math.Max((control as Slider).Minimum, Math.Min((control as Slider).Maximum, (control as Slider).Value + (double)Math.Sign(diff) * step * ((control as Slider).Maximum - (control as Slider).Minimum)));
-							(control as Slider).Value = value;
+							var value = Math.Max(0, Math.Min(1, (control as Slider).Value + (double)Math.Sign(diff) * step));
+							(control as Slider).Value = (float)value;
 						};
 					Game.Instance.DrawEnds += align;
 					// A profile change returns the scroll to the first notch.
@@ -587,13 +586,11 @@ namespace Game
 										variantPreview[i] = null;
 										if (i < ShopItems[(int)shopItem].Variant.Count && !string.IsNullOrEmpty(ShopItems[(int)shopItem].Variant[i]))
 										{
-											var reader = new EmitterReader(Game.Instance.ContentLoad<byte[]>(ShopItems[(int)shopItem].Variant[i]));
-											variant[i] = Particle.Emitter.ParseAll(reader, null, null, null);
+											variant[i] = Particle.Emitter.ParseAll(ShopItems[(int)shopItem].Variant[i]);
 										}
 										if (i < ShopItems[(int)shopItem].VariantPreview.Count && !string.IsNullOrEmpty(ShopItems[(int)shopItem].VariantPreview[i]))
 										{
-											var reader = new EmitterReader(Game.Instance.ContentLoad<byte[]>(ShopItems[(int)shopItem].VariantPreview[i]));
-											variantPreview[i] = Particle.Emitter.ParseAll(reader, null, null, null);
+											variantPreview[i] = Particle.Emitter.ParseAll(ShopItems[(int)shopItem].VariantPreview[i]);
 										}
 									}
 								};
@@ -624,9 +621,8 @@ namespace Game
 								priceDisplayText = text;
 								if (priceDisplay != null)
 								{
-									priceDisplay.Clear();
 									priceDisplay.Font = fontPrice;
-									priceDisplay.Write(text, sideBorder, startingHeightPrice);
+									priceDisplay.SetText(text, sideBorder * Vector2.UnitX + startingHeightPrice * Vector2.UnitY, sideBorder * Vector2.UnitX);
 								}
 							};
 						var resetTime = double.PositiveInfinity;
@@ -664,9 +660,8 @@ namespace Game
 									// Removing first restarts the two-second timer on a repeated
 									// failed buy without adding reset twice.
 									Game.Instance.DrawEnds -= reset;
-									priceDisplay.Clear();
 									priceDisplay.Font = fontPriceToHigh;
-									priceDisplay.Write(message, sideBorder, startingHeightPrice);
+									priceDisplay.SetText(message, sideBorder * Vector2.UnitX + startingHeightPrice * Vector2.UnitY, sideBorder * Vector2.UnitX);
 									resetTime = Game.Instance.Time.TotalGameTime.TotalSeconds;
 									Game.Instance.DrawEnds += reset;
 								}
@@ -677,8 +672,8 @@ namespace Game
 									return;
 								Game.Instance.DrawEnds -= reset;
 								resetTime = double.PositiveInfinity;
-								titleDisplay.Clear();
-								descriptionDisplay.Clear();
+								titleDisplay.SetText(" ", Vector2.Zero, Vector2.Zero);
+								descriptionDisplay.SetText(" ", Vector2.Zero, Vector2.Zero);
 								uint shownVariant;
 								if (info == null || !info.StartsWith(name) || shopItem >= ShopItems.Count || !uint.TryParse(info.Substring(name.Length), out shownVariant) || shownVariant >= ShopItems[(int)shopItem].PriceBuy.Count)
 								{
@@ -687,9 +682,9 @@ namespace Game
 									return;
 								}
 								price = ShopItems[(int)shopItem].PriceBuy[(int)shownVariant];
-								titleDisplay.Write(name.Split('|')[0], sideBorder, startingHeightTitle);
+								titleDisplay.SetText(name.Split('|')[0], sideBorder * Vector2.UnitX + startingHeightTitle * Vector2.UnitY, sideBorder * Vector2.UnitX);
 								if (shownVariant < ShopItems[(int)shopItem].Description.Count)
-									descriptionDisplay.Write(ShopItems[(int)shopItem].Description[(int)shownVariant], sideBorder, startingHeightDescription);
+									descriptionDisplay.SetText(ShopItems[(int)shopItem].Description[(int)shownVariant], sideBorder * Vector2.UnitX + startingHeightDescription * Vector2.UnitY, sideBorder * Vector2.UnitX);
 								setPriceDisplayText("Price: " + price.ToString());
 							};
 						OnShowShopItemInfo += onShowShopItemInfo;
@@ -746,36 +741,14 @@ namespace Game
 							// The tutorial is attached only to the first item's select button.
 							if (!selectShopItemToChange && selectedShopItem_ == 0)
 							{
-								var show = true;
-								ActionRef<IDrawable, bool, bool> reshow = null;
-								reshow = (IDrawable drawable, bool visible, ref bool handled) =>
-									{
-										show = visible;
-									};
-								(Game.Instance as GameBase).OnSubScreenVisibleChanged += reshow;
-								Action<GameTime> enable = null;
-								ReadOnlyCollection<ReadOnlyCollection<TutorialFX>> tutorialFXs = null;
-								Action<GameTime> handleTutorial = null;
-								handleTutorial = (gameTime) =>
-									{
-										if (tutorialFXs == null)
-											tutorialFXs = new ReadOnlyCollection<ReadOnlyCollection<TutorialFX>>(new[] { new ReadOnlyCollection<TutorialFX>(arguments.Skip(1).Select(arg => TutorialFX.ByPublicName(arg)).Where(fx => fx != null).ToList()) });
-										if (enable == null)
-											enable = (gameTime_) =>
-												{
-													if (!tutorialFXs.SelectMany(fxs => fxs).Any(fx => fx.State != null && fx.State.Disposed))
-														show = true;
-													else if (tutorialFXs.SelectMany(fxs => fxs).Any(fx => fx.Changed))
-														show = false;
-												};
-										Tutorial.EnableAndDisposeLater(tutorialFXs, show, enable, null);
-									};
-								Game.Instance.DrawEnds += handleTutorial;
-								control.Disposed += (sender, e) =>
-									{
-										Game.Instance.DrawEnds -= handleTutorial;
-										(Game.Instance as GameBase).OnSubScreenVisibleChanged -= reshow;
-									};
+								// The tutorial (eq) shows while nothing is owned, and reshows
+								// when a sub-screen changes.
+								var tutorial = new eq { akr = new eb { aiu = this, control = control, buttonFunction = buttonFunction, arguments = arguments, emitter = emitter }, show = true };
+								tutorial.reshow = tutorial.aks;
+								tutorial.handleTutorial = tutorial.akt;
+								(Game.Instance as GameBase).OnSubScreenVisibleChanged += tutorial.reshow;
+								Game.Instance.DrawEnds += tutorial.handleTutorial;
+								control.Disposed += tutorial.aku;
 							}
 						}
 						catch
@@ -788,7 +761,7 @@ namespace Game
 								if (selectShopItemToChange)
 								{
 									if (selectedShopItem_ == MenuExtensions.SelectedShopItem && OnShopItemSelected != null)
-										OnShopItemSelected((uint)MenuExtensions.SelectedShopItem, new Vector2((control as Sprite).Text == "<" ? (control as Sprite).Size.X - 1 : -1, 0));
+										OnShopItemSelected((uint)MenuExtensions.SelectedShopItem, new Vector2((control as Sprite).Text == "<" ? (control as Sprite).Width - 1 : -1, 0));
 								}
 								else
 									MenuExtensions.SelectedShopItem = (int)selectedShopItem_;

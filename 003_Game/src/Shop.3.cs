@@ -449,7 +449,7 @@ namespace Game
                 };
             }
 
-            void ConnectWithControl(ReadOnlyCollection<Particle.Emitter>[] _variants, ReadOnlyCollection<Particle.Emitter>[] _variantPreviews, uint shopItem, Particle.Emitter control, Particle.Emitter titleDisplay, Particle.Emitter descriptionDisplay, Particle.Emitter priceDisplay, float sideBorder, float startingHeightTitle, float startingHeightDescription, float startingHeightPrice, SpriteFontWrapper fontPrice, SpriteFontWrapper fontPriceToHigh, ButtonFunctions buttonFunction, ReadOnlyCollection<string> arguments)
+            void ConnectWithControl(ReadOnlyCollection<Particle.Emitter>[] _variants, ReadOnlyCollection<Particle.Emitter>[] _variantPreviews, uint shopItem, Particle.Emitter control, MultilineTextDisplay titleDisplay, MultilineTextDisplay descriptionDisplay, MultilineTextDisplay priceDisplay, float sideBorder, float startingHeightTitle, float startingHeightDescription, float startingHeightPrice, SpriteFontWrapper fontPrice, SpriteFontWrapper fontPriceToHigh, ButtonFunctions buttonFunction, ReadOnlyCollection<string> arguments)
             {
                 // Array.AsReadOnly wraps without copying, so the lazy fills of _variants below
                 // show through this view.
