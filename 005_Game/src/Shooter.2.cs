@@ -424,7 +424,7 @@ namespace Game
                                     {
                                         // A click that lands on a control never fires. The mouse
                                         // is mapped into each control's layer first.
-                                        if (item.Contains(Vector2.Transform(new Vector2(state.X, state.Y), Layers[item.Layer].FromViewport)))
+                                        if (item.Contains(Vector2.Transform(new Vector2(state.X, state.Y), Sprite.Layers[item.Layer].FromViewport)))
                                         {
                                             ok = false;
                                             break;
@@ -536,7 +536,7 @@ namespace Game
                                                 var edges = new Vector2[] { new Vector2(Item.MapRectangle.X - 0.5f, GetCollisionHeight((int)item.Position.X) - 0.5f), new Vector2(Item.MapRectangle.Width + 0.5f, manager.Position.Y + 0.5f) };
                                                 for (int i = 0; i < 2; i++)
                                                 {
-                                                    edges[i] = Vector2.Transform(edges[i] + 0.5f * new Vector2(Layers[item.Layer].Base.Width, Layers[item.Layer].Base.Height) / new Vector2(Layers[item.Layer].Viewport.IsometricTranslation.X.X, Layers[item.Layer].Viewport.IsometricTranslation.Y.Y), Matrix.Invert(Layers[item.Layer].FromViewport));
+                                                    edges[i] = Vector2.Transform(edges[i] + 0.5f * new Vector2(Sprite.Layers[item.Layer].Base.Width, Sprite.Layers[item.Layer].Base.Height) / new Vector2(Sprite.Layers[item.Layer].Viewport.IsometricTranslation.X.X, Sprite.Layers[item.Layer].Viewport.IsometricTranslation.Y.Y), Matrix.Invert(Sprite.Layers[item.Layer].FromViewport));
                                                     edges[i] -= 0.5f * new Vector2(manager.GraphicsDevice.Viewport.Width, manager.GraphicsDevice.Viewport.Height);
                                                     edges[i] *= Math.Max(manager.Game.Settings.BaseSize.X / manager.GraphicsDevice.Viewport.Width, manager.Game.Settings.BaseSize.Y / manager.GraphicsDevice.Viewport.Height);
                                                 }
