@@ -220,7 +220,7 @@ namespace Game
 
 
     #region Coins
-    [DataContract(Name = "Shooter.CoinsWinItem", IsReference = true)]
+    [DataContract(Name = "Shooter.CoinsWinItem", IsReference = true), SerializationAttribute(typeof(DataMemberAttribute))]
     public class CoinsWinItem
     {
       [DataMember]

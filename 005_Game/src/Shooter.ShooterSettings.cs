@@ -36,7 +36,7 @@ namespace Game
       public partial class TypeClass : GameObject.TypeClass
       {
         #region AimSpeed
-        [DataMember]
+        [DataMember, Serialized]
         [EditorBrowsable(EditorBrowsableState.Never)]
         public float AimSpeed
         {
@@ -53,7 +53,7 @@ namespace Game
         #endregion
         #region DropSpeed
         [EditorBrowsable(EditorBrowsableState.Never)]
-        [DataMember]
+        [DataMember, Serialized]
         public float DropSpeed { get; set; }
         #endregion
         #region ManaForMatches
