@@ -154,10 +154,7 @@ namespace Game
                 // Icons are sorted away from X 0, on the side of the first icon. On the negative
                 // side, the sign reverses the order so X runs -40, -60, -80.
                 int sign = manager.missLeftParticleEffects[0].Position.X < 0 ? -1 : 1;
-                manager.missLeftParticleEffects.Sort(delegate (Particle.Emitter lhs, Particle.Emitter rhs)
-                {
-                    return sign * lhs.Position.X.CompareTo(rhs.Position.X);
-                });
+                manager.missLeftParticleEffects.Sort(new HorizontalEmitterOrder { sign = sign }.Compare);
                 // The gap between the first two icons is repeated for each clone. For example,
                 // icons at -40 and -60 give a step of -20, so clones go to -80, -100 and so on, up
                 // to DropAfterMisses icons.
