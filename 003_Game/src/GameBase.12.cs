@@ -81,7 +81,7 @@ namespace Game
                             int v = control is Button && ((Button)control).Pushed ? 2 : control is Button && ((Button)control).Over ? 1 : 0;
                             if (!singleLineText)
                             {
-                            if (thisButtonState[0] == GroupsDescription.LevelState.Unlocked || thisButtonState[0] == GroupsDescription.LevelState.NotInGroup && !control.Enabled && LevelSettings.GameMode != GameModes.NonInteractive) v += 3;
+                            if (thisButtonState[0] == GroupsDescription.LevelState.Locked || thisButtonState[0] == GroupsDescription.LevelState.NotInGroup && !control.Enabled && LevelSettings.GameMode != GameModes.NonInteractive) v += 3;
                             }
                             string w = null;
                             // States below NotInGroup are shifted up by 19 to name an occupied
@@ -89,7 +89,7 @@ namespace Game
                             // 4 gives "Won2_Occupied" and 14 gives "Won12_Occupied".
                             if (thisButtonState[0] < GroupsDescription.LevelState.NotInGroup) w = ((int)thisButtonState[0] + 19 > 3 && (int)thisButtonState[0] + 19 < 15 ? GroupsDescription.LevelState.Won.ToString() + ((int)thisButtonState[0] + 19 - 3 + 1) : ((GroupsDescription.LevelState)((int)thisButtonState[0] + 19)).ToString()) + "_Occupied";
                             else
-                                w = thisButtonState[0] == GroupsDescription.LevelState.Unlocked ? "Locked"
+                                w = thisButtonState[0] == GroupsDescription.LevelState.Locked ? "Locked"
                         : thisButtonState[0] == GroupsDescription.LevelState.JokerInvisibleAndSet ? GroupsDescription.LevelState.Visited.ToString() + "_" + GroupsDescription.LevelState.JokerSet.ToString()
                         : thisButtonState[0] == GroupsDescription.LevelState.NotInGroup ? ""
                         : (int)thisButtonState[0] > 3 && (int)thisButtonState[0] < 15 ? GroupsDescription.LevelState.Won.ToString() + ((int)thisButtonState[0] - 3 + 1) : thisButtonState[0].ToString();
@@ -383,9 +383,9 @@ namespace Game
                         mr.ml.speedButtons[i].TexturePush = mr.ml.ContentLoad<TextureSections>(((Sprite)mr.ml.speedButtons[i]).Texture.Name + "_Push");
                         mr.ml.speedButtons[i].TextureDisabled = mr.ml.ContentLoad<TextureSections>(((Sprite)mr.ml.speedButtons[i]).Texture.Name + "_Disabled");
                     }
-                    // Animations only run at simulation speed in Start and Normal; in other states
+                    // Animations only run at simulation speed in Start and while running (Pause); in other states
                     // they are set to 0.
-                    mr.ml.SetAnimationSpeed(mr.ml.GameState == GameBase.GameStates.Start || mr.ml.GameState == GameBase.GameStates.Normal ? mr.ml.SimulationStepsPerSecond : 0f);
+                    mr.ml.SetAnimationSpeed(mr.ml.GameState == GameBase.GameStates.Start || mr.ml.GameState == GameBase.GameStates.Pause ? mr.ml.SimulationStepsPerSecond : 0f);
                 }
             }
             public void mz(object sender, EventArgs e)

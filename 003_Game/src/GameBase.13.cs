@@ -405,7 +405,7 @@ namespace Game
 									if (menu.selectedGroupAndSpot != null)
 									{
 										int firstOpen;
-										// firstOpen is the first index whose state is Normal or
+										// firstOpen is the first index whose state is Unvisited or
 										// Visited. Reaching End means none is open, and
 										// int.MaxValue then keeps every level unlocked. Only End
 										// stops this loop.
@@ -420,7 +420,7 @@ namespace Game
 												firstOpen = int.MaxValue;
 												break;
 											}
-											if (state == GroupsDescription.LevelState.Normal || state == GroupsDescription.LevelState.Visited)
+											if (state == GroupsDescription.LevelState.Unvisited || state == GroupsDescription.LevelState.Visited)
 											{
 												break;
 											}
@@ -442,9 +442,9 @@ namespace Game
 										if (nu.ml.buttonStates.TryGetValue(button, out buttonState) && buttonState != null && buttonState.Length > 0)
 										{
 											buttonState[0] = locked ? GroupsDescription.LevelState.Locked : levelState;
-											// With no bonus levels, a Normal level is shown as
+											// With no bonus levels, an Unvisited level is shown as
 											// Visited.
-											if (buttonState[0] == GroupsDescription.LevelState.Normal && bonusLevels == 0)
+											if (buttonState[0] == GroupsDescription.LevelState.Unvisited && bonusLevels == 0)
 											{
 												buttonState[0] = GroupsDescription.LevelState.Visited;
 											}
@@ -456,7 +456,7 @@ namespace Game
 											// "_Won12". Any other unlocked state uses its enum
 											// name.
 											var suffix = "_" + (locked ? "Locked" : (int)levelState > 3 && (int)levelState < 15 ? GroupsDescription.LevelState.Won.ToString() + ((int)levelState - 3 + 1) : levelState.ToString());
-											if (!locked && levelState == GroupsDescription.LevelState.Normal && bonusLevels == 0)
+											if (!locked && levelState == GroupsDescription.LevelState.Unvisited && bonusLevels == 0)
 											{
 												suffix = "_" + GroupsDescription.LevelState.Visited;
 											}

@@ -141,10 +141,10 @@ namespace Game
               ProgressWrapper progressWrapper = new ProgressWrapper();
               bool found_spot = false;
               GroupsDescription.LevelState currentLevelState = GroupsDescription.LevelState.Unvisited;
-              // Results at or after LostChanged_Restart map onto states counted from Blink,
-              // keeping their distance. Result = LostChanged_Restart + 2 gives Blink + 2. Any
-              // lower result gives Flame.
-              GroupsDescription.LevelState endLevelState = (GroupsDescription.LevelState)(pa.ml.Result >= Results.LostChanged_Restart ? (int)(pa.ml.Result - Results.LostChanged_Restart + (int)GroupsDescription.LevelState.Blink) : (int)GroupsDescription.LevelState.Flame);
+              // Results at or after LostChanged_Restart map onto states counted from Won,
+              // keeping their distance. Result = LostChanged_Restart + 2 gives Won + 2. Any
+              // lower result gives Visited.
+              GroupsDescription.LevelState endLevelState = (GroupsDescription.LevelState)(pa.ml.Result >= Results.LostChanged_Restart ? (int)(pa.ml.Result - Results.LostChanged_Restart + (int)GroupsDescription.LevelState.Won) : (int)GroupsDescription.LevelState.Visited);
               ProgressWrapper progress = new ProgressWrapper();
               try
               {

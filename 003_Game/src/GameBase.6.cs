@@ -400,7 +400,7 @@ namespace Game
             SimulationStepsPerSecond = Math.Max(1 / 10f, 10 * slider.Value);
             // Animation runs at the new rate only in Start or Running; in any other state it stays
             // at 0.
-            SetAnimationSpeed(GameState == GameStates.Start || GameState == GameStates.Running ? SimulationStepsPerSecond : 0);
+            SetAnimationSpeed(GameState == GameStates.Start || GameState == GameStates.Pause ? SimulationStepsPerSecond : 0);
         }
 
         private static KeyValuePair<uint, uint>[] achievements = null;

@@ -367,19 +367,15 @@ namespace Game
                 /// </summary>
                 End = 3 + 12,
                 /// <summary>
-                /// The states of level buttons, and the names callers use for the values above.
-                /// Locked is -1, the read-only value of ChangeState. A selected button's state is
-                /// moved below NotInGroup by Diamond - Tumbleweed (19), which drawing adds back.
+                /// The states of level buttons. Locked is -1, the read-only value of ChangeState.
+                /// A selected button's state is moved below NotInGroup by Diamond - Tumbleweed
+                /// (19), which drawing adds back. Diamond names End's value only there.
                 /// </summary>
                 Locked = -1,
-                Unlocked = Locked,
                 JokerInvisibleAndSet = -2,
                 NotInGroup = -3,
                 Tumbleweed = -4,
                 Diamond = End,
-                Normal = Unvisited,
-                Flame = Visited,
-                Blink = Won,
                 Shop_Visible = End + 1,
                 Shop_Visible_Disabled = End + 2,
             }

@@ -150,8 +150,8 @@ namespace Game {
         #endregion
 
         #region StateMachine
-        // While the game runs (Running, Normal), GameState is Pause: the action the start button offers.
-        private enum GameStates { Start, Intro, Adu, Select, Play, PauseMenu, EndLevel, Gameover, Pause, Resume, Running = Pause, Normal = Pause }
+        // While the game runs, GameState is Pause: the action the start button offers.
+        private enum GameStates { Start, Intro, Adu, Select, Play, PauseMenu, EndLevel, Gameover, Pause, Resume }
         private GameStates GameState = GameStates.Start;
         private int postIntro = -1;
 

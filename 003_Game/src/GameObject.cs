@@ -15,7 +15,7 @@ using BinaryFormatter = System.Runtime.Serialization.Formatters.Binary.Hierarchi
 
 namespace Game
 {
-	[Serializable]
+	[Serializable, SerializationAttribute(typeof(SerializedAttribute))]
 	public abstract partial class GameObject : Particle.Emitter, ICloneable
 	{
 		#region Path
@@ -472,7 +472,7 @@ namespace Game
 		}
 		#endregion
 
-		[Serializable]
+		[Serializable, SerializationAttribute(typeof(SerializedAttribute))]
 		public abstract class TypeClass
 		{
 			readonly ConstructorInfo gameObjectConstructor;
@@ -504,6 +504,7 @@ namespace Game
 			#endregion
 
 			#region CollisionShape
+			[SerializationAttribute(typeof(SerializedAttribute))]
 			public abstract class CollisionShapeType
 			{
 				public override string ToString()
@@ -526,6 +527,7 @@ namespace Game
 					Points.Add(new PointItem(new Vector2(.5f, .5f)));
 					Points.Add(new PointItem(new Vector2(-.5f, .5f)));
 				}
+				[SerializationAttribute(typeof(SerializedAttribute))]
 				public class PointItem
 				{
 					[TypeConverter(typeof(ExpandableObjectConverter)), DisplayName("Point"), Serialized]
