@@ -126,18 +126,6 @@ namespace Game
 		}
 
 		/// <summary>
-		/// True when the content file at path exists; its sections are then read into settings,
-		/// or into a new object of type when settings is null.
-		/// </summary>
-		public static bool SettingsLoaded(string path, Type type, object settings)
-		{
-			var bytes = Instance.ContentLoad<byte[]>(path);
-			if (bytes != null)
-				LoadSettings(new MemoryStream(bytes), settings ?? Activator.CreateInstance(type, true));
-			return bytes != null;
-		}
-
-		/// <summary>
 		/// Writes the public fields of settings in SaveSettings' format, sorted by name, and
 		/// leaves the stream open at the end of what it wrote.
 		/// </summary>
