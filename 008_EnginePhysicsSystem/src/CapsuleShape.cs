@@ -189,13 +189,13 @@ namespace Engine.PhysicsSystem
 
 		public override void GetGlobalBounds( out Bounds bounds )
 		{
-			Vec3 pos = Body.XW;
-			Quat rot = Body.Xw;
+			Vec3 pos = Body.Position;
+			Quat rot = Body.Rotation;
 
 			if( !IsIdentityTransform )
 			{
-				Vec3 b = Body.Xw * Xa; pos.X += b.X; pos.Y += b.Y; pos.Z += b.Z;
-				rot = rot * XB;
+				Vec3 b = Body.Rotation * shapePosition; pos.X += b.X; pos.Y += b.Y; pos.Z += b.Z;
+				rot = rot * shapeRotation;
 			}
 
 			// The bounds are the union of the boxes around the two end spheres, centred at pos -p

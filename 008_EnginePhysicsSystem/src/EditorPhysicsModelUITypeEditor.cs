@@ -35,7 +35,7 @@ namespace Engine.PhysicsSystem
 			{
 				// Wrapped descriptors hand back the underlying property, so the attribute is read
 				// from the real property and not from the wrapper's type.
-				var descriptor2 = context.PropertyDescriptor as _IWrappedPropertyDescriptor;
+				var descriptor2 = context.PropertyDescriptor as IWrappedPropertyDescriptor;
 				if( descriptor2 != null )
 					prop = descriptor2.GetWrappedProperty();
 				else

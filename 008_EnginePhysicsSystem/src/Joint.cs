@@ -82,13 +82,13 @@ namespace Engine.PhysicsSystem
 		}
 
 		/// <summary>
-		/// Registers the joint in the Xz list of both bodies, creating each list on first use.
+		/// Registers the joint in the RelatedJoints list of both bodies, creating each list on first use.
 		/// Dispose removes it from both lists again.
 		/// </summary>
 		protected Joint( Type jointType, Body body1, Body body2 )
 		{
 			// The node is created once and reused, so PushedToWorld can link and unlink the joint
-			// in Scene.Ym without searching for it.
+			// in Scene.joints without searching for it.
 			wJ = new LinkedListNode<Joint>( this );
 
 			type = jointType;
@@ -96,12 +96,12 @@ namespace Engine.PhysicsSystem
 			this.body1 = body1;
 			this.body2 = body2;
 
-			if( body1.Xz == null )
-				body1.Xz = new List<Joint>();
-			body1.Xz.Add( this );
-			if( body2.Xz == null )
-				body2.Xz = new List<Joint>();
-			body2.Xz.Add( this );
+			if( body1.RelatedJoints == null )
+				body1.RelatedJoints = new List<Joint>();
+			body1.RelatedJoints.Add( this );
+			if( body2.RelatedJoints == null )
+				body2.RelatedJoints = new List<Joint>();
+			body2.RelatedJoints.Add( this );
 		}
 
 		public void Dispose()
@@ -121,8 +121,8 @@ namespace Engine.PhysicsSystem
 						relatedMotors[ relatedMotors.Count - 1 ].Dispose();
 				}
 
-				body1.Xz.Remove( this );
-				body2.Xz.Remove( this );
+				body1.RelatedJoints.Remove( this );
+				body2.RelatedJoints.Remove( this );
 				disposed = true;
 			}
 
@@ -321,15 +321,15 @@ namespace Engine.PhysicsSystem
 				pushedToWorld = value;
 
 				if( pushedToWorld )
-					Scene.Ym.AddLast( wJ );
+					Scene.joints.AddLast( wJ );
 				else
 				{
-					// While Scene.YQ is true, the node stays in Scene.Ym and the joint is added to
-					// Scene.Yr instead. Otherwise the node is unlinked at once.
-					if( Scene.YQ )
-						Scene.Yr.Add( this );
+					// While Scene.insideAfterSimulate is true, the node stays in Scene.joints and the
+					// joint is added to Scene.jointsToDelete instead. Otherwise it is unlinked at once.
+					if( Scene.insideAfterSimulate )
+						Scene.jointsToDelete.Add( this );
 					else
-						Scene.Ym.Remove( wJ );
+						Scene.joints.Remove( wJ );
 				}
 
 				OnUpdatePushedToWorld();
@@ -408,7 +408,7 @@ namespace Engine.PhysicsSystem
 			/// Axes start along the X axis, the same value the Direction setter uses for a zero
 			/// vector.
 			/// </summary>
-			internal Vec3 wT = new Vec3( 1, 0, 0 );
+			internal Vec3 direction = new Vec3( 1, 0, 0 );
 			bool limitsEnabled;
 			float limitsRestitution;
 			float limitsSpring;
@@ -444,7 +444,7 @@ namespace Engine.PhysicsSystem
 			[RefreshProperties( RefreshProperties.Repaint )]
 			public Vec3 Direction
 			{
-				get { return wT; }
+				get { return direction; }
 				set
 				{
 					// A zero vector cannot be normalized, so it falls back to the X axis.
@@ -457,6 +457,7 @@ namespace Engine.PhysicsSystem
 					// discarded. Setting axis 1 or 2 recomputes axis 3 through its own setter,
 					// which then takes the first branch, so this does not recurse further.
 					// Example: axis 1 (1,0,0) and axis 2 (0,1,0) give axis 3 (0,0,1).
+					direction = value;
 					Joint.BaseAxis axis3 = joint.GetAxisByIndex( 3 );
 					if( axis3 != null )
 					{
@@ -467,7 +468,7 @@ namespace Engine.PhysicsSystem
 							axis3.Direction = Vec3.Cross( joint.GetAxisByIndex( 1 ).Direction, joint.GetAxisByIndex( 2 ).Direction );
 					}
 
-					wT = value;
+					direction = value;
 					joint.OnUpdateAxisParameter( this, UpdateAxisParameters.Direction );
 				}
 			}
@@ -579,7 +580,7 @@ namespace Engine.PhysicsSystem
 			/// </summary>
 			protected internal virtual void OnCopyDataFrom( Joint.BaseAxis source )
 			{
-				Direction = source.wT;
+				Direction = source.direction;
 				LimitsEnabled = source.limitsEnabled;
 				LimitsRestitution = source.LimitsRestitution;
 				LimitsSpring = source.LimitsSpring;

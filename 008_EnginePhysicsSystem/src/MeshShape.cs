@@ -309,10 +309,10 @@ namespace Engine.PhysicsSystem
 		{
 		}
 
-		internal override void Dispose()
+		internal override void DestroyInternal()
 		{
 			DestroyNewtonCollision();
-			base.Dispose();
+			base.DestroyInternal();
 		}
 
 		/// <summary>
@@ -506,13 +506,13 @@ namespace Engine.PhysicsSystem
 			if( !IsIdentityTransform )
 			{
 				Vec3 positionOffset;
-				Quat.Multiply( ref localRotation, ref localPositionOffsetCached, out positionOffset );
+				Quat.Multiply( ref localRotation, ref shapePosition, out positionOffset );
 				localPosition.X += positionOffset.X;
 				localPosition.Y += positionOffset.Y;
 				localPosition.Z += positionOffset.Z;
 
 				Quat targetRotation2;
-				Quat.Multiply( ref localRotation, ref localRotationOffsetCached, out targetRotation2 );
+				Quat.Multiply( ref localRotation, ref shapeRotation, out targetRotation2 );
 				localRotation = targetRotation2;
 			}
 

@@ -131,15 +131,15 @@ namespace Engine.PhysicsSystem
 					return;
 				pushedToWorld = value;
 				if( pushedToWorld )
-					Scene.nodes.AddLast( node );
+					Scene.motors.AddLast( node );
 				else
 				{
-					// While the scene is iterating its nodes, removal is deferred to nodesToDelete
+					// While the scene is iterating its motors, removal is deferred to motorsToDelete
 					// so the list is not modified mid-enumeration.
-					if( Scene.iterateInProcess )
-						Scene.nodesToDelete.Add( this );
+					if( Scene.insideAfterSimulate )
+						Scene.motorsToDelete.Add( this );
 					else
-						Scene.nodes.Remove( node );
+						Scene.motors.Remove( node );
 				}
 
 				// Runs only on an actual change, after the scene list has been updated.

@@ -225,7 +225,7 @@ namespace Engine.PhysicsSystem
 					if( joint.BreakMaxForce != 0 || joint.BreakMaxTorque != 0 )
 					{
 						if( !joint.Broken && joint.OnUpdateBreakState() )
-							joint.Break();
+							joint.A();
 					}
 				}
 
@@ -271,13 +271,13 @@ namespace Engine.PhysicsSystem
 				// Motors, joints and vehicles are removed before bodies. Each removal uses the
 				// node stored on the object, so no list search is needed.
 				foreach( Motor motor in motorsToDelete )
-					motors.Remove( motor.motorNode );
+					motors.Remove( motor.node );
 				motorsToDelete.Clear();
 				foreach( Joint joint in jointsToDelete )
-					joints.Remove( joint.jointNode );
+					joints.Remove( joint.wJ );
 				jointsToDelete.Clear();
 				foreach( PhysicsVehicle vehicle in vehiclesToDelete )
-					vehicles.Remove( vehicle.vehicleNode );
+					vehicles.Remove( vehicle.baseNode );
 				vehiclesToDelete.Clear();
 				foreach( Body body in bodiesToDelete )
 					bodies.Remove( body.bodyNode );
@@ -662,7 +662,7 @@ namespace Engine.PhysicsSystem
 
 			// Types from Custom upward exist only when the physics world reports an implementation
 			// for them.
-			if( jointType >= Joint.Type.Custom && !PhysicsWorld.Instance.IsCustomJointImplemented( jointType ) )
+			if( jointType >= Joint.Type._Custom1 && !PhysicsWorld.Instance.IsCustomJointImplemented( jointType ) )
 				Log.Fatal( "PhysicsScene: CreateJointByType: Custom joint \"{0}\" is not supported.", jointType );
 
 			return OnCreateJointByType( jointType, body1, body2 );
@@ -758,14 +758,14 @@ namespace Engine.PhysicsSystem
 		public PhysicsModel LoadPhysicsModel( string fileName )
 		{
 			// Returns null when the manager cannot load the file. Otherwise the loaded data is
-			// kept in __data and copied into a new model, so every call returns a separate
+			// kept in modelDeclaration and copied into a new model, so every call returns a separate
 			// instance.
 			PhysicsModel data = PhysicsModelManager.Instance.Load( fileName );
 			if( data == null )
 				return null;
 
 			PhysicsModel model = CreatePhysicsModel();
-			model.__data = data;
+			model.modelDeclaration = data;
 			model.InternalCopyDataFrom( data );
 			return model;
 		}

@@ -940,22 +940,22 @@ namespace Engine.PhysicsSystem
 				pushedToWorld = value;
 
 				// Adding and removal go through the same preallocated baseNode. While the scene
-				// reports a running simulation, the vehicle is queued on vehiclesToRemoveFromList
-				// instead of being unlinked, so allVehicles does not change under a running
-				// simulation. The node therefore stays in allVehicles until the scene drains that
+				// reports a running simulation, the vehicle is queued on vehiclesToDelete
+				// instead of being unlinked, so vehicles does not change under a running
+				// simulation. The node therefore stays in vehicles until the scene drains that
 				// queue.
 				if( pushedToWorld )
 				{
 					//vehicles list adding
-					scene.allVehicles.AddLast( baseNode );
+					scene.vehicles.AddLast( baseNode );
 				}
 				else
 				{
 					//vehicles list removing
-					if( scene.isSimulationRunning )
-						scene.vehiclesToRemoveFromList.Add( this );
+					if( scene.insideAfterSimulate )
+						scene.vehiclesToDelete.Add( this );
 					else
-						scene.allVehicles.Remove( baseNode );
+						scene.vehicles.Remove( baseNode );
 				}
 
 				//additional usage create/delete from core

@@ -57,7 +57,7 @@ namespace Engine.PhysicsSystem
 
 		protected void UpdateDataFromLibrary( ref Vec3 axisDirection )
 		{
-			axis.m_AxisDirection = axisDirection;
+			axis.direction = axisDirection;
 		}
 
 		protected internal override void OnCopyDataFrom( Joint source )

@@ -103,8 +103,8 @@ namespace Engine.PhysicsSystem
 			// Writes the field directly rather than through Anchor, so data read back from the
 			// physics library can be stored while the joint is in the world.
 			localAnchor = anchor;
-			axis1._internalDirection = axis1Direction;
-			axis2._internalDirection = axis2Direction;
+			axis1.direction = axis1Direction;
+			axis2.direction = axis2Direction;
 		}
 
 		protected internal override void OnCopyDataFrom( Joint source )

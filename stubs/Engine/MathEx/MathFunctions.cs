@@ -22,6 +22,8 @@ namespace Engine.MathEx
 		public static float Clamp( float v, float min, float max ) { return v < min ? min : ( v > max ? max : v ); }
 		public static int Clamp( int v, int min, int max ) { return v < min ? min : ( v > max ? max : v ); }
 		public static float Saturate( float v ) { return Clamp( v, 0, 1 ); }
+		public static void Clamp( ref float v, float min, float max ) { v = Clamp( v, min, max ); }
+		public static void Saturate( ref float v ) { v = Clamp( v, 0, 1 ); }
 		public static bool IsPowerOf2( int v ) { return v > 0 && ( v & ( v - 1 ) ) == 0; }
 	}
 }

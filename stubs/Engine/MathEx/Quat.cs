@@ -51,6 +51,21 @@ namespace Engine.MathEx
 		}
 
 		public static Quat operator *( Quat a, Quat b ) { return Multiply( a, b ); }
+		public static void Multiply( ref Quat a, ref Quat b, out Quat result ) { result = Multiply( a, b ); }
+		public static void Multiply( ref Quat q, ref Vec3 v, out Vec3 result ) { result = q * v; }
+		public static void Multiply( ref Vec3 v, ref Quat q, out Vec3 result ) { result = q * v; }
+
+		/// <summary>The rotation matrix of a unit quaternion: ToMat3() * v equals this * v.</summary>
+		public Mat3 ToMat3()
+		{
+			float xx = X * X, yy = Y * Y, zz = Z * Z, xy = X * Y, xz = X * Z, yz = Y * Z, wx = W * X, wy = W * Y, wz = W * Z;
+			return new Mat3(
+				new Vec3( 1 - 2 * ( yy + zz ), 2 * ( xy - wz ), 2 * ( xz + wy ) ),
+				new Vec3( 2 * ( xy + wz ), 1 - 2 * ( xx + zz ), 2 * ( yz - wx ) ),
+				new Vec3( 2 * ( xz - wy ), 2 * ( yz + wx ), 1 - 2 * ( xx + yy ) ) );
+		}
+
+		public void ToMat3( out Mat3 result ) { result = ToMat3(); }
 
 		/// <summary>Rotates the vector by the quaternion.</summary>
 		public static Vec3 operator *( Quat q, Vec3 v )

@@ -41,6 +41,9 @@ namespace Engine.MathEx
 		public static float Dot( Vec3 a, Vec3 b ) { return a.X * b.X + a.Y * b.Y + a.Z * b.Z; }
 		public static Vec3 Cross( Vec3 a, Vec3 b ) { return new Vec3( a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X ); }
 		public static Vec3 Add( Vec3 a, Vec3 b ) { return a + b; }
+		public static void Add( ref Vec3 a, ref Vec3 b, out Vec3 result ) { result = new Vec3( a.X + b.X, a.Y + b.Y, a.Z + b.Z ); }
+		public static void Cross( ref Vec3 a, ref Vec3 b, out Vec3 result ) { result = Cross( a, b ); }
+		public Vec2 ToVec2() { return new Vec2( X, Y ); }
 
 		public static Vec3 Parse( string text )
 		{
@@ -67,5 +70,11 @@ namespace Engine.MathEx
 		public static bool operator !=( Vec3 a, Vec3 b ) { return !( a == b ); }
 		public override bool Equals( object obj ) { return obj is Vec3 && this == (Vec3)obj; }
 		public override int GetHashCode() { return X.GetHashCode() ^ Y.GetHashCode() ^ Z.GetHashCode(); }
+	}
+
+	/// <summary>Vec2 members the physics system calls that Vec2.cs (owned elsewhere) lacks yet.</summary>
+	public static class Vec2Extensions
+	{
+		public static float LengthSqr( this Vec2 v ) { return v.X * v.X + v.Y * v.Y; }
 	}
 }
