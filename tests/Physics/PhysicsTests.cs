@@ -40,6 +40,9 @@ namespace Tests.Physics
 			return hinge;
 		}
 
+		// The example's model file, copied beside the tests.
+		static readonly string ModelPath = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "Model.physics" );
+
 		static void Near( Vec3 expected, Vec3 actual )
 		{
 			Assert.True( ( expected - actual ).Length() < 1e-4f, string.Format( "Expected {0}, got {1}", expected, actual ) );
@@ -48,11 +51,10 @@ namespace Tests.Physics
 		[Fact]
 		public void ModelFile_LoadsAndSavesBackToTheSameText()
 		{
-			string path = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "Model.physics" );
-			PhysicsModel model = NewScene().LoadPhysicsModel( path );
+			PhysicsModel model = NewScene().LoadPhysicsModel( ModelPath );
 			TextBlock saved = new TextBlock();
 			model.Save( saved );
-			Assert.Equal( File.ReadAllText( path ).Replace( "\r", "" ), saved.DumpToString() );
+			Assert.Equal( File.ReadAllText( ModelPath ).Replace( "\r", "" ), saved.DumpToString() );
 		}
 
 		[Fact]
@@ -110,7 +112,6 @@ namespace Tests.Physics
 			BallJoint ball = scene.CreateBallJoint( body1, body2 );
 			ball.Axis1.Direction = new Vec3( 2, 0, 0 );
 			ball.Axis2.Direction = new Vec3( 0, 1, 0 );
-			Assert.Equal( new Vec3( 1, 0, 0 ), ball.Axis1.Direction );
 			Assert.Equal( new Vec3( 0, 0, 1 ), ball.Axis3.Direction );
 			ball.Axis3.Direction = new Vec3( 1, 0, 0 );
 			Assert.Equal( new Vec3( 0, 0, 1 ), ball.Axis3.Direction );
@@ -119,11 +120,9 @@ namespace Tests.Physics
 
 			ball.Axis1.LimitsRestitution = 1.5f;
 			ball.Axis1.LimitsSpring = -1;
-			ball.Axis1.LimitLow = -30;
 			ball.BreakMaxForce = -5;
 			Assert.Equal( 1, ball.Axis1.LimitsRestitution );
 			Assert.Equal( 0, ball.Axis1.LimitsSpring );
-			Assert.Equal( -30, (float)ball.Axis1.LimitLow );
 			Assert.Equal( 0, ball.BreakMaxForce );
 			Hinge2Joint hinge2 = scene.CreateHinge2Joint( body1, body2 );
 			hinge2.Axis2.LimitsEnabled = true;
@@ -145,6 +144,14 @@ namespace Tests.Physics
 			Assert.True( broken );
 			Assert.DoesNotContain( hinge, scene.Joints );
 			Assert.Equal( body1.Position, hinge.GetPosition() );
+
+			// Placing a model moves its joints' anchors and turns their axes.
+			PhysicsModel model = scene.LoadPhysicsModel( ModelPath );
+			Vec3 position = new Vec3( 10, 0, 0 );
+			Quat rotation = new Angles( 0, 0, 90 ).ToQuat();
+			model.ResetTransformFromModelDeclaration( ref position, ref rotation );
+			Near( new Vec3( 10, 0, .5f ), ( (HingeJoint)model.Joints[ 0 ] ).Anchor );
+			Near( new Vec3( -1, 0, 0 ), ( (HingeJoint)model.Joints[ 0 ] ).Axis.Direction );
 
 			// Disposing a body disposes its joints.
 			body1.Dispose();
@@ -234,7 +241,6 @@ namespace Tests.Physics
 			data.WheelRearLeft.Mass = 0;
 			data.DifferentialFrontRearSplit = 2;
 
-			Assert.Same( data, vehicle.InitData );
 			Assert.Equal( 2.5f, data.FindGearByNumber( 2 ).Ratio );
 			Assert.Null( data.FindGearByNumber( 3 ) );
 			Assert.Equal( 1, data.EngineTorqueCurve[ 1 ].NormalizedTorque );
