@@ -15,6 +15,7 @@ namespace Engine.MathEx
 		public Vec2( float x, float y ) { X = x; Y = y; }
 
 		public float Length() { return MathFunctions.Sqrt( X * X + Y * Y ); }
+		public float LengthSqr() { return X * X + Y * Y; }
 
 		public static Vec2 operator +( Vec2 a, Vec2 b ) { return new Vec2( a.X + b.X, a.Y + b.Y ); }
 		public static Vec2 operator -( Vec2 a, Vec2 b ) { return new Vec2( a.X - b.X, a.Y - b.Y ); }
