@@ -19,7 +19,7 @@ namespace Game
 
         /// <summary>
         /// Loads the level assigned to confirmationGUI with LoadAdditiveTo set to the current
-        /// level, and runs onConfirmation when a confirming control appears. With no assignment, no
+        /// level, and runs onConfirmation when its confirming button is pushed. With no assignment, no
         /// matching level or no confirming control, onConfirmation runs at once.
         /// </summary>
         public void CreateConfirmationGUI(Action onConfirmation, string confirmationGUI)
@@ -56,11 +56,12 @@ namespace Game
                             {
                                 if (text == "\"Yes." || text == "\"Walk away from the device.")
                                 {
+                                    // The dialog closes and the action runs when the answer is pushed.
                                     success = true;
-                                    if (onConfirmation != null)
-                                        onConfirmation();
+                                    if (onConfirmation != null && control is Button)
+                                        ((Button)control).Push += which => { EscapePressed(null); onConfirmation(); };
                                 }
-                                if (level == levels[j - i] && success)
+                                if (level == levels[j] && success)
                                 {
                                     visible = false;
                                     if (control is Button || text.EndsWith(".sprite"))

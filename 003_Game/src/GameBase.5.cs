@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 namespace Game
 {
 	public abstract partial class GameBase : Game
@@ -536,10 +538,246 @@ namespace Game
 		/// </summary>
 		private void LoadGUI(int firstDecorativeTile, string level)
 		{
+			if(string.IsNullOrEmpty(LoadAdditiveTo))
+			{
+				// A new screen: the last screen's controls and hooks go.
+				foreach(var old in controls)
+					old.Dispose();
+				controls.Clear();
+				speedButtons.Clear();
+				generics.Clear();
+				start = restart = menu = exit_level = null;
+				speed = null;
+				EscapePressed = null;
+				LoadAdditiveCount = 0;
+			}
+			var buffer = ContentLoad<byte[]>(level.Substring(0, level.Length - System.IO.Path.GetExtension(level).Length) + ".gui");
+			if(buffer == null)
+				return;
+			var root = new aa { ml = this, l = level, disabled = new List<Sprite>(), keepEscapePressed = EscapePressed, previousControlsCount = controls.Count, startButtonSearch = firstDecorativeTile };
+			if(!string.IsNullOrEmpty(LoadAdditiveTo))
+			{
+				// An overlay: the controls below it wait until it closes (az.so).
+				++LoadAdditiveCount;
+				foreach(var below in controls)
+					if(below.Enabled)
+					{
+						below.Enabled = false;
+						root.disabled.Add(below);
+					}
+			}
+			var sounds = new ab();
+			var spots = new ac();
+			var once = new ad();
+			var style = new ae { mr = root };
+			foreach(var line in Settings.ControlDefaults)
+				style.mt(line.Split());
+			using(var reader = new System.IO.StreamReader(new System.IO.MemoryStream(buffer)))
+				for(string line; (line = reader.ReadLine()) != null;)
+				{
+					// "Control <host> <definition> [<function> <arguments>...]": one control on each
+					// tile of this load named <host>; other lines style the controls after them.
+					var word = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+					if(word.Length == 0 || style.mt(word))
+						continue;
+					if(word[0] == "PostIntro")
+						postIntro = levels.IndexOf(level);
+					if(word[0] != "Control" || word.Length < 3)
+						continue;
+					var hosts = new List<DecorativeTile>();
+					for(var i = firstDecorativeTile; i < DecorativeTile.DecorativeTiles.Count; ++i)
+						if(DecorativeTile.DecorativeTiles[i].Name == word[1])
+							hosts.Add(DecorativeTile.DecorativeTiles[i]);
+					hosts.Sort(CompareTiles);
+					foreach(var host in hosts)
+						CreateGUIControl(new ag { word = word }, host, root, sounds, spots, once, style);
+				}
+			if(style.scrollableCanvasItems.Count > 0)
+			{
+				// The profile list fills once the screen stands.
+				var fill = new bn { xl = style, xp = root };
+				DrawEnds += fill.adjustScrollCanvas = fill.xq;
+			}
 		}
 		private void CreateGUIControl(string line, DecorativeTile controlHost, ref Control control)
 		{
 			control = new XControl(controlHost, line);
+		}
+		/// <summary>
+		/// Makes the control of one GUI line on one host tile: a text (XControl) with no function, a
+		/// slider for the slider functions, else a button with the tile's textures; the tile itself
+		/// is then hidden. The function hooks its handler, then the OnControlCreated hooks run.
+		/// </summary>
+		private void CreateGUIControl(ag line, DecorativeTile host, aa root, ab sounds, ac spots, ad once, ae style)
+		{
+			var word = line.word;
+			var id = word.Length > 3 ? word[3] : "";
+			var arguments = new List<string>();
+			for(var i = 4; i < word.Length; ++i)
+				arguments.Add(word[i]);
+			var text = word[2].Substring(word[2].LastIndexOf('|') + 1);
+			var modifiers = new List<string>(Array.FindAll(word[2].Split('|'), s => s.IndexOf(':') == -1));
+			var name = host.ContentFolder + host.Name;
+			var slider = Array.IndexOf(new[] { "MusicVolume", "SoundsVolume", "AmbientVolume", "EffectsVolume", "Difficulty", "ScrollCanvas" }, id) != -1;
+			Control control = null;
+			if(slider)
+				control = new Slider(ContentLoad<TextureSections>(name), ContentLoad<TextureSections>(name + "_Disabled"), ContentLoad<TextureSections>(name + "_Handle"));
+			else if(id != "")
+				control = new Button(ContentLoad<TextureSections>(name), ContentLoad<TextureSections>(name + "_Disabled"), ContentLoad<TextureSections>(name + "_Over"), ContentLoad<TextureSections>(name + "_Push"), null, null, null, null, null);
+			else
+				CreateGUIControl(word[2], host, ref control);
+			var handler = new ah { np = line, nq = style, nr = once, ns = spots, nt = sounds, nu = root, control = control, pos = 3, fromTemplate = true, UpdateAchievements = UpdateAchievements };
+			var scope = new az { sg = new ay(), sh = handler, si = line, sj = style, sk = once, sl = spots, sm = sounds, sn = root, loadAdditiveTo = LoadAdditiveTo };
+			var button = control as Button;
+			if(control is XControl)
+			{
+				// Texts follow the language.
+				Action retranslate = () => { ((XControl)control).Text = null; ((XControl)control).Parse(text); };
+				Localization.LanguageChanged += retranslate;
+				control.Disposed += (sender, e) => Localization.LanguageChanged -= retranslate;
+			}
+			else
+			{
+				control.Layer = host.Layer;
+				control.Position = host.Position;
+				control.Rotation = host.Rotation;
+				host.Visible = false;
+				if(text != "")
+				{
+					var translation = new ax { rx = handler, ry = line, rz = style, sa = once, sb = spots, sc = sounds, sd = root, textToTranslate = text, controlToTranslate = control, initialTextScale = new Vector2(float.NaN) };
+					translation.UpdateTranslation = translation.se;
+					translation.se();
+					Localization.LanguageChanged += translation.UpdateTranslation;
+					control.Disposed += translation.sf;
+				}
+			}
+			switch(id)
+			{
+				case "Load":
+					handler.load = arguments.Count > 0 ? (EndsWith(arguments[0], ".lvl") ? arguments[0] : arguments[0] + ".lvl") : "";
+					handler.additive = arguments.Contains("Additive");
+					handler.noFade_ = arguments.Contains("NoFade");
+					handler.loadHighestFrom = arguments.Contains("Highest");
+					foreach(var argument in arguments)
+						int.TryParse(argument, out handler.bonusLevels);
+					button.Push += handler.LoadLevel = handler.oa;
+					if(!levels.Contains(handler.load) && !levels.Contains("..\\" + handler.load))
+					{
+						// A folder: a spot of the screen's group, with its levels' states from the
+						// profile's progress ("<spot> <states>" lines).
+						if(spots.groups.Count == 0)
+							spots.groups.Add(new GroupsDescription.Group(level));
+						var spot = new GroupsDescription.Group.Spot(handler.load.Substring(0, handler.load.Length - ".lvl".Length), handler.bonusLevels, button, handler.LoadLevel);
+						try
+						{
+							foreach(var progress in ((ProgressWrapper)LoadSettings(OpenStorageStream(Slot + PlayerInfo, System.IO.FileMode.Open), new ProgressWrapper())).Progress)
+								if(progress.Split()[0] == spot.Name)
+									spot.LevelsStates = ulong.Parse(progress.Split()[1]);
+						}
+						catch
+						{
+						}
+						spots.groups[0].Spots.Add(spot);
+						if(style.selectNextPreviousSpot == null)
+							style.selectNextPreviousSpot = handler.oe;
+					}
+					break;
+				case "Generic":
+					generics.Add(new KeyValuePair<Button, string[][]>(button, style.particle));
+					break;
+				case "NextSpot":
+					button.Push += style.mw;
+					break;
+				case "PreviousSpot":
+					button.Push += style.mx;
+					break;
+				case "LoadSelected":
+					button.Push += style.na;
+					break;
+				case "Back":
+					// On an overlay it closes the overlay.
+					handler.additive = !string.IsNullOrEmpty(LoadAdditiveTo);
+					button.Push += scope.so;
+					EscapePressed = scope.so;
+					break;
+				case "Exit":
+					var exit = new bk { wb = scope, wc = scope.sg, wd = handler, we = line, wf = style, wg = once, wh = spots, wi = sounds, wj = root };
+					button.Push += which => CreateConfirmationGUI(() => exit.wk(which), "ExitGameConfirmationGUI");
+					break;
+				case "Start":
+					start = button;
+					button.Push += Start;
+					break;
+				case "Restart":
+					restart = button;
+					button.Push += RestartLevel;
+					break;
+				case "Menu":
+					menu = button;
+					button.Push += HandleMenu;
+					break;
+				case "MainMenu":
+					exit_level = button;
+					button.Push += MainMenu;
+					break;
+				case "Speed":
+					speedButtons.Add(button);
+					button.Push += style.my;
+					control.Disposed += handler.ny;
+					break;
+				case "MusicVolume":
+					((Slider)control).Value = UserSettings.MusicVolume;
+					((Slider)control).ValueChanged += SetMusicVolume;
+					control.Disposed += style.mv;
+					break;
+				case "SoundsVolume":
+					((Slider)control).Value = UserSettings.SoundsVolume;
+					((Slider)control).ValueChanged += SetSoundsVolume;
+					control.Disposed += style.mz;
+					break;
+				case "AmbientVolume":
+					((Slider)control).Value = UserSettings.AmbientVolume;
+					((Slider)control).ValueChanged += SetAmbientVolume;
+					control.Disposed += style.nb;
+					break;
+				case "EffectsVolume":
+					((Slider)control).Value = UserSettings.SoundsVolume;
+					((Slider)control).ValueChanged += SetEffectsVolume;
+					control.Disposed += style.nc;
+					break;
+				case "Difficulty":
+					speed = (Slider)control;
+					speed.Value = SimulationStepsPerSecond / 10;
+					speed.ValueChanged += HandleDifficultySlider;
+					control.Disposed += style.nd;
+					break;
+				case "ToggleFullScreen":
+				case "UseCustomMouseCursor":
+					// Arguments: the on and off suffixes and the textures' prefix.
+					scope.sg.buttonFunction = (ButtonFunctions)Enum.Parse(typeof(ButtonFunctions), id);
+					var toggle = new bq { yl = scope, ym = scope.sg, yn = handler, yo = line, yp = style, yq = once, yr = spots, ys = sounds, yt = root, toggle = button, states = arguments.ToArray() };
+					button.Push += toggle.yu;
+					control.Disposed += style.ne;
+					break;
+				case "Language":
+					// Arguments: the step, then the languages' folder names.
+					var language = new bj { vr = scope, vs = scope.sg, vt = handler, vu = line, vv = style, vw = once, vx = spots, vy = sounds, vz = root, direction = int.Parse(arguments[0]) };
+					style.languages.Key.Clear();
+					style.languages.Key.AddRange(arguments.GetRange(1, arguments.Count - 1));
+					button.Push += language.wa;
+					break;
+			}
+			// A generic button joins the controls when a folder's level takes it (ah.oa).
+			if(id != "Generic")
+				controls.Add(control);
+			var omit = false;
+			// The hooks (the shop's, the shooter's, a confirmation's) may take the control over:
+			// then it keeps no style of this screen.
+			if(OnControlCreated != null)
+				OnControlCreated(control, id, arguments.AsReadOnly(), host, ref omit, modifiers.AsReadOnly());
+			Shop.OnControlCreated(control, id, arguments.AsReadOnly(), host, ref omit, modifiers.AsReadOnly());
+			if(!omit)
+				style.ms(control);
 		}
 		private int CompareContentPaths(string lhs, string rhs)
 		{

@@ -373,10 +373,11 @@ namespace Game
                             // paused gameplay level and not the pause GUI.
                             string levelBackup = this.level;
                             LoadAdditiveTo = this.level;
-                            // While simulating, animation and sounds are stopped, and unPause is
+                            // While simulating, the simulation, animation and sounds are stopped, and unPause is
                             // set so they can be resumed later.
                             if (Simulating)
                             {
+                                Simulating = false;
                                 SetAnimationSpeed(0);
                                 unPause = true;
                                 AudibleSortedSpriteBatch.Sounds.Pause = true;

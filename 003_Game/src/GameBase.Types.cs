@@ -145,7 +145,7 @@ namespace Game
 			public Color?[] textColor = new Color?[ 6 ];
 			public Vector2?[] textScale = new Vector2?[ 6 ];
 			public string[] sound = new string[ 6 ];
-			public string[][] particle = new string[ 6 ][];
+			public string[][] particle = { new string[ 0 ], new string[ 0 ], new string[ 0 ], new string[ 0 ], new string[ 0 ], new string[ 0 ] };
 			public bool gSingleLineText;
 			public Action<Button> loadSelected;
 			public Action<bool> selectNextPreviousSpot;

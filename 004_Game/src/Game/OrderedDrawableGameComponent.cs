@@ -254,11 +254,24 @@ namespace Game
 				}
 			}
 
+			private static Forwarder instance;
+
 			private Forwarder()
 				: base(global::Game.Game.Instance)
 			{
+				instance = this;
 				Initialize();
 				Game.Components.Add(this);
+			}
+
+			/// <summary>
+			/// A game made after the first (one process may run several in turn) gets the single
+			/// forwarder among its components too.
+			/// </summary>
+			public static void Join(Game game)
+			{
+				if (game != null && !game.Components.Contains(instance))
+					game.Components.Add(instance);
 			}
 
 			public override void Draw(GameTime gameTime)
@@ -290,6 +303,7 @@ namespace Game
 		public OrderedDrawableGameComponent(Game game)
 		{
 			Game = game;
+			Forwarder.Join(game);
 			drawablesNode = new LinkedList<OrderedDrawableGameComponent>.LinkedListNode<OrderedDrawableGameComponent>(this);
 			// A new component joins Active or Inactive on the next Draw and Update, not
 			// immediately.
