@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Engine;
+using Game;
+using Xunit;
+
+namespace Tests.Menus
+{
+	public class MenuTests
+	{
+		static T Field<T>( GameBase game, string name )
+		{
+			return (T)typeof( GameBase ).GetField( name, BindingFlags.Instance | BindingFlags.NonPublic ).GetValue( game );
+		}
+
+		static List<Sprite> Controls( GameBase game )
+		{
+			return Field<List<Sprite>>( game, "controls" );
+		}
+
+		static Button Button( GameBase game, string text )
+		{
+			return Controls( game ).OfType<Button>().First( button => button.Text == Localization.Translate( text ).Replace( '_', ' ' ) );
+		}
+
+		static Button Texture( GameBase game, string name )
+		{
+			return Controls( game ).OfType<Button>().First( button => button.Texture != null && button.Texture.Name.StartsWith( "Menus\\" + name ) );
+		}
+
+		static object User( string name )
+		{
+			var settings = typeof( GameBase ).GetField( "UserSettings", BindingFlags.Static | BindingFlags.NonPublic ).GetValue( null );
+			return settings.GetType().GetField( name ).GetValue( settings );
+		}
+
+		/// <summary>Runs test with the user's storage file saved aside, and puts it back after.</summary>
+		static void WithStorageFile( string name, Action test )
+		{
+			var file = System.IO.Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Game", name );
+			var saved = System.IO.File.Exists( file ) ? System.IO.File.ReadAllBytes( file ) : null;
+			try { test(); }
+			finally
+			{
+				if( saved != null ) System.IO.File.WriteAllBytes( file, saved );
+				else System.IO.File.Delete( file );
+			}
+		}
+
+		static void Escape( GameBase game )
+		{
+			Field<Action<Button>>( game, "EscapePressed" )( null );
+		}
+
+		/// <summary>
+		/// Starts the game as Program.Main does and runs the steps one after the other: a step
+		/// runs once the game is idle on a screen (input enabled) and its screen is shown.
+		/// </summary>
+		static List<string> Run( params Action<GameApp>[] steps )
+		{
+			var game = new GameApp( new string[ 0 ] );
+			var shown = new List<string>();
+			var step = 0;
+			var frames = 0;
+			game.UpdateEnds += time =>
+			{
+				if( !string.IsNullOrEmpty( game.Level ) && shown.LastOrDefault() != game.Level )
+					shown.Add( game.Level );
+				if( Input.Enabled && ++frames % 10 == 0 && step < steps.Length )
+					steps[ step++ ]( game );
+				if( step == steps.Length && frames % 10 == 9 || frames > 2000 )
+					EngineApp.Instance.SetNeedExit();
+			};
+			game.Run();
+			return shown;
+		}
+
+		[Fact]
+		public void MainMenuButtonsChangeScreenAndEscapeGoesBack()
+		{
+			Assert.Equal( new[] { "0Menu", "Menus\\Levels", "0Menu" }, Run(
+				game => Button( game, "Play" ).DoPush(),
+				game => Escape( game ) ) );
+		}
+
+		[Fact]
+		public void PauseMenuResumesAndExitsAfterConfirmation()
+		{
+			var paused = new List<bool>();
+			Action<GameApp> pause = game => Button( game, "Menu" ).DoPush();
+			Action<GameApp> check = game => paused.Add( Controls( game ).Exists( control => control.Text == Localization.Translate( "Resume" ) && control.Enabled ) && !game.Simulating );
+			var shown = Run(
+				game => Button( game, "Play" ).DoPush(),
+				game => Button( game, "World_One" ).DoPush(),
+				game => Button( game, "1" ).DoPush(),
+				game => Texture( game, "Speed2" ).DoPush(),
+				game => paused.Add( Texture( game, "Speed1" ).Texture.Name + Texture( game, "Speed2" ).Texture.Name == "Menus\\Speed1Menus\\Speed2_Active" && game.SimulationStepsPerSecond == 2 ),
+				pause, check,
+				game => Button( game, "Resume" ).DoPush(), check,
+				pause, game => Button( game, "Exit" ).DoPush(),
+				game => Button( game, "Yes" ).DoPush(),
+				game => paused.Add( true ) );
+			Assert.Equal( new[] { "0Menu", "Menus\\Levels", "Worlds\\One\\1" }, shown );
+			Assert.Equal( new[] { true, true, false }, paused );
+		}
+
+		[Fact]
+		public void OptionsSetVolumesDifficultyTogglesAndLanguage()
+		{
+			var seen = new List<object>();
+			WithStorageFile( "Settings.ini", () =>
+				Run(
+					game =>
+					{
+						seen.Add( Controls( game ).Count );
+						Button( game, "Options" ).DoPush();
+					},
+					game =>
+					{
+						seen.Add( User( "IsFullScreen" ) );
+						seen.Add( User( "UseCustomMouseCursor" ) );
+						var sliders = Controls( game ).OfType<Slider>().ToList();
+						sliders[ 0 ].Value = .25f;
+						sliders[ 4 ].Value = .5f;
+						Texture( game, "FullScreen" ).DoPush();
+						Texture( game, "Cursor" ).DoPush();
+						Button( game, ">" ).DoPush();
+					},
+					game =>
+					{
+						seen.Add( User( "IsFullScreen" ) );
+						seen.Add( User( "UseCustomMouseCursor" ) );
+						seen.AddRange( new object[] { User( "MusicVolume" ), game.SimulationStepsPerSecond, User( "Language" ), Controls( game ).OfType<GameBase.XControl>().First().Host.Text } );
+						Button( game, ">" ).DoPush();
+					},
+					game => Escape( game ),
+					game => seen.Add( Controls( game ).Count ) ) );
+			Assert.Equal( new object[] { !(bool)seen[ 1 ], !(bool)seen[ 2 ], .25f, 5f, "de", "Optionen", seen[ 0 ] }, seen.Skip( 3 ) );
+		}
+
+		[Fact]
+		public void LevelSelectShowsLockStatesFromProgressAndStepsSpots()
+		{
+			var states = new List<string>();
+			Action<GameApp> read = game => states.Add( Texture( game, "LevelButton" ).Texture.Name + " " + Controls( game ).OfType<Button>().Last().Texture.Name );
+			WithStorageFile( "Slot0\\PlayerInfo.ini", () =>
+			{
+				// World One: level 1 won (3), level 2 unvisited (0), then the end mark (15).
+				global::Game.Game.WriteSettings( "Slot0\\PlayerInfo.ini", new ProgressFile { Progress = { "Worlds\\One " + ( 3 + ( 15 << 8 ) ) } } );
+				Run(
+					game => Button( game, "Play" ).DoPush(),
+					game => Button( game, "Next" ).DoPush(), read,
+					game => Escape( game ),
+					game => Button( game, "World_One" ).DoPush(), read );
+			} );
+			Assert.Equal( new[] { "Menus\\LevelButton_Visited Menus\\LevelButton_Locked", "Menus\\LevelButton_Won Menus\\LevelButton_Visited" }, states );
+		}
+
+		class ProgressFile
+		{
+			public readonly List<string> Progress = new List<string>();
+		}
+	}
+}
