@@ -766,6 +766,60 @@ namespace Game
 					style.languages.Key.AddRange(arguments.GetRange(1, arguments.Count - 1));
 					button.Push += language.wa;
 					break;
+				case "Canvas":
+					// The tile of the scrolled profile list.
+					style.scrollableCanvas = host;
+					var profiles = new bi { vh = scope, vi = scope.sg, vj = handler, vk = line, vl = style, vm = once, vn = spots, vo = sounds, vp = root, isAdditive = !string.IsNullOrEmpty(LoadAdditiveTo) };
+					UpdateProfileCanvas = profiles.vq;
+					control.Disposed += ResetProfileCanvas;
+					if(Profiles.Count == 0)
+					{
+						var dialog = new bm { wx = scope, wy = scope.sg, wz = handler, xa = line, xb = style, xc = once, xd = spots, xe = sounds, xf = root };
+						DrawEnds += dialog.ShowNewProfileDialog = dialog.xg;
+					}
+					break;
+				case "Profile":
+					// An item of the profile list: it selects its profile.
+					style.scrollableCanvasItems.Add(new ScrollableCanvasItem(control));
+					button.Push += handler.nx;
+					control.Disposed += handler.ob;
+					break;
+				case "ScrollCanvas":
+					style.scrollCanvas = (Slider)control;
+					style.scrollCanvas.Direction = arguments.Contains("Vertical") ? Slider.DirectionValue.Vertical : Slider.DirectionValue.Horizontal;
+					style.scrollCanvas.ValueChanged += new bs { zf = scope, zg = scope.sg, zh = handler, zi = line, zj = style, zk = once, zl = spots, zm = sounds, zn = root }.zo;
+					control.Disposed += handler.nz;
+					break;
+				case "TextInput":
+					// Typed text, at most the argument's count of characters (-1: any), with a cursor.
+					var input = new aw { ro = handler, rp = line, rq = style, rr = once, rs = spots, rt = sounds, ru = root, max = arguments.Count > 0 ? int.Parse(arguments[0]) : -1, cursor = new DecorativeTile(host.ContentFolder + "TextCursor") { Layer = host.Layer, Position = host.Position } };
+					control.Text = style.textInput = "";
+					DrawEnds += input.HandleTextCursor = input.rv;
+					control.Disposed += input.rw;
+					control.Disposed += (sender, e) => input.cursor.Dispose();
+					break;
+				case "NewProfile":
+					// Makes a profile of the typed name, also on Enter.
+					var create = new ba { sq = scope, sr = scope.sg, ss = handler, st = line, su = style, sv = once, sw = spots, sx = sounds, sy = root };
+					button.Push += create.Confirm = create.sz;
+					DrawEnds += create.WatchConfirmKey = create.ta;
+					control.Disposed += create.tb;
+					break;
+				case "DeleteProfile":
+					button.Push += handler.nw;
+					break;
+				case "ProfileName":
+					// The control's text, a format, shows the current profile's name.
+					var profileName = new bl { wl = scope, wm = scope.sg, wn = handler, wo = line, wp = style, wq = once, wr = spots, ws = sounds, wt = root, text = control };
+					profileName.adjustText = profileName.wu;
+					profileName.wu();
+					OnProfileChanged += profileName.adjustText;
+					control.Disposed += profileName.wv;
+					break;
+				case "SlotIcon":
+					// Chooses the profile's icon, then goes on to the next level.
+					button.Push += new bg { um = scope, un = scope.sg, uo = handler, up = line, uq = style, ur = once, us = spots, ut = sounds, uu = root, icon = arguments[0] }.uv;
+					break;
 			}
 			// A generic button joins the controls when a folder's level takes it (ah.oa).
 			if(id != "Generic")

@@ -36,16 +36,29 @@ namespace Tests.Menus
 			return settings.GetType().GetField( name ).GetValue( settings );
 		}
 
-		/// <summary>Runs test with the user's storage file saved aside, and puts it back after.</summary>
-		static void WithStorageFile( string name, Action test )
+		static string Storage( string name )
 		{
-			var file = System.IO.Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Game", name );
-			var saved = System.IO.File.Exists( file ) ? System.IO.File.ReadAllBytes( file ) : null;
-			try { test(); }
+			return System.IO.Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Game", name.Replace( '\\', System.IO.Path.DirectorySeparatorChar ) );
+		}
+
+		/// <summary>Runs test without the user's storage files, and puts them back after.</summary>
+		static void WithoutStorageFiles( Action test, params string[] names )
+		{
+			var saved = names.Select( name => System.IO.File.Exists( Storage( name ) ) ? System.IO.File.ReadAllBytes( Storage( name ) ) : null ).ToList();
+			try
+			{
+				foreach( var name in names )
+					System.IO.File.Delete( Storage( name ) );
+				test();
+			}
 			finally
 			{
-				if( saved != null ) System.IO.File.WriteAllBytes( file, saved );
-				else System.IO.File.Delete( file );
+				for( var i = 0; i < names.Length; i++ )
+				{
+					System.IO.Directory.CreateDirectory( System.IO.Path.GetDirectoryName( Storage( names[ i ] ) ) );
+					if( saved[ i ] != null ) System.IO.File.WriteAllBytes( Storage( names[ i ] ), saved[ i ] );
+					else System.IO.File.Delete( Storage( names[ i ] ) );
+				}
 			}
 		}
 
@@ -110,7 +123,7 @@ namespace Tests.Menus
 		public void OptionsSetVolumesDifficultyTogglesAndLanguage()
 		{
 			var seen = new List<object>();
-			WithStorageFile( "Settings.ini", () =>
+			WithoutStorageFiles( () =>
 				Run(
 					game =>
 					{
@@ -136,7 +149,7 @@ namespace Tests.Menus
 						Button( game, ">" ).DoPush();
 					},
 					game => Escape( game ),
-					game => seen.Add( Controls( game ).Count ) ) );
+					game => seen.Add( Controls( game ).Count ) ), "Settings.ini" );
 			Assert.Equal( new object[] { !(bool)seen[ 1 ], !(bool)seen[ 2 ], .25f, 5f, "de", "Optionen", seen[ 0 ] }, seen.Skip( 3 ) );
 		}
 
@@ -145,7 +158,7 @@ namespace Tests.Menus
 		{
 			var states = new List<string>();
 			Action<GameApp> read = game => states.Add( Texture( game, "LevelButton" ).Texture.Name + " " + Controls( game ).OfType<Button>().Last().Texture.Name );
-			WithStorageFile( "Slot0\\PlayerInfo.ini", () =>
+			WithoutStorageFiles( () =>
 			{
 				// World One: level 1 won (3), level 2 unvisited (0), then the end mark (15).
 				global::Game.Game.WriteSettings( "Slot0\\PlayerInfo.ini", new ProgressFile { Progress = { "Worlds\\One " + ( 3 + ( 15 << 8 ) ) } } );
@@ -154,13 +167,43 @@ namespace Tests.Menus
 					game => Button( game, "Next" ).DoPush(), read,
 					game => Escape( game ),
 					game => Button( game, "World_One" ).DoPush(), read );
-			} );
+			}, "Slot0\\PlayerInfo.ini" );
 			Assert.Equal( new[] { "Menus\\LevelButton_Visited Menus\\LevelButton_Locked", "Menus\\LevelButton_Won Menus\\LevelButton_Visited" }, states );
 		}
 
 		class ProgressFile
 		{
 			public readonly List<string> Progress = new List<string>();
+		}
+	
+		static Action<GameApp> Key( System.Windows.Forms.Keys key, bool down )
+		{
+			return game => typeof( System.Windows.Forms.Control ).GetMethod( down ? "OnKeyDown" : "OnKeyUp", BindingFlags.Instance | BindingFlags.NonPublic )
+				.Invoke( System.Windows.Forms.Control.FromHandle( EngineApp.Instance.WindowHandle ), new object[] { new System.Windows.Forms.KeyEventArgs( key ) } );
+		}
+
+		[Fact]
+		public void ProfilesAreCreatedSelectedDeletedAndGetAnIcon()
+		{
+			var seen = new List<object>();
+			Action<GameApp> count = game => seen.Add( Field<System.Collections.IList>( game, "Profiles" ).Count );
+			WithoutStorageFiles( () => Run(
+				game => Button( game, "Profiles" ).DoPush(),
+				game => Button( game, "Create" ).DoPush(), count,
+				Key( System.Windows.Forms.Keys.A, true ), Key( System.Windows.Forms.Keys.A, false ),
+				Key( System.Windows.Forms.Keys.Enter, true ), Key( System.Windows.Forms.Keys.Enter, false ), count,
+				game => seen.Add( System.IO.File.ReadAllText( Storage( "Slot0\\PlayerInfo.ini" ) ).Contains( "[Name]\na\n" ) ),
+				Key( System.Windows.Forms.Keys.B, true ), Key( System.Windows.Forms.Keys.B, false ),
+				game => Button( game, "Create" ).DoPush(), count,
+				game => Button( game, "a" ).DoPush(),
+				game => Button( game, "Delete" ).DoPush(),
+				game => Button( game, "Yes" ).DoPush(), count,
+				game => seen.Add( Button( game, "ab" ).Enabled ),
+				game => Button( game, "Icon" ).DoPush(),
+				game => Button( game, "A" ).DoPush(),
+				game => seen.Add( System.IO.File.ReadAllText( Storage( "Slot0\\Icon" ) ).Trim() + " " + game.Level ) ),
+				"Settings.ini", "Slot0\\PlayerInfo.ini", "Slot1\\PlayerInfo.ini", "Slot0\\Icon" );
+			Assert.Equal( new object[] { 0, 1, true, 2, 1, false, "A Menus\\Levels" }, seen );
 		}
 	}
 }
