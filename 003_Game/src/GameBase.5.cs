@@ -557,19 +557,29 @@ namespace Game
 			var root = new aa { ml = this, l = level, disabled = new List<Sprite>(), keepEscapePressed = EscapePressed, previousControlsCount = controls.Count, startButtonSearch = firstDecorativeTile };
 			if(!string.IsNullOrEmpty(LoadAdditiveTo))
 			{
-				// An overlay: the controls below it wait until it closes (az.so).
+				// An overlay: the controls below it wait until it closes (az.so), hidden.
 				++LoadAdditiveCount;
+				var hidden = new List<Sprite>();
 				foreach(var below in controls)
+				{
 					if(below.Enabled)
 					{
 						below.Enabled = false;
 						root.disabled.Add(below);
 					}
+					if(below.Visible)
+						hidden.Add(below);
+				}
+				Action<bool> show = visible => hidden.ForEach(below => { below.Visible = visible; if(below is XControl) ((XControl)below).Host.Visible = visible; });
+				show(false);
+				if(firstDecorativeTile < DecorativeTile.DecorativeTiles.Count)
+					DecorativeTile.DecorativeTiles[firstDecorativeTile].Disposed += (sender, e) => show(true);
 			}
 			var sounds = new ab();
 			var spots = new ac();
 			var once = new ad();
 			var style = new ae { mr = root };
+			List<uint> subScreens = null;
 			foreach(var line in Settings.ControlDefaults)
 				style.mt(line.Split());
 			using(var reader = new System.IO.StreamReader(new System.IO.MemoryStream(buffer)))
@@ -582,6 +592,15 @@ namespace Game
 						continue;
 					if(word[0] == "PostIntro")
 						postIntro = levels.IndexOf(level);
+					if(word[0] == "Timeout")
+						timeout = -double.Parse(word[1], System.Globalization.CultureInfo.InvariantCulture);
+					if(word[0] == "SubScreen")
+					{
+						// The controls after it belong to these sub-screens (none: to all).
+						subScreens = new List<uint>();
+						for(var i = 1; i < word.Length; ++i)
+							subScreens.Add(uint.Parse(word[i]));
+					}
 					if(word[0] != "Control" || word.Length < 3)
 						continue;
 					var hosts = new List<DecorativeTile>();
@@ -590,8 +609,23 @@ namespace Game
 							hosts.Add(DecorativeTile.DecorativeTiles[i]);
 					hosts.Sort(CompareTiles);
 					foreach(var host in hosts)
+					{
 						CreateGUIControl(new ag { word = word }, host, root, sounds, spots, once, style);
+						if(subScreens != null && subScreens.Count > 0 && controls.Count > 0)
+						{
+							// Shown only on its sub-screens: when it shows elsewhere it hides again.
+							var control = (Control)controls[controls.Count - 1];
+							style.subScreen.Add(new KeyValuePair<List<uint>, KeyValuePair<KeyValuePair<bool, bool>, KeyValuePair<Control, IDrawable>>>(subScreens, new KeyValuePair<KeyValuePair<bool, bool>, KeyValuePair<Control, IDrawable>>(new KeyValuePair<bool, bool>(control.Visible, false), new KeyValuePair<Control, IDrawable>(control, null))));
+							var hide = new ca { abf = new bz { aay = style, aaz = once, aba = spots, abb = sounds, abc = root, subScreenElement = style.subScreen.Count - 1 }, abg = style, abh = once, abi = spots, abj = sounds, abk = root };
+							control.VisibleChanged += hide.hideForNonCurrentSubScreen = hide.abf.abd;
+							control.Disposed += hide.abl;
+							if(control is XControl)
+								control.VisibleChanged += (sender, e) => host.Visible = control.Visible;
+						}
+					}
 				}
+			if(style.subScreen.Count > 0)
+				new bp { yf = style, yj = root, subScreenIndex = DefaultSubScreen }.yk(null);
 			if(style.scrollableCanvasItems.Count > 0)
 			{
 				// The profile list fills once the screen stands.
@@ -622,7 +656,7 @@ namespace Game
 			Control control = null;
 			if(slider)
 				control = new Slider(ContentLoad<TextureSections>(name), ContentLoad<TextureSections>(name + "_Disabled"), ContentLoad<TextureSections>(name + "_Handle"));
-			else if(id != "")
+			else if(id != "" && id != "Item")
 				control = new Button(ContentLoad<TextureSections>(name), ContentLoad<TextureSections>(name + "_Disabled"), ContentLoad<TextureSections>(name + "_Over"), ContentLoad<TextureSections>(name + "_Push"), null, null, null, null, null);
 			else
 				CreateGUIControl(word[2], host, ref control);
@@ -767,8 +801,11 @@ namespace Game
 					button.Push += language.wa;
 					break;
 				case "Canvas":
-					// The tile of the scrolled profile list.
+					// The tile that the scrolled items fill; with "Profiles" the profile list.
 					style.scrollableCanvas = host;
+					host.Disposed += new av { rh = style, rl = root, candidate = host }.rm;
+					if(!arguments.Contains("Profiles"))
+						break;
 					var profiles = new bi { vh = scope, vi = scope.sg, vj = handler, vk = line, vl = style, vm = once, vn = spots, vo = sounds, vp = root, isAdditive = !string.IsNullOrEmpty(LoadAdditiveTo) };
 					UpdateProfileCanvas = profiles.vq;
 					control.Disposed += ResetProfileCanvas;
@@ -783,6 +820,26 @@ namespace Game
 					style.scrollableCanvasItems.Add(new ScrollableCanvasItem(control));
 					button.Push += handler.nx;
 					control.Disposed += handler.ob;
+					break;
+				case "Item":
+					// A text of the scrolled canvas.
+					style.scrollableCanvasItems.Add(new ScrollableCanvasItem(host));
+					host.Disposed += new at { qn = style, qr = root, dispose = host }.qs;
+					break;
+				case "TextDisplay":
+					// Arguments: the rank (the order of the texts) and the text, typed out page by
+					// page in the tile's bounds; a key or click skips.
+					var page = new aq { rank = int.Parse(arguments[0]), leftTopBorder = Vector2.Zero };
+					page.pages = MultilineTextDisplay.GetPages(style.font[0] ?? Sprite.DefaultFont, style.textScale[0] ?? Vector2.One, arguments[1], host, Vector2.Zero, Vector2.Zero);
+					if(!spots.textDisplayRanks.TryGetValue(page.rank, out page.rankDecorativeTiles))
+						spots.textDisplayRanks[page.rank] = page.rankDecorativeTiles = new List<DecorativeTile>();
+					page.rankDecorativeTiles.Add(host);
+					var typewriter = new au { qt = page, qu = new ap { textPlacementWidthHeight = host }, qv = handler, qw = line, qx = style, qy = once, qz = spots, ra = sounds, rb = root, decorativeTile = host, currentLine = 1, lastTextDisplayRank = -1, _font = style.font[0] ?? Sprite.DefaultFont, _textColor = style.textColor[0] ?? Color.White, _textScale = style.textScale[0] ?? Vector2.One };
+					DrawEnds += typewriter.ShowText = typewriter.rd;
+					host.Disposed += typewriter.rc;
+					break;
+				case "Tab":
+					button.Push += new bp { yb = scope, yc = scope.sg, yd = handler, ye = line, yf = style, yg = once, yh = spots, yi = sounds, yj = root, subScreenIndex = uint.Parse(arguments[0]) }.yk;
 					break;
 				case "ScrollCanvas":
 					style.scrollCanvas = (Slider)control;

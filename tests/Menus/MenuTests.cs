@@ -77,11 +77,16 @@ namespace Tests.Menus
 			var shown = new List<string>();
 			var step = 0;
 			var frames = 0;
+			var enabled = TimeSpan.Zero;
 			game.UpdateEnds += time =>
 			{
 				if( !string.IsNullOrEmpty( game.Level ) && shown.LastOrDefault() != game.Level )
 					shown.Add( game.Level );
-				if( Input.Enabled && ++frames % 10 == 0 && step < steps.Length )
+				// Input is off while a level fades in, and while a text is typed out: steps wait
+				// for the fade to end.
+				if( Input.Enabled )
+					enabled = time.TotalGameTime;
+				if( ++frames % 10 == 0 && ( Input.Enabled || ( time.TotalGameTime - enabled ).TotalSeconds > 2 ) && step < steps.Length )
 					steps[ step++ ]( game );
 				if( step == steps.Length && frames % 10 == 9 || frames > 2000 )
 					EngineApp.Instance.SetNeedExit();
@@ -204,6 +209,35 @@ namespace Tests.Menus
 				game => seen.Add( System.IO.File.ReadAllText( Storage( "Slot0\\Icon" ) ).Trim() + " " + game.Level ) ),
 				"Settings.ini", "Slot0\\PlayerInfo.ini", "Slot1\\PlayerInfo.ini", "Slot0\\Icon" );
 			Assert.Equal( new object[] { 0, 1, true, 2, 1, false, "A Menus\\Levels" }, seen );
+		}
+	
+		[Fact]
+		public void HelpTabsAndScrollThenIdleTimeoutToTheTypedOutAttract()
+		{
+			var seen = new List<object>();
+			Func<GameApp, string, GameBase.XControl> text = ( game, key ) => Controls( game ).OfType<GameBase.XControl>().First( control => control.Text == key );
+			var shown = Run(
+				game => Button( game, "Help" ).DoPush(),
+				game => seen.Add( text( game, "Help_controls" ).Visible && !text( game, "Help_line_0" ).Visible ),
+				game => Button( game, "Lines" ).DoPush(),
+				game =>
+				{
+					seen.Add( !text( game, "Help_controls" ).Visible && text( game, "Help_line_0" ).Visible );
+					seen.Add( text( game, "Help_line_0" ).Host.Position.Y );
+					Controls( game ).OfType<Slider>().First().Value = 1;
+				},
+				game => seen.Add( text( game, "Help_line_0" ).Host.Position.Y < (float)seen[ 2 ] ),
+				game => Escape( game ),
+				game => Button( game, "Play" ).DoPush(),
+				game => typeof( GameBase ).GetField( "timeout", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( game, -.01 ),
+				game => seen.Add( Input.Enabled ),
+				Key( System.Windows.Forms.Keys.Space, true ), Key( System.Windows.Forms.Keys.Space, false ),
+				Key( System.Windows.Forms.Keys.Space, true ), Key( System.Windows.Forms.Keys.Space, false ),
+				// The main menu fades in (ten frames, then half a second).
+				game => System.Threading.Thread.Sleep( 300 ), game => System.Threading.Thread.Sleep( 300 ),
+				game => seen.Add( Input.Enabled && !DecorativeTile.DecorativeTiles.Any( tile => tile.Name == "Story" ) ) );
+			Assert.Equal( new object[] { true, true, true, false, true }, seen.Where( item => item is bool ) );
+			Assert.Equal( new[] { "0Menu", "Menus\\Levels", "Menus\\LevelsAttract", "0Menu" }, shown );
 		}
 	}
 }
