@@ -594,6 +594,14 @@ namespace Game
 						postIntro = levels.IndexOf(level);
 					if(word[0] == "Timeout")
 						timeout = -double.Parse(word[1], System.Globalization.CultureInfo.InvariantCulture);
+					if(word[0].StartsWith("AutoloadOnce"))
+					{
+						// "AutoloadOnce<number> <level>": the level loads after this screen's first
+						// draw, and the profile's AutoloadOnce list records it.
+						autoloadOnce = line.Trim();
+						var autoload = new cc { abt = style, abu = once, abv = spots, abw = sounds, abx = root };
+						DrawEnds += autoload.LoadAutoloadOnce = autoload.aby;
+					}
 					if(word[0] == "SubScreen")
 					{
 						// The controls after it belong to these sub-screens (none: to all).
@@ -837,6 +845,60 @@ namespace Game
 					var typewriter = new au { qt = page, qu = new ap { textPlacementWidthHeight = host }, qv = handler, qw = line, qx = style, qy = once, qz = spots, ra = sounds, rb = root, decorativeTile = host, currentLine = 1, lastTextDisplayRank = -1, _font = style.font[0] ?? Sprite.DefaultFont, _textColor = style.textColor[0] ?? Color.White, _textScale = style.textScale[0] ?? Vector2.One };
 					DrawEnds += typewriter.ShowText = typewriter.rd;
 					host.Disposed += typewriter.rc;
+					break;
+				case "Goto":
+					// A plain level change that the main menu's return remembers.
+					button.Push += new bo { xr = scope, xs = scope.sg, xt = handler, xu = line, xv = style, xw = once, xx = spots, xy = sounds, xz = root, loadLevel = EndsWith(arguments[0], ".lvl") ? arguments[0] : arguments[0] + ".lvl" }.ya;
+					break;
+				case "Slot":
+					// Argument: the slot folder; the next level that no other slot button takes
+					// follows.
+					var slot = new bb { td = scope, te = scope.sg, tf = handler, tg = line, th = style, ti = once, tj = spots, tk = sounds, tl = root, slot = arguments[0] + "\\", continuation = -1 };
+					style.slots.Add(new KeyValuePair<Control, int>(control, levels.IndexOf(level) + style.slots.Count + 1));
+					button.Push += slot.tm;
+					break;
+				case "SkipIcon":
+					// A profile that has its icon goes on past the icon screen.
+					if(OpenStorageStream(Slot + "Icon", System.IO.FileMode.Open) != null)
+					{
+						var skip = new bh { uw = new bg { uu = root }, ux = scope, vb = style, vf = root, skipChooseSlotIconCount = 2 };
+						UpdateEnds += skip.SkipChooseSlotIcon = skip.vg;
+					}
+					break;
+				case "WikiForward":
+				case "WikiBackward":
+					scope.sg.buttonFunction = (ButtonFunctions)Enum.Parse(typeof(ButtonFunctions), id);
+					if(currentWikiPage != null)
+						button.Push += new br { yv = scope, yw = scope.sg, yx = handler, yz = style, zd = root, reload = level, loadAdditiveTo_ = LoadAdditiveTo }.ze;
+					break;
+				case "ProgressBar":
+					// Argument: the filled share; the bar shrinks to it from its right end.
+					var bar = new ar { qb = handler, qd = style, qh = root, amount = float.Parse(arguments[0], System.Globalization.CultureInfo.InvariantCulture), move = host };
+					host.Visible = true;
+					DrawEnds += bar.adjustProgressBar = bar.qi;
+					control.Disposed += new bf { ua = new be(), ue = handler, uk = root, trophyProgressBarText = button }.ul;
+					break;
+				case "Preload":
+					// Loads the sounds and images of the content, then the next level.
+					var files = new bu { txs = Array.AsReadOnly(Array.ConvertAll(GetFiles("", "png"), file => file.Substring(0, file.Length - ".png".Length))) };
+					var preload = new bv { aaa = files, aab = line, aac = style, aad = once, aae = spots, aaf = sounds, aag = root, wav = Array.AsReadOnly(GetFiles("", "wav")), txsIndex = -1 };
+					DrawEnds += preload.Preload = preload.aah;
+					break;
+				case "Continue":
+					// The next level follows at once, without a fade.
+					var next = new bw { aak = style, aal = once, aam = spots, aan = sounds, aao = root };
+					DrawEnds += next.Load = next.aap;
+					break;
+				case "Parallax":
+					// Arguments: the layers' size (width height), the border and speed of edge
+					// scrolling (0 0: follow the mouse), then the layers.
+					var parallax = new bx { aaq = line, aar = style, aas = once, aat = spots, aau = sounds, aav = root, smoothedElapsedSeconds = new System.Collections.Generic.LinkedList<double>(),
+						size = new Vector2(float.Parse(arguments[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(arguments[1], System.Globalization.CultureInfo.InvariantCulture)),
+						borderA = new[] { float.Parse(arguments[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(arguments[2], System.Globalization.CultureInfo.InvariantCulture) },
+						speedA = new[] { float.Parse(arguments[3], System.Globalization.CultureInfo.InvariantCulture), float.Parse(arguments[3], System.Globalization.CultureInfo.InvariantCulture) },
+						layers = arguments.GetRange(4, arguments.Count - 4).ConvertAll(int.Parse).AsReadOnly() };
+					DrawEnds += parallax.handleParallax = parallax.aaw;
+					OnNewLevel += parallax.detach = parallax.aax;
 					break;
 				case "Tab":
 					button.Push += new bp { yb = scope, yc = scope.sg, yd = handler, ye = line, yf = style, yg = once, yh = spots, yi = sounds, yj = root, subScreenIndex = uint.Parse(arguments[0]) }.yk;
