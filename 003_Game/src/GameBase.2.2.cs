@@ -440,7 +440,6 @@ namespace Game
 				NextSelectChangeToShopItem,
 				PreviousSelectChangeToShopItem,
 				ShopCredits,
-				ShopCredit,
 				ShopItem,
 				ShopItemExtension,
 				ShopItemInfo,

@@ -230,13 +230,18 @@ namespace Game
 				// NaN means no delta. triggerMove only animates when both coordinates are numbers.
 				Vector2 maxDelta = new Vector2(float.NaN, float.NaN);
 				Vector2 initialPositionControl = new Vector2(float.NaN, float.NaN);
-				if (buttonFunction == ButtonFunctions.ShopCredit && Instance != null)
+				if (buttonFunction == ButtonFunctions.BuyShopItem && Instance != null)
 				{
 					Action<uint, Vector2> onShopItemSelected = null;
 					var shopItem = arguments[0];
 					onShopItemSelected = (uint selected, Vector2 offset) =>
 						{
-							if (Instance.ShopItems[(int)selected].Name == shopItem && triggerMove != null)
+							if (Instance.ShopItems[(int)selected].Name != shopItem)
+								return;
+							// Without a move modifier the control just shows.
+							if (triggerMove == null)
+								control.Visible = true;
+							else
 							{
 								// A hidden control gets a NaN delta, so it only toggles visibility
 								// without moving.
@@ -404,34 +409,10 @@ namespace Game
 								control.Disposed += (sender, e) => (Game.Instance as GameBase).OnSubScreenVisibleChanged -= onSubScreenVisibleChanged;
 								emitter.Disposed += (sender, e) => (Game.Instance as GameBase).OnSubScreenVisibleChanged -= onSubScreenVisibleChanged;
 							}
+							// The control, or its emitter when the control is hidden, makes way while
+							// an item is selected and comes back on reset (SetMove).
 							if (modifier.StartsWith("MoveForSubScreenOrOnShopItemSelected") && Instance != null)
-							{
-								// Moves the emitter when the control is hidden.
-								IDrawable which = !control.Visible ? (IDrawable)emitter : control;
-								Action<uint, Vector2> onShopItemSelected = (uint selected, Vector2 offset) =>
-									{
-										maxDelta = new Vector2(offset.X, offset.Y);
-										triggerMove(which, control.Visible);
-									};
-								Instance.OnShopItemSelected += onShopItemSelected;
-								// A zero delta makes setPosition keep the current coordinates.
-								Action onReset = () => maxDelta = new Vector2(0, 0);
-								Instance.OnReset += onReset;
-								control.Disposed += (sender, e) =>
-									{
-										if (Instance == null)
-											return;
-										Instance.OnReset -= onReset;
-										Instance.OnShopItemSelected -= onShopItemSelected;
-									};
-								emitter.Disposed += (sender, e) =>
-									{
-										if (Instance == null)
-											return;
-										Instance.OnReset -= onReset;
-										Instance.OnShopItemSelected -= onShopItemSelected;
-									};
-							}
+								SetMove(control, emitter, null, null, !control.Visible ? (IDrawable)emitter : control, moveDuration, setPosition, null);
 						}
 						catch {}
 			}
@@ -453,7 +434,9 @@ namespace Game
 			/// </summary>
 			private void OnControlCreated(Control control, string id, ButtonFunctions buttonFunction, ReadOnlyCollection<string> arguments, Particle.Emitter emitter, ReadOnlyCollection<string> modifiers)
 			{
-				if (buttonFunction == ButtonFunctions.ShopCredit)
+				// What the handlers below share (closures ek, en, eq, et, eu).
+				var closure = new eb { aiu = this, control = control, buttonFunction = buttonFunction, arguments = arguments, emitter = emitter };
+				if (buttonFunction == ButtonFunctions.BuyShopItem)
 				{
 					control.Visible = false;
 					for (uint shopItem = 0; shopItem < ShopItems.Count; shopItem++)
@@ -463,23 +446,7 @@ namespace Game
 							uint variant;
 							if (uint.TryParse(arguments[1], out variant))
 							{
-								((Button)control).Push += (button) =>
-									{
-										if (Credits >= ShopItems[(int)shopItem].PriceBuy[(int)variant])
-										{
-											Credits -= ShopItems[(int)shopItem].PriceBuy[(int)variant];
-											// Variants packs two bits per shop item, with item i
-											// at bits 2i and 2i+1, so a ulong holds 32 items. The
-											// bit number is computed as shopItem * 2, because
-											// multiplication binds tighter than the shift.
-											// Example: item 2, variant 1 clears bits 4 and 5, then
-											// ORs in 1 << 4 = 16. Variants of 4 or more wrap
-											// because of the & 3.
-											Variants = (Variants & ~(3UL << (int)shopItem * 2)) | ((ulong)(variant & 3) << (int)shopItem * 2);
-										}
-									};
-								// This break stops the loop at the matched index, so the Push
-								// handler above reads that index through the captured shopItem.
+								ConnectWithControl(control, shopItem, variant);
 								break;
 							}
 						}
@@ -510,27 +477,7 @@ namespace Game
 						effect = id.Split(':')[2];
 					}
 					catch {}
-					var displayedCreditsAmount = 1.0;
-					var creditsFrom = Credits;
-					Action<GameTime> onCreditsChanged = (gameTime) =>
-						{
-							// lastDisplayedCredits is static, so every credits display counts from
-							// the last value shown. Example: 100 to 40 with time 2 shows 70 after
-							// 1 s.
-							if (lastDisplayedCredits != Credits)
-							{
-								// On the first change it starts from the current credits, not from
-								// zero.
-								creditsFrom = lastDisplayedCredits ?? Credits;
-								lastDisplayedCredits = Credits;
-								displayedCreditsAmount = time > 0 ? 0 : 1;
-							}
-							if (displayedCreditsAmount < 1)
-								displayedCreditsAmount = Math.Min(1, displayedCreditsAmount + (gameTime ?? Game.Instance.Time).ElapsedGameTime.TotalSeconds / time);
-							((Sprite)control).Text = ((ulong)Math.Round(creditsFrom + ((double)Credits - creditsFrom) * displayedCreditsAmount)).ToString();
-						};
-					Game.Instance.DrawEnds += onCreditsChanged;
-					control.Disposed += (sender, e) => Game.Instance.DrawEnds -= onCreditsChanged;
+					SetCredits(control, time, effect);
 
 					// An unset Alternative becomes true. A true one becomes false while the item
 					// is unowned.
@@ -547,8 +494,6 @@ namespace Game
 						emitter.Visible = true;
 					if (buttonFunction != ButtonFunctions.ShopItem || arguments.Count > 0)
 					{
-						// Variant
-						ReadOnlyCollection<ReadOnlyCollection<Particle.Emitter>> variants = null;
 						uint shopItem = 0;
 						for (; shopItem < ShopItems.Count; shopItem++)
 							if (arguments[0] == ShopItems[(int)shopItem].Name)
@@ -564,140 +509,25 @@ namespace Game
 						MultilineTextDisplay titleDisplay = null, descriptionDisplay = null, priceDisplay = null;
 						var variant = new ReadOnlyCollection<Particle.Emitter>[4];
 						var variantPreview = new ReadOnlyCollection<Particle.Emitter>[4];
-						if (buttonFunction == ButtonFunctions.ShopItem)
-						{
-							uint? shopItemCond = null;
-							Action onShowVariants = () =>
-								{
-									if (AdjustShopItemOffset() && OnShopItemOffsetChanged != null)
-										OnShopItemOffsetChanged();
-									// shopItem equals Count when no item has the given name.
-									if (shopItem >= ShopItems.Count)
-										return;
-									var owned = (uint)((Variants >> (int)shopItem * 2) & 3);
-									// Emitters are reloaded only when the owned variant changes.
-									// The null start forces the first load.
-									if (shopItemCond == owned)
-										return;
-									shopItemCond = owned;
-									for (int i = 0; i < variant.Length; i++)
-									{
-										variant[i] = null;
-										variantPreview[i] = null;
-										if (i < ShopItems[(int)shopItem].Variant.Count && !string.IsNullOrEmpty(ShopItems[(int)shopItem].Variant[i]))
-										{
-											variant[i] = Particle.Emitter.ParseAll(ShopItems[(int)shopItem].Variant[i]);
-										}
-										if (i < ShopItems[(int)shopItem].VariantPreview.Count && !string.IsNullOrEmpty(ShopItems[(int)shopItem].VariantPreview[i]))
-										{
-											variantPreview[i] = Particle.Emitter.ParseAll(ShopItems[(int)shopItem].VariantPreview[i]);
-										}
-									}
-								};
-							OnShowVariants += onShowVariants;
-							control.Disposed += (sender, e) => OnShowVariants -= onShowVariants;
-						}
-						else
+						if (buttonFunction == ButtonFunctions.ShopItemInfo)
 						{
 							titleDisplay = new MultilineTextDisplay((DecorativeTile)(object)emitter);
 							descriptionDisplay = new MultilineTextDisplay((DecorativeTile)(object)emitter);
 							priceDisplay = new MultilineTextDisplay((DecorativeTile)(object)emitter);
-							titleDisplay.HorizontalAlignment = descriptionDisplay.HorizontalAlignment = priceDisplay.HorizontalAlignment = Sprite.HorizontalAlignment.Right;
+							titleDisplay.HorizontalAlignment = descriptionDisplay.HorizontalAlignment = priceDisplay.HorizontalAlignment = Sprite.HorizontalAlignment.Left;
 							titleDisplay.Font = font;
 							descriptionDisplay.Font = fontDescription;
 							priceDisplay.Font = fontPrice;
 						}
 
-						variants = Array.AsReadOnly(variant);
-						// The trailing '|' keeps one name from matching as a prefix of a longer
-						// one. Info strings look like "Laser|2".
-						var name = arguments[0] + '|';
-						var price = 0UL;
-						var priceDisplayText = "";
-						var priceDisplayTextBefore = "";
-						Action<string> setPriceDisplayText = (text) =>
-							{
-								priceDisplayTextBefore = priceDisplayText;
-								priceDisplayText = text;
-								if (priceDisplay != null)
-								{
-									priceDisplay.Font = fontPrice;
-									priceDisplay.SetText(text, sideBorder * Vector2.UnitX + startingHeightPrice * Vector2.UnitY, sideBorder * Vector2.UnitX);
-								}
-							};
-						var resetTime = double.PositiveInfinity;
-						var message = "Not enough money!";
-						Action<GameTime> reset = null;
-						reset = (gameTime) =>
-							{
-								// Restores the price text two seconds after the warning.
-								if ((gameTime ?? Game.Instance.Time).TotalGameTime.TotalSeconds - resetTime >= 2)
-								{
-									Game.Instance.DrawEnds -= reset;
-									resetTime = double.PositiveInfinity;
-									setPriceDisplayText(priceDisplayText);
-								}
-							};
-						Action<uint, uint> onTryBuyShopItem = (boughtShopItem, boughtVariant) =>
-							{
-								// Ignores buys for other items or for variants without a price.
-								if (boughtShopItem >= ShopItems.Count || ShopItems[(int)boughtShopItem].Name + '|' != name || boughtVariant >= ShopItems[(int)boughtShopItem].PriceBuy.Count)
-									return;
-								var cost = ShopItems[(int)boughtShopItem].PriceBuy[(int)boughtVariant];
-								if (Credits >= cost)
-								{
-									Credits -= cost;
-									Variants = (Variants & ~(3UL << (int)boughtShopItem * 2)) | ((ulong)(boughtVariant & 3) << (int)boughtShopItem * 2);
-									// Refreshes variants and icons before OnReset hides the credit
-									// controls.
-									if (OnShowVariants != null)
-										OnShowVariants();
-									if (OnReset != null)
-										OnReset();
-								}
-								else if (priceDisplay != null)
-								{
-									// Removing first restarts the two-second timer on a repeated
-									// failed buy without adding reset twice.
-									Game.Instance.DrawEnds -= reset;
-									priceDisplay.Font = fontPriceToHigh;
-									priceDisplay.SetText(message, sideBorder * Vector2.UnitX + startingHeightPrice * Vector2.UnitY, sideBorder * Vector2.UnitX);
-									resetTime = Game.Instance.Time.TotalGameTime.TotalSeconds;
-									Game.Instance.DrawEnds += reset;
-								}
-							};
-						Action<string> onShowShopItemInfo = (info) =>
-							{
-								if (buttonFunction != ButtonFunctions.ShopItemInfo)
-									return;
-								Game.Instance.DrawEnds -= reset;
-								resetTime = double.PositiveInfinity;
-								titleDisplay.SetText(" ", Vector2.Zero, Vector2.Zero);
-								descriptionDisplay.SetText(" ", Vector2.Zero, Vector2.Zero);
-								uint shownVariant;
-								if (info == null || !info.StartsWith(name) || shopItem >= ShopItems.Count || !uint.TryParse(info.Substring(name.Length), out shownVariant) || shownVariant >= ShopItems[(int)shopItem].PriceBuy.Count)
-								{
-									price = 0;
-									setPriceDisplayText("");
-									return;
-								}
-								price = ShopItems[(int)shopItem].PriceBuy[(int)shownVariant];
-								titleDisplay.SetText(name.Split('|')[0], sideBorder * Vector2.UnitX + startingHeightTitle * Vector2.UnitY, sideBorder * Vector2.UnitX);
-								if (shownVariant < ShopItems[(int)shopItem].Description.Count)
-									descriptionDisplay.SetText(ShopItems[(int)shopItem].Description[(int)shownVariant], sideBorder * Vector2.UnitX + startingHeightDescription * Vector2.UnitY, sideBorder * Vector2.UnitX);
-								setPriceDisplayText("Price: " + price.ToString());
-							};
-						OnShowShopItemInfo += onShowShopItemInfo;
-						control.Disposed += (sender, e) =>
-							{
-								OnShowShopItemInfo -= onShowShopItemInfo;
-								Game.Instance.DrawEnds -= reset;
-							};
+						ConnectWithControl(variant, variantPreview, shopItem, emitter, titleDisplay, descriptionDisplay, priceDisplay, sideBorder, startingHeightTitle, startingHeightDescription, startingHeightPrice, fontPrice, fontPriceToHigh, buttonFunction, arguments);
 					}
 				}
 				if (buttonFunction == ButtonFunctions.ShopItemExtension)
 				{
-					LinkedList<int> conditions = null;
+					// The emitter shows while the conditions hold (ek), checked after the level
+					// loads, on a profile change and while an item is previewed.
+					var extension = new ek { ajp = new ej(), ajq = closure };
 					// Stores +(i + 1) for an item that must be owned and -(i + 1) for one that
 					// must not be ("!" prefix). The offset of 1 lets item 0 carry a sign. Example:
 					// "!Shield" at index 2 becomes -3. Unknown names are skipped.
@@ -705,165 +535,66 @@ namespace Game
 						for (int i = 0; i < ShopItems.Count; i++)
 							if (ShopItems[i].Name == (arg.StartsWith("!") ? arg.Substring(1) : arg))
 							{
-								(conditions ?? (conditions = new LinkedList<int>())).AddLast((arg.StartsWith("!") ? -1 : 1) * (i + 1));
+								extension.ajp.conditions.Add((arg.StartsWith("!") ? -1 : 1) * (i + 1));
 								break;
 							}
-					if (conditions != null)
+					if (extension.ajp.conditions.Count > 0)
 					{
-						Action onLevelLoaded = null;
-						onLevelLoaded = () =>
-							{
-								var fulfilled = true;
-								foreach (var condition in conditions)
-									if ((((Variants >> (Math.Abs(condition) - 1) * 2) & 3) != 0) != (condition > 0))
-									{
-										fulfilled = false;
-										break;
-									}
-								if (emitter != null)
-									emitter.Visible = fulfilled;
-							};
-						(Game.Instance as GameBase).OnLevelLoaded += onLevelLoaded;
+						extension.onLevelLoaded = extension.ajr;
+						(Game.Instance as GameBase).OnLevelLoaded += extension.onLevelLoaded;
 					}
 					control.Dispose();
 				}
 
-				var selectedShopItem_ = (uint)0;
-				// A "+" second argument makes this button select the item for changing rather than
-				// selecting it.
-				var selectShopItemToChange = buttonFunction == ButtonFunctions.SelectShopItem && arguments.Count > 1 && arguments[1] == "+";
-				if (buttonFunction == ButtonFunctions.SelectShopItem)
-					try
-					{
-						try
-						{
-							selectedShopItem_ = uint.Parse(arguments[0]);
-							// The tutorial is attached only to the first item's select button.
-							if (!selectShopItemToChange && selectedShopItem_ == 0)
-							{
-								// The tutorial (eq) shows while nothing is owned, and reshows
-								// when a sub-screen changes.
-								var tutorial = new eq { akr = new eb { aiu = this, control = control, buttonFunction = buttonFunction, arguments = arguments, emitter = emitter }, show = true };
-								tutorial.reshow = tutorial.aks;
-								tutorial.handleTutorial = tutorial.akt;
-								(Game.Instance as GameBase).OnSubScreenVisibleChanged += tutorial.reshow;
-								Game.Instance.DrawEnds += tutorial.handleTutorial;
-								control.Disposed += tutorial.aku;
-							}
-						}
-						catch
-						{
-							// An unparsable index becomes Count, which matches no item.
-							selectedShopItem_ = (uint)ShopItems.Count;
-						}
-						((Button)control).Push += (button) =>
-							{
-								if (selectShopItemToChange)
-								{
-									if (selectedShopItem_ == MenuExtensions.SelectedShopItem && OnShopItemSelected != null)
-										OnShopItemSelected((uint)MenuExtensions.SelectedShopItem, new Vector2((control as Sprite).Text == "<" ? (control as Sprite).Width - 1 : -1, 0));
-								}
-								else
-									MenuExtensions.SelectedShopItem = (int)selectedShopItem_;
-							};
-						Action onShowVariants = () =>
-							{
-								if (selectShopItemToChange)
-									control.Visible = MenuExtensions.SelectedShopItem < ShopItems.Count && ((Variants >> MenuExtensions.SelectedShopItem * 2) & 3) != 0;
-							};
-						OnShowVariants += onShowVariants;
-						control.Disposed += (sender, e) => OnShowVariants -= onShowVariants;
-					}
-					catch {}
-				if (buttonFunction == ButtonFunctions.ShopCredit || buttonFunction == ButtonFunctions.SelectShopItem)
+				if (buttonFunction == ButtonFunctions.BuyShopItem || buttonFunction == ButtonFunctions.SelectShopItem)
 				{
-					try
+					// A "+" second argument makes a select button pick an owned item for changing
+					// its variant rather than an unowned one for buying.
+					var select = new en { ake = closure, selectShopItemToChange = buttonFunction == ButtonFunctions.SelectShopItem && arguments.Count > 1 && arguments[1] == "+" };
+					var icon = new et { alf = select, alg = closure };
+					if (buttonFunction == ButtonFunctions.BuyShopItem)
 					{
-						Particle.Emitter icon = null;
-						var shopItem = 0U;
-						if (buttonFunction == ButtonFunctions.ShopCredit)
+						// A buy button names its item: arguments are the name and the variant.
+						for (icon.shopItem = 0; icon.shopItem < ShopItems.Count; icon.shopItem++)
+							if (ShopItems[(int)icon.shopItem].Name == arguments[0])
+								break;
+					}
+					else
+					{
+						// A select button holds a place in the four-item window (en, et add the
+						// offset). An unparsable index becomes Count, which matches no item.
+						if (!uint.TryParse(arguments[0], out select.selectedShopItem_))
+							select.selectedShopItem_ = (uint)ShopItems.Count;
+						icon.shopItem = select.selectedShopItem_;
+						((Button)control).Push += select.akf;
+						var state = new ep { akm = select, akn = closure, onShowVariants = select.akg };
+						OnShowVariants += state.onShowVariants;
+						control.Disposed += state.ako;
+						// The tutorial is attached only to the first item's select button.
+						if (!select.selectShopItemToChange && select.selectedShopItem_ == 0)
 						{
-							for (uint shopItem_ = 0; shopItem_ < ShopItems.Count; shopItem_++)
-								if (ShopItems[(int)shopItem_].Name == arguments[0])
-								{
-									shopItem = shopItem_;
-									break;
-								}
+							// The tutorial (eq) shows while nothing is owned, and reshows
+							// when a sub-screen changes.
+							var tutorial = new eq { akp = state, akq = select, akr = closure, show = true };
+							tutorial.reshow = tutorial.aks;
+							tutorial.handleTutorial = tutorial.akt;
+							(Game.Instance as GameBase).OnSubScreenVisibleChanged += tutorial.reshow;
+							Game.Instance.DrawEnds += tutorial.handleTutorial;
+							control.Disposed += tutorial.aku;
 						}
-						else
-							shopItem = uint.Parse(arguments[0]);
-						var hideIcon = false;
-						Action onShowVariants = () =>
-							{
-								if (icon != null)
-									icon.Dispose();
-								icon = null;
-								if (shopItem >= ShopItems.Count)
-									return;
-								var icons = ShopItems[(int)shopItem].Icon;
-								var owned = (int)((Variants >> (int)shopItem * 2) & 3);
-								if (owned < icons.Count && !string.IsNullOrEmpty(icons[owned]))
-								{
-									icon = Particle.Emitter.ParseEmitterContentPath(icons[owned]);
-									if (icon != null)
-									{
-										icon.Position = ((Sprite)control).Position;
-										icon.Visible = control.Visible && !hideIcon;
-									}
-								}
-							};
-						OnShowVariants += onShowVariants;
-						Action onShopItemOffsetChanged = () =>
-							{
-								// Icons outside the four-item window are hidden.
-								hideIcon = shopItem < shopItemOffset || shopItem >= shopItemOffset + 4;
-								if (icon != null)
-									icon.Visible = control.Visible && !hideIcon;
-							};
-						onShopItemOffsetChanged();
-						OnShopItemOffsetChanged += onShopItemOffsetChanged;
-						((Sprite)control).ColorChanged += () =>
-							{
-								if (icon != null)
-									icon.Visible = control.Visible && !hideIcon && ((Sprite)control).Color.A > 0;
-							};
-						((Sprite)control).PositionChanged += () =>
-							{
-								if (icon != null)
-									icon.Position = ((Sprite)control).Position;
-							};
-						control.VisibleChanged += (sender, e) =>
-							{
-								if (icon != null)
-									icon.Visible = control.Visible && !hideIcon;
-							};
-						control.Disposed += (sender, e) =>
-							{
-								OnShowVariants -= onShowVariants;
-								OnShopItemOffsetChanged -= onShopItemOffsetChanged;
-								if (icon != null)
-									icon.Dispose();
-							};
 					}
-					catch {}
-					try
-					{
-						Action<GameTime> TrackOver = (gameTime) =>
-							{
-								if (buttonFunction == ButtonFunctions.SelectShopItem && !selectShopItemToChange)
-								{
-									var color = ((Sprite)control).Color;
-									// The selected item is drawn at full alpha, the others at
-									// half.
-									var alpha = selectedShopItem_ == MenuExtensions.SelectedShopItem ? 255 : 128;
-									if (color.A != alpha)
-										((Sprite)control).Color = new Color(color.R / 255f, color.G / 255f, color.B / 255f, alpha / 255f);
-								}
-							};
-						Game.Instance.DrawEnds += TrackOver;
-						control.Disposed += (sender, e) => Game.Instance.DrawEnds -= TrackOver;
-					}
-					catch {}
+					icon.onShowVariants = icon.ali;
+					icon.onShopItemOffsetChanged = icon.alh;
+					OnShowVariants += icon.onShowVariants;
+					OnShopItemOffsetChanged += icon.onShopItemOffsetChanged;
+					((Sprite)control).ColorChanged += icon.alj;
+					((Sprite)control).PositionChanged += icon.alk;
+					control.VisibleChanged += icon.all;
+					control.Disposed += icon.alm;
+					// Hovering shows the item's info, or the variant's preview (en.akh).
+					var over = new eu { aln = select, alo = closure, TrackOver = select.akh };
+					Game.Instance.DrawEnds += over.TrackOver;
+					control.Disposed += over.alp;
 				}
 			}
 

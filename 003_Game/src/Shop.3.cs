@@ -449,6 +449,11 @@ namespace Game
                 };
             }
 
+            /// <summary>
+            /// The emitters of a variant slot the item has no variant for.
+            /// </summary>
+            static readonly ReadOnlyCollection<Particle.Emitter> EmptyVariant = Array.AsReadOnly(new Particle.Emitter[0]);
+
             void ConnectWithControl(ReadOnlyCollection<Particle.Emitter>[] _variants, ReadOnlyCollection<Particle.Emitter>[] _variantPreviews, uint shopItem, Particle.Emitter control, MultilineTextDisplay titleDisplay, MultilineTextDisplay descriptionDisplay, MultilineTextDisplay priceDisplay, float sideBorder, float startingHeightTitle, float startingHeightDescription, float startingHeightPrice, SpriteFontWrapper fontPrice, SpriteFontWrapper fontPriceToHigh, ButtonFunctions buttonFunction, ReadOnlyCollection<string> arguments)
             {
                 // Array.AsReadOnly wraps without copying, so the lazy fills of _variants below
@@ -619,7 +624,7 @@ namespace Game
                         uint selectedShopItem = (uint)((Variants & (3ul << (int)shopItem * 2)) >> (int)shopItem * 2);
                         for (int variant = 0; variant < variants.Count; variant++)
                         {
-                            foreach (Particle.Emitter item in variants[variant])
+                            foreach (Particle.Emitter item in variants[variant] ?? EmptyVariant)
                             {
                                 if (item == null || item.Visible == (variant == selectedShopItem))
                                     continue;
@@ -628,7 +633,10 @@ namespace Game
                         }
                     };
 
-                    OnShowVariants += onShowVariants;
+                    // The variants are the preview of a ShopItem; an info panel only shows and
+                    // hides with the hovered item (Messages).
+                    if (buttonFunction == ButtonFunctions.ShopItem)
+                        OnShowVariants += onShowVariants;
 
                     control.Disposed += delegate
                     {
@@ -638,7 +646,9 @@ namespace Game
                 #endregion
 
                 #region Messages
-                string name = null;
+                // A panel naming its item matches that item's variants ("name|k"); a ShopItemInfo
+                // given a place in the item window gets the name of the item there.
+                string name = shopItem < ShopItems.Count ? ShopItems[(int)shopItem].Name + "|" : null;
                 ulong price = 0;
 
                 string priceDisplayText = null;
@@ -749,7 +759,7 @@ namespace Game
                             // visibility alone.
                             for (int variant = 0; variant < variants.Count; variant++)
                             {
-                                foreach (Particle.Emitter item in variants[variant])
+                                foreach (Particle.Emitter item in variants[variant] ?? EmptyVariant)
                                 {
                                     if (item == null || item.Visible == (variant == tertiaryIndex))
                                         continue;
