@@ -110,6 +110,10 @@ namespace Engine.Renderer
 					v0 = Math.Min( v0, vertices[ j ].TexCoord.Y ); v1 = Math.Max( v1, vertices[ j ].TexCoord.Y );
 				}
 				PointF pa = Pixel( a, size ), pb = Pixel( b, size ), pc = Pixel( c, size );
+				// A quad of no area (a sprite scaled to nothing) paints nothing; GDI+ cannot map it.
+				float area = ( pb.X - pa.X ) * ( pc.Y - pa.Y ) - ( pb.Y - pa.Y ) * ( pc.X - pa.X );
+				if( area == 0 || float.IsNaN( area ) || float.IsInfinity( area ) )
+					continue;
 				Func<float, float, PointF> map = ( u, v ) =>
 				{
 					float du = u - a.TexCoord.X, dv = v - a.TexCoord.Y;

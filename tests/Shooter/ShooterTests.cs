@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Control = System.Windows.Forms.Control;
+using Engine;
+using Game;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Tests.Shooters
+{
+	/// <summary>
+	/// Plays Content/Shooter.lvl as Game.exe does: a GameApp runs, GameBase loads the level, the
+	/// steps run one per frame at UpdateEnds until one returns true, then the loop stops.
+	/// </summary>
+	public class ShooterTests
+	{
+		static GameApp game;
+		static EngineApp app;
+
+		static void Play( params Func<bool>[] steps )
+		{
+			var previous = global::Game.Game.Instance;
+			var instance = typeof( global::Game.Game ).GetProperty( "Instance" );
+			if( game == null )
+			{
+				game = new GameApp( false, new Vector2( 800, 600 ), false, new string[ 0 ] );
+				app = EngineApp.Instance;
+				game.Content.RootDirectory = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "Content" );
+				// Item hooks the level load of the game that first touches it: this one, as in Game.exe.
+				System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor( typeof( Item ).TypeHandle );
+				if( Array.TrueForAll( Field<Delegate>( game, "iv" )?.GetInvocationList() ?? new Delegate[ 0 ], hook => hook.Method.DeclaringType.DeclaringType != typeof( Item ) ) )
+					typeof( Item ).TypeInitializer.Invoke( null, null );
+			}
+			instance.SetValue( null, game );
+			EngineApp.Init( app );
+			var step = -1;
+			Action<GameTime> update = time =>
+			{
+				if( step == -1 && Input.Enabled )
+				{
+					step = 0;
+					if( Field<string>( game, "level" ) == "Shooter.lvl" )
+						game.ChangeLevel( 0 );
+					else
+					{
+						typeof( GameBase ).GetField( "level", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( game, "Shooter.lvl" );
+						typeof( GameBase ).GetMethod( "LoadLevel", BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null ).Invoke( game, null );
+					}
+				}
+				else if( step >= 0 && step < steps.Length && steps[ step ]() )
+					step++;
+				if( step == steps.Length || time.TotalGameTime.TotalSeconds > 60 )
+					EngineApp.Instance.SetNeedExit();
+			};
+			game.UpdateEnds += update;
+			try
+			{
+				game.Run();
+			}
+			finally
+			{
+				game.UpdateEnds -= update;
+				instance.SetValue( null, previous );
+			}
+			Assert.Equal( steps.Length, step );
+		}
+
+		static Form Window { get { return (Form)Control.FromHandle( EngineApp.Instance.WindowHandle ); } }
+
+		/// <summary>Moves the mouse onto the cell and presses or releases the left button there.</summary>
+		static void Mouse( Vector2 cell, string handler )
+		{
+			var layer = Sprite.Layers[ 0 ];
+			var pixel = Vector2.Transform( cell + .5f * new Vector2( layer.Base.Width, layer.Base.Height ) / new Vector2( layer.Viewport.IsometricTranslation.X.X, layer.Viewport.IsometricTranslation.Y.Y ), Matrix.Invert( layer.FromViewport ) );
+			typeof( Control ).GetMethod( handler, BindingFlags.Instance | BindingFlags.NonPublic ).Invoke( Window, new object[] { new MouseEventArgs( MouseButtons.Left, 1, (int)pixel.X, (int)pixel.Y, 0 ) } );
+		}
+
+		static IEnumerable<T> Items<T>( Vector2 cell ) where T : GameObject
+		{
+			foreach( var item in GameObject.GameObjects[ cell ] )
+				if( item is T && !( (object)item is Item && ( (Item)item ).Disposing ) )
+					yield return (T)(object)item;
+		}
+
+		/// <summary>A step that waits the given seconds of simulation time.</summary>
+		static Func<bool> Wait( double seconds )
+		{
+			var until = double.NaN;
+			return () => game.SimulationTime >= ( double.IsNaN( until ) ? until = game.SimulationTime + seconds : until );
+		}
+
+		/// <summary>Steps that click the cell: move there, wait for the aim, press, release.</summary>
+		static Func<bool>[] Click( Func<Vector2> cell )
+		{
+			return new[] { () => { Mouse( cell(), "OnMouseMove" ); return true; }, Wait( .2 ), () => { Mouse( cell(), "OnMouseDown" ); return true; }, () => { Mouse( cell(), "OnMouseUp" ); return true; } };
+		}
+
+		static Shooter Manager { get { foreach( var o in GameObject.GameObjects ) if( o is Shooter ) return (Shooter)o; return null; } }
+
+		static T Field<T>( object target, string name )
+		{
+			for( var type = target as Type ?? target.GetType(); ; type = type.BaseType )
+				if( type.GetField( name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic ) != null )
+					return (T)type.GetField( name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic ).GetValue( target is Type ? null : target );
+		}
+
+		/// <summary>The level's columns: the pair in rows -4, -3 of the column is of the type with this index.</summary>
+		static readonly string[] Types = { "Red", "Green", "Blue", "Yellow" };
+		static int PairColumn( Item.TypeClass type ) { return new[] { 0, 1, -2, -1 }[ Array.IndexOf( Types, type.Name ) ]; }
+
+		static IEnumerable<Func<bool>> Start() { return new[] { () => Input.Enabled, Wait( 1.1 ) }; }
+
+		[Fact]
+		public void ShotRisesAndLandsUnderTheLowestPieceUnlessItsCellIsBlocked()
+		{
+			var steps = new List<Func<bool>>( Start() );
+			Item.TypeClass shot = null;
+			steps.Add( () => { shot = Shooter.GetShootItem( 0 ); return true; } );
+			steps.AddRange( Click( () => new Vector2( 3, 4 ) ) );
+			steps.Add( Wait( 1 ) );
+			steps.Add( () =>
+			{
+				Assert.Same( shot, Assert.Single( Items<Item>( new Vector2( 3, -2 ) ) ).Type );
+				GameObject.TypeClass.Get( "Blocker" ).Create( new Vector2( 2, 3 ) );
+				return true;
+			} );
+			steps.AddRange( Click( () => new Vector2( 2, 4 ) ) );
+			steps.Add( Wait( 1 ) );
+			steps.Add( () => { Assert.Equal( 1u, Field<uint>( Manager, "shotCount" ) ); Assert.Empty( Items<Item>( new Vector2( 2, -2 ) ) ); return true; } );
+			Play( steps.ToArray() );
+		}
+
+		[Fact]
+		public void ThreeConnectedAreRemovedScoredAndDisconnectedPiecesFall()
+		{
+			var steps = new List<Func<bool>>( Start() );
+			var column = 0;
+			steps.Add( () =>
+			{
+				// A fourth piece of the shot's type beside the pair, and below it a piece hanging on the group alone.
+				var type = Shooter.GetShootItem( 0 );
+				column = PairColumn( type );
+				type.Create( new Vector2( column, -2 ) );
+				GameObject.TypeClass.Get( "Blocker" ).Create( new Vector2( column, -1 ) );
+				return true;
+			} );
+			steps.AddRange( Click( () => new Vector2( column + 1, 4 ) ) );
+			steps.Add( Wait( 2 ) );
+			steps.Add( () =>
+			{
+				for( var y = -4; y <= -1; y++ )
+					Assert.Empty( Items<Item>( new Vector2( column, y ) ) );
+				Assert.Empty( Items<Item>( new Vector2( column + 1, -2 ) ) );
+				// Four of a kind shot directly: Direct worth [1] = 2, times ScoreFromManaMultiplier.When1Star 10.
+				Assert.Equal( 20f, Field<float>( Manager, "score" ) );
+				return true;
+			} );
+			Play( steps.ToArray() );
+		}
+
+		[Fact]
+		public void RowsComeOnTheTimerAndAfterMissesAndAPieceAtTheShooterRowLoses()
+		{
+			var steps = new List<Func<bool>>( Start() );
+			GameObject top = null;
+			steps.Add( () => { top = Assert.Single( Items<Item>( new Vector2( 0, -6 ) ) ); Manager.DropAfterSeconds = .5f; return true; } );
+			steps.Add( Wait( .7 ) );
+			steps.Add( () => { Manager.DropAfterSeconds = 0; return true; } );
+			steps.Add( Wait( 1 ) );
+			steps.Add( () =>
+			{
+				Assert.Equal( new Vector2( 0, -5 ), top.Position );
+				Assert.Single( Items<Item>( new Vector2( 0, -6 ) ) );
+				for( var y = -1; y <= 3; y++ )
+					GameObject.TypeClass.Get( "Blocker" ).Create( new Vector2( -3, y ) );
+				return true;
+			} );
+			// Four misses: two pieces each under the blocker of column -4 and the miss eraser of column 2; the fourth drops a row.
+			foreach( var x in new[] { -4, 2, -4 } )
+			{
+				steps.AddRange( Click( () => new Vector2( x, 4 ) ) );
+				steps.Add( Wait( 1 ) );
+				steps.Add( () => { Assert.Equal( new Vector2( 0, -5 ), top.Position ); return true; } );
+			}
+			steps.AddRange( Click( () => new Vector2( 2, 4 ) ) );
+			steps.Add( () => game.Result == GameBase.Results.Lost );
+			steps.Add( () => { Assert.Equal( new Vector2( 0, -4 ), top.Position ); return true; } );
+			Play( steps.ToArray() );
+		}
+	}
+}
