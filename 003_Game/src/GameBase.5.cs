@@ -693,6 +693,8 @@ namespace Game
 					control.Disposed += translation.sf;
 				}
 			}
+			// The style of the lines before: fonts, colours, sounds and particles of each state.
+			var particles = style.ms(control);
 			switch(id)
 			{
 				case "Load":
@@ -725,7 +727,7 @@ namespace Game
 					}
 					break;
 				case "Generic":
-					generics.Add(new KeyValuePair<Button, string[][]>(button, style.particle));
+					generics.Add(new KeyValuePair<Button, string[][]>(button, particles));
 					break;
 				case "NextSpot":
 					button.Push += style.mw;
@@ -945,12 +947,13 @@ namespace Game
 				controls.Add(control);
 			var omit = false;
 			// The hooks (the shop's, the shooter's, a confirmation's) may take the control over:
-			// then it keeps no style of this screen.
+			// then it shows none of the style's particles.
 			if(OnControlCreated != null)
 				OnControlCreated(control, id, arguments.AsReadOnly(), host, ref omit, modifiers.AsReadOnly());
 			Shop.OnControlCreated(control, id, arguments.AsReadOnly(), host, ref omit, modifiers.AsReadOnly());
-			if(!omit)
-				style.ms(control);
+			if(omit)
+				for(var i = 0; i < particles.Length; ++i)
+					particles[i] = new string[0];
 		}
 		private int CompareContentPaths(string lhs, string rhs)
 		{
