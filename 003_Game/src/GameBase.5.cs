@@ -634,12 +634,6 @@ namespace Game
 				}
 			if(style.subScreen.Count > 0)
 				new bp { yf = style, yj = root, subScreenIndex = DefaultSubScreen }.yk(null);
-			if(style.scrollableCanvasItems.Count > 0)
-			{
-				// The profile list fills once the screen stands.
-				var fill = new bn { xl = style, xp = root };
-				DrawEnds += fill.adjustScrollCanvas = fill.xq;
-			}
 		}
 		private void CreateGUIControl(string line, DecorativeTile controlHost, ref Control control)
 		{
@@ -818,6 +812,9 @@ namespace Game
 						break;
 					var profiles = new bi { vh = scope, vi = scope.sg, vj = handler, vk = line, vl = style, vm = once, vn = spots, vo = sounds, vp = root, isAdditive = !string.IsNullOrEmpty(LoadAdditiveTo) };
 					UpdateProfileCanvas = profiles.vq;
+					// The list fills with the profiles once the screen stands.
+					var fill = new bn { xh = scope, xi = scope.sg, xj = handler, xk = line, xl = style, xm = once, xn = spots, xo = sounds, xp = root };
+					DrawEnds += fill.adjustScrollCanvas = fill.xq;
 					control.Disposed += ResetProfileCanvas;
 					if(Profiles.Count == 0)
 					{
