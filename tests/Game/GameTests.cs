@@ -81,6 +81,9 @@ namespace Tests.Games
 			var type = (Coin.TypeClass)GameObject.TypeClass.Get("Gold");
 			Assert.Equal(new object[] { "Fall", 3, new Vector2(-1, -2) }, new object[] { type.Appearing, type.Layer, ((GameObject.TypeClass.Polygon)type.CollisionShape).Points[0].Point });
 
+			// Objects that an earlier test's level left behind are no part of this save.
+			while (GameObject.GameObjects.Count > 0)
+				GameObject.GameObjects[0].Dispose();
 			type.Create(new Vector2(2, 3));
 			type.Create(new Vector2(4, 5));
 			using (var level = new MemoryStream())
