@@ -650,7 +650,8 @@ namespace Game
 			for(var i = 4; i < word.Length; ++i)
 				arguments.Add(word[i]);
 			var text = word[2].Substring(word[2].LastIndexOf('|') + 1);
-			var modifiers = new List<string>(Array.FindAll(word[2].Split('|'), s => s.IndexOf(':') == -1));
+			var modifiers = new List<string>(word[2].Split('|'));
+			modifiers.RemoveAt(modifiers.Count - 1);
 			var name = host.ContentFolder + host.Name;
 			var slider = Array.IndexOf(new[] { "MusicVolume", "SoundsVolume", "AmbientVolume", "EffectsVolume", "Difficulty", "ScrollCanvas" }, id) != -1;
 			Control control = null;
@@ -882,13 +883,12 @@ namespace Game
 			if(id != "Generic")
 				controls.Add(control);
 			var omit = false;
-			// The hooks (the shop's, the shooter's, a confirmation's) may take the control over:
-			// then it keeps no style of this screen.
+			// The style first: it makes the button's state entry, which the hooks (the shop's,
+			// the shooter's, a confirmation's, MenuExtensions' prices) read and set.
+			style.ms(control);
 			if(OnControlCreated != null)
 				OnControlCreated(control, id, arguments.AsReadOnly(), host, ref omit, modifiers.AsReadOnly());
 			Shop.OnControlCreated(control, id, arguments.AsReadOnly(), host, ref omit, modifiers.AsReadOnly());
-			if(!omit)
-				style.ms(control);
 		}
 		private int CompareContentPaths(string lhs, string rhs)
 		{

@@ -585,6 +585,7 @@ namespace Game
 					}
 					icon.onShowVariants = icon.ali;
 					icon.onShopItemOffsetChanged = icon.alh;
+					icon.alh();
 					OnShowVariants += icon.onShowVariants;
 					OnShopItemOffsetChanged += icon.onShopItemOffsetChanged;
 					((Sprite)control).ColorChanged += icon.alj;
