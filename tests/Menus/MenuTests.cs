@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Engine;
+using Game;
+using Xunit;
+
+namespace Tests.Menus
+{
+	public class MenuTests
+	{
+		static T Field<T>( GameBase game, string name )
+		{
+			return (T)typeof( GameBase ).GetField( name, BindingFlags.Instance | BindingFlags.NonPublic ).GetValue( game );
+		}
+
+		static List<Sprite> Controls( GameBase game )
+		{
+			return Field<List<Sprite>>( game, "controls" );
+		}
+
+		static Button Button( GameBase game, string text )
+		{
+			return Controls( game ).OfType<Button>().First( button => button.Text == Localization.Translate( text ).Replace( '_', ' ' ) );
+		}
+
+		static Button Texture( GameBase game, string name )
+		{
+			return Controls( game ).OfType<Button>().First( button => button.Texture != null && button.Texture.Name.StartsWith( "Menus\\" + name ) );
+		}
+
+		static object User( string name )
+		{
+			var settings = typeof( GameBase ).GetField( "UserSettings", BindingFlags.Static | BindingFlags.NonPublic ).GetValue( null );
+			return settings.GetType().GetField( name ).GetValue( settings );
+		}
+
+		static string Storage( string name )
+		{
+			return System.IO.Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Game", name.Replace( '\\', System.IO.Path.DirectorySeparatorChar ) );
+		}
+
+		/// <summary>Runs test without the user's storage files, and puts them back after.</summary>
+		static void WithoutStorageFiles( Action test, params string[] names )
+		{
+			var saved = names.Select( name => System.IO.File.Exists( Storage( name ) ) ? System.IO.File.ReadAllBytes( Storage( name ) ) : null ).ToList();
+			try
+			{
+				foreach( var name in names )
+					System.IO.File.Delete( Storage( name ) );
+				test();
+			}
+			finally
+			{
+				for( var i = 0; i < names.Length; i++ )
+				{
+					System.IO.Directory.CreateDirectory( System.IO.Path.GetDirectoryName( Storage( names[ i ] ) ) );
+					if( saved[ i ] != null ) System.IO.File.WriteAllBytes( Storage( names[ i ] ), saved[ i ] );
+					else System.IO.File.Delete( Storage( names[ i ] ) );
+				}
+			}
+		}
+
+		static void Escape( GameBase game )
+		{
+			Field<Action<Button>>( game, "EscapePressed" )( null );
+		}
+
+		/// <summary>
+		/// Starts the game as Program.Main does and runs the steps one after the other: a step
+		/// runs once the game is idle on a screen (input enabled) and its screen is shown.
+		/// </summary>
+		static List<string> Run( params Action<GameApp>[] steps )
+		{
+			var game = new GameApp( new string[ 0 ] );
+			var shown = new List<string>();
+			var step = 0;
+			var frames = 0;
+			var enabled = TimeSpan.Zero;
+			game.UpdateEnds += time =>
+			{
+				if( !string.IsNullOrEmpty( game.Level ) && shown.LastOrDefault() != game.Level )
+					shown.Add( game.Level );
+				// Input is off while a level fades in, and while a text is typed out: steps wait
+				// for the fade to end.
+				if( Input.Enabled )
+					enabled = time.TotalGameTime;
+				if( ++frames % 10 == 0 && ( Input.Enabled || ( time.TotalGameTime - enabled ).TotalSeconds > 2 ) && step < steps.Length )
+					steps[ step++ ]( game );
+				if( step == steps.Length && frames % 10 == 9 || frames > 2000 )
+					EngineApp.Instance.SetNeedExit();
+			};
+			game.Run();
+			return shown;
+		}
+
+		[Fact]
+		public void MainMenuButtonsChangeScreenAndEscapeGoesBack()
+		{
+			Assert.Equal( new[] { "0Menu", "Menus\\Levels", "0Menu" }, Run(
+				game => Button( game, "Play" ).DoPush(),
+				game => Escape( game ) ) );
+		}
+
+		[Fact]
+		public void PauseMenuResumesAndExitsAfterConfirmation()
+		{
+			var paused = new List<bool>();
+			Action<GameApp> pause = game => Button( game, "Menu" ).DoPush();
+			Action<GameApp> check = game => paused.Add( Controls( game ).Exists( control => control.Text == Localization.Translate( "Resume" ) && control.Enabled ) && !game.Simulating );
+			var shown = Run(
+				game => Button( game, "Play" ).DoPush(),
+				game => Button( game, "World_One" ).DoPush(),
+				game => Button( game, "1" ).DoPush(),
+				game => Texture( game, "Speed2" ).DoPush(),
+				game => paused.Add( Texture( game, "Speed1" ).Texture.Name + Texture( game, "Speed2" ).Texture.Name == "Menus\\Speed1Menus\\Speed2_Active" && game.SimulationStepsPerSecond == 2 ),
+				pause, check,
+				game => Button( game, "Resume" ).DoPush(), check,
+				pause, game => Button( game, "Exit" ).DoPush(),
+				game => Button( game, "Yes" ).DoPush(),
+				game => paused.Add( true ) );
+			Assert.Equal( new[] { "0Menu", "Menus\\Levels", "Worlds\\One\\1" }, shown );
+			Assert.Equal( new[] { true, true, false }, paused );
+		}
+
+		[Fact]
+		public void OptionsSetVolumesDifficultyTogglesAndLanguage()
+		{
+			var seen = new List<object>();
+			WithoutStorageFiles( () =>
+				Run(
+					game =>
+					{
+						seen.Add( Controls( game ).Count );
+						Button( game, "Options" ).DoPush();
+					},
+					game =>
+					{
+						seen.Add( User( "IsFullScreen" ) );
+						seen.Add( User( "UseCustomMouseCursor" ) );
+						var sliders = Controls( game ).OfType<Slider>().ToList();
+						sliders[ 0 ].Value = .25f;
+						sliders[ 4 ].Value = .5f;
+						Texture( game, "FullScreen" ).DoPush();
+						Texture( game, "Cursor" ).DoPush();
+						Button( game, ">" ).DoPush();
+					},
+					game =>
+					{
+						seen.Add( User( "IsFullScreen" ) );
+						seen.Add( User( "UseCustomMouseCursor" ) );
+						seen.AddRange( new object[] { User( "MusicVolume" ), game.SimulationStepsPerSecond, User( "Language" ), Controls( game ).OfType<GameBase.XControl>().First().Host.Text } );
+						Button( game, ">" ).DoPush();
+					},
+					game => Escape( game ),
+					game => seen.Add( Controls( game ).Count ) ), "Settings.ini" );
+			Assert.Equal( new object[] { !(bool)seen[ 1 ], !(bool)seen[ 2 ], .25f, 5f, "de", "Optionen", seen[ 0 ] }, seen.Skip( 3 ) );
+		}
+
+		[Fact]
+		public void LevelSelectShowsLockStatesFromProgressAndStepsSpots()
+		{
+			var states = new List<string>();
+			Action<GameApp> read = game => states.Add( Texture( game, "LevelButton" ).Texture.Name + " " + Controls( game ).OfType<Button>().Last().Texture.Name );
+			WithoutStorageFiles( () =>
+			{
+				// World One: level 1 won (3), level 2 unvisited (0), then the end mark (15).
+				global::Game.Game.WriteSettings( "Slot0\\PlayerInfo.ini", new ProgressFile { Progress = { "Worlds\\One " + ( 3 + ( 15 << 8 ) ) } } );
+				Run(
+					game => Button( game, "Play" ).DoPush(),
+					game => Button( game, "Next" ).DoPush(), read,
+					game => Escape( game ),
+					game => Button( game, "World_One" ).DoPush(), read );
+			}, "Slot0\\PlayerInfo.ini" );
+			Assert.Equal( new[] { "Menus\\LevelButton_Visited Menus\\LevelButton_Locked", "Menus\\LevelButton_Won Menus\\LevelButton_Visited" }, states );
+		}
+
+		class ProgressFile
+		{
+			public readonly List<string> Progress = new List<string>();
+		}
+	
+		static Action<GameApp> Key( System.Windows.Forms.Keys key, bool down )
+		{
+			return game => typeof( System.Windows.Forms.Control ).GetMethod( down ? "OnKeyDown" : "OnKeyUp", BindingFlags.Instance | BindingFlags.NonPublic )
+				.Invoke( System.Windows.Forms.Control.FromHandle( EngineApp.Instance.WindowHandle ), new object[] { new System.Windows.Forms.KeyEventArgs( key ) } );
+		}
+
+		[Fact]
+		public void ProfilesAreCreatedSelectedDeletedAndGetAnIcon()
+		{
+			var seen = new List<object>();
+			Action<GameApp> count = game => seen.Add( Field<System.Collections.IList>( game, "Profiles" ).Count );
+			WithoutStorageFiles( () => Run(
+				game => Button( game, "Profiles" ).DoPush(),
+				game => Button( game, "Create" ).DoPush(), count,
+				Key( System.Windows.Forms.Keys.A, true ), Key( System.Windows.Forms.Keys.A, false ),
+				Key( System.Windows.Forms.Keys.Enter, true ), Key( System.Windows.Forms.Keys.Enter, false ), count,
+				game => seen.Add( System.IO.File.ReadAllText( Storage( "Slot0\\PlayerInfo.ini" ) ).Contains( "[Name]\na\n" ) ),
+				Key( System.Windows.Forms.Keys.B, true ), Key( System.Windows.Forms.Keys.B, false ),
+				game => Button( game, "Create" ).DoPush(), count,
+				game => Button( game, "a" ).DoPush(),
+				game => Button( game, "Delete" ).DoPush(),
+				game => Button( game, "Yes" ).DoPush(), count,
+				game => seen.Add( Button( game, "ab" ).Enabled ),
+				game => Button( game, "Icon" ).DoPush(),
+				game => Button( game, "A" ).DoPush(),
+				game => seen.Add( System.IO.File.ReadAllText( Storage( "Slot0\\Icon" ) ).Trim() + " " + game.Level ) ),
+				"Settings.ini", "Slot0\\PlayerInfo.ini", "Slot1\\PlayerInfo.ini", "Slot0\\Icon" );
+			Assert.Equal( new object[] { 0, 1, true, 2, 1, false, "A Menus\\Levels" }, seen );
+		}
+	
+		[Fact]
+		public void HelpTabsAndScrollThenIdleTimeoutToTheTypedOutAttract()
+		{
+			var seen = new List<object>();
+			Func<GameApp, string, GameBase.XControl> text = ( game, key ) => Controls( game ).OfType<GameBase.XControl>().First( control => control.Text == key );
+			var shown = Run(
+				game => Button( game, "Help" ).DoPush(),
+				game => seen.Add( text( game, "Help_controls" ).Visible && !text( game, "Help_line_0" ).Visible ),
+				game => Button( game, "Lines" ).DoPush(),
+				game =>
+				{
+					seen.Add( !text( game, "Help_controls" ).Visible && text( game, "Help_line_0" ).Visible );
+					seen.Add( text( game, "Help_line_0" ).Host.Position.Y );
+					Controls( game ).OfType<Slider>().First().Value = 1;
+				},
+				game => seen.Add( text( game, "Help_line_0" ).Host.Position.Y < (float)seen[ 2 ] ),
+				game => Escape( game ),
+				game => Button( game, "Play" ).DoPush(),
+				game => typeof( GameBase ).GetField( "timeout", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( game, -.01 ),
+				game => seen.Add( Input.Enabled ),
+				Key( System.Windows.Forms.Keys.Space, true ), Key( System.Windows.Forms.Keys.Space, false ),
+				Key( System.Windows.Forms.Keys.Space, true ), Key( System.Windows.Forms.Keys.Space, false ),
+				// The main menu fades in (ten frames, then half a second).
+				game => System.Threading.Thread.Sleep( 300 ), game => System.Threading.Thread.Sleep( 300 ),
+				game => seen.Add( Input.Enabled && !DecorativeTile.DecorativeTiles.Any( tile => tile.Name == "Story" ) ) );
+			Assert.Equal( new object[] { true, true, true, false, true }, seen.Where( item => item is bool ) );
+			Assert.Equal( new[] { "0Menu", "Menus\\Levels", "Menus\\LevelsAttract", "0Menu" }, shown );
+		}
+	}
+}
