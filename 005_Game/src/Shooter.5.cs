@@ -733,8 +733,15 @@ namespace Game
       this.pendingAccumulatedMatchCountRewards = new KeyValuePair<double[], LinkedList<KeyValuePair<Vector2, string>>>(new double[1], new LinkedList<KeyValuePair<Vector2, string>>());
       this.AchievementData = new AchievementDataValue();
 
+      // Item's level-loaded handler sets MapRectangle and RandomForNewItems, which LevelLoaded
+      // reads, so Item's static constructor must have attached it first.
+      System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Item).TypeHandle);
+      // Only the managing shooter lays out the level; the shooter row it creates must not again.
       if(manager == null)
+      {
         manager = this;
+        Game.OnLevelLoaded += new a { al = this }.LevelLoaded;
+      }
 
       // The static handlers are attached once however many shooters are created.
       Game.OnControlCreated -= OnControlCreated;
@@ -743,11 +750,6 @@ namespace Game
       Game.OnResultImproved += OnResultImproved;
       Game.OnParametrizedText -= OnParametrizedText;
       Game.OnParametrizedText += OnParametrizedText;
-
-      // Item's level-loaded handler sets MapRectangle and RandomForNewItems, which LevelLoaded
-      // reads, so Item's static constructor must have attached it first.
-      System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Item).TypeHandle);
-      Game.OnLevelLoaded += new a { al = this }.LevelLoaded;
     }
     #endregion
 

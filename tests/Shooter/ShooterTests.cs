@@ -19,6 +19,7 @@ namespace Tests.Shooters
 	{
 		static GameApp game;
 		static EngineApp app;
+		static DateTime loaded;
 
 		static void Play( params Func<bool>[] steps )
 		{
@@ -28,6 +29,7 @@ namespace Tests.Shooters
 			{
 				game = new GameApp( false, new Vector2( 800, 600 ), false, new string[ 0 ] );
 				app = EngineApp.Instance;
+				game.OnLevelLoaded += () => loaded = DateTime.Now;
 				game.Content.RootDirectory = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "Content" );
 				// Item hooks the level load of the game that first touches it: this one, as in Game.exe.
 				System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor( typeof( Item ).TypeHandle );
@@ -37,10 +39,13 @@ namespace Tests.Shooters
 			instance.SetValue( null, game );
 			EngineApp.Init( app );
 			var step = -1;
+			Exception failure = null;
 			Action<GameTime> update = time =>
 			{
 				if( step == -1 && Input.Enabled )
 				{
+					// The button held when the last game's window closed is let go.
+					Raise( "MouseUp", new MouseEventArgs( MouseButtons.Left, 1, 0, 0, 0 ) );
 					step = 0;
 					if( Field<string>( game, "level" ) == "Shooter.lvl" )
 						game.ChangeLevel( 0 );
@@ -50,10 +55,23 @@ namespace Tests.Shooters
 						typeof( GameBase ).GetMethod( "LoadLevel", BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null ).Invoke( game, null );
 					}
 				}
-				else if( step >= 0 && step < steps.Length && steps[ step ]() )
-					step++;
-				if( step == steps.Length || time.TotalGameTime.TotalSeconds > 60 )
+				else
+					try
+					{
+						if( step >= 0 && step < steps.Length && steps[ step ]() )
+							step++;
+					}
+					catch( Exception e )
+					{
+						failure = e;
+					}
+				if( failure != null || step == steps.Length || time.TotalGameTime.TotalSeconds > 60 )
+				{
+					// The level is left behind as the game's next load would: its objects disposed in the loop.
+					while( GameObject.GameObjects.Count > 0 )
+						GameObject.GameObjects[ 0 ].Dispose();
 					EngineApp.Instance.SetNeedExit();
+				}
 			};
 			game.UpdateEnds += update;
 			try
@@ -65,6 +83,8 @@ namespace Tests.Shooters
 				game.UpdateEnds -= update;
 				instance.SetValue( null, previous );
 			}
+			if( failure != null )
+				throw failure;
 			Assert.Equal( steps.Length, step );
 		}
 
@@ -75,14 +95,22 @@ namespace Tests.Shooters
 		{
 			var layer = Sprite.Layers[ 0 ];
 			var pixel = Vector2.Transform( cell + .5f * new Vector2( layer.Base.Width, layer.Base.Height ) / new Vector2( layer.Viewport.IsometricTranslation.X.X, layer.Viewport.IsometricTranslation.Y.Y ), Matrix.Invert( layer.FromViewport ) );
-			typeof( Control ).GetMethod( handler, BindingFlags.Instance | BindingFlags.NonPublic ).Invoke( Window, new object[] { new MouseEventArgs( MouseButtons.Left, 1, (int)pixel.X, (int)pixel.Y, 0 ) } );
+			Raise( handler, new MouseEventArgs( MouseButtons.Left, 1, (int)pixel.X, (int)pixel.Y, 0 ) );
 		}
 
-		static IEnumerable<T> Items<T>( Vector2 cell ) where T : GameObject
+		/// <summary>Raises the window's mouse event (MouseMove, MouseDown, MouseUp) as the window system does.</summary>
+		static void Raise( string handler, MouseEventArgs e )
 		{
+			typeof( Control ).GetMethod( "On" + handler, BindingFlags.Instance | BindingFlags.NonPublic ).Invoke( Window, new object[] { e } );
+		}
+
+		static List<T> Items<T>( Vector2 cell ) where T : GameObject
+		{
+			var items = new List<T>();
 			foreach( var item in GameObject.GameObjects[ cell ] )
 				if( item is T && !( (object)item is Item && ( (Item)item ).Disposing ) )
-					yield return (T)(object)item;
+					items.Add( (T)(object)item );
+			return items;
 		}
 
 		/// <summary>A step that waits the given seconds of simulation time.</summary>
@@ -95,7 +123,7 @@ namespace Tests.Shooters
 		/// <summary>Steps that click the cell: move there, wait for the aim, press, release.</summary>
 		static Func<bool>[] Click( Func<Vector2> cell )
 		{
-			return new[] { () => { Mouse( cell(), "OnMouseMove" ); return true; }, Wait( .2 ), () => { Mouse( cell(), "OnMouseDown" ); return true; }, () => { Mouse( cell(), "OnMouseUp" ); return true; } };
+			return new[] { () => { Mouse( cell(), "MouseMove" ); return true; }, Wait( .2 ), () => game.SimulationTime > Field<double>( Field<object>( typeof( Shooter ), "manager" ), "levelStartTime" ), () => { Mouse( cell(), "MouseDown" ); return true; }, () => { Mouse( cell(), "MouseUp" ); return true; } };
 		}
 
 		static Shooter Manager { get { foreach( var o in GameObject.GameObjects ) if( o is Shooter ) return (Shooter)o; return null; } }
@@ -111,7 +139,8 @@ namespace Tests.Shooters
 		static readonly string[] Types = { "Red", "Green", "Blue", "Yellow" };
 		static int PairColumn( Item.TypeClass type ) { return new[] { 0, 1, -2, -1 }[ Array.IndexOf( Types, type.Name ) ]; }
 
-		static IEnumerable<Func<bool>> Start() { return new[] { () => Input.Enabled, Wait( 1.1 ) }; }
+		/// <summary>Waits for the level to be loaded and for clicks to count (a second after input comes back).</summary>
+		static IEnumerable<Func<bool>> Start() { return new[] { () => Manager != null && Input.Enabled && ( DateTime.Now - loaded ).TotalSeconds > 1.5 }; }
 
 		[Fact]
 		public void ShotRisesAndLandsUnderTheLowestPieceUnlessItsCellIsBlocked()

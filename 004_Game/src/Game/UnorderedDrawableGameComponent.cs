@@ -23,6 +23,7 @@ namespace Game
 		public UnorderedDrawableGameComponent(Game game)
 		{
 			Game = game;
+			Forwarder.Join(game);
 			
 			drawablesNode = new LinkedList<UnorderedDrawableGameComponent>.LinkedListNode<UnorderedDrawableGameComponent>(this);
 			// Only queued: the component joins the draw and update lists at the next Draw or
@@ -188,11 +189,24 @@ namespace Game
 				new Forwarder();
 			}
 			
+			private static Forwarder instance;
+
 			private Forwarder()
 				: base(global::Game.Game.Instance)
 			{
+				instance = this;
 				Initialize();
 				Game.Components.Add(this);
+			}
+
+			/// <summary>
+			/// A game made after the first (one process may run several in turn) gets the single
+			/// forwarder among its components too.
+			/// </summary>
+			public static void Join(Game game)
+			{
+				if (game != null && instance != null && !game.Components.Contains(instance))
+					game.Components.Add(instance);
 			}
 			
 			public override void Draw(GameTime gameTime)
