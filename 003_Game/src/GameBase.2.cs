@@ -300,7 +300,7 @@ namespace Game
             {
                 foreach (var tile in DecorativeTile.DecorativeTiles)
                     if (tile.Name != "Empty" || tile.Width != 0 && tile.Height != 0)
-                        decorationFile.WriteLine(tile.Name + " " + tile.Position.X.ToString(CultureInfo.InvariantCulture) + " " + tile.Position.Y.ToString(CultureInfo.InvariantCulture) + " " + tile.Rotation.ToString(CultureInfo.InvariantCulture) + " " + tile.Layer);
+                        decorationFile.WriteLine(tile.ContentFolder + tile.Name + " " + tile.Position.X.ToString(CultureInfo.InvariantCulture) + " " + tile.Position.Y.ToString(CultureInfo.InvariantCulture) + " " + tile.Rotation.ToString(CultureInfo.InvariantCulture) + " " + tile.Layer);
                 HandleTileSets(decorationFile);
             }
         }

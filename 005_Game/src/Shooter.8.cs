@@ -84,8 +84,9 @@ namespace Game
                     }
                     controlScope.control.Enabled = mana >= spellScope.spell.ManaCosts;
                     // The button hides while its spell is the current shot, and the selected
-                    // marker shows in its place.
-                    controlScope.control.Visible = !(selected.Visible = GetShootItem(0) == spellScope.spell);
+                    // marker shows in its place. The queue is only read: the buttons are made
+                    // before the level's load seeds the shot picks.
+                    controlScope.control.Visible = !(selected.Visible = shootItems.Count > 0 && shootItems[0] == spellScope.spell);
                 }
 
                 // The ready effect exists exactly while mana covers the cost. It is created or

@@ -47,11 +47,11 @@ namespace Tests.Shooters
 					// The button held when the last game's window closed is let go.
 					Raise( "MouseUp", new MouseEventArgs( MouseButtons.Left, 1, 0, 0, 0 ) );
 					step = 0;
-					if( Field<string>( game, "level" ) == "Shooter.lvl" )
+					if( Field<string>( game, "level" ) == "Worlds\\One\\1.lvl" )
 						game.ChangeLevel( 0 );
 					else
 					{
-						typeof( GameBase ).GetField( "level", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( game, "Shooter.lvl" );
+						typeof( GameBase ).GetField( "level", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( game, "Worlds\\One\\1.lvl" );
 						typeof( GameBase ).GetMethod( "LoadLevel", BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null ).Invoke( game, null );
 					}
 				}
@@ -218,6 +218,39 @@ namespace Tests.Shooters
 			steps.Add( () => game.Result == GameBase.Results.Lost );
 			steps.Add( () => { Assert.Equal( new Vector2( 0, -4 ), top.Position ); return true; } );
 			Play( steps.ToArray() );
+		}
+
+		[Fact]
+		public void CollectedCoinWinsTheLevelAndEachLevelEndIsLogged()
+		{
+			var log = Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Game", "Evaluation.txt" );
+			var saved = File.Exists( log ) ? File.ReadAllBytes( log ) : null;
+			File.Delete( log );
+			var steps = new List<Func<bool>>( Start() );
+			steps.Add( () =>
+			{
+				// Under the coin of column 3 two pieces of the shot's type: the shot makes three and frees the coin.
+				var type = Shooter.GetShootItem( 0 );
+				Assert.Single( Items<Item>( new Vector2( 3, -3 ) ) ).Dispose();
+				type.Create( new Vector2( 3, -3 ) );
+				type.Create( new Vector2( 3, -2 ) );
+				return true;
+			} );
+			steps.AddRange( Click( () => new Vector2( 3, 4 ) ) );
+			steps.Add( () => game.Result != GameBase.Results.Undecided );
+			steps.Add( () => { Assert.True( game.Result >= GameBase.Results.Won ); Assert.Empty( Items<Coin>( new Vector2( 3, -4 ) ) ); return true; } );
+			try
+			{
+				Play( steps.ToArray() );
+				Assert.EndsWith( "1_1234ABCD-10/20 - Lost Count: 0 Average Win Shots: 1 Individual Win Shots: 1", Assert.Single( File.ReadAllLines( log ) ) );
+			}
+			finally
+			{
+				if( saved != null )
+					File.WriteAllBytes( log, saved );
+				else
+					File.Delete( log );
+			}
 		}
 	}
 }
