@@ -732,6 +732,8 @@ namespace Game
       this.fieldBackgroundsFireBallTarget = new LinkedList<Particle.Emitter>();
       this.pendingAccumulatedMatchCountRewards = new KeyValuePair<double[], LinkedList<KeyValuePair<Vector2, string>>>(new double[1], new LinkedList<KeyValuePair<Vector2, string>>());
       this.AchievementData = new AchievementDataValue();
+      // A level starts at three stars (index 2); the shot bar takes them away (GetUpperLower).
+      this.stars = 2;
 
       // Item's level-loaded handler sets MapRectangle and RandomForNewItems, which LevelLoaded
       // reads, so Item's static constructor must have attached it first.

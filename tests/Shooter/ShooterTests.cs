@@ -113,11 +113,11 @@ namespace Tests.Shooters
 			return items;
 		}
 
-		/// <summary>A step that waits the given seconds of simulation time.</summary>
+		/// <summary>A step that waits the given seconds.</summary>
 		static Func<bool> Wait( double seconds )
 		{
-			var until = double.NaN;
-			return () => game.SimulationTime >= ( double.IsNaN( until ) ? until = game.SimulationTime + seconds : until );
+			var until = DateTime.MaxValue;
+			return () => DateTime.Now >= ( until == DateTime.MaxValue ? until = DateTime.Now.AddSeconds( seconds ) : until );
 		}
 
 		/// <summary>Steps that click the cell: move there, wait for the aim, press, release.</summary>
@@ -220,16 +220,12 @@ namespace Tests.Shooters
 			Play( steps.ToArray() );
 		}
 
-		[Fact]
-		public void CollectedCoinWinsTheLevelAndEachLevelEndIsLogged()
+		/// <summary>Steps to a won level: under the coin of column 3 two pieces of the shot's type, the shot makes three and frees the coin.</summary>
+		static List<Func<bool>> CoinWin()
 		{
-			var log = Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Game", "Evaluation.txt" );
-			var saved = File.Exists( log ) ? File.ReadAllBytes( log ) : null;
-			File.Delete( log );
 			var steps = new List<Func<bool>>( Start() );
 			steps.Add( () =>
 			{
-				// Under the coin of column 3 two pieces of the shot's type: the shot makes three and frees the coin.
 				var type = Shooter.GetShootItem( 0 );
 				Assert.Single( Items<Item>( new Vector2( 3, -3 ) ) ).Dispose();
 				type.Create( new Vector2( 3, -3 ) );
@@ -237,6 +233,16 @@ namespace Tests.Shooters
 				return true;
 			} );
 			steps.AddRange( Click( () => new Vector2( 3, 4 ) ) );
+			return steps;
+		}
+
+		[Fact]
+		public void CollectedCoinWinsTheLevelAndEachLevelEndIsLogged()
+		{
+			var log = Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Game", "Evaluation.txt" );
+			var saved = File.Exists( log ) ? File.ReadAllBytes( log ) : null;
+			File.Delete( log );
+			var steps = CoinWin();
 			steps.Add( () => game.Result != GameBase.Results.Undecided );
 			steps.Add( () => { Assert.True( game.Result >= GameBase.Results.Won ); Assert.Empty( Items<Coin>( new Vector2( 3, -4 ) ) ); return true; } );
 			try
@@ -251,6 +257,26 @@ namespace Tests.Shooters
 				else
 					File.Delete( log );
 			}
+		}
+
+		[Fact]
+		public void WinWithFewShotsGivesThreeStarsOnTheResultsScreenAndCredits()
+		{
+			var credits = 0ul;
+			var steps = CoinWin();
+			steps.Insert( 0, () => ( credits = GameBase.Shop.Credits ) >= 0 );
+			steps.Add( () => game.Result != GameBase.Results.Undecided );
+			steps.Add( () => System.Linq.Enumerable.Any( DecorativeTile.DecorativeTiles, tile => tile.Name == "WonTitle" ) );
+			steps.Add( Wait( 1 ) );
+			steps.Add( () =>
+			{
+				// One shot is within Stars.ShotsForThree: three stars, shown by three ResultStar controls.
+				Assert.Equal( GameBase.Results.Won + 2, game.Result );
+				Assert.Equal( 3, Field<System.Collections.IList>( typeof( Shooter ).GetNestedType( "Result", BindingFlags.NonPublic ), "stars" ).Count );
+				Assert.True( GameBase.Shop.Credits > credits );
+				return true;
+			} );
+			Play( steps.ToArray() );
 		}
 	}
 }
