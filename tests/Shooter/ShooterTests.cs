@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Control = System.Windows.Forms.Control;
@@ -90,10 +91,10 @@ namespace Tests.Shooters
 
 		static Form Window { get { return (Form)Control.FromHandle( EngineApp.Instance.WindowHandle ); } }
 
-		/// <summary>Moves the mouse onto the cell and presses or releases the left button there.</summary>
-		static void Mouse( Vector2 cell, string handler )
+		/// <summary>Moves the mouse onto the cell (of layer 0, or the point of another layer) and presses or releases the left button there.</summary>
+		static void Mouse( Vector2 cell, string handler, int layerIndex = 0 )
 		{
-			var layer = Sprite.Layers[ 0 ];
+			var layer = Sprite.Layers[ layerIndex ];
 			var pixel = Vector2.Transform( cell + .5f * new Vector2( layer.Base.Width, layer.Base.Height ) / new Vector2( layer.Viewport.IsometricTranslation.X.X, layer.Viewport.IsometricTranslation.Y.Y ), Matrix.Invert( layer.FromViewport ) );
 			Raise( handler, new MouseEventArgs( MouseButtons.Left, 1, (int)pixel.X, (int)pixel.Y, 0 ) );
 		}
@@ -121,9 +122,9 @@ namespace Tests.Shooters
 		}
 
 		/// <summary>Steps that click the cell: move there, wait for the aim, press, release.</summary>
-		static Func<bool>[] Click( Func<Vector2> cell )
+		static Func<bool>[] Click( Func<Vector2> cell, int layer = 0 )
 		{
-			return new[] { () => { Mouse( cell(), "MouseMove" ); return true; }, Wait( .2 ), () => game.SimulationTime > Field<double>( Field<object>( typeof( Shooter ), "manager" ), "levelStartTime" ), () => { Mouse( cell(), "MouseDown" ); return true; }, () => { Mouse( cell(), "MouseUp" ); return true; } };
+			return new[] { () => { Mouse( cell(), "MouseMove", layer ); return true; }, Wait( .2 ), () => game.SimulationTime > Field<double>( Field<object>( typeof( Shooter ), "manager" ), "levelStartTime" ), () => { Mouse( cell(), "MouseDown", layer ); return true; }, Wait( .1 ), () => { Mouse( cell(), "MouseUp", layer ); return true; } };
 		}
 
 		static Shooter Manager { get { foreach( var o in GameObject.GameObjects ) if( o is Shooter ) return (Shooter)o; return null; } }
@@ -274,6 +275,77 @@ namespace Tests.Shooters
 				Assert.Equal( GameBase.Results.Won + 2, game.Result );
 				Assert.Equal( 3, Field<System.Collections.IList>( typeof( Shooter ).GetNestedType( "Result", BindingFlags.NonPublic ), "stars" ).Count );
 				Assert.True( GameBase.Shop.Credits > credits );
+				return true;
+			} );
+			Play( steps.ToArray() );
+		}
+
+		[Fact]
+		public void ClickOnThePreviewSwitchesTheNextItemAndDoesNotShoot()
+		{
+			var steps = new List<Func<bool>>( Start() );
+			Item.TypeClass current = null, next = null;
+			global::Game.Control button = null;
+			steps.Add( () =>
+			{
+				current = Shooter.GetShootItem( 0 );
+				next = Shooter.GetShootItem( 1 );
+				button = Assert.Single( Field<List<global::Game.Control>>( Manager, "controls" ), control => control.Position == new Vector2( -560, 320 ) );
+				// The preview shows the next item.
+				Assert.Contains( Particle.Emitters, emitter => emitter.Name == next.Name && emitter.Position == button.Position );
+				return true;
+			} );
+			steps.AddRange( Click( () => button.Position, 998 ) );
+			steps.Add( Wait( .5 ) );
+			steps.Add( () =>
+			{
+				Assert.Same( next, Shooter.GetShootItem( 0 ) );
+				Assert.Same( current, Shooter.GetShootItem( 1 ) );
+				Assert.Contains( Particle.Emitters, emitter => emitter.Name == current.Name && emitter.Position == button.Position );
+				Assert.Equal( 0u, Field<uint>( Manager, "shotCount" ) );
+				return true;
+			} );
+			Play( steps.ToArray() );
+		}
+
+		static int Count( string type ) { return GameObject.GameObjects.Count( o => o.Type != null && o.Type.Name == type && !( (Item)o ).Disposing ); }
+
+		[Fact]
+		public void SpellsWithManaAreChosenAndDoWhatTheirSettingsSay()
+		{
+			var steps = new List<Func<bool>>( Start() );
+			var yellows = 0;
+			Func<string, IEnumerable<Func<bool>>> choose = spell => Click( () => new Vector2( 560, new[] { "FireBall", "Tendril", "Lightning", "Flood" }.ToList().IndexOf( spell ) * 100 - 160 ), 998 );
+			// FireBall (radius 1) shot into column 1 lands under its pair and takes the lower one.
+			steps.AddRange( choose( "FireBall" ) );
+			steps.Add( () => Shooter.GetShootItem( 0 ) is FireBall.TypeClass );
+			steps.AddRange( Click( () => new Vector2( 1, 4 ) ) );
+			steps.Add( Wait( 1.5 ) );
+			steps.Add( () => { Assert.Empty( Items<Item>( new Vector2( 1, -3 ) ) ); Assert.Single( Items<Matchable>( new Vector2( 1, -4 ) ) ); return true; } );
+			// Its mana is spent: it can't be chosen again.
+			steps.AddRange( choose( "FireBall" ) );
+			steps.Add( () => !( Shooter.GetShootItem( 0 ) is Spell.TypeClass ) );
+			// Tendril is placed: only on a spell target, and takes it.
+			steps.AddRange( choose( "Tendril" ) );
+			steps.AddRange( Click( () => new Vector2( -2, -2 ) ) );
+			steps.Add( Wait( .5 ) );
+			steps.Add( () => Shooter.GetShootItem( 0 ) is Tendril.TypeClass );
+			steps.AddRange( Click( () => new Vector2( -2, -3 ) ) );
+			steps.Add( Wait( 1.5 ) );
+			steps.Add( () => { Assert.Empty( Items<Item>( new Vector2( -2, -3 ) ) ); Assert.Single( Items<Matchable>( new Vector2( -2, -4 ) ) ); yellows = Count( "Yellow" ); return true; } );
+			// Lightning (DeleteCount 2) shot under a yellow takes it and one more yellow.
+			steps.AddRange( choose( "Lightning" ) );
+			steps.AddRange( Click( () => new Vector2( -1, 4 ) ) );
+			steps.Add( Wait( 1.5 ) );
+			steps.Add( () => { Assert.Equal( yellows - 2, Count( "Yellow" ) ); return true; } );
+			// Flood (static, DeleteCount 8) clears the eight rows above the shooter: rows -4 and -3 of the field.
+			steps.AddRange( choose( "Flood" ) );
+			steps.AddRange( Click( () => new Vector2( 0, 4 ) ) );
+			steps.Add( Wait( 1.5 ) );
+			steps.Add( () =>
+			{
+				for( var x = -4; x <= 3; x++ )
+					Assert.Empty( Items<Matchable>( new Vector2( x, -3 ) ) );
 				return true;
 			} );
 			Play( steps.ToArray() );
