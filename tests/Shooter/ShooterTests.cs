@@ -39,6 +39,8 @@ namespace Tests.Shooters
 			}
 			instance.SetValue( null, game );
 			EngineApp.Init( app );
+			// The player's file (credits, progress, achievements, easy mode) is put back after the play.
+			var playerInfo = File.Exists( PlayerInfo ) ? File.ReadAllBytes( PlayerInfo ) : null;
 			var step = -1;
 			Exception failure = null;
 			Action<GameTime> update = time =>
@@ -83,11 +85,17 @@ namespace Tests.Shooters
 			{
 				game.UpdateEnds -= update;
 				instance.SetValue( null, previous );
+				if( playerInfo != null )
+					File.WriteAllBytes( PlayerInfo, playerInfo );
+				else
+					File.Delete( PlayerInfo );
 			}
 			if( failure != null )
 				throw failure;
 			Assert.Equal( steps.Length, step );
 		}
+
+		static string PlayerInfo { get { return Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Game", GameBase.Slot.Replace( '\\', '/' ) + GameBase.PlayerInfo ); } }
 
 		static Form Window { get { return (Form)Control.FromHandle( EngineApp.Instance.WindowHandle ); } }
 
@@ -349,6 +357,45 @@ namespace Tests.Shooters
 				return true;
 			} );
 			Play( steps.ToArray() );
+		}
+
+		[Fact]
+		public void EasyModeToggleAsksSavesRestartsAndLeavesOneTypeOutOfNewRows()
+		{
+			var easyMode = typeof( Shooter ).GetField( "easyMode", BindingFlags.Static | BindingFlags.NonPublic );
+			var steps = new List<Func<bool>>( Start() );
+			var started = DateTime.MinValue;
+			steps.AddRange( Click( () => new Vector2( 560, 320 ), 998 ) );
+			steps.Add( () => DecorativeTile.DecorativeTiles.Any( tile => tile.Name == "Yes" ) );
+			steps.Add( () => { started = loaded; return true; } );
+			steps.AddRange( Click( () => new Vector2( -200, 460 ), 998 ) );
+			steps.Add( () => loaded != started );
+			steps.AddRange( Start() );
+			steps.Add( () =>
+			{
+				Assert.Equal( "True", easyMode.GetValue( null ).ToString() );
+				Assert.Contains( "[EasyMode]\nTrue", File.ReadAllText( PlayerInfo ) );
+				Manager.DropAfterSeconds = .5f;
+				return true;
+			} );
+			steps.Add( Wait( .7 ) );
+			steps.Add( () => { Manager.DropAfterSeconds = 0; return true; } );
+			steps.Add( Wait( 1 ) );
+			steps.Add( () =>
+			{
+				// The new top row is drawn without Yellow (RemoveForEasyMode).
+				for( var x = -4; x <= 3; x++ )
+					Assert.NotEqual( "Yellow", Assert.Single( Items<Item>( new Vector2( x, -6 ) ) ).Type.Name );
+				return true;
+			} );
+			try
+			{
+				Play( steps.ToArray() );
+			}
+			finally
+			{
+				easyMode.SetValue( null, Activator.CreateInstance( easyMode.FieldType ) );
+			}
 		}
 	}
 }
