@@ -557,19 +557,29 @@ namespace Game
 			var root = new aa { ml = this, l = level, disabled = new List<Sprite>(), keepEscapePressed = EscapePressed, previousControlsCount = controls.Count, startButtonSearch = firstDecorativeTile };
 			if(!string.IsNullOrEmpty(LoadAdditiveTo))
 			{
-				// An overlay: the controls below it wait until it closes (az.so).
+				// An overlay: the controls below it wait until it closes (az.so), hidden.
 				++LoadAdditiveCount;
+				var hidden = new List<Sprite>();
 				foreach(var below in controls)
+				{
 					if(below.Enabled)
 					{
 						below.Enabled = false;
 						root.disabled.Add(below);
 					}
+					if(below.Visible)
+						hidden.Add(below);
+				}
+				Action<bool> show = visible => hidden.ForEach(below => { below.Visible = visible; if(below is XControl) ((XControl)below).Host.Visible = visible; });
+				show(false);
+				if(firstDecorativeTile < DecorativeTile.DecorativeTiles.Count)
+					DecorativeTile.DecorativeTiles[firstDecorativeTile].Disposed += (sender, e) => show(true);
 			}
 			var sounds = new ab();
 			var spots = new ac();
 			var once = new ad();
 			var style = new ae { mr = root };
+			List<uint> subScreens = null;
 			foreach(var line in Settings.ControlDefaults)
 				style.mt(line.Split());
 			using(var reader = new System.IO.StreamReader(new System.IO.MemoryStream(buffer)))
@@ -582,6 +592,23 @@ namespace Game
 						continue;
 					if(word[0] == "PostIntro")
 						postIntro = levels.IndexOf(level);
+					if(word[0] == "Timeout")
+						timeout = -double.Parse(word[1], System.Globalization.CultureInfo.InvariantCulture);
+					if(word[0].StartsWith("AutoloadOnce"))
+					{
+						// "AutoloadOnce<number> <level>": the level loads after this screen's first
+						// draw, and the profile's AutoloadOnce list records it.
+						autoloadOnce = line.Trim();
+						var autoload = new cc { abt = style, abu = once, abv = spots, abw = sounds, abx = root };
+						DrawEnds += autoload.LoadAutoloadOnce = autoload.aby;
+					}
+					if(word[0] == "SubScreen")
+					{
+						// The controls after it belong to these sub-screens (none: to all).
+						subScreens = new List<uint>();
+						for(var i = 1; i < word.Length; ++i)
+							subScreens.Add(uint.Parse(word[i]));
+					}
 					if(word[0] != "Control" || word.Length < 3)
 						continue;
 					var hosts = new List<DecorativeTile>();
@@ -590,14 +617,23 @@ namespace Game
 							hosts.Add(DecorativeTile.DecorativeTiles[i]);
 					hosts.Sort(CompareTiles);
 					foreach(var host in hosts)
+					{
 						CreateGUIControl(new ag { word = word }, host, root, sounds, spots, once, style);
+						if(subScreens != null && subScreens.Count > 0 && controls.Count > 0)
+						{
+							// Shown only on its sub-screens: when it shows elsewhere it hides again.
+							var control = (Control)controls[controls.Count - 1];
+							style.subScreen.Add(new KeyValuePair<List<uint>, KeyValuePair<KeyValuePair<bool, bool>, KeyValuePair<Control, IDrawable>>>(subScreens, new KeyValuePair<KeyValuePair<bool, bool>, KeyValuePair<Control, IDrawable>>(new KeyValuePair<bool, bool>(control.Visible, false), new KeyValuePair<Control, IDrawable>(control, null))));
+							var hide = new ca { abf = new bz { aay = style, aaz = once, aba = spots, abb = sounds, abc = root, subScreenElement = style.subScreen.Count - 1 }, abg = style, abh = once, abi = spots, abj = sounds, abk = root };
+							control.VisibleChanged += hide.hideForNonCurrentSubScreen = hide.abf.abd;
+							control.Disposed += hide.abl;
+							if(control is XControl)
+								control.VisibleChanged += (sender, e) => host.Visible = control.Visible;
+						}
+					}
 				}
-			if(style.scrollableCanvasItems.Count > 0)
-			{
-				// The profile list fills once the screen stands.
-				var fill = new bn { xl = style, xp = root };
-				DrawEnds += fill.adjustScrollCanvas = fill.xq;
-			}
+			if(style.subScreen.Count > 0)
+				new bp { yf = style, yj = root, subScreenIndex = DefaultSubScreen }.yk(null);
 		}
 		private void CreateGUIControl(string line, DecorativeTile controlHost, ref Control control)
 		{
@@ -622,7 +658,7 @@ namespace Game
 			Control control = null;
 			if(slider)
 				control = new Slider(ContentLoad<TextureSections>(name), ContentLoad<TextureSections>(name + "_Disabled"), ContentLoad<TextureSections>(name + "_Handle"));
-			else if(id != "")
+			else if(id != "" && id != "Item")
 				control = new Button(ContentLoad<TextureSections>(name), ContentLoad<TextureSections>(name + "_Disabled"), ContentLoad<TextureSections>(name + "_Over"), ContentLoad<TextureSections>(name + "_Push"), null, null, null, null, null);
 			else
 				CreateGUIControl(word[2], host, ref control);
@@ -651,6 +687,8 @@ namespace Game
 					control.Disposed += translation.sf;
 				}
 			}
+			// The style of the lines before: fonts, colours, sounds and particles of each state.
+			var particles = style.ms(control);
 			switch(id)
 			{
 				case "Load":
@@ -683,7 +721,7 @@ namespace Game
 					}
 					break;
 				case "Generic":
-					generics.Add(new KeyValuePair<Button, string[][]>(button, style.particle));
+					generics.Add(new KeyValuePair<Button, string[][]>(button, particles));
 					break;
 				case "NextSpot":
 					button.Push += style.mw;
@@ -766,18 +804,153 @@ namespace Game
 					style.languages.Key.AddRange(arguments.GetRange(1, arguments.Count - 1));
 					button.Push += language.wa;
 					break;
+				case "Canvas":
+					// The tile that the scrolled items fill; with "Profiles" the profile list.
+					style.scrollableCanvas = host;
+					host.Disposed += new av { rh = style, rl = root, candidate = host }.rm;
+					if(!arguments.Contains("Profiles"))
+						break;
+					var profiles = new bi { vh = scope, vi = scope.sg, vj = handler, vk = line, vl = style, vm = once, vn = spots, vo = sounds, vp = root, isAdditive = !string.IsNullOrEmpty(LoadAdditiveTo) };
+					UpdateProfileCanvas = profiles.vq;
+					// The list fills with the profiles once the screen stands.
+					var fill = new bn { xh = scope, xi = scope.sg, xj = handler, xk = line, xl = style, xm = once, xn = spots, xo = sounds, xp = root };
+					DrawEnds += fill.adjustScrollCanvas = fill.xq;
+					control.Disposed += ResetProfileCanvas;
+					if(Profiles.Count == 0)
+					{
+						var dialog = new bm { wx = scope, wy = scope.sg, wz = handler, xa = line, xb = style, xc = once, xd = spots, xe = sounds, xf = root };
+						DrawEnds += dialog.ShowNewProfileDialog = dialog.xg;
+					}
+					break;
+				case "Profile":
+					// An item of the profile list: it selects its profile.
+					style.scrollableCanvasItems.Add(new ScrollableCanvasItem(control));
+					button.Push += handler.nx;
+					control.Disposed += handler.ob;
+					break;
+				case "Item":
+					// A text of the scrolled canvas.
+					style.scrollableCanvasItems.Add(new ScrollableCanvasItem(host));
+					host.Disposed += new at { qn = style, qr = root, dispose = host }.qs;
+					break;
+				case "TextDisplay":
+					// Arguments: the rank (the order of the texts) and the text, typed out page by
+					// page in the tile's bounds; a key or click skips.
+					var page = new aq { rank = int.Parse(arguments[0]), leftTopBorder = Vector2.Zero };
+					page.pages = MultilineTextDisplay.GetPages(style.font[0] ?? Sprite.DefaultFont, style.textScale[0] ?? Vector2.One, arguments[1], host, Vector2.Zero, Vector2.Zero);
+					if(!spots.textDisplayRanks.TryGetValue(page.rank, out page.rankDecorativeTiles))
+						spots.textDisplayRanks[page.rank] = page.rankDecorativeTiles = new List<DecorativeTile>();
+					page.rankDecorativeTiles.Add(host);
+					var typewriter = new au { qt = page, qu = new ap { textPlacementWidthHeight = host }, qv = handler, qw = line, qx = style, qy = once, qz = spots, ra = sounds, rb = root, decorativeTile = host, currentLine = 1, lastTextDisplayRank = -1, _font = style.font[0] ?? Sprite.DefaultFont, _textColor = style.textColor[0] ?? Color.White, _textScale = style.textScale[0] ?? Vector2.One };
+					DrawEnds += typewriter.ShowText = typewriter.rd;
+					host.Disposed += typewriter.rc;
+					break;
+				case "Goto":
+					// A plain level change that the main menu's return remembers.
+					button.Push += new bo { xr = scope, xs = scope.sg, xt = handler, xu = line, xv = style, xw = once, xx = spots, xy = sounds, xz = root, loadLevel = EndsWith(arguments[0], ".lvl") ? arguments[0] : arguments[0] + ".lvl" }.ya;
+					break;
+				case "Slot":
+					// Argument: the slot folder; the next level that no other slot button takes
+					// follows.
+					var slot = new bb { td = scope, te = scope.sg, tf = handler, tg = line, th = style, ti = once, tj = spots, tk = sounds, tl = root, slot = arguments[0] + "\\", continuation = -1 };
+					style.slots.Add(new KeyValuePair<Control, int>(control, levels.IndexOf(level) + style.slots.Count + 1));
+					button.Push += slot.tm;
+					break;
+				case "SkipIcon":
+					// A profile that has its icon goes on past the icon screen.
+					if(OpenStorageStream(Slot + "Icon", System.IO.FileMode.Open) != null)
+					{
+						var skip = new bh { uw = new bg { uu = root }, ux = scope, vb = style, vf = root, skipChooseSlotIconCount = 2 };
+						UpdateEnds += skip.SkipChooseSlotIcon = skip.vg;
+					}
+					break;
+				case "WikiForward":
+				case "WikiBackward":
+					scope.sg.buttonFunction = (ButtonFunctions)Enum.Parse(typeof(ButtonFunctions), id);
+					if(currentWikiPage != null)
+						button.Push += new br { yv = scope, yw = scope.sg, yx = handler, yz = style, zd = root, reload = level, loadAdditiveTo_ = LoadAdditiveTo }.ze;
+					break;
+				case "ProgressBar":
+					// Argument: the filled share; the bar shrinks to it from its right end.
+					var bar = new ar { qb = handler, qd = style, qh = root, amount = float.Parse(arguments[0], System.Globalization.CultureInfo.InvariantCulture), move = host };
+					host.Visible = true;
+					DrawEnds += bar.adjustProgressBar = bar.qi;
+					control.Disposed += new bf { ua = new be(), ue = handler, uk = root, trophyProgressBarText = button }.ul;
+					break;
+				case "Preload":
+					// Loads the sounds and images of the content, then the next level.
+					var files = new bu { txs = Array.AsReadOnly(Array.ConvertAll(GetFiles("", "png"), file => file.Substring(0, file.Length - ".png".Length))) };
+					var preload = new bv { aaa = files, aab = line, aac = style, aad = once, aae = spots, aaf = sounds, aag = root, wav = Array.AsReadOnly(GetFiles("", "wav")), txsIndex = -1 };
+					DrawEnds += preload.Preload = preload.aah;
+					break;
+				case "Continue":
+					// The next level follows at once, without a fade.
+					var next = new bw { aak = style, aal = once, aam = spots, aan = sounds, aao = root };
+					DrawEnds += next.Load = next.aap;
+					break;
+				case "Parallax":
+					// Arguments: the layers' size (width height), the border and speed of edge
+					// scrolling (0 0: follow the mouse), then the layers.
+					var parallax = new bx { aaq = line, aar = style, aas = once, aat = spots, aau = sounds, aav = root, smoothedElapsedSeconds = new System.Collections.Generic.LinkedList<double>(),
+						size = new Vector2(float.Parse(arguments[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(arguments[1], System.Globalization.CultureInfo.InvariantCulture)),
+						borderA = new[] { float.Parse(arguments[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(arguments[2], System.Globalization.CultureInfo.InvariantCulture) },
+						speedA = new[] { float.Parse(arguments[3], System.Globalization.CultureInfo.InvariantCulture), float.Parse(arguments[3], System.Globalization.CultureInfo.InvariantCulture) },
+						layers = arguments.GetRange(4, arguments.Count - 4).ConvertAll(int.Parse).AsReadOnly() };
+					DrawEnds += parallax.handleParallax = parallax.aaw;
+					OnNewLevel += parallax.detach = parallax.aax;
+					break;
+				case "Tab":
+					button.Push += new bp { yb = scope, yc = scope.sg, yd = handler, ye = line, yf = style, yg = once, yh = spots, yi = sounds, yj = root, subScreenIndex = uint.Parse(arguments[0]) }.yk;
+					break;
+				case "ScrollCanvas":
+					style.scrollCanvas = (Slider)control;
+					style.scrollCanvas.Direction = arguments.Contains("Vertical") ? Slider.DirectionValue.Vertical : Slider.DirectionValue.Horizontal;
+					style.scrollCanvas.ValueChanged += new bs { zf = scope, zg = scope.sg, zh = handler, zi = line, zj = style, zk = once, zl = spots, zm = sounds, zn = root }.zo;
+					control.Disposed += handler.nz;
+					break;
+				case "TextInput":
+					// Typed text, at most the argument's count of characters (-1: any), with a cursor.
+					var input = new aw { ro = handler, rp = line, rq = style, rr = once, rs = spots, rt = sounds, ru = root, max = arguments.Count > 0 ? int.Parse(arguments[0]) : -1, cursor = new DecorativeTile(host.ContentFolder + "TextCursor") { Layer = host.Layer, Position = host.Position } };
+					control.Text = style.textInput = "";
+					DrawEnds += input.HandleTextCursor = input.rv;
+					control.Disposed += input.rw;
+					control.Disposed += (sender, e) => input.cursor.Dispose();
+					break;
+				case "NewProfile":
+					// Makes a profile of the typed name, also on Enter.
+					var create = new ba { sq = scope, sr = scope.sg, ss = handler, st = line, su = style, sv = once, sw = spots, sx = sounds, sy = root };
+					button.Push += create.Confirm = create.sz;
+					DrawEnds += create.WatchConfirmKey = create.ta;
+					control.Disposed += create.tb;
+					break;
+				case "DeleteProfile":
+					button.Push += handler.nw;
+					break;
+				case "ProfileName":
+					// The control's text, a format, shows the current profile's name.
+					var profileName = new bl { wl = scope, wm = scope.sg, wn = handler, wo = line, wp = style, wq = once, wr = spots, ws = sounds, wt = root, text = control };
+					profileName.adjustText = profileName.wu;
+					profileName.wu();
+					OnProfileChanged += profileName.adjustText;
+					control.Disposed += profileName.wv;
+					break;
+				case "SlotIcon":
+					// Chooses the profile's icon, then goes on to the next level.
+					button.Push += new bg { um = scope, un = scope.sg, uo = handler, up = line, uq = style, ur = once, us = spots, ut = sounds, uu = root, icon = arguments[0] }.uv;
+					break;
 			}
 			// A generic button joins the controls when a folder's level takes it (ah.oa).
 			if(id != "Generic")
 				controls.Add(control);
 			var omit = false;
 			// The hooks (the shop's, the shooter's, a confirmation's) may take the control over:
-			// then it keeps no style of this screen.
+			// then it shows none of the style's particles.
 			if(OnControlCreated != null)
 				OnControlCreated(control, id, arguments.AsReadOnly(), host, ref omit, modifiers.AsReadOnly());
 			Shop.OnControlCreated(control, id, arguments.AsReadOnly(), host, ref omit, modifiers.AsReadOnly());
-			if(!omit)
-				style.ms(control);
+			if(omit)
+				for(var i = 0; i < particles.Length; ++i)
+					particles[i] = new string[0];
 		}
 		private int CompareContentPaths(string lhs, string rhs)
 		{
