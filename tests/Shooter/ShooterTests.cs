@@ -39,8 +39,9 @@ namespace Tests.Shooters
 			}
 			instance.SetValue( null, game );
 			EngineApp.Init( app );
-			// The player's file (credits, progress, achievements, easy mode) is put back after the play.
-			var playerInfo = File.Exists( PlayerInfo ) ? File.ReadAllBytes( PlayerInfo ) : null;
+			// The player's files (credits, progress, achievements, easy mode; the play-test log) are put back after the play.
+			var files = new[] { PlayerInfo, Storage( "Evaluation.txt" ) };
+			var kept = Array.ConvertAll( files, file => File.Exists( file ) ? File.ReadAllBytes( file ) : null );
 			var step = -1;
 			Exception failure = null;
 			Action<GameTime> update = time =>
@@ -85,17 +86,20 @@ namespace Tests.Shooters
 			{
 				game.UpdateEnds -= update;
 				instance.SetValue( null, previous );
-				if( playerInfo != null )
-					File.WriteAllBytes( PlayerInfo, playerInfo );
-				else
-					File.Delete( PlayerInfo );
+				for( var i = 0; i < files.Length; i++ )
+					if( kept[ i ] != null )
+						File.WriteAllBytes( files[ i ], kept[ i ] );
+					else
+						File.Delete( files[ i ] );
 			}
 			if( failure != null )
 				throw failure;
 			Assert.Equal( steps.Length, step );
 		}
 
-		static string PlayerInfo { get { return Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Game", GameBase.Slot.Replace( '\\', '/' ) + GameBase.PlayerInfo ); } }
+		static string Storage( string file ) { return Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Game", file.Replace( '\\', '/' ) ); }
+
+		static string PlayerInfo { get { return Storage( GameBase.Slot + GameBase.PlayerInfo ); } }
 
 		static Form Window { get { return (Form)Control.FromHandle( EngineApp.Instance.WindowHandle ); } }
 
@@ -248,24 +252,17 @@ namespace Tests.Shooters
 		[Fact]
 		public void CollectedCoinWinsTheLevelAndEachLevelEndIsLogged()
 		{
-			var log = Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Game", "Evaluation.txt" );
-			var saved = File.Exists( log ) ? File.ReadAllBytes( log ) : null;
-			File.Delete( log );
 			var steps = CoinWin();
+			steps.Insert( 0, () => { File.Delete( Storage( "Evaluation.txt" ) ); return true; } );
 			steps.Add( () => game.Result != GameBase.Results.Undecided );
-			steps.Add( () => { Assert.True( game.Result >= GameBase.Results.Won ); Assert.Empty( Items<Coin>( new Vector2( 3, -4 ) ) ); return true; } );
-			try
+			steps.Add( () =>
 			{
-				Play( steps.ToArray() );
-				Assert.EndsWith( "1_1234ABCD-10/20 - Lost Count: 0 Average Win Shots: 1 Individual Win Shots: 1", Assert.Single( File.ReadAllLines( log ) ) );
-			}
-			finally
-			{
-				if( saved != null )
-					File.WriteAllBytes( log, saved );
-				else
-					File.Delete( log );
-			}
+				Assert.True( game.Result >= GameBase.Results.Won );
+				Assert.Empty( Items<Coin>( new Vector2( 3, -4 ) ) );
+				Assert.EndsWith( "1_1234ABCD-10/20 - Lost Count: 0 Average Win Shots: 1 Individual Win Shots: 1", Assert.Single( File.ReadAllLines( Storage( "Evaluation.txt" ) ) ) );
+				return true;
+			} );
+			Play( steps.ToArray() );
 		}
 
 		[Fact]
