@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Control = System.Windows.Forms.Control;
@@ -19,6 +20,7 @@ namespace Tests.Shooters
 	{
 		static GameApp game;
 		static EngineApp app;
+		static DateTime loaded;
 
 		static void Play( params Func<bool>[] steps )
 		{
@@ -28,6 +30,7 @@ namespace Tests.Shooters
 			{
 				game = new GameApp( false, new Vector2( 800, 600 ), false, new string[ 0 ] );
 				app = EngineApp.Instance;
+				game.OnLevelLoaded += () => loaded = DateTime.Now;
 				game.Content.RootDirectory = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "Content" );
 				// Item hooks the level load of the game that first touches it: this one, as in Game.exe.
 				System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor( typeof( Item ).TypeHandle );
@@ -36,24 +39,43 @@ namespace Tests.Shooters
 			}
 			instance.SetValue( null, game );
 			EngineApp.Init( app );
+			// The player's files (credits, progress, achievements, easy mode; the play-test log) are put back after the play.
+			var files = new[] { PlayerInfo, Storage( "Evaluation.txt" ) };
+			var kept = Array.ConvertAll( files, file => File.Exists( file ) ? File.ReadAllBytes( file ) : null );
 			var step = -1;
+			Exception failure = null;
 			Action<GameTime> update = time =>
 			{
 				if( step == -1 && Input.Enabled )
 				{
+					// The button held when the last game's window closed is let go.
+					Raise( "MouseUp", new MouseEventArgs( MouseButtons.Left, 1, 0, 0, 0 ) );
 					step = 0;
-					if( Field<string>( game, "level" ) == "Shooter.lvl" )
+					if( Field<string>( game, "level" ) == "Worlds\\One\\1.lvl" )
 						game.ChangeLevel( 0 );
 					else
 					{
-						typeof( GameBase ).GetField( "level", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( game, "Shooter.lvl" );
+						typeof( GameBase ).GetField( "level", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( game, "Worlds\\One\\1.lvl" );
 						typeof( GameBase ).GetMethod( "LoadLevel", BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null ).Invoke( game, null );
 					}
 				}
-				else if( step >= 0 && step < steps.Length && steps[ step ]() )
-					step++;
-				if( step == steps.Length || time.TotalGameTime.TotalSeconds > 60 )
+				else
+					try
+					{
+						if( step >= 0 && step < steps.Length && steps[ step ]() )
+							step++;
+					}
+					catch( Exception e )
+					{
+						failure = e;
+					}
+				if( failure != null || step == steps.Length || time.TotalGameTime.TotalSeconds > 60 )
+				{
+					// The level is left behind as the game's next load would: its objects disposed in the loop.
+					while( GameObject.GameObjects.Count > 0 )
+						GameObject.GameObjects[ 0 ].Dispose();
 					EngineApp.Instance.SetNeedExit();
+				}
 			};
 			game.UpdateEnds += update;
 			try
@@ -64,38 +86,57 @@ namespace Tests.Shooters
 			{
 				game.UpdateEnds -= update;
 				instance.SetValue( null, previous );
+				for( var i = 0; i < files.Length; i++ )
+					if( kept[ i ] != null )
+						File.WriteAllBytes( files[ i ], kept[ i ] );
+					else
+						File.Delete( files[ i ] );
 			}
+			if( failure != null )
+				throw failure;
 			Assert.Equal( steps.Length, step );
 		}
 
+		static string Storage( string file ) { return Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Game", file.Replace( '\\', '/' ) ); }
+
+		static string PlayerInfo { get { return Storage( GameBase.Slot + GameBase.PlayerInfo ); } }
+
 		static Form Window { get { return (Form)Control.FromHandle( EngineApp.Instance.WindowHandle ); } }
 
-		/// <summary>Moves the mouse onto the cell and presses or releases the left button there.</summary>
-		static void Mouse( Vector2 cell, string handler )
+		/// <summary>Moves the mouse onto the cell (of layer 0, or the point of another layer) and presses or releases the left button there.</summary>
+		static void Mouse( Vector2 cell, string handler, int layerIndex = 0 )
 		{
-			var layer = Sprite.Layers[ 0 ];
+			var layer = Sprite.Layers[ layerIndex ];
 			var pixel = Vector2.Transform( cell + .5f * new Vector2( layer.Base.Width, layer.Base.Height ) / new Vector2( layer.Viewport.IsometricTranslation.X.X, layer.Viewport.IsometricTranslation.Y.Y ), Matrix.Invert( layer.FromViewport ) );
-			typeof( Control ).GetMethod( handler, BindingFlags.Instance | BindingFlags.NonPublic ).Invoke( Window, new object[] { new MouseEventArgs( MouseButtons.Left, 1, (int)pixel.X, (int)pixel.Y, 0 ) } );
+			Raise( handler, new MouseEventArgs( MouseButtons.Left, 1, (int)pixel.X, (int)pixel.Y, 0 ) );
 		}
 
-		static IEnumerable<T> Items<T>( Vector2 cell ) where T : GameObject
+		/// <summary>Raises the window's mouse event (MouseMove, MouseDown, MouseUp) as the window system does.</summary>
+		static void Raise( string handler, MouseEventArgs e )
 		{
+			typeof( Control ).GetMethod( "On" + handler, BindingFlags.Instance | BindingFlags.NonPublic ).Invoke( Window, new object[] { e } );
+		}
+
+		static List<T> Items<T>( Vector2 cell ) where T : GameObject
+		{
+			var items = new List<T>();
 			foreach( var item in GameObject.GameObjects[ cell ] )
 				if( item is T && !( (object)item is Item && ( (Item)item ).Disposing ) )
-					yield return (T)(object)item;
+					items.Add( (T)(object)item );
+			return items;
 		}
 
-		/// <summary>A step that waits the given seconds of simulation time.</summary>
+		/// <summary>A step that waits the given seconds.</summary>
 		static Func<bool> Wait( double seconds )
 		{
-			var until = double.NaN;
-			return () => game.SimulationTime >= ( double.IsNaN( until ) ? until = game.SimulationTime + seconds : until );
+			var until = DateTime.MaxValue;
+			return () => DateTime.Now >= ( until == DateTime.MaxValue ? until = DateTime.Now.AddSeconds( seconds ) : until );
 		}
 
 		/// <summary>Steps that click the cell: move there, wait for the aim, press, release.</summary>
-		static Func<bool>[] Click( Func<Vector2> cell )
+		static Func<bool>[] Click( Func<Vector2> cell, int layer = 0 )
 		{
-			return new[] { () => { Mouse( cell(), "OnMouseMove" ); return true; }, Wait( .2 ), () => { Mouse( cell(), "OnMouseDown" ); return true; }, () => { Mouse( cell(), "OnMouseUp" ); return true; } };
+			return new[] { () => { Mouse( cell(), "MouseMove", layer ); return true; }, Wait( .2 ), () => game.SimulationTime > Field<double>( Field<object>( typeof( Shooter ), "manager" ), "levelStartTime" ), () => { Mouse( cell(), "MouseDown", layer ); return true; }, Wait( .1 ), () => { Mouse( cell(), "MouseUp", layer ); return true; } };
 		}
 
 		static Shooter Manager { get { foreach( var o in GameObject.GameObjects ) if( o is Shooter ) return (Shooter)o; return null; } }
@@ -111,7 +152,8 @@ namespace Tests.Shooters
 		static readonly string[] Types = { "Red", "Green", "Blue", "Yellow" };
 		static int PairColumn( Item.TypeClass type ) { return new[] { 0, 1, -2, -1 }[ Array.IndexOf( Types, type.Name ) ]; }
 
-		static IEnumerable<Func<bool>> Start() { return new[] { () => Input.Enabled, Wait( 1.1 ) }; }
+		/// <summary>Waits for the level to be loaded and for clicks to count (a second after input comes back).</summary>
+		static IEnumerable<Func<bool>> Start() { return new[] { () => Manager != null && Input.Enabled && ( DateTime.Now - loaded ).TotalSeconds > 1.5 }; }
 
 		[Fact]
 		public void ShotRisesAndLandsUnderTheLowestPieceUnlessItsCellIsBlocked()
@@ -189,6 +231,168 @@ namespace Tests.Shooters
 			steps.Add( () => game.Result == GameBase.Results.Lost );
 			steps.Add( () => { Assert.Equal( new Vector2( 0, -4 ), top.Position ); return true; } );
 			Play( steps.ToArray() );
+		}
+
+		/// <summary>Steps to a won level: under the coin of column 3 two pieces of the shot's type, the shot makes three and frees the coin.</summary>
+		static List<Func<bool>> CoinWin()
+		{
+			var steps = new List<Func<bool>>( Start() );
+			steps.Add( () =>
+			{
+				var type = Shooter.GetShootItem( 0 );
+				Assert.Single( Items<Item>( new Vector2( 3, -3 ) ) ).Dispose();
+				type.Create( new Vector2( 3, -3 ) );
+				type.Create( new Vector2( 3, -2 ) );
+				return true;
+			} );
+			steps.AddRange( Click( () => new Vector2( 3, 4 ) ) );
+			return steps;
+		}
+
+		[Fact]
+		public void CollectedCoinWinsTheLevelAndEachLevelEndIsLogged()
+		{
+			var steps = CoinWin();
+			steps.Insert( 0, () => { File.Delete( Storage( "Evaluation.txt" ) ); return true; } );
+			steps.Add( () => game.Result != GameBase.Results.Undecided );
+			steps.Add( () =>
+			{
+				Assert.True( game.Result >= GameBase.Results.Won );
+				Assert.Empty( Items<Coin>( new Vector2( 3, -4 ) ) );
+				Assert.EndsWith( "1_1234ABCD-10/20 - Lost Count: 0 Average Win Shots: 1 Individual Win Shots: 1", Assert.Single( File.ReadAllLines( Storage( "Evaluation.txt" ) ) ) );
+				return true;
+			} );
+			Play( steps.ToArray() );
+		}
+
+		[Fact]
+		public void WinWithFewShotsGivesThreeStarsOnTheResultsScreenAndCredits()
+		{
+			var credits = 0ul;
+			var steps = CoinWin();
+			steps.Insert( 0, () => ( credits = GameBase.Shop.Credits ) >= 0 );
+			steps.Add( () => game.Result != GameBase.Results.Undecided );
+			steps.Add( () => System.Linq.Enumerable.Any( DecorativeTile.DecorativeTiles, tile => tile.Name == "WonTitle" ) );
+			steps.Add( Wait( 1 ) );
+			steps.Add( () =>
+			{
+				// One shot is within Stars.ShotsForThree: three stars, shown by three ResultStar controls.
+				Assert.Equal( GameBase.Results.Won + 2, game.Result );
+				Assert.Equal( 3, Field<System.Collections.IList>( typeof( Shooter ).GetNestedType( "Result", BindingFlags.NonPublic ), "stars" ).Count );
+				Assert.True( GameBase.Shop.Credits > credits );
+				return true;
+			} );
+			Play( steps.ToArray() );
+		}
+
+		[Fact]
+		public void ClickOnThePreviewSwitchesTheNextItemAndDoesNotShoot()
+		{
+			var steps = new List<Func<bool>>( Start() );
+			Item.TypeClass current = null, next = null;
+			global::Game.Control button = null;
+			steps.Add( () =>
+			{
+				current = Shooter.GetShootItem( 0 );
+				next = Shooter.GetShootItem( 1 );
+				button = Assert.Single( Field<List<global::Game.Control>>( Manager, "controls" ), control => control.Position == new Vector2( -560, 320 ) );
+				// The preview shows the next item.
+				Assert.Contains( Particle.Emitters, emitter => emitter.Name == next.Name && emitter.Position == button.Position );
+				return true;
+			} );
+			steps.AddRange( Click( () => button.Position, 998 ) );
+			steps.Add( Wait( .5 ) );
+			steps.Add( () =>
+			{
+				Assert.Same( next, Shooter.GetShootItem( 0 ) );
+				Assert.Same( current, Shooter.GetShootItem( 1 ) );
+				Assert.Contains( Particle.Emitters, emitter => emitter.Name == current.Name && emitter.Position == button.Position );
+				Assert.Equal( 0u, Field<uint>( Manager, "shotCount" ) );
+				return true;
+			} );
+			Play( steps.ToArray() );
+		}
+
+		static int Count( string type ) { return GameObject.GameObjects.Count( o => o.Type != null && o.Type.Name == type && !( (Item)o ).Disposing ); }
+
+		[Fact]
+		public void SpellsWithManaAreChosenAndDoWhatTheirSettingsSay()
+		{
+			var steps = new List<Func<bool>>( Start() );
+			var yellows = 0;
+			Func<string, IEnumerable<Func<bool>>> choose = spell => Click( () => new Vector2( 560, new[] { "FireBall", "Tendril", "Lightning", "Flood" }.ToList().IndexOf( spell ) * 100 - 160 ), 998 );
+			// FireBall (radius 1) shot into column 1 lands under its pair and takes the lower one.
+			steps.AddRange( choose( "FireBall" ) );
+			steps.Add( () => Shooter.GetShootItem( 0 ) is FireBall.TypeClass );
+			steps.AddRange( Click( () => new Vector2( 1, 4 ) ) );
+			steps.Add( Wait( 1.5 ) );
+			steps.Add( () => { Assert.Empty( Items<Item>( new Vector2( 1, -3 ) ) ); Assert.Single( Items<Matchable>( new Vector2( 1, -4 ) ) ); return true; } );
+			// Its mana is spent: it can't be chosen again.
+			steps.AddRange( choose( "FireBall" ) );
+			steps.Add( () => !( Shooter.GetShootItem( 0 ) is Spell.TypeClass ) );
+			// Tendril is placed: only on a spell target, and takes it.
+			steps.AddRange( choose( "Tendril" ) );
+			steps.AddRange( Click( () => new Vector2( -2, -2 ) ) );
+			steps.Add( Wait( .5 ) );
+			steps.Add( () => Shooter.GetShootItem( 0 ) is Tendril.TypeClass );
+			steps.AddRange( Click( () => new Vector2( -2, -3 ) ) );
+			steps.Add( Wait( 1.5 ) );
+			steps.Add( () => { Assert.Empty( Items<Item>( new Vector2( -2, -3 ) ) ); Assert.Single( Items<Matchable>( new Vector2( -2, -4 ) ) ); yellows = Count( "Yellow" ); return true; } );
+			// Lightning (DeleteCount 2) shot under a yellow takes it and one more yellow.
+			steps.AddRange( choose( "Lightning" ) );
+			steps.AddRange( Click( () => new Vector2( -1, 4 ) ) );
+			steps.Add( Wait( 1.5 ) );
+			steps.Add( () => { Assert.Equal( yellows - 2, Count( "Yellow" ) ); return true; } );
+			// Flood (static, DeleteCount 8) clears the eight rows above the shooter: rows -4 and -3 of the field.
+			steps.AddRange( choose( "Flood" ) );
+			steps.AddRange( Click( () => new Vector2( 0, 4 ) ) );
+			steps.Add( Wait( 1.5 ) );
+			steps.Add( () =>
+			{
+				for( var x = -4; x <= 3; x++ )
+					Assert.Empty( Items<Matchable>( new Vector2( x, -3 ) ) );
+				return true;
+			} );
+			Play( steps.ToArray() );
+		}
+
+		[Fact]
+		public void EasyModeToggleAsksSavesRestartsAndLeavesOneTypeOutOfNewRows()
+		{
+			var easyMode = typeof( Shooter ).GetField( "easyMode", BindingFlags.Static | BindingFlags.NonPublic );
+			var steps = new List<Func<bool>>( Start() );
+			var started = DateTime.MinValue;
+			steps.AddRange( Click( () => new Vector2( 560, 320 ), 998 ) );
+			steps.Add( () => DecorativeTile.DecorativeTiles.Any( tile => tile.Name == "Yes" ) );
+			steps.Add( () => { started = loaded; return true; } );
+			steps.AddRange( Click( () => new Vector2( -200, 460 ), 998 ) );
+			steps.Add( () => loaded != started );
+			steps.AddRange( Start() );
+			steps.Add( () =>
+			{
+				Assert.Equal( "True", easyMode.GetValue( null ).ToString() );
+				Assert.Contains( "[EasyMode]\nTrue", File.ReadAllText( PlayerInfo ) );
+				Manager.DropAfterSeconds = .5f;
+				return true;
+			} );
+			steps.Add( Wait( .7 ) );
+			steps.Add( () => { Manager.DropAfterSeconds = 0; return true; } );
+			steps.Add( Wait( 1 ) );
+			steps.Add( () =>
+			{
+				// The new top row is drawn without Yellow (RemoveForEasyMode).
+				for( var x = -4; x <= 3; x++ )
+					Assert.NotEqual( "Yellow", Assert.Single( Items<Item>( new Vector2( x, -6 ) ) ).Type.Name );
+				return true;
+			} );
+			try
+			{
+				Play( steps.ToArray() );
+			}
+			finally
+			{
+				easyMode.SetValue( null, Activator.CreateInstance( easyMode.FieldType ) );
+			}
 		}
 	}
 }
