@@ -95,7 +95,14 @@ namespace Game
         static Item()
         {
             Matchables = __matchables.AsReadOnly();
-            global::Game.Game.Instance.OnLevelLoaded += () =>
+            global::Game.Game.Instance.OnLevelLoaded += LevelLoaded;
+        }
+
+        /// <summary>
+        /// Hooked by the static constructor on the first game, and by each shooter on its game
+        /// (a process may run several games in turn).
+        /// </summary>
+        internal static void LevelLoaded()
             {
                 if (global::Game.Game.Instance.IsGame)
                 {
@@ -166,8 +173,7 @@ namespace Game
                         foreach (var item in eraseEmpties)
                             item.Dispose();
                 }
-            };
-        }
+            }
 
         protected override void Dispose(bool disposing)
         {

@@ -736,8 +736,9 @@ namespace Game
       this.stars = 2;
 
       // Item's level-loaded handler sets MapRectangle and RandomForNewItems, which LevelLoaded
-      // reads, so Item's static constructor must have attached it first.
-      System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Item).TypeHandle);
+      // reads, so it is attached to this game first (once).
+      Game.OnLevelLoaded -= Item.LevelLoaded;
+      Game.OnLevelLoaded += Item.LevelLoaded;
       // Only the managing shooter lays out the level; the shooter row it creates must not again.
       if(manager == null)
       {

@@ -32,17 +32,17 @@ namespace Tests.Shooters
 				app = EngineApp.Instance;
 				game.OnLevelLoaded += () => loaded = DateTime.Now;
 				game.Content.RootDirectory = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "Content" );
-				// Item hooks the level load of the game that first touches it: this one, as in Game.exe.
-				System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor( typeof( Item ).TypeHandle );
-				if( Array.TrueForAll( Field<Delegate>( game, "iv" )?.GetInvocationList() ?? new Delegate[ 0 ], hook => hook.Method.DeclaringType.DeclaringType != typeof( Item ) ) )
-					typeof( Item ).TypeInitializer.Invoke( null, null );
 			}
 			instance.SetValue( null, game );
 			EngineApp.Init( app );
+			// As after the end-level screen of an earlier play, with no key held by an earlier game.
+			Input.Enabled = true;
+			typeof( Microsoft.Xna.Framework.Game ).GetProperty( "KeyboardState", BindingFlags.Static | BindingFlags.NonPublic ).SetValue( null, new Microsoft.Xna.Framework.Input.KeyboardState() );
 			// The player's files (credits, progress, achievements, easy mode; the play-test log) are put back after the play.
 			var files = new[] { PlayerInfo, Storage( "Evaluation.txt" ) };
 			var kept = Array.ConvertAll( files, file => File.Exists( file ) ? File.ReadAllBytes( file ) : null );
 			var step = -1;
+			var end = DateTime.Now.AddSeconds( 60 );
 			Exception failure = null;
 			Action<GameTime> update = time =>
 			{
@@ -69,11 +69,14 @@ namespace Tests.Shooters
 					{
 						failure = e;
 					}
-				if( failure != null || step == steps.Length || time.TotalGameTime.TotalSeconds > 60 )
+				if( failure != null || step == steps.Length || DateTime.Now > end )
 				{
-					// The level is left behind as the game's next load would: its objects disposed in the loop.
+					// The level is left behind as the game's next load would: its objects, controls and tiles disposed in the loop.
 					while( GameObject.GameObjects.Count > 0 )
 						GameObject.GameObjects[ 0 ].Dispose();
+					foreach( var control in Field<List<Sprite>>( game, "controls" ).ToArray() )
+						control.Dispose();
+					typeof( GameBase ).GetMethod( "NewLevel", BindingFlags.Instance | BindingFlags.NonPublic ).Invoke( game, null );
 					EngineApp.Instance.SetNeedExit();
 				}
 			};
@@ -86,6 +89,7 @@ namespace Tests.Shooters
 			{
 				game.UpdateEnds -= update;
 				instance.SetValue( null, previous );
+				Input.Enabled = true;
 				for( var i = 0; i < files.Length; i++ )
 					if( kept[ i ] != null )
 						File.WriteAllBytes( files[ i ], kept[ i ] );
@@ -144,8 +148,8 @@ namespace Tests.Shooters
 		static T Field<T>( object target, string name )
 		{
 			for( var type = target as Type ?? target.GetType(); ; type = type.BaseType )
-				if( type.GetField( name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic ) != null )
-					return (T)type.GetField( name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic ).GetValue( target is Type ? null : target );
+				if( type.GetField( name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public ) != null )
+					return (T)type.GetField( name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public ).GetValue( target is Type ? null : target );
 		}
 
 		/// <summary>The level's columns: the pair in rows -4, -3 of the column is of the type with this index.</summary>
@@ -196,8 +200,10 @@ namespace Tests.Shooters
 				for( var y = -4; y <= -1; y++ )
 					Assert.Empty( Items<Item>( new Vector2( column, y ) ) );
 				Assert.Empty( Items<Item>( new Vector2( column + 1, -2 ) ) );
-				// Four of a kind shot directly: Direct worth [1] = 2, times ScoreFromManaMultiplier.When1Star 10.
+				// Four of a kind shot directly: Direct worth [1] = 2 mana to every spell button (3 at the start), times ScoreFromManaMultiplier.When1Star 10 score.
 				Assert.Equal( 20f, Field<float>( Manager, "score" ) );
+				foreach( var button in Field<global::Game.LinkedList<Action<float, Spell.TypeClass>>>( Manager, "spellButtons" ) )
+					Assert.Equal( 5f, Field<float>( button.Target, "mana" ) );
 				return true;
 			} );
 			Play( steps.ToArray() );
@@ -332,12 +338,12 @@ namespace Tests.Shooters
 			steps.Add( () => !( Shooter.GetShootItem( 0 ) is Spell.TypeClass ) );
 			// Tendril is placed: only on a spell target, and takes it.
 			steps.AddRange( choose( "Tendril" ) );
-			steps.AddRange( Click( () => new Vector2( -2, -2 ) ) );
+			steps.AddRange( Click( () => new Vector2( -4, -2 ) ) );
 			steps.Add( Wait( .5 ) );
 			steps.Add( () => Shooter.GetShootItem( 0 ) is Tendril.TypeClass );
-			steps.AddRange( Click( () => new Vector2( -2, -3 ) ) );
+			steps.AddRange( Click( () => new Vector2( -4, -3 ) ) );
 			steps.Add( Wait( 1.5 ) );
-			steps.Add( () => { Assert.Empty( Items<Item>( new Vector2( -2, -3 ) ) ); Assert.Single( Items<Matchable>( new Vector2( -2, -4 ) ) ); yellows = Count( "Yellow" ); return true; } );
+			steps.Add( () => { Assert.Empty( Items<Item>( new Vector2( -4, -3 ) ) ); Assert.Single( Items<Matchable>( new Vector2( -4, -4 ) ) ); yellows = Count( "Yellow" ); return true; } );
 			// Lightning (DeleteCount 2) shot under a yellow takes it and one more yellow.
 			steps.AddRange( choose( "Lightning" ) );
 			steps.AddRange( Click( () => new Vector2( -1, 4 ) ) );
