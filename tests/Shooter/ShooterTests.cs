@@ -51,13 +51,9 @@ namespace Tests.Shooters
 					// The button held when the last game's window closed is let go.
 					Raise( "MouseUp", new MouseEventArgs( MouseButtons.Left, 1, 0, 0, 0 ) );
 					step = 0;
-					if( Field<string>( game, "level" ) == "Worlds\\One\\1.lvl" )
-						game.ChangeLevel( 0 );
-					else
-					{
-						typeof( GameBase ).GetField( "level", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( game, "Worlds\\One\\1.lvl" );
-						typeof( GameBase ).GetMethod( "LoadLevel", BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null ).Invoke( game, null );
-					}
+					// World One's first level, as the level select loads it.
+					typeof( GameBase ).GetField( "level", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( game, "Worlds\\One\\1.lvl" );
+					typeof( GameBase ).GetMethod( "LoadLevel", BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null ).Invoke( game, null );
 				}
 				else
 					try
