@@ -87,7 +87,11 @@ namespace Tests.Menus
 				if( Input.Enabled )
 					enabled = time.TotalGameTime;
 				if( ++frames % 10 == 0 && ( Input.Enabled || ( time.TotalGameTime - enabled ).TotalSeconds > 2 ) && step < steps.Length )
+				{
 					steps[ step++ ]( game );
+					// A step that starts a fade waits for it, even after a long typed-out text.
+					enabled = time.TotalGameTime;
+				}
 				if( step == steps.Length && frames % 10 == 9 || frames > 2000 )
 					EngineApp.Instance.SetNeedExit();
 			};
@@ -233,8 +237,6 @@ namespace Tests.Menus
 				game => seen.Add( Input.Enabled ),
 				Key( System.Windows.Forms.Keys.Space, true ), Key( System.Windows.Forms.Keys.Space, false ),
 				Key( System.Windows.Forms.Keys.Space, true ), Key( System.Windows.Forms.Keys.Space, false ),
-				// The main menu fades in (ten frames, then half a second).
-				game => System.Threading.Thread.Sleep( 300 ), game => System.Threading.Thread.Sleep( 300 ),
 				game => seen.Add( Input.Enabled && !DecorativeTile.DecorativeTiles.Any( tile => tile.Name == "Story" ) ) );
 			Assert.Equal( new object[] { true, true, true, false, true }, seen.Where( item => item is bool ) );
 			Assert.Equal( new[] { "0Menu", "Menus\\Levels", "Menus\\LevelsAttract", "0Menu" }, shown );

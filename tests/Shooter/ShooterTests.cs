@@ -211,7 +211,8 @@ namespace Tests.Shooters
 			var steps = new List<Func<bool>>( Start() );
 			GameObject top = null;
 			steps.Add( () => { top = Assert.Single( Items<Item>( new Vector2( 0, -6 ) ) ); Manager.DropAfterSeconds = .5f; return true; } );
-			steps.Add( Wait( .7 ) );
+			// The timer stops once it has brought its row in.
+			steps.Add( () => top.Position != new Vector2( 0, -6 ) );
 			steps.Add( () => { Manager.DropAfterSeconds = 0; return true; } );
 			steps.Add( Wait( 1 ) );
 			steps.Add( () =>
