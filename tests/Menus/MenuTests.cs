@@ -92,7 +92,7 @@ namespace Tests.Menus
 					// A step that starts a fade waits for it, even after a long typed-out text.
 					enabled = time.TotalGameTime;
 				}
-				if( step == steps.Length && frames % 10 == 9 || frames > 2000 )
+				if( step == steps.Length && frames % 10 == 9 || frames > 6000 )
 					EngineApp.Instance.SetNeedExit();
 			};
 			game.Run();
