@@ -15,6 +15,7 @@ namespace Game
     {
         private void UpdateAchievements()
         {
+            LoadAchievements();
         }
 
         /// <summary>
