@@ -22,7 +22,10 @@ namespace Tests.Shooters
 		static EngineApp app;
 		static DateTime loaded;
 
-		static void Play( params Func<bool>[] steps )
+		static void Play( params Func<bool>[] steps ) { Play( "Worlds\\One\\1.lvl", steps ); }
+
+		/// <summary>Loads the level (World One's first, as the level select does, or a screen) and runs the steps.</summary>
+		static void Play( string level, params Func<bool>[] steps )
 		{
 			var previous = global::Game.Game.Instance;
 			var instance = typeof( global::Game.Game ).GetProperty( "Instance" );
@@ -39,7 +42,7 @@ namespace Tests.Shooters
 			Input.Enabled = true;
 			typeof( Microsoft.Xna.Framework.Game ).GetProperty( "KeyboardState", BindingFlags.Static | BindingFlags.NonPublic ).SetValue( null, new Microsoft.Xna.Framework.Input.KeyboardState() );
 			// The player's files (credits, progress, achievements, easy mode; the play-test log) are put back after the play.
-			var files = new[] { PlayerInfo, Storage( "Evaluation.txt" ) };
+			var files = new[] { PlayerInfo, Storage( "Evaluation.txt" ), Storage( GameBase.Slot + "Achievements" ) };
 			var kept = Array.ConvertAll( files, file => File.Exists( file ) ? File.ReadAllBytes( file ) : null );
 			var step = -1;
 			var end = DateTime.Now.AddSeconds( 60 );
@@ -51,8 +54,7 @@ namespace Tests.Shooters
 					// The button held when the last game's window closed is let go.
 					Raise( "MouseUp", new MouseEventArgs( MouseButtons.Left, 1, 0, 0, 0 ) );
 					step = 0;
-					// World One's first level, as the level select loads it.
-					typeof( GameBase ).GetField( "level", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( game, "Worlds\\One\\1.lvl" );
+					typeof( GameBase ).GetField( "level", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( game, level );
 					typeof( GameBase ).GetMethod( "LoadLevel", BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null ).Invoke( game, null );
 				}
 				else
@@ -268,12 +270,28 @@ namespace Tests.Shooters
 			Play( steps.ToArray() );
 		}
 
+		static global::Game.Button Find( string text ) { return Field<List<Sprite>>( game, "controls" ).OfType<global::Game.Button>().FirstOrDefault( control => control.Text == Localization.Translate( text ).Replace( '_', ' ' ) ); }
+
+		/// <summary>A step that pushes the button with this text once it shows and input is on.</summary>
+		static Func<bool> Push( string text )
+		{
+			return () =>
+			{
+				var button = Find( text );
+				if( button == null || !button.Enabled || !Input.Enabled )
+					return false;
+				button.DoPush();
+				return true;
+			};
+		}
+
 		[Fact]
-		public void WinWithFewShotsGivesThreeStarsOnTheResultsScreenAndCredits()
+		public void WinWithFewShotsGivesThreeStarsOnTheResultsScreenCreditsAndSavedProgress()
 		{
 			var credits = 0ul;
-			var steps = CoinWin();
-			steps.Insert( 0, () => ( credits = GameBase.Shop.Credits ) >= 0 );
+			// From the level select, as the player comes to the level, with no progress yet.
+			var steps = new List<Func<bool>> { () => { File.Delete( PlayerInfo ); credits = GameBase.Shop.Credits; return true; }, Push( "World_One" ), Push( "1" ) };
+			steps.AddRange( CoinWin() );
 			steps.Add( () => game.Result != GameBase.Results.Undecided );
 			steps.Add( () => System.Linq.Enumerable.Any( DecorativeTile.DecorativeTiles, tile => tile.Name == "WonTitle" ) );
 			steps.Add( Wait( 1 ) );
@@ -285,7 +303,15 @@ namespace Tests.Shooters
 				Assert.True( GameBase.Shop.Credits > credits );
 				return true;
 			} );
-			Play( steps.ToArray() );
+			// The Won screen's main menu button leads back to the level select and saves the first level's state (4 bits): Won (3) + 2 for three stars.
+			steps.Add( Push( "Main_menu" ) );
+			steps.Add( () => game.Level == "Menus\\Levels" );
+			steps.Add( () => { Assert.Equal( 5ul, ulong.Parse( File.ReadAllLines( PlayerInfo ).Single( line => line.StartsWith( "Worlds\\One " ) ).Split()[ 1 ] ) & 0xF ); return true; } );
+			// World One then shows the level won with three stars and the next one open.
+			steps.Add( Push( "World_One" ) );
+			steps.Add( () => Find( "2" ) != null && Input.Enabled );
+			steps.Add( () => { Assert.Equal( "Menus\\LevelButton_Won3", Find( "1" ).Texture.Name ); Assert.Equal( "Menus\\LevelButton_Visited", Find( "2" ).Texture.Name ); return true; } );
+			Play( "Menus\\Levels.lvl", steps.ToArray() );
 		}
 
 		[Fact]
