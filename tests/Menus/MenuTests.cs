@@ -234,11 +234,17 @@ namespace Tests.Menus
 				game => Escape( game ),
 				game => Button( game, "Play" ).DoPush(),
 				game => typeof( GameBase ).GetField( "timeout", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( game, -.01 ),
-				game => seen.Add( Input.Enabled ),
+				game =>
+				{
+					seen.Add( Input.Enabled );
+					// The story's letters are drawn while its tile has a particle.
+					seen.Add( DecorativeTile.DecorativeTiles.Single( tile => tile.Name == "Story" ).ParticlesCount );
+				},
 				Key( System.Windows.Forms.Keys.Space, true ), Key( System.Windows.Forms.Keys.Space, false ),
 				Key( System.Windows.Forms.Keys.Space, true ), Key( System.Windows.Forms.Keys.Space, false ),
 				game => seen.Add( Input.Enabled && !DecorativeTile.DecorativeTiles.Any( tile => tile.Name == "Story" ) ) );
 			Assert.Equal( new object[] { true, true, true, false, true }, seen.Where( item => item is bool ) );
+			Assert.Equal( 1, seen.OfType<int>().Single() );
 			Assert.Equal( new[] { "0Menu", "Menus\\Levels", "Menus\\LevelsAttract", "0Menu" }, shown );
 		}
 	}
