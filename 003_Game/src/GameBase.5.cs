@@ -651,8 +651,10 @@ namespace Game
 			var arguments = new List<string>();
 			for(var i = 4; i < word.Length; ++i)
 				arguments.Add(word[i]);
-			var text = word[2].Substring(word[2].LastIndexOf('|') + 1);
-			var modifiers = new List<string>(word[2].Split('|'));
+			// A parametrized text ("Parametrized|<id>|<text>") keeps its bars.
+			var textStart = word[2].Contains("|Parametrized|") ? word[2].IndexOf("|Parametrized|") + 1 : word[2].LastIndexOf('|') + 1;
+			var text = word[2].Substring(textStart);
+			var modifiers = new List<string>(word[2].Substring(0, textStart).Split('|'));
 			modifiers.RemoveAt(modifiers.Count - 1);
 			var name = host.ContentFolder + host.Name;
 			var slider = Array.IndexOf(new[] { "MusicVolume", "SoundsVolume", "AmbientVolume", "EffectsVolume", "Difficulty", "ScrollCanvas" }, id) != -1;

@@ -290,7 +290,7 @@ namespace Tests.Shooters
 		{
 			var credits = 0ul;
 			// From the level select, as the player comes to the level, with no progress yet.
-			var steps = new List<Func<bool>> { () => { File.Delete( PlayerInfo ); credits = GameBase.Shop.Credits; return true; }, Push( "World_One" ), Push( "1" ) };
+			var steps = new List<Func<bool>> { () => { File.Delete( PlayerInfo ); File.Delete( Storage( GameBase.Slot + "Achievements" ) ); credits = GameBase.Shop.Credits; return true; }, Push( "World_One" ), Push( "1" ) };
 			steps.AddRange( CoinWin() );
 			steps.Add( () => game.Result != GameBase.Results.Undecided );
 			steps.Add( () => System.Linq.Enumerable.Any( DecorativeTile.DecorativeTiles, tile => tile.Name == "WonTitle" ) );
@@ -301,6 +301,7 @@ namespace Tests.Shooters
 				Assert.Equal( GameBase.Results.Won + 2, game.Result );
 				Assert.Equal( 3, Field<System.Collections.IList>( typeof( Shooter ).GetNestedType( "Result", BindingFlags.NonPublic ), "stars" ).Count );
 				Assert.True( GameBase.Shop.Credits > credits );
+				Assert.True( File.Exists( Storage( GameBase.Slot + "Achievements" ) ) );
 				return true;
 			} );
 			// The Won screen's main menu button leads back to the level select and saves the first level's state (4 bits): Won (3) + 2 for three stars.
