@@ -652,7 +652,8 @@ namespace Game
 			for(var i = 4; i < word.Length; ++i)
 				arguments.Add(word[i]);
 			// A parametrized text ("Parametrized|<id>|<text>") keeps its bars.
-			var textStart = word[2].Contains("|Parametrized|") ? word[2].IndexOf("|Parametrized|") + 1 : word[2].LastIndexOf('|') + 1;
+			var parametrized = word[2].IndexOf("|Parametrized|");
+			var textStart = (parametrized != -1 ? parametrized : word[2].LastIndexOf('|')) + 1;
 			var text = word[2].Substring(textStart);
 			var modifiers = new List<string>(word[2].Substring(0, textStart).Split('|'));
 			modifiers.RemoveAt(modifiers.Count - 1);
