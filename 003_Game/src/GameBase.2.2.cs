@@ -380,6 +380,8 @@ namespace Game
 					icon.Position = ((Sprite)alg.control).Position;
 					icon.ClipRectangle = ((Sprite)alg.control).ClipRectangle;
 					icon.Visible = alg.control.Visible && !hideIcon;
+					// A purchase changes ownership: the change button's icon shows once the item is owned.
+					alh();
 				}
 				internal void alj()
 				{

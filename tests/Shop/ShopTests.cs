@@ -115,16 +115,23 @@ namespace Tests.Shop
 		public void BuyingTakesCreditsOwnsTheItemAndIsReadBackAtTheNextStart()
 		{
 			ulong bought = 0, refused = 0;
-			var shieldShown = true;
+			bool shieldShown = true, changeIconShown = false;
 			string[] shown = null;
 			string saved = null;
 			Run( "[Credits]\n100\n",
 				game => Button( game, "Shop\\Slot0" ).DoPush(),
 				game => Button( game, "Shop\\BuyLaser1" ).DoPush(),
-				game => { bought = GameBase.Shop.Credits; Button( game, "Shop\\Slot1" ).DoPush(); },
+				game =>
+				{
+					bought = GameBase.Shop.Credits;
+					// The owned item's Change button shows its icon at once.
+					changeIconShown = Particle.Emitters.Any( emitter => emitter.Visible && !( emitter is DecorativeTile ) && emitter.Position == Button( game, "Shop\\Change0" ).Position );
+					Button( game, "Shop\\Slot1" ).DoPush();
+				},
 				// 20 credits are too few for the shield (120): it is not selected.
 				game => { refused = GameBase.Shop.Credits; shieldShown = Button( game, "Shop\\BuyShield0" ).Visible; saved = File.ReadAllText( playerInfo ); } );
 			Assert.Equal( 20UL, bought );
+			Assert.True( changeIconShown );
 			Assert.Equal( 20UL, refused );
 			Assert.False( shieldShown );
 			// Variant 1 of item 0 is stored as 1 + 1 in the item's two bits.
