@@ -218,6 +218,14 @@ namespace Game
 					yt.ml.ToggleFullScreen();
 				else
 					yt.ml.UseCustomMouseCursor = UserSettings.UseCustomMouseCursor = !UserSettings.UseCustomMouseCursor;
+				Show();
+			}
+
+			/// <summary>
+			/// Shows the setting's on or off texture: after a push, and when the screen opens.
+			/// </summary>
+			public void Show()
+			{
 				// Texture states[0] means on and states[1] means off. states[2] is the path
 				// prefix, and the Over, Push and Disabled variants are found by suffix on the new
 				// name.

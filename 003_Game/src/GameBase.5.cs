@@ -799,6 +799,7 @@ namespace Game
 					scope.sg.buttonFunction = (ButtonFunctions)Enum.Parse(typeof(ButtonFunctions), id);
 					var toggle = new bq { yl = scope, ym = scope.sg, yn = handler, yo = line, yp = style, yq = once, yr = spots, ys = sounds, yt = root, toggle = button, states = arguments.ToArray() };
 					button.Push += toggle.yu;
+					toggle.Show();
 					control.Disposed += style.ne;
 					break;
 				case "Language":

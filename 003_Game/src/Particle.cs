@@ -36,10 +36,14 @@ namespace Game
 				VisibleChanged( this, args );
 		}
 
+		/// <summary>
+		/// Disposes every emitter but the mouse cursor, which stays across levels.
+		/// </summary>
 		public static void DisposeAll()
 		{
 			foreach ( var emitter in new List<Emitter>( emitters ) )
-				emitter.Dispose();
+				if ( emitter != global::Game.Game.Instance.MouseCursor )
+					emitter.Dispose();
 		}
 
 		public static void DisposeAllInLayer( int layer )

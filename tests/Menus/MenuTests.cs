@@ -132,6 +132,8 @@ namespace Tests.Menus
 		public void OptionsSetVolumesDifficultyTogglesAndLanguage()
 		{
 			var seen = new List<object>();
+			string english = null;
+			Func<GameApp, string> texts = game => string.Join( "|", Controls( game ).Select( control => control is GameBase.XControl ? ( (GameBase.XControl)control ).Host.Text : control.Text ) );
 			WithoutStorageFiles( () =>
 				Run(
 					game =>
@@ -141,13 +143,13 @@ namespace Tests.Menus
 					},
 					game =>
 					{
+						english = texts( game );
 						seen.Add( User( "IsFullScreen" ) );
 						seen.Add( User( "UseCustomMouseCursor" ) );
 						var sliders = Controls( game ).OfType<Slider>().ToList();
 						sliders[ 0 ].Value = .25f;
 						sliders[ 4 ].Value = .5f;
-						Texture( game, "FullScreen" ).DoPush();
-						Texture( game, "Cursor" ).DoPush();
+						Toggles( game ).ForEach( toggle => toggle.DoPush() );
 						Button( game, ">" ).DoPush();
 					},
 					game =>
@@ -157,9 +159,36 @@ namespace Tests.Menus
 						seen.AddRange( new object[] { User( "MusicVolume" ), game.SimulationStepsPerSecond, User( "Language" ), Controls( game ).OfType<GameBase.XControl>().First().Host.Text } );
 						Button( game, ">" ).DoPush();
 					},
+					// English again: every text as at the start, those that had letters outside ASCII in German too.
+					game => seen.Add( texts( game ) == english ),
 					game => Escape( game ),
 					game => seen.Add( Controls( game ).Count ) ), "Settings.ini" );
-			Assert.Equal( new object[] { !(bool)seen[ 1 ], !(bool)seen[ 2 ], .25f, 5f, "de", "Optionen", seen[ 0 ] }, seen.Skip( 3 ) );
+			Assert.Equal( new object[] { !(bool)seen[ 1 ], !(bool)seen[ 2 ], .25f, 5f, "de", "Optionen", true, seen[ 0 ] }, seen.Skip( 3 ) );
+		}
+
+		static List<Button> Toggles( GameBase game )
+		{
+			return Controls( game ).OfType<Button>().Where( button => button.Texture.Name.StartsWith( "Menus\\Toggle" ) ).ToList();
+		}
+
+		[Fact]
+		public void OptionsShowTheSavedTogglesAndTheCustomCursorFollowsTheMouseOnEachScreen()
+		{
+			var seen = new List<object>();
+			Action<GameApp> cursor = game =>
+			{
+				var mouse = Microsoft.Xna.Framework.Input.Mouse.GetState();
+				var emitter = (Particle.Emitter)game.MouseCursor;
+				seen.Add( emitter.Visible && Particle.Emitters.Contains( emitter ) && emitter.Contains( Microsoft.Xna.Framework.Vector2.Transform( new Microsoft.Xna.Framework.Vector2( mouse.X, mouse.Y ), Sprite.Layers[ emitter.Layer ].FromViewport ) ) );
+			};
+			WithoutStorageFiles( () =>
+			{
+				global::Game.Game.WriteSettings( "Settings.ini", new GameBase.UserSettingsValue { IsFullScreen = false, WindowedSize = new Microsoft.Xna.Framework.Vector2( 800, 600 ), UseCustomMouseCursor = true } );
+				Run( cursor,
+					game => Button( game, "Options" ).DoPush(), cursor,
+					game => seen.Add( string.Join( " ", Toggles( game ).Select( toggle => toggle.Texture.Name ) ) ) );
+			}, "Settings.ini" );
+			Assert.Equal( new object[] { true, true, "Menus\\Toggle_Off Menus\\Toggle_On" }, seen );
 		}
 
 		[Fact]

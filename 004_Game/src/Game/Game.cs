@@ -553,7 +553,9 @@ namespace Game
 			if (MouseCursor != null)
 			{
 				var mouse = Microsoft.Xna.Framework.Input.Mouse.GetState();
-				MouseCursor.Position = Vector2.Transform(new Vector2(mouse.X, mouse.Y), Sprite.Layers[MouseCursor.Layer].FromViewport);
+				// Positions are taken from the layer's centre, as GameObject.MousePosition does.
+				var layer = Sprite.Layers[MouseCursor.Layer];
+				MouseCursor.Position = Vector2.Transform(new Vector2(mouse.X, mouse.Y), layer.FromViewport) - .5f * new Vector2(layer.Base.Width, layer.Base.Height) / new Vector2(layer.Viewport.IsometricTranslation.X.X, layer.Viewport.IsometricTranslation.Y.Y);
 				MouseCursor.Visible = UseCustomMouseCursor;
 				if (UseCustomMouseCursor && IsMouseVisible)
 					IsMouseVisible = false;
