@@ -108,9 +108,9 @@ namespace Game
 
 			/// <summary>
 			/// The particle lives while the animation plays: a finished animation with no idle one
-			/// leaves none.
+			/// leaves none. A "_Create" animation plays before the particle is emitted (a delay).
 			/// </summary>
-			public ReadOnlyCollection<Particle> Particles { get { return !disposed && !string.IsNullOrEmpty( Animation ) ? self : none; } }
+			public ReadOnlyCollection<Particle> Particles { get { return !disposed && !string.IsNullOrEmpty( Animation ) && Animation != Name + "_Create" ? self : none; } }
 
 			public int ParticlesCount { get { return Particles.Count; } }
 

@@ -304,6 +304,15 @@ namespace Tests.Shooters
 				Assert.True( File.Exists( Storage( GameBase.Slot + "Achievements" ) ) );
 				return true;
 			} );
+			// The star tally (1 s), the score times the star factor (1 s), then the score counts into the reward over ScoreToRewardDisplayDuration (2 s): it ends at 0 and the credited reward.
+			steps.Add( Wait( 4 ) );
+			steps.Add( () =>
+			{
+				var result = typeof( Shooter ).GetNestedType( "Result", BindingFlags.NonPublic );
+				Assert.Equal( "0", Field<global::Game.Control>( result, "scoreDisplayText" ).Text );
+				Assert.Equal( "+" + ( GameBase.Shop.Credits - credits ), Field<global::Game.Control>( result, "rewardDisplayText" ).Text );
+				return true;
+			} );
 			// The Won screen's main menu button leads back to the level select and saves the first level's state (4 bits): Won (3) + 2 for three stars.
 			steps.Add( Push( "Main_menu" ) );
 			steps.Add( () => game.Level == "Menus\\Levels" );
