@@ -75,7 +75,7 @@ namespace Game
 			public readonly ParticleSystemDefinition ParticleSystem = new ParticleSystemDefinition();
 			public readonly InterningSortedSpriteBatch AttachedTo;
 			/// <summary>
-			/// Disposes the emitter once its particle is gone.
+			/// Disposes the emitter once its particle is gone (not while it waits to emit).
 			/// </summary>
 			public bool AutoDispose;
 			public event Action<Particle> ParticleCreated;
@@ -127,7 +127,7 @@ namespace Game
 			public override void Draw( GameTime gameTime )
 			{
 				base.Draw( gameTime );
-				if ( AutoDispose && ParticlesCount == 0 )
+				if ( AutoDispose && Animation == "" )
 					Dispose();
 			}
 
