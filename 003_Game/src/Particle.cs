@@ -79,7 +79,7 @@ namespace Game
 			public readonly ParticleSystemDefinition ParticleSystem = new ParticleSystemDefinition();
 			public readonly InterningSortedSpriteBatch AttachedTo;
 			/// <summary>
-			/// Disposes the emitter once its particle is gone.
+			/// Disposes the emitter once its particle is gone (not while it waits to emit).
 			/// </summary>
 			public bool AutoDispose;
 			public event Action<Particle> ParticleCreated;
@@ -112,9 +112,9 @@ namespace Game
 
 			/// <summary>
 			/// The particle lives while the animation plays: a finished animation with no idle one
-			/// leaves none.
+			/// leaves none. A "_Create" animation plays before the particle is emitted (a delay).
 			/// </summary>
-			public ReadOnlyCollection<Particle> Particles { get { return !disposed && !string.IsNullOrEmpty( Animation ) ? self : none; } }
+			public ReadOnlyCollection<Particle> Particles { get { return !disposed && !string.IsNullOrEmpty( Animation ) && Animation != Name + "_Create" ? self : none; } }
 
 			public int ParticlesCount { get { return Particles.Count; } }
 
@@ -131,7 +131,7 @@ namespace Game
 			public override void Draw( GameTime gameTime )
 			{
 				base.Draw( gameTime );
-				if ( AutoDispose && ParticlesCount == 0 )
+				if ( AutoDispose && Animation == "" )
 					Dispose();
 			}
 
