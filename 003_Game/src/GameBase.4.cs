@@ -327,13 +327,13 @@ namespace Game
                         {
                             // Only a newly pressed button counts, and only the first one found. A
                             // left click on an enabled, visible control under the cursor does not
-                            // count.
+                            // count, but on a menu, where any input restarts the countdown.
                             resetTimeout = true;
                             if (button == 0)
                                 foreach (var item in controls)
                                     if (((OrderedDrawableGameComponent)item).Enabled && ((OrderedDrawableGameComponent)item).Visible && item.Contains(Vector2.Transform(new Vector2(mouseState.X, mouseState.Y), Sprite.Layers[item.Layer].FromViewport)))
                                     {
-                                        resetTimeout = false;
+                                        resetTimeout = EscapePressed != null;
                                         break;
                                     }
                             break;
@@ -351,9 +351,10 @@ namespace Game
                             }
                     }
 
-                    // A timeout of 0 makes the deadline check below pass in this same frame.
+                    // A timeout of 0 makes the deadline check below pass in this same frame. On a
+                    // menu (a screen with a Back) input restarts the countdown instead.
                     if (resetTimeout)
-                        timeout = 0;
+                        timeout = EscapePressed != null ? gameTime.TotalGameTime.TotalSeconds - idleTimeout : 0;
                 }
 
                 if (timeout <= gameTime.TotalGameTime.TotalSeconds)

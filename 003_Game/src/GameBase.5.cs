@@ -593,7 +593,7 @@ namespace Game
 					if(word[0] == "PostIntro")
 						postIntro = levels.IndexOf(level);
 					if(word[0] == "Timeout")
-						timeout = -double.Parse(word[1], System.Globalization.CultureInfo.InvariantCulture);
+						timeout = idleTimeout = -double.Parse(word[1], System.Globalization.CultureInfo.InvariantCulture);
 					if(word[0].StartsWith("AutoloadOnce"))
 					{
 						// "AutoloadOnce<number> <level>": the level loads after this screen's first
@@ -671,8 +671,8 @@ namespace Game
 			var button = control as Button;
 			if(control is XControl)
 			{
-				// Texts follow the language.
-				Action retranslate = () => { ((XControl)control).Text = null; ((XControl)control).Parse(text); };
+				// Texts follow the language; the definition's functions (ProfileName ...) apply again.
+				Action retranslate = () => { ((XControl)control).Text = null; ((XControl)control).Parse(word[2]); };
 				Localization.LanguageChanged += retranslate;
 				control.Disposed += (sender, e) => Localization.LanguageChanged -= retranslate;
 			}
@@ -757,6 +757,8 @@ namespace Game
 				case "Menu":
 					menu = button;
 					button.Push += HandleMenu;
+					// Escape opens the pause menu too.
+					EscapePressed = HandleMenu;
 					break;
 				case "MainMenu":
 					exit_level = button;
@@ -833,8 +835,10 @@ namespace Game
 					control.Disposed += handler.ob;
 					break;
 				case "Item":
-					// A text of the scrolled canvas.
+					// A text of the scrolled canvas, drawn only inside the canvas.
 					style.scrollableCanvasItems.Add(new ScrollableCanvasItem(host));
+					if(style.scrollableCanvas != null)
+						host.ClipRectangle = new Rectangle((int)style.scrollableCanvas.Position.X, (int)style.scrollableCanvas.Position.Y, (int)style.scrollableCanvas.Width, (int)style.scrollableCanvas.Height);
 					host.Disposed += new at { qn = style, qr = root, dispose = host }.qs;
 					break;
 				case "TextDisplay":
@@ -910,6 +914,8 @@ namespace Game
 					style.scrollCanvas = (Slider)control;
 					style.scrollCanvas.Direction = arguments.Contains("Vertical") ? Slider.DirectionValue.Vertical : Slider.DirectionValue.Horizontal;
 					style.scrollCanvas.ValueChanged += new bs { zf = scope, zg = scope.sg, zh = handler, zi = line, zj = style, zk = once, zl = spots, zm = sounds, zn = root }.zo;
+					// The items stand at their start.
+					style.scrollCanvas.Value = 0;
 					control.Disposed += handler.nz;
 					break;
 				case "TextInput":

@@ -112,6 +112,8 @@ namespace Game {
 
         protected string tileContentFolder = "";
         private double timeout = double.NaN;
+        /// <summary>The timed screen's duration as LoadGUI read it (negative), for a menu's restart.</summary>
+        private double idleTimeout;
 
         private enum LoadModes { Default, Complex, AdHoc, Retry, Editor }
         private LoadModes LoadMode = LoadModes.Default;

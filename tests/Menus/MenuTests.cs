@@ -121,11 +121,13 @@ namespace Tests.Menus
 				game => paused.Add( Texture( game, "Speed1" ).Texture.Name + Texture( game, "Speed2" ).Texture.Name == "Menus\\Speed1Menus\\Speed2_Active" && game.SimulationStepsPerSecond == 2 ),
 				pause, check,
 				game => Button( game, "Resume" ).DoPush(), check,
+				Key( System.Windows.Forms.Keys.Escape, true ), Key( System.Windows.Forms.Keys.Escape, false ), check,
+				Key( System.Windows.Forms.Keys.Escape, true ), Key( System.Windows.Forms.Keys.Escape, false ), check,
 				pause, game => Button( game, "Exit" ).DoPush(),
 				game => Button( game, "Yes" ).DoPush(),
 				game => paused.Add( true ) );
 			Assert.Equal( new[] { "0Menu", "Menus\\Levels", "Worlds\\One\\1" }, shown );
-			Assert.Equal( new[] { true, true, false }, paused );
+			Assert.Equal( new[] { true, true, false, true, false }, paused );
 		}
 
 		[Fact]
@@ -154,7 +156,7 @@ namespace Tests.Menus
 					{
 						seen.Add( User( "IsFullScreen" ) );
 						seen.Add( User( "UseCustomMouseCursor" ) );
-						seen.AddRange( new object[] { User( "MusicVolume" ), game.SimulationStepsPerSecond, User( "Language" ), Controls( game ).OfType<GameBase.XControl>().First().Host.Text } );
+						seen.AddRange( new object[] { User( "MusicVolume" ), game.SimulationStepsPerSecond, User( "Language" ), Controls( game ).OfType<GameBase.XControl>().ElementAt( 1 ).Host.Text } );
 						Button( game, ">" ).DoPush();
 					},
 					game => Escape( game ),
@@ -180,8 +182,27 @@ namespace Tests.Menus
 			Assert.Equal( new[] { "Menus\\LevelButton_Visited Menus\\LevelButton_Locked", "Menus\\LevelButton_Won Menus\\LevelButton_Visited" }, states );
 		}
 
+		[Fact]
+		public void StoredCurrentProfileIsUsedFromTheMainMenuOn()
+		{
+			var seen = new List<string>();
+			WithoutStorageFiles( () =>
+			{
+				global::Game.Game.WriteSettings( "Slot0\\PlayerInfo.ini", new ProgressFile { Name = "Ann", Progress = { "Worlds\\One " + ( 3 + ( 15 << 8 ) ) } } );
+				global::Game.Game.WriteSettings( "Slot1\\PlayerInfo.ini", new ProgressFile { Name = "Ben" } );
+				System.IO.File.WriteAllText( Storage( "Settings.ini" ), "[CurrentProfile]\n1\n" );
+				Run(
+					game => seen.AddRange( new[] { GameBase.Slot, Controls( game ).OfType<GameBase.XControl>().First().Host.Text } ),
+					game => Button( game, "Play" ).DoPush(),
+					game => Button( game, "World_One" ).DoPush(),
+					game => seen.Add( Texture( game, "LevelButton" ).Texture.Name ) );
+			}, "Settings.ini", "Slot0\\PlayerInfo.ini", "Slot1\\PlayerInfo.ini" );
+			Assert.Equal( new[] { "Slot1\\", "Ben", "Menus\\LevelButton_Visited" }, seen );
+		}
+
 		class ProgressFile
 		{
+			public string Name;
 			public readonly List<string> Progress = new List<string>();
 		}
 	
@@ -189,6 +210,23 @@ namespace Tests.Menus
 		{
 			return game => typeof( System.Windows.Forms.Control ).GetMethod( down ? "OnKeyDown" : "OnKeyUp", BindingFlags.Instance | BindingFlags.NonPublic )
 				.Invoke( System.Windows.Forms.Control.FromHandle( EngineApp.Instance.WindowHandle ), new object[] { new System.Windows.Forms.KeyEventArgs( key ) } );
+		}
+
+		/// <summary>A left click in the window's corner, where no control is.</summary>
+		static Action<GameApp> Click( bool down )
+		{
+			return game => typeof( System.Windows.Forms.Control ).GetMethod( down ? "OnMouseDown" : "OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic )
+				.Invoke( System.Windows.Forms.Control.FromHandle( EngineApp.Instance.WindowHandle ), new object[] { new System.Windows.Forms.MouseEventArgs( System.Windows.Forms.MouseButtons.Left, 1, 1, 1, 0 ) } );
+		}
+
+		[Fact]
+		public void StrayClickAndKeyStayOnTheLevelSelect()
+		{
+			Assert.Equal( new[] { "0Menu", "Menus\\Levels" }, Run(
+				game => Button( game, "Play" ).DoPush(),
+				Click( true ), Click( false ),
+				Key( System.Windows.Forms.Keys.A, true ), Key( System.Windows.Forms.Keys.A, false ),
+				game => { } ) );
 		}
 
 		[Fact]
@@ -220,6 +258,7 @@ namespace Tests.Menus
 		{
 			var seen = new List<object>();
 			Func<GameApp, string, GameBase.XControl> text = ( game, key ) => Controls( game ).OfType<GameBase.XControl>().First( control => control.Text == key );
+			Func<GameApp, string, bool> clipped = ( game, key ) => Math.Abs( text( game, key ).Host.Position.Y - text( game, key ).Host.ClipRectangle.Y ) > text( game, key ).Host.ClipRectangle.Height / 2;
 			var shown = Run(
 				game => Button( game, "Help" ).DoPush(),
 				game => seen.Add( text( game, "Help_controls" ).Visible && !text( game, "Help_line_0" ).Visible ),
@@ -228,6 +267,8 @@ namespace Tests.Menus
 				{
 					seen.Add( !text( game, "Help_controls" ).Visible && text( game, "Help_line_0" ).Visible );
 					seen.Add( text( game, "Help_line_0" ).Host.Position.Y );
+					// The handle starts where the lines start, and the lines below the canvas are not drawn.
+					seen.Add( Controls( game ).OfType<Slider>().First().Value == 0 && !clipped( game, "Help_line_0" ) && clipped( game, "Help_line_7" ) );
 					Controls( game ).OfType<Slider>().First().Value = 1;
 				},
 				game => seen.Add( text( game, "Help_line_0" ).Host.Position.Y < (float)seen[ 2 ] ),
@@ -243,7 +284,7 @@ namespace Tests.Menus
 				Key( System.Windows.Forms.Keys.Space, true ), Key( System.Windows.Forms.Keys.Space, false ),
 				Key( System.Windows.Forms.Keys.Space, true ), Key( System.Windows.Forms.Keys.Space, false ),
 				game => seen.Add( Input.Enabled && !DecorativeTile.DecorativeTiles.Any( tile => tile.Name == "Story" ) ) );
-			Assert.Equal( new object[] { true, true, true, false, true }, seen.Where( item => item is bool ) );
+			Assert.Equal( new object[] { true, true, true, true, false, true }, seen.Where( item => item is bool ) );
 			Assert.Equal( 1, seen.OfType<int>().Single() );
 			Assert.Equal( new[] { "0Menu", "Menus\\Levels", "Menus\\LevelsAttract", "0Menu" }, shown );
 		}
