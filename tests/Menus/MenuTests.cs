@@ -192,7 +192,7 @@ namespace Tests.Menus
 				global::Game.Game.WriteSettings( "Slot1\\PlayerInfo.ini", new ProgressFile { Name = "Ben" } );
 				System.IO.File.WriteAllText( Storage( "Settings.ini" ), "[CurrentProfile]\n1\n" );
 				Run(
-					game => seen.AddRange( new[] { GameBase.Slot, Controls( game ).OfType<GameBase.XControl>().First().Host.Text } ),
+					game => seen.AddRange( new[] { GameBase.Slot, Controls( game ).OfType<GameBase.XControl>().Select( control => control.Host.Text ).FirstOrDefault() } ),
 					game => Button( game, "Play" ).DoPush(),
 					game => Button( game, "World_One" ).DoPush(),
 					game => seen.Add( Texture( game, "LevelButton" ).Texture.Name ) );
