@@ -21,9 +21,12 @@ namespace Microsoft.Xna.Framework
 			set { EngineApp.Instance.FullScreen = value; }
 		}
 
+		/// <summary>The preferred size reaches the engine's window as Game.Run gives it at the start.</summary>
 		public void ToggleFullScreen()
 		{
 			IsFullScreen = !IsFullScreen;
+			EngineApp.Instance.VideoMode = new Engine.MathEx.Vec2I( PreferredBackBufferWidth, PreferredBackBufferHeight ) +
+				( IsFullScreen ? Engine.MathEx.Vec2I.Zero : new Engine.MathEx.Vec2I( 8, 27 ) );
 		}
 	}
 }

@@ -58,6 +58,8 @@ namespace Engine
 		string windowTitle = "";
 		Icon icon;
 		Vec2I videoMode = new Vec2I( Screen.PrimaryScreen.Bounds.Width, Screen.PrimaryScreen.Bounds.Height );
+		/// <summary>The frame of a window that is not full screen: borders and title bar.</summary>
+		static readonly Vec2I Frame = new Vec2I( 8, 27 );
 		bool fullScreen;
 		Vec2 mousePosition;
 		readonly HashSet<EMouseButtons> pressedButtons = new HashSet<EMouseButtons>();
@@ -104,9 +106,13 @@ namespace Engine
 			set { icon = value; ApplyWindow(); }
 		}
 
+		/// <summary>
+		/// Windowed, the video mode is the window's size with its frame, and the client area that the
+		/// frame leaves (the size rendered) is read back; full screen, both are the video mode.
+		/// </summary>
 		public Vec2I VideoMode
 		{
-			get { return videoMode; }
+			get { return form == null || fullScreen ? videoMode : videoMode - Frame; }
 			set { videoMode = value; ApplyWindow(); }
 		}
 
@@ -136,6 +142,8 @@ namespace Engine
 			};
 			form.Activated += ( s, e ) => active = true;
 			form.Deactivate += ( s, e ) => active = false;
+			// A full-screen window that is minimised leaves full screen, as a display mode does.
+			form.Resize += ( s, e ) => { if( form.WindowState == FormWindowState.Minimized ) fullScreen = false; };
 			form.KeyDown += ( s, e ) => OnKeyDown( new KeyEvent( LeftKey( e.KeyCode ) ) );
 			form.KeyUp += ( s, e ) => OnKeyUp( new KeyEvent( LeftKey( e.KeyCode ) ) );
 			form.MouseMove += ( s, e ) => { SetMousePosition( e ); OnMouseMove( mousePosition ); };
@@ -190,8 +198,13 @@ namespace Engine
 			form.Text = windowTitle;
 			if( icon != null )
 				form.Icon = icon;
+			// Mono keeps a fixed frame's size as the window's largest (a size hint) after the frame is gone:
+			// the size is set before the frame changes, and the screen's size is set as the largest again.
+			form.ClientSize = new Size( VideoMode.X, VideoMode.Y );
 			form.FormBorderStyle = fullScreen ? FormBorderStyle.None : FormBorderStyle.FixedSingle;
-			form.ClientSize = new Size( videoMode.X, videoMode.Y );
+			form.MaximumSize = Size.Empty;
+			form.MaximumSize = Screen.PrimaryScreen.Bounds.Size;
+			form.ClientSize = new Size( VideoMode.X, VideoMode.Y );
 		}
 
 		void SetMousePosition( MouseEventArgs e )

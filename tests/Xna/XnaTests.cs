@@ -220,8 +220,8 @@ namespace Tests.Xna
 				game.Run();
 			}
 
-			// Windowed, the frame is added; full screen, the size is clamped to the display.
-			Assert.Equal( new object[] { false, 308, 227, true, GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Width, 200 }, results );
+			// Windowed, the frame is added around the size; full screen, the size is clamped to the display.
+			Assert.Equal( new object[] { false, 300, 200, true, GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Width, 200 }, results );
 		}
 	}
 }
