@@ -129,6 +129,27 @@ namespace Tests.Menus
 		}
 
 		[Fact]
+		public void FullScreenToggleChangesTheWindow()
+		{
+			var seen = new List<object>();
+			Button toggle = null;
+			Action<GameApp> window = game =>
+			{
+				var form = System.Windows.Forms.Control.FromHandle( EngineApp.Instance.WindowHandle );
+				seen.Add( form.ClientSize + " " + ( (System.Windows.Forms.Form)form ).FormBorderStyle );
+			};
+			WithoutStorageFiles( () =>
+			{
+				global::Game.Game.WriteSettings( "Settings.ini", new GameBase.UserSettingsValue { IsFullScreen = false, WindowedSize = new Microsoft.Xna.Framework.Vector2( 300, 200 ) } );
+				Run(
+					game => Button( game, "Options" ).DoPush(),
+					game => ( toggle = Texture( game, "FullScreen" ) ).DoPush(), window,
+					game => toggle.DoPush(), window );
+			}, "Settings.ini" );
+			Assert.Equal( new object[] { new System.Drawing.Size( System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width, System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height ) + " None", "{Width=300, Height=200} FixedSingle" }, seen );
+		}
+
+		[Fact]
 		public void OptionsSetVolumesDifficultyTogglesAndLanguage()
 		{
 			var seen = new List<object>();

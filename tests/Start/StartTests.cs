@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -56,16 +57,18 @@ namespace Tests.Start
 		[Fact]
 		public void SettingsIniGivesFullScreenAndWindowSizeAtTheStart()
 		{
-			var started = new object[ 6 ];
+			var started = new object[ 8 ];
 			WithStorageFile( "Settings.ini", file =>
 			{
 				File.WriteAllText( file, "[IsFullScreen]\nFalse\n\n[WindowedSize]\n300 200\n" );
-				Run( ( game, frame ) => { started[ 0 ] = EngineApp.Instance.FullScreen; started[ 1 ] = game.GraphicsDeviceManager.PreferredBackBufferWidth; started[ 2 ] = game.GraphicsDeviceManager.PreferredBackBufferHeight; return true; } );
+				// The window's size is saved at exit, as it was started.
+				Run( ( game, frame ) => { started[ 0 ] = EngineApp.Instance.FullScreen; started[ 1 ] = game.GraphicsDeviceManager.PreferredBackBufferWidth; started[ 2 ] = game.GraphicsDeviceManager.PreferredBackBufferHeight; started[ 6 ] = Window.ClientSize; game.Exit(); return true; } );
+				started[ 7 ] = File.ReadAllText( file ).Contains( "[WindowedSize]\n300 200\n" );
 				File.Delete( file );
 				Run( ( game, frame ) => { started[ 3 ] = EngineApp.Instance.FullScreen; started[ 4 ] = EngineApp.Instance.VideoMode.X; started[ 5 ] = Screen.PrimaryScreen.Bounds.Width; return true; } );
 			} );
 
-			Assert.Equal( new object[] { false, 300, 200, true, started[ 5 ], started[ 5 ] }, started );
+			Assert.Equal( new object[] { false, 300, 200, true, started[ 5 ], started[ 5 ], new System.Drawing.Size( 300, 200 ), true }, started );
 		}
 
 		[Fact]
@@ -135,6 +138,54 @@ namespace Tests.Start
 
 			Assert.Equal( FormWindowState.Minimized, state );
 			Assert.True( paused );
+		}
+
+		[Fact]
+		public void MinimisedFullScreenWindowComesBackFullScreen()
+		{
+			// The window manager (Debian's openbox) minimises the window; it has started once its startup command ran.
+			var ready = Path.GetTempFileName();
+			File.Delete( ready );
+			var manager = System.Diagnostics.Process.Start( new System.Diagnostics.ProcessStartInfo( "openbox", "--startup \"touch " + ready + "\"" ) { UseShellExecute = false, RedirectStandardError = true } );
+			var other = new Form();
+			var seen = new List<object>();
+			try
+			{
+				for( var i = 0; i < 100 && !File.Exists( ready ); i++ )
+					Thread.Sleep( 100 );
+				WithStorageFile( "Settings.ini", file =>
+				{
+					// No settings: full screen.
+					File.Delete( file );
+					Run( ( game, frame ) =>
+					{
+						// Frames wait for the window manager a little.
+						Thread.Sleep( 10 );
+						if( frame == 2 )
+						{
+							other.Show();
+							other.Activate();
+						}
+						else if( seen.Count == 0 && Window.WindowState == FormWindowState.Minimized )
+						{
+							seen.Add( Window.WindowState );
+							Window.Activate();
+						}
+						else if( seen.Count == 1 && game.IsActive && Window.WindowState == FormWindowState.Normal && EngineApp.Instance.FullScreen )
+							seen.AddRange( new object[] { Window.FormBorderStyle, Window.ClientSize } );
+						return seen.Count == 3;
+					} );
+				} );
+			}
+			finally
+			{
+				other.Dispose();
+				manager.Kill();
+				manager.WaitForExit();
+				File.Delete( ready );
+			}
+
+			Assert.Equal( new object[] { FormWindowState.Minimized, FormBorderStyle.None, Screen.PrimaryScreen.Bounds.Size }, seen );
 		}
 	}
 }
