@@ -166,9 +166,11 @@ namespace Tests.Start
 							other.Show();
 							other.Activate();
 						}
-						else if( seen.Count == 0 && Window.WindowState == FormWindowState.Minimized )
+						else if( Window.WindowState == FormWindowState.Minimized )
 						{
-							seen.Add( Window.WindowState );
+							// Until the window has the focus again the game minimises it again.
+							if( seen.Count == 0 )
+								seen.Add( Window.WindowState );
 							Window.Activate();
 						}
 						else if( seen.Count == 1 && game.IsActive && Window.WindowState == FormWindowState.Normal && EngineApp.Instance.FullScreen )
@@ -180,7 +182,8 @@ namespace Tests.Start
 			finally
 			{
 				other.Dispose();
-				manager.Kill();
+				// Asked to exit, the window manager gives the input focus back to the window under the pointer.
+				System.Diagnostics.Process.Start( "openbox", "--exit" ).WaitForExit();
 				manager.WaitForExit();
 				File.Delete( ready );
 			}
