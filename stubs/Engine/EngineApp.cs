@@ -142,7 +142,7 @@ namespace Engine
 			};
 			form.Activated += ( s, e ) => active = true;
 			form.Deactivate += ( s, e ) => active = false;
-			// A full-screen window that is minimised leaves full screen, as a display mode does.
+			// Minimised, the window leaves full screen (the display gets its own mode back).
 			form.Resize += ( s, e ) => { if( form.WindowState == FormWindowState.Minimized ) fullScreen = false; };
 			form.KeyDown += ( s, e ) => OnKeyDown( new KeyEvent( LeftKey( e.KeyCode ) ) );
 			form.KeyUp += ( s, e ) => OnKeyUp( new KeyEvent( LeftKey( e.KeyCode ) ) );
