@@ -145,7 +145,7 @@ namespace Tests.Menus
 				global::Game.Game.WriteSettings( "Settings.ini", new GameBase.UserSettingsValue { IsFullScreen = false, WindowedSize = new Microsoft.Xna.Framework.Vector2( 300, 200 ) } );
 				Run(
 					game => Button( game, "Options" ).DoPush(),
-					game => ( toggle = Texture( game, "FullScreen" ) ).DoPush(), window,
+					game => ( toggle = Toggles( game )[ 0 ] ).DoPush(), window,
 					game => toggle.DoPush(), window );
 			}, "Settings.ini" );
 			Assert.Equal( new object[] { new System.Drawing.Size( System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width, System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height ) + " None", "{Width=300, Height=200} FixedSingle" }, seen );
