@@ -493,8 +493,8 @@ namespace Game {
                     }
                 }
             }
-            // A GUI tile's texts are drawn on the layer above it (MultilineTextDisplay.DrawText),
-            // which so takes the GUI's base.
+            // The layer above the GUI, where a GUI tile's texts are drawn (MultilineTextDisplay.
+            // DrawText), takes the GUI's base.
             Sprite.Layers[GUI + 1].Base.Width = Sprite.Layers[GUI].Base.Width;
             Sprite.Layers[GUI + 1].Base.Height = Sprite.Layers[GUI].Base.Height;
 
