@@ -145,6 +145,10 @@ namespace Game
 
 			public Action	UpdateTranslation;
 
+			// The id of a parametrized text other than AchievementSummary; its values are asked
+			// for at each translation.
+			public String parametrizedId;
+
 			public void se()
 			{
 				// NaN marks the first call. The original TextScale is captured once so that later
@@ -210,6 +214,14 @@ namespace Game
 
 						this.textToTranslate = this.textToTranslate.Substring("Parametrized|AchievementSummary|".Length);
 					}
+					else if (this.textToTranslate.StartsWith("Parametrized|"))
+					{
+						this.parametrizedId = this.textToTranslate.Split('|')[1];
+						this.textToTranslate = this.textToTranslate.Substring(("Parametrized|" + this.parametrizedId + "|").Length);
+					}
+
+					if (this.parametrizedId != null && this.sd.ml.OnParametrizedText != null)
+						this.sd.ml.OnParametrizedText(this.parametrizedId, ref replaceParameters);
 
 					if (this.textToTranslate.StartsWith("ProfileName") && this.textToTranslate.Length > "ProfileName".Length)
 					{

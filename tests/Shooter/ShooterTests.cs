@@ -325,6 +325,19 @@ namespace Tests.Shooters
 		}
 
 		[Fact]
+		public void HudGoalTextShowsTheShootersValue()
+		{
+			var steps = new List<Func<bool>>( Start() );
+			steps.Add( () =>
+			{
+				var text = String.Format( Localization.Translate( "Shots_for_three_stars" ), Manager.Stars.ShotsForThree );
+				Assert.Contains( Field<List<Sprite>>( game, "controls" ), control => control.Text == text );
+				return true;
+			} );
+			Play( steps.ToArray() );
+		}
+
+		[Fact]
 		public void ClickOnThePreviewSwitchesTheNextItemAndDoesNotShoot()
 		{
 			var steps = new List<Func<bool>>( Start() );
