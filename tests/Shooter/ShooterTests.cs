@@ -328,12 +328,8 @@ namespace Tests.Shooters
 		public void HudGoalTextShowsTheShootersValue()
 		{
 			var steps = new List<Func<bool>>( Start() );
-			steps.Add( () =>
-			{
-				var text = String.Format( Localization.Translate( "Shots_for_three_stars" ), Manager.Stars.ShotsForThree );
-				Assert.Contains( Field<List<Sprite>>( game, "controls" ), control => control.Text == text );
-				return true;
-			} );
+			// The HUD's text shows "3 stars: 10 shots" once the level's GUI is made; unfilled, it would stay "{0}".
+			steps.Add( () => Field<List<Sprite>>( game, "controls" ).Any( control => control.Text == String.Format( Localization.Translate( "Shots_for_three_stars" ), Manager.Stars.ShotsForThree ) ) );
 			Play( steps.ToArray() );
 		}
 
