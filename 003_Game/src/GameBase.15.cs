@@ -18,8 +18,9 @@ namespace Game
 			{
 				KeyboardState s = Input.Keyboard.GetState();
 
+				// An input disabled under an overlay takes no keys.
 				foreach (Keys i in s.GetPressedKeys())
-					if (!lastKeyState.IsKeyDown(i))
+					if (!lastKeyState.IsKeyDown(i) && ro.control.Enabled)
 					{
 						char c = '\u0001';
 

@@ -64,7 +64,8 @@ namespace Game
 							levelId = i;
 						if (loadLevel == xf.ml.levels[i] || "..\\" + loadLevel == xf.ml.levels[i])
 							loadLevelId = i;
-						if (levelId != -1 && loadLevelId != -1)
+						// Not over itself: on the profiles screen the ProfileName text may have opened it.
+						if (levelId != -1 && loadLevelId != -1 && levelId != loadLevelId)
 						{
 							// The additive target is set only for this one call and cleared
 							// afterwards, so later level changes load normally.

@@ -67,6 +67,9 @@ namespace Tests.Menus
 			Field<Action<Button>>( game, "EscapePressed" )( null );
 		}
 
+		/// <summary>The next Run starts as a new user, whom a start without profiles asks for a name.</summary>
+		static bool newUser;
+
 		/// <summary>
 		/// Starts the game as Program.Main does and runs the steps one after the other: a step
 		/// runs once the game is idle on a screen (input enabled) and its screen is shown.
@@ -74,6 +77,10 @@ namespace Tests.Menus
 		static List<string> Run( params Action<GameApp>[] steps )
 		{
 			var game = new GameApp( new string[ 0 ] );
+			// Without profiles the first screen asks for one (NewProfileDialog): only a new user's run keeps that.
+			if( !newUser )
+				game.OnLevelLoaded += () => game.Settings.Assignments.Remove( "NewProfileDialog" );
+			newUser = false;
 			var shown = new List<string>();
 			var step = 0;
 			var frames = 0;
@@ -303,6 +310,24 @@ namespace Tests.Menus
 			Assert.Equal( new object[] { 0, 1, true, 2, 1, false, "A Menus\\Levels" }, seen );
 		}
 	
+		[Fact]
+		public void WithoutProfilesTheFirstScreenAndProfilesAskForANameThatCreateStores()
+		{
+			var seen = new List<object>();
+			Action<GameApp> level = game => seen.Add( Field<string>( game, "level" ) );
+			newUser = true;
+			WithoutStorageFiles( () => Run(
+				level, game => Escape( game ),
+				game => Button( game, "Profiles" ).DoPush(), level,
+				Key( System.Windows.Forms.Keys.A, true ), Key( System.Windows.Forms.Keys.A, false ),
+				Key( System.Windows.Forms.Keys.Enter, true ), Key( System.Windows.Forms.Keys.Enter, false ), level,
+				game => seen.Add( System.IO.File.ReadAllText( Storage( "Slot0\\PlayerInfo.ini" ) ).Contains( "[Name]\na\n" ) ),
+				game => Escape( game ),
+				game => seen.Add( Controls( game ).OfType<GameBase.XControl>().Select( control => control.Host.Text ).FirstOrDefault() ) ),
+				"Settings.ini", "Slot0\\PlayerInfo.ini" );
+			Assert.Equal( new object[] { "Menus\\NewProfile.lvl", "Menus\\NewProfile.lvl", "Menus\\Profiles.lvl", true, "a" }, seen );
+		}
+
 		[Fact]
 		public void HelpTabsAndScrollThenIdleTimeoutToTheTypedOutAttract()
 		{

@@ -70,6 +70,8 @@ namespace Tests.Shop
 			try
 			{
 				var game = new GameApp( new string[ 0 ] );
+				// Without profiles the first screen asks for one (the menu tests' job): not here.
+				game.OnLevelLoaded += () => game.Settings.Assignments.Remove( "NewProfileDialog" );
 				var all = new List<Action<GameApp>> { g => Button( g, "Menus\\Shop" ).DoPush() };
 				all.AddRange( steps );
 				var step = 0;

@@ -22,6 +22,8 @@ namespace Tests.Start
 		static GameApp Run( Func<GameApp, int, bool> onFrame )
 		{
 			var game = new GameApp( new string[ 0 ] );
+			// Without profiles the first screen asks for one (the menu tests' job): not here.
+			game.OnLevelLoaded += () => game.Settings.Assignments.Remove( "NewProfileDialog" );
 			var frame = loads = 0;
 			game.OnLevelLoaded += () => loads++;
 			game.UpdateEnds += time => { if( onFrame( game, ++frame ) || frame > 600 ) EngineApp.Instance.SetNeedExit(); };
