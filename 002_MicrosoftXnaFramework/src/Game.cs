@@ -63,9 +63,12 @@ namespace Microsoft.Xna.Framework
 			}
 			set
 			{
+				mouseVisible = value;
 				EngineApp.Instance.ShowSystemCursor = value;
 			}
 		}
+
+		private bool mouseVisible;
 
 		public TimeSpan TargetElapsedTime
 		{
@@ -296,7 +299,7 @@ namespace Microsoft.Xna.Framework
 			// renderer.
 			if( loadContent )
 			{
-				EngineApp.Instance.ShowSystemCursor = false;
+				EngineApp.Instance.ShowSystemCursor = mouseVisible;
 
 				RendererWorld.Instance.DefaultViewport.BackgroundColor = new Engine.MathEx.ColorValue(
 					0x44 / 255.0f, 0x22 / 255.0f, 0x88 / 255.0f );
