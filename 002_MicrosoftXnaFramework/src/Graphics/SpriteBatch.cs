@@ -185,6 +185,8 @@ namespace Microsoft.Xna.Framework.Graphics
                     GraphicsDevice.ScissorRectangle.Width != lastClipRectangle.Value.Width ||
                     GraphicsDevice.ScissorRectangle.Height != lastClipRectangle.Value.Height)
                 {
+                    if (lastClipRectangle.HasValue)
+                        EngineApp.Instance.ScreenGuiRenderer.PopClipRectangle();
                     lastClipRectangle = new Rectangle(
                         GraphicsDevice.ScissorRectangle.X,
                         GraphicsDevice.ScissorRectangle.Y,
