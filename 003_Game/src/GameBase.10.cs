@@ -215,7 +215,13 @@ namespace Game
 									Object value = null;
 									if(type.IsSubclassOf(typeof(Enum)))
 									{
-										value = Enum.Parse(type, setting);
+										try
+										{
+											value = Enum.Parse(type, setting);
+										}
+										catch
+										{
+										}
 									}
 									else
 									if(type == typeof(Rectangle))
