@@ -202,7 +202,7 @@ namespace Game
 								menu.selectedGroupAndSpot = null;
 								// This stays null when which is null or matches no spot, and then
 								// all lock and state handling below is skipped.
-								for (var groupIndex = 0; groupIndex < ns.groups.Count; groupIndex++)
+								for (var groupIndex = 0; which != null && groupIndex < ns.groups.Count; groupIndex++)
 								{
 									for (var spotIndex = 0; spotIndex < ns.groups[groupIndex].Spots.Count; spotIndex++)
 									{
