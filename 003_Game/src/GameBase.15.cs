@@ -163,6 +163,8 @@ namespace Game
 				{
 					Object[] replaceParameters = new Object[] { };
 
+					String key = null;
+
 					if (this.textToTranslate.StartsWith("Parametrized|AchievementSummary|"))
 					{
 						// Achievements are loaded once and shared. A missing file leaves an empty
@@ -213,7 +215,7 @@ namespace Game
 
 						this.rz.dynamicListItemRepeatTarget = GameBase.achievements.Length - 2;
 
-						this.textToTranslate = this.textToTranslate.Substring("Parametrized|AchievementSummary|".Length);
+						key = this.textToTranslate.Substring("Parametrized|AchievementSummary|".Length);
 					}
 					else if (this.textToTranslate.StartsWith("Parametrized|"))
 					{
@@ -234,7 +236,7 @@ namespace Game
 						this.textToTranslate = this.textToTranslate.Substring(this.textToTranslate.IndexOf(tmp[1]));
 					}
 
-					String tmp2 = Localization.Translate(this.textToTranslate).Replace('_', ' ');
+					String tmp2 = Localization.Translate(key ?? this.textToTranslate).Replace('_', ' ');
 
 					if(replaceParameters != null && replaceParameters.Length > 0)
 						try
