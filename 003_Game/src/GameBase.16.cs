@@ -262,7 +262,7 @@ namespace Game
 // which (not used)
 				if (zd.ml.EscapePressed != null)
 				{
-					var wikiPageLink = yw.buttonFunction == ButtonFunctions.WikiForward ? zd.ml.currentWikiPage.Previous : zd.ml.currentWikiPage.Next;
+					var wikiPageLink = yw.buttonFunction == ButtonFunctions.WikiForward ? zd.ml.currentWikiPage.Next : zd.ml.currentWikiPage.Previous;
 					// With no neighbour page the current page is kept, and the check below then
 					// does nothing.
 					if (wikiPageLink == null)
