@@ -172,9 +172,9 @@ namespace Game
 				}
 				internal void akg()
 				{
-					// The state is disabled when change mode meets an owned item or buy mode meets
-					// an unowned one, because the sum is then zero.
-					GroupsDescription.LevelState state = (selectShopItemToChange? 1: 0) + ((Variants & 3ul << (int)(selectedShopItem_ + (selectShopItemToChange? 0u: ake.aiu.shopItemOffset)) * 2) == 0? 0: -1) != 0? GroupsDescription.LevelState.Shop_Visible: GroupsDescription.LevelState.Shop_Visible_Disabled;
+					// The state is disabled when change mode meets an unowned item or buy mode meets
+					// an owned one, because the sum is then nonzero.
+					GroupsDescription.LevelState state = (selectShopItemToChange? 1: 0) + ((Variants & 3ul << (int)(selectedShopItem_ + (selectShopItemToChange? 0u: ake.aiu.shopItemOffset)) * 2) == 0? 0: -1) == 0? GroupsDescription.LevelState.Shop_Visible: GroupsDescription.LevelState.Shop_Visible_Disabled;
 					GroupsDescription.LevelState[] buttonStates = ((GameBase)Game.Instance).buttonStates[(Button)ake.control];
 					if(buttonStates[0] != state)
 					{
