@@ -271,7 +271,7 @@ void HandleLoadAdditivesNOTNEWGUI(String l)
 
 						// ONLY IF USE ATTACHED HELP FILE //
 
-						if (autoloadOnces[n] == helpwithblocks)
+						if (autoloadOnces[n] == helpwithblocks || autoloadOnces[n] + ".lvl" == helpwithblocks)
 						{
 							// CAPTURE DECORATIONS OF HELP - TOGGLED BY HELP BUTTON //
 
@@ -417,6 +417,11 @@ void HandleLoadAdditivesNOTNEWGUI(String l)
 								loop = true;
 								break;
 							}
+						}
+						if (!loop && suffix > 0)
+						{
+							autoloadOnces[n] = fetchedAutoloadOnces = autoloadOnces[n] + "_" + Random.Next((Int32)suffix);
+							loop = true;
 						}
 					}
 				}
