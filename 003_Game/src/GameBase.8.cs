@@ -281,8 +281,10 @@ namespace Game
                     // in each dimension.
                     Rectangle.Width = (int)Math.Min(GraphicsDevice.Viewport.Width, RenderTarget.Width);
                     Rectangle.Height = (int)Math.Min(GraphicsDevice.Viewport.Height, RenderTarget.Height);
+                    Rectangle.X = (RenderTarget.Width - Rectangle.Width) / 2;
+                    Rectangle.Y = (RenderTarget.Height - Rectangle.Height) / 2;
                     SpriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, null, Matrix.Identity);
-                    SpriteBatch.Draw(RenderTarget, 0.5f * new Vector2(GraphicsDevice.Viewport.Width, GraphicsDevice.Viewport.Height), Rectangle, Color.White, 0, 0.5f * new Vector2(RenderTarget.Width, RenderTarget.Height), Vector2.One, SpriteEffects.None, 0);
+                    SpriteBatch.Draw(RenderTarget, 0.5f * new Vector2(GraphicsDevice.Viewport.Width, GraphicsDevice.Viewport.Height), Rectangle, Color.White, 0, 0.5f * new Vector2(Rectangle.Width, Rectangle.Height), Vector2.One, SpriteEffects.None, 0);
                     SpriteBatch.End();
                 }
                 base.Draw(gameTime);
