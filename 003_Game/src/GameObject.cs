@@ -338,10 +338,11 @@ namespace Game
 							// otherwise DeserializationException is thrown.
 							if (currentlyCloning != null && currentlyCloning != obj)
 								return typeof(GameObject).FullName + "@" + obj.GetHashCode();
-							var typeName = ((GameObject)obj).Type.Name;
+							var typeName = ((GameObject)obj).Type == null ? "" : ((GameObject)obj).Type.Name;
 							// A type class without a content name is stored by its .NET type,
 							// marked with "!", and rebuilt through its parameterless constructor.
-							if (string.IsNullOrEmpty(typeName))
+							// An object without a type class is stored with an empty type name.
+							if (((GameObject)obj).Type != null && string.IsNullOrEmpty(typeName))
 								typeName = "!" + ((GameObject)obj).Type.GetType().AssemblyQualifiedName;
 							// These three values follow the layout the factory below reads:
 							// position (CurrentPosition for tiles), content folder and type name.
@@ -412,6 +413,8 @@ namespace Game
 						try
 						{
 							var typeName = (string)constructorParameters[2];
+							if (typeName.Length == 0)
+								return typeof(TypeClass).GetMethods().First(m => m.Name == "Create" && m.IsGenericMethodDefinition && m.GetParameters().Length == 2).MakeGenericMethod(type).Invoke(null, new object[] { constructorParameters[0], constructorParameters[1] });
 							TypeClass typeClass;
 							if (typeName.StartsWith("!"))
 							{
