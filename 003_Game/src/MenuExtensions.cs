@@ -200,6 +200,7 @@ namespace Game
 								afterFadeAction =
 									() =>
 									{
+										((GameBase)Game.Instance).EscapePressed = keepEscapePressed;
 										keepEscapePressed(null);
 										target = target.Next;
 										next();
