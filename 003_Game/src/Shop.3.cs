@@ -334,7 +334,7 @@ namespace Game
                         // variant + 1. For shopItem 2 and variant 1, bits 4 and 5 become binary 10
                         // (0x20). Variant must stay below 3 or the value spills into the next
                         // item's bits.
-                        ulong newVariants = Variants & ~(3ul << (int)shopItem * 2) | variant + 1u << (int)shopItem * 2;
+                        ulong newVariants = Variants & ~(3ul << (int)shopItem * 2) | (ulong)(variant + 1u) << (int)shopItem * 2;
 
                         // Nothing is charged when the item already holds this variant or credits
                         // fall short.
