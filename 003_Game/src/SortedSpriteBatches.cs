@@ -325,7 +325,7 @@ namespace Game
 			if (firstDraw)
 			{
 				firstDraw = false;
-				var usesGameTime = this is Particle && (this as Particle).UsesGameTime;
+				var usesGameTime = !(this is Particle) || (this as Particle).UsesGameTime;
 				// On the first draw the flag is recomputed from the live Particle state. If it
 				// turns false while the sound is paused, the sound is resumed, since global pause
 				// no longer governs it.
