@@ -150,7 +150,8 @@ namespace Game
 					lastTouchLocations.Clear();
 					foreach (TouchLocation touchLocation in Input.TouchLocations)
 					{
-						lastTouchLocations.Add(touchLocation.Id);
+						if (touchLocation.State != TouchLocationState.Released)
+							lastTouchLocations.Add(touchLocation.Id);
 					}
 
 					if (pushedTouchLocations.Count > 0 || doPush)
