@@ -198,9 +198,8 @@ namespace Game
 			{
 				if (List != null)
 				{
-					// After Reset, enumeration starts again at First. If the current node was
-					// removed, its Next is null, so the loop ends.
-					if (reset)
+					// After Reset, or when the list has changed, enumeration starts again at First.
+					if (reset || List.changed)
 					{
 						_current = List.First;
 						List.changed = false;
