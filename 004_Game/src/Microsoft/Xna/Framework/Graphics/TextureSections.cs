@@ -42,8 +42,7 @@ namespace Microsoft.Xna.Framework.Graphics
 			// at offset (3,-2) gives (8,5), so Width is 16 and Height is 10 when PixelScale is 1.
 			foreach (var section in textureSections)
 				Right_Bottom = Vector2.Max(Right_Bottom,
-					Vector2.Max(section.Offset, -section.Offset) + .5f * new Vector2(section.Rectangle == null ? section.Texture.Width : section.Rectangle.Value.Width, section.Rectangle == null ? section.Texture.Height : section.Rectangle.Value.Height));
-			Right_Bottom *= PixelScale;
+					Vector2.Max(section.Offset, -section.Offset) + .5f * PixelScale * new Vector2(section.Rectangle == null ? section.Texture.Width : section.Rectangle.Value.Width, section.Rectangle == null ? section.Texture.Height : section.Rectangle.Value.Height));
 			// The cast truncates, so fractional half-sizes round down.
 			Width = (int)(2 * Right_Bottom.X);
 			Height = (int)(2 * Right_Bottom.Y);
