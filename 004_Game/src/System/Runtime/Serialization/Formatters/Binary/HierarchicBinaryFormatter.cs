@@ -552,9 +552,9 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(byte[]))
             {
                 bytes = new byte[4];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 bytes = new byte[BitConverter.ToInt32(bytes, 0)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = bytes;
             }
 
@@ -562,9 +562,9 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(string))
             {
                 bytes = new byte[4];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 bytes = new byte[BitConverter.ToInt32(bytes, 0)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
             }
 
@@ -581,7 +581,7 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(bool))
             {
                 bytes = new byte[sizeof(bool)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = BitConverter.ToBoolean(bytes, 0);
             }
 
@@ -589,7 +589,7 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(byte))
             {
                 bytes = new byte[sizeof(byte)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = bytes[0];
             }
 
@@ -597,7 +597,7 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(char))
             {
                 bytes = new byte[sizeof(char)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = BitConverter.ToChar(bytes, 0);
             }
 
@@ -605,7 +605,7 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(double))
             {
                 bytes = new byte[sizeof(double)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = BitConverter.ToDouble(bytes, 0);
             }
 
@@ -613,7 +613,7 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(short))
             {
                 bytes = new byte[sizeof(short)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = BitConverter.ToInt16(bytes, 0);
             }
 
@@ -621,7 +621,7 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(int))
             {
                 bytes = new byte[sizeof(int)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = BitConverter.ToInt32(bytes, 0);
             }
 
@@ -629,7 +629,7 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(long))
             {
                 bytes = new byte[sizeof(long)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = BitConverter.ToInt64(bytes, 0);
             }
 
@@ -637,7 +637,7 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(float))
             {
                 bytes = new byte[sizeof(float)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = BitConverter.ToSingle(bytes, 0);
             }
 
@@ -645,7 +645,7 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(ushort))
             {
                 bytes = new byte[sizeof(ushort)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = BitConverter.ToUInt16(bytes, 0);
             }
 
@@ -653,7 +653,7 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(uint))
             {
                 bytes = new byte[sizeof(int)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = BitConverter.ToUInt32(bytes, 0);
             }
 
@@ -661,7 +661,7 @@ namespace System.Runtime.Serialization.Formatters.Binary
             if (type == typeof(ulong))
             {
                 bytes = new byte[sizeof(long)];
-                stream.Read(bytes, 0, bytes.Length);
+                ReadFully(stream, bytes);
                 obj = BitConverter.ToUInt64(bytes, 0);
             }
 
@@ -673,6 +673,19 @@ namespace System.Runtime.Serialization.Formatters.Binary
             }
 
             return obj;
+        }
+
+
+        static void ReadFully(Stream stream, byte[] bytes)
+        {
+            int offset = 0;
+            while (offset < bytes.Length)
+            {
+                int read = stream.Read(bytes, offset, bytes.Length - offset);
+                if (read <= 0)
+                    throw new EndOfStreamException();
+                offset += read;
+            }
         }
 
 
