@@ -64,7 +64,7 @@ namespace Game
                     // The star count is saved only while the round has no result.
                     if (global::Game.Game.Instance.Result == GameBase.Results.Nothing)
                     {
-                        manager.stars = Math.Max(0u, sbCur - 1);
+                        manager.stars = Math.Max(1u, sbCur) - 1;
                     }
                 }
             }
