@@ -1060,8 +1060,9 @@ namespace Game
                                             if (!connected && connectedToTopCheck.Count > 0)
                                             {
                                                 Item lastItem = connectedToTopCheck.Last.Value;
-                                                foreach (Item connectedToTopCheckItem in connectedToTopCheck)
+                                                for (LinkedList<Item>.LinkedListNode<Item> connectedToTopCheckNode = connectedToTopCheck.First; connectedToTopCheckNode != null; connectedToTopCheckNode = connectedToTopCheckNode.Next)
                                                 {
+                                                    Item connectedToTopCheckItem = connectedToTopCheckNode.Value;
                                                     foreach (GameObject gameObject in GameObject.GameObjects[connectedToTopCheckItem.CurrentPosition])
                                                     {
                                                         if (gameObject is Item && !((Item)gameObject).Disposing && gameObject != connectedToTopCheckItem)
