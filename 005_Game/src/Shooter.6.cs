@@ -722,10 +722,10 @@ namespace Game
 									// tokens: the key at 0, the lost count at 4, the average at 8,
 									// and "Shots:" at 11. After those come one token per won game.
 									var parts = s.Split();
-									// Matches on the prefix only, so the row is found whatever
-									// star thresholds it was saved under. The key is then rebuilt
-									// with the current ShotsForThree/ShotsForTwo.
-									if ( parts[ 0 ].StartsWith( heading ) )
+									// Matches on the key and its dash only, so the row is found
+									// whatever star thresholds it was saved under. The key is then
+									// rebuilt with the current ShotsForThree/ShotsForTwo.
+									if ( parts[ 0 ].StartsWith( heading + "-", StringComparison.Ordinal ) )
 									{
 										// On a win this row gets one slot more than its stored
 										// shots (Length - 9 rather than Length - 10), and that
