@@ -35,7 +35,7 @@ namespace Game
                 string fieldBackground = al.Settings != null ? al.Settings.FieldBackground : "";
                 if (!string.IsNullOrEmpty(fieldBackground))
                 {
-                    for (int y = Item.MapRectangle.Y; y <= al.Position.Y; y++)
+                    for (int y = Item.MapRectangle.Y; y <= Math.Max(al.Position.Y, Item.MapRectangle.Height + 1); y++)
                     {
                         // MapRectangle.Width and Height serve as the last column and row,
                         // inclusive, not as sizes. The field runs down to the shooter row.
