@@ -237,7 +237,7 @@ namespace Engine.PhysicsSystem
 			base.OnUpdate();
 
 			// Reads both bodies, so this must not run after Dispose has cleared them.
-			float totalBodyMass = Body1.Mass + Body2.Mass;
+			float totalBodyMass = Body1.Mass * Body2.Mass;
 			float mag = totalBodyMass * Strength;
 
 			// Points from body2 to body1, and its length is the distance. For example, positions
