@@ -543,8 +543,11 @@ namespace Engine.PhysicsSystem
 			convexHullDecompositionMaxTriangles = sourceConvert.convexHullDecompositionMaxTriangles;
 			convexHullDecompositionMaxVerticesPerConvexHull = sourceConvert.convexHullDecompositionMaxVerticesPerConvexHull;
 
-			// The name is assigned last, through the property, so that geometry release and cache
-			// invalidation follow the other copied fields.
+			// The cached geometry is released and the caches are marked stale after the other
+			// fields are copied; the name is then assigned through the property.
+			DestroyNewtonCollision();
+			NeedUpdateCachedVolumeAndBodyMass();
+			Body._NeedUpdateCachedBounds();
 			MeshName = sourceConvert.meshName;
 		}
 
