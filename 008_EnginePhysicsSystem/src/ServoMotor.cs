@@ -333,6 +333,8 @@ namespace Engine.PhysicsSystem
 								Radian angleInPi2 = destinationAngle;
 								while( angleInPi2 > desiredAngleInRadians )
 									angleInPi2 -= (float)Math.PI * 2;
+								while( angleInPi2 + (float)Math.PI * 2 < desiredAngleInRadians )
+									angleInPi2 += (float)Math.PI * 2;
 
 								float angle0 = angleInPi2 + (float)Math.PI * 2;
 								float delta0 = Math.Abs( angleInPi2 - desiredAngleInRadians );
