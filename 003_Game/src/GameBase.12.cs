@@ -44,7 +44,7 @@ namespace Game
                     GroupsDescription.LevelState[] thisButtonState = new GroupsDescription.LevelState[1] { GroupsDescription.LevelState.NotInGroup };
                     if (control is Button)
                     {
-                        mr.ml.buttonStates[(Button)control] = thisButtonState;
+                        root.game.buttonStates[(Button)control] = thisButtonState;
                         control.ColorChanged =
                             (Action)Delegate.Combine(
                                 control.ColorChanged,
@@ -129,11 +129,11 @@ namespace Game
                                 // Normal states keep the current sound when none is configured;
                                 // disabled states always assign, so a missing disabled sound
                                 // clears it.
-                                if ((textureWrapper = mr.ml.ContentLoad<SoundEffect>(_sound[1 + x] ?? "")) != null || x > 0)
+                                if ((textureWrapper = root.game.ContentLoad<SoundEffect>(_sound[1 + x] ?? "")) != null || x > 0)
                                 {
                                     ((Button)control).SoundEffectOver = textureWrapper;
                                 }
-                                if ((textureWrapper = mr.ml.ContentLoad<SoundEffect>(_sound[2 + x] ?? "")) != null || x > 0)
+                                if ((textureWrapper = root.game.ContentLoad<SoundEffect>(_sound[2 + x] ?? "")) != null || x > 0)
                                 {
                                     ((Button)control).SoundEffectPush = textureWrapper;
                                 }
@@ -196,7 +196,7 @@ namespace Game
                                 }
                             }
                         };
-                    mr.ml.DrawEnds += HandleButtonStates;
+                    root.game.DrawEnds += HandleButtonStates;
                     control.VisibleChanged +=
                         delegate
                         {
@@ -215,11 +215,11 @@ namespace Game
                             currentParticles.Clear();
                             if (control is Button)
                             {
-                                mr.ml.buttonStates.Remove((Button)control);
+                                root.game.buttonStates.Remove((Button)control);
                             }
                             // Unhooks the per-frame handler so it stops touching a disposed
                             // control and its emitters.
-                            mr.ml.DrawEnds -= HandleButtonStates;
+                            root.game.DrawEnds -= HandleButtonStates;
                         };
                     return _particle;
                 }
@@ -246,7 +246,7 @@ namespace Game
                                     // the throw, like reading past the end, clears this state's
                                     // font.
                                     if (word[j + 1] == "Font" || word[j + 1] == "Particle" || word[j + 1] == "Sound") throw new Exception();
-                                    font[i] = mr.ml.ContentLoad<SpriteFontWrapper>(word[j + 1]);
+                                    font[i] = root.game.ContentLoad<SpriteFontWrapper>(word[j + 1]);
                                     j++;
                                 }
                                 catch
@@ -343,15 +343,15 @@ namespace Game
             /// </summary>
             public void mu(GameTime gameTime)
             {
-                mr.ml.DrawEnds -= SaveSettingsNextFrameIfChanged;
-                mr.ml.SaveSettingsIfChanged();
+                root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
+                root.game.SaveSettingsIfChanged();
             }
             public void mv(object sender, EventArgs e)
             {
                 // Removing first keeps at most one subscription, so many changes in one frame
                 // cause a single save; removing an absent handler does nothing.
-                mr.ml.DrawEnds -= SaveSettingsNextFrameIfChanged;
-                mr.ml.DrawEnds += SaveSettingsNextFrameIfChanged;
+                root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
+                root.game.DrawEnds += SaveSettingsNextFrameIfChanged;
             }
             public void mw(Button which)
             {
@@ -366,32 +366,32 @@ namespace Game
                 // Pressing the speed that is already active does nothing.
                 if (!Game.EndsWith(((Sprite)which).Texture.Name, "_Active"))
                 {
-                    for (int i = 0; i < mr.ml.speedButtons.Count; i++)
+                    for (int i = 0; i < root.game.speedButtons.Count; i++)
                     {
-                        if (mr.ml.speedButtons[i] == which)
+                        if (root.game.speedButtons[i] == which)
                         {
-                            mr.ml.SimulationStepsPerSecond = GetSpeedButtonSpeed(i);
-                            ((Sprite)mr.ml.speedButtons[i]).Texture = mr.ml.ContentLoad<TextureSections>(((Sprite)mr.ml.speedButtons[i]).Texture.Name + "_Active");
+                            root.game.SimulationStepsPerSecond = GetSpeedButtonSpeed(i);
+                            ((Sprite)root.game.speedButtons[i]).Texture = root.game.ContentLoad<TextureSections>(((Sprite)root.game.speedButtons[i]).Texture.Name + "_Active");
                         }
                         else
                         {
-                            ((Sprite)mr.ml.speedButtons[i]).Texture = mr.ml.ContentLoad<TextureSections>(((Sprite)mr.ml.speedButtons[i]).Texture.Name.Replace("_Active", ""));
+                            ((Sprite)root.game.speedButtons[i]).Texture = root.game.ContentLoad<TextureSections>(((Sprite)root.game.speedButtons[i]).Texture.Name.Replace("_Active", ""));
                         }
                         // The over, push and disabled textures are reloaded from the base name
                         // just set, with or without "_Active".
-                        mr.ml.speedButtons[i].TextureOver = mr.ml.ContentLoad<TextureSections>(((Sprite)mr.ml.speedButtons[i]).Texture.Name + "_Over");
-                        mr.ml.speedButtons[i].TexturePush = mr.ml.ContentLoad<TextureSections>(((Sprite)mr.ml.speedButtons[i]).Texture.Name + "_Push");
-                        mr.ml.speedButtons[i].TextureDisabled = mr.ml.ContentLoad<TextureSections>(((Sprite)mr.ml.speedButtons[i]).Texture.Name + "_Disabled");
+                        root.game.speedButtons[i].TextureOver = root.game.ContentLoad<TextureSections>(((Sprite)root.game.speedButtons[i]).Texture.Name + "_Over");
+                        root.game.speedButtons[i].TexturePush = root.game.ContentLoad<TextureSections>(((Sprite)root.game.speedButtons[i]).Texture.Name + "_Push");
+                        root.game.speedButtons[i].TextureDisabled = root.game.ContentLoad<TextureSections>(((Sprite)root.game.speedButtons[i]).Texture.Name + "_Disabled");
                     }
                     // Animations only run at simulation speed in Start and while running (Pause); in other states
                     // they are set to 0.
-                    mr.ml.SetAnimationSpeed(mr.ml.GameState == GameBase.GameStates.Start || mr.ml.GameState == GameBase.GameStates.Pause ? mr.ml.SimulationStepsPerSecond : 0f);
+                    root.game.SetAnimationSpeed(root.game.GameState == GameBase.GameStates.Start || root.game.GameState == GameBase.GameStates.Pause ? root.game.SimulationStepsPerSecond : 0f);
                 }
             }
             public void mz(object sender, EventArgs e)
             {
-                mr.ml.DrawEnds -= SaveSettingsNextFrameIfChanged;
-                mr.ml.DrawEnds += SaveSettingsNextFrameIfChanged;
+                root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
+                root.game.DrawEnds += SaveSettingsNextFrameIfChanged;
             }
             public void na(Button which)
             {
@@ -399,23 +399,23 @@ namespace Game
             }
             public void nb(object sender, EventArgs e)
             {
-                mr.ml.DrawEnds -= SaveSettingsNextFrameIfChanged;
-                mr.ml.DrawEnds += SaveSettingsNextFrameIfChanged;
+                root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
+                root.game.DrawEnds += SaveSettingsNextFrameIfChanged;
             }
             public void nc(object sender, EventArgs e)
             {
-                mr.ml.DrawEnds -= SaveSettingsNextFrameIfChanged;
-                mr.ml.DrawEnds += SaveSettingsNextFrameIfChanged;
+                root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
+                root.game.DrawEnds += SaveSettingsNextFrameIfChanged;
             }
             public void nd(object sender, EventArgs e)
             {
-                mr.ml.DrawEnds -= SaveSettingsNextFrameIfChanged;
-                mr.ml.DrawEnds += SaveSettingsNextFrameIfChanged;
+                root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
+                root.game.DrawEnds += SaveSettingsNextFrameIfChanged;
             }
             public void ne(object sender, EventArgs e)
             {
-                mr.ml.DrawEnds -= SaveSettingsNextFrameIfChanged;
-                mr.ml.DrawEnds += SaveSettingsNextFrameIfChanged;
+                root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
+                root.game.DrawEnds += SaveSettingsNextFrameIfChanged;
             }
         }
         private sealed class ag
@@ -424,12 +424,12 @@ namespace Game
         }
         private sealed partial class ah
         {
-            public GameBase.ag np;
-            public GameBase.ae nq;
-            public GameBase.ad nr;
-            public GameBase.ac ns;
-            public GameBase.ab nt;
-            public GameBase.aa nu;
+            public GameBase.ag line;
+            public GameBase.ae style;
+            public GameBase.ad once;
+            public GameBase.ac spots;
+            public GameBase.ab sounds;
+            public GameBase.aa root;
             public Action UpdateAchievements;
             public Control control;
             public bool fromTemplate;
@@ -445,9 +445,9 @@ namespace Game
             public void nw(Button which)
             {
                 // Deleting is only offered while at least one other profile would remain.
-                if (nu.ml.Profiles.Count > 1)
+                if (root.game.Profiles.Count > 1)
                 {
-                    nu.ml.CreateConfirmationGUI(
+                    root.game.CreateConfirmationGUI(
                         delegate
                         {
                             string exe = null;
@@ -465,8 +465,8 @@ namespace Game
                                 // and "Slot" appended, giving the base that folder numbers are
                                 // added to.
                                 exe = (exe.Substring(0, exe.Length - (GameBase.Slot + GameBase.PlayerInfo).Length) + "Slot").Replace('\\', Path.DirectorySeparatorChar);
-                                Directory.Delete(exe + nu.ml.CurrentProfile, true);
-                                uint ii = (uint)nu.ml.CurrentProfile;
+                                Directory.Delete(exe + root.game.CurrentProfile, true);
+                                uint ii = (uint)root.game.CurrentProfile;
                                 try
                                 {
                                     // Renames each higher slot folder down by one so folder
@@ -482,42 +482,42 @@ namespace Game
                                 {
                                 }
                             }
-                            for (int i = 0; i < nu.ml.Profiles.Count; i++)
+                            for (int i = 0; i < root.game.Profiles.Count; i++)
                             {
                                 // The disabled item marks the current profile, since selecting one
                                 // disables its item.
-                                if (nq.scrollableCanvasItems[i].Enabled == false)
+                                if (style.scrollableCanvasItems[i].Enabled == false)
                                 {
                                     // If the current profile was the last one, the selection moves
                                     // to the previous profile and is written to the settings.
-                                    if (i == nq.ScrollableCanvasItemsLimitCount - 1)
+                                    if (i == style.ScrollableCanvasItemsLimitCount - 1)
                                     {
-                                        nq.scrollableCanvasItems[i].Enabled = true;
-                                        nq.scrollableCanvasItems[i - 1].Enabled = false;
-                                        GameBase.Slot = "Slot" + (nu.ml.CurrentProfile = (GameBase.CurrentProfileWrapper)((uint)nu.ml.CurrentProfile - 1)) + "\\";
+                                        style.scrollableCanvasItems[i].Enabled = true;
+                                        style.scrollableCanvasItems[i - 1].Enabled = false;
+                                        GameBase.Slot = "Slot" + (root.game.CurrentProfile = (GameBase.CurrentProfileWrapper)((uint)root.game.CurrentProfile - 1)) + "\\";
                                         UpdateAchievements();
-                                        Game.WriteSettings("Settings.ini", nu.ml.CurrentProfile);
+                                        Game.WriteSettings("Settings.ini", root.game.CurrentProfile);
                                     }
-                                    nu.ml.Profiles.RemoveAt(i);
-                                    if (nu.ml.ix != null)
-                                        nu.ml.ix();
+                                    root.game.Profiles.RemoveAt(i);
+                                    if (root.game.ix != null)
+                                        root.game.ix();
                                     break;
                                 }
                             }
-                            nq.ScrollableCanvasItemsLimitCount = (uint)nu.ml.Profiles.Count;
+                            style.ScrollableCanvasItemsLimitCount = (uint)root.game.Profiles.Count;
                             // Hides the item just past the shortened list.
-                            nq.scrollableCanvasItems[(int)nq.ScrollableCanvasItemsLimitCount].Visible = false;
-                            for (int i = 0; i < nu.ml.Profiles.Count; i++)
+                            style.scrollableCanvasItems[(int)style.ScrollableCanvasItemsLimitCount].Visible = false;
+                            for (int i = 0; i < root.game.Profiles.Count; i++)
                             {
-                                nq.scrollableCanvasItems[i].Text = nu.ml.Profiles[i].Name;
+                                style.scrollableCanvasItems[i].Text = root.game.Profiles[i].Name;
                             }
-                            if (nq.scrollCanvas != null)
+                            if (style.scrollCanvas != null)
                             {
-                                nq.scrollCanvas.Value = 0;
-                                nq.scrollCanvas.Value = 1;
+                                style.scrollCanvas.Value = 0;
+                                style.scrollCanvas.Value = 1;
                                 // Scroll position is the current profile's share of the list, e.g.
                                 // profile 2 of 5 gives 2 / 4 = 0.5.
-                                nq.scrollCanvas.Value = (float)nu.ml.CurrentProfile / (nq.ScrollableCanvasItemsLimitCount - 1);
+                                style.scrollCanvas.Value = (float)root.game.CurrentProfile / (style.ScrollableCanvasItemsLimitCount - 1);
                             }
                         },
                         "DeleteProfileConfirmationGUI"
@@ -527,37 +527,37 @@ namespace Game
             public void nx(Button which)
             {
                 // Only the selected profile's item is disabled; all others are re-enabled.
-                for (int i = 0; i < nq.scrollableCanvasItems.Count; i++)
+                for (int i = 0; i < style.scrollableCanvasItems.Count; i++)
                 {
-                    if (nq.scrollableCanvasItems[i].Wrapped == which)
+                    if (style.scrollableCanvasItems[i].Wrapped == which)
                     {
-                        nq.scrollableCanvasItems[i].Enabled = false;
+                        style.scrollableCanvasItems[i].Enabled = false;
                         // The profile number also picks the save folder, e.g. profile 3 uses
                         // "Slot3\".
-                        GameBase.Slot = "Slot" + (nu.ml.CurrentProfile = (GameBase.CurrentProfileWrapper)(uint)i) + "\\";
+                        GameBase.Slot = "Slot" + (root.game.CurrentProfile = (GameBase.CurrentProfileWrapper)(uint)i) + "\\";
                         UpdateAchievements();
-                        if (nu.ml.ix != null)
-                            nu.ml.ix();
-                        Game.WriteSettings("Settings.ini", nu.ml.CurrentProfile);
+                        if (root.game.ix != null)
+                            root.game.ix();
+                        Game.WriteSettings("Settings.ini", root.game.CurrentProfile);
                     }
                     else
                     {
-                        nq.scrollableCanvasItems[i].Enabled = true;
+                        style.scrollableCanvasItems[i].Enabled = true;
                     }
                 }
             }
             public void ny(object sender, EventArgs e)
             {
                 // Drops the disposed speed button so later speed changes skip it.
-                nu.ml.speedButtons.Remove((Button)control);
+                root.game.speedButtons.Remove((Button)control);
             }
             public void nz(object sender, EventArgs e)
             {
                 // Clears the reference only when the disposed control is the tracked scroll
                 // canvas.
-                if (nq.scrollCanvas == control)
+                if (style.scrollCanvas == control)
                 {
-                    nq.scrollCanvas = null;
+                    style.scrollCanvas = null;
                 }
             }
         }

@@ -22,12 +22,12 @@ namespace Game
 		{
 			public void oa(Button which)
 			{
-				if (!nu.ml.editorLaunched)
+				if (!root.game.editorLaunched)
 				{
-					if (nq.loadSelected == null || (which != null && nu.ml.selectedButtons[0] != which))
+					if (style.loadSelected == null || (which != null && root.game.selectedButtons[0] != which))
 					{
 						GroupsDescription.LevelState[] states;
-						if (which == null || !(nu.ml.buttonStates.TryGetValue(which, out states) && states != null && states.Length > 0 && states[0] == GroupsDescription.LevelState.Locked))
+						if (which == null || !(root.game.buttonStates.TryGetValue(which, out states) && states != null && states.Length > 0 && states[0] == GroupsDescription.LevelState.Locked))
 						{
 							var folder = new ai();
 							var postAutoload = "";
@@ -42,12 +42,12 @@ namespace Game
 								{
 									onceId = 0;
 								}
-								if (nr.CheckAutoloadOnce(load.Split()[1], onceId))
+								if (once.CheckAutoloadOnce(load.Split()[1], onceId))
 								{
 									var target = load.Split()[2];
-									for (var levelIndex = 0; levelIndex < nu.ml.levels.Count; levelIndex++)
+									for (var levelIndex = 0; levelIndex < root.game.levels.Count; levelIndex++)
 									{
-										if (target == nu.ml.levels[levelIndex] || "..\\" + target == nu.ml.levels[levelIndex])
+										if (target == root.game.levels[levelIndex] || "..\\" + target == root.game.levels[levelIndex])
 										{
 											postAutoload = target;
 											break;
@@ -55,13 +55,13 @@ namespace Game
 									}
 									// The group search runs only when the target is not itself a
 									// level. It records "level group spot" for the pushed button.
-									for (var groupIndex = 0; groupIndex < ns.groups.Count && string.IsNullOrEmpty(postAutoload); groupIndex++)
+									for (var groupIndex = 0; groupIndex < spots.groups.Count && string.IsNullOrEmpty(postAutoload); groupIndex++)
 									{
-										for (var spotIndex = 0; spotIndex < ns.groups[groupIndex].Spots.Count; spotIndex++)
+										for (var spotIndex = 0; spotIndex < spots.groups[groupIndex].Spots.Count; spotIndex++)
 										{
-											if (ns.groups[groupIndex].Spots[spotIndex].Button == which)
+											if (spots.groups[groupIndex].Spots[spotIndex].Button == which)
 											{
-												postAutoload = nu.ml.level + " " + groupIndex + " " + spotIndex;
+												postAutoload = root.game.level + " " + groupIndex + " " + spotIndex;
 												break;
 											}
 										}
@@ -73,7 +73,7 @@ namespace Game
 									load = load.Split()[2];
 								}
 							}
-							ns.loadSuccessful = false;
+							spots.loadSuccessful = false;
 							// Removes the last 4 characters, which are assumed to be ".lvl", and
 							// adds a backslash. Example: "World\\Map.lvl" gives "World\\Map\\".
 							var folderPrefix = load.Substring(0, load.Length - 4) + '\\';
@@ -88,35 +88,35 @@ namespace Game
 							// ChangeLevel takes a relative offset. When the target is a level it
 							// loads it and breaks. Otherwise it gathers the direct children of the
 							// folder.
-							for (var levelIndex = 0; levelIndex < nu.ml.levels.Count; levelIndex++)
+							for (var levelIndex = 0; levelIndex < root.game.levels.Count; levelIndex++)
 							{
-								if (nu.ml.level == nu.ml.levels[levelIndex])
+								if (root.game.level == root.game.levels[levelIndex])
 								{
 									currentIndex = levelIndex;
 								}
-								if (load == nu.ml.levels[levelIndex] || "..\\" + load == nu.ml.levels[levelIndex])
+								if (load == root.game.levels[levelIndex] || "..\\" + load == root.game.levels[levelIndex])
 								{
 									targetIndex = levelIndex;
 								}
 								if (currentIndex != -1 && targetIndex != -1)
 								{
-									ns.loadSuccessful = true;
+									spots.loadSuccessful = true;
 									// These flags are reset right after ChangeLevel, so they
 									// affect only this one change.
 									if (noFade_)
 									{
-										nu.ml.noFade = true;
+										root.game.noFade = true;
 									}
 									if (additive)
 									{
-										nu.ml.LoadAdditiveTo = nu.ml.level;
+										root.game.LoadAdditiveTo = root.game.level;
 									}
 									// Both names lose a leading "..\\", ".lvl" and any trailing
 									// digits. Example: "..\\Forest3.lvl" and "Forest12.lvl" both
 									// become "Forest", so no fade is used.
-									if (nq.passNoFade)
+									if (style.passNoFade)
 									{
-										var names = new string[] { nu.ml.level, load };
+										var names = new string[] { root.game.level, load };
 										for (var nameIndex = 0; nameIndex < names.Length; nameIndex++)
 										{
 											if (names[nameIndex].StartsWith("..\\"))
@@ -138,7 +138,7 @@ namespace Game
 										}
 										if (names[0] == names[1])
 										{
-											nu.ml.noFade = true;
+											root.game.noFade = true;
 										}
 									}
 									if (loadHighestFrom)
@@ -146,10 +146,10 @@ namespace Game
 										GroupsDescription.SelectedGroupAndSpot = new GroupsDescription.GroupAndSpot(-1, -1);
 										GroupsDescription.SelectedLevel = -1;
 									}
-									nu.ml.ChangeLevel(targetIndex - currentIndex);
-									nu.ml.noFade = false;
-									nu.ml.postAutoloadOnce = postAutoload;
-									nu.ml.LoadAdditiveTo = null;
+									root.game.ChangeLevel(targetIndex - currentIndex);
+									root.game.noFade = false;
+									root.game.postAutoloadOnce = postAutoload;
+									root.game.LoadAdditiveTo = null;
 									break;
 								}
 								foreach (var prefix in new string[] { "", "..\\" })
@@ -157,9 +157,9 @@ namespace Game
 									// A level belongs to the folder only if its whole path is the
 									// folder prefix plus its own file name, with or without
 									// "..\\". Levels in subfolders are left out.
-									if (prefix + folderPrefix + PathGetFileName(nu.ml.levels[levelIndex]) == nu.ml.levels[levelIndex])
+									if (prefix + folderPrefix + PathGetFileName(root.game.levels[levelIndex]) == root.game.levels[levelIndex])
 									{
-										folder.levelsInFolder.Add(nu.ml.levels[levelIndex]);
+										folder.levelsInFolder.Add(root.game.levels[levelIndex]);
 									}
 								}
 							}
@@ -198,15 +198,15 @@ namespace Game
 									}
 									return lhs.Length - rhs.Length;
 								});
-								ns.loadSuccessful = true;
+								spots.loadSuccessful = true;
 								menu.selectedGroupAndSpot = null;
 								// This stays null when which is null or matches no spot, and then
 								// all lock and state handling below is skipped.
-								for (var groupIndex = 0; which != null && groupIndex < ns.groups.Count; groupIndex++)
+								for (var groupIndex = 0; which != null && groupIndex < spots.groups.Count; groupIndex++)
 								{
-									for (var spotIndex = 0; spotIndex < ns.groups[groupIndex].Spots.Count; spotIndex++)
+									for (var spotIndex = 0; spotIndex < spots.groups[groupIndex].Spots.Count; spotIndex++)
 									{
-										if (ns.groups[groupIndex].Spots[spotIndex].Button == which)
+										if (spots.groups[groupIndex].Spots[spotIndex].Button == which)
 										{
 											menu.selectedGroupAndSpot = new GroupsDescription.GroupAndSpot(groupIndex, spotIndex);
 											break;
@@ -218,8 +218,8 @@ namespace Game
 									}
 								}
 								menu.groupedLevelMenu =
-									string.IsNullOrEmpty(nu.ml.defaultGroupedLevelMenu) ?
-									nu.l : nu.ml.defaultGroupedLevelMenu;
+									string.IsNullOrEmpty(root.game.defaultGroupedLevelMenu) ?
+									root.l : root.game.defaultGroupedLevelMenu;
 								// LastLoadedSpot is stored without "..\\" and ".lvl", while
 								// spotLevel.spot below keeps "..\\".
 								GroupsDescription.LastLoadedSpot = load;
@@ -236,16 +236,16 @@ namespace Game
 								// The menu level is chosen by folder size. Example: with load
 								// "World\\Map.lvl", current level "Menu.lvl" and 5 levels in the
 								// folder, the name is "World\\Menu5.lvl".
-								var firstLevel = PathGetDirectoryName(load) + '\\' + PathGetFileNameWithoutExtension(nu.ml.level) + folder.levelsInFolder.Count + ".lvl";
+								var firstLevel = PathGetDirectoryName(load) + '\\' + PathGetFileNameWithoutExtension(root.game.level) + folder.levelsInFolder.Count + ".lvl";
 								var currentLevelIndex = -1;
 								var firstLevelIndex = -1;
-								for (var levelIndex = 0; levelIndex < nu.ml.levels.Count; levelIndex++)
+								for (var levelIndex = 0; levelIndex < root.game.levels.Count; levelIndex++)
 								{
-									if (nu.ml.level == nu.ml.levels[levelIndex])
+									if (root.game.level == root.game.levels[levelIndex])
 									{
 										currentLevelIndex = levelIndex;
 									}
-									if (firstLevel == nu.ml.levels[levelIndex] || "..\\" + firstLevel == nu.ml.levels[levelIndex])
+									if (firstLevel == root.game.levels[levelIndex] || "..\\" + firstLevel == root.game.levels[levelIndex])
 									{
 										firstLevelIndex = levelIndex;
 									}
@@ -257,31 +257,31 @@ namespace Game
 										// before the additive load are remembered and re-enabled
 										// afterwards if they are still present. The previous
 										// folder's escape handler is run first.
-										if (nq.loadSelected != null)
+										if (style.loadSelected != null)
 										{
 											enabledControls = new List<Sprite>();
-											foreach (var sprite in nu.ml.controls)
+											foreach (var sprite in root.game.controls)
 											{
 												if (sprite.Enabled)
 												{
 													enabledControls.Add(sprite);
 												}
 											}
-											if (nq.wentToLevelsInFolder != null && nu.ml.EscapePressed != null)
+											if (style.wentToLevelsInFolder != null && root.game.EscapePressed != null)
 											{
-												nu.ml.EscapePressed(nq.wentToLevelsInFolder as Button);
-												nq.wentToLevelsInFolder = null;
+												root.game.EscapePressed(style.wentToLevelsInFolder as Button);
+												style.wentToLevelsInFolder = null;
 											}
 										}
-										var previousLevel = nu.ml.level;
+										var previousLevel = root.game.level;
 										// The menu is loaded additively onto the current level.
 										// The level name is restored afterwards, so the current
 										// level stays the base for later relative changes.
-										nu.ml.LoadAdditiveTo = nu.ml.level;
-										escape.parentEscapePressed = nu.ml.EscapePressed;
-										nu.ml.ChangeLevel(firstLevelIndex - currentLevelIndex);
-										nu.ml.LoadAdditiveTo = null;
-										nu.ml.level = previousLevel;
+										root.game.LoadAdditiveTo = root.game.level;
+										escape.parentEscapePressed = root.game.EscapePressed;
+										root.game.ChangeLevel(firstLevelIndex - currentLevelIndex);
+										root.game.LoadAdditiveTo = null;
+										root.game.level = previousLevel;
 										if (enabledControls == null)
 										{
 											break;
@@ -290,22 +290,22 @@ namespace Game
 										escapeHandler.of = escape;
 										escapeHandler.og = menu;
 										escapeHandler.oh = folder;
-										escapeHandler.oi = this;
-										escapeHandler.oj = np;
-										escapeHandler.ok = nq;
-										escapeHandler.ol = nr;
-										escapeHandler.om = ns;
-										escapeHandler.oo = nt;
-										escapeHandler.op = nu;
-										nq.wentToLevelsInFolder = control;
+										escapeHandler.handler = this;
+										escapeHandler.line = line;
+										escapeHandler.style = style;
+										escapeHandler.once = once;
+										escapeHandler.spots = spots;
+										escapeHandler.sounds = sounds;
+										escapeHandler.root = root;
+										style.wentToLevelsInFolder = control;
 										// The new handler wraps the one installed by the loaded
 										// menu, and escape.parentEscapePressed keeps the handler
 										// from before the load.
-										escapeHandler.childEscapePressed = nu.ml.EscapePressed;
-										nu.ml.EscapePressed = new Action<Button>(escapeHandler.oq);
+										escapeHandler.childEscapePressed = root.game.EscapePressed;
+										root.game.EscapePressed = new Action<Button>(escapeHandler.oq);
 										foreach (var sprite in enabledControls)
 										{
-											if (nu.ml.controls.Contains(sprite) && !sprite.Enabled)
+											if (root.game.controls.Contains(sprite) && !sprite.Enabled)
 											{
 												sprite.Enabled = true;
 											}
@@ -320,15 +320,15 @@ namespace Game
 										// shifted. The previous selection is shifted back up by 19
 										// before the new one is shifted down, which keeps only one
 										// button marked.
-										if (nu.ml.buttonStates.TryGetValue(which, out whichStates) && whichStates != null && whichStates.Length > 0 && (int)whichStates[0] >= -3)
+										if (root.game.buttonStates.TryGetValue(which, out whichStates) && whichStates != null && whichStates.Length > 0 && (int)whichStates[0] >= -3)
 										{
 											GroupsDescription.LevelState[] selectedStates;
-											if (nu.ml.selectedButtons[0] != null && nu.ml.buttonStates.TryGetValue(nu.ml.selectedButtons[0], out selectedStates) && selectedStates != null && selectedStates.Length > 0 && (int)selectedStates[0] < -3)
+											if (root.game.selectedButtons[0] != null && root.game.buttonStates.TryGetValue(root.game.selectedButtons[0], out selectedStates) && selectedStates != null && selectedStates.Length > 0 && (int)selectedStates[0] < -3)
 											{
 												selectedStates[0] += 19;
 											}
 											whichStates[0] -= 19;
-											nu.ml.selectedButtons[0] = which;
+											root.game.selectedButtons[0] = which;
 										}
 										break;
 									}
@@ -343,25 +343,25 @@ namespace Game
 									var spotLevel = new am();
 									spotLevel.os = menu;
 									spotLevel.ot = folder;
-									spotLevel.ou = this;
-									spotLevel.ov = np;
-									spotLevel.ow = nq;
-									spotLevel.ox = nr;
-									spotLevel.oy = ns;
-									spotLevel.oz = nt;
-									spotLevel.pa = nu;
+									spotLevel.handler = this;
+									spotLevel.line = line;
+									spotLevel.style = style;
+									spotLevel.once = once;
+									spotLevel.spots = spots;
+									spotLevel.sounds = sounds;
+									spotLevel.root = root;
 									Button button = null;
 									var caption = Localization.Translate(PathGetFileNameWithoutExtension(folder.levelsInFolder[levelIndex])).Replace('_', ' ');
-									if (nu.ml.generics.Count > 0)
+									if (root.game.generics.Count > 0)
 									{
-										foreach (var generic in nu.ml.generics)
+										foreach (var generic in root.game.generics)
 										{
 											button = generic.Key;
 											if (string.IsNullOrEmpty(button.Text))
 											{
 												button.Text = caption;
 											}
-											nu.ml.generics.Remove(generic);
+											root.game.generics.Remove(generic);
 											break;
 										}
 									}
@@ -372,14 +372,14 @@ namespace Game
 											Sprite.EmptyTexture,
 											Sprite.EmptyTexture,
 											Sprite.EmptyTexture,
-											nu.ml.ContentLoad<SoundEffect>(nq.sound[1] ?? ""),
+											root.game.ContentLoad<SoundEffect>(style.sound[1] ?? ""),
 											null,
-											nu.ml.ContentLoad<SoundEffect>(nq.sound[2] ?? ""),
-											nu.ml.ContentLoad<SoundEffect>(nq.sound[0] ?? ""),
+											root.game.ContentLoad<SoundEffect>(style.sound[2] ?? ""),
+											root.game.ContentLoad<SoundEffect>(style.sound[0] ?? ""),
 											null);
-										button.Font = nq.font[0];
-										button.TextColor = nq.textColor[0].Value;
-										button.TextScale = nq.textScale[0].Value;
+										button.Font = style.font[0];
+										button.TextColor = style.textColor[0].Value;
+										button.TextScale = style.textScale[0].Value;
 										button.Layer = GUI;
 										button.Text = caption;
 										// Scaling the button by fit and the text by 1/fit leaves
@@ -392,7 +392,7 @@ namespace Game
 										// Buttons are stacked one height apart and centred on 0.
 										// Example: 3 buttons of height 20 sit at -20, 0 and 20.
 										button.Position = new Vector2(0, levelIndex * button.Height - 0.5f * (folder.levelsInFolder.Count - 1) * button.Height);
-										nq.ms(button);
+										style.ms(button);
 										// A single level gets a hidden button, and the Count == 1
 										// test below auto-loads it.
 										if (folder.levelsInFolder.Count == 1)
@@ -412,7 +412,7 @@ namespace Game
 										for (firstOpen = 0; true; firstOpen++)
 										{
 											var state = (GroupsDescription.LevelState)(int)GroupsDescription.ChangeState(
-													ns.groups[menu.selectedGroupAndSpot.Group].Spots[menu.selectedGroupAndSpot.Spot].LevelsStates,
+													spots.groups[menu.selectedGroupAndSpot.Group].Spots[menu.selectedGroupAndSpot.Spot].LevelsStates,
 													firstOpen,
 													GroupsDescription.LevelState.Locked);
 											if (state == GroupsDescription.LevelState.End)
@@ -426,7 +426,7 @@ namespace Game
 											}
 										}
 										var levelState = (GroupsDescription.LevelState)(int)GroupsDescription.ChangeState(
-												ns.groups[menu.selectedGroupAndSpot.Group].Spots[menu.selectedGroupAndSpot.Spot].LevelsStates,
+												spots.groups[menu.selectedGroupAndSpot.Group].Spots[menu.selectedGroupAndSpot.Spot].LevelsStates,
 												levelIndex,
 												GroupsDescription.LevelState.Locked);
 										locked = false;
@@ -439,7 +439,7 @@ namespace Game
 											locked = true;
 										}
 										GroupsDescription.LevelState[] buttonState;
-										if (nu.ml.buttonStates.TryGetValue(button, out buttonState) && buttonState != null && buttonState.Length > 0)
+										if (root.game.buttonStates.TryGetValue(button, out buttonState) && buttonState != null && buttonState.Length > 0)
 										{
 											buttonState[0] = locked ? GroupsDescription.LevelState.Locked : levelState;
 											// With no bonus levels, an Unvisited level is shown as
@@ -480,18 +480,18 @@ namespace Game
 													}
 												}
 												textureName += suffix;
-												button.Texture = nu.ml.ContentLoad<TextureSections>(textureName);
-												button.TextureOver = nu.ml.ContentLoad<TextureSections>(textureName + "_Over");
-												button.TexturePush = nu.ml.ContentLoad<TextureSections>(textureName + "_Push");
-												button.SoundEffectOver = nu.ml.ContentLoad<SoundEffect>(textureName + "_Overed") ?? button.SoundEffectOver;
-												button.SoundEffectUnover = nu.ml.ContentLoad<SoundEffect>(textureName + "_Unover") ?? button.SoundEffectUnover;
-												button.SoundEffectPush = nu.ml.ContentLoad<SoundEffect>(textureName + "_Pushed") ?? button.SoundEffectPush;
-												button.SoundEffectUnpush = nu.ml.ContentLoad<SoundEffect>(textureName + "_Unpush") ?? button.SoundEffectUnpush;
-												button.SoundEffectAction = nu.ml.ContentLoad<SoundEffect>(textureName + "_Action") ?? button.SoundEffectAction;
+												button.Texture = root.game.ContentLoad<TextureSections>(textureName);
+												button.TextureOver = root.game.ContentLoad<TextureSections>(textureName + "_Over");
+												button.TexturePush = root.game.ContentLoad<TextureSections>(textureName + "_Push");
+												button.SoundEffectOver = root.game.ContentLoad<SoundEffect>(textureName + "_Overed") ?? button.SoundEffectOver;
+												button.SoundEffectUnover = root.game.ContentLoad<SoundEffect>(textureName + "_Unover") ?? button.SoundEffectUnover;
+												button.SoundEffectPush = root.game.ContentLoad<SoundEffect>(textureName + "_Pushed") ?? button.SoundEffectPush;
+												button.SoundEffectUnpush = root.game.ContentLoad<SoundEffect>(textureName + "_Unpush") ?? button.SoundEffectUnpush;
+												button.SoundEffectAction = root.game.ContentLoad<SoundEffect>(textureName + "_Action") ?? button.SoundEffectAction;
 											}
 										}
 										string imagesFolder;
-										if (nu.ml.Settings.Assignments.TryGetValue("LevelNameImagesFolder", out imagesFolder))
+										if (root.game.Settings.Assignments.TryGetValue("LevelNameImagesFolder", out imagesFolder))
 										{
 											if (!EndsWith(imagesFolder, "\\"))
 											{
@@ -509,16 +509,16 @@ namespace Game
 													addition.pe = spotLevel;
 													addition.pf = menu;
 													addition.pg = folder;
-													addition.ph = this;
-													addition.pi = np;
-													addition.pj = nq;
-													addition.pk = nr;
-													addition.pl = ns;
-													addition.pm = nt;
-													addition.pn = nu;
+													addition.handler = this;
+													addition.line = line;
+													addition.style = style;
+													addition.once = once;
+													addition.spots = spots;
+													addition.sounds = sounds;
+													addition.root = root;
 													addition.buttonAddition = new Particle.Emitter(
 														imagesFolder +
-														ns.groups[menu.selectedGroupAndSpot.Group].Spots[menu.selectedGroupAndSpot.Spot].Name.Replace('\\', '_').Replace(Path.DirectorySeparatorChar, '_') +
+														spots.groups[menu.selectedGroupAndSpot.Group].Spots[menu.selectedGroupAndSpot.Spot].Name.Replace('\\', '_').Replace(Path.DirectorySeparatorChar, '_') +
 														'_' + levelIndex + '_' + (variant == -1 ? "" : variant + "_"));
 													EventHandler<EventArgs> disposed = null;
 													if (addition.buttonAddition.Width != 0 && addition.buttonAddition.Height != 0)
@@ -546,7 +546,7 @@ namespace Game
 									spotLevel.spotLevelIndex = levelIndex;
 									spotLevel.LoadSpotLevel = new Action<Button>(spotLevel.pb);
 									Action<Button> pushAction = null;
-									if (nq.loadSelected != null)
+									if (style.loadSelected != null)
 									{
 										button.Push += pushAction = loadSelectedLevel ?? (loadSelectedLevel = spotLevel.pc);
 									}
@@ -554,15 +554,15 @@ namespace Game
 									{
 										button.Push += spotLevel.LoadSpotLevel;
 									}
-									nu.ml.controls.Add(button);
+									root.game.controls.Add(button);
 									// "@" stands for the first folder level, but only when there
 									// is more than one. It is cleared on first use.
-									if (nu.ml.autoLoadSpotLevel == "@")
+									if (root.game.autoLoadSpotLevel == "@")
 									{
-										nu.ml.autoLoadSpotLevel = "";
+										root.game.autoLoadSpotLevel = "";
 										if (folder.levelsInFolder.Count > 1)
 										{
-											nu.ml.autoLoadSpotLevel = folder.levelsInFolder[0];
+											root.game.autoLoadSpotLevel = folder.levelsInFolder[0];
 										}
 									}
 									// With SelectedLevel -2 the level is pushed at once, but only
@@ -570,7 +570,7 @@ namespace Game
 									// The else branch reaches pushAction only in load-selected
 									// mode, where it is set.
 									if (GroupsDescription.SelectedLevel < 0 || folder.levelsInFolder.Count == 1 ||
-										nu.ml.autoLoadSpotLevel == spotLevel.loadLevel || "..\\" + nu.ml.autoLoadSpotLevel == spotLevel.loadLevel)
+										root.game.autoLoadSpotLevel == spotLevel.loadLevel || "..\\" + root.game.autoLoadSpotLevel == spotLevel.loadLevel)
 									{
 										if (GroupsDescription.SelectedLevel == -2)
 										{
@@ -584,7 +584,7 @@ namespace Game
 											menu.autoLoadSpotLevelFnc = new KeyValuePair<Action<Button>, Button>(spotLevel.LoadSpotLevel, button);
 										}
 									}
-									else if (nq.loadSelected != null && levelIndex == GroupsDescription.SelectedLevel)
+									else if (style.loadSelected != null && levelIndex == GroupsDescription.SelectedLevel)
 									{
 										pushAction(button);
 										GroupsDescription.SelectedLevel = 0;
@@ -603,24 +603,24 @@ namespace Game
 										var autoLoad = new ao();
 										autoLoad.pp = menu;
 										autoLoad.pq = folder;
-										autoLoad.pr = this;
-										autoLoad.ps = np;
-										autoLoad.pt = nq;
-										autoLoad.pu = nr;
-										autoLoad.pv = ns;
-										autoLoad.pw = nt;
-										autoLoad.px = nu;
+										autoLoad.handler = this;
+										autoLoad.line = line;
+										autoLoad.style = style;
+										autoLoad.once = once;
+										autoLoad.spots = spots;
+										autoLoad.sounds = sounds;
+										autoLoad.root = root;
 										autoLoad.AutoLoadSpotLevel = null;
 										// Modes other than -2 defer the load to UpdateEnds instead
 										// of running it here.
 										autoLoad.autoLoadSpotLevelCount = 3;
 										autoLoad.AutoLoadSpotLevel = new Action<GameTime>(autoLoad.py);
-										nu.ml.UpdateEnds += autoLoad.AutoLoadSpotLevel;
+										root.game.UpdateEnds += autoLoad.AutoLoadSpotLevel;
 									}
 								}
-								nq.selectNextPreviousSpot = next =>
+								style.selectNextPreviousSpot = next =>
 								{
-									foreach (var group in ns.groups)
+									foreach (var group in spots.groups)
 									{
 										int i;
 										for (i = 0; i < group.Spots.Count; i++)
@@ -647,11 +647,11 @@ namespace Game
 									}
 								};
 								if (menu.selectedGroupAndSpot != null &&
-									ns.groups.Count > menu.selectedGroupAndSpot.Group &&
-									ns.groups[menu.selectedGroupAndSpot.Group].Spots.Count > menu.selectedGroupAndSpot.Spot)
+									spots.groups.Count > menu.selectedGroupAndSpot.Group &&
+									spots.groups[menu.selectedGroupAndSpot.Group].Spots.Count > menu.selectedGroupAndSpot.Spot)
 								{
 									uint number = 0;
-									foreach (var sprite in nu.ml.controls)
+									foreach (var sprite in root.game.controls)
 									{
 										if (sprite != null && sprite.Enabled && sprite.Visible && sprite.Text == "LevelNumber")
 										{
@@ -674,11 +674,11 @@ namespace Game
 			}
 			public void ob(object sender, EventArgs e)
 			{
-				for (var i = 0; i < nq.scrollableCanvasItems.Count; i++)
+				for (var i = 0; i < style.scrollableCanvasItems.Count; i++)
 				{
-					if (nq.scrollableCanvasItems[i].Wrapped == control)
+					if (style.scrollableCanvasItems[i].Wrapped == control)
 					{
-						nq.scrollableCanvasItems.RemoveAt(i); break;
+						style.scrollableCanvasItems.RemoveAt(i); break;
 					}
 				}
 			}
@@ -694,8 +694,8 @@ namespace Game
 				if (!string.IsNullOrEmpty(path) && EndsWith(path, Slot.Replace('\\', Path.DirectorySeparatorChar) + PlayerInfo))
 				{
 					path = (path.Substring(0, path.Length - (Slot + PlayerInfo).Length) + "Slot").Replace('\\', Path.DirectorySeparatorChar);
-					Directory.Delete(path + nu.ml.CurrentProfile, true);
-					var profile = (uint)nu.ml.CurrentProfile;
+					Directory.Delete(path + root.game.CurrentProfile, true);
+					var profile = (uint)root.game.CurrentProfile;
 					// Higher profile folders move down by one until a Move throws, usually because
 					// the next folder is missing. Example: deleting profile 1 moves Slot2 to Slot1
 					// and Slot3 to Slot2, then stops at a missing Slot4.
@@ -704,37 +704,37 @@ namespace Game
 				}
 				// The first profile whose item is disabled is removed. If that is the last listed
 				// item, the previous profile becomes current and Settings.ini is rewritten.
-				for (var index = 0; index < nu.ml.Profiles.Count; index++)
+				for (var index = 0; index < root.game.Profiles.Count; index++)
 				{
-					if (!nq.scrollableCanvasItems[index].Enabled)
+					if (!style.scrollableCanvasItems[index].Enabled)
 					{
-						if (index == nq.ScrollableCanvasItemsLimitCount - 1u)
+						if (index == style.ScrollableCanvasItemsLimitCount - 1u)
 						{
-							nq.scrollableCanvasItems[index].Enabled = true;
-							nq.scrollableCanvasItems[index - 1].Enabled = false;
-							Slot = "Slot" + (nu.ml.CurrentProfile = (CurrentProfileWrapper)((uint)nu.ml.CurrentProfile - 1u)) + "\\";
+							style.scrollableCanvasItems[index].Enabled = true;
+							style.scrollableCanvasItems[index - 1].Enabled = false;
+							Slot = "Slot" + (root.game.CurrentProfile = (CurrentProfileWrapper)((uint)root.game.CurrentProfile - 1u)) + "\\";
 							UpdateAchievements();
-							WriteSettings("Settings.ini", nu.ml.CurrentProfile);
+							WriteSettings("Settings.ini", root.game.CurrentProfile);
 						}
-						nu.ml.Profiles.RemoveAt(index);
-						if (nu.ml.ix != null) nu.ml.ix();
+						root.game.Profiles.RemoveAt(index);
+						if (root.game.ix != null) root.game.ix();
 						break;
 					}
 				}
-				nq.ScrollableCanvasItemsLimitCount = (uint)nu.ml.Profiles.Count;
+				style.ScrollableCanvasItemsLimitCount = (uint)root.game.Profiles.Count;
 				// Hides the item just past the remaining profiles.
-				nq.scrollableCanvasItems[(int)nq.ScrollableCanvasItemsLimitCount].Visible = false;
-				for (var index = 0; index < nu.ml.Profiles.Count; index++)
+				style.scrollableCanvasItems[(int)style.ScrollableCanvasItemsLimitCount].Visible = false;
+				for (var index = 0; index < root.game.Profiles.Count; index++)
 				{
-					nq.scrollableCanvasItems[index].Text = nu.ml.Profiles[index].Name;
+					style.scrollableCanvasItems[index].Text = root.game.Profiles[index].Name;
 				}
-				if (nq.scrollCanvas != null)
+				if (style.scrollCanvas != null)
 				{
 					// Setting 0 and then 1 first means the final assignment always differs from
 					// the value before it.
-					nq.scrollCanvas.Value = 0f;
-					nq.scrollCanvas.Value = 1f;
-					nq.scrollCanvas.Value = (float)(uint)nu.ml.CurrentProfile / (nq.ScrollableCanvasItemsLimitCount - 1u);
+					style.scrollCanvas.Value = 0f;
+					style.scrollCanvas.Value = 1f;
+					style.scrollCanvas.Value = (float)(uint)root.game.CurrentProfile / (style.ScrollableCanvasItemsLimitCount - 1u);
 				}
 			}
 			/// <summary>
@@ -776,7 +776,7 @@ namespace Game
 			/// </summary>
 			public void oe(bool next)
 			{
-				foreach (var group in ns.groups)
+				foreach (var group in spots.groups)
 				{
 					int i;
 					for (i = 0; i < group.Spots.Count; i++)

@@ -33,13 +33,13 @@ namespace Game
         public ah.ak of;
         public ah.aj og;
         public ah.ai oh;
-        public ah oi;
-        public ag oj;
-        public ae ok;
-        public ad ol;
-        public ac om;
-        public ab oo;
-        public aa op;
+        public ah handler;
+        public ag line;
+        public ae style;
+        public ad once;
+        public ac spots;
+        public ab sounds;
+        public aa root;
         public Action<Button> childEscapePressed;
 
         public void oq(Button forward)
@@ -47,28 +47,28 @@ namespace Game
           // Reference comparison: only the wentToLevelsInFolder button installs the child escape
           // handler, and every other button restores the parent one. The handler is replaced
           // before it is invoked.
-          if ((object)forward != ok.wentToLevelsInFolder)
+          if ((object)forward != style.wentToLevelsInFolder)
           {
-            op.ml.EscapePressed = of.parentEscapePressed;
+            root.game.EscapePressed = of.parentEscapePressed;
           }
           else
           {
-            op.ml.EscapePressed = childEscapePressed;
+            root.game.EscapePressed = childEscapePressed;
           }
-          op.ml.EscapePressed(forward);
+          root.game.EscapePressed(forward);
         }
       }
       internal sealed class am
       {
         public ah.aj os;
         public ah.ai ot;
-        public ah ou;
-        public ag ov;
-        public ae ow;
-        public ad ox;
-        public ac oy;
-        public ab oz;
-        public aa pa;
+        public ah handler;
+        public ag line;
+        public ae style;
+        public ad once;
+        public ac spots;
+        public ab sounds;
+        public aa root;
         public string loadLevel;
         public string spot;
         public int spotLevelIndex;
@@ -79,17 +79,17 @@ namespace Game
           int historyLevelsOffset;
           if (os.selectedGroupAndSpot == null) historyLevelsOffset = 0;
           else
-            historyLevelsOffset = (int)GroupsDescription.ChangeState(oy.groups[os.selectedGroupAndSpot.Group].Spots[os.selectedGroupAndSpot.Spot].LevelsStates,
+            historyLevelsOffset = (int)GroupsDescription.ChangeState(spots.groups[os.selectedGroupAndSpot.Group].Spots[os.selectedGroupAndSpot.Spot].LevelsStates,
               spotLevelIndex, (GroupsDescription.LevelState)(-1), null);
-          ou.load = loadLevel;
-          pa.ml.GroupedLevelWon = pd;
-          ou.LoadLevel(b);
+          handler.load = loadLevel;
+          root.game.GroupedLevelWon = pd;
+          handler.LoadLevel(b);
         }
 
         public void pc(Button pushed)
         {
           GroupsDescription.LevelState[] states = null;
-          if (pushed != null) pa.ml.buttonStates.TryGetValue(pushed, out states);
+          if (pushed != null) root.game.buttonStates.TryGetValue(pushed, out states);
           // A first state of -1 marks a button that must not set loadSelected. A null button, an
           // unknown button or empty states still set it.
           if (pushed == null || states == null || states.Length == 0 || states[0] != (GroupsDescription.LevelState)(-1))
@@ -99,10 +99,10 @@ namespace Game
             // button in selectedButtons[1] gets the same distance added back.
             if (states != null && states.Length > 0 && states[0] >= GroupsDescription.LevelState.Tumbleweed)
             {
-              if (pa.ml.selectedButtons[1] != null)
+              if (root.game.selectedButtons[1] != null)
               {
                 GroupsDescription.LevelState[] oldSelected = null;
-                pa.ml.buttonStates.TryGetValue(pa.ml.selectedButtons[1], out oldSelected);
+                root.game.buttonStates.TryGetValue(root.game.selectedButtons[1], out oldSelected);
                 // The previous button is restored only while it is still below Tumbleweed, so a
                 // shift is never undone twice.
                 if (oldSelected != null && oldSelected.Length > 0 && oldSelected[0] < GroupsDescription.LevelState.Tumbleweed)
@@ -111,31 +111,31 @@ namespace Game
                 }
               }
               states[0] -= (GroupsDescription.LevelState.Diamond - GroupsDescription.LevelState.Tumbleweed);
-              pa.ml.selectedButtons[1] = pushed;
+              root.game.selectedButtons[1] = pushed;
             }
-            ow.loadSelected = LoadSpotLevel;
+            style.loadSelected = LoadSpotLevel;
           }
-          if (pa.ml.iz != null)
+          if (root.game.iz != null)
           {
             string replace = loadLevel;
             // Strips a leading "..\" and a trailing ".lvl" before passing the name on, so
             // "..\forest.lvl" becomes "forest".
             if (replace.StartsWith("..\\")) replace = replace.Substring("..\\".Length);
             if (Game.EndsWith(replace, ".lvl")) replace = replace.Substring(0, replace.Length - ".lvl".Length);
-            pa.ml.iz(replace);
+            root.game.iz(replace);
           }
         }
 
         public bool pd(Results result)
         {
           bool found = false;
-          if (pa.ml.level == loadLevel)
+          if (root.game.level == loadLevel)
           {
             found = true;
             int _spotLevelIndex = spotLevelIndex;
             bool quest = false;
             ulong spotStates = 0;
-            if (oy.groups.Count > 0)
+            if (spots.groups.Count > 0)
             {
               bool notDone = true;
               ProgressWrapper progressWrapper = new ProgressWrapper();
@@ -144,7 +144,7 @@ namespace Game
               // Results at or after LostChanged_Restart map onto states counted from Won,
               // keeping their distance. Result = LostChanged_Restart + 2 gives Won + 2. Any
               // lower result gives Visited.
-              GroupsDescription.LevelState endLevelState = (GroupsDescription.LevelState)(pa.ml.Result >= Results.LostChanged_Restart ? (int)(pa.ml.Result - Results.LostChanged_Restart + (int)GroupsDescription.LevelState.Won) : (int)GroupsDescription.LevelState.Visited);
+              GroupsDescription.LevelState endLevelState = (GroupsDescription.LevelState)(root.game.Result >= Results.LostChanged_Restart ? (int)(root.game.Result - Results.LostChanged_Restart + (int)GroupsDescription.LevelState.Won) : (int)GroupsDescription.LevelState.Visited);
               ProgressWrapper progress = new ProgressWrapper();
               try
               {
@@ -154,10 +154,10 @@ namespace Game
                 progress = (ProgressWrapper)Game.LoadSettings(Game.OpenStorageStream(Slot + PlayerInfo, FileMode.Open), progress);
                 for (int i = 0; i < progress.Progress.Count; i++)
                 {
-                  ow.line = progress.Progress[i];
+                  style.line = progress.Progress[i];
                   // Each progress line is "spot states", split on whitespace. A second field of
                   // "-1" leaves notDone false and the line unchanged.
-                  string[] segments = ow.line.Split();
+                  string[] segments = style.line.Split();
                   if (segments[0] == spot)
                   {
                     found_spot = true;
@@ -175,13 +175,13 @@ namespace Game
                       // Auto-advance below depends on this.
                       notDone = currentLevelState == GroupsDescription.LevelState.Unvisited || currentLevelState == GroupsDescription.LevelState.Visited;
                       spotStates = GroupsDescription.ChangeState(
-                        ulong.Parse(segments[1]), spotLevelIndex, endLevelState, pa.ml.OnResultImproved);
-                      ow.line = segments[0] + " " + spotStates;
+                        ulong.Parse(segments[1]), spotLevelIndex, endLevelState, root.game.OnResultImproved);
+                      style.line = segments[0] + " " + spotStates;
                     }
                   }
-                  if (!string.IsNullOrEmpty(ow.line))
+                  if (!string.IsNullOrEmpty(style.line))
                   {
-                    progressWrapper.Progress.Add(ow.line);
+                    progressWrapper.Progress.Add(style.line);
                   }
                 }
               }
@@ -192,7 +192,7 @@ namespace Game
                 // word, and End is put at index levelsInFolder.Count so later scans of the spot
                 // stop after its last level.
                 spotStates = GroupsDescription.ChangeState(
-                  GroupsDescription.ChangeState(0ul, spotLevelIndex, endLevelState, pa.ml.OnResultImproved), ot.levelsInFolder.Count,
+                  GroupsDescription.ChangeState(0ul, spotLevelIndex, endLevelState, root.game.OnResultImproved), ot.levelsInFolder.Count,
                   GroupsDescription.LevelState.End, null);
                 progressWrapper.Progress.Add(spot + " " + spotStates);
               }
@@ -206,7 +206,7 @@ namespace Game
               {
                 Game.WriteSettings(Slot + PlayerInfo, progressWrapper);
               }
-              if (pa.ml.Result >= Results.LostChanged_Restart)
+              if (root.game.Result >= Results.LostChanged_Restart)
               {
                 quest = true;
                 // This loop has no bound of its own. It stops at the first End marker or at the
@@ -226,11 +226,11 @@ namespace Game
                     // Auto-advance to the next unfinished level happens only if this level was not
                     // finished before and WinToNextLevel is on. There must be no bonus levels, and
                     // the first unfinished level must directly follow the current one.
-                    if (notDone && pa.ml.Settings.WinToNextLevel &&
-                        ou.bonusLevels == 0 && i == _spotLevelIndex + 1 &&
+                    if (notDone && root.game.Settings.WinToNextLevel &&
+                        handler.bonusLevels == 0 && i == _spotLevelIndex + 1 &&
                         ot.levelsInFolder.Count > i)
                     {
-                      pa.ml.autoLoadSpotLevel = ot.levelsInFolder[i];
+                      root.game.autoLoadSpotLevel = ot.levelsInFolder[i];
                     }
                     // Reaching an unfinished level means the spot is not complete, so quest is
                     // cleared.
@@ -241,23 +241,23 @@ namespace Game
                 // With a selected spot level, progress moves to the next level in the folder.
                 // After the folder's last level it moves to the first level of the next spot in
                 // the same group, and "@" is stored instead of a level name.
-                if (ow.loadSelected != null)
+                if (style.loadSelected != null)
                 {
                   if (_spotLevelIndex + 1 < ot.levelsInFolder.Count)
                   {
                     _spotLevelIndex++;
-                    if (pa.ml.Settings.WinToNextLevel)
+                    if (root.game.Settings.WinToNextLevel)
                     {
-                      pa.ml.autoLoadSpotLevel = ot.levelsInFolder[_spotLevelIndex];
+                      root.game.autoLoadSpotLevel = ot.levelsInFolder[_spotLevelIndex];
                     }
                   }
-                  else if (os.selectedGroupAndSpot.Spot + 1 < oy.groups[os.selectedGroupAndSpot.Group].Spots.Count)
+                  else if (os.selectedGroupAndSpot.Spot + 1 < spots.groups[os.selectedGroupAndSpot.Group].Spots.Count)
                   {
                     os.selectedGroupAndSpot = new GroupsDescription.GroupAndSpot(os.selectedGroupAndSpot.Group, os.selectedGroupAndSpot.Spot + 1);
                     _spotLevelIndex = 0;
-                    if (pa.ml.Settings.WinToNextLevel)
+                    if (root.game.Settings.WinToNextLevel)
                     {
-                      pa.ml.autoLoadSpotLevel = "@";
+                      root.game.autoLoadSpotLevel = "@";
                     }
                   }
                 }
@@ -276,26 +276,26 @@ namespace Game
               }
             }
             int index = -1, groupedPosition = -1;
-            for (int i = 0; i < pa.ml.levels.Count; i++)
+            for (int i = 0; i < root.game.levels.Count; i++)
             {
-              if (pa.ml.level == pa.ml.levels[i])
+              if (root.game.level == root.game.levels[i])
               {
                 index = i;
               }
-              if (os.groupedLevelMenu == pa.ml.levels[i])
+              if (os.groupedLevelMenu == root.game.levels[i])
               {
                 groupedPosition = i;
                 // The scan runs down to index 1 only, so the first history entry is never compared
                 // or removed. Entries after the last match, with or without the "..\" prefix, are
                 // dropped.
-                for (int j = pa.ml.levelsHistory.Count - 1; j != 0; j--)
+                for (int j = root.game.levelsHistory.Count - 1; j != 0; j--)
                 {
-                  if (pa.ml.levelsHistory[j] + ".lvl" == os.groupedLevelMenu ||
-                      "..\\" + pa.ml.levelsHistory[j] + ".lvl" == os.groupedLevelMenu)
+                  if (root.game.levelsHistory[j] + ".lvl" == os.groupedLevelMenu ||
+                      "..\\" + root.game.levelsHistory[j] + ".lvl" == os.groupedLevelMenu)
                   {
-                    while (pa.ml.levelsHistory.Count > j + 1)
+                    while (root.game.levelsHistory.Count > j + 1)
                     {
-                      pa.ml.levelsHistory.RemoveAt(pa.ml.levelsHistory.Count - 1);
+                      root.game.levelsHistory.RemoveAt(root.game.levelsHistory.Count - 1);
                     }
                     break;
                   }
@@ -311,7 +311,7 @@ namespace Game
                 {
                   GroupsDescription.SelectedGroupAndSpot = os.selectedGroupAndSpot;
                   GroupsDescription.SelectedLevel = _spotLevelIndex;
-                  if (ow.loadSelected != null)
+                  if (style.loadSelected != null)
                   {
                     try
                     {
@@ -326,11 +326,11 @@ namespace Game
                 }
                 // spotJustWon is set only when every level of the spot is finished and nothing is
                 // queued to auto-load.
-                if (quest && string.IsNullOrEmpty(pa.ml.autoLoadSpotLevel))
+                if (quest && string.IsNullOrEmpty(root.game.autoLoadSpotLevel))
                 {
-                  pa.ml.spotJustWon = spot;
+                  root.game.spotJustWon = spot;
                 }
-                pa.ml.ChangeLevel(groupedPosition - index);
+                root.game.ChangeLevel(groupedPosition - index);
                 break;
               }
             }
@@ -347,13 +347,13 @@ namespace Game
         public ah.am pe;
         public ah.aj pf;
         public ah.ai pg;
-        public ah ph;
-        public ag pi;
-        public ae pj;
-        public ad pk;
-        public ac pl;
-        public ab pm;
-        public aa pn;
+        public ah handler;
+        public ag line;
+        public ae style;
+        public ad once;
+        public ac spots;
+        public ab sounds;
+        public aa root;
         public Emitter buttonAddition;
 
         public void po(object sender, EventArgs e)
@@ -365,13 +365,13 @@ namespace Game
       {
         public ah.aj pp;
         public ah.ai pq;
-        public ah pr;
-        public ag ps;
-        public ae pt;
-        public ad pu;
-        public ac pv;
-        public ab pw;
-        public aa px;
+        public ah handler;
+        public ag line;
+        public ae style;
+        public ad once;
+        public ac spots;
+        public ab sounds;
+        public aa root;
         public Action<GameTime> AutoLoadSpotLevel;
         public int autoLoadSpotLevelCount;
 
@@ -381,18 +381,18 @@ namespace Game
           // unsubscribes itself first, so it fires once.
           if (autoLoadSpotLevelCount-- == 0)
           {
-            px.ml.UpdateEnds -= AutoLoadSpotLevel;
-            float fadeDuration = px.ml.Settings.FadeDuration;
+            root.game.UpdateEnds -= AutoLoadSpotLevel;
+            float fadeDuration = root.game.Settings.FadeDuration;
             // && binds tighter than ||, so this reads (WinToNextLevel and more than one level) or
             // highestLevel.
-            if (px.ml.Settings.WinToNextLevel && pq.levelsInFolder.Count != 1 || pp.highestLevel)
+            if (root.game.Settings.WinToNextLevel && pq.levelsInFolder.Count != 1 || pp.highestLevel)
             {
               // The fade is skipped only for this one load, and the saved duration is restored
               // right after the call.
-              px.ml.Settings.FadeDuration = 0;
+              root.game.Settings.FadeDuration = 0;
             }
             pp.autoLoadSpotLevelFnc.Key(pp.autoLoadSpotLevelFnc.Value);
-            px.ml.Settings.FadeDuration = fadeDuration;
+            root.game.Settings.FadeDuration = fadeDuration;
           }
         }
       }
@@ -410,15 +410,15 @@ namespace Game
     }
     private sealed class ar
     {
-      public aq pz;
+      public aq page;
       public ap qa;
-      public ah qb;
-      public ag qc;
-      public ae qd;
-      public ad qe;
-      public ac qf;
-      public ab qg;
-      public aa qh;
+      public ah handler;
+      public ag line;
+      public ae style;
+      public ad once;
+      public ac spots;
+      public ab sounds;
+      public aa root;
       public float amount;
       public DecorativeTile move;
       public Action<GameTime> adjustProgressBar;
@@ -427,7 +427,7 @@ namespace Game
       public void qi(GameTime gameTime)
       {
         // Runs once: the handler removes itself before adjusting the bar.
-        qh.ml.DrawEnds -= adjustProgressBar;
+        root.game.DrawEnds -= adjustProgressBar;
         // Moves the bar left by half of the width it loses. For width 200 and amount 0.25 it moves
         // 75 units left, then its horizontal scale becomes 0.25.
         move.Position -= 0.5f * (1f - amount) * move.Width * Vector2.UnitX;
@@ -436,25 +436,25 @@ namespace Game
     }
     private sealed class at
     {
-      public aq qj;
+      public aq page;
       public ap qk;
-      public ah ql;
-      public ag qm;
-      public ae qn;
-      public ad qo;
-      public ac qp;
-      public ab qq;
-      public aa qr;
+      public ah handler;
+      public ag line;
+      public ae style;
+      public ad once;
+      public ac spots;
+      public ab sounds;
+      public aa root;
       public Emitter dispose;
 
       public void qs(object sender, EventArgs e)
       {
-        for (int i = 0; i < qn.scrollableCanvasItems.Count; i++)
+        for (int i = 0; i < style.scrollableCanvasItems.Count; i++)
         {
           // Reference comparison. Only the first matching item is removed.
-          if (qn.scrollableCanvasItems[i].Wrapped == (object)dispose)
+          if (style.scrollableCanvasItems[i].Wrapped == (object)dispose)
           {
-            qn.scrollableCanvasItems.RemoveAt(i);
+            style.scrollableCanvasItems.RemoveAt(i);
             return;
           }
         }
@@ -462,15 +462,15 @@ namespace Game
     }
     private sealed class au
     {
-      public aq qt;
+      public aq page;
       public ap qu;
-      public ah qv;
-      public ag qw;
-      public ae qx;
-      public ad qy;
-      public ac qz;
-      public ab ra;
-      public aa rb;
+      public ah handler;
+      public ag line;
+      public ae style;
+      public ad once;
+      public ac spots;
+      public ab sounds;
+      public aa root;
       public bool detach;
       public DecorativeTile decorativeTile;
       public int currentPage;
@@ -498,14 +498,14 @@ namespace Game
       {
         // Visibility and sound collection are skipped only once all text is finished in
         // NonInteractive mode.
-        if (qz.currentTextDisplayRank != int.MaxValue || LevelSettings.GameMode != GameModes.NonInteractive)
+        if (spots.currentTextDisplayRank != int.MaxValue || LevelSettings.GameMode != GameModes.NonInteractive)
         {
           // Slot 0 is reserved for the sound at index 0 of a visible file, and a later visible
           // file overwrites it. Other sounds are appended once each, from index 1 on.
           List<string> sounds = new List<string>(new string[1]);
-          foreach (KeyValuePair<string, KeyValuePair<List<int>, List<DecorativeTile>>> file in qx.addedDecorativeTilesFiles)
+          foreach (KeyValuePair<string, KeyValuePair<List<int>, List<DecorativeTile>>> file in style.addedDecorativeTilesFiles)
           {
-            bool visible = file.Value.Key.Contains(qz.currentTextDisplayRank);
+            bool visible = file.Value.Key.Contains(spots.currentTextDisplayRank);
             foreach (DecorativeTile tile in file.Value.Value)
             {
               if (tile.Visible != visible)
@@ -514,7 +514,7 @@ namespace Game
               }
             }
             List<string> levelSounds;
-            if (visible && rb.ml.soundsByLevel.TryGetValue(file.Key, out levelSounds))
+            if (visible && root.game.soundsByLevel.TryGetValue(file.Key, out levelSounds))
             {
               for (int i = 0; i < levelSounds.Count; i++)
               {
@@ -546,82 +546,82 @@ namespace Game
           }
           // Sounds are handed over only when the rank changed since the last call, and only in
           // NonInteractive mode.
-          if (LevelSettings.GameMode == GameModes.NonInteractive && lastTextDisplayRank != qz.currentTextDisplayRank)
+          if (LevelSettings.GameMode == GameModes.NonInteractive && lastTextDisplayRank != spots.currentTextDisplayRank)
           {
-            ra.HandleSounds(sounds);
+            this.sounds.HandleSounds(sounds);
           }
-          lastTextDisplayRank = qz.currentTextDisplayRank;
+          lastTextDisplayRank = spots.currentTextDisplayRank;
         }
         // After the last rank finished in NonInteractive mode, the final page stays drawn with
         // default alignments, once per call.
-        if (qz.currentTextDisplayRank == int.MaxValue && LevelSettings.GameMode == GameModes.NonInteractive && qt.rank == qz.finalTextDisplayRank)
+        if (spots.currentTextDisplayRank == int.MaxValue && LevelSettings.GameMode == GameModes.NonInteractive && page.rank == spots.finalTextDisplayRank)
         {
-          foreach (KeyValuePair<string, KeyValuePair<List<int>, List<DecorativeTile>>> file in qx.addedDecorativeTilesFiles)
+          foreach (KeyValuePair<string, KeyValuePair<List<int>, List<DecorativeTile>>> file in style.addedDecorativeTilesFiles)
           {
-            if (file.Value.Key.Contains(qz.finalTextDisplayRank))
+            if (file.Value.Key.Contains(spots.finalTextDisplayRank))
             {
               if (file.Value.Value.Count > 0)
               {
-                MultilineTextDisplay.DrawText(_font, _textColor, _textScale, qt.pages, default(Sprite.HorizontalAlignment), default(Sprite.VerticalAlignment),
-                  qu.textPlacementWidthHeight, qt.leftTopBorder, currentPage, currentLine, currentCharacter);
+                MultilineTextDisplay.DrawText(_font, _textColor, _textScale, page.pages, default(Sprite.HorizontalAlignment), default(Sprite.VerticalAlignment),
+                  qu.textPlacementWidthHeight, page.leftTopBorder, currentPage, currentLine, currentCharacter);
                 break;
               }
             }
           }
         }
         bool simulating = false;
-        if (detach || qz.detachAll)
+        if (detach || spots.detachAll)
         {
-          if (qz.detachAll)
+          if (spots.detachAll)
           {
             // Only detachAll sets simulating. A detach of this display alone leaves it false.
             simulating = true;
-            if (qz.textDisplayDecorativeTile != null)
+            if (spots.textDisplayDecorativeTile != null)
             {
-              qz.textDisplayDecorativeTile.Dispose();
-              qz.textDisplayDecorativeTile = null;
+              spots.textDisplayDecorativeTile.Dispose();
+              spots.textDisplayDecorativeTile = null;
             }
           }
           decorativeTile.Visible = false;
-          if (qz.textLoop != null)
+          if (spots.textLoop != null)
           {
-            qz.textLoop.Dispose();
-            qz.textLoop = null;
+            spots.textLoop.Dispose();
+            spots.textLoop = null;
           }
-          rb.ml.DrawEnds -= ShowText;
+          root.game.DrawEnds -= ShowText;
         }
         else
         {
           // While start is visible, the level buttons are hidden. start is hidden last because it
           // is the condition itself.
-          if (rb.ml.start != null && ((OrderedDrawableGameComponent)rb.ml.start).Visible)
+          if (root.game.start != null && ((OrderedDrawableGameComponent)root.game.start).Visible)
           {
-            if (rb.ml.exit_level != null)
+            if (root.game.exit_level != null)
             {
-              ((OrderedDrawableGameComponent)rb.ml.exit_level).Visible = false;
+              ((OrderedDrawableGameComponent)root.game.exit_level).Visible = false;
             }
-            if (rb.ml.menu != null)
+            if (root.game.menu != null)
             {
-              ((OrderedDrawableGameComponent)rb.ml.menu).Visible = false;
+              ((OrderedDrawableGameComponent)root.game.menu).Visible = false;
             }
-            if (rb.ml.restart != null)
+            if (root.game.restart != null)
             {
-              ((OrderedDrawableGameComponent)rb.ml.restart).Visible = false;
+              ((OrderedDrawableGameComponent)root.game.restart).Visible = false;
             }
-            foreach (Button speedButton in rb.ml.speedButtons)
+            foreach (Button speedButton in root.game.speedButtons)
             {
               ((OrderedDrawableGameComponent)speedButton).Visible = false;
             }
-            if (rb.ml.speed != null)
+            if (root.game.speed != null)
             {
-              ((OrderedDrawableGameComponent)rb.ml.speed).Visible = false;
+              ((OrderedDrawableGameComponent)root.game.speed).Visible = false;
             }
-            if (rb.ml.start != null)
+            if (root.game.start != null)
             {
-              ((OrderedDrawableGameComponent)rb.ml.start).Visible = false;
+              ((OrderedDrawableGameComponent)root.game.start).Visible = false;
             }
           }
-          if (qz.currentTextDisplayRank == int.MaxValue)
+          if (spots.currentTextDisplayRank == int.MaxValue)
           {
             Input.Enabled = true;
           }
@@ -635,53 +635,53 @@ namespace Game
           Input.Enabled = false;
           // checkedFirst is set by a first Escape below, so the exit happens on the following
           // call, and only if no load is pending.
-          if (checkedFirst != null && checkedFirst == decorativeTile && qz.textDisplayLoad == null)
+          if (checkedFirst != null && checkedFirst == decorativeTile && spots.textDisplayLoad == null)
           {
             if (LevelSettings.GameMode == GameModes.NonInteractive)
             {
-              qz.textDisplayLoad = decorativeTile;
+              spots.textDisplayLoad = decorativeTile;
               // MainMenu sees a Won result, and the previous result is restored afterwards.
-              Results savedResult = rb.ml._result;
+              Results savedResult = root.game._result;
               if (Debugger.IsAttached)
               {
                 Debugger.Break();
               }
-              rb.ml._result = Results.Won;
-              rb.ml.MainMenu(null);
-              rb.ml._result = savedResult;
+              root.game._result = Results.Won;
+              root.game.MainMenu(null);
+              root.game._result = savedResult;
             }
             else
             {
               Input.Enabled = true;
-              qz.detachAll = true;
+              spots.detachAll = true;
             }
           }
-          if (keyState.IsKeyDown(Keys.Escape) && !lastKeyState.IsKeyDown(Keys.Escape) && qz.textDisplayLoad == null && LevelSettings.GameMode == GameModes.NonInteractive)
+          if (keyState.IsKeyDown(Keys.Escape) && !lastKeyState.IsKeyDown(Keys.Escape) && spots.textDisplayLoad == null && LevelSettings.GameMode == GameModes.NonInteractive)
           {
-            if (!string.IsNullOrEmpty(qv.load))
+            if (!string.IsNullOrEmpty(handler.load))
             {
-              qv.LoadLevel(null);
-              qz.textDisplayLoad = qz.loadSuccessful ? decorativeTile : null;
+              handler.LoadLevel(null);
+              spots.textDisplayLoad = spots.loadSuccessful ? decorativeTile : null;
             }
             else if (checkedFirst == null)
             {
               checkedFirst = decorativeTile;
             }
           }
-          if (qt.rank == qz.currentTextDisplayRank)
+          if (page.rank == spots.currentTextDisplayRank)
           {
             decorativeTile.Visible = true;
             bool skip = false;
             // A text made of the single line "_" starts past its first character, so it can be
             // skipped at once.
-            if (currentCharacter == 1 && qt.pages != null && qt.pages.Count == 1 && qt.pages[0].Count == 1 && qt.pages[0][0] == "_")
+            if (currentCharacter == 1 && page.pages != null && page.pages.Count == 1 && page.pages[0].Count == 1 && page.pages[0][0] == "_")
             {
               currentCharacter = 2;
             }
             // Skipping is allowed only after the first character is shown.
             if (currentLine > 1 || currentCharacter > 1)
             {
-              if (qz.textDisplayLoad == null && ((Microsoft.Xna.Framework.Game)rb.ml).IsActive)
+              if (spots.textDisplayLoad == null && ((Microsoft.Xna.Framework.Game)root.game).IsActive)
               {
                 // A skip needs a mouse button released this frame after being pressed the frame
                 // before.
@@ -699,14 +699,14 @@ namespace Game
                     {
                       // Escape skips only when no other display is left at this rank. In that case
                       // the current keyboard state is copied to the game's lastKeyState.
-                      if (key != Keys.Escape || qt.rankDecorativeTiles.Count == 0)
+                      if (key != Keys.Escape || page.rankDecorativeTiles.Count == 0)
                       {
                         skip = true;
                         if (key != Keys.Escape)
                         {
                           break;
                         }
-                        rb.ml.lastKeyState = keyState;
+                        root.game.lastKeyState = keyState;
                         break;
                       }
                     }
@@ -716,62 +716,62 @@ namespace Game
             }
             // currentLine is 1-based and currentCharacter counts the characters shown of that
             // line. This is true while the page is not fully shown.
-            if (currentLine < qt.pages[currentPage].Count || currentCharacter < qt.pages[currentPage][currentLine - 1].Length)
+            if (currentLine < page.pages[currentPage].Count || currentCharacter < page.pages[currentPage][currentLine - 1].Length)
             {
-              if (qz.textDisplayLoad != null)
+              if (spots.textDisplayLoad != null)
               {
-                if (qz.textLoop != null)
+                if (spots.textLoop != null)
                 {
-                  qz.textLoop.Dispose();
-                  qz.textLoop = null;
+                  spots.textLoop.Dispose();
+                  spots.textLoop = null;
                 }
               }
               else
               {
                 string textLoopSound = null;
-                if (qz.textLoop == null && currentCharacter > 1 && rb.ml.Settings.Assignments.TryGetValue("TextLoopSound", out textLoopSound))
+                if (spots.textLoop == null && currentCharacter > 1 && root.game.Settings.Assignments.TryGetValue("TextLoopSound", out textLoopSound))
                 {
-                  qz.textLoop = new DecorativeTile(textLoopSound);
+                  spots.textLoop = new DecorativeTile(textLoopSound);
                 }
               }
               if (skip)
               {
-                currentLine = qt.pages[currentPage].Count;
-                currentCharacter = qt.pages[currentPage][currentLine - 1].Length;
+                currentLine = page.pages[currentPage].Count;
+                currentCharacter = page.pages[currentPage][currentLine - 1].Length;
               }
               else
               {
-                if (qz.textDisplayDecorativeTile != null)
+                if (spots.textDisplayDecorativeTile != null)
                 {
-                  qz.textDisplayDecorativeTile.Dispose();
-                  qz.textDisplayDecorativeTile = null;
+                  spots.textDisplayDecorativeTile.Dispose();
+                  spots.textDisplayDecorativeTile = null;
                 }
                 charactersPerSecondThreshold += gameTime.ElapsedGameTime.TotalSeconds;
                 // Elapsed time accumulates until one character is due.
-                if (charactersPerSecondThreshold >= 1f / rb.ml.Settings.TextCharactersPerSecond)
+                if (charactersPerSecondThreshold >= 1f / root.game.Settings.TextCharactersPerSecond)
                 {
-                  if (float.IsPositiveInfinity(rb.ml.Settings.TextCharactersPerSecond))
+                  if (float.IsPositiveInfinity(root.game.Settings.TextCharactersPerSecond))
                   {
                     // An infinite speed shows the whole line at once. Length + 1 forces the move
                     // to the next line below.
-                    currentCharacter = qt.pages[currentPage][currentLine - 1].Length + 1;
+                    currentCharacter = page.pages[currentPage][currentLine - 1].Length + 1;
                   }
                   else
                   {
                     // At 30 characters per second with 0.1 s accumulated, 3 characters are added.
-                    currentCharacter += (int)(charactersPerSecondThreshold * rb.ml.Settings.TextCharactersPerSecond);
+                    currentCharacter += (int)(charactersPerSecondThreshold * root.game.Settings.TextCharactersPerSecond);
                   }
                   charactersPerSecondThreshold = 0;
                   // Past the line's end the display moves to the next line at character 0. Past
                   // the last line it stays on the last line, fully shown.
-                  if (qt.pages[currentPage][currentLine - 1].Length < currentCharacter)
+                  if (page.pages[currentPage][currentLine - 1].Length < currentCharacter)
                   {
                     currentCharacter = 0;
                     currentLine++;
-                    if (currentLine > qt.pages[currentPage].Count)
+                    if (currentLine > page.pages[currentPage].Count)
                     {
                       currentLine--;
-                      currentCharacter = qt.pages[currentPage][currentLine - 1].Length;
+                      currentCharacter = page.pages[currentPage][currentLine - 1].Length;
                     }
                   }
                 }
@@ -781,50 +781,50 @@ namespace Game
             {
               // The page is fully shown. This display leaves the rank's list, and the rank ends
               // only when the list is empty.
-              qz.textDisplayRanks.TryGetValue(qt.rank, out qt.rankDecorativeTiles);
-              qt.rankDecorativeTiles.Remove(decorativeTile);
-              if (qt.rankDecorativeTiles.Count == 0)
+              spots.textDisplayRanks.TryGetValue(page.rank, out page.rankDecorativeTiles);
+              page.rankDecorativeTiles.Remove(decorativeTile);
+              if (page.rankDecorativeTiles.Count == 0)
               {
-                if (qz.textLoop != null)
+                if (spots.textLoop != null)
                 {
-                  qz.textLoop.Dispose();
-                  qz.textLoop = null;
+                  spots.textLoop.Dispose();
+                  spots.textLoop = null;
                 }
-                if (qz.textDisplayDecorativeTile == null && qx.textDisplayDecorativeTileTemplate != null)
+                if (spots.textDisplayDecorativeTile == null && style.textDisplayDecorativeTileTemplate != null)
                 {
-                  qz.textDisplayDecorativeTile = new DecorativeTile(qx.textDisplayDecorativeTileTemplate.Name);
-                  qz.textDisplayDecorativeTile.Layer = qx.textDisplayDecorativeTileTemplate.Layer;
-                  qz.textDisplayDecorativeTile.Position = qx.textDisplayDecorativeTileTemplate.Position;
-                  qz.textDisplayDecorativeTile.Rotation = qx.textDisplayDecorativeTileTemplate.Rotation;
+                  spots.textDisplayDecorativeTile = new DecorativeTile(style.textDisplayDecorativeTileTemplate.Name);
+                  spots.textDisplayDecorativeTile.Layer = style.textDisplayDecorativeTileTemplate.Layer;
+                  spots.textDisplayDecorativeTile.Position = style.textDisplayDecorativeTileTemplate.Position;
+                  spots.textDisplayDecorativeTile.Rotation = style.textDisplayDecorativeTileTemplate.Rotation;
                 }
                 if (skip)
                 {
-                  if (qt.pages.Count > currentPage + 1)
+                  if (page.pages.Count > currentPage + 1)
                   {
                     // Re-added so the rank stays active for the next page.
-                    qt.rankDecorativeTiles.Add(decorativeTile);
+                    page.rankDecorativeTiles.Add(decorativeTile);
                     currentPage++;
                     currentLine = 1;
                     currentCharacter = 0;
                   }
                   else
                   {
-                    if (qz.textDisplayLoad == null && !string.IsNullOrEmpty(qv.load))
+                    if (spots.textDisplayLoad == null && !string.IsNullOrEmpty(handler.load))
                     {
-                      qv.LoadLevel(null);
-                      qz.textDisplayLoad = qz.loadSuccessful ? decorativeTile : null;
+                      handler.LoadLevel(null);
+                      spots.textDisplayLoad = spots.loadSuccessful ? decorativeTile : null;
                     }
-                    if (qz.textDisplayLoad == null)
+                    if (spots.textDisplayLoad == null)
                     {
                       bool nextRank = false;
                       // Takes the first key greater than the current rank in the dictionary's
                       // enumeration order.
-                      foreach (int rank in qz.textDisplayRanks.Keys)
+                      foreach (int rank in spots.textDisplayRanks.Keys)
                       {
-                        if (rank > qz.currentTextDisplayRank)
+                        if (rank > spots.currentTextDisplayRank)
                         {
                           nextRank = true;
-                          qz.currentTextDisplayRank = rank;
+                          spots.currentTextDisplayRank = rank;
                           break;
                         }
                       }
@@ -832,52 +832,52 @@ namespace Game
                       {
                         // int.MaxValue marks that all text is finished, and the last real rank is
                         // kept for the final redraw.
-                        qz.finalTextDisplayRank = qz.currentTextDisplayRank;
-                        qz.currentTextDisplayRank = int.MaxValue;
-                        if (qz.textDisplayDecorativeTile != null)
+                        spots.finalTextDisplayRank = spots.currentTextDisplayRank;
+                        spots.currentTextDisplayRank = int.MaxValue;
+                        if (spots.textDisplayDecorativeTile != null)
                         {
-                          qz.textDisplayDecorativeTile.Dispose();
-                          qz.textDisplayDecorativeTile = null;
+                          spots.textDisplayDecorativeTile.Dispose();
+                          spots.textDisplayDecorativeTile = null;
                         }
                         if (LevelSettings.GameMode == GameModes.NonInteractive)
                         {
-                          Results savedResult = rb.ml._result;
+                          Results savedResult = root.game._result;
                           if (Debugger.IsAttached)
                           {
                             Debugger.Break();
                           }
-                          rb.ml._result = Results.Won;
-                          rb.ml.MainMenu(null);
-                          rb.ml._result = savedResult;
+                          root.game._result = Results.Won;
+                          root.game.MainMenu(null);
+                          root.game._result = savedResult;
                         }
                         else
                         {
-                          if (rb.ml.exit_level != null)
+                          if (root.game.exit_level != null)
                           {
-                            ((OrderedDrawableGameComponent)rb.ml.exit_level).Visible = true;
+                            ((OrderedDrawableGameComponent)root.game.exit_level).Visible = true;
                           }
-                          if (rb.ml.menu != null)
+                          if (root.game.menu != null)
                           {
-                            ((OrderedDrawableGameComponent)rb.ml.menu).Visible = true;
+                            ((OrderedDrawableGameComponent)root.game.menu).Visible = true;
                           }
-                          if (rb.ml.restart != null)
+                          if (root.game.restart != null)
                           {
-                            ((OrderedDrawableGameComponent)rb.ml.restart).Visible = true;
+                            ((OrderedDrawableGameComponent)root.game.restart).Visible = true;
                           }
-                          foreach (Button speedButton in rb.ml.speedButtons)
+                          foreach (Button speedButton in root.game.speedButtons)
                           {
                             ((OrderedDrawableGameComponent)speedButton).Visible = true;
                           }
-                          if (rb.ml.speed != null)
+                          if (root.game.speed != null)
                           {
-                            ((OrderedDrawableGameComponent)rb.ml.speed).Visible = true;
+                            ((OrderedDrawableGameComponent)root.game.speed).Visible = true;
                           }
-                          if (rb.ml.start != null)
+                          if (root.game.start != null)
                           {
-                            ((OrderedDrawableGameComponent)rb.ml.start).Visible = true;
+                            ((OrderedDrawableGameComponent)root.game.start).Visible = true;
                           }
                           Input.Enabled = true;
-                          qz.detachAll = true;
+                          spots.detachAll = true;
                         }
                       }
                     }
@@ -888,8 +888,8 @@ namespace Game
             // Text is drawn only while the tile has particles.
             if (decorativeTile.ParticlesCount > 0)
             {
-              MultilineTextDisplay.DrawText(_font, _textColor, _textScale, qt.pages, horizontalAlignment, verticalAlignment,
-                qu.textPlacementWidthHeight, qt.leftTopBorder, currentPage, currentLine, currentCharacter);
+              MultilineTextDisplay.DrawText(_font, _textColor, _textScale, page.pages, horizontalAlignment, verticalAlignment,
+                qu.textPlacementWidthHeight, page.leftTopBorder, currentPage, currentLine, currentCharacter);
             }
             lastKeyState = keyState;
             lastMouseState = mouseState;
@@ -900,35 +900,35 @@ namespace Game
           }
         }
         // Simulating is assigned only when it changes.
-        if (rb.ml.Simulating != simulating)
+        if (root.game.Simulating != simulating)
         {
-          rb.ml.Simulating = simulating;
+          root.game.Simulating = simulating;
         }
         // A wikiPagePreset ending in "\0!" detaches all text displays.
-        if (!string.IsNullOrEmpty(rb.ml.wikiPagePreset) && Game.EndsWith(rb.ml.wikiPagePreset, "\0!"))
+        if (!string.IsNullOrEmpty(root.game.wikiPagePreset) && Game.EndsWith(root.game.wikiPagePreset, "\0!"))
         {
-          qz.detachAll = true;
+          spots.detachAll = true;
         }
       }
     }
     private sealed class av
     {
       public ap re;
-      public ah rf;
-      public ag rg;
-      public ae rh;
-      public ad ri;
-      public ac rj;
-      public ab rk;
-      public aa rl;
+      public ah handler;
+      public ag line;
+      public ae style;
+      public ad once;
+      public ac spots;
+      public ab sounds;
+      public aa root;
       public DecorativeTile candidate;
 
       public void rm(object sender, EventArgs e)
       {
         // Cleared only if the canvas still refers to this candidate.
-        if ((object)rh.scrollableCanvas == candidate)
+        if ((object)style.scrollableCanvas == candidate)
         {
-          rh.scrollableCanvas = null;
+          style.scrollableCanvas = null;
         }
       }
     }
@@ -938,13 +938,13 @@ namespace Game
     private sealed partial class aw
     {
       public ap rn;
-      public ah ro;
-      public ag rp;
-      public ae rq;
-      public ad rr;
-      public ac rs;
-      public ab rt;
-      public aa ru;
+      public ah handler;
+      public ag line;
+      public ae style;
+      public ad once;
+      public ac spots;
+      public ab sounds;
+      public aa root;
       public DecorativeTile cursor;
       public int current;
       public int max;

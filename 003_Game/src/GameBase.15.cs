@@ -20,7 +20,7 @@ namespace Game
 
 				// An input disabled under an overlay takes no keys.
 				foreach (Keys i in s.GetPressedKeys())
-					if (!lastKeyState.IsKeyDown(i) && ro.control.Enabled)
+					if (!lastKeyState.IsKeyDown(i) && handler.control.Enabled)
 					{
 						char c = '\u0001';
 
@@ -28,7 +28,7 @@ namespace Game
 						{
 							case Keys.Back: // delete back
 								if (current > 0)
-									((Sprite)ro.control).Text = ((Sprite)ro.control).Text.Remove(--current, 1);
+									((Sprite)handler.control).Text = ((Sprite)handler.control).Text.Remove(--current, 1);
 								break;
 
 							case Keys.Space:
@@ -37,8 +37,8 @@ namespace Game
 
 							case Keys.D0:	case Keys.NumPad0:	c = '0';	break;
 							case Keys.Delete:
-								if (current < ((Sprite)ro.control).Text.Length)
-									((Sprite)ro.control).Text = ((Sprite)ro.control).Text.Remove(current, 1);
+								if (current < ((Sprite)handler.control).Text.Length)
+									((Sprite)handler.control).Text = ((Sprite)handler.control).Text.Remove(current, 1);
 								break;
 
 							case Keys.Home:
@@ -46,7 +46,7 @@ namespace Game
 								break;
 
 							case Keys.End:
-								current = ((Sprite)ro.control).Text.Length;
+								current = ((Sprite)handler.control).Text.Length;
 								break;
 
 							case Keys.Left:
@@ -54,7 +54,7 @@ namespace Game
 								break;
 
 							case Keys.Right:
-								current = Math.Min(((Sprite)ro.control).Text.Length, current + 1);
+								current = Math.Min(((Sprite)handler.control).Text.Length, current + 1);
 								break;
 
 							default:
@@ -87,12 +87,12 @@ namespace Game
 							default:
 								// A max of -1 means no length limit. Otherwise typing stops once
 								// the text reaches max characters.
-								if (max == -1 || ((Sprite)ro.control).Text.Length < max)
-									((Sprite)ro.control).Text = ((Sprite)ro.control).Text.Insert(current++, "" + c);
+								if (max == -1 || ((Sprite)handler.control).Text.Length < max)
+									((Sprite)handler.control).Text = ((Sprite)handler.control).Text.Insert(current++, "" + c);
 								break;
 						}
 
-						rq.textInput = ((Sprite)ro.control).Text;
+						style.textInput = ((Sprite)handler.control).Text;
 
 						// The label is drawn centred, so the caret sits at the width of the text
 						// before it minus half the full width, scaled by the smaller
@@ -100,8 +100,8 @@ namespace Game
 						// base gives min(2, 1.5) = 1.5, and a 100-wide text with a 30-wide prefix
 						// gives (30 - 50) * 1.5 = -30 before Scale and TextScale. Subtracting the
 						// transformed zero leaves only the linear part of FromViewport.
-						if ((((Sprite)ro.control).Font ?? Sprite.DefaultFont) != null)
-							cursor.Position = new Vector2((((Sprite)ro.control).Position + (Vector2.Transform(Math.Min(ru.ml.GraphicsDevice.Viewport.Width / ((GameBase)Game.Instance).Settings.BaseSize.X, ru.ml.GraphicsDevice.Viewport.Height / ((GameBase)Game.Instance).Settings.BaseSize.Y) * ((-0.5f * (((Sprite)ro.control).Font ?? Sprite.DefaultFont).MeasureString(((Sprite)ro.control).Text) + (((Sprite)ro.control).Font ?? Sprite.DefaultFont).MeasureString(((Sprite)ro.control).Text.Substring(0, current))) * ((Sprite)ro.control).Scale * ((Sprite)ro.control).TextScale), Sprite.Layers[cursor.Layer].FromViewport) - Vector2.Transform(Vector2.Zero, Sprite.Layers[cursor.Layer].FromViewport))).X, cursor.Position.Y);
+						if ((((Sprite)handler.control).Font ?? Sprite.DefaultFont) != null)
+							cursor.Position = new Vector2((((Sprite)handler.control).Position + (Vector2.Transform(Math.Min(root.game.GraphicsDevice.Viewport.Width / ((GameBase)Game.Instance).Settings.BaseSize.X, root.game.GraphicsDevice.Viewport.Height / ((GameBase)Game.Instance).Settings.BaseSize.Y) * ((-0.5f * (((Sprite)handler.control).Font ?? Sprite.DefaultFont).MeasureString(((Sprite)handler.control).Text) + (((Sprite)handler.control).Font ?? Sprite.DefaultFont).MeasureString(((Sprite)handler.control).Text.Substring(0, current))) * ((Sprite)handler.control).Scale * ((Sprite)handler.control).TextScale), Sprite.Layers[cursor.Layer].FromViewport) - Vector2.Transform(Vector2.Zero, Sprite.Layers[cursor.Layer].FromViewport))).X, cursor.Position.Y);
 					}
 
 				// The state is saved after the loop, so a held key is handled once.
@@ -110,9 +110,9 @@ namespace Game
 
 			public void rw(Object sender, EventArgs e)
 			{
-				rq.textInput = "";
+				style.textInput = "";
 
-				ru.ml.DrawEnds -= this.HandleTextCursor;
+				root.game.DrawEnds -= this.HandleTextCursor;
 			}
 		}
 
@@ -122,19 +122,19 @@ namespace Game
 
 		private sealed class ax
 		{
-			public GameBase.ah rx;
+			public GameBase.ah handler;
 
-			public GameBase.ag ry;
+			public GameBase.ag line;
 
-			public GameBase.ae rz;
+			public GameBase.ae style;
 
-			public GameBase.ad sa;
+			public GameBase.ad once;
 
-			public GameBase.ac sb;
+			public GameBase.ac spots;
 
-			public GameBase.ab sc;
+			public GameBase.ab sounds;
 
-			public GameBase.aa sd;
+			public GameBase.aa root;
 
 			public String textToTranslate;
 
@@ -177,33 +177,33 @@ namespace Game
 
 								byte[] s = null;
 
-								if ((s = this.sd.ml.ContentLoad<byte[]>(Game.PathGetDirectoryName(this.sd.ml.level) + "\\Achievements.txt")) != null)
+								if ((s = this.root.game.ContentLoad<byte[]>(Game.PathGetDirectoryName(this.root.game.level) + "\\Achievements.txt")) != null)
 									tr = new StreamReader(new MemoryStream(s));
 
 								if (tr != null)
 								{
-									while ((this.rz.line = tr.ReadLine()) != null)
-										if (!String.IsNullOrEmpty(this.rz.line))
+									while ((this.style.line = tr.ReadLine()) != null)
+										if (!String.IsNullOrEmpty(this.style.line))
 										{
 											try
 											{
 												// Only the first whitespace-separated token is used,
 												// as the target. Progress (Key) starts at 0, and
 												// lines that fail to parse are skipped.
-												tmp.Add(new KeyValuePair<uint, uint>(0, uint.Parse(this.rz.line.Split()[0])));
-												++this.rz.dynamicListItemRepeatTarget;
+												tmp.Add(new KeyValuePair<uint, uint>(0, uint.Parse(this.style.line.Split()[0])));
+												++this.style.dynamicListItemRepeatTarget;
 											}
 											catch { }
 										}
 
-									this.rz.dynamicListItemRepeatTarget -= 2;
+									this.style.dynamicListItemRepeatTarget -= 2;
 
 									tr.Close();
 								}
 							}
 							GameBase.achievements = tmp.ToArray();
 
-							this.rx.UpdateAchievements();
+							this.handler.UpdateAchievements();
 						}
 
 						uint achievedAchievements = 0;
@@ -213,7 +213,7 @@ namespace Game
 
 						replaceParameters = new Object[] { achievedAchievements, GameBase.achievements.Length };
 
-						this.rz.dynamicListItemRepeatTarget = GameBase.achievements.Length - 2;
+						this.style.dynamicListItemRepeatTarget = GameBase.achievements.Length - 2;
 
 						key = this.textToTranslate.Substring("Parametrized|AchievementSummary|".Length);
 					}
@@ -223,8 +223,8 @@ namespace Game
 						this.textToTranslate = this.textToTranslate.Substring(("Parametrized|" + this.parametrizedId + "|").Length);
 					}
 
-					if (this.parametrizedId != null && this.sd.ml.OnParametrizedText != null)
-						this.sd.ml.OnParametrizedText(this.parametrizedId, ref replaceParameters);
+					if (this.parametrizedId != null && this.root.game.OnParametrizedText != null)
+						this.root.game.OnParametrizedText(this.parametrizedId, ref replaceParameters);
 
 					if (this.textToTranslate.StartsWith("ProfileName") && this.textToTranslate.Length > "ProfileName".Length)
 					{
@@ -274,14 +274,14 @@ namespace Game
 						((Sprite)this.controlToTranslate).Text = tmp;
 					}
 
-					if (!this.rx.fromTemplate || this.rx.scaleToText)
+					if (!this.handler.fromTemplate || this.handler.scaleToText)
 						if ((((Sprite)this.controlToTranslate).Font ?? Sprite.DefaultFont) != null)
 						{
 							// twh is the measured text size relative to the control size. Scale is
 							// multiplied and TextScale divided by it, so the drawn text keeps its
 							// size while the control box fits it. For example, text measuring
 							// 200x40 in a 100x40 control with initial scale 1 gives twh (2,1).
-							Vector2 twh = this.initialTextScale * ((((Sprite)this.controlToTranslate).Font ?? Sprite.DefaultFont).MeasureString(((Sprite)this.controlToTranslate).Text) / new Vector2(((Sprite)this.controlToTranslate).Width, ((Sprite)this.controlToTranslate).Height)) / (this.rx.scaleToText ? Sprite.Layers[((Sprite)this.controlToTranslate).Layer].Base.Scale : Vector2.One);
+							Vector2 twh = this.initialTextScale * ((((Sprite)this.controlToTranslate).Font ?? Sprite.DefaultFont).MeasureString(((Sprite)this.controlToTranslate).Text) / new Vector2(((Sprite)this.controlToTranslate).Width, ((Sprite)this.controlToTranslate).Height)) / (this.handler.scaleToText ? Sprite.Layers[((Sprite)this.controlToTranslate).Layer].Base.Scale : Vector2.One);
 
 							((Sprite)this.controlToTranslate).Scale *= twh;
 							((Sprite)this.controlToTranslate).TextScale = Vector2.One / twh * ((Sprite)this.controlToTranslate).TextScale;
@@ -312,147 +312,147 @@ namespace Game
 
 		private sealed partial class az
 		{
-			public GameBase.ay							sg;
+			public GameBase.ay							function;
 
-			public GameBase.ah sh;
+			public GameBase.ah handler;
 
-			public GameBase.ag si;
+			public GameBase.ag line;
 
-			public GameBase.ae sj;
+			public GameBase.ae style;
 
-			public GameBase.ad sk;
+			public GameBase.ad once;
 
-			public GameBase.ac sl;
+			public GameBase.ac spots;
 
-			public GameBase.ab sm;
+			public GameBase.ab sounds;
 
-			public GameBase.aa sn;
+			public GameBase.aa root;
 
 			public String loadAdditiveTo;
 
 			public void so(Button	which)
 			{
-				Control b = this.sh.control;
+				Control b = this.handler.control;
 
 				// While the exit button is on screen, its enabled state decides whether back is
 				// allowed.
-				if(this.sj.exitButton != null && this.sn.ml.controls.Contains(this.sj.exitButton))
-					b = this.sj.exitButton;
+				if(this.style.exitButton != null && this.root.game.controls.Contains(this.style.exitButton))
+					b = this.style.exitButton;
 
 				if (b.Enabled)
 				{
 					bool isSoundNextOrRestore = false;
 
 					// A pending restore sound becomes the first next sound, and it is consumed.
-					if (!String.IsNullOrEmpty(this.sm.restoreSounds[0]))
+					if (!String.IsNullOrEmpty(this.sounds.restoreSounds[0]))
 					{
-						this.sl.nextSounds[0] = this.sm.restoreSounds[0];
-						this.sm.restoreSounds[0] = null;
+						this.spots.nextSounds[0] = this.sounds.restoreSounds[0];
+						this.sounds.restoreSounds[0] = null;
 
 						isSoundNextOrRestore = true;
 					}
 
-					if (this.sm.restoreSounds.Count > 1)
+					if (this.sounds.restoreSounds.Count > 1)
 					{
 						// Entries after index 0 that the restore list also holds are dropped. --i
 						// keeps the following item from being skipped.
-						for (int i = 1; i < this.sl.nextSounds.Count; ++i)
-							if (this.sm.restoreSounds.Contains(this.sl.nextSounds[i]))
+						for (int i = 1; i < this.spots.nextSounds.Count; ++i)
+							if (this.sounds.restoreSounds.Contains(this.spots.nextSounds[i]))
 							{
-								this.sl.nextSounds.RemoveAt(i);
+								this.spots.nextSounds.RemoveAt(i);
 								--i;
 							}
 
 						// Only restore entries marked with '@' are queued, without the marker.
-						for (int i = 1; i < this.sm.restoreSounds.Count; ++i)
-							if (this.sm.restoreSounds[i].StartsWith("@"))
-								this.sl.nextSounds.Add(this.sm.restoreSounds[i].Substring(1));
+						for (int i = 1; i < this.sounds.restoreSounds.Count; ++i)
+							if (this.sounds.restoreSounds[i].StartsWith("@"))
+								this.spots.nextSounds.Add(this.sounds.restoreSounds[i].Substring(1));
 
 						// The restore list is cut back to its first slot.
-						String tmp = this.sm.restoreSounds[0];
-						this.sm.restoreSounds.Clear();
-						this.sm.restoreSounds.Add(tmp);
+						String tmp = this.sounds.restoreSounds[0];
+						this.sounds.restoreSounds.Clear();
+						this.sounds.restoreSounds.Add(tmp);
 
 						isSoundNextOrRestore = true;
 					}
 
 					if (isSoundNextOrRestore)
-						this.sm.HandleSounds(this.sl.nextSounds);
+						this.sounds.HandleSounds(this.spots.nextSounds);
 
-					if (this.sh.additive)
+					if (this.handler.additive)
 					{
 						// Closing an additive overlay. When the last one closes and an unpause is
 						// pending, simulation and sound resume.
-						--this.sn.ml.LoadAdditiveCount;
+						--this.root.game.LoadAdditiveCount;
 
-						if (this.sn.ml.LoadAdditiveCount <= 0 && this.sn.ml.unPause && !this.sn.ml.Simulating)
+						if (this.root.game.LoadAdditiveCount <= 0 && this.root.game.unPause && !this.root.game.Simulating)
 						{
-							this.sn.ml.unPause = false;
-							this.sn.ml.Simulating = true;
-							this.sn.ml.SetAnimationSpeed(this.sn.ml.SimulationStepsPerSecond);
+							this.root.game.unPause = false;
+							this.root.game.Simulating = true;
+							this.root.game.SetAnimationSpeed(this.root.game.SimulationStepsPerSecond);
 							AudibleSortedSpriteBatch.Sounds.Pause = false;
 						}
 
 						// Controls added since the overlay opened are removed from the end.
 						// Shortcut references are cleared first so none point at a disposed
 						// control. XControl instances are removed but not disposed.
-						while (this.sn.ml.controls.Count > this.sn.previousControlsCount)
+						while (this.root.game.controls.Count > this.root.previousControlsCount)
 						{
-							if (this.sn.ml.controls[this.sn.ml.controls.Count - 1] == this.sn.ml.restart)
-								this.sn.ml.restart = null;
+							if (this.root.game.controls[this.root.game.controls.Count - 1] == this.root.game.restart)
+								this.root.game.restart = null;
 
-							if (this.sn.ml.controls[this.sn.ml.controls.Count - 1] == this.sn.ml.exit_level)
-								this.sn.ml.exit_level = null;
+							if (this.root.game.controls[this.root.game.controls.Count - 1] == this.root.game.exit_level)
+								this.root.game.exit_level = null;
 
-							if (this.sn.ml.controls[this.sn.ml.controls.Count - 1] == this.sn.ml.menu)
-								this.sn.ml.menu = null;
+							if (this.root.game.controls[this.root.game.controls.Count - 1] == this.root.game.menu)
+								this.root.game.menu = null;
 
-							if (this.sn.ml.controls[this.sn.ml.controls.Count - 1] == this.sn.ml.speed)
-								this.sn.ml.speed = null;
+							if (this.root.game.controls[this.root.game.controls.Count - 1] == this.root.game.speed)
+								this.root.game.speed = null;
 
-							if (this.sn.ml.controls[this.sn.ml.controls.Count - 1] == this.sn.ml.start)
-								this.sn.ml.start = null;
+							if (this.root.game.controls[this.root.game.controls.Count - 1] == this.root.game.start)
+								this.root.game.start = null;
 
-							for (int i = 0; i < this.sn.ml.speedButtons.Count; ++i)
-								if (this.sn.ml.controls[this.sn.ml.controls.Count - 1] == this.sn.ml.speedButtons[i])
+							for (int i = 0; i < this.root.game.speedButtons.Count; ++i)
+								if (this.root.game.controls[this.root.game.controls.Count - 1] == this.root.game.speedButtons[i])
 								{
-									this.sn.ml.speedButtons.RemoveAt(i);
+									this.root.game.speedButtons.RemoveAt(i);
 									--i;
 									break;
 								}
 
-							if (!(this.sn.ml.controls[this.sn.ml.controls.Count - 1] is GameBase.XControl))
-								this.sn.ml.controls[this.sn.ml.controls.Count - 1].Dispose();
+							if (!(this.root.game.controls[this.root.game.controls.Count - 1] is GameBase.XControl))
+								this.root.game.controls[this.root.game.controls.Count - 1].Dispose();
 
-							this.sn.ml.controls.RemoveAt(this.sn.ml.controls.Count - 1);
+							this.root.game.controls.RemoveAt(this.root.game.controls.Count - 1);
 						}
 
-						foreach (Sprite j in this.sn.disabled)
+						foreach (Sprite j in this.root.disabled)
 							j.Enabled = true;
 
 						// Dispose has to take the tile out of DecorativeTiles, or this loop never
 						// ends.
-						while (DecorativeTile.DecorativeTiles.Count > this.sn.startButtonSearch)
+						while (DecorativeTile.DecorativeTiles.Count > this.root.startButtonSearch)
 							DecorativeTile.DecorativeTiles[DecorativeTile.DecorativeTiles.Count - 1].Dispose();
 
-						this.sn.ml.level = this.loadAdditiveTo;
+						this.root.game.level = this.loadAdditiveTo;
 
-						this.sn.ml.EscapePressed = this.sn.keepEscapePressed;
+						this.root.game.EscapePressed = this.root.keepEscapePressed;
 					}
 					else
 					{
 						// Without a post-intro level, the escape target is the first later level
 						// outside the current level's directory.
-						if (this.sn.ml.postIntro == -1)
+						if (this.root.game.postIntro == -1)
 						{
 							String levelDir = null;
 
-							for (int i = 0; i < this.sn.ml.levels.Count; ++i)
+							for (int i = 0; i < this.root.game.levels.Count; ++i)
 								if (levelDir == null)
 								{
-									if (this.sn.ml.level == this.sn.ml.levels[i])
+									if (this.root.game.level == this.root.game.levels[i])
 									{
-										levelDir = this.sn.ml.level;
+										levelDir = this.root.game.level;
 										// The "..\\" prefix is set aside while the directory is
 										// taken, then restored. The trailing backslash makes
 										// StartsWith match whole directory names only.
@@ -464,37 +464,37 @@ namespace Game
 										levelDir = tmp + levelDir + "\\";
 									}
 								}
-								else if (!this.sn.ml.levels[i].StartsWith(levelDir))
+								else if (!this.root.game.levels[i].StartsWith(levelDir))
 								{
-									this.sn.ml.EscapeToLevel = this.sn.ml.levels[i];
+									this.root.game.EscapeToLevel = this.root.game.levels[i];
 									break;
 								}
 						}
 
-						if (this.sn.ml.postIntro != -1 && this.sn.ml.level == this.sn.ml.levels[this.sn.ml.postIntro])
+						if (this.root.game.postIntro != -1 && this.root.game.level == this.root.game.levels[this.root.game.postIntro])
 						{
 							// Only a button press asks to confirm exiting. Escape with a null
 							// button does nothing here.
 							if(which != null)
-								this.sn.ml.CreateConfirmationGUI(this.sp, "ExitGameConfirmationGUI");
+								this.root.game.CreateConfirmationGUI(this.sp, "ExitGameConfirmationGUI");
 						}
 						else
 						{
 							// The current level is popped from the history so going back never
 							// returns to it.
-							if (this.sn.ml.levelsHistory.Count > 0 && this.sn.ml.levelsHistory[this.sn.ml.levelsHistory.Count - 1] == this.sn.ml.Level)
-								this.sn.ml.levelsHistory.RemoveAt(this.sn.ml.levelsHistory.Count - 1);
+							if (this.root.game.levelsHistory.Count > 0 && this.root.game.levelsHistory[this.root.game.levelsHistory.Count - 1] == this.root.game.Level)
+								this.root.game.levelsHistory.RemoveAt(this.root.game.levelsHistory.Count - 1);
 
-							if (String.IsNullOrEmpty(this.sn.ml.EscapeToLevel))
+							if (String.IsNullOrEmpty(this.root.game.EscapeToLevel))
 							{
-								if (this.sn.ml.levelsHistory.Count == 0 || this.sn.ml.levelsHistory[this.sn.ml.levelsHistory.Count - 1] == this.sn.ml.Level)
+								if (this.root.game.levelsHistory.Count == 0 || this.root.game.levelsHistory[this.root.game.levelsHistory.Count - 1] == this.root.game.Level)
 								{
 									// With no target and no usable history, go to the post-intro
 									// level, or level 0, relative to the current index.
-									for (int i = 0; i < this.sn.ml.levels.Count; ++i)
-										if (this.sn.ml.levels[i] == this.sn.ml.level)
+									for (int i = 0; i < this.root.game.levels.Count; ++i)
+										if (this.root.game.levels[i] == this.root.game.level)
 										{
-											this.sn.ml.ChangeLevel(Math.Max(0, this.sn.ml.postIntro) - i);
+											this.root.game.ChangeLevel(Math.Max(0, this.root.game.postIntro) - i);
 											break;
 										}
 
@@ -502,11 +502,11 @@ namespace Game
 								}
 							}
 
-							String ets = this.sn.ml.EscapeToLevel;
-							this.sn.ml.EscapeToLevel = "";
+							String ets = this.root.game.EscapeToLevel;
+							this.root.game.EscapeToLevel = "";
 
 							if (String.IsNullOrEmpty(ets))
-								ets = this.sn.ml.levelsHistory[this.sn.ml.levelsHistory.Count - 1];
+								ets = this.root.game.levelsHistory[this.root.game.levelsHistory.Count - 1];
 
 							// Level names are stored with ".lvl" and matched with or without
 							// "..\\".
@@ -516,19 +516,19 @@ namespace Game
 							int from = -1,
 								to	 = -1;
 
-							for (int i = 0; i < this.sn.ml.levels.Count; ++i)
+							for (int i = 0; i < this.root.game.levels.Count; ++i)
 							{
-								if (this.sn.ml.level == this.sn.ml.levels[i])
+								if (this.root.game.level == this.root.game.levels[i])
 									from = i;
 
-								if (ets == this.sn.ml.levels[i] || "..\\" + ets == this.sn.ml.levels[i])
+								if (ets == this.root.game.levels[i] || "..\\" + ets == this.root.game.levels[i])
 									to = i;
 
 								// ChangeLevel takes an offset. If either level is not found,
 								// nothing changes.
 								if (from != -1 && to != -1)
 								{
-									this.sn.ml.ChangeLevel(to - from);
+									this.root.game.ChangeLevel(to - from);
 
 									break;
 								}
@@ -545,23 +545,23 @@ namespace Game
 
 		private sealed class ba
 		{
-			public GameBase.az						sq;
+			public GameBase.az						scope;
 
-			public GameBase.ay						sr;
+			public GameBase.ay						function;
 
-			public GameBase.ah ss;
+			public GameBase.ah handler;
 
-			public GameBase.ag st;
+			public GameBase.ag line;
 
-			public GameBase.ae su;
+			public GameBase.ae style;
 
-			public GameBase.ad sv;
+			public GameBase.ad once;
 
-			public GameBase.ac sw;
+			public GameBase.ac spots;
 
-			public GameBase.ab sx;
+			public GameBase.ab sounds;
 
-			public GameBase.aa sy;
+			public GameBase.aa root;
 
 			public bool disabledExitButton;
 
@@ -574,21 +574,21 @@ namespace Game
 			public void sz(Button	which)
 			{
 				// Names must be non-empty and unique by exact comparison.
-				if (!String.IsNullOrEmpty(this.su.textInput) && this.sy.ml.Profiles.TrueForAll(profile => profile.Name != this.su.textInput))
+				if (!String.IsNullOrEmpty(this.style.textInput) && this.root.game.Profiles.TrueForAll(profile => profile.Name != this.style.textInput))
 				{
 					GameBase.Profile		profile		=
-						new GameBase.Profile(this.su.textInput);
+						new GameBase.Profile(this.style.textInput);
 
-					this.sy.ml.Profiles.Add(profile);
+					this.root.game.Profiles.Add(profile);
 					// The new profile is the last one, so its slot folder is "Slot" plus Count -
 					// 1.
 					GameBase.Slot =
-						"Slot" + (this.sy.ml.CurrentProfile = (GameBase.CurrentProfileWrapper)(uint)(this.sy.ml.Profiles.Count - 1)) + "\\";
+						"Slot" + (this.root.game.CurrentProfile = (GameBase.CurrentProfileWrapper)(uint)(this.root.game.Profiles.Count - 1)) + "\\";
 
-					this.ss.UpdateAchievements();
+					this.handler.UpdateAchievements();
 
-					if (this.sy.ml.ix != null)
-						this.sy.ml.ix();
+					if (this.root.game.ix != null)
+						this.root.game.ix();
 
 					GameBase.CurrentProfileWrapper	c						=
 						new GameBase.CurrentProfileWrapper();
@@ -596,20 +596,20 @@ namespace Game
 					// Settings.ini is only rewritten when its stored profile differs.
 					c = (GameBase.CurrentProfileWrapper)Game.LoadSettings(Game.OpenStorageStream("Settings.ini", FileMode.Open), c);
 					
-					if((uint)c != (uint)this.sy.ml.CurrentProfile)
-						Game.WriteSettings("Settings.ini", this.sy.ml.CurrentProfile);
+					if((uint)c != (uint)this.root.game.CurrentProfile)
+						Game.WriteSettings("Settings.ini", this.root.game.CurrentProfile);
 
 					Game.WriteSettings(GameBase.Slot + GameBase.PlayerInfo, profile);
 
-					if (this.su.scrollableCanvas == null && this.sy.ml.EscapePressed != null)
+					if (this.style.scrollableCanvas == null && this.root.game.EscapePressed != null)
 					{
 						if (this.disabledExitButton)
-							this.su.exitButton.Enabled = true;
+							this.style.exitButton.Enabled = true;
 
-						this.sy.ml.EscapePressed(null);
+						this.root.game.EscapePressed(null);
 					}
 
-					this.sy.ml.UpdateProfileCanvas(profile);
+					this.root.game.UpdateProfileCanvas(profile);
 				}
 			}
 
@@ -619,14 +619,14 @@ namespace Game
 
 				// Enter acts on the press edge only, so holding it confirms once.
 				if (newKeyState.IsKeyDown(Keys.Enter) && this.lastKeyState.IsKeyDown(Keys.Enter) == false)
-					this.Confirm((Button)this.ss.control);
+					this.Confirm((Button)this.handler.control);
 
 				this.lastKeyState = newKeyState;
 			}
 
 			public void tb(Object sender, EventArgs e)
 			{
-				this.sy.ml.DrawEnds -= this.WatchConfirmKey;
+				this.root.game.DrawEnds -= this.WatchConfirmKey;
 			}
 		}
 
@@ -636,23 +636,23 @@ namespace Game
 
 		private sealed class bb
 		{
-			public GameBase.az						td;
+			public GameBase.az						scope;
 
-			public GameBase.ay						te;
+			public GameBase.ay						function;
 
-			public GameBase.ah tf;
+			public GameBase.ah handler;
 
-			public GameBase.ag tg;
+			public GameBase.ag line;
 
-			public GameBase.ae th;
+			public GameBase.ae style;
 
-			public GameBase.ad ti;
+			public GameBase.ad once;
 
-			public GameBase.ac tj;
+			public GameBase.ac spots;
 
-			public GameBase.ab tk;
+			public GameBase.ab sounds;
 
-			public GameBase.aa tl;
+			public GameBase.aa root;
 
 			public String slot;
 
@@ -667,9 +667,9 @@ namespace Game
 				int controlLevelIndex = -1;
 				// The search starts at the level after the current one and takes the first index
 				// that no slot holds.
-				for (int i = 0; i < this.tl.ml.levels.Count; ++i)
+				for (int i = 0; i < this.root.game.levels.Count; ++i)
 				{
-					if (this.tl.ml.level == this.tl.ml.levels[i])
+					if (this.root.game.level == this.root.game.levels[i])
 					{
 						controlLevelIndex = i;
 						++i;
@@ -678,8 +678,8 @@ namespace Game
 					if (controlLevelIndex != -1)
 					{
 						bool isAvailable = true;
-						for (int ii = 0; ii < this.th.slots.Count; ++ii)
-							if (i == this.th.slots[ii].Value)
+						for (int ii = 0; ii < this.style.slots.Count; ++ii)
+							if (i == this.style.slots[ii].Value)
 							{
 								isAvailable = false;
 								break;
@@ -693,12 +693,12 @@ namespace Game
 							// change happens once the timeout runs out.
 							if (this.continuationTimeout > 0 && this.continuation != -1)
 							{
-								this.tl.ml.LoadAdditiveTo = this.tl.ml.level;
-								this.tl.ml.IsMouseVisible = false;
-								this.tl.ml.ChangeLevel(this.continuation - controlLevelIndex);
-								this.tl.ml.LoadAdditiveCount = 0;
-								this.tl.ml.LoadAdditiveTo = null;
-								this.tl.ml.level = this.tl.l;
+								this.root.game.LoadAdditiveTo = this.root.game.level;
+								this.root.game.IsMouseVisible = false;
+								this.root.game.ChangeLevel(this.continuation - controlLevelIndex);
+								this.root.game.LoadAdditiveCount = 0;
+								this.root.game.LoadAdditiveTo = null;
+								this.root.game.level = this.root.l;
 								Input.Enabled = false;
 
 								// The delegate is declared before it is assigned so the lambda can
@@ -709,15 +709,15 @@ namespace Game
 									{
 										if ((this.continuationTimeout -= gameTime.ElapsedGameTime.TotalSeconds) <= 0)
 										{
-											this.tl.ml.DrawEnds -= Timeout;
+											this.root.game.DrawEnds -= Timeout;
 
-											this.tl.ml.ChangeLevel(delta);
+											this.root.game.ChangeLevel(delta);
 										}
 									};
-								this.tl.ml.DrawEnds += Timeout;
+								this.root.game.DrawEnds += Timeout;
 							}
 							else
-								this.tl.ml.ChangeLevel(delta);
+								this.root.game.ChangeLevel(delta);
 
 							break;
 						}
@@ -744,23 +744,23 @@ namespace Game
 
 			public GameBase.bb ub;
 
-			public GameBase.az uc;
+			public GameBase.az scope;
 
-			public GameBase.ay ud;
+			public GameBase.ay function;
 
-			public GameBase.ah ue;
+			public GameBase.ah handler;
 
-			public GameBase.ag uf;
+			public GameBase.ag line;
 
-			public GameBase.ae ug;
+			public GameBase.ae style;
 
-			public GameBase.ad uh;
+			public GameBase.ad once;
 
-			public GameBase.ac ui;
+			public GameBase.ac spots;
 
-			public GameBase.ab uj;
+			public GameBase.ab sounds;
 
-			public GameBase.aa uk;
+			public GameBase.aa root;
 
 			public Particle.Emitter			trophyProgressBarBeginning,
 											trophyProgressBarEnd;
@@ -793,23 +793,23 @@ namespace Game
 
 		private sealed class bg
 		{
-			public GameBase.az um;
+			public GameBase.az scope;
 
-			public GameBase.ay un;
+			public GameBase.ay function;
 
-			public GameBase.ah uo;
+			public GameBase.ah handler;
 
-			public GameBase.ag up;
+			public GameBase.ag line;
 
-			public GameBase.ae uq;
+			public GameBase.ae style;
 
-			public GameBase.ad ur;
+			public GameBase.ad once;
 
-			public GameBase.ac us;
+			public GameBase.ac spots;
 
-			public GameBase.ab ut;
+			public GameBase.ab sounds;
 
-			public GameBase.aa uu;
+			public GameBase.aa root;
 
 			public String icon;
 
@@ -821,7 +821,7 @@ namespace Game
 					w.WriteLine(this.icon);
 				}
 
-				this.uu.ml.ChangeLevel(1);
+				this.root.game.ChangeLevel(1);
 			}
 		}
 
@@ -833,23 +833,23 @@ namespace Game
 		{
 			public GameBase.bg			uw;
 
-			public GameBase.az ux;
+			public GameBase.az scope;
 
-			public GameBase.ay uy;
+			public GameBase.ay function;
 
-			public GameBase.ah uz;
+			public GameBase.ah handler;
 
-			public GameBase.ag va;
+			public GameBase.ag line;
 
-			public GameBase.ae vb;
+			public GameBase.ae style;
 
-			public GameBase.ad vc;
+			public GameBase.ad once;
 
-			public GameBase.ac vd;
+			public GameBase.ac spots;
 
-			public GameBase.ab ve;
+			public GameBase.ab sounds;
 
-			public GameBase.aa vf;
+			public GameBase.aa root;
 
 			public Action<GameTime>			SkipChooseSlotIcon;
 
@@ -861,14 +861,14 @@ namespace Game
 				// skipChooseSlotIconCount + 1 updates.
 				if (this.skipChooseSlotIconCount-- == 0)
 				{
-					this.vf.ml.UpdateEnds -= this.SkipChooseSlotIcon;
+					this.root.game.UpdateEnds -= this.SkipChooseSlotIcon;
 
-					float	wantedFadeDuration	= this.vf.ml.Settings.FadeDuration;
+					float	wantedFadeDuration	= this.root.game.Settings.FadeDuration;
 											
 					// The fade is off only for this change, then restored.
-					this.vf.ml.Settings.FadeDuration = 0;
-					this.vf.ml.ChangeLevel(1);
-					this.vf.ml.Settings.FadeDuration = wantedFadeDuration;
+					this.root.game.Settings.FadeDuration = 0;
+					this.root.game.ChangeLevel(1);
+					this.root.game.Settings.FadeDuration = wantedFadeDuration;
 				}
 			}
 		}
@@ -879,82 +879,82 @@ namespace Game
 
 		private sealed class bi
 		{
-			public GameBase.az			vh;
+			public GameBase.az			scope;
 
-			public GameBase.ay vi;
+			public GameBase.ay function;
 
-			public GameBase.ah vj;
+			public GameBase.ah handler;
 
-			public GameBase.ag vk;
+			public GameBase.ag line;
 
-			public GameBase.ae vl;
+			public GameBase.ae style;
 
-			public GameBase.ad vm;
+			public GameBase.ad once;
 
-			public GameBase.ac vn;
+			public GameBase.ac spots;
 
-			public GameBase.ab vo;
+			public GameBase.ab sounds;
 
-			public GameBase.aa vp;
+			public GameBase.aa root;
 
 			public bool isAdditive;
 
 			public void vq(GameBase.Profile		profile)
 			{
-				if (this.vp.ml.Profiles.Count <= this.vl.scrollableCanvasItems.Count)
+				if (this.root.game.Profiles.Count <= this.style.scrollableCanvasItems.Count)
 				{
-					foreach (ScrollableCanvasItem j in this.vl.scrollableCanvasItems)
+					foreach (ScrollableCanvasItem j in this.style.scrollableCanvasItems)
 						j.Enabled = true;
 
 					// The newest profile fills the list item at Count - 1, and the next spare item
 					// is shown disabled.
-					this.vl.scrollableCanvasItems[this.vp.ml.Profiles.Count - 1].Text = this.vp.ml.Profiles[this.vp.ml.Profiles.Count - 1].Name;
-					this.vl.scrollableCanvasItems[(int)this.vl.ScrollableCanvasItemsLimitCount].Enabled = false;
-					this.vl.scrollableCanvasItems[(int)this.vl.ScrollableCanvasItemsLimitCount].Visible = true;
-					++this.vl.ScrollableCanvasItemsLimitCount;
+					this.style.scrollableCanvasItems[this.root.game.Profiles.Count - 1].Text = this.root.game.Profiles[this.root.game.Profiles.Count - 1].Name;
+					this.style.scrollableCanvasItems[(int)this.style.ScrollableCanvasItemsLimitCount].Enabled = false;
+					this.style.scrollableCanvasItems[(int)this.style.ScrollableCanvasItemsLimitCount].Visible = true;
+					++this.style.ScrollableCanvasItemsLimitCount;
 
-					if (this.vl.scrollCanvas != null)
+					if (this.style.scrollCanvas != null)
 					{
-						this.vl.scrollCanvas.Enabled = true;
+						this.style.scrollCanvas.Enabled = true;
 						// Setting 0 and then 1 makes sure the value really changes.
-						this.vl.scrollCanvas.Value = 0;
-						this.vl.scrollCanvas.Value = 1;
+						this.style.scrollCanvas.Value = 0;
+						this.style.scrollCanvas.Value = 1;
 					}
 				}
-				else if (this.vl.scrollableCanvas != null)
-					if (this.vp.ml.EscapePressed != null)
+				else if (this.style.scrollableCanvas != null)
+					if (this.root.game.EscapePressed != null)
 					{
-						String	level					= this.vp.ml.level;
-						float	wantedFadeDuration		= this.vp.ml.Settings.FadeDuration;
+						String	level					= this.root.game.level;
+						float	wantedFadeDuration		= this.root.game.Settings.FadeDuration;
 						
 						// With the list full, escape is taken and the same level reloads at once
 						// so the list is rebuilt.
-						this.vp.ml.Settings.FadeDuration = 0;
-						this.vp.ml.EscapePressed(null);
+						this.root.game.Settings.FadeDuration = 0;
+						this.root.game.EscapePressed(null);
 
 						int from = -1,
 							to	 = -1;
 
-						for (int b = 0; b < this.vp.ml.levels.Count; ++b)
+						for (int b = 0; b < this.root.game.levels.Count; ++b)
 						{
-							if (this.vp.ml.level == this.vp.ml.levels[b])
+							if (this.root.game.level == this.root.game.levels[b])
 								from = b;
 
-							if (level == this.vp.ml.levels[b] || @"..\" + level == this.vp.ml.levels[b])
+							if (level == this.root.game.levels[b] || @"..\" + level == this.root.game.levels[b])
 								to = b;
 
 							if (from != -1 && to != -1)
 							{
 								if (this.isAdditive)
-									this.vp.ml.LoadAdditiveTo = this.vp.ml.level;
+									this.root.game.LoadAdditiveTo = this.root.game.level;
 
-								this.vp.ml.ChangeLevel(to - from);
+								this.root.game.ChangeLevel(to - from);
 
 								break;
 							}
 						}
 
-						this.vp.ml.Settings.FadeDuration = wantedFadeDuration;
+						this.root.game.Settings.FadeDuration = wantedFadeDuration;
 					}
 			}
 		}
@@ -965,23 +965,23 @@ namespace Game
 
 		private sealed class bj
 		{
-			public GameBase.az			vr;
+			public GameBase.az			scope;
 
-			public GameBase.ay vs;
+			public GameBase.ay function;
 
-			public GameBase.ah vt;
+			public GameBase.ah handler;
 
-			public GameBase.ag vu;
+			public GameBase.ag line;
 
-			public GameBase.ae vv;
+			public GameBase.ae style;
 
-			public GameBase.ad vw;
+			public GameBase.ad once;
 
-			public GameBase.ac vx;
+			public GameBase.ac spots;
 
-			public GameBase.ab vy;
+			public GameBase.ab sounds;
 
-			public GameBase.aa vz;
+			public GameBase.aa root;
 
 			public int direction;
 
@@ -990,8 +990,8 @@ namespace Game
 				int i		= 0;
 
 				// An unknown current language is treated as index 0. Stepping wraps at both ends.
-				for (uint j = 0; j < this.vv.languages.Key.Count; ++j)
-					if (this.vz.ml.Language == "Languages\\" + this.vv.languages.Key[(int)j] + "\\")
+				for (uint j = 0; j < this.style.languages.Key.Count; ++j)
+					if (this.root.game.Language == "Languages\\" + this.style.languages.Key[(int)j] + "\\")
 					{
 						i = (int)j;
 						break;
@@ -1000,19 +1000,19 @@ namespace Game
 				i += this.direction;
 
 				if (i < 0)
-					i = this.vv.languages.Key.Count - 1;
+					i = this.style.languages.Key.Count - 1;
 
-				if (i >= this.vv.languages.Key.Count)
+				if (i >= this.style.languages.Key.Count)
 					i = 0;
 
-				this.vz.ml.Language = "Languages\\" + (GameBase.UserSettings.Language = this.vv.languages.Key[i]) + "\\";
+				this.root.game.Language = "Languages\\" + (GameBase.UserSettings.Language = this.style.languages.Key[i]) + "\\";
 
-				if (this.vv.languages.Value != null)
+				if (this.style.languages.Value != null)
 				{
-					((Sprite)this.vv.languages.Value).Texture = this.vz.ml.ContentLoad<MGF.TextureSections>(this.vz.ml.Language + "Language") ?? this.vz.ml.ContentLoad<MGF.TextureSections>("Language");
+					((Sprite)this.style.languages.Value).Texture = this.root.game.ContentLoad<MGF.TextureSections>(this.root.game.Language + "Language") ?? this.root.game.ContentLoad<MGF.TextureSections>("Language");
 
-					if (this.vv.languages.Value as Button != null)
-						((Button)this.vv.languages.Value).TexturePush = ((Button)this.vv.languages.Value).TextureOver = ((Sprite)this.vv.languages.Value).Texture;
+					if (this.style.languages.Value as Button != null)
+						((Button)this.style.languages.Value).TexturePush = ((Button)this.style.languages.Value).TextureOver = ((Sprite)this.style.languages.Value).Texture;
 				}
 
 				Localization.Reload();
@@ -1025,31 +1025,31 @@ namespace Game
 
 		private sealed class bk
 		{
-			public GameBase.az			wb;
+			public GameBase.az			scope;
 
-			public GameBase.ay wc;
+			public GameBase.ay function;
 
-			public GameBase.ah wd;
+			public GameBase.ah handler;
 
-			public GameBase.ag we;
+			public GameBase.ag line;
 
-			public GameBase.ae wf;
+			public GameBase.ae style;
 
-			public GameBase.ad wg;
+			public GameBase.ad once;
 
-			public GameBase.ac wh;
+			public GameBase.ac spots;
 
-			public GameBase.ab wi;
+			public GameBase.ab sounds;
 
-			public GameBase.aa wj;
+			public GameBase.aa root;
 
 			public String link;
 
 			public void wk(Button	which)
 			{
 				// OnExiting is raised by hand before Exit.
-				this.wj.ml.OnExiting(this.wj.ml, new EventArgs());
-				this.wj.ml.Exit();
+				this.root.game.OnExiting(this.root.game, new EventArgs());
+				this.root.game.Exit();
 			}
 
 		}
@@ -1059,23 +1059,23 @@ namespace Game
 
 		private sealed partial class bl
 		{
-			public GameBase.az								wl;
+			public GameBase.az								scope;
 
-			public GameBase.ay								wm;
+			public GameBase.ay								function;
 
-			public GameBase.ah wn;
+			public GameBase.ah handler;
 
-			public GameBase.ag wo;
+			public GameBase.ag line;
 
-			public GameBase.ae wp;
+			public GameBase.ae style;
 
-			public GameBase.ad wq;
+			public GameBase.ad once;
 
-			public GameBase.ac wr;
+			public GameBase.ac spots;
 
-			public GameBase.ab ws;
+			public GameBase.ab sounds;
 
-			public GameBase.aa wt;
+			public GameBase.aa root;
 
 			public String					format;
 

@@ -11,13 +11,13 @@ namespace Game
 				if (format == null)
 				{
 					format = "{0}";
-					if (wo.word.Length > wn.pos + 1)
+					if (line.word.Length > handler.pos + 1)
 						format = ((Sprite) text).Text;
 				}
 				var name = "";
 				// The uint cast turns a negative index into a huge one, so this single comparison
 				// rejects both negative and too-large values, and the name stays empty.
-				if ((uint) wt.ml.CurrentProfile < wt.ml.Profiles.Count) name = wt.ml.Profiles[(int) (uint) wt.ml.CurrentProfile].Name;
+				if ((uint) root.game.CurrentProfile < root.game.Profiles.Count) name = root.game.Profiles[(int) (uint) root.game.CurrentProfile].Name;
 				var text1 = string.Format(format, name);
 				// Assigns only on change, so an unchanged name leaves the text alone.
 				if (((Sprite) text).Text != text1)
@@ -26,31 +26,31 @@ namespace Game
 
 			public void wv(object sender, System.EventArgs e)
 			{
-				wt.ml.OnProfileChanged -= adjustText;
+				root.game.OnProfileChanged -= adjustText;
 			}
 		}
 
 		private sealed class bm
 		{
 			public bl ww;
-			public az wx;
-			public ay wy;
-			public ah wz;
-			public ag xa;
-			public ae xb;
-			public ad xc;
-			public ac xd;
-			public ab xe;
-			public aa xf;
+			public az scope;
+			public ay function;
+			public ah handler;
+			public ag line;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 
 			public System.Action<Microsoft.Xna.Framework.GameTime> ShowNewProfileDialog;
 
 			public void xg(Microsoft.Xna.Framework.GameTime gameTime)
 			{
 // gameTime (not used)
-				xf.ml.DrawEnds -= ShowNewProfileDialog;
+				root.game.DrawEnds -= ShowNewProfileDialog;
 				string loadLevel = null;
-				if (xf.ml.Settings.Assignments.TryGetValue("NewProfileDialog", out loadLevel))
+				if (root.game.Settings.Assignments.TryGetValue("NewProfileDialog", out loadLevel))
 				{
 					// Appends ".lvl" if missing, so names with or without the extension match. The
 					// list entry may also carry a "..\\" prefix.
@@ -58,23 +58,23 @@ namespace Game
 						loadLevel += ".lvl";
 					var loadLevelId = -1;
 					var levelId = -1;
-					for (var i = 0; i < xf.ml.levels.Count; i++)
+					for (var i = 0; i < root.game.levels.Count; i++)
 					{
-						if (xf.ml.level == xf.ml.levels[i])
+						if (root.game.level == root.game.levels[i])
 							levelId = i;
-						if (loadLevel == xf.ml.levels[i] || "..\\" + loadLevel == xf.ml.levels[i])
+						if (loadLevel == root.game.levels[i] || "..\\" + loadLevel == root.game.levels[i])
 							loadLevelId = i;
 						// Not over itself: on the profiles screen the ProfileName text may have opened it.
 						if (levelId != -1 && loadLevelId != -1 && levelId != loadLevelId)
 						{
 							// The additive target is set only for this one call and cleared
 							// afterwards, so later level changes load normally.
-							xf.ml.LoadAdditiveTo = xf.ml.level;
+							root.game.LoadAdditiveTo = root.game.level;
 							// ChangeLevel takes an offset from the current level. For example,
 							// current at 3 and target at 5 gives ChangeLevel(2). If either level
 							// is not in the list, nothing happens.
-							xf.ml.ChangeLevel(loadLevelId - levelId);
-							xf.ml.LoadAdditiveTo = null;
+							root.game.ChangeLevel(loadLevelId - levelId);
+							root.game.LoadAdditiveTo = null;
 							break;
 						}
 					}
@@ -84,53 +84,53 @@ namespace Game
 
 		private sealed class bn
 		{
-			public az xh;
-			public ay xi;
-			public ah xj;
-			public ag xk;
-			public ae xl;
-			public ad xm;
-			public ac xn;
-			public ab xo;
-			public aa xp;
+			public az scope;
+			public ay function;
+			public ah handler;
+			public ag line;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 
 			public System.Action<Microsoft.Xna.Framework.GameTime> adjustScrollCanvas;
 
 			public void xq(Microsoft.Xna.Framework.GameTime gameTime)
 			{
 // gameTime (not used)
-				xp.ml.DrawEnds -= adjustScrollCanvas;
-				xl.ScrollableCanvasItemsLimitCount = (uint) xp.ml.Profiles.Count;
-				for (var i = 0; i < xl.scrollableCanvasItems.Count; i++)
+				root.game.DrawEnds -= adjustScrollCanvas;
+				style.ScrollableCanvasItemsLimitCount = (uint) root.game.Profiles.Count;
+				for (var i = 0; i < style.scrollableCanvasItems.Count; i++)
 				{
 					// Items beyond the profile count are hidden rather than removed.
-					if (i < xp.ml.Profiles.Count)
-						xl.scrollableCanvasItems[i].Text = xp.ml.Profiles[i].Name;
+					if (i < root.game.Profiles.Count)
+						style.scrollableCanvasItems[i].Text = root.game.Profiles[i].Name;
 					else
-						xl.scrollableCanvasItems[i].Visible = false;
+						style.scrollableCanvasItems[i].Visible = false;
 					// A negative current profile casts to a huge uint, so no item gets disabled.
-					if (i == (uint) xp.ml.CurrentProfile)
-						xl.scrollableCanvasItems[i].Enabled = false;
+					if (i == (uint) root.game.CurrentProfile)
+						style.scrollableCanvasItems[i].Enabled = false;
 				}
 				// Maps the current profile to a 0..1 slider value. For example, 5 profiles with
 				// current 2 gives 2 / 4 = 0.5. With one profile this is 0 / 0, which is NaN, and
 				// zo resets NaN to 0.
-				if (xl.scrollCanvas != null)
-					xl.scrollCanvas.Value = (float) (uint) xp.ml.CurrentProfile / (xl.ScrollableCanvasItemsLimitCount - 1);
+				if (style.scrollCanvas != null)
+					style.scrollCanvas.Value = (float) (uint) root.game.CurrentProfile / (style.ScrollableCanvasItemsLimitCount - 1);
 			}
 		}
 
 		private sealed class bo
 		{
-			public az xr;
-			public ay xs;
-			public ah xt;
-			public ag xu;
-			public ae xv;
-			public ad xw;
-			public ac xx;
-			public ab xy;
-			public aa xz;
+			public az scope;
+			public ay function;
+			public ah handler;
+			public ag line;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 			public string loadLevel;
 
 			public void ya(Button which)
@@ -138,16 +138,16 @@ namespace Game
 // which (not used)
 				var loadLevelId = -1;
 				var levelId = -1;
-				for (var i = 0; i < xz.ml.levels.Count; i++)
+				for (var i = 0; i < root.game.levels.Count; i++)
 				{
-					if (xz.ml.level == xz.ml.levels[i])
+					if (root.game.level == root.game.levels[i])
 						levelId = i;
-					if (loadLevel == xz.ml.levels[i] || "..\\" + loadLevel == xz.ml.levels[i])
+					if (loadLevel == root.game.levels[i] || "..\\" + loadLevel == root.game.levels[i])
 						loadLevelId = i;
 					if (levelId != -1 && loadLevelId != -1)
 					{
-						xz.ml.ChangeLevel(loadLevelId - levelId);
-						xz.ml.postAutoloadOnce = xz.l;
+						root.game.ChangeLevel(loadLevelId - levelId);
+						root.game.postAutoloadOnce = root.l;
 						break;
 					}
 				}
@@ -156,22 +156,22 @@ namespace Game
 
 		private sealed class bp
 		{
-			public az yb;
-			public ay yc;
-			public ah yd;
-			public ag ye;
-			public ae yf;
-			public ad yg;
-			public ac yh;
-			public ab yi;
-			public aa yj;
+			public az scope;
+			public ay function;
+			public ah handler;
+			public ag line;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 			public uint subScreenIndex;
 
 			public void yk(Button which)
 			{
 // which (not used)
-				yf.currentSubScreen = subScreenIndex;
-				foreach (var subScreenElement in yf.subScreen)
+				style.currentSubScreen = subScreenIndex;
+				foreach (var subScreenElement in style.subScreen)
 				{
 					// Key lists the sub-screens an entry belongs to. Entries outside the chosen
 					// sub-screen get both of their parts hidden.
@@ -181,16 +181,16 @@ namespace Game
 						var @ref = false;
 						// A handler can set the ref flag to take over the change, and the
 						// visibility is then left untouched.
-						if (yj.ml.OnSubScreenVisibleChanged != null)
-							yj.ml.OnSubScreenVisibleChanged(subScreenElement.Value.Value.Key, subScreenVisible.Key, ref @ref);
+						if (root.game.OnSubScreenVisibleChanged != null)
+							root.game.OnSubScreenVisibleChanged(subScreenElement.Value.Value.Key, subScreenVisible.Key, ref @ref);
 						if (!@ref)
 							subScreenElement.Value.Value.Key.Visible = subScreenVisible.Key;
 					}
 					if (subScreenElement.Value.Value.Value != null && ((OrderedDrawableGameComponent) subScreenElement.Value.Value.Value).Visible != subScreenVisible.Value)
 					{
 						var @ref = false;
-						if (yj.ml.OnSubScreenVisibleChanged != null)
-							yj.ml.OnSubScreenVisibleChanged(subScreenElement.Value.Value.Value, subScreenVisible.Value, ref @ref);
+						if (root.game.OnSubScreenVisibleChanged != null)
+							root.game.OnSubScreenVisibleChanged(subScreenElement.Value.Value.Value, subScreenVisible.Value, ref @ref);
 						if (!@ref)
 							((OrderedDrawableGameComponent) subScreenElement.Value.Value.Value).Visible = subScreenVisible.Value;
 					}
@@ -200,25 +200,25 @@ namespace Game
 
 		private sealed class bq
 		{
-			public az yl;
-			public ay ym;
-			public ah yn;
-			public ag yo;
-			public ae yp;
-			public ad yq;
-			public ac yr;
-			public ab ys;
-			public aa yt;
+			public az scope;
+			public ay function;
+			public ah handler;
+			public ag line;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 			public Button toggle;
 			public string[] states;
 
 			public void yu(Button which)
 			{
 // which (not used)
-				if (ym.buttonFunction == ButtonFunctions.ToggleFullScreen)
-					yt.ml.ToggleFullScreen();
+				if (function.buttonFunction == ButtonFunctions.ToggleFullScreen)
+					root.game.ToggleFullScreen();
 				else
-					yt.ml.UseCustomMouseCursor = UserSettings.UseCustomMouseCursor = !UserSettings.UseCustomMouseCursor;
+					root.game.UseCustomMouseCursor = UserSettings.UseCustomMouseCursor = !UserSettings.UseCustomMouseCursor;
 				Show();
 			}
 
@@ -230,62 +230,62 @@ namespace Game
 				// Texture states[0] means on and states[1] means off. states[2] is the path
 				// prefix, and the Over, Push and Disabled variants are found by suffix on the new
 				// name.
-				var state = (ym.buttonFunction == ButtonFunctions.ToggleFullScreen ? UserSettings.IsFullScreen : UserSettings.UseCustomMouseCursor) ? 0 : 1;
+				var state = (function.buttonFunction == ButtonFunctions.ToggleFullScreen ? UserSettings.IsFullScreen : UserSettings.UseCustomMouseCursor) ? 0 : 1;
 				// Textures are reloaded only when the name does not already end with the wanted
 				// state.
 				if (!Game.EndsWith(((Sprite) toggle).Texture.Name, states[state]))
 				{
-					((Sprite) toggle).Texture = yt.ml.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(states[2] + states[state]);
-					toggle.TextureOver = yt.ml.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(((Sprite) toggle).Texture.Name + "_Over");
-					toggle.TexturePush = yt.ml.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(((Sprite) toggle).Texture.Name + "_Push");
-					((Control) toggle).TextureDisabled = yt.ml.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(((Sprite) toggle).Texture.Name + "_Disabled");
+					((Sprite) toggle).Texture = root.game.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(states[2] + states[state]);
+					toggle.TextureOver = root.game.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(((Sprite) toggle).Texture.Name + "_Over");
+					toggle.TexturePush = root.game.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(((Sprite) toggle).Texture.Name + "_Push");
+					((Control) toggle).TextureDisabled = root.game.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(((Sprite) toggle).Texture.Name + "_Disabled");
 				}
 			}
 		}
 
 		private sealed class br
 		{
-			public az yv;
-			public ay yw;
-			public ah yx;
-			public ag yy;
-			public ae yz;
-			public ad za;
-			public ac zb;
-			public ab zc;
-			public aa zd;
+			public az scope;
+			public ay function;
+			public ah handler;
+			public ag line;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 			public string reload;
 			public string loadAdditiveTo_;
 
 			public void ze(Button which)
 			{
 // which (not used)
-				if (zd.ml.EscapePressed != null)
+				if (root.game.EscapePressed != null)
 				{
-					var wikiPageLink = yw.buttonFunction == ButtonFunctions.WikiForward ? zd.ml.currentWikiPage.Next : zd.ml.currentWikiPage.Previous;
+					var wikiPageLink = function.buttonFunction == ButtonFunctions.WikiForward ? root.game.currentWikiPage.Next : root.game.currentWikiPage.Previous;
 					// With no neighbour page the current page is kept, and the check below then
 					// does nothing.
 					if (wikiPageLink == null)
-						wikiPageLink = zd.ml.currentWikiPage;
+						wikiPageLink = root.game.currentWikiPage;
 					var wikiPage = wikiPageLink;
-					if (wikiPage != zd.ml.currentWikiPage)
+					if (wikiPage != root.game.currentWikiPage)
 					{
-						zd.ml.EscapePressed(null);
-						zd.ml.currentWikiPage = wikiPage;
+						root.game.EscapePressed(null);
+						root.game.currentWikiPage = wikiPage;
 						var loadLevelId = -1;
 						var levelId = -1;
-						for (var i = 0; i < zd.ml.levels.Count; i++)
+						for (var i = 0; i < root.game.levels.Count; i++)
 						{
-							if (zd.ml.level == zd.ml.levels[i])
+							if (root.game.level == root.game.levels[i])
 								levelId = i;
 							// Only an exact match counts here, with no ".lvl" or "..\\" variants.
-							if (reload == zd.ml.levels[i])
+							if (reload == root.game.levels[i])
 								loadLevelId = i;
 							if (levelId != -1 && loadLevelId != -1)
 							{
-								zd.ml.LoadAdditiveTo = loadAdditiveTo_;
-								zd.ml.ChangeLevel(loadLevelId - levelId);
-								zd.ml.LoadAdditiveTo = null;
+								root.game.LoadAdditiveTo = loadAdditiveTo_;
+								root.game.ChangeLevel(loadLevelId - levelId);
+								root.game.LoadAdditiveTo = null;
 								break;
 							}
 						}
@@ -296,15 +296,15 @@ namespace Game
 
 		private sealed class bs
 		{
-			public az zf;
-			public ay zg;
-			public ah zh;
-			public ag zi;
-			public ae zj;
-			public ad zk;
-			public ac zl;
-			public ab zm;
-			public aa zn;
+			public az scope;
+			public ay function;
+			public ah handler;
+			public ag line;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 			public Microsoft.Xna.Framework.Vector2[] scrollableCanvasItemsInitialPositions;
 
 			public void zo(Slider slider)
@@ -314,7 +314,7 @@ namespace Game
 					slider.Value = 0;
 					return;
 				}
-				if (zj.scrollableCanvasItems.Count > 1)
+				if (style.scrollableCanvasItems.Count > 1)
 				{
 					// The first call sorts items along the slider axis, moves the item with the
 					// smallest leading edge to the front and the one with the largest trailing
@@ -322,7 +322,7 @@ namespace Game
 					// snapshot, so repeated moves never accumulate.
 					if (scrollableCanvasItemsInitialPositions == null)
 					{
-						zj.scrollableCanvasItems.Sort((lhs, rhs) =>
+						style.scrollableCanvasItems.Sort((lhs, rhs) =>
 						{
 							if (slider.Direction == Slider.DirectionValue.Horizontal)
 								return lhs.Position.X.CompareTo(rhs.Position.X);
@@ -330,10 +330,10 @@ namespace Game
 								return lhs.Position.Y.CompareTo(rhs.Position.Y);
 						});
 						int[] limit = new int[2];
-						for (var i = 0; i < zj.scrollableCanvasItems.Count; i++)
+						for (var i = 0; i < style.scrollableCanvasItems.Count; i++)
 						{
-							var pos0 = zj.scrollableCanvasItems[i].Position - .5f * new Microsoft.Xna.Framework.Vector2(zj.scrollableCanvasItems[i].Width, zj.scrollableCanvasItems[i].Height) - (zj.scrollableCanvasItems[limit[0]].Position - .5f * new Microsoft.Xna.Framework.Vector2(zj.scrollableCanvasItems[limit[0]].Width, zj.scrollableCanvasItems[limit[0]].Height));
-							var pos1 = zj.scrollableCanvasItems[i].Position + .5f * new Microsoft.Xna.Framework.Vector2(zj.scrollableCanvasItems[i].Width, zj.scrollableCanvasItems[i].Height) - (zj.scrollableCanvasItems[limit[1]].Position + .5f * new Microsoft.Xna.Framework.Vector2(zj.scrollableCanvasItems[limit[1]].Width, zj.scrollableCanvasItems[limit[1]].Height));
+							var pos0 = style.scrollableCanvasItems[i].Position - .5f * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvasItems[i].Width, style.scrollableCanvasItems[i].Height) - (style.scrollableCanvasItems[limit[0]].Position - .5f * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvasItems[limit[0]].Width, style.scrollableCanvasItems[limit[0]].Height));
+							var pos1 = style.scrollableCanvasItems[i].Position + .5f * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvasItems[i].Width, style.scrollableCanvasItems[i].Height) - (style.scrollableCanvasItems[limit[1]].Position + .5f * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvasItems[limit[1]].Width, style.scrollableCanvasItems[limit[1]].Height));
 							if (slider.Direction == Slider.DirectionValue.Horizontal)
 								pos0.Y = pos1.Y = 0f;
 							else
@@ -348,32 +348,32 @@ namespace Game
 						}
 						if (limit[0] != 0)
 						{
-							var minPosItem = zj.scrollableCanvasItems[limit[0]];
-							zj.scrollableCanvasItems.RemoveAt(limit[0]);
-							zj.scrollableCanvasItems.Insert(0, minPosItem);
+							var minPosItem = style.scrollableCanvasItems[limit[0]];
+							style.scrollableCanvasItems.RemoveAt(limit[0]);
+							style.scrollableCanvasItems.Insert(0, minPosItem);
 						}
-						if (limit[1] != zj.scrollableCanvasItems.Count - 1)
+						if (limit[1] != style.scrollableCanvasItems.Count - 1)
 						{
-							var maxPosItem = zj.scrollableCanvasItems[limit[1]];
-							zj.scrollableCanvasItems.RemoveAt(limit[1]);
-							zj.scrollableCanvasItems.Add(maxPosItem);
+							var maxPosItem = style.scrollableCanvasItems[limit[1]];
+							style.scrollableCanvasItems.RemoveAt(limit[1]);
+							style.scrollableCanvasItems.Add(maxPosItem);
 						}
-						scrollableCanvasItemsInitialPositions = new Microsoft.Xna.Framework.Vector2[zj.scrollableCanvasItems.Count];
-						for (var i = 0; i < zj.scrollableCanvasItems.Count; i++)
-							scrollableCanvasItemsInitialPositions[i] = zj.scrollableCanvasItems[i].Position;
+						scrollableCanvasItemsInitialPositions = new Microsoft.Xna.Framework.Vector2[style.scrollableCanvasItems.Count];
+						for (var i = 0; i < style.scrollableCanvasItems.Count; i++)
+							scrollableCanvasItemsInitialPositions[i] = style.scrollableCanvasItems[i].Position;
 					}
-					var realScrollableCanvasItemsCount = (int) (zj.ScrollableCanvasItemsLimitCount != 0 ? System.Math.Min(zj.ScrollableCanvasItemsLimitCount, zj.scrollableCanvasItems.Count) : zj.scrollableCanvasItems.Count);
+					var realScrollableCanvasItemsCount = (int) (style.ScrollableCanvasItemsLimitCount != 0 ? System.Math.Min(style.ScrollableCanvasItemsLimitCount, style.scrollableCanvasItems.Count) : style.scrollableCanvasItems.Count);
 					// Extent of the first to last counted item along each axis, divided by the
 					// canvas size, minus one: the part of the content that overflows, in canvas
 					// units. For example, items spanning 300 px in a 200 px canvas give 1.5 - 1 =
 					// 0.5, so a slider value of 1 shifts every item by 0.5 * 200 = 100 px.
-					var maxDisplacement = new Microsoft.Xna.Framework.Vector2((zj.scrollableCanvasItems[realScrollableCanvasItemsCount - 1].Position.X + .5f * zj.scrollableCanvasItems[realScrollableCanvasItemsCount - 1].Width - (zj.scrollableCanvasItems[0].Position.X - .5f * zj.scrollableCanvasItems[0].Width)) / zj.scrollableCanvas.Width, (zj.scrollableCanvasItems[realScrollableCanvasItemsCount - 1].Position.Y + .5f * zj.scrollableCanvasItems[realScrollableCanvasItemsCount - 1].Height - (zj.scrollableCanvasItems[0].Position.Y - .5f * zj.scrollableCanvasItems[0].Height)) / zj.scrollableCanvas.Height) - Microsoft.Xna.Framework.Vector2.One;
+					var maxDisplacement = new Microsoft.Xna.Framework.Vector2((style.scrollableCanvasItems[realScrollableCanvasItemsCount - 1].Position.X + .5f * style.scrollableCanvasItems[realScrollableCanvasItemsCount - 1].Width - (style.scrollableCanvasItems[0].Position.X - .5f * style.scrollableCanvasItems[0].Width)) / style.scrollableCanvas.Width, (style.scrollableCanvasItems[realScrollableCanvasItemsCount - 1].Position.Y + .5f * style.scrollableCanvasItems[realScrollableCanvasItemsCount - 1].Height - (style.scrollableCanvasItems[0].Position.Y - .5f * style.scrollableCanvasItems[0].Height)) / style.scrollableCanvas.Height) - Microsoft.Xna.Framework.Vector2.One;
 					if (slider.Direction == Slider.DirectionValue.Horizontal)
 						maxDisplacement.Y = 0;
 					else
 						maxDisplacement.X = 0;
-					for (var i = 0; i < zj.scrollableCanvasItems.Count; i++)
-						zj.scrollableCanvasItems[i].Position = scrollableCanvasItemsInitialPositions[i] - slider.Value * maxDisplacement * new Microsoft.Xna.Framework.Vector2(zj.scrollableCanvas.Width, zj.scrollableCanvas.Height);
+					for (var i = 0; i < style.scrollableCanvasItems.Count; i++)
+						style.scrollableCanvasItems[i].Position = scrollableCanvasItemsInitialPositions[i] - slider.Value * maxDisplacement * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvas.Width, style.scrollableCanvas.Height);
 					if (slider.Value != 0)
 					{
 						// A negative overflow means the content fits inside the canvas, so the
@@ -397,12 +397,12 @@ namespace Game
 		private sealed class bv
 		{
 			public bu aaa;
-			public ag aab;
-			public ae aac;
-			public ad aad;
-			public ac aae;
-			public ab aaf;
-			public aa aag;
+			public ag line;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 			public System.Collections.ObjectModel.ReadOnlyCollection<string> wav;
 			public int txsIndex;
 
@@ -421,8 +421,8 @@ namespace Game
 						txsIndex = 0;
 					Input.Enabled = false;
 				}
-				if (aag.ml.IsMouseVisible)
-					aag.ml.IsMouseVisible = false;
+				if (root.game.IsMouseVisible)
+					root.game.IsMouseVisible = false;
 				if (txsIndex != -1)
 				{
 					var now = System.DateTime.Now;
@@ -437,9 +437,9 @@ namespace Game
 							// checked both with the full name and with its last four characters
 							// stripped, and Min keeps Substring in range for names shorter than
 							// four.
-							if (!wav[wavIndex].StartsWith("..\\") && !aag.ml.Settings.ExcludeSoundsFromPreload.Contains(wav[wavIndex]) && !aag.ml.Settings.ExcludeSoundsFromPreload.Contains(wav[wavIndex].Substring(0, wav[wavIndex].Length - System.Math.Min(wav[wavIndex].Length, ".wav".Length))))
+							if (!wav[wavIndex].StartsWith("..\\") && !root.game.Settings.ExcludeSoundsFromPreload.Contains(wav[wavIndex]) && !root.game.Settings.ExcludeSoundsFromPreload.Contains(wav[wavIndex].Substring(0, wav[wavIndex].Length - System.Math.Min(wav[wavIndex].Length, ".wav".Length))))
 							{
-								var sound = aag.ml.ContentLoad<Microsoft.Xna.Framework.Audio.SoundEffect>(wav[wavIndex]);
+								var sound = root.game.ContentLoad<Microsoft.Xna.Framework.Audio.SoundEffect>(wav[wavIndex]);
 								if (sound != null)
 								{
 									var soundInstance = sound.CreateInstance();
@@ -455,13 +455,13 @@ namespace Game
 						else if (txsIndex < aaa.txs.Count)
 						{
 							if (!aaa.txs[txsIndex].StartsWith("..\\"))
-								aag.ml.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(aaa.txs[txsIndex]);
+								root.game.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(aaa.txs[txsIndex]);
 							txsIndex++;
 						}
 						else
 						{
-							aag.ml.DrawEnds -= Preload;
-							aag.ml.ChangeLevel(1);
+							root.game.DrawEnds -= Preload;
+							root.game.ChangeLevel(1);
 							break;
 						}
 					} while ((System.DateTime.Now - now).TotalSeconds < .04);
@@ -472,36 +472,36 @@ namespace Game
 		private sealed class bw
 		{
 			public bu aai;
-			public ag aaj;
-			public ae aak;
-			public ad aal;
-			public ac aam;
-			public ab aan;
-			public aa aao;
+			public ag line;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 
 			public System.Action<Microsoft.Xna.Framework.GameTime> Load;
 
 			public void aap(Microsoft.Xna.Framework.GameTime gameTime)
 			{
 // gameTime (not used)
-				aao.ml.DrawEnds -= Load;
-				var fadeDuration = aao.ml.Settings.FadeDuration;
+				root.game.DrawEnds -= Load;
+				var fadeDuration = root.game.Settings.FadeDuration;
 				// Fade is zeroed only around this change, so the switch is immediate, then
 				// restored.
-				aao.ml.Settings.FadeDuration = 0f;
-				aao.ml.ChangeLevel(1);
-				aao.ml.Settings.FadeDuration = fadeDuration;
+				root.game.Settings.FadeDuration = 0f;
+				root.game.ChangeLevel(1);
+				root.game.Settings.FadeDuration = fadeDuration;
 			}
 		}
 
 		private sealed class bx
 		{
-			public ag aaq;
-			public ae aar;
-			public ad aas;
-			public ac aat;
-			public ab aau;
-			public aa aav;
+			public ag line;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 
 			public Microsoft.Xna.Framework.Vector2 size;
 			public float[] borderA;
@@ -525,7 +525,7 @@ namespace Game
 				while (smoothedElapsedSeconds.Count > 2 && smoothedElapsedSeconds.First.Value < seconds - .25)
 					smoothedElapsedSeconds.RemoveFirst();
 				smoothedElapsedSeconds.AddLast(seconds);
-				var mouseState = aav.ml.lastMouseState;
+				var mouseState = root.game.lastMouseState;
 				// Input is briefly re-enabled only to read the mouse, then disabled again, so a
 				// disabled input state is kept.
 				if (!Input.Enabled)
@@ -534,18 +534,18 @@ namespace Game
 					mouseState = Input.Mouse.GetState();
 					Input.Enabled = false;
 				}
-				var viewport = ((Microsoft.Xna.Framework.Game) aav.ml).GraphicsDevice.Viewport;
+				var viewport = ((Microsoft.Xna.Framework.Game) root.game).GraphicsDevice.Viewport;
 				var mousePosition = new Microsoft.Xna.Framework.Vector2(mouseState.X, mouseState.Y) - .5f * new Microsoft.Xna.Framework.Vector2(viewport.Width, viewport.Height);
 				// Half of the base size scaled to fit the viewport. For example, base 1280x720 on
 				// a 1920x1080 viewport gives a divisor of max(0.667, 0.667), a size of 1920x1080
 				// and a half of 960x540.
-				var halfAutoSize = .5f * (aav.ml.Settings.BaseSize / System.Math.Max(aav.ml.Settings.BaseSize.X / viewport.Width, aav.ml.Settings.BaseSize.Y / viewport.Height));
+				var halfAutoSize = .5f * (root.game.Settings.BaseSize / System.Math.Max(root.game.Settings.BaseSize.X / viewport.Width, root.game.Settings.BaseSize.Y / viewport.Height));
 				var amountA = new float[] {amount.X, amount.Y};
 				var viewportSizeA = new float[] {viewport.Width, viewport.Height};
 				var mousePositionA = new float[] {mousePosition.X, mousePosition.Y};
-				var baseSizeA = new float[] {aav.ml.Settings.BaseSize.X, aav.ml.Settings.BaseSize.Y};
+				var baseSizeA = new float[] {root.game.Settings.BaseSize.X, root.game.Settings.BaseSize.Y};
 				var halfAutoSizeA = new float[] {halfAutoSize.X, halfAutoSize.Y};
-				var parallaxPresetA = new float[] {aav.ml.parallaxPreset.X, aav.ml.parallaxPreset.Y};
+				var parallaxPresetA = new float[] {root.game.parallaxPreset.X, root.game.parallaxPreset.Y};
 				for (var i = 0; i <= 1; i++)
 				{
 					// Edge-scroll mode on this axis. A preset that is not NaN overrides the
@@ -571,48 +571,48 @@ namespace Game
 				// At amount 1 a layer shifts by half its extra size over the base, as a fraction
 				// of the base. For example, a size of 1536 on a base of 1280 gives 0.5 * 256 /
 				// 1280 = 0.1.
-				var displacement = amount * .5f * (size - aav.ml.Settings.BaseSize) / aav.ml.Settings.BaseSize;
+				var displacement = amount * .5f * (size - root.game.Settings.BaseSize) / root.game.Settings.BaseSize;
 				foreach (var layer in layers)
 					Sprite.Layers[layer].Viewport.Offset = displacement;
 			}
 
 			public void aax()
 			{
-				aav.ml.DrawEnds -= handleParallax;
-				aav.ml.OnNewLevel -= detach;
+				root.game.DrawEnds -= handleParallax;
+				root.game.OnNewLevel -= detach;
 			}
 		}
 
 		private sealed class bz
 		{
-			public ae aay;
-			public ad aaz;
-			public ac aba;
-			public ab abb;
-			public aa abc;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 			public int subScreenElement;
 
 			public void abd(object sender, System.EventArgs e)
 			{
 // e (not used)
-				var subScreenElementValue = aay.subScreen[subScreenElement].Value;
+				var subScreenElementValue = style.subScreen[subScreenElement].Value;
 				// Re-hides the element whenever it becomes visible while its sub-screen is not the
 				// current one.
 				if (subScreenElementValue.Value.Key.Visible)
 				{
-					if (!aay.subScreen[subScreenElement].Key.Contains(aay.currentSubScreen))
-						aay.subScreen[subScreenElement].Value.Value.Key.Visible = false;
+					if (!style.subScreen[subScreenElement].Key.Contains(style.currentSubScreen))
+						style.subScreen[subScreenElement].Value.Value.Key.Visible = false;
 				}
 			}
 
 			public void abe(object sender, System.EventArgs e)
 			{
 // e (not used)
-				var subScreenElementValue = aay.subScreen[subScreenElement].Value;
+				var subScreenElementValue = style.subScreen[subScreenElement].Value;
 				if (((OrderedDrawableGameComponent) subScreenElementValue.Value.Value).Visible)
 				{
-					if (!aay.subScreen[subScreenElement].Key.Contains(aay.currentSubScreen))
-						((OrderedDrawableGameComponent) aay.subScreen[subScreenElement].Value.Value.Value).Visible = false;
+					if (!style.subScreen[subScreenElement].Key.Contains(style.currentSubScreen))
+						((OrderedDrawableGameComponent) style.subScreen[subScreenElement].Value.Value.Value).Visible = false;
 				}
 			}
 		}
@@ -621,11 +621,11 @@ namespace Game
 		{
 			public bz abf;
 
-			public ae abg;
-			public ad abh;
-			public ac abi;
-			public ab abj;
-			public aa abk;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 
 			public System.EventHandler<System.EventArgs> hideForNonCurrentSubScreen;
 
@@ -633,7 +633,7 @@ namespace Game
 			{
 // sender (not used)
 // e (not used)
-				abg.subScreen[abf.subScreenElement].Value.Value.Key.VisibleChanged -= hideForNonCurrentSubScreen;
+				style.subScreen[abf.subScreenElement].Value.Value.Key.VisibleChanged -= hideForNonCurrentSubScreen;
 			}
 		}
 
@@ -641,11 +641,11 @@ namespace Game
 		{
 			public bz abm;
 
-			public ae abn;
-			public ad abo;
-			public ac abp;
-			public ab abq;
-			public aa abr;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 
 			public System.EventHandler<System.EventArgs> hideForNonCurrentSubScreen;
 
@@ -653,45 +653,45 @@ namespace Game
 			{
 // sender (not used)
 // e (not used)
-				((OrderedDrawableGameComponent) abn.subScreen[abm.subScreenElement].Value.Value.Value).VisibleChanged -= hideForNonCurrentSubScreen;
+				((OrderedDrawableGameComponent) style.subScreen[abm.subScreenElement].Value.Value.Value).VisibleChanged -= hideForNonCurrentSubScreen;
 			}
 		}
 
 		private sealed class cc
 		{
-			public ae abt;
-			public ad abu;
-			public ac abv;
-			public ab abw;
-			public aa abx;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 
 			public System.Action<Microsoft.Xna.Framework.GameTime> LoadAutoloadOnce;
 
 			public void aby(Microsoft.Xna.Framework.GameTime gameTime)
 			{
 // gameTime (not used)
-				abx.ml.DrawEnds -= LoadAutoloadOnce;
+				root.game.DrawEnds -= LoadAutoloadOnce;
 				// Expects "AutoloadOnce<frame> <level>" separated by whitespace. An empty or
 				// non-numeric frame part gives frame 0.
-				var level = abx.ml.autoloadOnce.Split()[1];
+				var level = root.game.autoloadOnce.Split()[1];
 				if (!Game.EndsWith(level, ".lvl"))
 					level += ".lvl";
 				var frameId = 0;
-				if (!int.TryParse(abx.ml.autoloadOnce.Split()[0].Substring("AutoloadOnce".Length), out frameId))
+				if (!int.TryParse(root.game.autoloadOnce.Split()[0].Substring("AutoloadOnce".Length), out frameId))
 					frameId = 0;
-				abu.CheckAutoloadOnce(level, frameId);
+				once.CheckAutoloadOnce(level, frameId);
 				var loadLevelId = -1;
 				var levelId = -1;
-				for (var i = 0; i < abx.ml.levels.Count; i++)
+				for (var i = 0; i < root.game.levels.Count; i++)
 				{
-					if (abx.ml.level == abx.ml.levels[i])
+					if (root.game.level == root.game.levels[i])
 						levelId = i;
-					if (level == abx.ml.levels[i] || "..\\" + level == abx.ml.levels[i])
+					if (level == root.game.levels[i] || "..\\" + level == root.game.levels[i])
 						loadLevelId = i;
 					if (levelId != -1 && loadLevelId != -1)
 					{
-						abx.ml.ChangeLevel(loadLevelId - levelId);
-						abx.ml.postAutoloadOnce = abx.l;
+						root.game.ChangeLevel(loadLevelId - levelId);
+						root.game.postAutoloadOnce = root.l;
 						break;
 					}
 				}
@@ -700,11 +700,11 @@ namespace Game
 
 		private sealed partial class cd
 		{
-			public ae abz;
-			public ad aca;
-			public ac acb;
-			public ab acc;
-			public aa acd;
+			public ae style;
+			public ad once;
+			public ac spots;
+			public ab sounds;
+			public aa root;
 
 			public System.Converter<string, bool> LoadMessageGUI;
 

@@ -20,15 +20,15 @@ namespace Game
 					VisibilityUpdater g = new VisibilityUpdater();
 					g.owner = this;
 					g.conditionsEntry = ajp;
-					g.buttonEntry = ajq;
+					g.buttonEntry = closure;
 					g.setVisible = new Action<string>(g.UpdateVisibility);
 					((GameBase)Game.Instance).OnLevelLoaded -= onLevelLoaded;
 					g.setVisible.Invoke(null);
 					g.onProfileChanged = new Action(g.HandleProfileChanged);
 					((GameBase)Game.Instance).OnProfileChanged += g.onProfileChanged;
 					g.onShowShopItemInfo = new Action<string>(g.HandleShowShopItemInfo);
-					ajq.aiu.OnShowShopItemInfo += g.onShowShopItemInfo;
-					ajq.emitter.Disposed += g.HandleEmitterDisposed;
+					closure.shop.OnShowShopItemInfo += g.onShowShopItemInfo;
+					closure.emitter.Disposed += g.HandleEmitterDisposed;
 				}
 				private sealed class VisibilityUpdater
 				{
@@ -42,7 +42,7 @@ namespace Game
 							// negative one inverts the test. An item counts when it is owned or
 							// currently previewed, and its Alternative is true. All conditions
 							// must hold, and the loop stops at the first one that fails.
-							if(!(visible &= (((Shop.Variants & 3ul << (Math.Abs(condition) - 1) * 2) != 0 || showShopItemInfo == buttonEntry.aiu.ShopItems[Math.Abs(condition) - 1].Name) && buttonEntry.aiu.ShopItems[Math.Abs(condition) - 1].Alternative.Value) ^ condition < 0))
+							if(!(visible &= (((Shop.Variants & 3ul << (Math.Abs(condition) - 1) * 2) != 0 || showShopItemInfo == buttonEntry.shop.ShopItems[Math.Abs(condition) - 1].Name) && buttonEntry.shop.ShopItems[Math.Abs(condition) - 1].Alternative.Value) ^ condition < 0))
 							{
 								break;
 							}
@@ -72,7 +72,7 @@ namespace Game
 					internal void HandleEmitterDisposed(object sender, EventArgs e)
 					{
 						// Unhooked on disposal so the shop events stop reaching a dead button.
-						buttonEntry.aiu.OnShowShopItemInfo -= onShowShopItemInfo;
+						buttonEntry.shop.OnShowShopItemInfo -= onShowShopItemInfo;
 						((GameBase)Game.Instance).OnProfileChanged -= onProfileChanged;
 					}
 					public GameBase.Shop.ek owner;
@@ -89,19 +89,19 @@ namespace Game
 				{
 					// In change mode the index is absolute. Otherwise the scroll offset is added,
 					// so selection 2 with offset 4 is item 6.
-					uint shopItem = selectedShopItem_ + (selectShopItemToChange? 0u: ake.aiu.shopItemOffset);
-					if(ake.aiu.OnTryBuyShopItem != null)
+					uint shopItem = selectedShopItem_ + (selectShopItemToChange? 0u: closure.shop.shopItemOffset);
+					if(closure.shop.OnTryBuyShopItem != null)
 					{
-						ake.aiu.OnTryBuyShopItem(shopItem, 0);
+						closure.shop.OnTryBuyShopItem(shopItem, 0);
 					}
 
 					// Selecting index Count skips the price check.
-					bool ok = selectedShopItem_ == ake.aiu.ShopItems.Count;
+					bool ok = selectedShopItem_ == closure.shop.ShopItems.Count;
 					if(!ok)
 					{
 						// This is the item's two-bit ownership mask. Item 3 gives 3ul << 6 = 0xC0.
 						ulong shopItemVariant = Variants & 3ul << (int)shopItem * 2;
-						System.Collections.ObjectModel.ReadOnlyCollection<ulong> prices = selectShopItemToChange? ake.aiu.ShopItems[(int)shopItem].PriceChangeTo: ake.aiu.ShopItems[(int)shopItem].PriceBuy;
+						System.Collections.ObjectModel.ReadOnlyCollection<ulong> prices = selectShopItemToChange? closure.shop.ShopItems[(int)shopItem].PriceChangeTo: closure.shop.ShopItems[(int)shopItem].PriceBuy;
 						for(uint pricePos = 0; pricePos < prices.Count; ++pricePos)
 						{
 							if(Shop.Credits >= prices[(int)pricePos])
@@ -114,9 +114,9 @@ namespace Game
 									{
 										GameBase.Shop.Instance.selectShopItemToChange = selectShopItemToChange;
 									}
-									if(ake.aiu.OnShowShopItemInfo != null)
+									if(closure.shop.OnShowShopItemInfo != null)
 									{
-										ake.aiu.OnShowShopItemInfo(null);
+										closure.shop.OnShowShopItemInfo(null);
 									}
 									ok = true;
 									break;
@@ -124,7 +124,7 @@ namespace Game
 							}
 						}
 					}
-					if(ok && ake.aiu.OnShopItemSelected != null)
+					if(ok && closure.shop.OnShopItemSelected != null)
 					{
 						Action<GameTime> ResetOnClick = null;
 						// Each frame, a left-button release over no enabled, visible control calls
@@ -149,7 +149,7 @@ namespace Game
 								}
 								if(done)
 								{
-									ake.aiu.OnReset();
+									closure.shop.OnReset();
 								}
 							}
 							else
@@ -167,15 +167,15 @@ namespace Game
 							GameBase.Shop.Instance.OnReset -= onReset;
 						};
 						GameBase.Shop.Instance.OnReset += onReset;
-						ake.aiu.OnShopItemSelected(shopItem, ((Sprite)ake.control).Position);
+						closure.shop.OnShopItemSelected(shopItem, ((Sprite)closure.control).Position);
 					}
 				}
 				internal void akg()
 				{
 					// The state is disabled when change mode meets an unowned item or buy mode meets
 					// an owned one, because the sum is then nonzero.
-					GroupsDescription.LevelState state = (selectShopItemToChange? 1: 0) + ((Variants & 3ul << (int)(selectedShopItem_ + (selectShopItemToChange? 0u: ake.aiu.shopItemOffset)) * 2) == 0? 0: -1) == 0? GroupsDescription.LevelState.Shop_Visible: GroupsDescription.LevelState.Shop_Visible_Disabled;
-					GroupsDescription.LevelState[] buttonStates = ((GameBase)Game.Instance).buttonStates[(Button)ake.control];
+					GroupsDescription.LevelState state = (selectShopItemToChange? 1: 0) + ((Variants & 3ul << (int)(selectedShopItem_ + (selectShopItemToChange? 0u: closure.shop.shopItemOffset)) * 2) == 0? 0: -1) == 0? GroupsDescription.LevelState.Shop_Visible: GroupsDescription.LevelState.Shop_Visible_Disabled;
+					GroupsDescription.LevelState[] buttonStates = ((GameBase)Game.Instance).buttonStates[(Button)closure.control];
 					if(buttonStates[0] != state)
 					{
 						buttonStates[0] = state;
@@ -183,47 +183,47 @@ namespace Game
 				}
 				internal void akh(GameTime gameTime)
 				{
-					if(ake.buttonFunction != ButtonFunctions.SelectShopItem || ((selectShopItemToChange? 1: 0) + ((Variants & 3ul << (int)(selectedShopItem_ + (selectShopItemToChange? 0u: ake.aiu.shopItemOffset)) * 2) == 0? 0: -1) == 0))
+					if(closure.buttonFunction != ButtonFunctions.SelectShopItem || ((selectShopItemToChange? 1: 0) + ((Variants & 3ul << (int)(selectedShopItem_ + (selectShopItemToChange? 0u: closure.shop.shopItemOffset)) * 2) == 0? 0: -1) == 0))
 					{
-						if(((Button)ake.control).Over || ((Button)ake.control).Pushed)
+						if(((Button)closure.control).Over || ((Button)closure.control).Pushed)
 						{
-							if(ake.aiu.over != ake.control)
+							if(closure.shop.over != closure.control)
 							{
-								ake.aiu.over = (Button)ake.control;
-								if(ake.arguments.Count > 0 && ake.aiu.OnShowShopItemInfo != null)
+								closure.shop.over = (Button)closure.control;
+								if(closure.arguments.Count > 0 && closure.shop.OnShowShopItemInfo != null)
 								{
-									if(ake.buttonFunction == ButtonFunctions.SelectShopItem)
+									if(closure.buttonFunction == ButtonFunctions.SelectShopItem)
 									{
-										ake.aiu.selectShopItemToChange = selectShopItemToChange;
+										closure.shop.selectShopItemToChange = selectShopItemToChange;
 									}
 									// The preview is cleared with null before the new one is sent.
-									ake.aiu.OnShowShopItemInfo(null);
-									ake.aiu.OnShowShopItemInfo(ake.buttonFunction == ButtonFunctions.BuyShopItem? ake.arguments[0] + "|" + ake.arguments[1]: ake.aiu.ShopItems[(int)(uint.Parse(ake.arguments[0]) + (selectShopItemToChange? 0u: ake.aiu.shopItemOffset))].Name);
+									closure.shop.OnShowShopItemInfo(null);
+									closure.shop.OnShowShopItemInfo(closure.buttonFunction == ButtonFunctions.BuyShopItem? closure.arguments[0] + "|" + closure.arguments[1]: closure.shop.ShopItems[(int)(uint.Parse(closure.arguments[0]) + (selectShopItemToChange? 0u: closure.shop.shopItemOffset))].Name);
 								}
 							}
 						}
-						else if(ake.aiu.over == ake.control)
+						else if(closure.shop.over == closure.control)
 						{
-							ake.aiu.over = null;
-							if(ake.aiu.OnShowShopItemInfo != null)
+							closure.shop.over = null;
+							if(closure.shop.OnShowShopItemInfo != null)
 							{
-								ake.aiu.OnShowShopItemInfo(null);
+								closure.shop.OnShowShopItemInfo(null);
 							}
 						}
 					}
 				}
 				public uint selectedShopItem_;
-				public GameBase.Shop.eb ake;
+				public GameBase.Shop.eb closure;
 				public bool selectShopItemToChange;
 			}
 			private sealed class ep
 			{
 				internal void ako(object sender, EventArgs e)
 				{
-					akn.aiu.OnShowVariants -= onShowVariants;
+					closure.shop.OnShowVariants -= onShowVariants;
 				}
-				public GameBase.Shop.en akm;
-				public GameBase.Shop.eb akn;
+				public GameBase.Shop.en select;
+				public GameBase.Shop.eb closure;
 				public Action onShowVariants;
 			}
 			private sealed class eq
@@ -243,19 +243,19 @@ namespace Game
 				/// </summary>
 				internal void akt(GameTime gameTime)
 				{
-					if(akr.control.Visible && Input.Enabled && show)
+					if(closure.control.Visible && Input.Enabled && show)
 					{
 						show = false;
 						if(Variants == 0)
 						{
-							if(akr.control is Button)
+							if(closure.control is Button)
 							{
 								// All other controls stay disabled until this button is pushed.
 								// The push re-enables them and schedules a reshow.
 								LinkedList<Sprite> disableds = new LinkedList<Sprite>();
 								foreach(Sprite x in ((GameBase)Game.Instance).controls)
 								{
-									if(x != akr.control)
+									if(x != closure.control)
 									{
 										disableds.AddLast(x);
 										x.Enabled = false;
@@ -263,11 +263,11 @@ namespace Game
 								}
 								if(enable != null)
 								{
-									((Button)akr.control).Push -= enable;
+									((Button)closure.control).Push -= enable;
 								}
 								enable = (which) =>
 								{
-									((Button)akr.control).Push -= enable;
+									((Button)closure.control).Push -= enable;
 									enable = null;
 									foreach(Sprite x in disableds)
 									{
@@ -276,14 +276,14 @@ namespace Game
 									bool dummy = false;
 									reshow(null, false, ref dummy);
 								};
-								((Button)akr.control).Push += enable;
+								((Button)closure.control).Push += enable;
 							}
 							ShowDialog("Levels\\Menu\\StoryPopUp\\ShopDialog_" + (Credits == 0? "0": "BUY"));
 							// With zero credits, the player is granted exactly the first item's
 							// first buy price.
 							if(Credits == 0)
 							{
-								Credits = akr.aiu.ShopItems[0].PriceBuy[0];
+								Credits = closure.shop.ShopItems[0].PriceBuy[0];
 							}
 							if(tutorialFXs == null)
 							{
@@ -293,8 +293,8 @@ namespace Game
 								for(int i = 1; ; ++i)
 								{
 									tutorialFXs.AddLast(new Particle.Emitter(@"Decoration\GUI\Tutorial\TutorialFX_" + string.Format("{0:D2}", i)));
-									tutorialFXs.Last.Value.Layer = ((Sprite)akr.control).Layer + 1;
-									tutorialFXs.Last.Value.Position = ((Sprite)akr.control).Position;
+									tutorialFXs.Last.Value.Layer = ((Sprite)closure.control).Layer + 1;
+									tutorialFXs.Last.Value.Position = ((Sprite)closure.control).Position;
 									if(tutorialFXs.Last.Value.Width == 0 && tutorialFXs.Last.Value.Height == 0)
 									{
 										tutorialFXs.Last.Value.Dispose();
@@ -320,7 +320,7 @@ namespace Game
 							// An effect shows only while nothing is owned, the control is enabled
 							// and not hovered or pushed, and the effect still sits at the
 							// control's position.
-							bool visible = Variants == 0 && ((Sprite)akr.control).Enabled && (!(akr.control is Button) || !((Button)akr.control).Over && !((Button)akr.control).Pushed) && ((Sprite)akr.control).Position == tutorialFx.Position;
+							bool visible = Variants == 0 && ((Sprite)closure.control).Enabled && (!(closure.control is Button) || !((Button)closure.control).Over && !((Button)closure.control).Pushed) && ((Sprite)closure.control).Position == tutorialFx.Position;
 							if(tutorialFx.Visible != visible)
 							{
 								tutorialFx.Visible = visible;
@@ -342,8 +342,8 @@ namespace Game
 					}
 				}
 				public GameBase.Shop.ep akp;
-				public GameBase.Shop.en akq;
-				public GameBase.Shop.eb akr;
+				public GameBase.Shop.en select;
+				public GameBase.Shop.eb closure;
 				public bool show;
 				public GameBase.ActionRef<IDrawable, bool, bool> reshow;
 				public Action<Button> enable;
@@ -354,12 +354,12 @@ namespace Game
 			{
 				internal void alh()
 				{
-					if(alf.selectShopItemToChange)
+					if(select.selectShopItemToChange)
 					{
-						hideIcon = !((alf.selectShopItemToChange? 1: 0) + ((Variants & 3ul << (int)(alf.selectedShopItem_ + (alf.selectShopItemToChange? 0u: alg.aiu.shopItemOffset)) * 2) == 0? 0: -1) == 0);
+						hideIcon = !((select.selectShopItemToChange? 1: 0) + ((Variants & 3ul << (int)(select.selectedShopItem_ + (select.selectShopItemToChange? 0u: closure.shop.shopItemOffset)) * 2) == 0? 0: -1) == 0);
 						if(icon != null)
 						{
-							icon.Visible = alg.control.Visible && !hideIcon;
+							icon.Visible = closure.control.Visible && !hideIcon;
 						}
 					}
 				}
@@ -371,15 +371,15 @@ namespace Game
 					}
 					// Buy buttons and change mode use absolute indices. Other buttons add the
 					// scroll offset.
-					uint shopItemPos = shopItem + (uint)(alg.buttonFunction == ButtonFunctions.BuyShopItem? 0: alf.selectShopItemToChange? 0: alg.aiu.shopItemOffset);
+					uint shopItemPos = shopItem + (uint)(closure.buttonFunction == ButtonFunctions.BuyShopItem? 0: select.selectShopItemToChange? 0: closure.shop.shopItemOffset);
 					// Buy buttons pick the icon by the variant in arguments[1]. Others use the
 					// last icon.
-					icon = new Particle.Emitter(alg.aiu.ShopItems[(int)shopItemPos].Icon[alg.buttonFunction == ButtonFunctions.BuyShopItem? (int)uint.Parse(alg.arguments[1]): alg.aiu.ShopItems[(int)shopItemPos].Icon.Count - 1]);
-					icon.Layer = ((Sprite)alg.control).Layer;
-					icon.Color = ((Sprite)alg.control).Color;
-					icon.Position = ((Sprite)alg.control).Position;
-					icon.ClipRectangle = ((Sprite)alg.control).ClipRectangle;
-					icon.Visible = alg.control.Visible && !hideIcon;
+					icon = new Particle.Emitter(closure.shop.ShopItems[(int)shopItemPos].Icon[closure.buttonFunction == ButtonFunctions.BuyShopItem? (int)uint.Parse(closure.arguments[1]): closure.shop.ShopItems[(int)shopItemPos].Icon.Count - 1]);
+					icon.Layer = ((Sprite)closure.control).Layer;
+					icon.Color = ((Sprite)closure.control).Color;
+					icon.Position = ((Sprite)closure.control).Position;
+					icon.ClipRectangle = ((Sprite)closure.control).ClipRectangle;
+					icon.Visible = closure.control.Visible && !hideIcon;
 					// A purchase changes ownership: the change button's icon shows once the item is owned.
 					alh();
 				}
@@ -387,25 +387,25 @@ namespace Game
 				{
 					if(icon != null)
 					{
-						icon.Color = ((Sprite)alg.control).Color;
+						icon.Color = ((Sprite)closure.control).Color;
 					}
 				}
 				internal void alk()
 				{
 					if(icon != null)
 					{
-						icon.Position = ((Sprite)alg.control).Position;
+						icon.Position = ((Sprite)closure.control).Position;
 					}
 				}
 				internal void all(object sender, EventArgs e)
 				{
 					if(icon != null)
 					{
-						if(alg.control.Visible && !hideIcon)
+						if(closure.control.Visible && !hideIcon)
 						{
-							icon.ClipRectangle = ((Sprite)alg.control).ClipRectangle;
+							icon.ClipRectangle = ((Sprite)closure.control).ClipRectangle;
 						}
-						icon.Visible = alg.control.Visible && !hideIcon;
+						icon.Visible = closure.control.Visible && !hideIcon;
 					}
 				}
 				internal void alm(object sender, EventArgs e)
@@ -415,11 +415,11 @@ namespace Game
 						icon.Dispose();
 						icon = null;
 					}
-					alg.aiu.OnShowVariants -= onShowVariants;
-					alg.aiu.OnShopItemOffsetChanged -= onShopItemOffsetChanged;
+					closure.shop.OnShowVariants -= onShowVariants;
+					closure.shop.OnShopItemOffsetChanged -= onShopItemOffsetChanged;
 				}
-				public GameBase.Shop.en alf;
-				public GameBase.Shop.eb alg;
+				public GameBase.Shop.en select;
+				public GameBase.Shop.eb closure;
 				public Particle.Emitter icon;
 				public uint shopItem;
 				public bool hideIcon;
@@ -432,8 +432,8 @@ namespace Game
 				{
 					Game.Instance.DrawEnds -= TrackOver;
 				}
-				public GameBase.Shop.en aln;
-				public GameBase.Shop.eb alo;
+				public GameBase.Shop.en select;
+				public GameBase.Shop.eb closure;
 				public Action<GameTime> TrackOver;
 			}
 			internal enum ButtonFunctions

@@ -554,7 +554,7 @@ namespace Game
 			var buffer = ContentLoad<byte[]>(level.Substring(0, level.Length - System.IO.Path.GetExtension(level).Length) + ".gui");
 			if(buffer == null)
 				return;
-			var root = new aa { ml = this, l = level, disabled = new List<Sprite>(), keepEscapePressed = EscapePressed, previousControlsCount = controls.Count, startButtonSearch = firstDecorativeTile };
+			var root = new aa { game = this, l = level, disabled = new List<Sprite>(), keepEscapePressed = EscapePressed, previousControlsCount = controls.Count, startButtonSearch = firstDecorativeTile };
 			if(!string.IsNullOrEmpty(LoadAdditiveTo))
 			{
 				// An overlay: the controls below it wait until it closes (az.so), hidden.
@@ -578,7 +578,7 @@ namespace Game
 			var sounds = new ab();
 			var spots = new ac();
 			var once = new ad();
-			var style = new ae { mr = root };
+			var style = new ae { root = root };
 			List<uint> subScreens = null;
 			foreach(var line in Settings.ControlDefaults)
 				style.mt(line.Split());
@@ -599,7 +599,7 @@ namespace Game
 						// "AutoloadOnce<number> <level>": the level loads after this screen's first
 						// draw, and the profile's AutoloadOnce list records it.
 						autoloadOnce = line.Trim();
-						var autoload = new cc { abt = style, abu = once, abv = spots, abw = sounds, abx = root };
+						var autoload = new cc { style = style, once = once, spots = spots, sounds = sounds, root = root };
 						DrawEnds += autoload.LoadAutoloadOnce = autoload.aby;
 					}
 					if(word[0] == "SubScreen")
@@ -624,7 +624,7 @@ namespace Game
 							// Shown only on its sub-screens: when it shows elsewhere it hides again.
 							var control = (Control)controls[controls.Count - 1];
 							style.subScreen.Add(new KeyValuePair<List<uint>, KeyValuePair<KeyValuePair<bool, bool>, KeyValuePair<Control, IDrawable>>>(subScreens, new KeyValuePair<KeyValuePair<bool, bool>, KeyValuePair<Control, IDrawable>>(new KeyValuePair<bool, bool>(control.Visible, false), new KeyValuePair<Control, IDrawable>(control, null))));
-							var hide = new ca { abf = new bz { aay = style, aaz = once, aba = spots, abb = sounds, abc = root, subScreenElement = style.subScreen.Count - 1 }, abg = style, abh = once, abi = spots, abj = sounds, abk = root };
+							var hide = new ca { abf = new bz { style = style, once = once, spots = spots, sounds = sounds, root = root, subScreenElement = style.subScreen.Count - 1 }, style = style, once = once, spots = spots, sounds = sounds, root = root };
 							control.VisibleChanged += hide.hideForNonCurrentSubScreen = hide.abf.abd;
 							control.Disposed += hide.abl;
 							if(control is XControl)
@@ -633,7 +633,7 @@ namespace Game
 					}
 				}
 			if(style.subScreen.Count > 0)
-				new bp { yf = style, yj = root, subScreenIndex = DefaultSubScreen }.yk(null);
+				new bp { style = style, root = root, subScreenIndex = DefaultSubScreen }.yk(null);
 		}
 		private void CreateGUIControl(string line, DecorativeTile controlHost, ref Control control)
 		{
@@ -666,8 +666,8 @@ namespace Game
 				control = new Button(ContentLoad<TextureSections>(name), ContentLoad<TextureSections>(name + "_Disabled"), ContentLoad<TextureSections>(name + "_Over"), ContentLoad<TextureSections>(name + "_Push"), null, null, null, null, null);
 			else
 				CreateGUIControl(word[2], host, ref control);
-			var handler = new ah { np = line, nq = style, nr = once, ns = spots, nt = sounds, nu = root, control = control, pos = 3, fromTemplate = true, UpdateAchievements = UpdateAchievements };
-			var scope = new az { sg = new ay(), sh = handler, si = line, sj = style, sk = once, sl = spots, sm = sounds, sn = root, loadAdditiveTo = LoadAdditiveTo };
+			var handler = new ah { line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, control = control, pos = 3, fromTemplate = true, UpdateAchievements = UpdateAchievements };
+			var scope = new az { function = new ay(), handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, loadAdditiveTo = LoadAdditiveTo };
 			var button = control as Button;
 			if(control is XControl)
 			{
@@ -684,7 +684,7 @@ namespace Game
 				host.Visible = false;
 				if(text != "")
 				{
-					var translation = new ax { rx = handler, ry = line, rz = style, sa = once, sb = spots, sc = sounds, sd = root, textToTranslate = text, controlToTranslate = control, initialTextScale = new Vector2(float.NaN) };
+					var translation = new ax { handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, textToTranslate = text, controlToTranslate = control, initialTextScale = new Vector2(float.NaN) };
 					translation.UpdateTranslation = translation.se;
 					translation.se();
 					Localization.LanguageChanged += translation.UpdateTranslation;
@@ -743,7 +743,7 @@ namespace Game
 					EscapePressed = scope.so;
 					break;
 				case "Exit":
-					var exit = new bk { wb = scope, wc = scope.sg, wd = handler, we = line, wf = style, wg = once, wh = spots, wi = sounds, wj = root };
+					var exit = new bk { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root };
 					button.Push += which => CreateConfirmationGUI(() => exit.wk(which), "ExitGameConfirmationGUI");
 					break;
 				case "Start":
@@ -798,15 +798,15 @@ namespace Game
 				case "ToggleFullScreen":
 				case "UseCustomMouseCursor":
 					// Arguments: the on and off suffixes and the textures' prefix.
-					scope.sg.buttonFunction = (ButtonFunctions)Enum.Parse(typeof(ButtonFunctions), id);
-					var toggle = new bq { yl = scope, ym = scope.sg, yn = handler, yo = line, yp = style, yq = once, yr = spots, ys = sounds, yt = root, toggle = button, states = arguments.ToArray() };
+					scope.function.buttonFunction = (ButtonFunctions)Enum.Parse(typeof(ButtonFunctions), id);
+					var toggle = new bq { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, toggle = button, states = arguments.ToArray() };
 					button.Push += toggle.yu;
 					toggle.Show();
 					control.Disposed += style.ne;
 					break;
 				case "Language":
 					// Arguments: the step, then the languages' folder names.
-					var language = new bj { vr = scope, vs = scope.sg, vt = handler, vu = line, vv = style, vw = once, vx = spots, vy = sounds, vz = root, direction = int.Parse(arguments[0]) };
+					var language = new bj { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, direction = int.Parse(arguments[0]) };
 					style.languages.Key.Clear();
 					style.languages.Key.AddRange(arguments.GetRange(1, arguments.Count - 1));
 					button.Push += language.wa;
@@ -814,18 +814,18 @@ namespace Game
 				case "Canvas":
 					// The tile that the scrolled items fill; with "Profiles" the profile list.
 					style.scrollableCanvas = host;
-					host.Disposed += new av { rh = style, rl = root, candidate = host }.rm;
+					host.Disposed += new av { style = style, root = root, candidate = host }.rm;
 					if(!arguments.Contains("Profiles"))
 						break;
-					var profiles = new bi { vh = scope, vi = scope.sg, vj = handler, vk = line, vl = style, vm = once, vn = spots, vo = sounds, vp = root, isAdditive = !string.IsNullOrEmpty(LoadAdditiveTo) };
+					var profiles = new bi { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, isAdditive = !string.IsNullOrEmpty(LoadAdditiveTo) };
 					UpdateProfileCanvas = profiles.vq;
 					// The list fills with the profiles once the screen stands.
-					var fill = new bn { xh = scope, xi = scope.sg, xj = handler, xk = line, xl = style, xm = once, xn = spots, xo = sounds, xp = root };
+					var fill = new bn { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root };
 					DrawEnds += fill.adjustScrollCanvas = fill.xq;
 					control.Disposed += ResetProfileCanvas;
 					if(Profiles.Count == 0)
 					{
-						var dialog = new bm { wx = scope, wy = scope.sg, wz = handler, xa = line, xb = style, xc = once, xd = spots, xe = sounds, xf = root };
+						var dialog = new bm { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root };
 						DrawEnds += dialog.ShowNewProfileDialog = dialog.xg;
 					}
 					break;
@@ -840,7 +840,7 @@ namespace Game
 					style.scrollableCanvasItems.Add(new ScrollableCanvasItem(host));
 					if(style.scrollableCanvas != null)
 						host.ClipRectangle = new Rectangle((int)style.scrollableCanvas.Position.X, (int)style.scrollableCanvas.Position.Y, (int)style.scrollableCanvas.Width, (int)style.scrollableCanvas.Height);
-					host.Disposed += new at { qn = style, qr = root, dispose = host }.qs;
+					host.Disposed += new at { style = style, root = root, dispose = host }.qs;
 					break;
 				case "TextDisplay":
 					// Arguments: the rank (the order of the texts) and the text, typed out page by
@@ -850,18 +850,18 @@ namespace Game
 					if(!spots.textDisplayRanks.TryGetValue(page.rank, out page.rankDecorativeTiles))
 						spots.textDisplayRanks[page.rank] = page.rankDecorativeTiles = new List<DecorativeTile>();
 					page.rankDecorativeTiles.Add(host);
-					var typewriter = new au { qt = page, qu = new ap { textPlacementWidthHeight = host }, qv = handler, qw = line, qx = style, qy = once, qz = spots, ra = sounds, rb = root, decorativeTile = host, currentLine = 1, lastTextDisplayRank = -1, _font = style.font[0] ?? Sprite.DefaultFont, _textColor = style.textColor[0] ?? Color.White, _textScale = style.textScale[0] ?? Vector2.One };
+					var typewriter = new au { page = page, qu = new ap { textPlacementWidthHeight = host }, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, decorativeTile = host, currentLine = 1, lastTextDisplayRank = -1, _font = style.font[0] ?? Sprite.DefaultFont, _textColor = style.textColor[0] ?? Color.White, _textScale = style.textScale[0] ?? Vector2.One };
 					DrawEnds += typewriter.ShowText = typewriter.rd;
 					host.Disposed += typewriter.rc;
 					break;
 				case "Goto":
 					// A plain level change that the main menu's return remembers.
-					button.Push += new bo { xr = scope, xs = scope.sg, xt = handler, xu = line, xv = style, xw = once, xx = spots, xy = sounds, xz = root, loadLevel = EndsWith(arguments[0], ".lvl") ? arguments[0] : arguments[0] + ".lvl" }.ya;
+					button.Push += new bo { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, loadLevel = EndsWith(arguments[0], ".lvl") ? arguments[0] : arguments[0] + ".lvl" }.ya;
 					break;
 				case "Slot":
 					// Argument: the slot folder; the next level that no other slot button takes
 					// follows.
-					var slot = new bb { td = scope, te = scope.sg, tf = handler, tg = line, th = style, ti = once, tj = spots, tk = sounds, tl = root, slot = arguments[0] + "\\", continuation = -1 };
+					var slot = new bb { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, slot = arguments[0] + "\\", continuation = -1 };
 					style.slots.Add(new KeyValuePair<Control, int>(control, levels.IndexOf(level) + style.slots.Count + 1));
 					button.Push += slot.tm;
 					break;
@@ -869,38 +869,38 @@ namespace Game
 					// A profile that has its icon goes on past the icon screen.
 					if(OpenStorageStream(Slot + "Icon", System.IO.FileMode.Open) != null)
 					{
-						var skip = new bh { uw = new bg { uu = root }, ux = scope, vb = style, vf = root, skipChooseSlotIconCount = 2 };
+						var skip = new bh { uw = new bg { root = root }, scope = scope, style = style, root = root, skipChooseSlotIconCount = 2 };
 						UpdateEnds += skip.SkipChooseSlotIcon = skip.vg;
 					}
 					break;
 				case "WikiForward":
 				case "WikiBackward":
-					scope.sg.buttonFunction = (ButtonFunctions)Enum.Parse(typeof(ButtonFunctions), id);
+					scope.function.buttonFunction = (ButtonFunctions)Enum.Parse(typeof(ButtonFunctions), id);
 					if(currentWikiPage != null)
-						button.Push += new br { yv = scope, yw = scope.sg, yx = handler, yz = style, zd = root, reload = level, loadAdditiveTo_ = LoadAdditiveTo }.ze;
+						button.Push += new br { scope = scope, function = scope.function, handler = handler, style = style, root = root, reload = level, loadAdditiveTo_ = LoadAdditiveTo }.ze;
 					break;
 				case "ProgressBar":
 					// Argument: the filled share; the bar shrinks to it from its right end.
-					var bar = new ar { qb = handler, qd = style, qh = root, amount = float.Parse(arguments[0], System.Globalization.CultureInfo.InvariantCulture), move = host };
+					var bar = new ar { handler = handler, style = style, root = root, amount = float.Parse(arguments[0], System.Globalization.CultureInfo.InvariantCulture), move = host };
 					host.Visible = true;
 					DrawEnds += bar.adjustProgressBar = bar.qi;
-					control.Disposed += new bf { ua = new be(), ue = handler, uk = root, trophyProgressBarText = button }.ul;
+					control.Disposed += new bf { ua = new be(), handler = handler, root = root, trophyProgressBarText = button }.ul;
 					break;
 				case "Preload":
 					// Loads the sounds and images of the content, then the next level.
 					var files = new bu { txs = Array.AsReadOnly(Array.ConvertAll(GetFiles("", "png"), file => file.Substring(0, file.Length - ".png".Length))) };
-					var preload = new bv { aaa = files, aab = line, aac = style, aad = once, aae = spots, aaf = sounds, aag = root, wav = Array.AsReadOnly(GetFiles("", "wav")), txsIndex = -1 };
+					var preload = new bv { aaa = files, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, wav = Array.AsReadOnly(GetFiles("", "wav")), txsIndex = -1 };
 					DrawEnds += preload.Preload = preload.aah;
 					break;
 				case "Continue":
 					// The next level follows at once, without a fade.
-					var next = new bw { aak = style, aal = once, aam = spots, aan = sounds, aao = root };
+					var next = new bw { style = style, once = once, spots = spots, sounds = sounds, root = root };
 					DrawEnds += next.Load = next.aap;
 					break;
 				case "Parallax":
 					// Arguments: the layers' size (width height), the border and speed of edge
 					// scrolling (0 0: follow the mouse), then the layers.
-					var parallax = new bx { aaq = line, aar = style, aas = once, aat = spots, aau = sounds, aav = root, smoothedElapsedSeconds = new System.Collections.Generic.LinkedList<double>(),
+					var parallax = new bx { line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, smoothedElapsedSeconds = new System.Collections.Generic.LinkedList<double>(),
 						size = new Vector2(float.Parse(arguments[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(arguments[1], System.Globalization.CultureInfo.InvariantCulture)),
 						borderA = new[] { float.Parse(arguments[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(arguments[2], System.Globalization.CultureInfo.InvariantCulture) },
 						speedA = new[] { float.Parse(arguments[3], System.Globalization.CultureInfo.InvariantCulture), float.Parse(arguments[3], System.Globalization.CultureInfo.InvariantCulture) },
@@ -909,19 +909,19 @@ namespace Game
 					OnNewLevel += parallax.detach = parallax.aax;
 					break;
 				case "Tab":
-					button.Push += new bp { yb = scope, yc = scope.sg, yd = handler, ye = line, yf = style, yg = once, yh = spots, yi = sounds, yj = root, subScreenIndex = uint.Parse(arguments[0]) }.yk;
+					button.Push += new bp { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, subScreenIndex = uint.Parse(arguments[0]) }.yk;
 					break;
 				case "ScrollCanvas":
 					style.scrollCanvas = (Slider)control;
 					style.scrollCanvas.Direction = arguments.Contains("Vertical") ? Slider.DirectionValue.Vertical : Slider.DirectionValue.Horizontal;
-					style.scrollCanvas.ValueChanged += new bs { zf = scope, zg = scope.sg, zh = handler, zi = line, zj = style, zk = once, zl = spots, zm = sounds, zn = root }.zo;
+					style.scrollCanvas.ValueChanged += new bs { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root }.zo;
 					// The items stand at their start.
 					style.scrollCanvas.Value = 0;
 					control.Disposed += handler.nz;
 					break;
 				case "TextInput":
 					// Typed text, at most the argument's count of characters (-1: any), with a cursor.
-					var input = new aw { ro = handler, rp = line, rq = style, rr = once, rs = spots, rt = sounds, ru = root, max = arguments.Count > 0 ? int.Parse(arguments[0]) : -1, cursor = new DecorativeTile(host.ContentFolder + "TextCursor") { Layer = host.Layer, Position = host.Position } };
+					var input = new aw { handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, max = arguments.Count > 0 ? int.Parse(arguments[0]) : -1, cursor = new DecorativeTile(host.ContentFolder + "TextCursor") { Layer = host.Layer, Position = host.Position } };
 					control.Text = style.textInput = "";
 					DrawEnds += input.HandleTextCursor = input.rv;
 					control.Disposed += input.rw;
@@ -929,7 +929,7 @@ namespace Game
 					break;
 				case "NewProfile":
 					// Makes a profile of the typed name, also on Enter.
-					var create = new ba { sq = scope, sr = scope.sg, ss = handler, st = line, su = style, sv = once, sw = spots, sx = sounds, sy = root };
+					var create = new ba { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root };
 					button.Push += create.Confirm = create.sz;
 					DrawEnds += create.WatchConfirmKey = create.ta;
 					control.Disposed += create.tb;
@@ -939,7 +939,7 @@ namespace Game
 					break;
 				case "ProfileName":
 					// The control's text, a format, shows the current profile's name.
-					var profileName = new bl { wl = scope, wm = scope.sg, wn = handler, wo = line, wp = style, wq = once, wr = spots, ws = sounds, wt = root, text = control };
+					var profileName = new bl { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, text = control };
 					profileName.adjustText = profileName.wu;
 					profileName.wu();
 					OnProfileChanged += profileName.adjustText;
@@ -947,7 +947,7 @@ namespace Game
 					break;
 				case "SlotIcon":
 					// Chooses the profile's icon, then goes on to the next level.
-					button.Push += new bg { um = scope, un = scope.sg, uo = handler, up = line, uq = style, ur = once, us = spots, ut = sounds, uu = root, icon = arguments[0] }.uv;
+					button.Push += new bg { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, icon = arguments[0] }.uv;
 					break;
 			}
 			// A generic button joins the controls when a folder's level takes it (ah.oa).

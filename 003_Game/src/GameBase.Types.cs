@@ -64,14 +64,14 @@ namespace Game
 			/// </summary>
 			void sp()
 			{
-				sn.ml.OnExiting( sn.ml, EventArgs.Empty );
-				sn.ml.Exit();
+				root.game.OnExiting( root.game, EventArgs.Empty );
+				root.game.Exit();
 			}
 		}
 
 		private sealed class aa
 		{
-			public GameBase ml;
+			public GameBase game;
 			public string l;
 			public List<Sprite> disabled;
 			public Action<Button> keepEscapePressed;
@@ -136,7 +136,7 @@ namespace Game
 
 		private sealed partial class ae
 		{
-			public aa mr;
+			public aa root;
 			/// <summary>
 			/// The style of each control state (Default, Over, Push, then the Disabled ones), as
 			/// the DefaultControl ... lines set it (mt).
@@ -170,14 +170,14 @@ namespace Game
 
 			Action<GameTime> SaveSettingsNextFrameIfChanged { get { return mu; } }
 
-			float GetSpeedButtonSpeed( int speedButton ) { return mr.ml.GetSpeed( speedButton ); }
+			float GetSpeedButtonSpeed( int speedButton ) { return root.game.GetSpeed( speedButton ); }
 		}
 
 		public partial class Shop
 		{
 			internal sealed class eb
 			{
-				public Shop aiu;
+				public Shop shop;
 				public Control control;
 				public ButtonFunctions buttonFunction;
 				public ReadOnlyCollection<string> arguments;
@@ -192,7 +192,7 @@ namespace Game
 			internal sealed partial class ek
 			{
 				public ej ajp;
-				public eb ajq;
+				public eb closure;
 				public Action onLevelLoaded;
 			}
 		}

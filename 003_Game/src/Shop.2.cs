@@ -435,7 +435,7 @@ namespace Game
 			private void OnControlCreated(Control control, string id, ButtonFunctions buttonFunction, ReadOnlyCollection<string> arguments, Particle.Emitter emitter, ReadOnlyCollection<string> modifiers)
 			{
 				// What the handlers below share (closures ek, en, eq, et, eu).
-				var closure = new eb { aiu = this, control = control, buttonFunction = buttonFunction, arguments = arguments, emitter = emitter };
+				var closure = new eb { shop = this, control = control, buttonFunction = buttonFunction, arguments = arguments, emitter = emitter };
 				if (buttonFunction == ButtonFunctions.BuyShopItem)
 				{
 					control.Visible = false;
@@ -527,7 +527,7 @@ namespace Game
 				{
 					// The emitter shows while the conditions hold (ek), checked after the level
 					// loads, on a profile change and while an item is previewed.
-					var extension = new ek { ajp = new ej(), ajq = closure };
+					var extension = new ek { ajp = new ej(), closure = closure };
 					// Stores +(i + 1) for an item that must be owned and -(i + 1) for one that
 					// must not be ("!" prefix). The offset of 1 lets item 0 carry a sign. Example:
 					// "!Shield" at index 2 becomes -3. Unknown names are skipped.
@@ -550,8 +550,8 @@ namespace Game
 				{
 					// A "+" second argument makes a select button pick an owned item for changing
 					// its variant rather than an unowned one for buying.
-					var select = new en { ake = closure, selectShopItemToChange = buttonFunction == ButtonFunctions.SelectShopItem && arguments.Count > 1 && arguments[1] == "+" };
-					var icon = new et { alf = select, alg = closure };
+					var select = new en { closure = closure, selectShopItemToChange = buttonFunction == ButtonFunctions.SelectShopItem && arguments.Count > 1 && arguments[1] == "+" };
+					var icon = new et { select = select, closure = closure };
 					if (buttonFunction == ButtonFunctions.BuyShopItem)
 					{
 						// A buy button names its item: arguments are the name and the variant.
@@ -567,7 +567,7 @@ namespace Game
 							select.selectedShopItem_ = (uint)ShopItems.Count;
 						icon.shopItem = select.selectedShopItem_;
 						((Button)control).Push += select.akf;
-						var state = new ep { akm = select, akn = closure, onShowVariants = select.akg };
+						var state = new ep { select = select, closure = closure, onShowVariants = select.akg };
 						OnShowVariants += state.onShowVariants;
 						control.Disposed += state.ako;
 						// The tutorial is attached only to the first item's select button.
@@ -575,7 +575,7 @@ namespace Game
 						{
 							// The tutorial (eq) shows while nothing is owned, and reshows
 							// when a sub-screen changes.
-							var tutorial = new eq { akp = state, akq = select, akr = closure, show = true };
+							var tutorial = new eq { akp = state, select = select, closure = closure, show = true };
 							tutorial.reshow = tutorial.aks;
 							tutorial.handleTutorial = tutorial.akt;
 							(Game.Instance as GameBase).OnSubScreenVisibleChanged += tutorial.reshow;
@@ -593,7 +593,7 @@ namespace Game
 					control.VisibleChanged += icon.all;
 					control.Disposed += icon.alm;
 					// Hovering shows the item's info, or the variant's preview (en.akh).
-					var over = new eu { aln = select, alo = closure, TrackOver = select.akh };
+					var over = new eu { select = select, closure = closure, TrackOver = select.akh };
 					Game.Instance.DrawEnds += over.TrackOver;
 					control.Disposed += over.alp;
 				}
