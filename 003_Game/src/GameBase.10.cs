@@ -547,19 +547,19 @@ namespace Game
 
 			private static XControl pushed;
 
-			private Action<XControl> la;
+			private Action<XControl> onPush;
 			public event Action<XControl> Push
 			{
 				add
 				{
-					la += value;
+					onPush += value;
 				}
 				remove
 				{
-					la -= value;
+					onPush -= value;
 				}
 			}
-			static Action<GameTime> lb;
+			static Action<GameTime> clearPushed;
 		}
 #endregion
 	}

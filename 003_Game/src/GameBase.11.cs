@@ -144,7 +144,7 @@ namespace Game
 									{
 										// Only the first control released this frame takes the
 										// action. Any other plays the unpush sound instead.
-										if (la != null && pushed == null)
+										if (onPush != null && pushed == null)
 										{
 											pushed = this;
 											oPush = true;
@@ -199,7 +199,7 @@ namespace Game
 
 				if (oPush)
 				{
-					la(this);
+					onPush(this);
 					if (SoundEffectAction != null)
 						SoundEffectAction.Play(Button.Volume, 0, 0);
 				}

@@ -13,9 +13,9 @@ namespace Game
 {
     public abstract partial class GameBase : Game
     {
-        private sealed partial class ae
+        private sealed partial class StyleScope
         {
-            public string[][] ms(Control control)
+            public string[][] ApplyStyle(Control control)
             {
                 {
                     control.Priority = 1f;
@@ -77,7 +77,7 @@ namespace Game
                             }
                             // State index: 0 normal, 1 over, 2 pushed; the disabled variants are
                             // the same plus 3, matching the Default/Over/Push and Disabled* line
-                            // keys parsed in mt.
+                            // keys parsed in ParseStyleLine.
                             int v = control is Button && ((Button)control).Pushed ? 2 : control is Button && ((Button)control).Over ? 1 : 0;
                             if (!singleLineText)
                             {
@@ -224,7 +224,7 @@ namespace Game
                     return _particle;
                 }
             }
-            public bool mt(string[] word)
+            public bool ParseStyleLine(string[] word)
             {
                 // Index of the state this line styles; -1 means the line is not a style line and
                 // the method returns false.
@@ -341,27 +341,27 @@ namespace Game
             /// <summary>
             /// Runs once: it unhooks itself from DrawEnds before saving.
             /// </summary>
-            public void mu(GameTime gameTime)
+            public void SaveSettingsIfChangedOnce(GameTime gameTime)
             {
                 root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
                 root.game.SaveSettingsIfChanged();
             }
-            public void mv(object sender, EventArgs e)
+            public void ScheduleSaveOnMusicSliderDisposed(object sender, EventArgs e)
             {
                 // Removing first keeps at most one subscription, so many changes in one frame
                 // cause a single save; removing an absent handler does nothing.
                 root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
                 root.game.DrawEnds += SaveSettingsNextFrameIfChanged;
             }
-            public void mw(Button which)
+            public void SelectNextSpot(Button which)
             {
                 selectNextPreviousSpot(true);
             }
-            public void mx(Button which)
+            public void SelectPreviousSpot(Button which)
             {
                 selectNextPreviousSpot(false);
             }
-            public void my(Button which)
+            public void ChangeSpeed(Button which)
             {
                 // Pressing the speed that is already active does nothing.
                 if (!Game.EndsWith(((Sprite)which).Texture.Name, "_Active"))
@@ -388,48 +388,48 @@ namespace Game
                     root.game.SetAnimationSpeed(root.game.GameState == GameBase.GameStates.Start || root.game.GameState == GameBase.GameStates.Pause ? root.game.SimulationStepsPerSecond : 0f);
                 }
             }
-            public void mz(object sender, EventArgs e)
+            public void ScheduleSaveOnSoundsSliderDisposed(object sender, EventArgs e)
             {
                 root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
                 root.game.DrawEnds += SaveSettingsNextFrameIfChanged;
             }
-            public void na(Button which)
+            public void LoadSelectedLevel(Button which)
             {
                 loadSelected(which);
             }
-            public void nb(object sender, EventArgs e)
+            public void ScheduleSaveOnAmbientSliderDisposed(object sender, EventArgs e)
             {
                 root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
                 root.game.DrawEnds += SaveSettingsNextFrameIfChanged;
             }
-            public void nc(object sender, EventArgs e)
+            public void ScheduleSaveOnEffectsSliderDisposed(object sender, EventArgs e)
             {
                 root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
                 root.game.DrawEnds += SaveSettingsNextFrameIfChanged;
             }
-            public void nd(object sender, EventArgs e)
+            public void ScheduleSaveOnDifficultySliderDisposed(object sender, EventArgs e)
             {
                 root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
                 root.game.DrawEnds += SaveSettingsNextFrameIfChanged;
             }
-            public void ne(object sender, EventArgs e)
+            public void ScheduleSaveOnToggleDisposed(object sender, EventArgs e)
             {
                 root.game.DrawEnds -= SaveSettingsNextFrameIfChanged;
                 root.game.DrawEnds += SaveSettingsNextFrameIfChanged;
             }
         }
-        private sealed class ag
+        private sealed class LineScope
         {
             public string[] word;
         }
-        private sealed partial class ah
+        private sealed partial class HandlerScope
         {
-            public GameBase.ag line;
-            public GameBase.ae style;
-            public GameBase.ad once;
-            public GameBase.ac spots;
-            public GameBase.ab sounds;
-            public GameBase.aa root;
+            public GameBase.LineScope line;
+            public GameBase.StyleScope style;
+            public GameBase.OnceScope once;
+            public GameBase.SpotsScope spots;
+            public GameBase.SoundsScope sounds;
+            public GameBase.RootScope root;
             public Action UpdateAchievements;
             public Control control;
             public bool fromTemplate;
@@ -441,8 +441,8 @@ namespace Game
             public bool scaleToText;
             public int bonusLevels;
             public bool loadHighestFrom;
-            public ah() { }
-            public void nw(Button which)
+            public HandlerScope() { }
+            public void DeleteProfile(Button which)
             {
                 // Deleting is only offered while at least one other profile would remain.
                 if (root.game.Profiles.Count > 1)
@@ -499,8 +499,8 @@ namespace Game
                                         Game.WriteSettings("Settings.ini", root.game.CurrentProfile);
                                     }
                                     root.game.Profiles.RemoveAt(i);
-                                    if (root.game.ix != null)
-                                        root.game.ix();
+                                    if (root.game.onProfileChanged != null)
+                                        root.game.onProfileChanged();
                                     break;
                                 }
                             }
@@ -524,7 +524,7 @@ namespace Game
                     );
                 }
             }
-            public void nx(Button which)
+            public void SelectProfile(Button which)
             {
                 // Only the selected profile's item is disabled; all others are re-enabled.
                 for (int i = 0; i < style.scrollableCanvasItems.Count; i++)
@@ -536,8 +536,8 @@ namespace Game
                         // "Slot3\".
                         GameBase.Slot = "Slot" + (root.game.CurrentProfile = (GameBase.CurrentProfileWrapper)(uint)i) + "\\";
                         UpdateAchievements();
-                        if (root.game.ix != null)
-                            root.game.ix();
+                        if (root.game.onProfileChanged != null)
+                            root.game.onProfileChanged();
                         Game.WriteSettings("Settings.ini", root.game.CurrentProfile);
                     }
                     else
@@ -546,12 +546,12 @@ namespace Game
                     }
                 }
             }
-            public void ny(object sender, EventArgs e)
+            public void RemoveSpeedButton(object sender, EventArgs e)
             {
                 // Drops the disposed speed button so later speed changes skip it.
                 root.game.speedButtons.Remove((Button)control);
             }
-            public void nz(object sender, EventArgs e)
+            public void ClearScrollCanvas(object sender, EventArgs e)
             {
                 // Clears the reference only when the disposed control is the tracked scroll
                 // canvas.

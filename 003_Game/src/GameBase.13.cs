@@ -18,9 +18,9 @@ namespace Game
 {
 	public abstract partial class GameBase: Game
 	{
-		partial class ah
+		partial class HandlerScope
 		{
-			public void oa(Button which)
+			public void LoadLevelOrFolder(Button which)
 			{
 				if (!root.game.editorLaunched)
 				{
@@ -29,7 +29,7 @@ namespace Game
 						GroupsDescription.LevelState[] states;
 						if (which == null || !(root.game.buttonStates.TryGetValue(which, out states) && states != null && states.Length > 0 && states[0] == GroupsDescription.LevelState.Locked))
 						{
-							var folder = new ai();
+							var folder = new FolderScope();
 							var postAutoload = "";
 							// The load string has the form "AutoloadOnce<id> <first> <second>",
 							// split on whitespace. An id that does not parse counts as 0. load
@@ -165,7 +165,7 @@ namespace Game
 							}
 							if (folder.levelsInFolder.Count > 0)
 							{
-								var menu = new aj();
+								var menu = new MenuScope();
 								// This is a natural order, so "Level2" sorts before "Level10".
 								// Digit scanning stops at the shorter length. A digit run too long
 								// for int makes int.Parse throw. Ties go to the shorter string.
@@ -219,7 +219,7 @@ namespace Game
 								}
 								menu.groupedLevelMenu =
 									string.IsNullOrEmpty(root.game.defaultGroupedLevelMenu) ?
-									root.l : root.game.defaultGroupedLevelMenu;
+									root.level : root.game.defaultGroupedLevelMenu;
 								// LastLoadedSpot is stored without "..\\" and ".lvl", while
 								// spotLevel.spot below keeps "..\\".
 								GroupsDescription.LastLoadedSpot = load;
@@ -251,7 +251,7 @@ namespace Game
 									}
 									if (currentLevelIndex != -1 && firstLevelIndex != -1)
 									{
-										var escape = new ak();
+										var escape = new EscapeScope();
 										List<Sprite> enabledControls = null;
 										// In load-selected mode, the controls that were enabled
 										// before the additive load are remembered and re-enabled
@@ -286,10 +286,10 @@ namespace Game
 										{
 											break;
 										}
-										var escapeHandler = new al();
-										escapeHandler.of = escape;
-										escapeHandler.og = menu;
-										escapeHandler.oh = folder;
+										var escapeHandler = new EscapeHandlerScope();
+										escapeHandler.escape = escape;
+										escapeHandler.menu = menu;
+										escapeHandler.folder = folder;
 										escapeHandler.handler = this;
 										escapeHandler.line = line;
 										escapeHandler.style = style;
@@ -302,7 +302,7 @@ namespace Game
 										// menu, and escape.parentEscapePressed keeps the handler
 										// from before the load.
 										escapeHandler.childEscapePressed = root.game.EscapePressed;
-										root.game.EscapePressed = new Action<Button>(escapeHandler.oq);
+										root.game.EscapePressed = new Action<Button>(escapeHandler.HandleEscapePressed);
 										foreach (var sprite in enabledControls)
 										{
 											if (root.game.controls.Contains(sprite) && !sprite.Enabled)
@@ -340,9 +340,9 @@ namespace Game
 								for (var levelIndex = 0; levelIndex < folder.levelsInFolder.Count; levelIndex++)
 								{
 									Action<Button> loadSelectedLevel = null;
-									var spotLevel = new am();
-									spotLevel.os = menu;
-									spotLevel.ot = folder;
+									var spotLevel = new SpotLevelScope();
+									spotLevel.menu = menu;
+									spotLevel.folder = folder;
 									spotLevel.handler = this;
 									spotLevel.line = line;
 									spotLevel.style = style;
@@ -392,7 +392,7 @@ namespace Game
 										// Buttons are stacked one height apart and centred on 0.
 										// Example: 3 buttons of height 20 sit at -20, 0 and 20.
 										button.Position = new Vector2(0, levelIndex * button.Height - 0.5f * (folder.levelsInFolder.Count - 1) * button.Height);
-										style.ms(button);
+										style.ApplyStyle(button);
 										// A single level gets a hidden button, and the Count == 1
 										// test below auto-loads it.
 										if (folder.levelsInFolder.Count == 1)
@@ -505,10 +505,10 @@ namespace Game
 											{
 												try
 												{
-													var addition = new an();
-													addition.pe = spotLevel;
-													addition.pf = menu;
-													addition.pg = folder;
+													var addition = new ButtonAdditionScope();
+													addition.spotLevel = spotLevel;
+													addition.menu = menu;
+													addition.folder = folder;
 													addition.handler = this;
 													addition.line = line;
 													addition.style = style;
@@ -526,7 +526,7 @@ namespace Game
 														button.Text = "";
 														addition.buttonAddition.Layer = button.Layer;
 														addition.buttonAddition.Position = button.Position;
-														button.Disposed += disposed ?? (disposed = addition.po);
+														button.Disposed += disposed ?? (disposed = addition.DisposeButtonAddition);
 													}
 													else
 													{
@@ -544,11 +544,11 @@ namespace Game
 										spotLevel.spot = spotLevel.spot.Substring(0, spotLevel.spot.Length - ".lvl".Length);
 									}
 									spotLevel.spotLevelIndex = levelIndex;
-									spotLevel.LoadSpotLevel = new Action<Button>(spotLevel.pb);
+									spotLevel.LoadSpotLevel = new Action<Button>(spotLevel.StartSpotLevel);
 									Action<Button> pushAction = null;
 									if (style.loadSelected != null)
 									{
-										button.Push += pushAction = loadSelectedLevel ?? (loadSelectedLevel = spotLevel.pc);
+										button.Push += pushAction = loadSelectedLevel ?? (loadSelectedLevel = spotLevel.SelectSpotLevel);
 									}
 									else
 									{
@@ -600,9 +600,9 @@ namespace Game
 									}
 									else
 									{
-										var autoLoad = new ao();
-										autoLoad.pp = menu;
-										autoLoad.pq = folder;
+										var autoLoad = new AutoLoadScope();
+										autoLoad.menu = menu;
+										autoLoad.folder = folder;
 										autoLoad.handler = this;
 										autoLoad.line = line;
 										autoLoad.style = style;
@@ -614,7 +614,7 @@ namespace Game
 										// Modes other than -2 defer the load to UpdateEnds instead
 										// of running it here.
 										autoLoad.autoLoadSpotLevelCount = 3;
-										autoLoad.AutoLoadSpotLevel = new Action<GameTime>(autoLoad.py);
+										autoLoad.AutoLoadSpotLevel = new Action<GameTime>(autoLoad.CountDownToAutoLoad);
 										root.game.UpdateEnds += autoLoad.AutoLoadSpotLevel;
 									}
 								}
@@ -672,7 +672,7 @@ namespace Game
 					}
 				}
 			}
-			public void ob(object sender, EventArgs e)
+			public void RemoveProfileItem(object sender, EventArgs e)
 			{
 				for (var i = 0; i < style.scrollableCanvasItems.Count; i++)
 				{
@@ -686,7 +686,7 @@ namespace Game
 			/// Finds the on-disk path of the player info file through the FileStream name. Storage
 			/// that is not a file stream skips all folder work.
 			/// </summary>
-			public void oc()
+			public void DeleteCurrentProfile()
 			{
 				string path = null;
 				using (var stream = OpenStorageStream(Slot + PlayerInfo, FileMode.Open))
@@ -717,7 +717,7 @@ namespace Game
 							WriteSettings("Settings.ini", root.game.CurrentProfile);
 						}
 						root.game.Profiles.RemoveAt(index);
-						if (root.game.ix != null) root.game.ix();
+						if (root.game.onProfileChanged != null) root.game.onProfileChanged();
 						break;
 					}
 				}
@@ -738,9 +738,9 @@ namespace Game
 				}
 			}
 			/// <summary>
-			/// Same natural comparison as the inline sort in oa.
+			/// Same natural comparison as the inline sort in LoadLevelOrFolder.
 			/// </summary>
-			static int od(string lhs, string rhs)
+			static int CompareNatural(string lhs, string rhs)
 			{
 				var min = System.Math.Min(lhs.Length, rhs.Length);
 				var s = new string[] { lhs, rhs };
@@ -774,7 +774,7 @@ namespace Game
 			/// the list. An unavailable neighbour falls back to the current spot. Only the first
 			/// group holding such a spot is used.
 			/// </summary>
-			public void oe(bool next)
+			public void SelectNextPreviousSpot(bool next)
 			{
 				foreach (var group in spots.groups)
 				{
@@ -805,7 +805,7 @@ namespace Game
 			/// <summary>
 			/// Holds the folder's level list, which the closure objects share.
 			/// </summary>
-			internal sealed class ai
+			internal sealed class FolderScope
 			{
 				public List<string> levelsInFolder;
 			}

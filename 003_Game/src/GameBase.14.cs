@@ -15,41 +15,41 @@ namespace Game
   public abstract partial class GameBase : Game
   {
     #region -- MENU -------------------------------------------------
-    private sealed partial class ah
+    private sealed partial class HandlerScope
     {
-      internal sealed class aj
+      internal sealed class MenuScope
       {
         public GroupsDescription.GroupAndSpot selectedGroupAndSpot;
         public string groupedLevelMenu;
         public KeyValuePair<Action<Button>, Button> autoLoadSpotLevelFnc;
         public bool highestLevel;
       }
-      internal sealed class ak
+      internal sealed class EscapeScope
       {
         public Action<Button> parentEscapePressed;
       }
-      internal sealed class al
+      internal sealed class EscapeHandlerScope
       {
-        public ah.ak of;
-        public ah.aj og;
-        public ah.ai oh;
-        public ah handler;
-        public ag line;
-        public ae style;
-        public ad once;
-        public ac spots;
-        public ab sounds;
-        public aa root;
+        public HandlerScope.EscapeScope escape;
+        public HandlerScope.MenuScope menu;
+        public HandlerScope.FolderScope folder;
+        public HandlerScope handler;
+        public LineScope line;
+        public StyleScope style;
+        public OnceScope once;
+        public SpotsScope spots;
+        public SoundsScope sounds;
+        public RootScope root;
         public Action<Button> childEscapePressed;
 
-        public void oq(Button forward)
+        public void HandleEscapePressed(Button forward)
         {
           // Reference comparison: only the wentToLevelsInFolder button installs the child escape
           // handler, and every other button restores the parent one. The handler is replaced
           // before it is invoked.
           if ((object)forward != style.wentToLevelsInFolder)
           {
-            root.game.EscapePressed = of.parentEscapePressed;
+            root.game.EscapePressed = escape.parentEscapePressed;
           }
           else
           {
@@ -58,35 +58,35 @@ namespace Game
           root.game.EscapePressed(forward);
         }
       }
-      internal sealed class am
+      internal sealed class SpotLevelScope
       {
-        public ah.aj os;
-        public ah.ai ot;
-        public ah handler;
-        public ag line;
-        public ae style;
-        public ad once;
-        public ac spots;
-        public ab sounds;
-        public aa root;
+        public HandlerScope.MenuScope menu;
+        public HandlerScope.FolderScope folder;
+        public HandlerScope handler;
+        public LineScope line;
+        public StyleScope style;
+        public OnceScope once;
+        public SpotsScope spots;
+        public SoundsScope sounds;
+        public RootScope root;
         public string loadLevel;
         public string spot;
         public int spotLevelIndex;
         public Action<Button> LoadSpotLevel;
 
-        public void pb(Button b)
+        public void StartSpotLevel(Button b)
         {
           int historyLevelsOffset;
-          if (os.selectedGroupAndSpot == null) historyLevelsOffset = 0;
+          if (menu.selectedGroupAndSpot == null) historyLevelsOffset = 0;
           else
-            historyLevelsOffset = (int)GroupsDescription.ChangeState(spots.groups[os.selectedGroupAndSpot.Group].Spots[os.selectedGroupAndSpot.Spot].LevelsStates,
+            historyLevelsOffset = (int)GroupsDescription.ChangeState(spots.groups[menu.selectedGroupAndSpot.Group].Spots[menu.selectedGroupAndSpot.Spot].LevelsStates,
               spotLevelIndex, (GroupsDescription.LevelState)(-1), null);
           handler.load = loadLevel;
-          root.game.GroupedLevelWon = pd;
+          root.game.GroupedLevelWon = RecordSpotLevelResult;
           handler.LoadLevel(b);
         }
 
-        public void pc(Button pushed)
+        public void SelectSpotLevel(Button pushed)
         {
           GroupsDescription.LevelState[] states = null;
           if (pushed != null) root.game.buttonStates.TryGetValue(pushed, out states);
@@ -115,18 +115,18 @@ namespace Game
             }
             style.loadSelected = LoadSpotLevel;
           }
-          if (root.game.iz != null)
+          if (root.game.onLevelSelected != null)
           {
             string replace = loadLevel;
             // Strips a leading "..\" and a trailing ".lvl" before passing the name on, so
             // "..\forest.lvl" becomes "forest".
             if (replace.StartsWith("..\\")) replace = replace.Substring("..\\".Length);
             if (Game.EndsWith(replace, ".lvl")) replace = replace.Substring(0, replace.Length - ".lvl".Length);
-            root.game.iz(replace);
+            root.game.onLevelSelected(replace);
           }
         }
 
-        public bool pd(Results result)
+        public bool RecordSpotLevelResult(Results result)
         {
           bool found = false;
           if (root.game.level == loadLevel)
@@ -192,7 +192,7 @@ namespace Game
                 // word, and End is put at index levelsInFolder.Count so later scans of the spot
                 // stop after its last level.
                 spotStates = GroupsDescription.ChangeState(
-                  GroupsDescription.ChangeState(0ul, spotLevelIndex, endLevelState, root.game.OnResultImproved), ot.levelsInFolder.Count,
+                  GroupsDescription.ChangeState(0ul, spotLevelIndex, endLevelState, root.game.OnResultImproved), folder.levelsInFolder.Count,
                   GroupsDescription.LevelState.End, null);
                 progressWrapper.Progress.Add(spot + " " + spotStates);
               }
@@ -228,9 +228,9 @@ namespace Game
                     // the first unfinished level must directly follow the current one.
                     if (notDone && root.game.Settings.WinToNextLevel &&
                         handler.bonusLevels == 0 && i == _spotLevelIndex + 1 &&
-                        ot.levelsInFolder.Count > i)
+                        folder.levelsInFolder.Count > i)
                     {
-                      root.game.autoLoadSpotLevel = ot.levelsInFolder[i];
+                      root.game.autoLoadSpotLevel = folder.levelsInFolder[i];
                     }
                     // Reaching an unfinished level means the spot is not complete, so quest is
                     // cleared.
@@ -243,17 +243,17 @@ namespace Game
                 // the same group, and "@" is stored instead of a level name.
                 if (style.loadSelected != null)
                 {
-                  if (_spotLevelIndex + 1 < ot.levelsInFolder.Count)
+                  if (_spotLevelIndex + 1 < folder.levelsInFolder.Count)
                   {
                     _spotLevelIndex++;
                     if (root.game.Settings.WinToNextLevel)
                     {
-                      root.game.autoLoadSpotLevel = ot.levelsInFolder[_spotLevelIndex];
+                      root.game.autoLoadSpotLevel = folder.levelsInFolder[_spotLevelIndex];
                     }
                   }
-                  else if (os.selectedGroupAndSpot.Spot + 1 < spots.groups[os.selectedGroupAndSpot.Group].Spots.Count)
+                  else if (menu.selectedGroupAndSpot.Spot + 1 < spots.groups[menu.selectedGroupAndSpot.Group].Spots.Count)
                   {
-                    os.selectedGroupAndSpot = new GroupsDescription.GroupAndSpot(os.selectedGroupAndSpot.Group, os.selectedGroupAndSpot.Spot + 1);
+                    menu.selectedGroupAndSpot = new GroupsDescription.GroupAndSpot(menu.selectedGroupAndSpot.Group, menu.selectedGroupAndSpot.Spot + 1);
                     _spotLevelIndex = 0;
                     if (root.game.Settings.WinToNextLevel)
                     {
@@ -265,14 +265,14 @@ namespace Game
                 {
                   if (notDone)
                   {
-                    os.selectedGroupAndSpot = null;
+                    menu.selectedGroupAndSpot = null;
                   }
                 }
               }
               // A folder with a single level never keeps a selected group and spot.
-              if (ot.levelsInFolder.Count == 1)
+              if (folder.levelsInFolder.Count == 1)
               {
-                os.selectedGroupAndSpot = null;
+                menu.selectedGroupAndSpot = null;
               }
             }
             int index = -1, groupedPosition = -1;
@@ -282,7 +282,7 @@ namespace Game
               {
                 index = i;
               }
-              if (os.groupedLevelMenu == root.game.levels[i])
+              if (menu.groupedLevelMenu == root.game.levels[i])
               {
                 groupedPosition = i;
                 // The scan runs down to index 1 only, so the first history entry is never compared
@@ -290,8 +290,8 @@ namespace Game
                 // dropped.
                 for (int j = root.game.levelsHistory.Count - 1; j != 0; j--)
                 {
-                  if (root.game.levelsHistory[j] + ".lvl" == os.groupedLevelMenu ||
-                      "..\\" + root.game.levelsHistory[j] + ".lvl" == os.groupedLevelMenu)
+                  if (root.game.levelsHistory[j] + ".lvl" == menu.groupedLevelMenu ||
+                      "..\\" + root.game.levelsHistory[j] + ".lvl" == menu.groupedLevelMenu)
                   {
                     while (root.game.levelsHistory.Count > j + 1)
                     {
@@ -309,7 +309,7 @@ namespace Game
                 // spot.
                 if (GroupsDescription.SelectedLevel >= 0)
                 {
-                  GroupsDescription.SelectedGroupAndSpot = os.selectedGroupAndSpot;
+                  GroupsDescription.SelectedGroupAndSpot = menu.selectedGroupAndSpot;
                   GroupsDescription.SelectedLevel = _spotLevelIndex;
                   if (style.loadSelected != null)
                   {
@@ -342,40 +342,40 @@ namespace Game
           return found;
         }
       }
-      internal sealed class an
+      internal sealed class ButtonAdditionScope
       {
-        public ah.am pe;
-        public ah.aj pf;
-        public ah.ai pg;
-        public ah handler;
-        public ag line;
-        public ae style;
-        public ad once;
-        public ac spots;
-        public ab sounds;
-        public aa root;
+        public HandlerScope.SpotLevelScope spotLevel;
+        public HandlerScope.MenuScope menu;
+        public HandlerScope.FolderScope folder;
+        public HandlerScope handler;
+        public LineScope line;
+        public StyleScope style;
+        public OnceScope once;
+        public SpotsScope spots;
+        public SoundsScope sounds;
+        public RootScope root;
         public Emitter buttonAddition;
 
-        public void po(object sender, EventArgs e)
+        public void DisposeButtonAddition(object sender, EventArgs e)
         {
           buttonAddition.Dispose();
         }
       }
-      internal sealed class ao
+      internal sealed class AutoLoadScope
       {
-        public ah.aj pp;
-        public ah.ai pq;
-        public ah handler;
-        public ag line;
-        public ae style;
-        public ad once;
-        public ac spots;
-        public ab sounds;
-        public aa root;
+        public HandlerScope.MenuScope menu;
+        public HandlerScope.FolderScope folder;
+        public HandlerScope handler;
+        public LineScope line;
+        public StyleScope style;
+        public OnceScope once;
+        public SpotsScope spots;
+        public SoundsScope sounds;
+        public RootScope root;
         public Action<GameTime> AutoLoadSpotLevel;
         public int autoLoadSpotLevelCount;
 
-        public void py(GameTime gameTime)
+        public void CountDownToAutoLoad(GameTime gameTime)
         {
           // Post-decrement: with a count of n, the load runs on call n + 1. The handler
           // unsubscribes itself first, so it fires once.
@@ -385,46 +385,46 @@ namespace Game
             float fadeDuration = root.game.Settings.FadeDuration;
             // && binds tighter than ||, so this reads (WinToNextLevel and more than one level) or
             // highestLevel.
-            if (root.game.Settings.WinToNextLevel && pq.levelsInFolder.Count != 1 || pp.highestLevel)
+            if (root.game.Settings.WinToNextLevel && folder.levelsInFolder.Count != 1 || menu.highestLevel)
             {
               // The fade is skipped only for this one load, and the saved duration is restored
               // right after the call.
               root.game.Settings.FadeDuration = 0;
             }
-            pp.autoLoadSpotLevelFnc.Key(pp.autoLoadSpotLevelFnc.Value);
+            menu.autoLoadSpotLevelFnc.Key(menu.autoLoadSpotLevelFnc.Value);
             root.game.Settings.FadeDuration = fadeDuration;
           }
         }
       }
     }
-    private sealed class ap
+    private sealed class TextPlacementScope
     {
       public DecorativeTile textPlacementWidthHeight;
     }
-    private sealed class aq
+    private sealed class Page
     {
       public int rank;
       public List<DecorativeTile> rankDecorativeTiles;
       public Vector2 leftTopBorder;
       public List<List<string>> pages;
     }
-    private sealed class ar
+    private sealed class ProgressBarScope
     {
-      public aq page;
-      public ap qa;
-      public ah handler;
-      public ag line;
-      public ae style;
-      public ad once;
-      public ac spots;
-      public ab sounds;
-      public aa root;
+      public Page page;
+      public TextPlacementScope placement;
+      public HandlerScope handler;
+      public LineScope line;
+      public StyleScope style;
+      public OnceScope once;
+      public SpotsScope spots;
+      public SoundsScope sounds;
+      public RootScope root;
       public float amount;
       public DecorativeTile move;
       public Action<GameTime> adjustProgressBar;
 
       // position calculation
-      public void qi(GameTime gameTime)
+      public void ShrinkProgressBar(GameTime gameTime)
       {
         // Runs once: the handler removes itself before adjusting the bar.
         root.game.DrawEnds -= adjustProgressBar;
@@ -434,20 +434,20 @@ namespace Game
         move.Scale = new Vector2(amount, 1f);
       }
     }
-    private sealed class at
+    private sealed class ScrollableItemScope
     {
-      public aq page;
-      public ap qk;
-      public ah handler;
-      public ag line;
-      public ae style;
-      public ad once;
-      public ac spots;
-      public ab sounds;
-      public aa root;
+      public Page page;
+      public TextPlacementScope placement;
+      public HandlerScope handler;
+      public LineScope line;
+      public StyleScope style;
+      public OnceScope once;
+      public SpotsScope spots;
+      public SoundsScope sounds;
+      public RootScope root;
       public Emitter dispose;
 
-      public void qs(object sender, EventArgs e)
+      public void RemoveScrollableItem(object sender, EventArgs e)
       {
         for (int i = 0; i < style.scrollableCanvasItems.Count; i++)
         {
@@ -460,17 +460,17 @@ namespace Game
         }
       }
     }
-    private sealed class au
+    private sealed class TextDisplayScope
     {
-      public aq page;
-      public ap qu;
-      public ah handler;
-      public ag line;
-      public ae style;
-      public ad once;
-      public ac spots;
-      public ab sounds;
-      public aa root;
+      public Page page;
+      public TextPlacementScope placement;
+      public HandlerScope handler;
+      public LineScope line;
+      public StyleScope style;
+      public OnceScope once;
+      public SpotsScope spots;
+      public SoundsScope sounds;
+      public RootScope root;
       public bool detach;
       public DecorativeTile decorativeTile;
       public int currentPage;
@@ -488,13 +488,13 @@ namespace Game
       public Sprite.HorizontalAlignment horizontalAlignment;
       public Sprite.VerticalAlignment verticalAlignment;
 
-      public void rc(object sender, EventArgs e)
+      public void DetachTextDisplay(object sender, EventArgs e)
       {
         detach = true;
       }
 
       // text display:
-      public void rd(GameTime gameTime)
+      public void UpdateTextDisplay(GameTime gameTime)
       {
         // Visibility and sound collection are skipped only once all text is finished in
         // NonInteractive mode.
@@ -563,7 +563,7 @@ namespace Game
               if (file.Value.Value.Count > 0)
               {
                 MultilineTextDisplay.DrawText(_font, _textColor, _textScale, page.pages, default(Sprite.HorizontalAlignment), default(Sprite.VerticalAlignment),
-                  qu.textPlacementWidthHeight, page.leftTopBorder, currentPage, currentLine, currentCharacter);
+                  placement.textPlacementWidthHeight, page.leftTopBorder, currentPage, currentLine, currentCharacter);
                 break;
               }
             }
@@ -889,7 +889,7 @@ namespace Game
             if (decorativeTile.ParticlesCount > 0)
             {
               MultilineTextDisplay.DrawText(_font, _textColor, _textScale, page.pages, horizontalAlignment, verticalAlignment,
-                qu.textPlacementWidthHeight, page.leftTopBorder, currentPage, currentLine, currentCharacter);
+                placement.textPlacementWidthHeight, page.leftTopBorder, currentPage, currentLine, currentCharacter);
             }
             lastKeyState = keyState;
             lastMouseState = mouseState;
@@ -911,19 +911,19 @@ namespace Game
         }
       }
     }
-    private sealed class av
+    private sealed class CanvasScope
     {
-      public ap re;
-      public ah handler;
-      public ag line;
-      public ae style;
-      public ad once;
-      public ac spots;
-      public ab sounds;
-      public aa root;
+      public TextPlacementScope placement;
+      public HandlerScope handler;
+      public LineScope line;
+      public StyleScope style;
+      public OnceScope once;
+      public SpotsScope spots;
+      public SoundsScope sounds;
+      public RootScope root;
       public DecorativeTile candidate;
 
-      public void rm(object sender, EventArgs e)
+      public void ClearScrollableCanvas(object sender, EventArgs e)
       {
         // Cleared only if the canvas still refers to this candidate.
         if ((object)style.scrollableCanvas == candidate)
@@ -935,16 +935,16 @@ namespace Game
     #endregion -------------------------------------------------
     #region -- typewriter / scripted text display / animated text ---
     // text cursor
-    private sealed partial class aw
+    private sealed partial class TextInputScope
     {
-      public ap rn;
-      public ah handler;
-      public ag line;
-      public ae style;
-      public ad once;
-      public ac spots;
-      public ab sounds;
-      public aa root;
+      public TextPlacementScope placement;
+      public HandlerScope handler;
+      public LineScope line;
+      public StyleScope style;
+      public OnceScope once;
+      public SpotsScope spots;
+      public SoundsScope sounds;
+      public RootScope root;
       public DecorativeTile cursor;
       public int current;
       public int max;

@@ -10,11 +10,11 @@ namespace Game
 {
 	public abstract partial class GameBase : Game
 	{
-		#region Nested type: aw
+		#region Nested type: TextInputScope
 
-		private sealed partial class aw
+		private sealed partial class TextInputScope
 		{
-			public void rv(GameTime gameTime)
+			public void TypeText(GameTime gameTime)
 			{
 				KeyboardState s = Input.Keyboard.GetState();
 
@@ -108,7 +108,7 @@ namespace Game
 				this.lastKeyState = s;
 			}
 
-			public void rw(Object sender, EventArgs e)
+			public void DetachTextInput(Object sender, EventArgs e)
 			{
 				style.textInput = "";
 
@@ -118,23 +118,23 @@ namespace Game
 
 		#endregion
 
-		#region Nested type: ax
+		#region Nested type: TranslationScope
 
-		private sealed class ax
+		private sealed class TranslationScope
 		{
-			public GameBase.ah handler;
+			public GameBase.HandlerScope handler;
 
-			public GameBase.ag line;
+			public GameBase.LineScope line;
 
-			public GameBase.ae style;
+			public GameBase.StyleScope style;
 
-			public GameBase.ad once;
+			public GameBase.OnceScope once;
 
-			public GameBase.ac spots;
+			public GameBase.SpotsScope spots;
 
-			public GameBase.ab sounds;
+			public GameBase.SoundsScope sounds;
 
-			public GameBase.aa root;
+			public GameBase.RootScope root;
 
 			public String textToTranslate;
 
@@ -150,7 +150,7 @@ namespace Game
 			// for at each translation.
 			public String parametrizedId;
 
-			public void se()
+			public void TranslateText()
 			{
 				// NaN marks the first call. The original TextScale is captured once so that later
 				// resizes start from it.
@@ -289,7 +289,7 @@ namespace Game
 				}
 			}
 
-			public void sf(Object sender, EventArgs e)
+			public void UnhookTranslation(Object sender, EventArgs e)
 			{
 				// Unhooking from the static event stops this control from being retranslated and
 				// kept alive by it.
@@ -299,38 +299,38 @@ namespace Game
 
 		#endregion
 
-		#region Nested type: ay
+		#region Nested type: ButtonFunctionScope
 
-		private sealed class ay
+		private sealed class ButtonFunctionScope
 		{
 			public GameBase.ButtonFunctions buttonFunction;
 		}
 
 		#endregion
 
-		#region Nested type: az
+		#region Nested type: GuiControlScope
 
-		private sealed partial class az
+		private sealed partial class GuiControlScope
 		{
-			public GameBase.ay							function;
+			public GameBase.ButtonFunctionScope							function;
 
-			public GameBase.ah handler;
+			public GameBase.HandlerScope handler;
 
-			public GameBase.ag line;
+			public GameBase.LineScope line;
 
-			public GameBase.ae style;
+			public GameBase.StyleScope style;
 
-			public GameBase.ad once;
+			public GameBase.OnceScope once;
 
-			public GameBase.ac spots;
+			public GameBase.SpotsScope spots;
 
-			public GameBase.ab sounds;
+			public GameBase.SoundsScope sounds;
 
-			public GameBase.aa root;
+			public GameBase.RootScope root;
 
 			public String loadAdditiveTo;
 
-			public void so(Button	which)
+			public void GoBack(Button	which)
 			{
 				Control b = this.handler.control;
 
@@ -476,7 +476,7 @@ namespace Game
 							// Only a button press asks to confirm exiting. Escape with a null
 							// button does nothing here.
 							if(which != null)
-								this.root.game.CreateConfirmationGUI(this.sp, "ExitGameConfirmationGUI");
+								this.root.game.CreateConfirmationGUI(this.ExitGame, "ExitGameConfirmationGUI");
 						}
 						else
 						{
@@ -541,27 +541,27 @@ namespace Game
 
 		#endregion
 
-		#region Nested type: ba
+		#region Nested type: NewProfileScope
 
-		private sealed class ba
+		private sealed class NewProfileScope
 		{
-			public GameBase.az						scope;
+			public GameBase.GuiControlScope						scope;
 
-			public GameBase.ay						function;
+			public GameBase.ButtonFunctionScope						function;
 
-			public GameBase.ah handler;
+			public GameBase.HandlerScope handler;
 
-			public GameBase.ag line;
+			public GameBase.LineScope line;
 
-			public GameBase.ae style;
+			public GameBase.StyleScope style;
 
-			public GameBase.ad once;
+			public GameBase.OnceScope once;
 
-			public GameBase.ac spots;
+			public GameBase.SpotsScope spots;
 
-			public GameBase.ab sounds;
+			public GameBase.SoundsScope sounds;
 
-			public GameBase.aa root;
+			public GameBase.RootScope root;
 
 			public bool disabledExitButton;
 
@@ -571,7 +571,7 @@ namespace Game
 
 			public Action<GameTime>	WatchConfirmKey;
 
-			public void sz(Button	which)
+			public void CreateProfile(Button	which)
 			{
 				// Names must be non-empty and unique by exact comparison.
 				if (!String.IsNullOrEmpty(this.style.textInput) && this.root.game.Profiles.TrueForAll(profile => profile.Name != this.style.textInput))
@@ -587,8 +587,8 @@ namespace Game
 
 					this.handler.UpdateAchievements();
 
-					if (this.root.game.ix != null)
-						this.root.game.ix();
+					if (this.root.game.onProfileChanged != null)
+						this.root.game.onProfileChanged();
 
 					GameBase.CurrentProfileWrapper	c						=
 						new GameBase.CurrentProfileWrapper();
@@ -613,7 +613,7 @@ namespace Game
 				}
 			}
 
-			public void ta(GameTime gameTime)
+			public void ConfirmOnEnter(GameTime gameTime)
 			{
 				KeyboardState newKeyState = Input.Keyboard.GetState();
 
@@ -624,7 +624,7 @@ namespace Game
 				this.lastKeyState = newKeyState;
 			}
 
-			public void tb(Object sender, EventArgs e)
+			public void UnhookConfirmKey(Object sender, EventArgs e)
 			{
 				this.root.game.DrawEnds -= this.WatchConfirmKey;
 			}
@@ -632,27 +632,27 @@ namespace Game
 
 		#endregion
 
-		#region Nested type: bb
+		#region Nested type: SlotScope
 
-		private sealed class bb
+		private sealed class SlotScope
 		{
-			public GameBase.az						scope;
+			public GameBase.GuiControlScope						scope;
 
-			public GameBase.ay						function;
+			public GameBase.ButtonFunctionScope						function;
 
-			public GameBase.ah handler;
+			public GameBase.HandlerScope handler;
 
-			public GameBase.ag line;
+			public GameBase.LineScope line;
 
-			public GameBase.ae style;
+			public GameBase.StyleScope style;
 
-			public GameBase.ad once;
+			public GameBase.OnceScope once;
 
-			public GameBase.ac spots;
+			public GameBase.SpotsScope spots;
 
-			public GameBase.ab sounds;
+			public GameBase.SoundsScope sounds;
 
-			public GameBase.aa root;
+			public GameBase.RootScope root;
 
 			public String slot;
 
@@ -660,7 +660,7 @@ namespace Game
 
 			public int						continuation;
 
-			public void tm(Button	which)
+			public void ChooseSlot(Button	which)
 			{
 				GameBase.Slot = this.slot;
 
@@ -698,7 +698,7 @@ namespace Game
 								this.root.game.ChangeLevel(this.continuation - controlLevelIndex);
 								this.root.game.LoadAdditiveCount = 0;
 								this.root.game.LoadAdditiveTo = null;
-								this.root.game.level = this.root.l;
+								this.root.game.level = this.root.level;
 								Input.Enabled = false;
 
 								// The delegate is declared before it is assigned so the lambda can
@@ -728,50 +728,50 @@ namespace Game
 
 		#endregion
 
-		#region Nested type: be
+		#region Nested type: TrophyProgressBarMiddleScope
 
-		private sealed class be
+		private sealed class TrophyProgressBarMiddleScope
 		{
 			public Particle.Emitter			trophyProgressBarMiddle;
 		}
 		#endregion
 
-		#region Nested type: bf
+		#region Nested type: TrophyProgressBarScope
 
-		private sealed class bf
+		private sealed class TrophyProgressBarScope
 		{
-			public GameBase.be ua;
+			public GameBase.TrophyProgressBarMiddleScope middle;
 
-			public GameBase.bb ub;
+			public GameBase.SlotScope slot;
 
-			public GameBase.az scope;
+			public GameBase.GuiControlScope scope;
 
-			public GameBase.ay function;
+			public GameBase.ButtonFunctionScope function;
 
-			public GameBase.ah handler;
+			public GameBase.HandlerScope handler;
 
-			public GameBase.ag line;
+			public GameBase.LineScope line;
 
-			public GameBase.ae style;
+			public GameBase.StyleScope style;
 
-			public GameBase.ad once;
+			public GameBase.OnceScope once;
 
-			public GameBase.ac spots;
+			public GameBase.SpotsScope spots;
 
-			public GameBase.ab sounds;
+			public GameBase.SoundsScope sounds;
 
-			public GameBase.aa root;
+			public GameBase.RootScope root;
 
 			public Particle.Emitter			trophyProgressBarBeginning,
 											trophyProgressBarEnd;
 			public Button					trophyProgressBarText;
 
-			public void ul(Object sender, EventArgs e)
+			public void DisposeTrophyProgressBar(Object sender, EventArgs e)
 			{
 				// Every item is disposed and nulled, so a repeated call does nothing.
-				if (this.ua.trophyProgressBarMiddle != null)
-					this.ua.trophyProgressBarMiddle.Dispose();
-				this.ua.trophyProgressBarMiddle = null;
+				if (this.middle.trophyProgressBarMiddle != null)
+					this.middle.trophyProgressBarMiddle.Dispose();
+				this.middle.trophyProgressBarMiddle = null;
 
 				if (this.trophyProgressBarBeginning != null)
 					this.trophyProgressBarBeginning.Dispose();
@@ -789,31 +789,31 @@ namespace Game
 
 		#endregion
 
-		#region Nested type: bg
+		#region Nested type: SlotIconScope
 
-		private sealed class bg
+		private sealed class SlotIconScope
 		{
-			public GameBase.az scope;
+			public GameBase.GuiControlScope scope;
 
-			public GameBase.ay function;
+			public GameBase.ButtonFunctionScope function;
 
-			public GameBase.ah handler;
+			public GameBase.HandlerScope handler;
 
-			public GameBase.ag line;
+			public GameBase.LineScope line;
 
-			public GameBase.ae style;
+			public GameBase.StyleScope style;
 
-			public GameBase.ad once;
+			public GameBase.OnceScope once;
 
-			public GameBase.ac spots;
+			public GameBase.SpotsScope spots;
 
-			public GameBase.ab sounds;
+			public GameBase.SoundsScope sounds;
 
-			public GameBase.aa root;
+			public GameBase.RootScope root;
 
 			public String icon;
 
-			public void uv(Button	which)
+			public void ChooseSlotIcon(Button	which)
 			{
 				// The icon file in the current slot is overwritten with the chosen name.
 				using (StreamWriter w = new StreamWriter(Game.OpenStorageStream(GameBase.Slot + "Icon", FileMode.Create)))
@@ -827,35 +827,35 @@ namespace Game
 
 		#endregion
 
-		#region Nested type: bh
+		#region Nested type: SkipSlotIconScope
 
-		private sealed class bh
+		private sealed class SkipSlotIconScope
 		{
-			public GameBase.bg			uw;
+			public GameBase.SlotIconScope			slotIcon;
 
-			public GameBase.az scope;
+			public GameBase.GuiControlScope scope;
 
-			public GameBase.ay function;
+			public GameBase.ButtonFunctionScope function;
 
-			public GameBase.ah handler;
+			public GameBase.HandlerScope handler;
 
-			public GameBase.ag line;
+			public GameBase.LineScope line;
 
-			public GameBase.ae style;
+			public GameBase.StyleScope style;
 
-			public GameBase.ad once;
+			public GameBase.OnceScope once;
 
-			public GameBase.ac spots;
+			public GameBase.SpotsScope spots;
 
-			public GameBase.ab sounds;
+			public GameBase.SoundsScope sounds;
 
-			public GameBase.aa root;
+			public GameBase.RootScope root;
 
 			public Action<GameTime>			SkipChooseSlotIcon;
 
 			public int						skipChooseSlotIconCount;
 
-			public void vg(GameTime gameTime)
+			public void CountDownToSkipIcon(GameTime gameTime)
 			{
 				// The change runs on the call that finds the count at 0, so it fires after
 				// skipChooseSlotIconCount + 1 updates.
@@ -875,31 +875,31 @@ namespace Game
 
 		#endregion
 
-		#region Nested type: bi
+		#region Nested type: ProfileCanvasScope
 
-		private sealed class bi
+		private sealed class ProfileCanvasScope
 		{
-			public GameBase.az			scope;
+			public GameBase.GuiControlScope			scope;
 
-			public GameBase.ay function;
+			public GameBase.ButtonFunctionScope function;
 
-			public GameBase.ah handler;
+			public GameBase.HandlerScope handler;
 
-			public GameBase.ag line;
+			public GameBase.LineScope line;
 
-			public GameBase.ae style;
+			public GameBase.StyleScope style;
 
-			public GameBase.ad once;
+			public GameBase.OnceScope once;
 
-			public GameBase.ac spots;
+			public GameBase.SpotsScope spots;
 
-			public GameBase.ab sounds;
+			public GameBase.SoundsScope sounds;
 
-			public GameBase.aa root;
+			public GameBase.RootScope root;
 
 			public bool isAdditive;
 
-			public void vq(GameBase.Profile		profile)
+			public void AddProfileToCanvas(GameBase.Profile		profile)
 			{
 				if (this.root.game.Profiles.Count <= this.style.scrollableCanvasItems.Count)
 				{
@@ -961,31 +961,31 @@ namespace Game
 
 		#endregion
 
-		#region Nested type: bj
+		#region Nested type: LanguageScope
 
-		private sealed class bj
+		private sealed class LanguageScope
 		{
-			public GameBase.az			scope;
+			public GameBase.GuiControlScope			scope;
 
-			public GameBase.ay function;
+			public GameBase.ButtonFunctionScope function;
 
-			public GameBase.ah handler;
+			public GameBase.HandlerScope handler;
 
-			public GameBase.ag line;
+			public GameBase.LineScope line;
 
-			public GameBase.ae style;
+			public GameBase.StyleScope style;
 
-			public GameBase.ad once;
+			public GameBase.OnceScope once;
 
-			public GameBase.ac spots;
+			public GameBase.SpotsScope spots;
 
-			public GameBase.ab sounds;
+			public GameBase.SoundsScope sounds;
 
-			public GameBase.aa root;
+			public GameBase.RootScope root;
 
 			public int direction;
 
-			public void wa(Button which)
+			public void ChangeLanguage(Button which)
 			{
 				int i		= 0;
 
@@ -1021,31 +1021,31 @@ namespace Game
 
 		#endregion
 
-		#region Nested type: bk
+		#region Nested type: ExitScope
 
-		private sealed class bk
+		private sealed class ExitScope
 		{
-			public GameBase.az			scope;
+			public GameBase.GuiControlScope			scope;
 
-			public GameBase.ay function;
+			public GameBase.ButtonFunctionScope function;
 
-			public GameBase.ah handler;
+			public GameBase.HandlerScope handler;
 
-			public GameBase.ag line;
+			public GameBase.LineScope line;
 
-			public GameBase.ae style;
+			public GameBase.StyleScope style;
 
-			public GameBase.ad once;
+			public GameBase.OnceScope once;
 
-			public GameBase.ac spots;
+			public GameBase.SpotsScope spots;
 
-			public GameBase.ab sounds;
+			public GameBase.SoundsScope sounds;
 
-			public GameBase.aa root;
+			public GameBase.RootScope root;
 
 			public String link;
 
-			public void wk(Button	which)
+			public void ExitGame(Button	which)
 			{
 				// OnExiting is raised by hand before Exit.
 				this.root.game.OnExiting(this.root.game, new EventArgs());
@@ -1055,27 +1055,27 @@ namespace Game
 		}
 		#endregion
 
-		#region Nested type: bl
+		#region Nested type: ProfileNameScope
 
-		private sealed partial class bl
+		private sealed partial class ProfileNameScope
 		{
-			public GameBase.az								scope;
+			public GameBase.GuiControlScope								scope;
 
-			public GameBase.ay								function;
+			public GameBase.ButtonFunctionScope								function;
 
-			public GameBase.ah handler;
+			public GameBase.HandlerScope handler;
 
-			public GameBase.ag line;
+			public GameBase.LineScope line;
 
-			public GameBase.ae style;
+			public GameBase.StyleScope style;
 
-			public GameBase.ad once;
+			public GameBase.OnceScope once;
 
-			public GameBase.ac spots;
+			public GameBase.SpotsScope spots;
 
-			public GameBase.ab sounds;
+			public GameBase.SoundsScope sounds;
 
-			public GameBase.aa root;
+			public GameBase.RootScope root;
 
 			public String					format;
 

@@ -2,9 +2,9 @@ namespace Game
 {
 	public abstract partial class GameBase : Game
 	{
-		private sealed partial class bl
+		private sealed partial class ProfileNameScope
 		{
-			public void wu()
+			public void ShowProfileName()
 			{
 				// The format is resolved on the first call only and reused afterwards. It falls
 				// back to "{0}".
@@ -24,28 +24,28 @@ namespace Game
 					((Sprite) text).Text = text1;
 			}
 
-			public void wv(object sender, System.EventArgs e)
+			public void UnhookProfileName(object sender, System.EventArgs e)
 			{
 				root.game.OnProfileChanged -= adjustText;
 			}
 		}
 
-		private sealed class bm
+		private sealed class NewProfileDialogScope
 		{
-			public bl ww;
-			public az scope;
-			public ay function;
-			public ah handler;
-			public ag line;
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public ProfileNameScope profileName;
+			public GuiControlScope scope;
+			public ButtonFunctionScope function;
+			public HandlerScope handler;
+			public LineScope line;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 
 			public System.Action<Microsoft.Xna.Framework.GameTime> ShowNewProfileDialog;
 
-			public void xg(Microsoft.Xna.Framework.GameTime gameTime)
+			public void OpenNewProfileDialog(Microsoft.Xna.Framework.GameTime gameTime)
 			{
 // gameTime (not used)
 				root.game.DrawEnds -= ShowNewProfileDialog;
@@ -82,21 +82,21 @@ namespace Game
 			}
 		}
 
-		private sealed class bn
+		private sealed class ProfileListFillScope
 		{
-			public az scope;
-			public ay function;
-			public ah handler;
-			public ag line;
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public GuiControlScope scope;
+			public ButtonFunctionScope function;
+			public HandlerScope handler;
+			public LineScope line;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 
 			public System.Action<Microsoft.Xna.Framework.GameTime> adjustScrollCanvas;
 
-			public void xq(Microsoft.Xna.Framework.GameTime gameTime)
+			public void FillProfileList(Microsoft.Xna.Framework.GameTime gameTime)
 			{
 // gameTime (not used)
 				root.game.DrawEnds -= adjustScrollCanvas;
@@ -114,26 +114,26 @@ namespace Game
 				}
 				// Maps the current profile to a 0..1 slider value. For example, 5 profiles with
 				// current 2 gives 2 / 4 = 0.5. With one profile this is 0 / 0, which is NaN, and
-				// zo resets NaN to 0.
+				// ScrollItems resets NaN to 0.
 				if (style.scrollCanvas != null)
 					style.scrollCanvas.Value = (float) (uint) root.game.CurrentProfile / (style.ScrollableCanvasItemsLimitCount - 1);
 			}
 		}
 
-		private sealed class bo
+		private sealed class GotoScope
 		{
-			public az scope;
-			public ay function;
-			public ah handler;
-			public ag line;
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public GuiControlScope scope;
+			public ButtonFunctionScope function;
+			public HandlerScope handler;
+			public LineScope line;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 			public string loadLevel;
 
-			public void ya(Button which)
+			public void GotoLevel(Button which)
 			{
 // which (not used)
 				var loadLevelId = -1;
@@ -147,27 +147,27 @@ namespace Game
 					if (levelId != -1 && loadLevelId != -1)
 					{
 						root.game.ChangeLevel(loadLevelId - levelId);
-						root.game.postAutoloadOnce = root.l;
+						root.game.postAutoloadOnce = root.level;
 						break;
 					}
 				}
 			}
 		}
 
-		private sealed class bp
+		private sealed class SubScreenTabScope
 		{
-			public az scope;
-			public ay function;
-			public ah handler;
-			public ag line;
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public GuiControlScope scope;
+			public ButtonFunctionScope function;
+			public HandlerScope handler;
+			public LineScope line;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 			public uint subScreenIndex;
 
-			public void yk(Button which)
+			public void ShowSubScreen(Button which)
 			{
 // which (not used)
 				style.currentSubScreen = subScreenIndex;
@@ -198,21 +198,21 @@ namespace Game
 			}
 		}
 
-		private sealed class bq
+		private sealed class SettingToggleScope
 		{
-			public az scope;
-			public ay function;
-			public ah handler;
-			public ag line;
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public GuiControlScope scope;
+			public ButtonFunctionScope function;
+			public HandlerScope handler;
+			public LineScope line;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 			public Button toggle;
 			public string[] states;
 
-			public void yu(Button which)
+			public void ToggleSetting(Button which)
 			{
 // which (not used)
 				if (function.buttonFunction == ButtonFunctions.ToggleFullScreen)
@@ -243,21 +243,21 @@ namespace Game
 			}
 		}
 
-		private sealed class br
+		private sealed class WikiButtonScope
 		{
-			public az scope;
-			public ay function;
-			public ah handler;
-			public ag line;
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public GuiControlScope scope;
+			public ButtonFunctionScope function;
+			public HandlerScope handler;
+			public LineScope line;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 			public string reload;
 			public string loadAdditiveTo_;
 
-			public void ze(Button which)
+			public void ChangeWikiPage(Button which)
 			{
 // which (not used)
 				if (root.game.EscapePressed != null)
@@ -294,20 +294,20 @@ namespace Game
 			}
 		}
 
-		private sealed class bs
+		private sealed class ScrollCanvasScope
 		{
-			public az scope;
-			public ay function;
-			public ah handler;
-			public ag line;
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public GuiControlScope scope;
+			public ButtonFunctionScope function;
+			public HandlerScope handler;
+			public LineScope line;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 			public Microsoft.Xna.Framework.Vector2[] scrollableCanvasItemsInitialPositions;
 
-			public void zo(Slider slider)
+			public void ScrollItems(Slider slider)
 			{
 				if (float.IsNaN(slider.Value))
 				{
@@ -389,28 +389,28 @@ namespace Game
 			}
 		}
 
-		private sealed class bu
+		private sealed class PreloadFilesScope
 		{
-			public System.Collections.ObjectModel.ReadOnlyCollection<string> txs;
+			public System.Collections.ObjectModel.ReadOnlyCollection<string> textureNames;
 		}
 
-		private sealed class bv
+		private sealed class PreloadScope
 		{
-			public bu aaa;
-			public ag line;
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
-			public System.Collections.ObjectModel.ReadOnlyCollection<string> wav;
+			public PreloadFilesScope files;
+			public LineScope line;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
+			public System.Collections.ObjectModel.ReadOnlyCollection<string> soundNames;
 			public int txsIndex;
 
 			public int wavIndex;
 
 			public System.Action<Microsoft.Xna.Framework.GameTime> Preload;
 
-			public void aah(Microsoft.Xna.Framework.GameTime gameTime)
+			public void PreloadFiles(Microsoft.Xna.Framework.GameTime gameTime)
 			{
 // gameTime (not used)
 				if (Input.Enabled)
@@ -431,15 +431,15 @@ namespace Game
 					// done, the handler detaches and moves one level on.
 					do
 					{
-						if (wavIndex < wav.Count)
+						if (wavIndex < soundNames.Count)
 						{
 							// Paths starting with "..\\" are skipped. The exclusion list is
 							// checked both with the full name and with its last four characters
 							// stripped, and Min keeps Substring in range for names shorter than
 							// four.
-							if (!wav[wavIndex].StartsWith("..\\") && !root.game.Settings.ExcludeSoundsFromPreload.Contains(wav[wavIndex]) && !root.game.Settings.ExcludeSoundsFromPreload.Contains(wav[wavIndex].Substring(0, wav[wavIndex].Length - System.Math.Min(wav[wavIndex].Length, ".wav".Length))))
+							if (!soundNames[wavIndex].StartsWith("..\\") && !root.game.Settings.ExcludeSoundsFromPreload.Contains(soundNames[wavIndex]) && !root.game.Settings.ExcludeSoundsFromPreload.Contains(soundNames[wavIndex].Substring(0, soundNames[wavIndex].Length - System.Math.Min(soundNames[wavIndex].Length, ".wav".Length))))
 							{
-								var sound = root.game.ContentLoad<Microsoft.Xna.Framework.Audio.SoundEffect>(wav[wavIndex]);
+								var sound = root.game.ContentLoad<Microsoft.Xna.Framework.Audio.SoundEffect>(soundNames[wavIndex]);
 								if (sound != null)
 								{
 									var soundInstance = sound.CreateInstance();
@@ -452,10 +452,10 @@ namespace Game
 							}
 							wavIndex++;
 						}
-						else if (txsIndex < aaa.txs.Count)
+						else if (txsIndex < files.textureNames.Count)
 						{
-							if (!aaa.txs[txsIndex].StartsWith("..\\"))
-								root.game.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(aaa.txs[txsIndex]);
+							if (!files.textureNames[txsIndex].StartsWith("..\\"))
+								root.game.ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(files.textureNames[txsIndex]);
 							txsIndex++;
 						}
 						else
@@ -469,19 +469,19 @@ namespace Game
 			}
 		}
 
-		private sealed class bw
+		private sealed class ContinueScope
 		{
-			public bu aai;
-			public ag line;
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public PreloadFilesScope files;
+			public LineScope line;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 
 			public System.Action<Microsoft.Xna.Framework.GameTime> Load;
 
-			public void aap(Microsoft.Xna.Framework.GameTime gameTime)
+			public void ContinueWithoutFade(Microsoft.Xna.Framework.GameTime gameTime)
 			{
 // gameTime (not used)
 				root.game.DrawEnds -= Load;
@@ -494,14 +494,14 @@ namespace Game
 			}
 		}
 
-		private sealed class bx
+		private sealed class ParallaxScope
 		{
-			public ag line;
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public LineScope line;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 
 			public Microsoft.Xna.Framework.Vector2 size;
 			public float[] borderA;
@@ -517,7 +517,7 @@ namespace Game
 			public System.Action<Microsoft.Xna.Framework.GameTime> handleParallax;
 			public System.Action detach;
 
-			public void aaw(Microsoft.Xna.Framework.GameTime gameTime)
+			public void UpdateParallax(Microsoft.Xna.Framework.GameTime gameTime)
 			{
 				var seconds = gameTime.TotalGameTime.TotalSeconds;
 				// Keeps timestamps from the last quarter second, but never fewer than three. (last
@@ -576,23 +576,23 @@ namespace Game
 					Sprite.Layers[layer].Viewport.Offset = displacement;
 			}
 
-			public void aax()
+			public void DetachParallax()
 			{
 				root.game.DrawEnds -= handleParallax;
 				root.game.OnNewLevel -= detach;
 			}
 		}
 
-		private sealed class bz
+		private sealed class SubScreenElementScope
 		{
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 			public int subScreenElement;
 
-			public void abd(object sender, System.EventArgs e)
+			public void HideControlOffSubScreen(object sender, System.EventArgs e)
 			{
 // e (not used)
 				var subScreenElementValue = style.subScreen[subScreenElement].Value;
@@ -605,7 +605,7 @@ namespace Game
 				}
 			}
 
-			public void abe(object sender, System.EventArgs e)
+			public void HideDrawableOffSubScreen(object sender, System.EventArgs e)
 			{
 // e (not used)
 				var subScreenElementValue = style.subScreen[subScreenElement].Value;
@@ -617,57 +617,57 @@ namespace Game
 			}
 		}
 
-		private sealed class ca
+		private sealed class SubScreenControlScope
 		{
-			public bz abf;
+			public SubScreenElementScope element;
 
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 
 			public System.EventHandler<System.EventArgs> hideForNonCurrentSubScreen;
 
-			public void abl(object sender, System.EventArgs e)
+			public void UnhookControlHide(object sender, System.EventArgs e)
 			{
 // sender (not used)
 // e (not used)
-				style.subScreen[abf.subScreenElement].Value.Value.Key.VisibleChanged -= hideForNonCurrentSubScreen;
+				style.subScreen[element.subScreenElement].Value.Value.Key.VisibleChanged -= hideForNonCurrentSubScreen;
 			}
 		}
 
-		private sealed class cb
+		private sealed class SubScreenDrawableScope
 		{
-			public bz abm;
+			public SubScreenElementScope element;
 
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 
 			public System.EventHandler<System.EventArgs> hideForNonCurrentSubScreen;
 
-			public void abs(object sender, System.EventArgs e)
+			public void UnhookDrawableHide(object sender, System.EventArgs e)
 			{
 // sender (not used)
 // e (not used)
-				((OrderedDrawableGameComponent) style.subScreen[abm.subScreenElement].Value.Value.Value).VisibleChanged -= hideForNonCurrentSubScreen;
+				((OrderedDrawableGameComponent) style.subScreen[element.subScreenElement].Value.Value.Value).VisibleChanged -= hideForNonCurrentSubScreen;
 			}
 		}
 
-		private sealed class cc
+		private sealed class AutoloadOnceScope
 		{
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 
 			public System.Action<Microsoft.Xna.Framework.GameTime> LoadAutoloadOnce;
 
-			public void aby(Microsoft.Xna.Framework.GameTime gameTime)
+			public void LoadAutoloadLevel(Microsoft.Xna.Framework.GameTime gameTime)
 			{
 // gameTime (not used)
 				root.game.DrawEnds -= LoadAutoloadOnce;
@@ -691,20 +691,20 @@ namespace Game
 					if (levelId != -1 && loadLevelId != -1)
 					{
 						root.game.ChangeLevel(loadLevelId - levelId);
-						root.game.postAutoloadOnce = root.l;
+						root.game.postAutoloadOnce = root.level;
 						break;
 					}
 				}
 			}
 		}
 
-		private sealed partial class cd
+		private sealed partial class MessageGUIScope
 		{
-			public ae style;
-			public ad once;
-			public ac spots;
-			public ab sounds;
-			public aa root;
+			public StyleScope style;
+			public OnceScope once;
+			public SpotsScope spots;
+			public SoundsScope sounds;
+			public RootScope root;
 
 			public System.Converter<string, bool> LoadMessageGUI;
 

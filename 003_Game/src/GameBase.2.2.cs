@@ -13,13 +13,13 @@ namespace Game
 	{
 		public partial class Shop: MenuExtensions
 		{
-			internal sealed partial class ek
+			internal sealed partial class ShopItemExtensionScope
 			{
-				internal void ajr()
+				internal void StartVisibilityUpdates()
 				{
 					VisibilityUpdater g = new VisibilityUpdater();
 					g.owner = this;
-					g.conditionsEntry = ajp;
+					g.conditionsEntry = conditionsEntry;
 					g.buttonEntry = closure;
 					g.setVisible = new Action<string>(g.UpdateVisibility);
 					((GameBase)Game.Instance).OnLevelLoaded -= onLevelLoaded;
@@ -75,17 +75,17 @@ namespace Game
 						buttonEntry.shop.OnShowShopItemInfo -= onShowShopItemInfo;
 						((GameBase)Game.Instance).OnProfileChanged -= onProfileChanged;
 					}
-					public GameBase.Shop.ek owner;
-					public GameBase.Shop.ej conditionsEntry;
-					public GameBase.Shop.eb buttonEntry;
+					public GameBase.Shop.ShopItemExtensionScope owner;
+					public GameBase.Shop.ShopItemConditions conditionsEntry;
+					public GameBase.Shop.ShopControlScope buttonEntry;
 					public Action<string> setVisible;
 					public Action onProfileChanged;
 					public Action<string> onShowShopItemInfo;
 				}
 			}
-			private sealed class en
+			private sealed class SelectShopItemScope
 			{
-				internal void akf(Button which)
+				internal void TrySelectShopItem(Button which)
 				{
 					// In change mode the index is absolute. Otherwise the scroll offset is added,
 					// so selection 2 with offset 4 is item 6.
@@ -170,7 +170,7 @@ namespace Game
 						closure.shop.OnShopItemSelected(shopItem, ((Sprite)closure.control).Position);
 					}
 				}
-				internal void akg()
+				internal void UpdateButtonState()
 				{
 					// The state is disabled when change mode meets an unowned item or buy mode meets
 					// an owned one, because the sum is then nonzero.
@@ -181,7 +181,7 @@ namespace Game
 						buttonStates[0] = state;
 					}
 				}
-				internal void akh(GameTime gameTime)
+				internal void TrackOver(GameTime gameTime)
 				{
 					if(closure.buttonFunction != ButtonFunctions.SelectShopItem || ((selectShopItemToChange? 1: 0) + ((Variants & 3ul << (int)(selectedShopItem_ + (selectShopItemToChange? 0u: closure.shop.shopItemOffset)) * 2) == 0? 0: -1) == 0))
 					{
@@ -213,22 +213,22 @@ namespace Game
 					}
 				}
 				public uint selectedShopItem_;
-				public GameBase.Shop.eb closure;
+				public GameBase.Shop.ShopControlScope closure;
 				public bool selectShopItemToChange;
 			}
-			private sealed class ep
+			private sealed class SelectStateScope
 			{
-				internal void ako(object sender, EventArgs e)
+				internal void UnhookShowVariants(object sender, EventArgs e)
 				{
 					closure.shop.OnShowVariants -= onShowVariants;
 				}
-				public GameBase.Shop.en select;
-				public GameBase.Shop.eb closure;
+				public GameBase.Shop.SelectShopItemScope select;
+				public GameBase.Shop.ShopControlScope closure;
 				public Action onShowVariants;
 			}
-			private sealed class eq
+			private sealed class TutorialScope
 			{
-				internal void aks(IDrawable drawable, bool visible, ref bool handled)
+				internal void ScheduleReshow(IDrawable drawable, bool visible, ref bool handled)
 				{
 					Action<GameTime> doReshow = null;
 					doReshow = (gameTime) =>
@@ -241,7 +241,7 @@ namespace Game
 				/// <summary>
 				/// The tutorial runs only while nothing is owned, and at most once per reshow.
 				/// </summary>
-				internal void akt(GameTime gameTime)
+				internal void UpdateTutorial(GameTime gameTime)
 				{
 					if(closure.control.Visible && Input.Enabled && show)
 					{
@@ -328,7 +328,7 @@ namespace Game
 						}
 					}
 				}
-				internal void aku(object sender, EventArgs e)
+				internal void DisposeTutorial(object sender, EventArgs e)
 				{
 					Game.Instance.DrawEnds -= handleTutorial;
 					((GameBase)Game.Instance).OnSubScreenVisibleChanged -= reshow;
@@ -341,18 +341,18 @@ namespace Game
 						tutorialFXs = null;
 					}
 				}
-				public GameBase.Shop.ep akp;
-				public GameBase.Shop.en select;
-				public GameBase.Shop.eb closure;
+				public GameBase.Shop.SelectStateScope state;
+				public GameBase.Shop.SelectShopItemScope select;
+				public GameBase.Shop.ShopControlScope closure;
 				public bool show;
 				public GameBase.ActionRef<IDrawable, bool, bool> reshow;
 				public Action<Button> enable;
 				public LinkedList<Particle.Emitter> tutorialFXs;
 				public Action<GameTime> handleTutorial;
 			}
-			private sealed class et
+			private sealed class ShopItemIconScope
 			{
-				internal void alh()
+				internal void UpdateHideIcon()
 				{
 					if(select.selectShopItemToChange)
 					{
@@ -363,7 +363,7 @@ namespace Game
 						}
 					}
 				}
-				internal void ali()
+				internal void CreateIcon()
 				{
 					if(icon != null)
 					{
@@ -381,23 +381,23 @@ namespace Game
 					icon.ClipRectangle = ((Sprite)closure.control).ClipRectangle;
 					icon.Visible = closure.control.Visible && !hideIcon;
 					// A purchase changes ownership: the change button's icon shows once the item is owned.
-					alh();
+					UpdateHideIcon();
 				}
-				internal void alj()
+				internal void UpdateIconColor()
 				{
 					if(icon != null)
 					{
 						icon.Color = ((Sprite)closure.control).Color;
 					}
 				}
-				internal void alk()
+				internal void UpdateIconPosition()
 				{
 					if(icon != null)
 					{
 						icon.Position = ((Sprite)closure.control).Position;
 					}
 				}
-				internal void all(object sender, EventArgs e)
+				internal void UpdateIconVisibility(object sender, EventArgs e)
 				{
 					if(icon != null)
 					{
@@ -408,7 +408,7 @@ namespace Game
 						icon.Visible = closure.control.Visible && !hideIcon;
 					}
 				}
-				internal void alm(object sender, EventArgs e)
+				internal void DisposeIcon(object sender, EventArgs e)
 				{
 					if(icon != null)
 					{
@@ -418,22 +418,22 @@ namespace Game
 					closure.shop.OnShowVariants -= onShowVariants;
 					closure.shop.OnShopItemOffsetChanged -= onShopItemOffsetChanged;
 				}
-				public GameBase.Shop.en select;
-				public GameBase.Shop.eb closure;
+				public GameBase.Shop.SelectShopItemScope select;
+				public GameBase.Shop.ShopControlScope closure;
 				public Particle.Emitter icon;
 				public uint shopItem;
 				public bool hideIcon;
 				public Action onShowVariants;
 				public Action onShopItemOffsetChanged;
 			}
-			private sealed class eu
+			private sealed class TrackOverScope
 			{
-				internal void alp(object sender, EventArgs e)
+				internal void StopTrackOver(object sender, EventArgs e)
 				{
 					Game.Instance.DrawEnds -= TrackOver;
 				}
-				public GameBase.Shop.en select;
-				public GameBase.Shop.eb closure;
+				public GameBase.Shop.SelectShopItemScope select;
+				public GameBase.Shop.ShopControlScope closure;
 				public Action<GameTime> TrackOver;
 			}
 			internal enum ButtonFunctions

@@ -18,14 +18,14 @@ namespace Game
     {
 
         #region IOC
-        Action iv, ix, iy;
-        Action<Microsoft.Xna.Framework.GameTime> iw;
-        Action<string> iz;
+        Action onLevelLoaded, onProfileChanged, onShouldClearMemory;
+        Action<Microsoft.Xna.Framework.GameTime> updateEnds;
+        Action<string> onLevelSelected;
 
         public event Action OnLevelLoaded
         {
-            add { iv += value; }
-            remove { iv -= value; }
+            add { onLevelLoaded += value; }
+            remove { onLevelLoaded -= value; }
         }
 
         /// <summary>
@@ -220,8 +220,8 @@ namespace Game
                     }
                     HandlePostLoadLevelNOTNEWGUI();
                     // Raised only for non-additive loads.
-                    if (iv != null)
-                        iv();
+                    if (onLevelLoaded != null)
+                        onLevelLoaded();
                 }
                 if (levelSettingsFile != null)
                 {
@@ -549,20 +549,20 @@ namespace Game
 
         public event Action OnProfileChanged
         {
-            add { ix += value; }
-            remove { ix -= value; }
+            add { onProfileChanged += value; }
+            remove { onProfileChanged -= value; }
         }
 
         public event Action OnShouldClearMemory
         {
-            add { iy += value; }
-            remove { iy -= value; }
+            add { onShouldClearMemory += value; }
+            remove { onShouldClearMemory -= value; }
         }
 
         public event Action<string> OnLevelSelected
         {
-            add { iz += value; }
-            remove { iz -= value; }
+            add { onLevelSelected += value; }
+            remove { onLevelSelected -= value; }
         }
         
         protected void DrawGame(Microsoft.Xna.Framework.GameTime gameTime)
@@ -572,8 +572,8 @@ namespace Game
 
         public event Action<Microsoft.Xna.Framework.GameTime> UpdateEnds
         {
-            add { iw += value; }
-            remove { iw -= value; }
+            add { updateEnds += value; }
+            remove { updateEnds -= value; }
         }
 
         private void Fade(Action hiddenTask)
@@ -643,7 +643,7 @@ namespace Game
         {
             base.Update(gameTime);
             // UpdateEnds handlers run after the base update each frame.
-            if (iw != null) iw(gameTime);
+            if (updateEnds != null) updateEnds(gameTime);
             // Focus handling is skipped in the editor and while a debugger is attached. Any error
             // in it is ignored.
             if (!editorLaunched && Settings.MinimizeWhenInactive && !Debugger.IsAttached)

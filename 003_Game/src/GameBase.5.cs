@@ -554,10 +554,10 @@ namespace Game
 			var buffer = ContentLoad<byte[]>(level.Substring(0, level.Length - System.IO.Path.GetExtension(level).Length) + ".gui");
 			if(buffer == null)
 				return;
-			var root = new aa { game = this, l = level, disabled = new List<Sprite>(), keepEscapePressed = EscapePressed, previousControlsCount = controls.Count, startButtonSearch = firstDecorativeTile };
+			var root = new RootScope { game = this, level = level, disabled = new List<Sprite>(), keepEscapePressed = EscapePressed, previousControlsCount = controls.Count, startButtonSearch = firstDecorativeTile };
 			if(!string.IsNullOrEmpty(LoadAdditiveTo))
 			{
-				// An overlay: the controls below it wait until it closes (az.so), hidden.
+				// An overlay: the controls below it wait until it closes (GuiControlScope.GoBack), hidden.
 				++LoadAdditiveCount;
 				var hidden = new List<Sprite>();
 				foreach(var below in controls)
@@ -575,20 +575,20 @@ namespace Game
 				if(firstDecorativeTile < DecorativeTile.DecorativeTiles.Count)
 					DecorativeTile.DecorativeTiles[firstDecorativeTile].Disposed += (sender, e) => show(true);
 			}
-			var sounds = new ab();
-			var spots = new ac();
-			var once = new ad();
-			var style = new ae { root = root };
+			var sounds = new SoundsScope();
+			var spots = new SpotsScope();
+			var once = new OnceScope();
+			var style = new StyleScope { root = root };
 			List<uint> subScreens = null;
 			foreach(var line in Settings.ControlDefaults)
-				style.mt(line.Split());
+				style.ParseStyleLine(line.Split());
 			using(var reader = new System.IO.StreamReader(new System.IO.MemoryStream(buffer)))
 				for(string line; (line = reader.ReadLine()) != null;)
 				{
 					// "Control <host> <definition> [<function> <arguments>...]": one control on each
 					// tile of this load named <host>; other lines style the controls after them.
 					var word = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-					if(word.Length == 0 || style.mt(word))
+					if(word.Length == 0 || style.ParseStyleLine(word))
 						continue;
 					if(word[0] == "PostIntro")
 						postIntro = levels.IndexOf(level);
@@ -599,8 +599,8 @@ namespace Game
 						// "AutoloadOnce<number> <level>": the level loads after this screen's first
 						// draw, and the profile's AutoloadOnce list records it.
 						autoloadOnce = line.Trim();
-						var autoload = new cc { style = style, once = once, spots = spots, sounds = sounds, root = root };
-						DrawEnds += autoload.LoadAutoloadOnce = autoload.aby;
+						var autoload = new AutoloadOnceScope { style = style, once = once, spots = spots, sounds = sounds, root = root };
+						DrawEnds += autoload.LoadAutoloadOnce = autoload.LoadAutoloadLevel;
 					}
 					if(word[0] == "SubScreen")
 					{
@@ -618,22 +618,22 @@ namespace Game
 					hosts.Sort(CompareTiles);
 					foreach(var host in hosts)
 					{
-						CreateGUIControl(new ag { word = word }, host, root, sounds, spots, once, style);
+						CreateGUIControl(new LineScope { word = word }, host, root, sounds, spots, once, style);
 						if(subScreens != null && subScreens.Count > 0 && controls.Count > 0)
 						{
 							// Shown only on its sub-screens: when it shows elsewhere it hides again.
 							var control = (Control)controls[controls.Count - 1];
 							style.subScreen.Add(new KeyValuePair<List<uint>, KeyValuePair<KeyValuePair<bool, bool>, KeyValuePair<Control, IDrawable>>>(subScreens, new KeyValuePair<KeyValuePair<bool, bool>, KeyValuePair<Control, IDrawable>>(new KeyValuePair<bool, bool>(control.Visible, false), new KeyValuePair<Control, IDrawable>(control, null))));
-							var hide = new ca { abf = new bz { style = style, once = once, spots = spots, sounds = sounds, root = root, subScreenElement = style.subScreen.Count - 1 }, style = style, once = once, spots = spots, sounds = sounds, root = root };
-							control.VisibleChanged += hide.hideForNonCurrentSubScreen = hide.abf.abd;
-							control.Disposed += hide.abl;
+							var hide = new SubScreenControlScope { element = new SubScreenElementScope { style = style, once = once, spots = spots, sounds = sounds, root = root, subScreenElement = style.subScreen.Count - 1 }, style = style, once = once, spots = spots, sounds = sounds, root = root };
+							control.VisibleChanged += hide.hideForNonCurrentSubScreen = hide.element.HideControlOffSubScreen;
+							control.Disposed += hide.UnhookControlHide;
 							if(control is XControl)
 								control.VisibleChanged += (sender, e) => host.Visible = control.Visible;
 						}
 					}
 				}
 			if(style.subScreen.Count > 0)
-				new bp { style = style, root = root, subScreenIndex = DefaultSubScreen }.yk(null);
+				new SubScreenTabScope { style = style, root = root, subScreenIndex = DefaultSubScreen }.ShowSubScreen(null);
 		}
 		private void CreateGUIControl(string line, DecorativeTile controlHost, ref Control control)
 		{
@@ -644,7 +644,7 @@ namespace Game
 		/// slider for the slider functions, else a button with the tile's textures; the tile itself
 		/// is then hidden. The function hooks its handler, then the OnControlCreated hooks run.
 		/// </summary>
-		private void CreateGUIControl(ag line, DecorativeTile host, aa root, ab sounds, ac spots, ad once, ae style)
+		private void CreateGUIControl(LineScope line, DecorativeTile host, RootScope root, SoundsScope sounds, SpotsScope spots, OnceScope once, StyleScope style)
 		{
 			var word = line.word;
 			var id = word.Length > 3 ? word[3] : "";
@@ -666,8 +666,8 @@ namespace Game
 				control = new Button(ContentLoad<TextureSections>(name), ContentLoad<TextureSections>(name + "_Disabled"), ContentLoad<TextureSections>(name + "_Over"), ContentLoad<TextureSections>(name + "_Push"), null, null, null, null, null);
 			else
 				CreateGUIControl(word[2], host, ref control);
-			var handler = new ah { line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, control = control, pos = 3, fromTemplate = true, UpdateAchievements = UpdateAchievements };
-			var scope = new az { function = new ay(), handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, loadAdditiveTo = LoadAdditiveTo };
+			var handler = new HandlerScope { line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, control = control, pos = 3, fromTemplate = true, UpdateAchievements = UpdateAchievements };
+			var scope = new GuiControlScope { function = new ButtonFunctionScope(), handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, loadAdditiveTo = LoadAdditiveTo };
 			var button = control as Button;
 			if(control is XControl)
 			{
@@ -684,15 +684,15 @@ namespace Game
 				host.Visible = false;
 				if(text != "")
 				{
-					var translation = new ax { handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, textToTranslate = text, controlToTranslate = control, initialTextScale = new Vector2(float.NaN) };
-					translation.UpdateTranslation = translation.se;
-					translation.se();
+					var translation = new TranslationScope { handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, textToTranslate = text, controlToTranslate = control, initialTextScale = new Vector2(float.NaN) };
+					translation.UpdateTranslation = translation.TranslateText;
+					translation.TranslateText();
 					Localization.LanguageChanged += translation.UpdateTranslation;
-					control.Disposed += translation.sf;
+					control.Disposed += translation.UnhookTranslation;
 				}
 			}
 			// The style of the lines before: fonts, colours, sounds and particles of each state.
-			var particles = style.ms(control);
+			var particles = style.ApplyStyle(control);
 			switch(id)
 			{
 				case "Load":
@@ -702,7 +702,7 @@ namespace Game
 					handler.loadHighestFrom = arguments.Contains("Highest");
 					foreach(var argument in arguments)
 						int.TryParse(argument, out handler.bonusLevels);
-					button.Push += handler.LoadLevel = handler.oa;
+					button.Push += handler.LoadLevel = handler.LoadLevelOrFolder;
 					if(!levels.Contains(handler.load) && !levels.Contains("..\\" + handler.load))
 					{
 						// A folder: a spot of the screen's group, with its levels' states from the
@@ -721,30 +721,30 @@ namespace Game
 						}
 						spots.groups[0].Spots.Add(spot);
 						if(style.selectNextPreviousSpot == null)
-							style.selectNextPreviousSpot = handler.oe;
+							style.selectNextPreviousSpot = handler.SelectNextPreviousSpot;
 					}
 					break;
 				case "Generic":
 					generics.Add(new KeyValuePair<Button, string[][]>(button, particles));
 					break;
 				case "NextSpot":
-					button.Push += style.mw;
+					button.Push += style.SelectNextSpot;
 					break;
 				case "PreviousSpot":
-					button.Push += style.mx;
+					button.Push += style.SelectPreviousSpot;
 					break;
 				case "LoadSelected":
-					button.Push += style.na;
+					button.Push += style.LoadSelectedLevel;
 					break;
 				case "Back":
 					// On an overlay it closes the overlay.
 					handler.additive = !string.IsNullOrEmpty(LoadAdditiveTo);
-					button.Push += scope.so;
-					EscapePressed = scope.so;
+					button.Push += scope.GoBack;
+					EscapePressed = scope.GoBack;
 					break;
 				case "Exit":
-					var exit = new bk { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root };
-					button.Push += which => CreateConfirmationGUI(() => exit.wk(which), "ExitGameConfirmationGUI");
+					var exit = new ExitScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root };
+					button.Push += which => CreateConfirmationGUI(() => exit.ExitGame(which), "ExitGameConfirmationGUI");
 					break;
 				case "Start":
 					start = button;
@@ -766,191 +766,191 @@ namespace Game
 					break;
 				case "Speed":
 					speedButtons.Add(button);
-					button.Push += style.my;
-					control.Disposed += handler.ny;
+					button.Push += style.ChangeSpeed;
+					control.Disposed += handler.RemoveSpeedButton;
 					break;
 				case "MusicVolume":
 					((Slider)control).Value = UserSettings.MusicVolume;
 					((Slider)control).ValueChanged += SetMusicVolume;
-					control.Disposed += style.mv;
+					control.Disposed += style.ScheduleSaveOnMusicSliderDisposed;
 					break;
 				case "SoundsVolume":
 					((Slider)control).Value = UserSettings.SoundsVolume;
 					((Slider)control).ValueChanged += SetSoundsVolume;
-					control.Disposed += style.mz;
+					control.Disposed += style.ScheduleSaveOnSoundsSliderDisposed;
 					break;
 				case "AmbientVolume":
 					((Slider)control).Value = UserSettings.AmbientVolume;
 					((Slider)control).ValueChanged += SetAmbientVolume;
-					control.Disposed += style.nb;
+					control.Disposed += style.ScheduleSaveOnAmbientSliderDisposed;
 					break;
 				case "EffectsVolume":
 					((Slider)control).Value = UserSettings.SoundsVolume;
 					((Slider)control).ValueChanged += SetEffectsVolume;
-					control.Disposed += style.nc;
+					control.Disposed += style.ScheduleSaveOnEffectsSliderDisposed;
 					break;
 				case "Difficulty":
 					speed = (Slider)control;
 					speed.Value = SimulationStepsPerSecond / 10;
 					speed.ValueChanged += HandleDifficultySlider;
-					control.Disposed += style.nd;
+					control.Disposed += style.ScheduleSaveOnDifficultySliderDisposed;
 					break;
 				case "ToggleFullScreen":
 				case "UseCustomMouseCursor":
 					// Arguments: the on and off suffixes and the textures' prefix.
 					scope.function.buttonFunction = (ButtonFunctions)Enum.Parse(typeof(ButtonFunctions), id);
-					var toggle = new bq { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, toggle = button, states = arguments.ToArray() };
-					button.Push += toggle.yu;
+					var toggle = new SettingToggleScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, toggle = button, states = arguments.ToArray() };
+					button.Push += toggle.ToggleSetting;
 					toggle.Show();
-					control.Disposed += style.ne;
+					control.Disposed += style.ScheduleSaveOnToggleDisposed;
 					break;
 				case "Language":
 					// Arguments: the step, then the languages' folder names.
-					var language = new bj { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, direction = int.Parse(arguments[0]) };
+					var language = new LanguageScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, direction = int.Parse(arguments[0]) };
 					style.languages.Key.Clear();
 					style.languages.Key.AddRange(arguments.GetRange(1, arguments.Count - 1));
-					button.Push += language.wa;
+					button.Push += language.ChangeLanguage;
 					break;
 				case "Canvas":
 					// The tile that the scrolled items fill; with "Profiles" the profile list.
 					style.scrollableCanvas = host;
-					host.Disposed += new av { style = style, root = root, candidate = host }.rm;
+					host.Disposed += new CanvasScope { style = style, root = root, candidate = host }.ClearScrollableCanvas;
 					if(!arguments.Contains("Profiles"))
 						break;
-					var profiles = new bi { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, isAdditive = !string.IsNullOrEmpty(LoadAdditiveTo) };
-					UpdateProfileCanvas = profiles.vq;
+					var profiles = new ProfileCanvasScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, isAdditive = !string.IsNullOrEmpty(LoadAdditiveTo) };
+					UpdateProfileCanvas = profiles.AddProfileToCanvas;
 					// The list fills with the profiles once the screen stands.
-					var fill = new bn { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root };
-					DrawEnds += fill.adjustScrollCanvas = fill.xq;
+					var fill = new ProfileListFillScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root };
+					DrawEnds += fill.adjustScrollCanvas = fill.FillProfileList;
 					control.Disposed += ResetProfileCanvas;
 					if(Profiles.Count == 0)
 					{
-						var dialog = new bm { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root };
-						DrawEnds += dialog.ShowNewProfileDialog = dialog.xg;
+						var dialog = new NewProfileDialogScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root };
+						DrawEnds += dialog.ShowNewProfileDialog = dialog.OpenNewProfileDialog;
 					}
 					break;
 				case "Profile":
 					// An item of the profile list: it selects its profile.
 					style.scrollableCanvasItems.Add(new ScrollableCanvasItem(control));
-					button.Push += handler.nx;
-					control.Disposed += handler.ob;
+					button.Push += handler.SelectProfile;
+					control.Disposed += handler.RemoveProfileItem;
 					break;
 				case "Item":
 					// A text of the scrolled canvas, drawn only inside the canvas.
 					style.scrollableCanvasItems.Add(new ScrollableCanvasItem(host));
 					if(style.scrollableCanvas != null)
 						host.ClipRectangle = new Rectangle((int)style.scrollableCanvas.Position.X, (int)style.scrollableCanvas.Position.Y, (int)style.scrollableCanvas.Width, (int)style.scrollableCanvas.Height);
-					host.Disposed += new at { style = style, root = root, dispose = host }.qs;
+					host.Disposed += new ScrollableItemScope { style = style, root = root, dispose = host }.RemoveScrollableItem;
 					break;
 				case "TextDisplay":
 					// Arguments: the rank (the order of the texts) and the text, typed out page by
 					// page in the tile's bounds; a key or click skips.
-					var page = new aq { rank = int.Parse(arguments[0]), leftTopBorder = Vector2.Zero };
+					var page = new Page { rank = int.Parse(arguments[0]), leftTopBorder = Vector2.Zero };
 					page.pages = MultilineTextDisplay.GetPages(style.font[0] ?? Sprite.DefaultFont, style.textScale[0] ?? Vector2.One, arguments[1], host, Vector2.Zero, Vector2.Zero);
 					if(!spots.textDisplayRanks.TryGetValue(page.rank, out page.rankDecorativeTiles))
 						spots.textDisplayRanks[page.rank] = page.rankDecorativeTiles = new List<DecorativeTile>();
 					page.rankDecorativeTiles.Add(host);
-					var typewriter = new au { page = page, qu = new ap { textPlacementWidthHeight = host }, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, decorativeTile = host, currentLine = 1, lastTextDisplayRank = -1, _font = style.font[0] ?? Sprite.DefaultFont, _textColor = style.textColor[0] ?? Color.White, _textScale = style.textScale[0] ?? Vector2.One };
-					DrawEnds += typewriter.ShowText = typewriter.rd;
-					host.Disposed += typewriter.rc;
+					var typewriter = new TextDisplayScope { page = page, placement = new TextPlacementScope { textPlacementWidthHeight = host }, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, decorativeTile = host, currentLine = 1, lastTextDisplayRank = -1, _font = style.font[0] ?? Sprite.DefaultFont, _textColor = style.textColor[0] ?? Color.White, _textScale = style.textScale[0] ?? Vector2.One };
+					DrawEnds += typewriter.ShowText = typewriter.UpdateTextDisplay;
+					host.Disposed += typewriter.DetachTextDisplay;
 					break;
 				case "Goto":
 					// A plain level change that the main menu's return remembers.
-					button.Push += new bo { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, loadLevel = EndsWith(arguments[0], ".lvl") ? arguments[0] : arguments[0] + ".lvl" }.ya;
+					button.Push += new GotoScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, loadLevel = EndsWith(arguments[0], ".lvl") ? arguments[0] : arguments[0] + ".lvl" }.GotoLevel;
 					break;
 				case "Slot":
 					// Argument: the slot folder; the next level that no other slot button takes
 					// follows.
-					var slot = new bb { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, slot = arguments[0] + "\\", continuation = -1 };
+					var slot = new SlotScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, slot = arguments[0] + "\\", continuation = -1 };
 					style.slots.Add(new KeyValuePair<Control, int>(control, levels.IndexOf(level) + style.slots.Count + 1));
-					button.Push += slot.tm;
+					button.Push += slot.ChooseSlot;
 					break;
 				case "SkipIcon":
 					// A profile that has its icon goes on past the icon screen.
 					if(OpenStorageStream(Slot + "Icon", System.IO.FileMode.Open) != null)
 					{
-						var skip = new bh { uw = new bg { root = root }, scope = scope, style = style, root = root, skipChooseSlotIconCount = 2 };
-						UpdateEnds += skip.SkipChooseSlotIcon = skip.vg;
+						var skip = new SkipSlotIconScope { slotIcon = new SlotIconScope { root = root }, scope = scope, style = style, root = root, skipChooseSlotIconCount = 2 };
+						UpdateEnds += skip.SkipChooseSlotIcon = skip.CountDownToSkipIcon;
 					}
 					break;
 				case "WikiForward":
 				case "WikiBackward":
 					scope.function.buttonFunction = (ButtonFunctions)Enum.Parse(typeof(ButtonFunctions), id);
 					if(currentWikiPage != null)
-						button.Push += new br { scope = scope, function = scope.function, handler = handler, style = style, root = root, reload = level, loadAdditiveTo_ = LoadAdditiveTo }.ze;
+						button.Push += new WikiButtonScope { scope = scope, function = scope.function, handler = handler, style = style, root = root, reload = level, loadAdditiveTo_ = LoadAdditiveTo }.ChangeWikiPage;
 					break;
 				case "ProgressBar":
 					// Argument: the filled share; the bar shrinks to it from its right end.
-					var bar = new ar { handler = handler, style = style, root = root, amount = float.Parse(arguments[0], System.Globalization.CultureInfo.InvariantCulture), move = host };
+					var bar = new ProgressBarScope { handler = handler, style = style, root = root, amount = float.Parse(arguments[0], System.Globalization.CultureInfo.InvariantCulture), move = host };
 					host.Visible = true;
-					DrawEnds += bar.adjustProgressBar = bar.qi;
-					control.Disposed += new bf { ua = new be(), handler = handler, root = root, trophyProgressBarText = button }.ul;
+					DrawEnds += bar.adjustProgressBar = bar.ShrinkProgressBar;
+					control.Disposed += new TrophyProgressBarScope { middle = new TrophyProgressBarMiddleScope(), handler = handler, root = root, trophyProgressBarText = button }.DisposeTrophyProgressBar;
 					break;
 				case "Preload":
 					// Loads the sounds and images of the content, then the next level.
-					var files = new bu { txs = Array.AsReadOnly(Array.ConvertAll(GetFiles("", "png"), file => file.Substring(0, file.Length - ".png".Length))) };
-					var preload = new bv { aaa = files, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, wav = Array.AsReadOnly(GetFiles("", "wav")), txsIndex = -1 };
-					DrawEnds += preload.Preload = preload.aah;
+					var files = new PreloadFilesScope { textureNames = Array.AsReadOnly(Array.ConvertAll(GetFiles("", "png"), file => file.Substring(0, file.Length - ".png".Length))) };
+					var preload = new PreloadScope { files = files, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, soundNames = Array.AsReadOnly(GetFiles("", "wav")), txsIndex = -1 };
+					DrawEnds += preload.Preload = preload.PreloadFiles;
 					break;
 				case "Continue":
 					// The next level follows at once, without a fade.
-					var next = new bw { style = style, once = once, spots = spots, sounds = sounds, root = root };
-					DrawEnds += next.Load = next.aap;
+					var next = new ContinueScope { style = style, once = once, spots = spots, sounds = sounds, root = root };
+					DrawEnds += next.Load = next.ContinueWithoutFade;
 					break;
 				case "Parallax":
 					// Arguments: the layers' size (width height), the border and speed of edge
 					// scrolling (0 0: follow the mouse), then the layers.
-					var parallax = new bx { line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, smoothedElapsedSeconds = new System.Collections.Generic.LinkedList<double>(),
+					var parallax = new ParallaxScope { line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, smoothedElapsedSeconds = new System.Collections.Generic.LinkedList<double>(),
 						size = new Vector2(float.Parse(arguments[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(arguments[1], System.Globalization.CultureInfo.InvariantCulture)),
 						borderA = new[] { float.Parse(arguments[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(arguments[2], System.Globalization.CultureInfo.InvariantCulture) },
 						speedA = new[] { float.Parse(arguments[3], System.Globalization.CultureInfo.InvariantCulture), float.Parse(arguments[3], System.Globalization.CultureInfo.InvariantCulture) },
 						layers = arguments.GetRange(4, arguments.Count - 4).ConvertAll(int.Parse).AsReadOnly() };
-					DrawEnds += parallax.handleParallax = parallax.aaw;
-					OnNewLevel += parallax.detach = parallax.aax;
+					DrawEnds += parallax.handleParallax = parallax.UpdateParallax;
+					OnNewLevel += parallax.detach = parallax.DetachParallax;
 					break;
 				case "Tab":
-					button.Push += new bp { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, subScreenIndex = uint.Parse(arguments[0]) }.yk;
+					button.Push += new SubScreenTabScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, subScreenIndex = uint.Parse(arguments[0]) }.ShowSubScreen;
 					break;
 				case "ScrollCanvas":
 					style.scrollCanvas = (Slider)control;
 					style.scrollCanvas.Direction = arguments.Contains("Vertical") ? Slider.DirectionValue.Vertical : Slider.DirectionValue.Horizontal;
-					style.scrollCanvas.ValueChanged += new bs { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root }.zo;
+					style.scrollCanvas.ValueChanged += new ScrollCanvasScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root }.ScrollItems;
 					// The items stand at their start.
 					style.scrollCanvas.Value = 0;
-					control.Disposed += handler.nz;
+					control.Disposed += handler.ClearScrollCanvas;
 					break;
 				case "TextInput":
 					// Typed text, at most the argument's count of characters (-1: any), with a cursor.
-					var input = new aw { handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, max = arguments.Count > 0 ? int.Parse(arguments[0]) : -1, cursor = new DecorativeTile(host.ContentFolder + "TextCursor") { Layer = host.Layer, Position = host.Position } };
+					var input = new TextInputScope { handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, max = arguments.Count > 0 ? int.Parse(arguments[0]) : -1, cursor = new DecorativeTile(host.ContentFolder + "TextCursor") { Layer = host.Layer, Position = host.Position } };
 					control.Text = style.textInput = "";
-					DrawEnds += input.HandleTextCursor = input.rv;
-					control.Disposed += input.rw;
+					DrawEnds += input.HandleTextCursor = input.TypeText;
+					control.Disposed += input.DetachTextInput;
 					control.Disposed += (sender, e) => input.cursor.Dispose();
 					break;
 				case "NewProfile":
 					// Makes a profile of the typed name, also on Enter.
-					var create = new ba { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root };
-					button.Push += create.Confirm = create.sz;
-					DrawEnds += create.WatchConfirmKey = create.ta;
-					control.Disposed += create.tb;
+					var create = new NewProfileScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root };
+					button.Push += create.Confirm = create.CreateProfile;
+					DrawEnds += create.WatchConfirmKey = create.ConfirmOnEnter;
+					control.Disposed += create.UnhookConfirmKey;
 					break;
 				case "DeleteProfile":
-					button.Push += handler.nw;
+					button.Push += handler.DeleteProfile;
 					break;
 				case "ProfileName":
 					// The control's text, a format, shows the current profile's name.
-					var profileName = new bl { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, text = control };
-					profileName.adjustText = profileName.wu;
-					profileName.wu();
+					var profileName = new ProfileNameScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, text = control };
+					profileName.adjustText = profileName.ShowProfileName;
+					profileName.ShowProfileName();
 					OnProfileChanged += profileName.adjustText;
-					control.Disposed += profileName.wv;
+					control.Disposed += profileName.UnhookProfileName;
 					break;
 				case "SlotIcon":
 					// Chooses the profile's icon, then goes on to the next level.
-					button.Push += new bg { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, icon = arguments[0] }.uv;
+					button.Push += new SlotIconScope { scope = scope, function = scope.function, handler = handler, line = line, style = style, once = once, spots = spots, sounds = sounds, root = root, icon = arguments[0] }.ChooseSlotIcon;
 					break;
 			}
-			// A generic button joins the controls when a folder's level takes it (ah.oa).
+			// A generic button joins the controls when a folder's level takes it (HandlerScope.LoadLevelOrFolder).
 			if(id != "Generic")
 				controls.Add(control);
 			var omit = false;

@@ -307,8 +307,8 @@ namespace Game
                             // "Slot2\".
                             Slot = "Slot" + ((GameBase)Instance).CurrentProfile + "\\";
                             ((GameBase)Instance).UpdateAchievements();
-                            if ((uint)((GameBase)Instance).CurrentProfile > 0 && ((GameBase)Instance).ix != null)
-                                ((GameBase)Instance).ix();
+                            if ((uint)((GameBase)Instance).CurrentProfile > 0 && ((GameBase)Instance).onProfileChanged != null)
+                                ((GameBase)Instance).onProfileChanged();
                         }
                         catch { }
                     }

@@ -57,29 +57,29 @@ namespace Game
 		/// </summary>
 		bool EndLevelHandled;
 
-		private sealed partial class az
+		private sealed partial class GuiControlScope
 		{
 			/// <summary>
 			/// Confirmed exit from the first level: the game ends.
 			/// </summary>
-			void sp()
+			void ExitGame()
 			{
 				root.game.OnExiting( root.game, EventArgs.Empty );
 				root.game.Exit();
 			}
 		}
 
-		private sealed class aa
+		private sealed class RootScope
 		{
 			public GameBase game;
-			public string l;
+			public string level;
 			public List<Sprite> disabled;
 			public Action<Button> keepEscapePressed;
 			public int previousControlsCount;
 			public int startButtonSearch;
 		}
 
-		private sealed class ab
+		private sealed class SoundsScope
 		{
 			public List<string> restoreSounds = new List<string>( new string[ 1 ] );
 
@@ -115,7 +115,7 @@ namespace Game
 			}
 		}
 
-		private sealed class ac
+		private sealed class SpotsScope
 		{
 			public List<GroupsDescription.Group> groups = new List<GroupsDescription.Group>();
 			public bool loadSuccessful;
@@ -126,7 +126,7 @@ namespace Game
 			public List<string> nextSounds = new List<string>( new string[ 1 ] );
 		}
 
-		private sealed class ad
+		private sealed class OnceScope
 		{
 			/// <summary>
 			/// True when the level is newly recorded as auto-loaded once under the number.
@@ -134,12 +134,12 @@ namespace Game
 			public Func<string, int, bool> CheckAutoloadOnce = AddAutoloadOnce;
 		}
 
-		private sealed partial class ae
+		private sealed partial class StyleScope
 		{
-			public aa root;
+			public RootScope root;
 			/// <summary>
 			/// The style of each control state (Default, Over, Push, then the Disabled ones), as
-			/// the DefaultControl ... lines set it (mt).
+			/// the DefaultControl ... lines set it (ParseStyleLine).
 			/// </summary>
 			public SpriteFontWrapper[] font = new SpriteFontWrapper[ 6 ];
 			public Color?[] textColor = new Color?[ 6 ];
@@ -168,14 +168,14 @@ namespace Game
 			public string line, textInput;
 			public int dynamicListItemRepeatTarget;
 
-			Action<GameTime> SaveSettingsNextFrameIfChanged { get { return mu; } }
+			Action<GameTime> SaveSettingsNextFrameIfChanged { get { return SaveSettingsIfChangedOnce; } }
 
 			float GetSpeedButtonSpeed( int speedButton ) { return root.game.GetSpeed( speedButton ); }
 		}
 
 		public partial class Shop
 		{
-			internal sealed class eb
+			internal sealed class ShopControlScope
 			{
 				public Shop shop;
 				public Control control;
@@ -184,15 +184,15 @@ namespace Game
 				public Particle.Emitter emitter;
 			}
 
-			internal sealed class ej
+			internal sealed class ShopItemConditions
 			{
 				public List<int> conditions = new List<int>();
 			}
 
-			internal sealed partial class ek
+			internal sealed partial class ShopItemExtensionScope
 			{
-				public ej ajp;
-				public eb closure;
+				public ShopItemConditions conditionsEntry;
+				public ShopControlScope closure;
 				public Action onLevelLoaded;
 			}
 		}

@@ -434,8 +434,8 @@ namespace Game
 			/// </summary>
 			private void OnControlCreated(Control control, string id, ButtonFunctions buttonFunction, ReadOnlyCollection<string> arguments, Particle.Emitter emitter, ReadOnlyCollection<string> modifiers)
 			{
-				// What the handlers below share (closures ek, en, eq, et, eu).
-				var closure = new eb { shop = this, control = control, buttonFunction = buttonFunction, arguments = arguments, emitter = emitter };
+				// What the handlers below share (ShopItemExtensionScope, SelectShopItemScope, TutorialScope, ShopItemIconScope, TrackOverScope).
+				var closure = new ShopControlScope { shop = this, control = control, buttonFunction = buttonFunction, arguments = arguments, emitter = emitter };
 				if (buttonFunction == ButtonFunctions.BuyShopItem)
 				{
 					control.Visible = false;
@@ -525,9 +525,9 @@ namespace Game
 				}
 				if (buttonFunction == ButtonFunctions.ShopItemExtension)
 				{
-					// The emitter shows while the conditions hold (ek), checked after the level
+					// The emitter shows while the conditions hold (ShopItemExtensionScope), checked after the level
 					// loads, on a profile change and while an item is previewed.
-					var extension = new ek { ajp = new ej(), closure = closure };
+					var extension = new ShopItemExtensionScope { conditionsEntry = new ShopItemConditions(), closure = closure };
 					// Stores +(i + 1) for an item that must be owned and -(i + 1) for one that
 					// must not be ("!" prefix). The offset of 1 lets item 0 carry a sign. Example:
 					// "!Shield" at index 2 becomes -3. Unknown names are skipped.
@@ -535,12 +535,12 @@ namespace Game
 						for (int i = 0; i < ShopItems.Count; i++)
 							if (ShopItems[i].Name == (arg.StartsWith("!") ? arg.Substring(1) : arg))
 							{
-								extension.ajp.conditions.Add((arg.StartsWith("!") ? -1 : 1) * (i + 1));
+								extension.conditionsEntry.conditions.Add((arg.StartsWith("!") ? -1 : 1) * (i + 1));
 								break;
 							}
-					if (extension.ajp.conditions.Count > 0)
+					if (extension.conditionsEntry.conditions.Count > 0)
 					{
-						extension.onLevelLoaded = extension.ajr;
+						extension.onLevelLoaded = extension.StartVisibilityUpdates;
 						(Game.Instance as GameBase).OnLevelLoaded += extension.onLevelLoaded;
 					}
 					control.Dispose();
@@ -550,8 +550,8 @@ namespace Game
 				{
 					// A "+" second argument makes a select button pick an owned item for changing
 					// its variant rather than an unowned one for buying.
-					var select = new en { closure = closure, selectShopItemToChange = buttonFunction == ButtonFunctions.SelectShopItem && arguments.Count > 1 && arguments[1] == "+" };
-					var icon = new et { select = select, closure = closure };
+					var select = new SelectShopItemScope { closure = closure, selectShopItemToChange = buttonFunction == ButtonFunctions.SelectShopItem && arguments.Count > 1 && arguments[1] == "+" };
+					var icon = new ShopItemIconScope { select = select, closure = closure };
 					if (buttonFunction == ButtonFunctions.BuyShopItem)
 					{
 						// A buy button names its item: arguments are the name and the variant.
@@ -561,41 +561,41 @@ namespace Game
 					}
 					else
 					{
-						// A select button holds a place in the four-item window (en, et add the
+						// A select button holds a place in the four-item window (SelectShopItemScope and ShopItemIconScope add the
 						// offset). An unparsable index becomes Count, which matches no item.
 						if (!uint.TryParse(arguments[0], out select.selectedShopItem_))
 							select.selectedShopItem_ = (uint)ShopItems.Count;
 						icon.shopItem = select.selectedShopItem_;
-						((Button)control).Push += select.akf;
-						var state = new ep { select = select, closure = closure, onShowVariants = select.akg };
+						((Button)control).Push += select.TrySelectShopItem;
+						var state = new SelectStateScope { select = select, closure = closure, onShowVariants = select.UpdateButtonState };
 						OnShowVariants += state.onShowVariants;
-						control.Disposed += state.ako;
+						control.Disposed += state.UnhookShowVariants;
 						// The tutorial is attached only to the first item's select button.
 						if (!select.selectShopItemToChange && select.selectedShopItem_ == 0)
 						{
-							// The tutorial (eq) shows while nothing is owned, and reshows
+							// The tutorial (TutorialScope) shows while nothing is owned, and reshows
 							// when a sub-screen changes.
-							var tutorial = new eq { akp = state, select = select, closure = closure, show = true };
-							tutorial.reshow = tutorial.aks;
-							tutorial.handleTutorial = tutorial.akt;
+							var tutorial = new TutorialScope { state = state, select = select, closure = closure, show = true };
+							tutorial.reshow = tutorial.ScheduleReshow;
+							tutorial.handleTutorial = tutorial.UpdateTutorial;
 							(Game.Instance as GameBase).OnSubScreenVisibleChanged += tutorial.reshow;
 							Game.Instance.DrawEnds += tutorial.handleTutorial;
-							control.Disposed += tutorial.aku;
+							control.Disposed += tutorial.DisposeTutorial;
 						}
 					}
-					icon.onShowVariants = icon.ali;
-					icon.onShopItemOffsetChanged = icon.alh;
-					icon.alh();
+					icon.onShowVariants = icon.CreateIcon;
+					icon.onShopItemOffsetChanged = icon.UpdateHideIcon;
+					icon.UpdateHideIcon();
 					OnShowVariants += icon.onShowVariants;
 					OnShopItemOffsetChanged += icon.onShopItemOffsetChanged;
-					((Sprite)control).ColorChanged += icon.alj;
-					((Sprite)control).PositionChanged += icon.alk;
-					control.VisibleChanged += icon.all;
-					control.Disposed += icon.alm;
-					// Hovering shows the item's info, or the variant's preview (en.akh).
-					var over = new eu { select = select, closure = closure, TrackOver = select.akh };
+					((Sprite)control).ColorChanged += icon.UpdateIconColor;
+					((Sprite)control).PositionChanged += icon.UpdateIconPosition;
+					control.VisibleChanged += icon.UpdateIconVisibility;
+					control.Disposed += icon.DisposeIcon;
+					// Hovering shows the item's info, or the variant's preview (SelectShopItemScope.TrackOver).
+					var over = new TrackOverScope { select = select, closure = closure, TrackOver = select.TrackOver };
 					Game.Instance.DrawEnds += over.TrackOver;
-					control.Disposed += over.alp;
+					control.Disposed += over.StopTrackOver;
 				}
 			}
 

@@ -743,7 +743,7 @@ namespace Game
       if(manager == null)
       {
         manager = this;
-        Game.OnLevelLoaded += new a { al = this }.LevelLoaded;
+        Game.OnLevelLoaded += new LevelLoadedScope { shooter = this }.LevelLoaded;
       }
 
       // The static handlers are attached once however many shooters are created.

@@ -7,15 +7,15 @@ namespace Game
 {
     public partial class Shooter : GameObjectTile
     {
-        private sealed partial class a
+        private sealed partial class LevelLoadedScope
         {
-            public Shooter al;
+            public Shooter shooter;
 
             public void LevelLoaded()
             {
                 // Unsubscribe first so a later level load does not call this handler again.
-                al.Game.OnLevelLoaded -= LevelLoaded;
-                Shooter.dropAfterMisses = al.DropAfterMisses;
+                shooter.Game.OnLevelLoaded -= LevelLoaded;
+                Shooter.dropAfterMisses = shooter.DropAfterMisses;
                 // All four sources are seeded from successive values of Item.RandomForNewItems, so
                 // their order fixes which seed each one gets. Reordering them or inserting one
                 // changes every later sequence.
@@ -32,10 +32,10 @@ namespace Game
                 Shooter.lastShootItem = null;
                 Shooter.lastShootItems.Clear();
 
-                string fieldBackground = al.Settings != null ? al.Settings.FieldBackground : "";
+                string fieldBackground = shooter.Settings != null ? shooter.Settings.FieldBackground : "";
                 if (!string.IsNullOrEmpty(fieldBackground))
                 {
-                    for (int y = Item.MapRectangle.Y; y <= Math.Max(al.Position.Y, Item.MapRectangle.Height + 1); y++)
+                    for (int y = Item.MapRectangle.Y; y <= Math.Max(shooter.Position.Y, Item.MapRectangle.Height + 1); y++)
                     {
                         // MapRectangle.Width and Height serve as the last column and row,
                         // inclusive, not as sizes. The field runs down to the shooter row.
@@ -53,43 +53,43 @@ namespace Game
                             if (hasField)
                             {
                                 Particle.Emitter background = new Particle.Emitter(fieldBackground);
-                                background.Layer = al.Layer;
+                                background.Layer = shooter.Layer;
                                 background.Position = new Vector2(x, y);
                             }
                         }
                     }
                 }
 
-                if (al.Position.X < Item.MapRectangle.X)
+                if (shooter.Position.X < Item.MapRectangle.X)
                 {
-                    al.Position = new Vector2(Item.MapRectangle.X, al.Position.Y);
+                    shooter.Position = new Vector2(Item.MapRectangle.X, shooter.Position.Y);
                 }
-                if (al.Position.X > Item.MapRectangle.Width)
+                if (shooter.Position.X > Item.MapRectangle.Width)
                 {
-                    al.Position = new Vector2(Item.MapRectangle.Width, al.Position.Y);
+                    shooter.Position = new Vector2(Item.MapRectangle.Width, shooter.Position.Y);
                 }
                 // The shooter row must lie below the map: with Height 12, a row of 5 becomes 13.
-                if (al.Position.Y <= Item.MapRectangle.Height)
+                if (shooter.Position.Y <= Item.MapRectangle.Height)
                 {
-                    al.Position = new Vector2(al.Position.X, Item.MapRectangle.Height + 1);
+                    shooter.Position = new Vector2(shooter.Position.X, Item.MapRectangle.Height + 1);
                 }
 
                 // Every column of the shooter row except the shooter's own gets a piece of the
                 // shooter's type.
                 for (int x = Item.MapRectangle.X; x <= Item.MapRectangle.Width; x++)
                 {
-                    if (x != al.Position.X)
+                    if (x != shooter.Position.X)
                     {
-                        al.Type.Create(new Vector2(x, al.Position.Y));
+                        shooter.Type.Create(new Vector2(x, shooter.Position.Y));
                     }
                 }
 
                 // Easy-mode entries without an item get a random matchable type that no other
                 // entry already names.
-                if (al.RemoveForEasyMode.Count > 0)
+                if (shooter.RemoveForEasyMode.Count > 0)
                 {
                     List<Item.TypeClass> available = null;
-                    foreach (Shooter.MatchableItem removed in al.RemoveForEasyMode)
+                    foreach (Shooter.MatchableItem removed in shooter.RemoveForEasyMode)
                     {
                         if (removed.Item == null)
                         {
@@ -98,7 +98,7 @@ namespace Game
                                 // Built once, on the first empty entry, and shared by the entries
                                 // after it.
                                 available = new List<Item.TypeClass>(Shooter.Matchables);
-                                foreach (Shooter.MatchableItem other in al.RemoveForEasyMode)
+                                foreach (Shooter.MatchableItem other in shooter.RemoveForEasyMode)
                                 {
                                     available.Remove(other.Item);
                                 }
@@ -124,11 +124,11 @@ namespace Game
                 Matchable.TypeClass matchable = shootItem as Matchable.TypeClass;
                 Spell.TypeClass spell = shootItem as Spell.TypeClass;
                 Shooter.aimingParticleEffect = new Particle.Emitter(matchable != null ? matchable.Aiming : spell != null ? spell.Aiming : "");
-                Shooter.aimingParticleEffect.Layer = al.Layer;
+                Shooter.aimingParticleEffect.Layer = shooter.Layer;
                 // This is the middle column, truncated: X 1 and Width 8 give (int)(1 + 3.5) = 4.
-                Shooter.aimingParticleEffect.Position = Shooter.aimingTargetPosition = new Vector2((int)(Item.MapRectangle.X + 0.5f * (Item.MapRectangle.Width - Item.MapRectangle.X)), al.Position.Y);
+                Shooter.aimingParticleEffect.Position = Shooter.aimingTargetPosition = new Vector2((int)(Item.MapRectangle.X + 0.5f * (Item.MapRectangle.Width - Item.MapRectangle.X)), shooter.Position.Y);
 
-                if (al.Settings != null)
+                if (shooter.Settings != null)
                 {
                     PlaceBorders();
                 }
@@ -136,7 +136,7 @@ namespace Game
 
             private void PlaceBorders()
             {
-                var borders = al.Settings.Borders;
+                var borders = shooter.Settings.Borders;
                 // The 24 rows are four edges times six start patterns, and the columns are end
                 // patterns. Rows left unset stay null and place nothing.
                 string[,] transitions = new string[24, 6];
@@ -158,7 +158,7 @@ namespace Game
                 SetBorderRow(transitions, 23, false, borders.Left.InnerCorner.ToCorner, borders.Left.InnerCorner.ToStraight, borders.Left.InnerCorner.ToInnerCorner);
 
                 string[,] patterns = new string[2, 6];
-                for (int y = Item.MapRectangle.Y; y <= al.Position.Y; y++)
+                for (int y = Item.MapRectangle.Y; y <= shooter.Position.Y; y++)
                 {
                     for (int x = Item.MapRectangle.X; x <= Item.MapRectangle.Width; x++)
                     {
@@ -305,7 +305,7 @@ namespace Game
             /// </summary>
             private void PlaceOuterCorner(int quadrant, int x, int y)
             {
-                var corner = al.Settings.Borders.Corner;
+                var corner = shooter.Settings.Borders.Corner;
                 if (quadrant == 0 && !string.IsNullOrEmpty(corner.LeftTop))
                 {
                     PlaceBorder(corner.LeftTop, new Vector2(x - 1, y - 1));
@@ -333,7 +333,7 @@ namespace Game
                 return position.X >= Item.MapRectangle.X
                     && position.X <= Item.MapRectangle.Width
                     && position.Y >= Item.MapRectangle.Y
-                    && position.Y <= al.Position.Y
+                    && position.Y <= shooter.Position.Y
                     && Shooter.IsItem<NoField>(position) == null;
             }
 
@@ -341,12 +341,12 @@ namespace Game
             {
                 // A NoField whose type has NoDrop, and whose cell below holds no NoField, also
                 // gets the NoDrop piece.
-                if (!string.IsNullOrEmpty(al.Settings.Borders.NoDrop))
+                if (!string.IsNullOrEmpty(shooter.Settings.Borders.NoDrop))
                 {
                     NoField noField = Shooter.IsItem<NoField>(position);
                     if (noField != null && noField.Type.NoDrop && Shooter.IsItem<NoField>(position + Vector2.UnitY) == null)
                     {
-                        new Particle.Emitter(al.Settings.Borders.NoDrop).Position = position;
+                        new Particle.Emitter(shooter.Settings.Borders.NoDrop).Position = position;
                     }
                 }
                 new Particle.Emitter(which).Position = position;
@@ -495,7 +495,7 @@ namespace Game
             public Spell.TypeClass spell;
         }
 
-        private sealed partial class h
+        private sealed partial class SpellButtonScope
         {
             public SpellScope spellScope;
             public ControlScope controlScope;

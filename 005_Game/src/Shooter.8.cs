@@ -12,7 +12,7 @@ namespace Game
 {
     public partial class Shooter : GameObjectTile
     {
-        private sealed partial class h
+        private sealed partial class SpellButtonScope
         {
             /// <summary>
             /// A positive infinite addMana only attaches the fill effect to the nearest tagged mana

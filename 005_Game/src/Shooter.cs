@@ -486,7 +486,7 @@ namespace Game
                             omit = true;
 
                             // Mana, selection image and effects of this spell button
-                            h spellButton = new h { spellScope = new SpellScope { spell = spell }, controlScope = controlScope };
+                            SpellButtonScope spellButton = new SpellButtonScope { spellScope = new SpellScope { spell = spell }, controlScope = controlScope };
 
                             // Pushing the button makes the spell the current shot when its mana suffices
                             ((Button)control).Push += spellButton.SelectSpell;

@@ -39,7 +39,7 @@ namespace Tests.Shop
 		static string Texts( GameBase game )
 		{
 			var texts = "";
-			foreach( var handler in Field<Delegate>( typeof( GameBase ), "iw", game ).GetInvocationList() )
+			foreach( var handler in Field<Delegate>( typeof( GameBase ), "updateEnds", game ).GetInvocationList() )
 				if( handler.Target != null && handler.Target.GetType().Name == "MultilineTextDisplay" && Field<DecorativeTile>( handler.Target.GetType(), "decorativeTile", handler.Target ).Visible )
 					foreach( var page in Field<List<List<string>>>( handler.Target.GetType(), "pages", handler.Target ) )
 						texts += string.Join( " ", page ) + "|";
