@@ -237,8 +237,8 @@ namespace Engine.PhysicsSystem
 			base.OnUpdate();
 
 			// Reads both bodies, so this must not run after Dispose has cleared them.
-			float totalBodyMass = Body1.Mass * Body2.Mass;
-			float mag = totalBodyMass * Strength;
+			float bodyMassProduct = Body1.Mass * Body2.Mass;
+			float mag = bodyMassProduct * Strength;
 
 			// Points from body2 to body1, and its length is the distance. For example, positions
 			// (3,0,0) and (0,0,0) give length 3, and with exponent 2 a divider of 9.
