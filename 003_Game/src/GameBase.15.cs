@@ -236,18 +236,18 @@ namespace Game
 						this.textToTranslate = this.textToTranslate.Substring(this.textToTranslate.IndexOf(tmp[1]));
 					}
 
-					String tmp2 = Localization.Translate(key ?? this.textToTranslate).Replace('_', ' ');
+					String translation = Localization.Translate(key ?? this.textToTranslate).Replace('_', ' ');
 
 					if(replaceParameters != null && replaceParameters.Length > 0)
 						try
 						{
 							// If the translation's placeholders don't fit the parameters, the
 							// unformatted text is kept.
-							tmp2 = String.Format(tmp2, replaceParameters);
+							translation = String.Format(translation, replaceParameters);
 						}
 						catch{}
 
-					this.translatedText = ((Sprite)this.controlToTranslate).Text = tmp2;
+					this.translatedText = ((Sprite)this.controlToTranslate).Text = translation;
 
 					// MeasureString throws on characters the font lacks. The fallback keeps only
 					// measurable characters and turns tabs into four spaces.

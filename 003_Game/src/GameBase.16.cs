@@ -18,10 +18,10 @@ namespace Game
 				// The uint cast turns a negative index into a huge one, so this single comparison
 				// rejects both negative and too-large values, and the name stays empty.
 				if ((uint) root.game.CurrentProfile < root.game.Profiles.Count) name = root.game.Profiles[(int) (uint) root.game.CurrentProfile].Name;
-				var text1 = string.Format(format, name);
+				var formattedName = string.Format(format, name);
 				// Assigns only on change, so an unchanged name leaves the text alone.
-				if (((Sprite) text).Text != text1)
-					((Sprite) text).Text = text1;
+				if (((Sprite) text).Text != formattedName)
+					((Sprite) text).Text = formattedName;
 			}
 
 			public void UnhookProfileName(object sender, System.EventArgs e)
@@ -332,18 +332,18 @@ namespace Game
 						int[] limit = new int[2];
 						for (var i = 0; i < style.scrollableCanvasItems.Count; i++)
 						{
-							var pos0 = style.scrollableCanvasItems[i].Position - .5f * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvasItems[i].Width, style.scrollableCanvasItems[i].Height) - (style.scrollableCanvasItems[limit[0]].Position - .5f * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvasItems[limit[0]].Width, style.scrollableCanvasItems[limit[0]].Height));
-							var pos1 = style.scrollableCanvasItems[i].Position + .5f * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvasItems[i].Width, style.scrollableCanvasItems[i].Height) - (style.scrollableCanvasItems[limit[1]].Position + .5f * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvasItems[limit[1]].Width, style.scrollableCanvasItems[limit[1]].Height));
+							var leadingEdgeOffset = style.scrollableCanvasItems[i].Position - .5f * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvasItems[i].Width, style.scrollableCanvasItems[i].Height) - (style.scrollableCanvasItems[limit[0]].Position - .5f * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvasItems[limit[0]].Width, style.scrollableCanvasItems[limit[0]].Height));
+							var trailingEdgeOffset = style.scrollableCanvasItems[i].Position + .5f * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvasItems[i].Width, style.scrollableCanvasItems[i].Height) - (style.scrollableCanvasItems[limit[1]].Position + .5f * new Microsoft.Xna.Framework.Vector2(style.scrollableCanvasItems[limit[1]].Width, style.scrollableCanvasItems[limit[1]].Height));
 							if (slider.Direction == Slider.DirectionValue.Horizontal)
-								pos0.Y = pos1.Y = 0f;
+								leadingEdgeOffset.Y = trailingEdgeOffset.Y = 0f;
 							else
-								pos0.X = pos1.X = 0f;
+								leadingEdgeOffset.X = trailingEdgeOffset.X = 0f;
 							// The off-axis component was zeroed above, so the sum is just the
 							// on-axis edge difference. A negative value means item i starts before
 							// the current minimum.
-							if (pos0.X + pos0.Y < 0f)
+							if (leadingEdgeOffset.X + leadingEdgeOffset.Y < 0f)
 								limit[0] = i;
-							if (pos1.X + pos1.Y > 0f)
+							if (trailingEdgeOffset.X + trailingEdgeOffset.Y > 0f)
 								limit[1] = i;
 						}
 						if (limit[0] != 0)

@@ -111,14 +111,14 @@ namespace Game
                                 text = "";
                                 if (buffer != null)
                                 {
-                                    string str2 = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
+                                    string decodedText = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
                                     // Each character is measured with the font. One the font
                                     // cannot measure throws and is dropped, except a tab, which
                                     // becomes four spaces. A non-breaking space is stored as a
                                     // plain space, so later it splits words like any space.
-                                    for (int i = 0; i < str2.Length; i++)
+                                    for (int i = 0; i < decodedText.Length; i++)
                                     {
-                                        char character = str2[i];
+                                        char character = decodedText[i];
                                         try
                                         {
                                             (font ?? Sprite.DefaultFont).MeasureString(((character == '\x00a0' || character == ' ') ? ' ' : character).ToString());
@@ -161,26 +161,26 @@ namespace Game
                                     {
                                     }
                                 }
-                                List<string> list2 = new List<string>();
+                                List<string> tokens = new List<string>();
                                 // Splitting with an empty separator array splits on any
                                 // whitespace. Empty pieces from runs of separators are skipped,
                                 // and each word is found in the remaining text so the whitespace
                                 // before it is kept. list2 then alternates separator and word,
                                 // always in pairs: "Hi  there\nyou" gives "", "Hi", "  ", "there",
                                 // "\n", "you". Whitespace after the last word is dropped.
-                                foreach (string str3 in text.Split(new char[0]))
+                                foreach (string word in text.Split(new char[0]))
                                 {
-                                    if (!string.IsNullOrEmpty(str3))
+                                    if (!string.IsNullOrEmpty(word))
                                     {
-                                        int index = text.IndexOf(str3);
-                                        list2.Add(text.Substring(0, index));
-                                        list2.Add(str3.Replace('\x00a0', ' '));
-                                        text = text.Substring(index + str3.Length, (text.Length - index) - str3.Length);
+                                        int index = text.IndexOf(word);
+                                        tokens.Add(text.Substring(0, index));
+                                        tokens.Add(word.Replace('\x00a0', ' '));
+                                        text = text.Substring(index + word.Length, (text.Length - index) - word.Length);
                                     }
                                 }
                                 // text now holds the current line while it is measured.
                                 text = "";
-                                List<string> list3 = new List<string>();
+                                List<string> wrappedTokens = new List<string>();
                                 // Borders are converted into layer units in steps. The base-size
                                 // fit factor times the border is pushed through FromViewport. The
                                 // translation is removed by subtracting the transformed origin,
@@ -196,82 +196,82 @@ namespace Game
                                 // j steps by two over the separator/word pairs. list3 gets the
                                 // same pairing: an entry starting with "\n" means line breaks, and
                                 // anything else is appended to the current line.
-                                for (int j = 0; j < list2.Count; j += 2)
+                                for (int j = 0; j < tokens.Count; j += 2)
                                 {
-                                    int num5 = list2[j].LastIndexOf('\n');
+                                    int lastNewlineIndex = tokens[j].LastIndexOf('\n');
                                     // For a separator holding a newline, only its newline
                                     // characters are kept as breaks. Text after the last newline,
                                     // such as indentation, stays in front of the word. A word
                                     // starting a line this way is placed without a width check.
-                                    if (num5 != -1)
+                                    if (lastNewlineIndex != -1)
                                     {
-                                        string str4 = "";
-                                        foreach (char ch2 in list2[j])
+                                        string lineBreaks = "";
+                                        foreach (char ch2 in tokens[j])
                                         {
                                             if (ch2 == '\n')
                                             {
-                                                str4 = str4 + ch2;
+                                                lineBreaks = lineBreaks + ch2;
                                             }
                                         }
-                                        list3.Add(str4);
-                                        list3.Add(list2[j].Substring(num5 + 1, list2[j].Length - (num5 + 1)) + list2[j + 1]);
-                                        text = list2[j].Substring(num5 + 1, list2[j].Length - (num5 + 1)) + list2[j + 1];
+                                        wrappedTokens.Add(lineBreaks);
+                                        wrappedTokens.Add(tokens[j].Substring(lastNewlineIndex + 1, tokens[j].Length - (lastNewlineIndex + 1)) + tokens[j + 1]);
+                                        text = tokens[j].Substring(lastNewlineIndex + 1, tokens[j].Length - (lastNewlineIndex + 1)) + tokens[j + 1];
                                     }
                                     else
                                     {
                                         // A word fits when the whole candidate line, scaled like
                                         // the borders, is no wider than the tile width minus both
                                         // horizontal borders.
-                                        string str5 = text + list2[j] + list2[j + 1];
-                                        if (((Vector2.Transform(Math.Min(Game.Instance.GraphicsDevice.Viewport.Width / ((GameBase)Game.Instance).Settings.BaseSize.X, Game.Instance.GraphicsDevice.Viewport.Height / ((GameBase)Game.Instance).Settings.BaseSize.Y) * ((font ?? Sprite.DefaultFont).MeasureString(str5) * scale), Sprite.Layers[decorativeTile.Layer].FromViewport) - Vector2.Transform(Vector2.Zero, Sprite.Layers[decorativeTile.Layer].FromViewport)).X <= (decorativeTile.Width - (vector.X + vector2.X))))
+                                        string candidateLine = text + tokens[j] + tokens[j + 1];
+                                        if (((Vector2.Transform(Math.Min(Game.Instance.GraphicsDevice.Viewport.Width / ((GameBase)Game.Instance).Settings.BaseSize.X, Game.Instance.GraphicsDevice.Viewport.Height / ((GameBase)Game.Instance).Settings.BaseSize.Y) * ((font ?? Sprite.DefaultFont).MeasureString(candidateLine) * scale), Sprite.Layers[decorativeTile.Layer].FromViewport) - Vector2.Transform(Vector2.Zero, Sprite.Layers[decorativeTile.Layer].FromViewport)).X <= (decorativeTile.Width - (vector.X + vector2.X))))
                                         {
-                                            list3.Add(list2[j]);
-                                            list3.Add(list2[j + 1]);
-                                            text = str5;
+                                            wrappedTokens.Add(tokens[j]);
+                                            wrappedTokens.Add(tokens[j + 1]);
+                                            text = candidateLine;
                                         }
                                         else
                                         {
                                             // Otherwise the separator is dropped and the word
                                             // starts a new line; a single word wider than the
                                             // panel still gets a line of its own.
-                                            list3.Add("\n");
-                                            list3.Add(list2[j + 1]);
-                                            text = list2[j + 1];
+                                            wrappedTokens.Add("\n");
+                                            wrappedTokens.Add(tokens[j + 1]);
+                                            text = tokens[j + 1];
                                         }
                                     }
                                 }
-                                list2.Clear();
+                                tokens.Clear();
                                 // list2 is reused as the current page and always starts with one
                                 // empty line for the words to append to.
-                                list2.Add("");
-                                foreach (string str6 in list3)
+                                tokens.Add("");
+                                foreach (string token in wrappedTokens)
                                 {
-                                    if (str6.StartsWith("\n"))
+                                    if (token.StartsWith("\n"))
                                     {
-                                        for (int k = 0; k < str6.Length; k++)
+                                        for (int k = 0; k < token.Length; k++)
                                         {
                                             // A page is closed once half the line offset times its
                                             // line count exceeds the tile height minus both
                                             // vertical borders. With lineOffset 40 and 200 units
                                             // left, 20 × 11 > 200 first holds at 11 lines, so a
                                             // page holds 11 lines.
-                                            if ((((0.5f * lineOffset) * list2.Count) > (decorativeTile.Height - (vector.Y + vector2.Y))))
+                                            if ((((0.5f * lineOffset) * tokens.Count) > (decorativeTile.Height - (vector.Y + vector2.Y))))
                                             {
-                                                list.Add(list2);
-                                                list2 = new List<string>();
+                                                list.Add(tokens);
+                                                tokens = new List<string>();
                                             }
-                                            list2.Add("");
+                                            tokens.Add("");
                                         }
                                     }
                                     else
                                     {
-                                        List<string> list4 = list2;
-                                        list4[list4.Count - 1] = list4[list4.Count - 1] + str6;
+                                        List<string> page = tokens;
+                                        page[page.Count - 1] = page[page.Count - 1] + token;
                                     }
                                 }
-                                if (list2.Count > 0)
+                                if (tokens.Count > 0)
                                 {
-                                    list.Add(list2);
+                                    list.Add(tokens);
                                 }
                             }
                             return list;
@@ -534,8 +534,8 @@ namespace Game
                             catch
                             {
                             }
-                            Button obj2 = (Button)control;
-                            obj2.Push += delegate(Button which)
+                            Button contributingButton = (Button)control;
+                            contributingButton.Push += delegate(Button which)
                             {
                                 // The level showing the menu is captured at push time so the win
                                 // callback can return to it.
@@ -565,12 +565,12 @@ namespace Game
                                         {
                                             list.Add(levelCompleted);
                                             list.Sort(new Comparison<string>(string.CompareOrdinal));
-                                            string str4 = "";
-                                            foreach (string str5 in list)
+                                            string joinedLevels = "";
+                                            foreach (string contributedLevel in list)
                                             {
-                                                str4 = str4 + str5 + "|";
+                                                joinedLevels = joinedLevels + contributedLevel + "|";
                                             }
-                                            this.Contributed[((GameBase)Game.Instance).Level] = str4.Substring(0, str4.Length - 1);
+                                            this.Contributed[((GameBase)Game.Instance).Level] = joinedLevels.Substring(0, joinedLevels.Length - 1);
                                             Save();
                                         }
                                     }
@@ -585,20 +585,20 @@ namespace Game
                             // Modifier format is "Price" + amount, then optionally ":" + a number,
                             // ":" + a tile name and "?" + a draw count, as in
                             // "Price30:1.5:Chest?3".
-                            string str3 = str.Substring("Price".Length);
+                            string priceSpec = str.Substring("Price".Length);
                             float parallaxPreset = float.NaN;
                             string orDefault = "";
-                            if (str3.Contains(":"))
+                            if (priceSpec.Contains(":"))
                             {
-                                string[] strArray = str3.Split(new char[] { ':' });
+                                string[] strArray = priceSpec.Split(new char[] { ':' });
                                 parallaxPreset = float.Parse(strArray[1], NumberFormatInfo.InvariantInfo);
                                 if (strArray.Length > 2)
                                 {
                                     orDefault = strArray[2];
                                 }
-                                str3 = strArray[0];
+                                priceSpec = strArray[0];
                             }
-                            if (int.TryParse(str3, out price))
+                            if (int.TryParse(priceSpec, out price))
                             {
                                 float showDialog;
                                 omit = true;
@@ -619,7 +619,7 @@ namespace Game
                                     ((GameBase)Game.Instance).parallaxPreset.X = -1.1f;
                                     Game.Instance.DrawEnds += unsetParallaxPreset;
                                 }
-                                string str7 = "";
+                                string lootState = "";
                                 // showDialog counts draws before the price dialog; zero means no
                                 // dialog.
                                 showDialog = 0f;
@@ -638,13 +638,13 @@ namespace Game
                                 // starts with "<Completed>|".
                                 if (this.Contributed.ContainsKey(id))
                                 {
-                                    str7 = "Available";
+                                    lootState = "Available";
                                     if (this.Contributed[id] != null)
                                     {
-                                        str7 = "Opened";
+                                        lootState = "Opened";
                                         if (this.Contributed[id].StartsWith("<Completed>|"))
                                         {
-                                            str7 = "Looted";
+                                            lootState = "Looted";
                                             ((GameBase)Game.Instance).buttonStates[(Button)control][0] = GroupsDescription.LevelState.Won;
                                             try
                                             {
@@ -697,31 +697,31 @@ namespace Game
                                 }
                                 else if (Shop.Credits >= (ulong)Math.Abs(price))
                                 {
-                                    str7 = "Available";
+                                    lootState = "Available";
                                     if (price > 0)
                                     {
                                         // Entering the id here marks it "Available" without taking
                                         // credits; credits are taken only in the dialog's Buy
                                         // branch.
                                         this.Contributed[id] = null;
-                                        string str8 = "";
+                                        string pendingMessage = "";
                                         // Without a "<Msg>" entry, TryGetValue leaves str8 null,
                                         // which concatenates as empty. "L1Started" becomes
                                         // "L1Started|B2Available"; with no message the result is
                                         // just "B2Available".
-                                        if (this.Contributed.TryGetValue("<Msg>", out str8))
+                                        if (this.Contributed.TryGetValue("<Msg>", out pendingMessage))
                                         {
-                                            str8 = str8 + "|";
+                                            pendingMessage = pendingMessage + "|";
                                             this.Contributed.Remove("<Msg>");
                                         }
                                         Save();
                                         showDialog = 1f;
-                                        this.Contributed["<Msg>"] = str8 + id + "Available";
+                                        this.Contributed["<Msg>"] = pendingMessage + id + "Available";
                                     }
                                 }
                                 // A positive-priced button that is neither recorded nor affordable
                                 // gets a "-" + id marker, removed again once either holds.
-                                if (string.IsNullOrEmpty(str7))
+                                if (string.IsNullOrEmpty(lootState))
                                 {
                                     if (price > 0)
                                     {
@@ -733,9 +733,9 @@ namespace Game
                                     this.Contributed.Remove("-" + id);
                                 }
                                 // A locked button still uses the "_Available" assets.
-                                if (string.IsNullOrEmpty(str7))
+                                if (string.IsNullOrEmpty(lootState))
                                 {
-                                    str7 = "Available";
+                                    lootState = "Available";
                                 }
                                 try
                                 {
@@ -743,14 +743,14 @@ namespace Game
                                     // last since the other names derive from it.
                                     if (((Sprite)control).Texture != null)
                                     {
-                                        ((Button)control).TextureOver = Game.Instance.ContentLoad<TextureSections>(((Sprite)control).Texture.Name + "_" + str7 + "_Over") ?? ((Button)control).TextureOver;
-                                        ((Button)control).TexturePush = Game.Instance.ContentLoad<TextureSections>(((Sprite)control).Texture.Name + "_" + str7 + "_Push") ?? ((Button)control).TexturePush;
-                                        ((Button)control).SoundEffectOver = Game.Instance.ContentLoad<SoundEffect>(((Sprite)control).Texture.Name + "_" + str7 + "_Overed") ?? ((Button)control).SoundEffectOver;
-                                        ((Button)control).SoundEffectUnover = Game.Instance.ContentLoad<SoundEffect>(((Sprite)control).Texture.Name + "_" + str7 + "_Unover") ?? ((Button)control).SoundEffectUnover;
-                                        ((Button)control).SoundEffectPush = Game.Instance.ContentLoad<SoundEffect>(((Sprite)control).Texture.Name + "_" + str7 + "_Pushed") ?? ((Button)control).SoundEffectPush;
-                                        ((Button)control).SoundEffectUnpush = Game.Instance.ContentLoad<SoundEffect>(((Sprite)control).Texture.Name + "_" + str7 + "_Unpush") ?? ((Button)control).SoundEffectUnpush;
-                                        ((Button)control).SoundEffectAction = Game.Instance.ContentLoad<SoundEffect>(((Sprite)control).Texture.Name + "_" + str7 + "_Action") ?? ((Button)control).SoundEffectAction;
-                                        ((Sprite)control).Texture = Game.Instance.ContentLoad<TextureSections>(((Sprite)control).Texture.Name + "_" + str7) ?? ((Sprite)control).Texture;
+                                        ((Button)control).TextureOver = Game.Instance.ContentLoad<TextureSections>(((Sprite)control).Texture.Name + "_" + lootState + "_Over") ?? ((Button)control).TextureOver;
+                                        ((Button)control).TexturePush = Game.Instance.ContentLoad<TextureSections>(((Sprite)control).Texture.Name + "_" + lootState + "_Push") ?? ((Button)control).TexturePush;
+                                        ((Button)control).SoundEffectOver = Game.Instance.ContentLoad<SoundEffect>(((Sprite)control).Texture.Name + "_" + lootState + "_Overed") ?? ((Button)control).SoundEffectOver;
+                                        ((Button)control).SoundEffectUnover = Game.Instance.ContentLoad<SoundEffect>(((Sprite)control).Texture.Name + "_" + lootState + "_Unover") ?? ((Button)control).SoundEffectUnover;
+                                        ((Button)control).SoundEffectPush = Game.Instance.ContentLoad<SoundEffect>(((Sprite)control).Texture.Name + "_" + lootState + "_Pushed") ?? ((Button)control).SoundEffectPush;
+                                        ((Button)control).SoundEffectUnpush = Game.Instance.ContentLoad<SoundEffect>(((Sprite)control).Texture.Name + "_" + lootState + "_Unpush") ?? ((Button)control).SoundEffectUnpush;
+                                        ((Button)control).SoundEffectAction = Game.Instance.ContentLoad<SoundEffect>(((Sprite)control).Texture.Name + "_" + lootState + "_Action") ?? ((Button)control).SoundEffectAction;
+                                        ((Sprite)control).Texture = Game.Instance.ContentLoad<TextureSections>(((Sprite)control).Texture.Name + "_" + lootState) ?? ((Sprite)control).Texture;
                                     }
                                 }
                                 catch
@@ -804,7 +804,7 @@ namespace Game
                                 }
                                 if (price > 0)
                                 {
-                                    Button obj3 = (Button)control;
+                                    Button priceButton = (Button)control;
                                     if (handler == null)
                                     {
                                         // Pushing with too few credits opens the shop.
@@ -816,7 +816,7 @@ namespace Game
                                             }
                                         };
                                     }
-                                    obj3.Push += handler;
+                                    priceButton.Push += handler;
                                 }
                             }
                         }
@@ -830,29 +830,29 @@ namespace Game
                     LevelsInGrindingLevelFolderCollection levelsInGrindingLevelFolder = new LevelsInGrindingLevelFolderCollection();
                     omit = true;
                     levelsInGrindingLevelFolder.levelsInGrindingLevelFolder = new List<KeyValuePair<string, List<string>>>();
-                    foreach (string str9 in id.Substring("Grind|".Length).Split(new char[] { '|' }))
+                    foreach (string folderName in id.Substring("Grind|".Length).Split(new char[] { '|' }))
                     {
-                        levelsInGrindingLevelFolder.levelsInGrindingLevelFolder.Add(new KeyValuePair<string, List<string>>(str9, new List<string>()));
+                        levelsInGrindingLevelFolder.levelsInGrindingLevelFolder.Add(new KeyValuePair<string, List<string>>(folderName, new List<string>()));
                     }
-                    foreach (string str10 in ((GameBase)Game.Instance).levels)
+                    foreach (string levelPath in ((GameBase)Game.Instance).levels)
                     {
                         foreach (KeyValuePair<string, List<string>> pair4 in levelsInGrindingLevelFolder.levelsInGrindingLevelFolder)
                         {
                             // A level joins only the first listed folder that prefixes its path,
                             // with or without a leading "..\\". Stored names lose "..\\" and
                             // ".lvl".
-                            if (str10.StartsWith(pair4.Key) || str10.StartsWith("..\\" + pair4.Key))
+                            if (levelPath.StartsWith(pair4.Key) || levelPath.StartsWith("..\\" + pair4.Key))
                             {
-                                string str11 = str10;
-                                if (str11.StartsWith("..\\"))
+                                string levelName = levelPath;
+                                if (levelName.StartsWith("..\\"))
                                 {
-                                    str11 = str11.Substring("..\\".Length);
+                                    levelName = levelName.Substring("..\\".Length);
                                 }
-                                if (Game.EndsWith(str11, ".lvl"))
+                                if (Game.EndsWith(levelName, ".lvl"))
                                 {
-                                    str11 = str11.Substring(0, str11.Length - ".lvl".Length);
+                                    levelName = levelName.Substring(0, levelName.Length - ".lvl".Length);
                                 }
-                                pair4.Value.Add(str11);
+                                pair4.Value.Add(levelName);
                                 break;
                             }
                         }
@@ -879,12 +879,12 @@ namespace Game
                             }
                             this.PoolPosition[0] = Math.Max(i, Math.Min(this.PoolPosition[0], levelsInGrindingLevelFolder.levelsInGrindingLevelFolder.Count - 1));
                             this.PoolPosition[1] = Math.Min(this.PoolPosition[1], levelsInGrindingLevelFolder.levelsInGrindingLevelFolder[this.PoolPosition[0]].Value.Count - 1);
-                            Button obj4 = (Button)control;
+                            Button grindButton = (Button)control;
                             if (onGrindButtonPushed == null)
                             {
                                 onGrindButtonPushed = new Action<Button>(levelsInGrindingLevelFolder.OnGrindButtonPushed);
                             }
-                            obj4.Push += onGrindButtonPushed;
+                            grindButton.Push += onGrindButtonPushed;
                             break;
                         }
                     }
@@ -907,12 +907,12 @@ namespace Game
                         if (num >= uint.Parse(arguments[0].Split(new char[] { ':' })[0]))
                         {
                             string[] strArray4 = new string[] { "" };
-                            string str14 = "<Completed>|";
+                            string completedPrefix = "<Completed>|";
                             // The prefix check limits the reward and the "Completed" message to
                             // the first time the threshold is met.
-                            if (!text.StartsWith(str14))
+                            if (!text.StartsWith(completedPrefix))
                             {
-                                this.Contributed[((GameBase)Game.Instance).Level] = str14 + text;
+                                this.Contributed[((GameBase)Game.Instance).Level] = completedPrefix + text;
                                 Save();
                                 this.Contributed["<Msg>"] = ((GameBase)Game.Instance).Level + "Completed";
                                 if (arguments[0].Contains(":"))
@@ -923,9 +923,9 @@ namespace Game
                                 // plain one.
                                 strArray4 = new string[] { "_Appearing", "" };
                             }
-                            foreach (string text3 in strArray4)
+                            foreach (string emitterSuffix in strArray4)
                             {
-                                Particle.Emitter emitter2 = new Particle.Emitter(arguments[1] + text3);
+                                Particle.Emitter emitter2 = new Particle.Emitter(arguments[1] + emitterSuffix);
                                 // An emitter with zero width or height is disposed and the next
                                 // name is tried; the first one with a size takes the placeholder's
                                 // layer and position.

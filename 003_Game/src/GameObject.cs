@@ -787,8 +787,8 @@ namespace Game
 									* (((TypeClass.Ellipse)type.CollisionShape).Radius.X * width * new Vector2((float)Math.Sin(i * (2 * Math.PI / EllipseEdges)), (float)Math.Cos(i * (2 * Math.PI / EllipseEdges)))));
 				}
 			}
-			var ret2 = ret.AsReadOnly();
-			return ret2;
+			var readOnlyPoints = ret.AsReadOnly();
+			return readOnlyPoints;
 		}
 		bool disposed = false;
 		protected override void Dispose(bool disposing)

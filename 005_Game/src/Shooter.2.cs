@@ -601,9 +601,9 @@ namespace Game
                                                     manager.AchievementData.IncreaseThisLevel(AchievementDataValue.Achievement.DifferentSpellsOneLevel);
                                                 }
                                             }
-                                            foreach (var item2 in manager.spellButtons)
+                                            foreach (var spellButton in manager.spellButtons)
                                             {
-                                                item2.Invoke(0, lastShootItem as Spell.TypeClass);
+                                                spellButton.Invoke(0, lastShootItem as Spell.TypeClass);
                                             }
                                         }
                                         else

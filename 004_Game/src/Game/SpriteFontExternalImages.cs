@@ -19,8 +19,8 @@ namespace Game
 			using (var reader = new StreamReader(stream))
 			{
 				Texture2D currentTexture = null;
-				var list1 = new List<KeyValuePair<int, Texture2D>>();
-				var list2 = new List<KeyValuePair<int, Rectangle>>();
+				var textureStarts = new List<KeyValuePair<int, Texture2D>>();
+				var glyphRectangles = new List<KeyValuePair<int, Rectangle>>();
 				int maxGlyph = 0;
 				
 				string line;
@@ -41,10 +41,10 @@ namespace Game
 							MinGlyph = glyph;
 						if (maxGlyph < glyph)
 							maxGlyph = glyph;
-						list2.Add(new KeyValuePair<int, Rectangle>(glyph, new Rectangle(int.Parse(split[1]), int.Parse(split[2]), int.Parse(split[3]), int.Parse(split[4]))));
+						glyphRectangles.Add(new KeyValuePair<int, Rectangle>(glyph, new Rectangle(int.Parse(split[1]), int.Parse(split[2]), int.Parse(split[3]), int.Parse(split[4]))));
 						if (currentTexture != null)
 						{
-							list1.Add(new KeyValuePair<int, Texture2D>(glyph, currentTexture));
+							textureStarts.Add(new KeyValuePair<int, Texture2D>(glyph, currentTexture));
 							currentTexture = null;
 						}
 					}
@@ -53,12 +53,12 @@ namespace Game
 				// Index is code minus MinGlyph, null for gaps: codes 32 to 126 give 95 slots; a
 				// repeated code keeps its last rectangle.
 				Glyphs = new Rectangle?[maxGlyph - MinGlyph + 1];
-				foreach (var kvp in list2)
+				foreach (var kvp in glyphRectangles)
 					Glyphs[kvp.Key - MinGlyph] = kvp.Value;
 				
-				TextureIndices = new KeyValuePair<int, Texture2D>[list1.Count];
-				for (int k = 0; k < list1.Count; k++)
-					TextureIndices[k] = new KeyValuePair<int, Texture2D>(list1[k].Key - MinGlyph, list1[k].Value);
+				TextureIndices = new KeyValuePair<int, Texture2D>[textureStarts.Count];
+				for (int k = 0; k < textureStarts.Count; k++)
+					TextureIndices[k] = new KeyValuePair<int, Texture2D>(textureStarts[k].Key - MinGlyph, textureStarts[k].Value);
 			}
 		}
 		
