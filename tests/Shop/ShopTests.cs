@@ -170,7 +170,7 @@ namespace Tests.Shop
 				game => Button( game, "Shop\\Back" ).DoPush(),
 				game =>
 				{
-					// What a won level hands over (Shooter.5.cs), then back to the shop.
+					// What a won level hands over (Shooter.Types.cs), then back to the shop.
 					GameBase.Shop.Credits += 30;
 					Button( game, "Menus\\Shop" ).DoPush();
 					game.UpdateEnds += time => { if( game.Level == "Shop\\Shop" && Input.Enabled ) counted.Add( int.Parse( Button( game, "Shop\\Credits" ).Text ) ); };
