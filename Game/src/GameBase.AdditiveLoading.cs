@@ -413,12 +413,10 @@ void HandleLoadAdditivesNOTNEWGUI(String l)
 							}
 							if (suffix > 0)
 							{
-								autoloadOnces[n] = fetchedAutoloadOnces = autoloadOnces[n] + "_" + Random.Next((Int32)suffix);
-								loop = true;
 								break;
 							}
 						}
-						if (!loop && suffix > 0)
+						if (suffix > 0)
 						{
 							autoloadOnces[n] = fetchedAutoloadOnces = autoloadOnces[n] + "_" + Random.Next((Int32)suffix);
 							loop = true;
