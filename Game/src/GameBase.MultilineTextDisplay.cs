@@ -787,6 +787,10 @@ namespace Game
                                                             this.Contributed.Remove("<Msg>");
                                                         }
                                                         Save();
+                                                        // The message taken out for Save is queued
+                                                        // again.
+                                                        if (message != null)
+                                                            this.Contributed["<Msg>"] = message;
                                                         ((Sprite)control).SetAnimation(((Sprite)control).Texture.Name + "_Available_Over", Vector2.Zero, 1f, 1f, 1f, true);
                                                         ((Button)control).DoPush();
                                                         emitter.Visible = false;

@@ -628,16 +628,19 @@ namespace Game
             // if not null, then create instance
             if (lastDelayedCreateNode != null)
             {
-              // The instance created below carries the whole key as its name and an empty folder,
-              // so Add files it under that same key. Its Parent is null, so nothing forwards. This
-              // only runs in play, where Add pools instead of disposing.
+              // Content folders end in a backslash, so the key joins folder and name with a
+              // doubled one. The key is split there back into the folder and name that
+              // CreateInstance compares; a key without one is a name with an empty folder. Add
+              // files the instance under that same key. Its Parent is null, so nothing forwards.
+              // This only runs in play, where Add pools instead of disposing.
               var node = lastDelayedCreateNode;
               // The cursor advances before the node may be removed, so it never stays on a
               // detached node.
               lastDelayedCreateNode = lastDelayedCreateNode.Next;
 
               // register instance for delayed disposal, but don't add to content folder object collection
-              Add(new InternedSortedSpriteBatch(node.Value.Key, "", null));
+              var separator = node.Value.Key.LastIndexOf(@"\\");
+              Add(new InternedSortedSpriteBatch(separator < 0 ? node.Value.Key : node.Value.Key.Substring(separator + 2), separator < 0 ? "" : node.Value.Key.Substring(0, separator + 1), null));
 
               // remove instance from queue if it exists
               if (node.Value.Value.Instances.Count >= node.Value.Value.PreloadAmount)

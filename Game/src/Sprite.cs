@@ -116,7 +116,8 @@ namespace Game
         /// Loads or reuses the frames for name and starts them. Null clears the current animation
         /// and returns true; an empty string changes nothing and returns false. start and end are
         /// positions in 0..1 over the frames, played from start toward end, so a start greater than
-        /// end plays backward. Returns false when no frame could be loaded.
+        /// end plays backward. frameSize is the size of one cell when the frames are one sheet;
+        /// Vector2.Zero takes the whole texture. Returns false when no frame could be loaded.
         /// </summary>
         public bool SetAnimation(string name, Vector2 frameSize, float lengthInSeconds, float start, float end, bool loop)
         {
@@ -230,9 +231,9 @@ namespace Game
                         // The positions are clamped to 0..1, but the rate below uses the unclamped
                         // start and end.
                         animationEnd = MathHelper.Clamp(end, 0f, 1f);
-                        // The frame size comes from the first frame; with a single texture, Draw
-                        // treats that texture as a sheet of frames of this size.
-                        animationFrameSize = new Vector2(textures[0].Width, textures[0].Height);
+                        // The frame size is the one given, or without one the first frame's; with a
+                        // single texture, Draw treats that texture as a sheet of frames of this size.
+                        animationFrameSize = frameSize != Vector2.Zero ? frameSize : new Vector2(textures[0].Width, textures[0].Height);
                         // Frames per second over the span played; e.g. 8 frames, start 0 and end 1
                         // over 2 seconds give 4.
                         animationFramesPerSecond = frameAnimationTextures.Count * Math.Abs(end - start) / lengthInSeconds;
@@ -431,8 +432,9 @@ namespace Game
                             c[i++] = v;
                             // No break happens on the whitespace character itself; it happens at
                             // the next character that still overflows. The whitespace is dropped
-                            // from both lines.
-                            if (host != null && host.TextWordWrap && host.TextScale.X * totalWidth > maxTextWidth && iW != i - 1)
+                            // from both lines. A line without whitespace is not broken, so a word
+                            // wider than the line stays whole.
+                            if (host != null && host.TextWordWrap && host.TextScale.X * totalWidth > maxTextWidth && iW != i - 1 && char.IsWhiteSpace(c[iW]))
                             {
                                 textLines.AddLast(new string(c, i0, iW - i0));
                                 // Only the width after the break point is carried into the new

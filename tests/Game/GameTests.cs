@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Game;
 using Microsoft.Xna.Framework.Audio;
@@ -25,7 +26,8 @@ namespace Tests.Games
 			for (var i = 0; i < 3; i++)
 				new Bitmap(2, 3).Save(Path.Combine(content, "Walk_" + i + ".png"));
 			new Bitmap(8, 8).Save(Path.Combine(content, "FontImage.png"));
-			File.WriteAllText(Path.Combine(content, "Font.fnt"), "@FontImage\n65 0 0 4 6\n66 4 0 3 5\n");
+			new Bitmap(8, 3).Save(Path.Combine(content, "Sheet.png"));
+			File.WriteAllText(Path.Combine(content, "Font.fnt"), "@FontImage\n32 0 6 2 2\n65 0 0 4 6\n66 4 0 3 5\n");
 			// A mono 8-bit PCM .wav of 8000 samples: one second.
 			using (var writer = new BinaryWriter(File.Create(Path.Combine(content, "Beep.wav"))))
 			{
@@ -69,6 +71,14 @@ namespace Tests.Games
 			Assert.Equal(new Vector2(7, 6), game.ContentLoad<SpriteFontWrapper>("Font").MeasureString("AB"));
 			Assert.Equal("Beep.wav", game.ContentLoad<SoundEffect>("Beep.wav").Name);
 			Assert.Null(game.ContentLoad<TextureSections>("Missing"));
+
+			// A sheet of four 2x3 cells is cut by the cell size given.
+			Assert.True(sprite.SetAnimation("Sheet", new Vector2(2, 3), 1, 0, 1, true));
+			Assert.Equal(new Vector2(2, 3), typeof(Sprite).GetField("animationFrameSize", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sprite));
+
+			// A word wider than the 8 pixels of the sprite stays whole; the line breaks at the space.
+			var text = new Sprite(game.ContentLoad<TextureSections>("FontImage")) { Font = game.ContentLoad<SpriteFontWrapper>("Font"), TextWordWrap = true, Text = "AAA B" };
+			Assert.Equal(new[] { "AAA", "B" }, ((IEnumerable)typeof(Sprite).GetField("textLines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(text)).Cast<string>());
 		}
 
 		[Fact]
@@ -96,6 +106,15 @@ namespace Tests.Games
 			}
 			Assert.Equal(new[] { new Vector2(2, 3), new Vector2(4, 5) }, new[] { GameObject.GameObjects[0].Position, GameObject.GameObjects[1].Position });
 			Assert.Same(type, GameObject.GameObjects[1].Type);
+
+			// A stream naming a type outside the game's own and plain data types is refused.
+			using (var stream = new MemoryStream())
+			{
+				var formatter = new System.Runtime.Serialization.Formatters.Binary.HierarchicBinaryFormatter();
+				formatter.Serialize(stream, new ArrayList { 1 });
+				stream.Position = 0;
+				Assert.Throws<System.Runtime.Serialization.SerializationException>(() => formatter.Deserialize(stream));
+			}
 		}
 	}
 }

@@ -349,6 +349,8 @@ namespace System.Runtime.Serialization.Formatters.Binary
                         // Get other types
                         typeName = (string)ReadBytes(stream, typeof(string));
                         Type type = Assembly.Load(assemName).GetType(typeName, true);
+                        if (!IsAllowedType(type))
+                            throw new SerializationException("Type not allowed: " + type.AssemblyQualifiedName);
 
                         // Handle primitives
                         if (type == typeof(string))
@@ -461,6 +463,24 @@ namespace System.Runtime.Serialization.Formatters.Binary
 
         #endregion
         #region Utility Methods
+
+        /// <summary>
+        /// The types that a stream may create: the game's own and its XNA layer's, and of the
+        /// framework only primitives, enums, strings, object and the generic collections of
+        /// allowed types.
+        /// </summary>
+        static bool IsAllowedType(Type type)
+        {
+            if (type.IsGenericType)
+            {
+                foreach (Type argument in type.GetGenericArguments())
+                    if (!IsAllowedType(argument))
+                        return false;
+                type = type.GetGenericTypeDefinition();
+            }
+            return type.Assembly == typeof(HierarchicBinaryFormatter).Assembly || type.Assembly == typeof(Microsoft.Xna.Framework.Vector2).Assembly ||
+                type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(byte[]) || type == typeof(object) || type.Namespace == "System.Collections.Generic";
+        }
 
         static bool WriteBytes(Stream stream, object obj)
         {
