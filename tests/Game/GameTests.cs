@@ -1,4 +1,6 @@
+using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -79,6 +81,20 @@ namespace Tests.Games
 			// A word wider than the 8 pixels of the sprite stays whole; the line breaks at the space.
 			var text = new Sprite(game.ContentLoad<TextureSections>("FontImage")) { Font = game.ContentLoad<SpriteFontWrapper>("Font"), TextWordWrap = true, Text = "AAA B" };
 			Assert.Equal(new[] { "AAA", "B" }, ((IEnumerable)typeof(Sprite).GetField("textLines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(text)).Cast<string>());
+
+			// A pool preloaded in play serves the next emitter of its folder and name.
+			Particle.DisposeAll();
+			InternedSortedSpriteBatch.PreloadAmounts = new Dictionary<string, uint> { { @"Pool\\Ball", 1 } };
+			new Particle.Emitter("").Dispose();
+			new Particle.Emitter("Walk"); // an emitter on screen: in play
+			var disposer = (Microsoft.Xna.Framework.GameComponent)Activator.CreateInstance(typeof(InternedSortedSpriteBatch).GetNestedType("DelayedDisposer", BindingFlags.NonPublic), true);
+			global::Game.Game.Instance.Components.Remove(disposer);
+			disposer.Update((Microsoft.Xna.Framework.GameTime)Activator.CreateInstance(typeof(Microsoft.Xna.Framework.GameTime), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { TimeSpan.Zero, TimeSpan.FromSeconds(.05) }, null));
+			var reused = InternedSortedSpriteBatch.ReusedCount;
+			new Particle.Emitter(@"Pool\Ball");
+			Assert.Equal(reused + 1, InternedSortedSpriteBatch.ReusedCount);
+			Particle.DisposeAll();
+			InternedSortedSpriteBatch.PreloadAmounts = new Dictionary<string, uint>();
 		}
 
 		[Fact]
