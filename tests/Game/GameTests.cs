@@ -84,6 +84,7 @@ namespace Tests.Games
 
 			// A pool preloaded in play serves the next emitter of its folder and name.
 			Particle.DisposeAll();
+			var preloadAmounts = InternedSortedSpriteBatch.PreloadAmounts;
 			InternedSortedSpriteBatch.PreloadAmounts = new Dictionary<string, uint> { { @"Pool\\Ball", 1 } };
 			new Particle.Emitter("").Dispose();
 			new Particle.Emitter("Walk"); // an emitter on screen: in play
@@ -94,7 +95,7 @@ namespace Tests.Games
 			new Particle.Emitter(@"Pool\Ball");
 			Assert.Equal(reused + 1, InternedSortedSpriteBatch.ReusedCount);
 			Particle.DisposeAll();
-			InternedSortedSpriteBatch.PreloadAmounts = new Dictionary<string, uint>();
+			InternedSortedSpriteBatch.PreloadAmounts = preloadAmounts;
 		}
 
 		[Fact]
